@@ -1,0 +1,13 @@
+namespace Cyvelio
+{
+    /// <summary>
+    /// Geometry type of a feature class.
+    /// </summary>
+    public enum EnumFeatureClassType
+    {
+        POINT,
+        MULTIPOINT,
+        POLYLINE,
+        POLYGON
+    }
+}

@@ -1,0 +1,9 @@
+using System.ComponentModel;
+
+public enum SeabedDataType
+{
+    [Description("Raster")]
+    Raster,
+    [Description("Polyline Feature Class")]
+    PolylineFeatureClass
+}

@@ -1,0 +1,8 @@
+namespace Cyvelio
+{
+    public enum VolumeReaderType
+    {
+        ZGY,
+        VDS
+    }
+}

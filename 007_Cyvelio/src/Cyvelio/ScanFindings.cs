@@ -1,0 +1,28 @@
+namespace Cyvelio
+{
+    public enum ScanSeverity
+    {
+        Error,
+        Warning,
+        Info
+    }
+
+    public enum ScanFindingKind
+    {
+        NoGeologyGroup,
+        EmptyGeologyGroup,
+        MissingHeading,
+        EmptyRequiredField
+    }
+
+    /// <summary>
+    /// Records compare by value, so findings with identical fields are equal in sets.
+    /// </summary>
+    public sealed record ScanFinding(
+        ScanSeverity Severity,
+        ScanFindingKind Kind,
+        string Message,
+        string GroupName,
+        int FileLine,
+        int RowIndexInGroup);
+}

@@ -1,0 +1,6 @@
+using System.Collections.Concurrent;
+
+namespace Cyvelio.Services
+{
+
+}

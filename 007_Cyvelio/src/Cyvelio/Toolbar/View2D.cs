@@ -1,0 +1,15 @@
+using ArcGIS.Desktop.Core;
+
+namespace Cyvelio.Toolbar
+{
+    internal class View2D : ArcGIS.Desktop.Framework.Contracts.Button
+    {
+        /// <summary>
+        /// Forwards a 2D view switch to the web app.
+        /// </summary>
+        protected override void OnClick()
+        {
+            GroundModelModule.SendWebAppEvent(CyvelioWebAppMessageType.VIEW_2D);
+        }
+    }
+}
