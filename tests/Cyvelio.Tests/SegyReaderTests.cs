@@ -1,0 +1,43 @@
+using Cyvelio.SegySDK.FileIO;
+using Cyvelio.SegySDK.SegyIO;
+
+namespace Cyvelio.Tests;
+
+public class SegyReaderTests
+{
+    [Fact]
+    public void ReadsIndexExtentsAndSamplesAsSegyToZgyDoes()
+    {
+        var path = SegyFile.Write(Path.Combine(Path.GetTempPath(), $"cube-{Guid.NewGuid():N}.sgy"), SegyFile.Cube());
+        try
+        {
+            using var fileReader = new FileReader(path);
+            var header = new SegyBinaryHeader(fileReader);
+            Assert.Equal(SampleFormat.IeeeFloat4, header.SampleFormat);
+            Assert.Equal(5, header.BinaryHeaderValues["SamplesPerTrace"]);
+
+            var index = SeismicIndex.GenerateIndexFromSegyFile(fileReader);
+            Assert.Equal(6, index.Count);
+            Assert.Equal(12, index[4].InlineNo);
+            Assert.Equal(102, index[4].CrosslineNo);
+            Assert.Equal(500100.0, index[4].X, 6);
+            Assert.Equal(6500050.0, index[4].Y, 6);
+
+            var vertical = SeismicIndex.GetVerticalExtent(fileReader);
+            Assert.Equal(5, vertical.Count);
+            Assert.Equal(0.004, vertical.Step, 9);
+
+            var extents = SeismicCubeExtents.GenerateFromSeismicIndex(index, vertical);
+            Assert.Equal((10, 12, 2, 2), (extents.IExtent.First, extents.IExtent.Last, extents.IExtent.Step, extents.IExtent.Count));
+            Assert.Equal((100, 104, 2, 3), (extents.JExtent.First, extents.JExtent.Last, extents.JExtent.Step, extents.JExtent.Count));
+
+            var reader = new SegyBulkReader(fileReader, extents, index);
+            var cube = reader.Read(1, 1, 1, 1, 2, 3);
+            Assert.Equal(new float[] { 41, 42, 43, 51, 52, 53 }, cube);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+}
