@@ -24,7 +24,8 @@ public enum FinalizeAction
   /// BuildDefault shares the value 3004 with BuildFull, so ToString and Enum.GetName may return
   /// either name for it.
   /// </summary>
-  BuildDefault = 3004
+  BuildDefault = 3004,
+  ProduceAll = BuildFull
 }
 
 public enum ZUnit
@@ -50,7 +51,27 @@ public enum ZUnit
   [System.ComponentModel.Description("millimeters (mm)")]
   mm = 4003,
   [System.ComponentModel.Description("feet (ft)")]
-  ft = 4004
+  ft = 4004,
+
+  //Names used by other callers for the same units
+  METER = m,
+  Meters = m,
+  metres = m,
+  MS = ms,
+  Unknown = undefined,
+  unknown = undefined,
+  Unset = undefined,
+  Unspecified = undefined,
+
+  //Vertical units of dataset metadata
+  U_M = 5001,
+  U_KM_m = 5002,
+  U_Ft_i = 5003,
+  U_Ft_us = 5004,
+  U_FT = 5005,
+  U_Ac = 5006,
+  U_N = 5007,
+  U_Td = 5008
 }
 
 public enum UnitDimension
@@ -63,5 +84,20 @@ public enum UnitDimension
   time = 2001,
   //Depth units
   [System.ComponentModel.Description("Depth")]
-  depth = 2002
+  depth = 2002,
+  [System.ComponentModel.Description("Elevation")]
+  Elevation = 2003,
+
+  //Names used by other callers for the same dimensions
+  None = undefined,
+  Unknown = undefined,
+  Unspecified = undefined,
+  TIME = time,
+  Time = time,
+  DEPTH = depth,
+  Depth = depth,
+  Distance = depth,
+  LengthOrDepth = depth,
+  DepthMBRT = depth,
+  AltitudeMSLm = Elevation
 }

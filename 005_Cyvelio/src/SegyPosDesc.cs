@@ -93,7 +93,30 @@ namespace Cyvelio
 
         ShotpointScalar = 201,
 
-        TimeScalar = 215
+        TimeScalar = 215,
+
+        // Longer names used by the scanner for the same byte positions
+        TraceSequenceNumberWithinLineOrFile = TraceSeqNumberWithinLine,
+        TraceSequenceNumberWithinSEGYFile = TraceSeqNumberWithinFile,
+        TraceNumberWithinTheOriginalFieldRecord = TraceWithinOriginalFieldRecord,
+        TraceNumberWithinEnsemble = TraceNumberInEnsemble,
+        ReceiverGroupElevation = ElevationOfReceiverGroup,
+        SourceDepthBelowTheSurface = SourceDepthBelowSurface,
+        DatumElevationAtReceiverGroup = SeismicDatumElevationAtReceiverGroup,
+        DatumElevationAtSourceLocation = SeismicDatumElevationAtSource,
+        WaterDepthAtSourceLocation = WaterColumnHeightAtSourceLocation,
+        WaterDepthAtReceiverGroupLocation = WaterColumnHeightAtReceiverGroupLocation,
+        ElevationsScalar = ElevationScalar,
+        XCoordinateOfEnergySourcePoint = SourceXCoordinate,
+        YCoordinateOfEnergySourcePoint = SourceYCoordinate,
+        XCoordinateOfGroup = GroupXCoordinate,
+        YCoordinateOfGroup = GroupYCoordinate,
+        TaperOverTravelTimeWhereTaper = TaperOverTravel,
+        XCoordinateOfEnsembleMidpoint = EnsembleXCoordinate,
+        YCoordinateOfEnsembleMidpoint = EnsembleYCoordinate,
+        InlineNumber = Inline,
+        CrosslineNumber = Crossline,
+        ShotpointNumber = Shotpoint
     }
 
     public enum SeismicFeatureClassDomain
@@ -154,5 +177,10 @@ namespace Cyvelio
     {
         Integer = 0,
         IBMFloat = 1,        
+        Float32 = 2,
+        ION_ARC = 3,
+        Float = Float32,
+        Int32_0_1 = Integer,
+        SegByte = Integer
     }
 }

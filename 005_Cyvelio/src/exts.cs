@@ -6,11 +6,18 @@ public enum LogDataMeasurementDataType
 {
   Numeric,
   String,
-  Unknown
+  Unknown,
+  NonNumeric = String
 }
 public enum LogCategory
 {
   Continous,
   Discrete,
-  Unknown
+  Unknown,
+  Undefined = Unknown,
+  Interval,
+  OccuranceDepth,
+  Y_only,
+  Y_Depth_interval,
+  Y_Elevation_Interval
 }

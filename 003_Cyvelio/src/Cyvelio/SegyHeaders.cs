@@ -72,6 +72,7 @@ namespace Cyvelio
         AllZero = 110,
         MostFrequent = 112,
         MostFrequentNon0 = 113,
-        AverageNon0 = 114
+        AverageNon0 = 114,
+        DecimateAverage = Average
     }
 }

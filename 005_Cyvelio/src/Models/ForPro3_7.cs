@@ -19,7 +19,15 @@ public enum CloudProvider
     /// storage account.
     /// </summary>
     [Description("Microsoft Azure Blob Container")]
-    AzureBlobContainer
+    AzureBlobContainer,
+    [Description("Disconnected")]
+    Disconnected,
+
+    // Names used by other callers for the same providers
+    File = Local,
+    Amazon = AWS,
+    AwsS3 = AWS,
+    AzureContainer = AzureBlobContainer
 }
 
 public interface ICloudConnectionConfig

@@ -12,7 +12,10 @@ namespace Cyvelio.Services
         Running,
         Faulted,
         Cancelled,
-        Success
+        Success,
+        Canceling,
+        InQueue = Waiting,
+        Completed = Success
     }
 
     public interface IJobManager

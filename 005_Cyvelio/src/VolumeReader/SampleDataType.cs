@@ -9,5 +9,6 @@ namespace Cyvelio.VolumeReader
         int8 = 1001,
         int16 = 1002,
         float32 = 1003,
+        Float = float32,
     }
 }

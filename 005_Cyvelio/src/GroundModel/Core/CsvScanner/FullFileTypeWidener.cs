@@ -1,4 +1,5 @@
 using System.Globalization;
+using nietras.SeparatedValues;
 
 namespace Cyvelio.GroundModel.Core.CsvScanner;
 

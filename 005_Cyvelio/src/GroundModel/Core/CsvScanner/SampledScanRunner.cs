@@ -220,10 +220,11 @@ internal static class SampledScanRunner
         {
             columns[i] = new ColumnSpec(
                 Index: i,
-                Name: i < columnNames.Count ? columnNames[i] : $"Col{i + 1}",
-                UniqueName: uniqueNames[i],
-                SourceName: i < columnNames.Count ? columnNames[i] : $"Col{i + 1}",
-                Type: types[i]);
+                RawHeader: i < columnNames.Count ? columnNames[i] : $"Col{i + 1}",
+                SanitizedFieldName: uniqueNames[i],
+                Alias: i < columnNames.Count ? columnNames[i] : $"Col{i + 1}",
+                Type: types[i],
+                MaxObservedTextLength: null);
         }
 
         // FirstDataRowIndex is 0-based within headRows, which begins at file row 1, so adding 1

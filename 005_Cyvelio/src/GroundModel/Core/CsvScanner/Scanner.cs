@@ -221,7 +221,8 @@ public static class Scanner
             .Select((name, i) => new ColumnSpec(
                 i, name, fieldNames[i],
                 AliasGenerator.MakeAlias(name, i < curveUnits.Count ? curveUnits[i] : null),
-                columnTypes[i]))
+                columnTypes[i],
+                null))
             .ToArray();
 
         progress?.Report(new ScanProgress("Flagging anomalies", 0, dataRows.Count));
@@ -241,19 +242,17 @@ public static class Scanner
             DecimalSeparator: opts.DecimalSeparator,
             Columns: columns,
             DataRows: dataRows,
-            DataRowFileLineNumbers: dataLineNumbers,
-            WellHeaderValues: prepared.WellMnemonics,
+            DataRowLineNumbers: dataLineNumbers,
+            MetadataBlock: prepared.WellMnemonics,
             LasMetadataEntries: prepared.MetadataEntries,
             Anomalies: anomalies,
             TotalRows: dataRows.Count,
-            FlaggedRows: anomalies.Select(a => a.FileLine).Distinct().Count(),
-            FirstDataLine: dataStartIndex,
-            PreambleRawLines: Array.Empty<IReadOnlyList<string>>(),
+            InvalidRowCount: anomalies.Select(a => a.FileLine).Distinct().Count(),
+            DataStartLine: dataStartIndex,
+            PreambleRows: Array.Empty<IReadOnlyList<string>>(),
             Classification: null,
-            LeadingCommentLineCount: 0,
-            ManualGridMode: false,
-            ManualPreambleLineCount: 0,
-            NativeNullMarker: prepared.NullMarker);
+            CommentLineCount: 0,
+            NullMarker: prepared.NullMarker);
     }
 
     private static ScanResult ScanGeneric(
@@ -471,19 +470,17 @@ public static class Scanner
             DecimalSeparator: decimalSeparator,
             Columns: columns,
             DataRows: dataRows,
-            DataRowFileLineNumbers: dataRowLineNumbers,
-            WellHeaderValues: metadata,
+            DataRowLineNumbers: dataRowLineNumbers,
+            MetadataBlock: metadata,
             LasMetadataEntries: Array.Empty<Cyvelio.GroundModel.Core.CsvScanner.Las.LasMetadataEntry>(),
             Anomalies: anomalies,
             TotalRows: dataRows.Count,
-            FlaggedRows: flaggedRows,
-            FirstDataLine: firstDataLine,
-            PreambleRawLines: preambleRaw,
+            InvalidRowCount: flaggedRows,
+            DataStartLine: firstDataLine,
+            PreambleRows: preambleRaw,
             Classification: classification,
-            LeadingCommentLineCount: strippedLeadingCount,
-            ManualGridMode: false,
-            ManualPreambleLineCount: 0,
-            NativeNullMarker: null);
+            CommentLineCount: strippedLeadingCount,
+            NullMarker: null);
     }
 
     private static int ComputeMaxColumnTextLength(

@@ -75,6 +75,6 @@ public static class Tokenizer
         tokens.Add(current.ToString());
         // When a quote is never closed, everything after it, delimiters included, ends up in the
         // last token.
-        return new TokenizeResult(tokens, unclosedQuote: inQuotes);
+        return new TokenizeResult(tokens, Unbalanced: inQuotes);
     }
 }

@@ -113,11 +113,11 @@ public static class LasPreset
 
         return new LasPresetResult(
             WellMnemonics: wellMnemonics,
-            FreeformMetadata: freeformMetadata,
+            MetadataEntries: freeformMetadata,
             CurveMnemonics: curveMnemonics,
-            ResolvedNulls: resolvedNulls,
+            NullSet: resolvedNulls,
             DataSection: dataSections[0],
-            NullToken: nullToken,
+            NullMarker: nullToken,
             CurveUnits: curveUnits);
     }
 
@@ -155,8 +155,8 @@ public static class LasPreset
             yield return new LasMetadataEntry(
                 Section: sectionLabel,
                 Mnemonic: match.Groups[1].Value.Trim(),
-                Units: match.Groups[2].Value.Trim(),
-                Data: match.Groups[3].Value.Trim(),
+                Unit: match.Groups[2].Value.Trim(),
+                Value: match.Groups[3].Value.Trim(),
                 Description: match.Groups[4].Value.Trim());
         }
     }
