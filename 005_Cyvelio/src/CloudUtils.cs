@@ -192,13 +192,13 @@ namespace Cyvelio
 
                         return (url_keyConn, connectionStringKeyConn);
                     }
-                    else if (type == CloudConnectionParametersAzureBlobStorage.CONNECTION_STRING_TYPE.DEFAULT)
+                    else if (type == CloudConnectionParametersAzureBlobStorage.CONNECTION_STRING_TYPE.PUBLIC)
                     {
                         var url_default = $"azure://{container}/{blobPath}".TrimEnd('/');
 
                         // Build a connection string from the account name in the host
                         string accountName = uri.Host.Split('.')[0];
-                        // DEFAULT builds a connection string from the account name, which is the
+                        // PUBLIC builds a connection string from the account name, which is the
                         // first label of the host, and adds no credentials.
                         string cs = "DefaultEndpointsProtocol=https;AccountName=" + accountName + ";EndpointSuffix=core.windows.net";
                         return (url_default, cs);

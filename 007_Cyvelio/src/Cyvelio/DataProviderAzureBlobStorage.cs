@@ -18,17 +18,17 @@ public class DataProviderAzureBlobStorage : ICloudDataSource
         // An unrecognized Method leaves blobServiceClient null, and later calls on it would throw.
         switch (config.Method)
         {
-            case AzureConnectionConfig.ConnectionMethod.ConnectionString:
+            case AzureConnectionConfig.ConnectionMethod.StorageAccountConnectionString:
                 this.blobServiceClient = new BlobServiceClient(config.ConnectionString);
                 break;
-            case AzureConnectionConfig.ConnectionMethod.AccountNameKey:
+            case AzureConnectionConfig.ConnectionMethod.StorageAccountNameAndKey:
                 // Account name and key address the public Azure endpoint, so this path only
                 // reaches accounts under blob.core.windows.net.
                 Uri accountUri = new Uri("https://" + config.AccountName + ".blob.core.windows.net");
                 StorageSharedKeyCredential credential = new StorageSharedKeyCredential(config.AccountName, config.AccountKey);
                 this.blobServiceClient = new BlobServiceClient(accountUri, credential);
                 break;
-            case AzureConnectionConfig.ConnectionMethod.SasUri:
+            case AzureConnectionConfig.ConnectionMethod.SharedAccessSignatureUrl:
                 this.blobServiceClient = new BlobServiceClient(new Uri(config.ServiceUrl));
                 break;
         }
@@ -92,8 +92,7 @@ public class DataProviderAzureBlobStorage : ICloudDataSource
         try
         {
             var pages = blobServiceClient.GetBlobContainers(
-                BlobContainerTraits.Metadata,
-                continuationToken).AsPages(null, pageSizeHint);
+                BlobContainerTraits.Metadata).AsPages(continuationToken, pageSizeHint);
 
             // Containers carry no size or region here, so both are filled with placeholder values.
             int fakeSize = 0;

@@ -204,7 +204,7 @@ public class DataProviderS3 : ICloudDataSource
     {
         // need to recreate the s3client
         var clientRegion = bucket.Region.Value;
-        var sessionRegion = s3Client.Config.RegionEndpoint.SystemName;
+        var sessionRegion = s3Client.Config.RegionEndpoint?.SystemName;
         AmazonS3Client clientToUse = s3Client;
 
         // Listing a bucket needs a client for the bucket's own region, so a temporary client is
@@ -337,7 +337,9 @@ public class DataProviderS3 : ICloudDataSource
                 BucketName = bucketName,
                 Key = key,
                 Verb = HttpVerb.GET,
-                Expires = DateTime.UtcNow.AddHours(expirationHours)
+                Expires = DateTime.UtcNow.AddHours(expirationHours),
+                // An S3-compatible endpoint given as http:// is signed for http; all else for https.
+                Protocol = clientToUse.Config.ServiceURL?.StartsWith("http://") == true ? Protocol.HTTP : Protocol.HTTPS
             };
 
             // Presigning is done locally with the client's credentials; no request is sent and the
@@ -396,7 +398,7 @@ public class DataProviderS3 : ICloudDataSource
             case AwsConnectionMethod.Profile:
                 return BuildFromProfile(awsConfig, region);
 
-            case AwsConnectionMethod.Credential:
+            case AwsConnectionMethod.Credentials:
                 // Credential connections ignore the region argument, so region-specific clients
                 // come back in the configured region.
                 return BuildFromCredentials(awsConfig);
@@ -421,6 +423,12 @@ public class DataProviderS3 : ICloudDataSource
         else
         {
             credentials = new BasicAWSCredentials(awsCfg.AccessKeyId, awsCfg.SecretAccessKey);
+        }
+
+        // An S3-compatible service is reached at its own endpoint, with path-style bucket URLs.
+        if (!string.IsNullOrEmpty(awsCfg.ServiceUrl))
+        {
+            return new AmazonS3Client(credentials, new AmazonS3Config { ServiceURL = awsCfg.ServiceUrl, ForcePathStyle = true });
         }
 
         // Optional region

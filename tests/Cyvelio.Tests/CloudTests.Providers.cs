@@ -1,0 +1,177 @@
+using Amazon.Runtime;
+using Amazon.S3;
+using Amazon.S3.Model;
+using Azure.Storage.Blobs;
+using Azure.Storage.Sas;
+using Cyvelio.Models;
+
+namespace Cyvelio.Tests;
+
+/// <summary>
+/// The data providers, built from their connections by DataProviderFactory as the cloud browser
+/// does, against the local storage emulators that .ci/emulators.sh starts (s3rver
+/// for S3, azurite for Azure Blob storage); .ci/run sets the variables read below.
+/// </summary>
+public partial class CloudTests
+{
+    /// <summary>
+    /// The providers take their logger from GroundModelCore, which the module starts.
+    /// </summary>
+    public CloudTests()
+    {
+        if (GroundModelCore.Resolve<Microsoft.Extensions.Logging.ILogger>() is null)
+            GroundModelCore.initialize(null, null);
+    }
+
+    private const string Sample = "seismic volume bytes";
+
+    /// <summary>
+    /// Null when the variable is not set outside CI (the test then does nothing); under CI a
+    /// missing variable fails the test.
+    /// </summary>
+    private static string? Emulator(string name)
+    {
+        var value = Environment.GetEnvironmentVariable(name);
+        if (string.IsNullOrEmpty(value) && Environment.GetEnvironmentVariable("CI") == "true")
+            throw new InvalidOperationException($"{name} is not set: .ci/run starts the storage emulators and sets it.");
+        return string.IsNullOrEmpty(value) ? null : value;
+    }
+
+    private static AwsConnectionConfig? S3Connection()
+    {
+        var endpoint = Emulator("CYVELIO_S3_ENDPOINT");
+        if (endpoint is null)
+            return null;
+        var config = AwsConnectionConfig.BuildFromCredentials(Guid.NewGuid(), "emulator",
+            Emulator("CYVELIO_S3_ACCESS_KEY"), Emulator("CYVELIO_S3_SECRET_KEY"), "us-east-1");
+        config.ServiceUrl = endpoint;
+        return config;
+    }
+
+    private static AzureConnectionConfig? AzureConnection()
+    {
+        var endpoint = Emulator("CYVELIO_AZURE_BLOB_ENDPOINT");
+        if (endpoint is null)
+            return null;
+        var connectionString = $"DefaultEndpointsProtocol=http;AccountName={Emulator("CYVELIO_AZURE_ACCOUNT")};" +
+            $"AccountKey={Emulator("CYVELIO_AZURE_KEY")};BlobEndpoint={endpoint};";
+        return AzureConnectionConfig.BuildFromConnectionString(Guid.NewGuid(), "emulator", connectionString);
+    }
+
+    /// <summary>
+    /// Puts a bucket with objects at the top, in a folder and in a subfolder.
+    /// </summary>
+    private static string MakeBucket(AwsConnectionConfig config)
+    {
+        var bucket = $"cyvelio-{Guid.NewGuid():N}";
+        using var client = new AmazonS3Client(new BasicAWSCredentials(config.AccessKeyId, config.SecretAccessKey),
+            new AmazonS3Config { ServiceURL = config.ServiceUrl, ForcePathStyle = true });
+        client.PutBucketAsync(bucket).GetAwaiter().GetResult();
+        foreach (var key in new[] { "readme.txt", "volumes/a.vds", "volumes/deep/b.vds" })
+            client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = Sample, UseChunkEncoding = false }).GetAwaiter().GetResult();
+        return bucket;
+    }
+
+    private static string MakeContainer(AzureConnectionConfig config)
+    {
+        var container = $"cyvelio-{Guid.NewGuid():N}";
+        var client = new BlobServiceClient(config.GetConnectionString()).GetBlobContainerClient(container);
+        client.Create();
+        foreach (var name in new[] { "readme.txt", "volumes/a.vds", "volumes/deep/b.vds" })
+            client.GetBlobClient(name).Upload(BinaryData.FromString(Sample));
+        return container;
+    }
+
+    /// <summary>
+    /// Listing a bucket's prefixes (ListBucketContents) shows its errors in a WPF message box, so
+    /// it cannot run here; the folder and object look-ups below go through the same client.
+    /// </summary>
+    [Fact]
+    public void S3ConnectionListsBucketsAndFindsObjectsAndFolders()
+    {
+        var config = S3Connection();
+        if (config is null)
+            return;
+        var name = MakeBucket(config);
+
+        var provider = DataProviderFactory.BuildDataProvider(config);
+        var bucketItem = Assert.Single(provider.GetContainers(), c => c.GetContainer().Bucketname == name);
+        Assert.Equal(StorageItem.ITEM_TYPE.Bucket, bucketItem.ItemType);
+        Assert.Equal("us-east-1", bucketItem.Region);
+
+        Assert.True(provider.IsExisting($"s3://{name}/volumes/a.vds"));
+        Assert.True(provider.IsExisting($"s3://{name}/volumes/deep/"));
+        Assert.False(provider.IsExisting($"s3://{name}/volumes/c.vds"));
+    }
+
+    [Fact]
+    public void S3PresignedUrlDownloadsTheObject()
+    {
+        var config = S3Connection();
+        if (config is null)
+            return;
+        var name = MakeBucket(config);
+        var provider = DataProviderFactory.BuildDataProvider(config);
+        var item = new StorageItem(StorageItem.ITEM_TYPE.Object, new Bucket(name, "us-east-1"), "volumes/a.vds", Sample.Length, "us-east-1");
+
+        var url = provider.GeneratePresignedUrl(provider.BuildUrl(item));
+
+        Assert.NotNull(url);
+        using var http = new HttpClient();
+        Assert.Equal(Sample, http.GetStringAsync(url).GetAwaiter().GetResult());
+    }
+
+    [Fact]
+    public void AzureConnectionListsContainersAndPrefixes()
+    {
+        var config = AzureConnection();
+        if (config is null)
+            return;
+        var name = MakeContainer(config);
+
+        var provider = DataProviderFactory.BuildDataProvider(config);
+        var containerItem = Assert.Single(provider.GetContainers(), c => c.GetContainer().Bucketname == name);
+
+        var top = provider.ListBucketContents(containerItem.GetContainer(), string.Empty, CloudBrowserDockPaneView.OBJECT_TYPE.FILE);
+        Assert.Equal(new[] { "volumes/" }, top.folders);
+        Assert.Equal(new[] { "readme.txt" }, top.objects.Select(o => o.Path));
+
+        var volumes = provider.ListBucketContents(containerItem.GetContainer(), "volumes", CloudBrowserDockPaneView.OBJECT_TYPE.FOLDER);
+        Assert.Equal(new[] { "volumes/deep/" }, volumes.folders);
+        Assert.Empty(volumes.objects);
+    }
+
+    [Fact]
+    public void AzurePresignedUrlDownloadsTheBlob()
+    {
+        var config = AzureConnection();
+        if (config is null)
+            return;
+        var name = MakeContainer(config);
+        var provider = DataProviderFactory.BuildDataProvider(config);
+        var item = provider.ListBucketContents(new Bucket(name, string.Empty), "volumes/", CloudBrowserDockPaneView.OBJECT_TYPE.FILE).objects.Single();
+
+        var url = provider.GeneratePresignedUrl(provider.BuildUrl(item));
+
+        Assert.Contains("sig=", url);
+        using var http = new HttpClient();
+        Assert.Equal(Sample, http.GetStringAsync(url).GetAwaiter().GetResult());
+    }
+
+    [Fact]
+    public void AzureContainerSasConnectionListsPrefixes()
+    {
+        var account = AzureConnection();
+        if (account is null)
+            return;
+        var name = MakeContainer(account);
+        var sasUrl = new BlobServiceClient(account.GetConnectionString()).GetBlobContainerClient(name)
+            .GenerateSasUri(BlobContainerSasPermissions.Read | BlobContainerSasPermissions.List, DateTimeOffset.UtcNow.AddHours(1));
+
+        var provider = DataProviderFactory.BuildDataProvider(new AzureBlobContainerConnectionConfig(Guid.NewGuid(), "box", sasUrl.ToString()));
+
+        var volumes = provider.ListBucketContents(new Bucket(name, string.Empty), "volumes", CloudBrowserDockPaneView.OBJECT_TYPE.FILE);
+        Assert.Equal(new[] { "volumes/deep/" }, volumes.folders);
+        Assert.Equal(new[] { "volumes/a.vds" }, volumes.objects.Select(o => o.Path));
+    }
+}
