@@ -51,7 +51,9 @@ start() {
 stop() {
     for name in s3rver azurite; do
         if [ -f "$DIR/$name.pid" ]; then
-            kill "$(cat "$DIR/$name.pid")" 2>/dev/null || true
+            pid=$(cat "$DIR/$name.pid")
+            kill "$pid" 2>/dev/null || true
+            for _ in $(seq 1 20); do kill -0 "$pid" 2>/dev/null || break; sleep 0.25; done
             rm -f "$DIR/$name.pid"
         fi
     done
