@@ -7,7 +7,6 @@ namespace Cyvelio
     using ArcGIS.Core.Data.DDL;
     using ArcGIS.Core.Data.Raster;
     using ArcGIS.Core.Geometry;
-    using CyvelioVDSManaged;
     using System.Text.Json.Nodes;
     using System.Text.Json;
     using System.Text.RegularExpressions;
@@ -367,8 +366,8 @@ namespace Cyvelio
             {
                 if (filterGeometry.SpatialReference != null && outSR != null && !filterGeometry.SpatialReference.IsEqual(outSR))
                 {
-                    var projTransform = ProjectionTransformation.Create(filterGeometry.SpatialReference, outSR);
-                    filterGeometry = GeometryEngine.Instance.ProjectEx(filterGeometry, projTransform);
+                    var filterTransform = ProjectionTransformation.Create(filterGeometry.SpatialReference, outSR);
+                    filterGeometry = GeometryEngine.Instance.ProjectEx(filterGeometry, filterTransform);
                 }
                 if (geometryFilterDistance > 0)
                 {

@@ -194,7 +194,7 @@ namespace Cyvelio
         /// <param name="sampleMin">The 1-based inclusive start row of the underlying seismic image</param>
         /// <param name="sampleMax">The 1-based inclusive end row of the underlying seismic image</param>
         /// <returns>A <see cref="RawRasterData"/> object containing the raster data and metadata.</returns>
-        public override RawRasterData read(int width, int height, int traceMin, int traceMax, int sampleMin, int sampleMax)
+        public RawRasterData read(int width, int height, int traceMin, int traceMax, int sampleMin, int sampleMax)
         {
             // Every failure, including an out-of-range read, is reported as dataFound=false with
             // the exception message rather than being thrown to the caller.

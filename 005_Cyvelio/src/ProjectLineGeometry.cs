@@ -30,7 +30,7 @@ namespace Cyvelio
         /// Returns the distance along the line of the nearest point, the input z unchanged, and the
         /// distance from the line, or null when nothing lies within maxDistance.
         /// </summary>
-        public (double, double, double)? WorldCoordinateProjectToLine(double x, double y, double z, double maxDistance)
+        public (double lineX, double pathDist, double distToLine)? WorldCoordinateProjectToLine(double x, double y, double z, double maxDistance)
         {
             var nearestPointnAlongLine = searchTree.getNearestPoint(new Vector2D(x, y), maxDistance);
 

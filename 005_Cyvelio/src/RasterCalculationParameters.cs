@@ -1,6 +1,5 @@
 using ArcGIS.Core.Data.Raster;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Core.Internal.CIM;
 
 namespace Cyvelio
 {

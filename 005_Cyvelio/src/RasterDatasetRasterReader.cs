@@ -46,7 +46,7 @@ namespace Cyvelio
         /// <param name="sampleMin">The 1-based inclusive start row of the underlying seismic image</param>
         /// <param name="sampleMax">The 1-based inclusive end row of the underlying seismic image</param>
         /// <returns></returns>
-        public override RawRasterData read(int width, int height, int traceMin, int traceMax, int sampleMin, int sampleMax)
+        public RawRasterData read(int width, int height, int traceMin, int traceMax, int sampleMin, int sampleMax)
         {
             // Reading is done by the shared static exporter, so raster-dataset and VDS results
             // share the RawRasterData shape but not the same no-data convention.

@@ -2,7 +2,6 @@ using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
 using System.Linq;
 using System;
-using ArcGIS.Core.Internal.Geometry;
 using System.Collections.Generic;
 
 namespace Cyvelio {

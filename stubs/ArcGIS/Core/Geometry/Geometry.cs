@@ -128,8 +128,7 @@ namespace ArcGIS.Core.Geometry
         public int Count => _points.Count;
         public IEnumerator<MapPoint> GetEnumerator() => _points.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public IList<Coordinate2D> Copy2DCoordinatesToList() => _points.Select(p => p.Coordinate2D).ToList();
-        public IList<Coordinate3D> Copy3DCoordinatesToList() => _points.Select(p => p.Coordinate3D).ToList();
+        public IReadOnlyList<Coordinate2D> Copy2DCoordinatesToList() => _points.Select(p => p.Coordinate2D).ToList();
     }
 
     public sealed class Multipoint : Geometry
