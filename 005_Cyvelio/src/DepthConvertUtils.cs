@@ -633,9 +633,9 @@ public class DepthConvertUtils
                 if (!traceHasData2D[i]) continue;
                 // Each SEG-Y trace header is 240 bytes long.
                 Array.Copy(segyHeaders, i * 240, tempHdr, 0, 240);
-                dstarts[dstart] = vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.EnsembleNumber.ByteLocation, Cyvelio.Segy.TraceHeaderFields.EnsembleNumber.FieldWidth);
-                fcodes[dstart] = vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.EnergySourcePointNumber.ByteLocation, Cyvelio.Segy.TraceHeaderFields.EnergySourcePointNumber.FieldWidth);
-                fscales[dstart] = (short)vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.ShotpointScalar.ByteLocation, Cyvelio.Segy.TraceHeaderFields.ShotpointScalar.FieldWidth);
+                dstarts[dstart] = vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.EnsembleNumber.ByteLocation, (int)Cyvelio.Segy.TraceHeaderFields.EnsembleNumber.FieldWidth);
+                fcodes[dstart] = vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.EnergySourcePointNumber.ByteLocation, (int)Cyvelio.Segy.TraceHeaderFields.EnergySourcePointNumber.FieldWidth);
+                fscales[dstart] = (short)vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.ShotpointScalar.ByteLocation, (int)Cyvelio.Segy.TraceHeaderFields.ShotpointScalar.FieldWidth);
                 if (dstarts[dstart] != 0) anyEnsembleNumber = true;
                 if (fcodes[dstart] != 0) anyShotPoint = true;
                 dstart++;

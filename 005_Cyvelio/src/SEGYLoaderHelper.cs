@@ -7,7 +7,7 @@ namespace Cyvelio
     // This class can load a VDS from cloud storage, or from disk. It can also load a segy file from disk.
     // The singleton is a variable in the geomodel class named FileLoader, created after connection method is decided 
     // Access in the geomodel class method must be done within a lock scecoping clause for multi-threaded handling of singleton
-    public class SEGYLoaderHelper
+    public partial class SEGYLoaderHelper
     {
         /// <summary>
         /// All header and sample reads in this helper go through this loader.

@@ -66,12 +66,12 @@ public class SEGYVDSReader : SEGYReader
         /// <summary>
         /// gets the VDS loader as a ISeismicDataLoader
         /// </summary>
-        /// <returns>SegyAdapter - the object to be used like geomodel calls segyloader - see code for public call matches</returns>
+        /// <returns>SEGYLoaderHelper - the object to be used like geomodel calls segyloader - see code for public call matches</returns>
         public override ISeismicDataAccessor GetSEGYLoader() 
         {
             // Each call wraps the same loader in a new adapter, so disposing this reader affects
             // every adapter.
-            return new SegyAdapter(this.loader);
+            return new SEGYLoaderHelper(this.loader);
         }
         // getter protected by object instance type
         protected override byte[] GetFileHeaderArray()

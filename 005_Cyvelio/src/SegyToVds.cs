@@ -1,4 +1,4 @@
-using Segy;
+using static Cyvelio.Segy;
 using SegyInterop;
 using System;
 using System.Linq;

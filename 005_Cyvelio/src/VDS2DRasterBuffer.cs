@@ -1,4 +1,3 @@
-using OpenVDS;
 
 namespace Cyvelio;
 

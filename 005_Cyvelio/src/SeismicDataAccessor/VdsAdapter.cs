@@ -183,7 +183,7 @@ namespace Cyvelio.SeismicDataAccessor
                 min[0] = (int)(start / nInlines);
                 min[1] = 0;
                 min[2] = 0;
-                max[0] = (int)Math.Max(end / nInlines, start / nInlines + 1);
+                max[0] = (int)Math.Max((end + nInlines - 1) / nInlines, start / nInlines + 1);
                 max[1] = nInlines;
                 max[2] = nSamples;
             }
@@ -205,9 +205,9 @@ namespace Cyvelio.SeismicDataAccessor
                     samples = new float[nSamples]
                 };
 
-                // Trace i occupies samples i * nSamples up to (i + 1) * nSamples in the flat
-                // result of the read.
-                Array.Copy(data, i * nSamples, result[i].samples, 0, nSamples);
+                // The read starts at the first trace of a row (in 3D), so trace i sits after the
+                // traces of that row before start, nSamples floats each.
+                Array.Copy(data, (start - min[0] * (_reader.Is2D() ? 1 : nInlines) + i) * nSamples, result[i].samples, 0, nSamples);
             }
             return result;
         }

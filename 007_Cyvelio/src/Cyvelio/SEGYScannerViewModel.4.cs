@@ -518,7 +518,7 @@ namespace Cyvelio
                         {
                            logger.LogTrace($"Importing {filepath}");
                             using (var segyLoader = new SegyLoader(filepath, little_endian)) {
-                                ISeismicDataAccessor segyStream = new SegyAdapter(segyLoader);
+                                ISeismicDataAccessor segyStream = new SEGYLoaderHelper(segyLoader);
 
                             string featureName = Path.GetFileName(filepath);
                             string raster_name = Path.GetFileNameWithoutExtension(filepath);

@@ -19,7 +19,6 @@ using ArcGIS.Desktop.Extensions;
 using ArcGIS.Desktop.Core.Geoprocessing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using OpenVDS;
 using Xceed.Wpf.Toolkit;
 using ArcGIS.Desktop.Core;
 using System.Windows;

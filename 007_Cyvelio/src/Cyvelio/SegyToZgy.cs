@@ -6,6 +6,7 @@ using Cyvelio.VolumeReader;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using OpenZGY;
 
 namespace Cyvelio
 {

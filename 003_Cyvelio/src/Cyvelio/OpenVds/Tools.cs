@@ -2,12 +2,10 @@ using ArcGIS.Desktop.Framework.Dialogs;
 using Autofac;
 using Cyvelio.GroundModel.Core;
 using Cyvelio.GroundModel.Core.Models;
-using CyvelioOpenVDSManaged;
+using OpenVDSInterop;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Windows;
-using static Cyvelio.OpenVds.PredefinedCRSs;
-using static Cyvelio.OpenVDS.Exceptions.OpenVDSException;
 using Boolean = System.Boolean;
 
 namespace Cyvelio.OpenVds

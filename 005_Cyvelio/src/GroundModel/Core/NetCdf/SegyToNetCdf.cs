@@ -1,7 +1,7 @@
 using ArcGIS.Core.Geometry;
 using Microsoft.Research.Science.Data;
 using SegyInterop;
-using Segy;
+using static Cyvelio.Segy;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -108,7 +108,7 @@ namespace Cyvelio.GroundModel.Core.NetCdf
 
                 // The scan supplies the sample count, sample interval and segment ranges used to
                 // size the grid.
-                RunningResult result = Utils.ScanSegy(
+                RunningResult result = SegyInterop.Utils.ScanSegy(
                     new[] { _segyFile },
                     headerFields,
                     false,
