@@ -1,0 +1,79 @@
+using Cyvelio.SeismicDataAccessor;
+using SegyInterop;
+
+namespace Cyvelio.Tests;
+
+/// <summary>The add-in's SEG-Y and VDS readers over the native wrapper stand-ins.</summary>
+public class NativeStandInTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("native-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void LoaderHelperReadsHeadersAndSamplesOfASegyFile()
+    {
+        var path = SegyFile.Write(Path.Combine(_dir, "cube.sgy"), SegyFile.Cube());
+        using var helper = new SEGYLoaderHelper(new SegyLoader(path, false));
+
+        Assert.Equal(6, helper.NumberOfTraces());
+        Assert.Equal(4000, helper.GetBinaryHeaderValue(3217, 2));
+        Assert.Equal(12, helper.GetTraceHeaderValue(4, 189, 4));
+        Assert.Equal(102, helper.GetTraceHeaderValue(4, 193, 4));
+        helper.GetTrace(4);
+        Assert.Equal(new float[] { 40, 41, 42, 43, 44 }, helper.GetSamples());
+        Assert.Equal(new[] { 10f, 20f }, helper.GetTraces(1, 3).Select(t => t.samples[0]));
+    }
+
+    [Fact]
+    public void LoaderHelperReadsLittleEndianIbmSamples()
+    {
+        var traces = SegyFile.Cube();
+        traces[0] = traces[0] with { Samples = new[] { -1.5f, 0f, 0.15625f, 40f, -1000.25f } };
+        var path = SegyFile.Write(Path.Combine(_dir, "le.sgy"), traces, littleEndian: true, ibm: true);
+        using var helper = new SEGYLoaderHelper(new SegyLoader(path, true));
+
+        Assert.Equal(1, helper.GetBinaryHeaderValue(3225, 2));
+        Assert.Equal(50000000, helper.GetTraceHeaderValue(0, 181, 4));
+        helper.GetTrace(0);
+        Assert.Equal(traces[0].Samples, helper.GetSamples());
+    }
+
+    private string ConvertToVds(List<SegyFile.TraceSpec> traces)
+    {
+        var segy = SegyFile.Write(Path.Combine(_dir, "cube.sgy"), traces);
+        var vds = Path.Combine(_dir, "cube.vds");
+        var result = SegyInterop.Utils.ConvertSegyToVds([segy], vds, false, null, "", 2, "none", 0, false, 0, 1, false,
+            "inlinenumber", "ms", "", false, false, "", false);
+        Assert.True(result.isSuccess, result.errorOrResult);
+        return vds;
+    }
+
+    [Fact]
+    public void VdsAdapterReadsTracesOfAConvertedCube()
+    {
+        using var adapter = new VdsAdapter(ConvertToVds(SegyFile.Cube()));
+
+        Assert.Equal(6, adapter.GetTraceCount());
+        Assert.Equal(5, adapter.GetNumberOfSamplesPerTrace());
+        Assert.Equal(Segy.Dimension.Dimension3D, adapter.GetDimension());
+        Assert.Equal(Segy.Endian.BIG, adapter.GetEndianness());
+        Assert.Equal(4000, adapter.GetBinaryHeaderValue(3217, 2));
+        Assert.Equal(102, adapter.GetTraceHeaderValue(4, 193, 4));
+        // Traces 2 to 4 run over the end of the first inline into the second.
+        Assert.Equal(new[] { 20f, 30f, 40f }, adapter.GetTraces(2, 5).Select(t => t.samples[0]));
+        Assert.Equal(42, adapter.GetSample(4, 2));
+    }
+
+    [Fact]
+    public void VdsAdapterGivesNoHeaderValueForADeadTrace()
+    {
+        var traces = SegyFile.Cube().Where(t => !(t.Inline == 12 && t.Crossline == 102)).ToList();
+        using var adapter = new VdsAdapter(ConvertToVds(traces));
+
+        Assert.Equal(6, adapter.GetTraceCount());
+        Assert.Equal(int.MinValue, adapter.GetTraceHeaderValue(4, 189, 4));
+        Assert.Equal(12, adapter.GetTraceHeaderValue(5, 189, 4));
+        Assert.Equal(0, adapter.GetTraces(4, 5)[0].flag);
+    }
+}
