@@ -1,7 +1,7 @@
 using ArcGIS.Core.Geometry;
 using Microsoft.Research.Science.Data;
 using SegyInterop;
-using Segy;
+using static Cyvelio.Segy;
 using System;
 using System.Collections.Generic;
 using System.IO;
