@@ -29,7 +29,15 @@ internal class DukeEntLicenseManager
     // Returns true if the user is authenticated, false otherwise.
     public async Task<bool> LoginAsync()
     {
-        return await LoginCoreAsync();
+        try
+        {
+            return await LoginCoreAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "License: sign-in failed");
+            return false;
+        }
     }
 
     private static string GetTokenFilePath()

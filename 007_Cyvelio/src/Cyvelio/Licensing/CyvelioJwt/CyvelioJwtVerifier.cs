@@ -138,10 +138,10 @@ public sealed class CyvelioJwtVerifier
                 Issuer: StringClaim(root, "iss"),
                 MachineId: StringClaim(root, "machine_id"),
                 Jti: StringClaim(root, "jti"),
-                Iat: UnixTimeClaim(root, "iat"),
+                IssuedAt: UnixTimeClaim(root, "iat"),
                 Expiry: UnixTimeClaim(root, "exp"),
-                Nbf: UnixTimeClaim(root, "nbf"),
-                Extras: extras);
+                NotBefore: UnixTimeClaim(root, "nbf"),
+                CustomClaims: extras);
         }
         catch
         {

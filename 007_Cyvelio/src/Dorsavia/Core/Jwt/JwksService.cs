@@ -1,6 +1,8 @@
+using Duende.IdentityModel;
 using Duende.IdentityModel.Jwk;
 using Microsoft.IdentityModel.Tokens;
 using System.Security.Cryptography;
+using JsonWebKeySet = Duende.IdentityModel.Jwk.JsonWebKeySet;
 
 namespace Dorsavia.Core.Jwt;
 

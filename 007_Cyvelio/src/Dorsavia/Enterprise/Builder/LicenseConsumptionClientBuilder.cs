@@ -6,7 +6,6 @@ using Dorsavia.Core.Builder;
 using Dorsavia.Core.Config;
 using Dorsavia.Core.DataProtection;
 using Dorsavia.Core.Jwt;
-using Dorsavia.Core.Logging;
 using Dorsavia.Core.Net.Http;
 using Dorsavia.Core.System;
 using Dorsavia.Core.System.IO;

@@ -52,7 +52,7 @@ namespace Dorsavia.Core.Extensions.DependencyInjection
         /// <param name="oidcHttpClientName">The name of the OIDC HTTP client. Null to use the default name.</param>
         /// <param name="licensingHttpClientName">The name of the Licensing API HTTP client. Null to use the default name.</param>
         /// <returns>The service collection.</returns>
-        public static IServiceCollection AddHttpClientsForAccessTokenStrategy(this IServiceCollection services, string userAgent, string oidcHttpClientName, string licensingHttpClientName)
+        public static IServiceCollection AddHttpClientsForAccessTokenStrategy(this IServiceCollection services, string userAgent, string oidcHttpClientName = null, string licensingHttpClientName = null)
         {
             return AddHttpClientsForOidcBasedStrategy<AccessTokenAuthorizationHttpMessageHandler>(services, userAgent, oidcHttpClientName, licensingHttpClientName);
         }

@@ -19,7 +19,7 @@ public class RotatingHttpClientFactory : IHttpClientFactory
 
     private HttpMessageHandler? _httpMessageHandler;
 
-    public RotatingHttpClientFactory(Func<HttpMessageHandler> httpMessageHandlerFactory, Action<HttpClient> configureClientAction, TimeSpan? connectionLeaseDuration, IClock clock)
+    public RotatingHttpClientFactory(Func<HttpMessageHandler> httpMessageHandlerFactory, Action<HttpClient> configureClientAction, TimeSpan? connectionLeaseDuration = null, IClock clock = null)
     {
         _httpMessageHandlerFactory = httpMessageHandlerFactory;
         _configureClientAction = configureClientAction;
