@@ -340,7 +340,7 @@ namespace Cyvelio.Licensing
             }
 
             // Get the current machine's fingerprint
-            string? currentMachineId = MachineFingerprint.GetMachineId();
+            string? currentMachineId = CyvelioJwt.MachineFingerprint.GetMachineId();
             // A bound token is rejected on a machine whose fingerprint cannot be read, and never
             // allowed through.
             if (string.IsNullOrEmpty(currentMachineId))

@@ -1,7 +1,6 @@
 // Stand-in for the Dorsavia licensing SDK's available-licences clients (Dorsavia.Enterprise.Api.Entitlements):
 // the factory the multi-client builders and the DI extensions in 007_Cyvelio/src/Dorsavia/Enterprise
-// hand out. No caller in the tree asks these clients for anything, so they carry only their binding
-// to the licensing API.
+// hand out. No caller in the tree asks these clients for anything, so they have no members.
 using Dorsavia.Core.Config;
 
 namespace Dorsavia.Enterprise.Api.Entitlements;
@@ -22,30 +21,25 @@ public interface IAvailableLicensesClientFactory
     IUserAvailableLicensesClient CreateUserAvailableLicensesClient();
 }
 
+/// <summary>
+/// Hands out clients bound to the configured licensing API; the configuration and HTTP client
+/// factory are required even though no client member is called yet.
+/// </summary>
 public class AvailableLicensesClientFactory : IAvailableLicensesClientFactory
 {
-    private readonly DorsaviaConfig _config;
-    private readonly IHttpClientFactory _httpClientFactory;
-
     public AvailableLicensesClientFactory(DorsaviaConfig config, IHttpClientFactory httpClientFactory)
     {
-        _config = config ?? throw new ArgumentNullException(nameof(config));
-        _httpClientFactory = httpClientFactory ?? throw new ArgumentNullException(nameof(httpClientFactory));
+        ArgumentNullException.ThrowIfNull(config);
+        ArgumentNullException.ThrowIfNull(httpClientFactory);
     }
 
-    public IClientAvailableLicensesClient CreateClientAvailableLicensesClient() => Create();
-    public ICurrentClientAvailableLicensesClient CreateCurrentClientAvailableLicensesClient() => Create();
-    public ICurrentUserAvailableLicensesClient CreateCurrentUserAvailableLicensesClient() => Create();
-    public IUserAvailableLicensesClient CreateUserAvailableLicensesClient() => Create();
+    public IClientAvailableLicensesClient CreateClientAvailableLicensesClient() => new AvailableLicensesClient();
+    public ICurrentClientAvailableLicensesClient CreateCurrentClientAvailableLicensesClient() => new AvailableLicensesClient();
+    public ICurrentUserAvailableLicensesClient CreateCurrentUserAvailableLicensesClient() => new AvailableLicensesClient();
+    public IUserAvailableLicensesClient CreateUserAvailableLicensesClient() => new AvailableLicensesClient();
 
-    private AvailableLicensesClient Create()
-        => new(_config.LicensingApiUrl, _httpClientFactory, _config.LicenseCheckoutHttpClientName);
-
-    private sealed class AvailableLicensesClient(Uri licensingApiUrl, IHttpClientFactory httpClientFactory, string httpClientName)
+    private sealed class AvailableLicensesClient
         : IClientAvailableLicensesClient, ICurrentClientAvailableLicensesClient, IUserAvailableLicensesClient, ICurrentUserAvailableLicensesClient
     {
-        public Uri LicensingApiUrl { get; } = licensingApiUrl;
-        public IHttpClientFactory HttpClientFactory { get; } = httpClientFactory;
-        public string HttpClientName { get; } = httpClientName;
     }
 }
