@@ -1,0 +1,106 @@
+// Stand-in for the ArcGIS Pro host: what the host itself does with an add-in. It loads the
+// add-in assembly with its Config.daml, starts the autoLoad modules, clicks controls by DAML id,
+// saves and restores the modules' project settings, opens property pages and unloads it all.
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using ArcGIS.Desktop.Framework.Contracts;
+using Module = ArcGIS.Desktop.Framework.Contracts.Module;
+
+namespace ArcGIS.Desktop.Framework
+{
+    public static class AddInHost
+    {
+        /// <summary>The host version the stand-in plays, for AddInInfo.IsCompatible.</summary>
+        public static Version HostVersion { get; } = new Version(3, 7);
+
+        internal static event Action? Unloading;
+
+        /// <summary>Loads the add-in assembly and the Config.daml beside it.</summary>
+        public static AddInInfo LoadAddIn(string assemblyPath)
+        {
+            var assembly = Assembly.LoadFrom(assemblyPath);
+            return LoadAddIn(assembly, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(assemblyPath))!, "Config.daml"));
+        }
+
+        /// <summary>
+        /// Reads the add-in's DAML; the modules marked autoLoad are created and initialized now,
+        /// the others on their first FrameworkApplication.FindModule.
+        /// </summary>
+        public static AddInInfo LoadAddIn(Assembly assembly, string damlPath)
+        {
+            var info = DamlRegistry.Load(assembly, damlPath);
+            foreach (var module in DamlRegistry.AutoLoadModules())
+                FrameworkApplication.FindModule(module.Id);
+            return info;
+        }
+
+        /// <summary>Clicks the DAML control with this id; false when it is unknown or disabled.</summary>
+        public static bool Click(string id)
+        {
+            var wrapper = DamlRegistry.GetWrapper(id);
+            if (wrapper == null || !wrapper.Enabled)
+                return false;
+            wrapper.Execute(null);
+            return true;
+        }
+
+        /// <summary>Project save: each loaded module's settings, by module id.</summary>
+        public static async Task<Dictionary<string, Dictionary<string, string>>> WriteModuleSettingsAsync()
+        {
+            var stored = new Dictionary<string, Dictionary<string, string>>();
+            var modules = new List<Module>();
+            DamlRegistry.ForEachModule(modules.Add);
+            foreach (var module in modules)
+            {
+                var writer = new ModuleSettingsWriter();
+                await module.WriteSettingsAsync(writer);
+                stored[module.ID] = writer.Values;
+            }
+            return stored;
+        }
+
+        /// <summary>Project open: each loaded module that has settings in the project reads them.</summary>
+        public static async Task ReadModuleSettingsAsync(IReadOnlyDictionary<string, Dictionary<string, string>> stored)
+        {
+            var modules = new List<Module>();
+            DamlRegistry.ForEachModule(modules.Add);
+            foreach (var module in modules)
+            {
+                if (stored.TryGetValue(module.ID, out var values))
+                    await module.ReadSettingsAsync(new ModuleSettingsReader(values));
+            }
+        }
+
+        /// <summary>Opens the property page with this DAML id (InitializeAsync has run).</summary>
+        public static async Task<Page> OpenPageAsync(string id)
+        {
+            var page = DamlRegistry.CreatePage(id);
+            if (page != null)
+                await page.InitializeInternalAsync();
+            return page;
+        }
+
+        /// <summary>OK on the property sheet: the page commits and closes.</summary>
+        public static async Task CommitPageAsync(Page page)
+        {
+            await page.CommitInternalAsync();
+            page.UninitializeInternal();
+        }
+
+        /// <summary>
+        /// Shuts the add-ins down: closes the panes, uninitializes the modules, and forgets the
+        /// DAML, the states and the event subscribers, so an add-in can be loaded again.
+        /// </summary>
+        public static void Unload()
+        {
+            foreach (var pane in FrameworkApplication.Panes)
+                pane.Close();
+            DamlRegistry.Unload();
+            FrameworkApplication.Panes.Clear();
+            FrameworkApplication.DockPaneManager.Clear();
+            FrameworkApplication.State.Clear();
+            Unloading?.Invoke();
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for the ArcGIS Pro host SDK: namespaces the add-in imports with a using but takes no
+// type from. An internal class only makes each namespace exist.
+namespace ArcGIS.Desktop.Framework.DragDrop
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Framework.KeyboardShortcuts
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Framework.Utilities
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Internal.Framework.Controls
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
