@@ -272,53 +272,33 @@ public static class Utils
     private static int Gcd(int a, int b) => b == 0 ? a : Gcd(b, a % b);
 
     /// <summary>
-    /// Least-squares fit of value = c0 + c1 * inline + c2 * crossline over all traces; a line
-    /// numbering that does not vary gets coefficient 0.
+    /// Least-squares fit of value = c0 + c1 * inline + c2 * crossline over all traces, on values
+    /// taken about their means; a line numbering that does not vary gets coefficient 0.
     /// </summary>
     private static double[] Fit(List<TraceKeys> keys, Func<TraceKeys, double> value)
     {
-        var columns = new List<Func<TraceKeys, double>> { _ => 1 };
-        var index = new List<int> { 0 };
-        if (keys.Select(k => k.Inline).Distinct().Skip(1).Any())
-        {
-            columns.Add(k => k.Inline);
-            index.Add(1);
-        }
-        if (keys.Select(k => k.Crossline).Distinct().Skip(1).Any())
-        {
-            columns.Add(k => k.Crossline);
-            index.Add(2);
-        }
-        int m = columns.Count;
-        // Normal equations A^T A c = A^T v, solved by Gaussian elimination with partial pivoting.
-        var a = new double[m, m + 1];
+        double mi = keys.Average(k => (double)k.Inline), mx = keys.Average(k => (double)k.Crossline), mv = keys.Average(value);
+        double sii = 0, sxx = 0, six = 0, siv = 0, sxv = 0;
         foreach (var k in keys)
-            for (int i = 0; i < m; i++)
-            {
-                for (int j = 0; j < m; j++)
-                    a[i, j] += columns[i](k) * columns[j](k);
-                a[i, m] += columns[i](k) * value(k);
-            }
-        for (int p = 0; p < m; p++)
         {
-            int best = p;
-            for (int r = p + 1; r < m; r++)
-                if (Math.Abs(a[r, p]) > Math.Abs(a[best, p]))
-                    best = r;
-            for (int c = 0; c <= m; c++)
-                (a[p, c], a[best, c]) = (a[best, c], a[p, c]);
-            for (int r = 0; r < m; r++)
-            {
-                if (r == p || a[p, p] == 0)
-                    continue;
-                double f = a[r, p] / a[p, p];
-                for (int c = p; c <= m; c++)
-                    a[r, c] -= f * a[p, c];
-            }
+            double i = k.Inline - mi, x = k.Crossline - mx, v = value(k) - mv;
+            sii += i * i;
+            sxx += x * x;
+            six += i * x;
+            siv += i * v;
+            sxv += x * v;
         }
-        var result = new double[3];
-        for (int i = 0; i < m; i++)
-            result[index[i]] = a[i, i] == 0 ? 0 : a[i, m] / a[i, i];
-        return result;
+        double det = sii * sxx - six * six;
+        double c1 = 0, c2 = 0;
+        if (sii > 0 && sxx > 0 && det != 0)
+        {
+            c1 = (siv * sxx - sxv * six) / det;
+            c2 = (sxv * sii - siv * six) / det;
+        }
+        else if (sii > 0)
+            c1 = siv / sii;
+        else if (sxx > 0)
+            c2 = sxv / sxx;
+        return new[] { mv - c1 * mi - c2 * mx, c1, c2 };
     }
 }

@@ -5,7 +5,7 @@ using Cyvelio.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using OpenVDSInterop;
-using Segy;
+using static Cyvelio.Segy;
 using SegyInterop;
 using System;
 using System.Collections.Concurrent;
