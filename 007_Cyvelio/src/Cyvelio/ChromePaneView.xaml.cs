@@ -115,6 +115,7 @@ namespace Cyvelio
 
             viewmodel.AddDataEvent += OnDataAdded;
             viewmodel.AddDataSetsEvent += OnDataSetsAdded;
+            viewmodel.WebAppEventSent += SendWebAppEvent;
 
             GroundModelModule.Current.UIEventHandlers += UIEventHandler;
 
@@ -614,7 +615,7 @@ namespace Cyvelio
                 // the oids of fields to be selected
                 List<long> oids = datainfo.ids;
 
-                String[] splits = DataServiceInfo.SplitCIMURL(cimpath);
+                String[] splits = DataServiceInfo.SplitCIMURL(cimpath).ToArray();
                 // splits[0] assumes SplitCIMURL always returns at least one element. An empty
                 // array would throw here.
                 string cimserverpath_noLayers = splits[0];

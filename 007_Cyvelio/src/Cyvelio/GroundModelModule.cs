@@ -245,6 +245,7 @@ namespace Cyvelio
         {
             VIEW_CLOSING = 0,
             REQ_SCENE_EXPORT = 1,
+            PLUGIN_UNLOAD = 2,
         }
 
         public class UIEventArgs : EventArgs
@@ -852,22 +853,22 @@ namespace Cyvelio
                     case SubLayer subLayer when subLayer.ParentLayer is FeatureLayer parentLayer:
                         datainfo.type = DataServiceType.FEATURECLASS;
                         datainfo.CatalogPath = parentLayer.GetPath().AbsolutePath;
-                        datainfo.ServiceUrl = ((Uri)parentLayer.GetDefinition().DataConnection.GetValue("URL")).AbsoluteUri;
-                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceUrl);
+                        datainfo.ServiceURL = (Uri)parentLayer.GetDefinition().DataConnection.GetValue("URL");
+                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceURL.AbsoluteUri);
                         break;
                     case FeatureLayer featureLayer2:
                         datainfo.type = DataServiceType.FEATURECLASS;
                         datainfo.CatalogPath = featureLayer2.GetPath().AbsolutePath;
                         // The cast assumes the data connection exposes a "URL" value; a
                         // non-service connection yields no Uri and fails here.
-                        datainfo.ServiceUrl = ((Uri)featureLayer?.GetDefinition().DataConnection.GetValue("URL")).AbsoluteUri;
-                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceUrl);
+                        datainfo.ServiceURL = (Uri)featureLayer?.GetDefinition().DataConnection.GetValue("URL");
+                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceURL.AbsoluteUri);
                         break;
 
                     // Layers that are neither feature layers nor feature sublayers come back typed
-                    // NONE, with no path or token.
+                    // UNKNOWN, with no path or token.
                     default:
-                        datainfo.type = DataServiceType.NONE;
+                        datainfo.type = DataServiceType.UNKNOWN;
                         break;
                 }
                 return datainfo;

@@ -36,3 +36,4 @@ namespace PARADOX.DataAccess.Common { }
 namespace PelriZa.Core.Scanner { }
 namespace Renderer.Helpers { }
 namespace ESRI.ArcGIS.Bridge { }
+namespace Cyvelio.GroundModel.Core_forPro3_7 { }

@@ -104,7 +104,7 @@ namespace Cyvelio
             NotifyPropertyChanged("IsCheckedUI");
         }
 
-        public static TOCLeafItem Create(TOCViewModel model_, TocItem owner, string name, string id, ContentItemType itemType, bool isChecked)
+        public static TOCLeafItem Create(TOCViewModel model_, TocItem owner, string name, string id, ContentItemType itemType, bool isChecked = false)
         {
             // The constructors may set IsChecked, and events are held off while they do, so a new
             // item starts ticked without announcing it.
@@ -114,7 +114,7 @@ namespace Cyvelio
             return li;
         }
 
-        public static TOCLeafItem Create(TOCViewModel model_, TOCLeafItem parent, string name, string id, ContentItemType itemType, bool isChecked)
+        public static TOCLeafItem Create(TOCViewModel model_, TOCLeafItem parent, string name, string id, ContentItemType itemType, bool isChecked = false)
         {
             TocItem.eventsEnabled = false;
             var li = new TOCLeafItem(model_, parent, name, id, itemType, isChecked);

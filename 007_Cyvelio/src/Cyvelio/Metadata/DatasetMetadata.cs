@@ -1,4 +1,5 @@
 using System;
+using Cyvelio.Utils;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 

@@ -74,7 +74,7 @@ namespace Cyvelio.Toolbar
         private ComboBoxItem MakeComboboxItem(string mode, string iconFilename, bool mirror)
         {
             // Icons are loaded from the Images folder beside the add-in assembly.
-            System.Windows.Media.Imaging.BitmapSource iconSource = new System.Windows.Media.Imaging.BitmapImage(new System.Uri(GroundModelModule.AddinAssemblyLocation() + "/Images/" + iconFilename));
+            System.Windows.Media.Imaging.BitmapSource iconSource = new System.Windows.Media.Imaging.BitmapImage(new System.Uri(GroundModelCore.AddinAssemblyLocation() + "/Images/" + iconFilename));
             if (mirror)
             {
                 // Scale of -1 on X mirrors the image left to right.

@@ -57,6 +57,11 @@ namespace ArcGIS.Core.Geometry
         Geometry DensifyByLength(Geometry geometry, double maxSegmentLength);
         Geometry ImportFromJson(JsonImportFlags flags, string json);
         string ExportToJson(JsonExportFlags flags, Geometry geometry);
+        double Length(Geometry geometry);
+        double GeodesicLength(Geometry geometry, LinearUnit lengthUnit = null);
+        double Distance(Geometry geometry1, Geometry geometry2);
+        double GeodesicDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit = null);
+        Geometry Boundary(Geometry geometry);
     }
 
     public sealed class GeometryEngine : IGeometryEngine
@@ -301,6 +306,85 @@ namespace ArcGIS.Core.Geometry
                         return new Polygon(rings, hasZ, false, sr);
                     }
             }
+        }
+
+        /// <summary>The planar length (a polygon's perimeter), in the spatial reference's units.</summary>
+        public double Length(Geometry geometry) => ToNts(geometry).Length;
+
+        /// <summary>The length along the WGS 1984 ellipsoid, in metres unless a unit is given.</summary>
+        public double GeodesicLength(Geometry geometry, LinearUnit lengthUnit = null)
+        {
+            double meters = 0;
+            if (OnEllipsoid(geometry) is Multipart mp)
+            {
+                foreach (var part in mp.PartPoints)
+                {
+                    for (int i = 1; i < part.Count; i++)
+                        meters += EllipsoidDistance(part[i - 1], part[i]);
+                }
+            }
+            return meters / (lengthUnit?.MetersPerUnit ?? 1.0);
+        }
+
+        /// <summary>The planar distance between the nearest points of the two geometries.</summary>
+        public double Distance(Geometry geometry1, Geometry geometry2) => ToNts(geometry1).Distance(ToNts(geometry2));
+
+        /// <summary>The distance between two points along the WGS 1984 ellipsoid, in metres unless a unit is given.</summary>
+        public double GeodesicDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit = null)
+        {
+            if (OnEllipsoid(geometry1) is not MapPoint p1 || OnEllipsoid(geometry2) is not MapPoint p2)
+                throw new NotSupportedException("The geodesic distance is measured between two points.");
+            return EllipsoidDistance(p1, p2) / (distanceUnit?.MetersPerUnit ?? 1.0);
+        }
+
+        /// <summary>A polygon's rings or a polyline's end points; a point has an empty boundary.</summary>
+        public Geometry Boundary(Geometry geometry) => geometry switch
+        {
+            Polygon pg => new Polyline(pg.PartPoints, pg.HasZ, pg.HasM, pg.SpatialReference),
+            Envelope e => Boundary(PolygonBuilderEx.CreatePolygon(e, e.SpatialReference)),
+            Polyline pl => new Multipoint(pl.PartPoints.Where(p => p.Count > 0 && !SamePoint(p[0], p[^1])).SelectMany(p => new[] { p[0], p[^1] }).ToList(), pl.HasZ, pl.HasM, pl.SpatialReference),
+            _ => new Multipoint(new List<MapPoint>(), geometry.HasZ, geometry.HasM, geometry.SpatialReference),
+        };
+
+        private static bool SamePoint(MapPoint a, MapPoint b) => a.X == b.X && a.Y == b.Y;
+
+        /// <summary>The geometry in geographic coordinates (longitude, latitude in degrees).</summary>
+        private Geometry OnEllipsoid(Geometry geometry)
+        {
+            var sr = geometry.SpatialReference;
+            return sr != null && !sr.IsGeographic ? Project(geometry, SpatialReferenceBuilder.CreateSpatialReference(4326)) : geometry;
+        }
+
+        /// <summary>Vincenty's inverse formula on the WGS 1984 ellipsoid, in metres.</summary>
+        private static double EllipsoidDistance(MapPoint p1, MapPoint p2)
+        {
+            const double a = 6378137.0, f = 1 / 298.257223563, b = a * (1 - f);
+            double rad = Math.PI / 180;
+            double L = (p2.X - p1.X) * rad;
+            double U1 = Math.Atan((1 - f) * Math.Tan(p1.Y * rad)), U2 = Math.Atan((1 - f) * Math.Tan(p2.Y * rad));
+            double sinU1 = Math.Sin(U1), cosU1 = Math.Cos(U1), sinU2 = Math.Sin(U2), cosU2 = Math.Cos(U2);
+            double lambda = L, sinSigma = 0, cosSigma = 0, sigma = 0, cos2Alpha = 0, cos2SigmaM = 0;
+            for (int i = 0; i < 200; i++)
+            {
+                double sinLambda = Math.Sin(lambda), cosLambda = Math.Cos(lambda);
+                sinSigma = Math.Sqrt(Math.Pow(cosU2 * sinLambda, 2) + Math.Pow(cosU1 * sinU2 - sinU1 * cosU2 * cosLambda, 2));
+                if (sinSigma == 0) return 0;
+                cosSigma = sinU1 * sinU2 + cosU1 * cosU2 * cosLambda;
+                sigma = Math.Atan2(sinSigma, cosSigma);
+                double sinAlpha = cosU1 * cosU2 * sinLambda / sinSigma;
+                cos2Alpha = 1 - sinAlpha * sinAlpha;
+                cos2SigmaM = cos2Alpha != 0 ? cosSigma - 2 * sinU1 * sinU2 / cos2Alpha : 0;
+                double C = f / 16 * cos2Alpha * (4 + f * (4 - 3 * cos2Alpha));
+                double previous = lambda;
+                lambda = L + (1 - C) * f * sinAlpha * (sigma + C * sinSigma * (cos2SigmaM + C * cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)));
+                if (Math.Abs(lambda - previous) < 1e-12) break;
+            }
+            double u2 = cos2Alpha * (a * a - b * b) / (b * b);
+            double A = 1 + u2 / 16384 * (4096 + u2 * (-768 + u2 * (320 - 175 * u2)));
+            double B = u2 / 1024 * (256 + u2 * (-128 + u2 * (74 - 47 * u2)));
+            double deltaSigma = B * sinSigma * (cos2SigmaM + B / 4 * (cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)
+                - B / 6 * cos2SigmaM * (-3 + 4 * sinSigma * sinSigma) * (-3 + 4 * cos2SigmaM * cos2SigmaM)));
+            return b * A * (sigma - deltaSigma);
         }
     }
 }

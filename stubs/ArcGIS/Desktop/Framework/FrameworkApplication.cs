@@ -144,6 +144,13 @@ namespace ArcGIS.Desktop.Framework
             get { lock (_created) return _created.Values.ToList(); }
         }
 
+        /// <summary>Whether the dock pane has been created (Find creates it).</summary>
+        public bool IsDockPaneCreated(string id)
+        {
+            lock (_created)
+                return _created.ContainsKey(id);
+        }
+
         internal void Clear()
         {
             lock (_created)
@@ -202,5 +209,17 @@ namespace ArcGIS.Desktop.Framework
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>Opens a pane the host makes itself (a map pane) the way Create opens a DAML pane.</summary>
+        internal void Open(Pane pane)
+        {
+            lock (_panes)
+                _panes.Add(pane);
+            pane.InitializeInternalAsync().ContinueWith(
+                t => Console.Error.WriteLine($"Pane {pane.ID}: InitializeAsync failed: {t.Exception?.GetBaseException().Message}"),
+                TaskContinuationOptions.OnlyOnFaulted);
+            DamlRegistry.ForEachModule(m => m.PaneOpened(pane));
+            pane.Activate();
+        }
     }
 }

@@ -27,3 +27,66 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     {
     }
 }
+
+namespace ArcGIS.Desktop.Layouts
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Extensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Data.UnitsOfMeasure
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Catalog.ProSearchProvider
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Internal.Mapping
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.CIM
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Data.PluginDatastore
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Threading.Tasks
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.CIM.CyvelioExtensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}

@@ -114,5 +114,7 @@ namespace ArcGIS.Desktop.Framework.Contracts
         protected abstract Task UndoAsync();
 
         protected abstract Task RedoAsync();
+
+        internal bool DoInternal() => Do();
     }
 }

@@ -60,6 +60,8 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
             return Run<Task<T>>(() => function()).Unwrap();
         }
 
+        public static Task<T> Run<T>(Func<T> function, TaskCreationOptions creationOptions) => Run(function);
+
         /// <summary>Posts continuations of queued async work back onto the worker queue.</summary>
         private sealed class WorkerContext : SynchronizationContext
         {

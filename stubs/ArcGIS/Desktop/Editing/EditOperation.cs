@@ -1,0 +1,149 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Editing.EditOperation, RowToken): edits
+// are queued by Create, Modify and Delete and carried out together by Execute; a failing edit
+// stops the rest and leaves its message in ErrorMessage.
+using System.Collections.Generic;
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Mapping;
+
+namespace ArcGIS.Desktop.Editing
+{
+    public sealed class RowToken
+    {
+        internal RowToken() { }
+
+        /// <summary>The new row's object id, known once the operation has executed.</summary>
+        public long? ObjectID { get; internal set; }
+    }
+
+    public sealed class EditOperation
+    {
+        private readonly List<Action> _edits = new List<Action>();
+
+        public string Name { get; set; }
+        public bool SelectNewFeatures { get; set; } = true;
+        public string ErrorMessage { get; private set; } = string.Empty;
+        public bool IsEmpty => _edits.Count == 0;
+
+        public RowToken Create(Table table, Dictionary<string, object> values)
+        {
+            var token = new RowToken();
+            _edits.Add(() => token.ObjectID = Insert(table, null, values));
+            return token;
+        }
+
+        public RowToken Create(MapMember mapMember, Geometry geometry, Dictionary<string, object> values = null)
+        {
+            var token = new RowToken();
+            _edits.Add(() =>
+            {
+                var layer = mapMember as BasicFeatureLayer ?? throw new ArgumentException($"{mapMember.Name} is not a feature layer.");
+                var fc = layer.GetTable() as FeatureClass ?? throw new InvalidOperationException($"The data source of layer {layer.Name} is missing.");
+                token.ObjectID = Insert(fc, geometry, values);
+                if (SelectNewFeatures)
+                    layer.Select(new QueryFilter { ObjectIDs = new[] { token.ObjectID.Value } }, SelectionCombinationMethod.Add);
+            });
+            return token;
+        }
+
+        public void Modify(Row row, Dictionary<string, object> values)
+        {
+            _edits.Add(() =>
+            {
+                SetValues(row, values);
+                row.Store();
+            });
+        }
+
+        public void Modify(MapMember mapMember, long objectId, Geometry geometry, Dictionary<string, object> values = null)
+        {
+            _edits.Add(() =>
+            {
+                var row = FindRow(mapMember, objectId);
+                if (geometry != null && row is Feature feature)
+                    feature.SetShape(ToTable(geometry, feature.GetTable()));
+                SetValues(row, values);
+                row.Store();
+            });
+        }
+
+        public void Delete(MapMember mapMember, long objectId)
+        {
+            _edits.Add(() =>
+            {
+                FindRow(mapMember, objectId);
+                ((BasicFeatureLayer)mapMember).GetTable().DeleteRows(new QueryFilter { ObjectIDs = new[] { objectId } });
+            });
+        }
+
+        /// <summary>Carries out the queued edits; false when there were none or one failed.</summary>
+        public bool Execute()
+        {
+            if (_edits.Count == 0)
+            {
+                ErrorMessage = "Edit operation is empty.";
+                return false;
+            }
+            try
+            {
+                foreach (var edit in _edits)
+                    edit();
+                return true;
+            }
+            catch (Exception e)
+            {
+                ErrorMessage = e.Message;
+                return false;
+            }
+            finally
+            {
+                _edits.Clear();
+            }
+        }
+
+        public Task<bool> ExecuteAsync() => Task.FromResult(Execute());
+
+        private static long Insert(Table table, Geometry geometry, Dictionary<string, object> values)
+        {
+            using var buffer = table.CreateRowBuffer();
+            foreach (var kv in values ?? new Dictionary<string, object>())
+            {
+                int i = buffer.FindField(kv.Key);
+                if (i < 0)
+                    throw new ArgumentException($"{kv.Key} is not a field of {table.GetName()}.");
+                buffer[i] = kv.Value is Geometry g && table is FeatureClass fc ? ToTable(g, fc) : kv.Value;
+            }
+            if (geometry != null && table is FeatureClass featureClass)
+                buffer[featureClass.GetDefinition().GetShapeField()] = ToTable(geometry, featureClass);
+            return table.CreateRow(buffer).GetObjectID();
+        }
+
+        private static void SetValues(Row row, Dictionary<string, object> values)
+        {
+            foreach (var kv in values ?? new Dictionary<string, object>())
+            {
+                if (kv.Value is Geometry g && row is Feature f)
+                    f.SetShape(ToTable(g, f.GetTable()));
+                else
+                    row[kv.Key] = kv.Value;
+            }
+        }
+
+        private static Row FindRow(MapMember mapMember, long objectId)
+        {
+            var layer = mapMember as BasicFeatureLayer ?? throw new ArgumentException($"{mapMember.Name} is not a feature layer.");
+            var table = layer.GetTable() ?? throw new InvalidOperationException($"The data source of layer {layer.Name} is missing.");
+            using var cursor = table.Search(new QueryFilter { ObjectIDs = new[] { objectId } });
+            return cursor.MoveNext() ? cursor.Current : throw new ArgumentException($"{layer.Name} has no feature {objectId}.");
+        }
+
+        /// <summary>A geometry in another spatial reference is projected into the feature class's.</summary>
+        private static Geometry ToTable(Geometry geometry, FeatureClass fc)
+        {
+            var sr = fc.GetDefinition().GetSpatialReference();
+            return geometry?.SpatialReference != null && sr != null && !geometry.SpatialReference.IsEqual(sr)
+                ? GeometryEngine.Instance.Project(geometry, sr)
+                : geometry;
+        }
+    }
+}

@@ -1,0 +1,49 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.BasicRasterLayer, RasterLayer,
+// ImageServiceLayer): layers over a raster dataset, drawn with a colorizer.
+using System.Threading.Tasks;
+using ArcGIS.Core.CIM;
+using ArcGIS.Core.Data.Raster;
+
+namespace ArcGIS.Desktop.Mapping
+{
+    public abstract class BasicRasterLayer : Layer
+    {
+        private CIMRasterColorizer _colorizer;
+
+        internal RasterDataset OpenRasterDataset() => LayerFactory.OpenDataset(DataSource) as RasterDataset;
+
+        public override ConnectionStatus ConnectionStatus =>
+            OpenRasterDataset() == null ? ConnectionStatus.Broken : ConnectionStatus.Valid;
+
+        /// <summary>The raster the layer draws: every band of its dataset.</summary>
+        public Raster GetRaster() => OpenRasterDataset()?.CreateFullRaster();
+
+        /// <summary>A new raster layer draws with a default stretch.</summary>
+        public CIMRasterColorizer GetColorizer() => _colorizer ??= new CIMRasterStretchColorizer();
+
+        public void SetColorizer(CIMRasterColorizer colorizer) => _colorizer = colorizer;
+
+        public bool CanSetColorizer(CIMRasterColorizer colorizer) => colorizer != null;
+    }
+
+    public class RasterLayer : BasicRasterLayer
+    {
+        public Task<CIMRasterColorizer> CreateColorizerAsync(ColorizerDefinition colorizerDefinition) =>
+            Task.FromResult(colorizerDefinition.CreateColorizer());
+    }
+
+    public class ImageServiceLayer : BasicRasterLayer
+    {
+    }
+
+    /// <summary>Describes a colorizer to make for a raster layer.</summary>
+    public abstract class ColorizerDefinition
+    {
+        internal abstract CIMRasterColorizer CreateColorizer();
+    }
+
+    public sealed class StretchColorizerDefinition : ColorizerDefinition
+    {
+        internal override CIMRasterColorizer CreateColorizer() => new CIMRasterStretchColorizer();
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.GroupLayer): a layer that holds
+// other layers.
+using System.Collections.Generic;
+using ArcGIS.Core.CIM;
+
+namespace ArcGIS.Desktop.Mapping
+{
+    public class GroupLayer : Layer, ILayerContainer
+    {
+        internal readonly LayerList LayerList = new LayerList();
+
+        public IReadOnlyList<Layer> Layers => LayerList.Layers;
+
+        public IReadOnlyList<Layer> GetLayersAsFlattenedList() => LayerList.Flattened();
+
+        public IReadOnlyList<Layer> FindLayers(string name, bool recursive = true) => LayerList.Find(name, recursive);
+
+        public Layer FindLayer(string uri, bool recursive = true) => LayerList.FindUri(uri, recursive);
+
+        public override CIMBaseLayer GetDefinition() => new CIMGroupLayer
+        {
+            Name = Name,
+            URI = URI,
+            Layers = Layers.Select(l => l.URI).ToArray(),
+        };
+    }
+}

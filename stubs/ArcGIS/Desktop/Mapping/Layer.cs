@@ -1,0 +1,63 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Layer): a layer of a map, under
+// the map itself or under a group layer, with the path of its data source.
+using System.IO;
+using ArcGIS.Core.CIM;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Mapping.Events;
+
+namespace ArcGIS.Desktop.Mapping
+{
+    public enum MapLayerType { Operational, BasemapBackground, BasemapTopReference }
+
+    public enum ConnectionStatus { Valid, Broken, BrokenVersion }
+
+    public abstract class Layer : MapMember
+    {
+        private bool _isVisible = true;
+
+        /// <summary>The map, or the group layer holding this layer.</summary>
+        public ILayerContainer Parent { get; internal set; }
+
+        public MapLayerType MapLayerType => MapLayerType.Operational;
+
+        /// <summary>The layer's data source (a dataset path), null for layers without one.</summary>
+        internal Uri DataSource { get; set; }
+
+        /// <summary>Broken when the layer names a data source that can no longer be opened.</summary>
+        public virtual ConnectionStatus ConnectionStatus => ConnectionStatus.Valid;
+
+        public bool IsVisible => _isVisible;
+
+        public void SetVisibility(bool isVisible)
+        {
+            if (_isVisible == isVisible)
+                return;
+            _isVisible = isVisible;
+            NotifyPropertyChanged(nameof(IsVisible));
+            MapMemberPropertiesChangedEvent.Publish(new MapMemberPropertiesChangedEventArgs(new MapMember[] { this }));
+        }
+
+        public Uri GetPath() => DataSource;
+
+        public virtual SpatialReference GetSpatialReference() => Map?.SpatialReference;
+
+        public virtual CIMBaseLayer GetDefinition() => new CIMBaseLayer { Name = Name, URI = URI, DataConnection = GetDataConnection() };
+
+        public CIMDataConnection GetDataConnection()
+        {
+            if (DataSource == null)
+                return null;
+            var path = DataSource.IsFile ? DataSource.LocalPath : DataSource.ToString();
+            return new CIMStandardDataConnection
+            {
+                WorkspaceConnectionString = "DATABASE=" + Path.GetDirectoryName(path),
+                Dataset = Path.GetFileName(path),
+            };
+        }
+
+        /// <summary>The stand-in draws nothing, so there is no display cache to clear.</summary>
+        public void ClearDisplayCache()
+        {
+        }
+    }
+}

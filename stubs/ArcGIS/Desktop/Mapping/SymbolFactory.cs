@@ -1,0 +1,76 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.SymbolFactory, ColorFactory): they
+// build CIM symbols and colors.
+using ArcGIS.Core.CIM;
+
+namespace ArcGIS.Desktop.Mapping
+{
+    public enum SimpleMarkerStyle { Circle, Square, Cross, X, Diamond, Triangle, Star, Pushpin, CloudPin, RoundedSquare, RoundedTriangle, Hexagon, Octagon, Pentagon }
+
+    public enum SimpleLineStyle { Solid, Dash, Dot, DashDot, DashDotDot, Null }
+
+    public enum SimpleFillStyle { Solid, Null, Horizontal, Vertical, ForwardDiagonal, BackwardDiagonal, Cross, DiagonalCross }
+
+    public interface ISymbolFactory
+    {
+        CIMStroke ConstructStroke(CIMColor color, double width, SimpleLineStyle lineStyle = SimpleLineStyle.Solid);
+        CIMMarker ConstructMarker(CIMColor color, double size, SimpleMarkerStyle markerStyle);
+        CIMPointSymbol ConstructPointSymbol(CIMColor color, double size = 4, SimpleMarkerStyle markerStyle = SimpleMarkerStyle.Circle);
+        CIMLineSymbol ConstructLineSymbol(CIMColor color, double width = 1, SimpleLineStyle lineStyle = SimpleLineStyle.Solid);
+        CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleFillStyle fillStyle = SimpleFillStyle.Solid, CIMStroke outline = null);
+    }
+
+    public sealed class SymbolFactory : ISymbolFactory
+    {
+        public static ISymbolFactory Instance { get; } = new SymbolFactory();
+
+        public CIMStroke ConstructStroke(CIMColor color, double width, SimpleLineStyle lineStyle = SimpleLineStyle.Solid) =>
+            new CIMSolidStroke { Color = color, Width = width };
+
+        public CIMMarker ConstructMarker(CIMColor color, double size, SimpleMarkerStyle markerStyle) =>
+            new CIMVectorMarker { Size = size, MarkerStyle = markerStyle.ToString(), Color = color };
+
+        public CIMPointSymbol ConstructPointSymbol(CIMColor color, double size = 4, SimpleMarkerStyle markerStyle = SimpleMarkerStyle.Circle) =>
+            new CIMPointSymbol { SymbolLayers = new CIMSymbolLayer[] { ConstructMarker(color, size, markerStyle) } };
+
+        public CIMLineSymbol ConstructLineSymbol(CIMColor color, double width = 1, SimpleLineStyle lineStyle = SimpleLineStyle.Solid) =>
+            new CIMLineSymbol { SymbolLayers = new CIMSymbolLayer[] { ConstructStroke(color, width, lineStyle) } };
+
+        public CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleFillStyle fillStyle = SimpleFillStyle.Solid, CIMStroke outline = null) =>
+            new CIMPolygonSymbol { SymbolLayers = new CIMSymbolLayer[] { new CIMSolidFill { Color = color }, outline ?? ConstructStroke(ColorFactory.Instance.BlackRGB, 0.7) } };
+
+        /// <summary>The symbol a new feature layer draws with, by its shape type.</summary>
+        internal static CIMSymbol DefaultSymbolFor(esriGeometryType shapeType) => shapeType switch
+        {
+            esriGeometryType.esriGeometryPolygon or esriGeometryType.esriGeometryEnvelope or esriGeometryType.esriGeometryMultiPatch
+                => Instance.ConstructPolygonSymbol(ColorFactory.Instance.GreyRGB),
+            esriGeometryType.esriGeometryPolyline or esriGeometryType.esriGeometryLine => Instance.ConstructLineSymbol(ColorFactory.Instance.BlueRGB),
+            _ => Instance.ConstructPointSymbol(ColorFactory.Instance.RedRGB),
+        };
+    }
+
+    public interface IColorFactory
+    {
+        CIMColor RedRGB { get; }
+        CIMColor GreenRGB { get; }
+        CIMColor BlueRGB { get; }
+        CIMColor BlackRGB { get; }
+        CIMColor GreyRGB { get; }
+        CIMColor WhiteRGB { get; }
+        CIMColor CreateRGBColor(double red, double green, double blue, double alpha = 100);
+    }
+
+    public sealed class ColorFactory : IColorFactory
+    {
+        public static IColorFactory Instance { get; } = new ColorFactory();
+
+        public CIMColor RedRGB => CreateRGBColor(255, 0, 0);
+        public CIMColor GreenRGB => CreateRGBColor(0, 255, 0);
+        public CIMColor BlueRGB => CreateRGBColor(0, 0, 255);
+        public CIMColor BlackRGB => CreateRGBColor(0, 0, 0);
+        public CIMColor GreyRGB => CreateRGBColor(130, 130, 130);
+        public CIMColor WhiteRGB => CreateRGBColor(255, 255, 255);
+
+        public CIMColor CreateRGBColor(double red, double green, double blue, double alpha = 100) =>
+            new CIMRGBColor { R = red, G = green, B = blue, Alpha = alpha };
+    }
+}
