@@ -14,6 +14,8 @@ namespace Cyvelio.Toolbar
             // check state of toggle
             var toggle = FrameworkApplication.GetPlugInWrapper("Cyvelio_CrossSectionViewer_DrawBuffer", true);
 
+            // A click toggles the button.
+            toggle.Checked = !toggle.Checked;
             var isPressed = toggle.Checked;
 
             // The toggle state is sent along with the event so the buffer is drawn or removed to

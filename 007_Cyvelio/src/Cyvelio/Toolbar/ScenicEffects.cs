@@ -11,6 +11,8 @@ namespace Cyvelio.Toolbar
             // ID has to match the add-in configuration.
             var toggle =  FrameworkApplication.GetPlugInWrapper("Cyvelio_ScenicEffects", true);
 
+            // A click toggles the button.
+            toggle.Checked = !toggle.Checked;
             var isPressed = toggle.Checked;
 
             // The toggle state is sent along with the event, so the receiver knows whether to turn

@@ -113,6 +113,14 @@ namespace ArcGIS.Core.Data
                 list.Add(attachment);
             }
         }
+
+        /// <summary>The attachments stored with this feature.</summary>
+        public IReadOnlyList<Attachment> GetAttachments()
+        {
+            var store = Owner.StoreTable;
+            lock (store.Attachments)
+                return store.Attachments.TryGetValue(GetObjectID(), out var list) ? list.ToList() : new List<Attachment>();
+        }
     }
 
     public sealed class Attachment
