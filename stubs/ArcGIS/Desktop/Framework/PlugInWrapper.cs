@@ -63,13 +63,19 @@ namespace ArcGIS.Desktop.Framework
 
         public bool CanExecute(object? parameter) => Enabled;
 
-        /// <summary>A click: a disabled control does nothing; a button runs its OnClick.</summary>
+        /// <summary>
+        /// A click: a disabled control does nothing; a button runs its OnClick, a tool becomes the
+        /// current tool, other controls are created.
+        /// </summary>
         public void Execute(object? parameter)
         {
             if (!Enabled)
                 return;
-            if (PlugIn is Button button)
+            var plugIn = PlugIn;
+            if (plugIn is Button button)
                 button.ClickInternal();
+            else if (plugIn is Tool tool)
+                tool.ActivateInternal();
         }
     }
 }

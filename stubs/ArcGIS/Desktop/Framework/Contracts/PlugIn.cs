@@ -61,6 +61,10 @@ namespace ArcGIS.Desktop.Framework.Contracts
     /// <summary>A DAML tool; the map tools derive from it.</summary>
     public abstract class Tool : PlugIn
     {
+        /// <summary>The host made this the current tool (a click on it); a map tool starts here.</summary>
+        internal virtual void ActivateInternal()
+        {
+        }
     }
 
     public abstract class CustomControl : PlugIn
