@@ -121,6 +121,7 @@ namespace ArcGIS.Desktop.Framework
     public sealed class DockPaneManager
     {
         private readonly Dictionary<string, DockPane> _created = new Dictionary<string, DockPane>();
+        private readonly HashSet<string> _creating = new HashSet<string>();
 
         /// <summary>
         /// The dock pane with this DAML id, created (with its content) on first request; null when
@@ -132,7 +133,17 @@ namespace ArcGIS.Desktop.Framework
             {
                 if (_created.TryGetValue(id, out var pane))
                     return pane;
-                pane = DamlRegistry.CreateDockPane(id);
+                // A lookup from inside the pane's own construction finds no pane yet.
+                if (!_creating.Add(id))
+                    return null;
+                try
+                {
+                    pane = DamlRegistry.CreateDockPane(id);
+                }
+                finally
+                {
+                    _creating.Remove(id);
+                }
                 if (pane != null)
                     _created[id] = pane;
                 return pane;
