@@ -130,8 +130,8 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
             {
                 progress?.Report($"Ensuring relationship class {relSpec.Name}...");
                 var relErr = await _copyWorker.EnsureRelationshipClassAsync(
-                    geodatabasePath: request.OutputWorkspacePath,
-                    name: relSpec.Name,
+                    targetGdbPath: request.OutputWorkspacePath,
+                    relationshipClassName: relSpec.Name,
                     originFcName: relSpec.OriginFcName,
                     destinationFcName: relSpec.DestinationFcName,
                     originKeyField: relSpec.OriginKeyField,
@@ -166,11 +166,11 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
             }
 
             return new AdjustZResult(
-                OutputLocaPath: outputLocaPath,
-                OutputItems: copiedPaths.Select(c => c.outputPath).ToList(),
+                OutputLocaFeatureClassPath: outputLocaPath,
+                CopiedFeatureClassPaths: copiedPaths.Select(c => c.outputPath).ToList(),
                 Warnings: warnings,
-                WellheadCount: samples.Count,
-                OutsideRasterCount: outsideCount);
+                LocaCountTotal: samples.Count,
+                LocaCountOutsideRaster: outsideCount);
         }
 
         // ------------------- helpers -------------------

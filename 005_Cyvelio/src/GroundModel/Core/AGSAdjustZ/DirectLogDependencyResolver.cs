@@ -45,10 +45,10 @@ public sealed class DirectLogDependencyResolver : IAdjustZDependencyResolver
         allItems.AddRange(companions);
 
         return new ResolvedAdjustZInput(
-            DisplayName: $"Standalone log feature class ({fcName})",
-            AllItems: allItems,
-            FeatureClassesToRewrite: new[] { inputFcPath },
+            Description: $"Standalone log feature class ({fcName})",
+            ItemsToCopy: allItems,
+            AdjustmentTargets: new[] { inputFcPath },
             WellheadSource: new WellheadByRowXY(),
-            RelationshipClassToCreate: null);
+            RelationshipClass: null);
     }
 }

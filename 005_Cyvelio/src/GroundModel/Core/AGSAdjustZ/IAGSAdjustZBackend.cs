@@ -61,10 +61,10 @@ public interface IFeatureClassEditor
     /// <summary>
     /// Stream (key, X, Y) for every row, keyed by <paramref name="keyField"/>.
     /// </summary>
-    IEnumerable<(string key, double x, double y)> ReadKeyedXYRows(string fcPath, string keyField);
+    IEnumerable<(string Key, double X, double Y)> ReadKeyedXYRows(string fcPath, string keyField);
 
     /// <summary>
     /// Stream (X, Y) for every row.
     /// </summary>
-    IEnumerable<(double x, double y)> ReadAllRowXY(string fcPath);
+    IEnumerable<(double X, double Y)> ReadAllRowXY(string fcPath);
 }

@@ -50,17 +50,17 @@ public sealed class WellsClusterDependencyResolver : IAdjustZDependencyResolver
 
         var rel = new RelationshipClassSpec(
             Name: parentKeyValue + "_" + linkerName,
-            OriginClass: parentKeyValue,
-            DestinationClass: linkerName,
+            OriginFcName: parentKeyValue,
+            DestinationFcName: linkerName,
             OriginKeyField: "WellId",
             DestinationKeyField: "WellId");
 
         return new ResolvedAdjustZInput(
-            DisplayName: $"Wells cluster ({rawLogFcPaths.Count} log feature classes)",
-            AllItems: allItems,
-            FeatureClassesToRewrite: rawLogFcPaths,
+            Description: $"Wells cluster ({rawLogFcPaths.Count} log feature classes)",
+            ItemsToCopy: allItems,
+            AdjustmentTargets: rawLogFcPaths,
             WellheadSource: new WellheadByField(inputFcPath, "WellId"),
-            RelationshipClassToCreate: rel);
+            RelationshipClass: rel);
     }
 
     private static bool FcExists(Geodatabase gdb, string name)
