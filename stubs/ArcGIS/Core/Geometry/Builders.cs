@@ -201,8 +201,6 @@ namespace ArcGIS.Core.Geometry
             b.AddPart(points);
             return b.ToGeometry();
         }
-        public static Polygon CreatePolygon(Envelope envelope, SpatialReference spatialReference = null) =>
-            CreatePolygon(envelope.AllPoints, spatialReference ?? envelope.SpatialReference);
         public static Polygon FromJson(string json) => (Polygon)GeometryJson.Import(json, GeometryType.Polygon);
     }
 

@@ -14,7 +14,6 @@ namespace ArcGIS.Core.Geometry
         public Coordinate2D(MapPoint point) { X = point.X; Y = point.Y; }
         public double X { get; set; }
         public double Y { get; set; }
-        public MapPoint ToMapPoint() => MapPointBuilderEx.CreateMapPoint(X, Y);
     }
 
     public struct Coordinate3D
@@ -93,7 +92,6 @@ namespace ArcGIS.Core.Geometry
         public double ZMax { get; }
         public double Width => XMax - XMin;
         public double Height => YMax - YMin;
-        public double Area => Width * Height;
         public MapPoint Center => MapPointBuilderEx.CreateMapPoint((XMin + XMax) / 2, (YMin + YMax) / 2, SpatialReference);
         public override GeometryType GeometryType => GeometryType.Envelope;
         public override bool IsEmpty => double.IsNaN(XMin);
@@ -220,7 +218,7 @@ namespace ArcGIS.Core.Geometry
         internal Polygon(IReadOnlyList<IReadOnlyList<MapPoint>> parts, bool hasZ, bool hasM, SpatialReference sr) : base(parts, hasZ, hasM, sr) { }
         public override GeometryType GeometryType => GeometryType.Polygon;
         /// <summary>Shoelace area; rings listed clockwise count positive, as in Esri's model.</summary>
-        public double Area => PartPoints.Sum(ring =>
+        internal double Area => PartPoints.Sum(ring =>
         {
             double a = 0;
             for (int i = 0; i + 1 < ring.Count; i++) a += ring[i].X * ring[i + 1].Y - ring[i + 1].X * ring[i].Y;

@@ -14,9 +14,9 @@ namespace ArcGIS.Core.Geometry
         private MathTransform _transform;
 
         private ProjectionTransformation(SpatialReference input, SpatialReference output) { InputSpatialReference = input; OutputSpatialReference = output; }
-        public SpatialReference InputSpatialReference { get; }
-        public SpatialReference OutputSpatialReference { get; }
-        public bool IsIdentity => InputSpatialReference == null || OutputSpatialReference == null || InputSpatialReference.IsEqual(OutputSpatialReference);
+        internal SpatialReference InputSpatialReference { get; }
+        internal SpatialReference OutputSpatialReference { get; }
+        internal bool IsIdentity => InputSpatialReference == null || OutputSpatialReference == null || InputSpatialReference.IsEqual(OutputSpatialReference);
 
         public static ProjectionTransformation Create(SpatialReference inputSpatialReference, SpatialReference outputSpatialReference) =>
             new(inputSpatialReference, outputSpatialReference);

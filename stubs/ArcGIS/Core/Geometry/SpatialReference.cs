@@ -8,34 +8,32 @@ namespace ArcGIS.Core.Geometry
 {
     public class Unit
     {
-        internal Unit(string name, double conversionFactor, int wkid) { Name = name; ConversionFactor = conversionFactor; FactoryCode = wkid; }
+        internal Unit(string name, double conversionFactor) { Name = name; ConversionFactor = conversionFactor; }
         public string Name { get; }
         /// <summary>Metres (linear) or radians (angular) per unit.</summary>
         public double ConversionFactor { get; }
-        public int FactoryCode { get; }
         public override string ToString() => Name;
     }
 
     public class LinearUnit : Unit
     {
-        internal LinearUnit(string name, double metersPerUnit, int wkid) : base(name, metersPerUnit, wkid) { }
-        public double MetersPerUnit => ConversionFactor;
-        public static LinearUnit Meters { get; } = new("Meter", 1.0, 9001);
-        public static LinearUnit Feet { get; } = new("Foot", 0.3048, 9002);
+        internal LinearUnit(string name, double metersPerUnit) : base(name, metersPerUnit) { }
+        public static LinearUnit Meters { get; } = new("Meter", 1.0);
+        public static LinearUnit Feet { get; } = new("Foot", 0.3048);
         public static LinearUnit CreateLinearUnit(int wkid) => wkid switch
         {
             9001 => Meters,
             9002 => Feet,
-            9003 => new LinearUnit("Foot_US", 1200.0 / 3937.0, 9003),
-            9036 => new LinearUnit("Kilometer", 1000.0, 9036),
+            9003 => new LinearUnit("Foot_US", 1200.0 / 3937.0),
+            9036 => new LinearUnit("Kilometer", 1000.0),
             _ => throw new ArgumentException($"Unknown linear unit {wkid}"),
         };
     }
 
     public class AngularUnit : Unit
     {
-        internal AngularUnit(string name, double radiansPerUnit, int wkid) : base(name, radiansPerUnit, wkid) { }
-        public static AngularUnit Degrees { get; } = new("Degree", Math.PI / 180.0, 9102);
+        internal AngularUnit(string name, double radiansPerUnit) : base(name, radiansPerUnit) { }
+        public static AngularUnit Degrees { get; } = new("Degree", Math.PI / 180.0);
     }
 
     public sealed class SpatialReference
@@ -51,17 +49,15 @@ namespace ArcGIS.Core.Geometry
 
         internal CoordinateSystem CoordinateSystem { get; }
         public int Wkid { get; }
-        public int LatestWkid { get; }
+        internal int LatestWkid { get; }
         public string Wkt { get; }
         public string Name { get; }
         public bool IsGeographic => CoordinateSystem is GeographicCoordinateSystem;
-        public bool IsProjected => CoordinateSystem is ProjectedCoordinateSystem || (CoordinateSystem == null && Wkid != 0);
-        public bool IsUnknown => Wkid == 0 && CoordinateSystem == null;
         public Unit Unit => CoordinateSystem switch
         {
             GeographicCoordinateSystem => AngularUnit.Degrees,
             ProjectedCoordinateSystem p => p.LinearUnit.MetersPerUnit == 1.0 ? LinearUnit.Meters
-                : new LinearUnit(p.LinearUnit.Name, p.LinearUnit.MetersPerUnit, (int)p.LinearUnit.AuthorityCode),
+                : new LinearUnit(p.LinearUnit.Name, p.LinearUnit.MetersPerUnit),
             _ => LinearUnit.Meters,
         };
 
@@ -156,6 +152,5 @@ namespace ArcGIS.Core.Geometry
     public static class SpatialReferences
     {
         public static SpatialReference WGS84 => SpatialReference.FromWkid(4326);
-        public static SpatialReference WebMercator => SpatialReference.FromWkid(3857);
     }
 }
