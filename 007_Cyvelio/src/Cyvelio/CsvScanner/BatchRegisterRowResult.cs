@@ -11,5 +11,5 @@ public sealed record BatchRegisterRowResult(
     bool Skipped,
     WellHeaderRowAction? HeaderAction,
     LinkerRowAction? LinkerAction,
-    string? Error,
+    string? ErrorMessage,
     IReadOnlyList<string> Warnings);

@@ -6,6 +6,7 @@ using ArcGIS.Desktop.Framework;
 using Cyvelio.GroundModel.Core.CsvScanner;
 using Cyvelio.GroundModel.Core.CsvScanner.Las;
 using Cyvelio.GroundModel.Core.CsvScanner.Output;
+using Cyvelio.Utils;
 
 namespace Cyvelio.CsvScanner;
 
@@ -626,7 +627,7 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
             int? y = Columns.FirstOrDefault(c => c.Role == ColumnRole.Y)?.Index;
             int? z = Columns.FirstOrDefault(c => c.Role == ColumnRole.Z)?.Index;
             var kind = new ColumnRoleAssignment(x, y, z).Kind;
-            return kind == GeometryKind.MultiPoint;
+            return kind == GeometryKind.ZOnly;
         }
     }
 
@@ -825,8 +826,8 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
     public bool IsManualZSelected => SelectedZCoordinate == ManualCoordinateValue;
 
     /// <summary>
-    /// X and Y have no None option, while Z does. Manual is always offered, and columns typed Empty
-    /// count as numeric.
+    /// X and Y have no None option, while Z does. Manual is always offered, and only integer and
+    /// floating-point columns are listed.
     /// </summary>
     public IReadOnlyList<CoordinateColumnOption> CoordinateOptions => NumericColumnOptions(includeNone: false);
 
@@ -841,9 +842,9 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
         options.AddRange(
             Columns
                 .Where(c => c.Type is
-                    InferredType.Integer or
-                    InferredType.Float or
-                    InferredType.Empty)
+                    InferredType.Int32 or
+                    InferredType.Int64 or
+                    InferredType.Double)
                 .Select(c => new CoordinateColumnOption(ColumnValue(c.Index), c.RawHeader)));
 
         return options;
@@ -988,7 +989,7 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
     private void TryAutoPairYAfterX()
     {
         // Only fills Y while it is None; a Manual or column choice is never overwritten. Example:
-        // X on "column:3" proposes "column:4" if that column is Integer, Float or Empty. Y is
+        // X on "column:3" proposes "column:4" if that column is Int32, Int64 or Double. Y is
         // written through its field, so the Y setter's duplicate clearing and role rebuild do not
         // run here.
         if (_selectedYCoordinate != NoneCoordinateValue) return;
@@ -998,7 +999,7 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
         int candidate = xIdx.Value + 1;
         if (candidate >= Columns.Count) return;
         var type = Columns[candidate].Type;
-        bool isNumeric = type is InferredType.Integer or InferredType.Float or InferredType.Empty;
+        bool isNumeric = type is InferredType.Int32 or InferredType.Int64 or InferredType.Double;
         if (!isNumeric) return;
 
         _selectedYCoordinate = ColumnValue(candidate);
@@ -1076,7 +1077,7 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
 
     /// <summary>
     /// The numeric-column coordinate combos only show columns whose <see cref="ColumnEditState.Type"/>
-    /// is Integer/Float/Empty. Resets a coordinate selection to None when the operator's prior
+    /// is Int32/Int64/Double. Resets a coordinate selection to None when the operator's prior
     /// choice was for a column that drifted out of that set (e.g. they pre-selected X, then changed
     /// that column's type to String in the Parse grid). Without this guard the combo loses its
     /// SelectedItem binding silently while the backing property still points at a string column.
@@ -1098,7 +1099,7 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
         var column = Columns.FirstOrDefault(c => c.Index == index.Value);
         if (column is null) return true;
 
-        return column.Type is not (InferredType.Integer or InferredType.Float or InferredType.Empty);
+        return column.Type is not (InferredType.Int32 or InferredType.Int64 or InferredType.Double);
     }
 
     private void NotifyCoordinateOptionPropertiesChanged()

@@ -239,10 +239,10 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
         GeometryKind effective = GetEffectiveGeometryKind(file);
         // Only point X/Y or X/Y/Z geometry can be previewed; any other effective kind disables the
         // button.
-        if (effective is not (GeometryKind.PointXY or GeometryKind.PointXYZ)) return false;
+        if (effective is not (GeometryKind.XY or GeometryKind.XYZ)) return false;
         // A grouped preview needs the grouping column to resolve in this file, matching the import
         // gate.
-        if (OutputGeometryKind != OutputGeometryKind.Single && ResolveGroupByColumnIndex(file) is null) return false;
+        if (OutputGeometryKind != OutputGeometryKind.Points && ResolveGroupByColumnIndex(file) is null) return false;
         return true;
     }
 
@@ -263,7 +263,7 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
         var groups = new Dictionary<string, List<Coordinate2D>>(StringComparer.Ordinal);
         // Grouped output buckets points by the raw text of the grouping column, compared
         // ordinally, so "A" and "a" form separate groups.
-        bool useGroups = OutputGeometryKind != OutputGeometryKind.Single;
+        bool useGroups = OutputGeometryKind != OutputGeometryKind.Points;
         int? gcIndex = useGroups ? geom.GroupByColumnIndex : null;
 
         // The preview reads the raw scanned rows. Anomaly actions, cell overrides and
@@ -331,7 +331,7 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
 
             // Single output draws every point as one multipoint graphic. Grouped output adds one
             // graphic per non-empty group, with vertices in file row order.
-            if (outputKind == OutputGeometryKind.Single)
+            if (outputKind == OutputGeometryKind.Points)
             {
                 CIMPointSymbol pointSymbol = SymbolFactory.Instance.ConstructPointSymbol(ColorFactory.Instance.RedRGB);
                 pointSymbol.SetSize(6);
@@ -478,7 +478,7 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
         }
     }
 
-    public bool UsesGroupedGeometry => OutputGeometryKind != OutputGeometryKind.Single;
+    public bool UsesGroupedGeometry => OutputGeometryKind != OutputGeometryKind.Points;
 
     public bool IsGroupByEnabled => UsesGroupedGeometry && SelectedFileSupportsGroupedGeometry;
 
@@ -561,7 +561,7 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
                 FixedX: fixedX,
                 FixedY: fixedY,
                 FixedZ: fixedZ,
-                UseForAllRules: rules,
+                Rules: rules,
                 CellOverrides: file.CellOverrides,
                 InsertedValues: file.InsertedValues,
                 SettingsIssue: settingsIssue);
@@ -988,9 +988,9 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
                 double? fixedY = f.IsManualYSelected ? TryParseFixedCoordinate(f.FixedYText) : null;
                 double? fixedZ = f.IsManualZSelected ? TryParseFixedCoordinate(f.FixedZText) : null;
                 var importOptions = new ImportOptions(
-                    OutputGeodatabasePath: gdb,
-                    OutputFeatureClassName: intendedName,
-                    CollisionAction: CollisionAction.Append,
+                    TargetGdbPath: gdb,
+                    TargetFeatureClassName: intendedName,
+                    OnCollision: CollisionAction.Append,
                     FixedX: fixedX,
                     FixedY: fixedY,
                     FixedZ: fixedZ,
@@ -1140,12 +1140,12 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
             YColumnIndex: yIdx,
             ZColumnIndex: zIdx,
             FlipZSign: f.FlipZSign,
-            OutputSrWkid: wkid.ToString(CultureInfo.InvariantCulture),
+            SpatialReferenceWkid: wkid.ToString(CultureInfo.InvariantCulture),
             VerticalDomain: f.VerticalDomain,
-            VerticalUnit: f.VerticalUnit,
+            ZUnit: f.VerticalUnit,
             0d,
             OutputGeometryKind: OutputGeometryKind,
-            GroupByColumnIndex: OutputGeometryKind == OutputGeometryKind.Single ? null : ResolveGroupByColumnIndex(f));
+            GroupByColumnIndex: OutputGeometryKind == OutputGeometryKind.Points ? null : ResolveGroupByColumnIndex(f));
     }
 
     /// <summary>
@@ -1186,7 +1186,7 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
         if (file is null) return;
         // The rule is recorded for the resolver, and the matching rows in the list are updated
         // too, so the grid shows the chosen action.
-        file.UseForAllRules.Add(new UseForAllRule(UseForAllScope.WholeColumn, src.ColumnIndex, null, src.Action));
+        file.UseForAllRules.Add(new UseForAllRule(UseForAllScope.Column, src.ColumnIndex, null, src.Action));
         foreach (AnomalyEditState a in file.Anomalies)
             if (a.ColumnIndex == src.ColumnIndex) a.Action = src.Action;
     }
@@ -1311,7 +1311,7 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
 
         // Clear any carry-over group-by state from a prior file. Without this, the
         // group-by field can still reference a column that doesn't exist on the new file.
-        OutputGeometryKind = OutputGeometryKind.Single;
+        OutputGeometryKind = OutputGeometryKind.Points;
         GeometryGroupByField = null;
 
         CsvImportFileItem newFile = Files[^1];

@@ -85,7 +85,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
     // Point feature). When set to MultiPoint / Polyline / Polygon, the
     // import groups rows by GeometryGroupByField and emits one geometry
     // per group.
-    private OutputGeometryKind _outputGeometryKind = OutputGeometryKind.Point;
+    private OutputGeometryKind _outputGeometryKind = OutputGeometryKind.Points;
 
     private bool _skipRowsWithAnomalies;
 
@@ -471,7 +471,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
         int? zCol = file.Columns.FirstOrDefault(c => c.Role == ColumnRole.Z)?.Index;
         var kind = new ColumnRoleAssignment(xCol, yCol, zCol).Kind;
         // Non-LAS files need both X and Y columns; Z-only or X-only tagging cannot be plotted.
-        return kind == GeometryKind.XAndY || kind == GeometryKind.XYAndZ;
+        return kind == GeometryKind.XY || kind == GeometryKind.XYZ;
     }
 
     private async Task ExecuteMapPreviewAsync()
@@ -726,7 +726,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
     /// True when the user has picked MultiPoint/Polyline/Polygon. Independent
     /// of per-file selection since the radio is global.
     /// </summary>
-    public bool UsesGroupedGeometry => OutputGeometryKind != OutputGeometryKind.Point;
+    public bool UsesGroupedGeometry => OutputGeometryKind != OutputGeometryKind.Points;
 
     /// <summary>
     /// True when the Group rows by ComboBox should be enabled - grouped
@@ -904,10 +904,10 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
             if (SkipRowsWithAnomalies)
             {
                 rules.Add(new UseForAllRule(
-                    UseForAllScope.AllAnomalies,
-                    columnIndex: null,
-                    rawValue: null,
-                    action: AnomalyAction.SkipRow));
+                    UseForAllScope.AllRemaining,
+                    ColumnIndex: null,
+                    RawValue: null,
+                    Action: AnomalyAction.SkipRow));
             }
 
             var inputs = new ImportPredictionInputs(
@@ -1616,10 +1616,10 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
                 if (SkipRowsWithAnomalies)
                 {
                     writeRules.Add(new UseForAllRule(
-                        UseForAllScope.AllAnomalies,
-                        columnIndex: null,
-                        rawValue: null,
-                        action: AnomalyAction.SkipRow));
+                        UseForAllScope.AllRemaining,
+                        ColumnIndex: null,
+                        RawValue: null,
+                        Action: AnomalyAction.SkipRow));
                 }
 
                 var fieldMap = AnomalyActionResolver.Resolve(
@@ -1634,15 +1634,15 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
                 GeometryConfig geom = baseGeom with { ElevationOffset = elevationOffset };
 
                 ImportOptions imp = new ImportOptions(
-                    OutputGdb: gdb,
-                    FeatureClassName: intendedName,
+                    TargetGdbPath: gdb,
+                    TargetFeatureClassName: intendedName,
                     // The collision pre-check already dropped any existing
                     // table when Overwrite was ticked.
-                    Collision: default(CollisionAction),
-                    FixedXValue: f.IsLas ? metaX : TryParseFixedCoordinate(FixedXText),
-                    FixedYValue: f.IsLas ? metaY : TryParseFixedCoordinate(FixedYText),
-                    FixedZValue: null,
-                    WellIdValue: f.IsLas ? wellId : null,
+                    OnCollision: default(CollisionAction),
+                    FixedX: f.IsLas ? metaX : TryParseFixedCoordinate(FixedXText),
+                    FixedY: f.IsLas ? metaY : TryParseFixedCoordinate(FixedYText),
+                    FixedZ: null,
+                    WellId: f.IsLas ? wellId : null,
                     NullMarker: f.IsLas ? NormaliseNullMarker(f.LasNullText) : null);
 
                 // Per-file status prefix only when the user is importing
@@ -1997,7 +1997,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
         // Grouped output only applies to non-LAS files; LAS files always
         // import as points.
         OutputGeometryKind outputGeometryKind = f.IsLas
-            ? OutputGeometryKind.Point
+            ? OutputGeometryKind.Points
             : OutputGeometryKind;
 
         return new GeometryConfig(
@@ -2006,13 +2006,13 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
             YColumnIndex: yCol,
             ZColumnIndex: zCol,
             FlipZSign: f.FlipZSign,
-            OutputSpatialReferenceWkt: wkid.ToString(CultureInfo.InvariantCulture),
+            SpatialReferenceWkid: wkid.ToString(CultureInfo.InvariantCulture),
             VerticalDomain: f.VerticalDomain,
-            VerticalUnit: f.VerticalUnit,
+            ZUnit: f.VerticalUnit,
             ElevationOffset: 0,
             OutputGeometryKind: outputGeometryKind,
             // The grouping column is only consulted for grouped output.
-            GroupByColumnIndex: outputGeometryKind == OutputGeometryKind.Point
+            GroupByColumnIndex: outputGeometryKind == OutputGeometryKind.Points
                 ? null
                 : ResolveGroupByColumnIndex(f));
     }
@@ -2069,13 +2069,13 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
         // elevation offset set on geom above.
         double? fixedZ = file.IsLas ? null : (file.IsManualZSelected ? (TryParseFixedCoordinate(file.FixedZText) ?? double.NaN) : null);
         var opts = new ImportOptions(
-            OutputGdb: "",
-            FeatureClassName: "",
-            Collision: CollisionAction.Overwrite,
-            FixedXValue: fixedX,
-            FixedYValue: fixedY,
-            FixedZValue: fixedZ,
-            WellIdValue: null,
+            TargetGdbPath: "",
+            TargetFeatureClassName: "",
+            OnCollision: CollisionAction.Overwrite,
+            FixedX: fixedX,
+            FixedY: fixedY,
+            FixedZ: fixedZ,
+            WellId: null,
             NullMarker: null);
 
         char decimalSep = scan.DecimalSeparator;
@@ -2133,7 +2133,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
         return WellNameResolver.Resolve(
             f.WellNameMnemonic,
             blockMap,
-            fileNameStem: f.Path);
+            filePath: f.Path);
     }
 
     public ICommand ApplyToColumnCommand => new RelayCommand(p =>
@@ -2165,7 +2165,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
         var file = SelectedFile;
         if (file == null) return;
         // Every call appends a rule, even if an identical one is already in the list.
-        file.UseForAllRules.Add(new UseForAllRule(UseForAllScope.SameColumn, src.ColumnIndex, null, src.Action));
+        file.UseForAllRules.Add(new UseForAllRule(UseForAllScope.Column, src.ColumnIndex, null, src.Action));
         foreach (AnomalyEditState edit in file.Anomalies)
         {
             if (edit.ColumnIndex == src.ColumnIndex)
@@ -2209,7 +2209,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
 
         // The rule is recorded as well as applied to the current rows, so the importer and the
         // preview see it. Each click appends another rule.
-        file.UseForAllRules.Add(new UseForAllRule(UseForAllScope.AllAnomalies, null, null, src.Action));
+        file.UseForAllRules.Add(new UseForAllRule(UseForAllScope.AllRemaining, null, null, src.Action));
         foreach (AnomalyEditState edit in file.Anomalies)
         {
             edit.Action = src.Action;
@@ -2257,7 +2257,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
                     byte[] bytes = await Task.Run(() => File.ReadAllBytes(f.Path), ct);
                     ScanOptions opts = BuildScanOptionsForFile(f);
                     ScanResult scan = await Task.Run(
-                        () => Scanner.ScanLas(bytes, opts, progress: progress, ct: ct),
+                        () => Scanner.ScanLas(bytes, opts, progress: progress, cancellationToken: ct),
                         ct);
                     // Decoding has to follow the scan because it uses the encoding the scan
                     // detected. RawText then matches the bytes the scan parsed.
@@ -2439,7 +2439,7 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
         }
         // Reset the grouped-geometry settings to their defaults for the
         // new file; the user can still change them afterwards.
-        OutputGeometryKind = OutputGeometryKind.Point;
+        OutputGeometryKind = OutputGeometryKind.Points;
         GeometryGroupByField = null;
         var file = Files[Files.Count - 1];
         SelectedFile = file;

@@ -32,7 +32,7 @@ public sealed class LasSectionsTableWriter
         IReadOnlyList<LasMetadataEntry> entries,
         string targetGdbPath,
         string parentFcName,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         return QueuedTask.Run(async () =>
         {
@@ -43,7 +43,7 @@ public sealed class LasSectionsTableWriter
                 // Empty input creates no table and reports success with an empty path, so callers
                 // must not treat FcPath as always set.
                 if (entries.Count == 0)
-                    return new ImportResult(Success: true, FcPath: "", FeatureCount: 0, SkippedCount: 0, ErrorMessage: null);
+                    return new ImportResult(Success: true, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0, ErrorMessage: null);
 
                 string tableName = parentFcName + "_sections";
 
@@ -56,17 +56,17 @@ public sealed class LasSectionsTableWriter
                 await CreateTableSchemaAsync(gdb, tableName).ConfigureAwait(true);
                 int insertCount = await InsertEntriesAsync(gdb, tableName, entries, ct).ConfigureAwait(true);
 
-                return new ImportResult(Success: true, FcPath: targetGdbPath + "\\" + tableName,
-                    FeatureCount: insertCount, SkippedCount: 0, ErrorMessage: null);
+                return new ImportResult(Success: true, FeatureClassPath: targetGdbPath + "\\" + tableName,
+                    RowsInserted: insertCount, RowsSkipped: 0, ErrorMessage: null);
             }
             catch (OperationCanceledException)
             {
-                return new ImportResult(Success: false, FcPath: "", FeatureCount: 0, SkippedCount: 0,
+                return new ImportResult(Success: false, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0,
                     ErrorMessage: "Sections write cancelled.");
             }
             catch (Exception ex)
             {
-                return new ImportResult(Success: false, FcPath: "", FeatureCount: 0, SkippedCount: 0,
+                return new ImportResult(Success: false, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0,
                     ErrorMessage: ex.Message);
             }
         });

@@ -35,7 +35,7 @@ public sealed class PreambleTableWriter
                 // No entries means no Metadata table is created, and success is returned with an
                 // empty path and a count of zero.
                 if (entries.Count == 0)
-                    return new ImportResult(Success: true, FcPath: "", FeatureCount: 0, SkippedCount: 0, ErrorMessage: null);
+                    return new ImportResult(Success: true, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0, ErrorMessage: null);
 
                 string tableName = parentFcName + "_Metadata";
 
@@ -48,17 +48,17 @@ public sealed class PreambleTableWriter
                 await CreateTableSchemaAsync(gdb, tableName).ConfigureAwait(true);
                 int insertCount = await InsertEntriesAsync(gdb, tableName, entries, ct).ConfigureAwait(true);
 
-                return new ImportResult(Success: true, FcPath: targetGdbPath + "\\" + tableName,
-                    FeatureCount: insertCount, SkippedCount: 0, ErrorMessage: null);
+                return new ImportResult(Success: true, FeatureClassPath: targetGdbPath + "\\" + tableName,
+                    RowsInserted: insertCount, RowsSkipped: 0, ErrorMessage: null);
             }
             catch (OperationCanceledException)
             {
-                return new ImportResult(Success: false, FcPath: "", FeatureCount: 0, SkippedCount: 0,
+                return new ImportResult(Success: false, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0,
                     ErrorMessage: "Preamble write cancelled.");
             }
             catch (Exception ex)
             {
-                return new ImportResult(Success: false, FcPath: "", FeatureCount: 0, SkippedCount: 0,
+                return new ImportResult(Success: false, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0,
                     ErrorMessage: ex.Message);
             }
         });

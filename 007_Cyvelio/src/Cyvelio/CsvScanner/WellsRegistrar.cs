@@ -31,7 +31,7 @@ namespace Cyvelio.CsvScanner {
             double lasWellZ,
             string logFcName,
             string logFileName,
-            CancellationToken ct) {
+            CancellationToken ct = default) {
 
             try {
                 ct.ThrowIfCancellationRequested();
@@ -64,7 +64,7 @@ namespace Cyvelio.CsvScanner {
                         // header row is found.
                         return new WellsRegistrarResult(
                             Success: true,
-                            Reason: null,
+                            ErrorMessage: null,
                             ResolvedX: existing?.X ?? lasWellX,
                             ResolvedY: existing?.Y ?? lasWellY,
                             ResolvedZ: existing?.Z ?? lasWellZ,
@@ -77,7 +77,7 @@ namespace Cyvelio.CsvScanner {
                     // check Success first.
                     return new WellsRegistrarResult(
                         Success: false,
-                        Reason: $"Log '{logFcName}' is already attached to well '{otherWell}'. " +
+                        ErrorMessage: $"Log '{logFcName}' is already attached to well '{otherWell}'. " +
                                 $"A log can be attached to only one well (wells → logs is one-to-many). " +
                                 $"Remove the existing attachment in the '{linkerName}' linker before " +
                                 $"registering this log to well '{wellId}'.",
@@ -116,7 +116,7 @@ namespace Cyvelio.CsvScanner {
                     resolvedX, resolvedY, resolvedZ).ConfigureAwait(true);
 
                 return new WellsRegistrarResult(
-                    Success: true, Reason: null,
+                    Success: true, ErrorMessage: null,
                     ResolvedX: resolvedX, ResolvedY: resolvedY, ResolvedZ: resolvedZ,
                     HeaderAction: headerAction,
                     LinkerAction: LinkerRowAction.Inserted);
@@ -211,7 +211,7 @@ namespace Cyvelio.CsvScanner {
                 var filter = new QueryFilter {
                     WhereClause = "LogName = '" + EscapeSql(logName) + "'",
                 };
-                using var cursor = linker.Search(filter, recycling: true);
+                using var cursor = linker.Search(filter, useRecyclingCursor: true);
                 // Only the first matching linker row is read; if a log were linked more than once
                 // the returned WellId is whichever row the cursor yields first.
                 if (!cursor.MoveNext()) return null;
@@ -230,7 +230,7 @@ namespace Cyvelio.CsvScanner {
                 var filter = new QueryFilter {
                     WhereClause = "WellId = '" + EscapeSql(wellId) + "'",
                 };
-                using var cursor = fc.Search(filter, recycling: true);
+                using var cursor = fc.Search(filter, useRecyclingCursor: true);
                 if (!cursor.MoveNext()) return null;
                 using var row = (Feature?)cursor.Current;
                 // A header row with no point shape is treated as absent, which makes the caller

@@ -98,6 +98,22 @@ namespace ArcGIS.Core.Data
                 _ => value,
             };
         }
+
+        /// <summary>Appends a field; rows already stored get its default (null).</summary>
+        internal void AddField(Field field)
+        {
+            lock (Rows)
+            {
+                if (FindField(field.Name) >= 0) throw new InvalidOperationException($"{Name} already has a field {field.Name}.");
+                Fields.Add(field);
+                foreach (var oid in Rows.Keys.ToList())
+                {
+                    var values = Rows[oid];
+                    Array.Resize(ref values, Fields.Count);
+                    Rows[oid] = values;
+                }
+            }
+        }
     }
 
     internal sealed class RelationshipStore

@@ -57,6 +57,7 @@ namespace ArcGIS.Core.Geometry
         Geometry DensifyByLength(Geometry geometry, double maxSegmentLength);
         Geometry ImportFromJson(JsonImportFlags flags, string json);
         string ExportToJson(JsonExportFlags flags, Geometry geometry);
+        double GeodeticDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit, GeodeticCurveType curveType);
     }
 
     public sealed class GeometryEngine : IGeometryEngine
@@ -301,6 +302,60 @@ namespace ArcGIS.Core.Geometry
                         return new Polygon(rings, hasZ, false, sr);
                     }
             }
+        }
+
+        /// <summary>
+        /// The distance between the points on the ellipsoid of their geographic coordinate system
+        /// (WGS 84 when they have none), by Vincenty's inverse formula; Loxodrome and the other curve
+        /// types are taken as the geodesic.
+        /// </summary>
+        public double GeodeticDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit, GeodeticCurveType curveType)
+        {
+            var sr = geometry1.SpatialReference ?? geometry2.SpatialReference;
+            var gcs = sr?.CoordinateSystem switch
+            {
+                GeographicCoordinateSystem g => g,
+                ProjectedCoordinateSystem p => p.GeographicCoordinateSystem,
+                _ => GeographicCoordinateSystem.WGS84,
+            };
+            var geographic = sr != null && sr.IsGeographic ? sr : SpatialReferences.WGS84;
+            if (sr != null && !sr.IsGeographic && sr.CoordinateSystem is ProjectedCoordinateSystem)
+                geographic = SpatialReferenceBuilder.CreateSpatialReference(gcs.WKT);
+            var a = (MapPoint)Project(geometry1.Extent.Center, geographic);
+            var b = (MapPoint)Project(geometry2.Extent.Center, geographic);
+            double meters = Vincenty(gcs.HorizontalDatum.Ellipsoid, a.Y, a.X, b.Y, b.X);
+            return meters / (distanceUnit?.ConversionFactor ?? 1.0);
+        }
+
+        private static double Vincenty(Ellipsoid ellipsoid, double lat1, double lon1, double lat2, double lon2)
+        {
+            double a = ellipsoid.SemiMajorAxis, f = 1 / ellipsoid.InverseFlattening, b = a * (1 - f);
+            double rad = Math.PI / 180;
+            double L = (lon2 - lon1) * rad;
+            double U1 = Math.Atan((1 - f) * Math.Tan(lat1 * rad)), U2 = Math.Atan((1 - f) * Math.Tan(lat2 * rad));
+            double sinU1 = Math.Sin(U1), cosU1 = Math.Cos(U1), sinU2 = Math.Sin(U2), cosU2 = Math.Cos(U2);
+            double lambda = L, sigma = 0, sinSigma = 0, cosSigma = 1, cos2Alpha = 1, cos2SigmaM = 0;
+            for (int i = 0; i < 200; i++)
+            {
+                double sinLambda = Math.Sin(lambda), cosLambda = Math.Cos(lambda);
+                sinSigma = Math.Sqrt(Math.Pow(cosU2 * sinLambda, 2) + Math.Pow(cosU1 * sinU2 - sinU1 * cosU2 * cosLambda, 2));
+                if (sinSigma == 0) return 0;
+                cosSigma = sinU1 * sinU2 + cosU1 * cosU2 * cosLambda;
+                sigma = Math.Atan2(sinSigma, cosSigma);
+                double sinAlpha = cosU1 * cosU2 * sinLambda / sinSigma;
+                cos2Alpha = 1 - sinAlpha * sinAlpha;
+                cos2SigmaM = cos2Alpha != 0 ? cosSigma - 2 * sinU1 * sinU2 / cos2Alpha : 0;
+                double C = f / 16 * cos2Alpha * (4 + f * (4 - 3 * cos2Alpha));
+                double previous = lambda;
+                lambda = L + (1 - C) * f * sinAlpha * (sigma + C * sinSigma * (cos2SigmaM + C * cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)));
+                if (Math.Abs(lambda - previous) < 1e-12) break;
+            }
+            double u2 = cos2Alpha * (a * a - b * b) / (b * b);
+            double A = 1 + u2 / 16384 * (4096 + u2 * (-768 + u2 * (320 - 175 * u2)));
+            double B = u2 / 1024 * (256 + u2 * (-128 + u2 * (74 - 47 * u2)));
+            double deltaSigma = B * sinSigma * (cos2SigmaM + B / 4 * (cosSigma * (-1 + 2 * cos2SigmaM * cos2SigmaM)
+                - B / 6 * cos2SigmaM * (-3 + 4 * sinSigma * sinSigma) * (-3 + 4 * cos2SigmaM * cos2SigmaM)));
+            return b * A * (sigma - deltaSigma);
         }
     }
 }

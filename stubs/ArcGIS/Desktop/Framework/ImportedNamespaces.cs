@@ -27,3 +27,10 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     {
     }
 }
+
+namespace ArcGIS.Desktop.Extensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}

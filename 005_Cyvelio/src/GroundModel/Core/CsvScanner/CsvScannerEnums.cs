@@ -5,6 +5,8 @@ public enum AnomalyAction
     Insert,
     Null,
     SkipRow,
+    /// <summary>Leaves the value as it is; the panes never offer it as an action.</summary>
+    Continue,
 }
 
 public enum FlagReason

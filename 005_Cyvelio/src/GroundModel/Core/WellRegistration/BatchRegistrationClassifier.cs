@@ -135,12 +135,12 @@ namespace Cyvelio.GroundModel.Core.WellRegistration
             }
             else
             {
-                outcome = wells.WellIds.Contains(wellId) ? PrescanOutcome.Existing : PrescanOutcome.New;
+                outcome = wells.WellIds.Contains(wellId) ? PrescanOutcome.WillAttach : PrescanOutcome.WillCreateWell;
             }
 
             // Only New rows warn, because they are the ones that create a well. The test is exact,
             // so a point at (0.0001, 0) does not warn.
-            if (outcome == PrescanOutcome.New && x == 0 && y == 0)
+            if (outcome == PrescanOutcome.WillCreateWell && x == 0 && y == 0)
             {
                 warnings.Add("New well would be created at (0, 0).");
             }

@@ -26,4 +26,7 @@ public enum PrescanOutcome
 
     /// <summary>File could not be parsed.</summary>
     Error,
+
+    /// <summary>The log's well conflicts with the registry; a batch skips the log.</summary>
+    WellConflict,
 }

@@ -30,6 +30,12 @@ namespace ArcGIS.Desktop.Framework.Events
             foreach (var action in copy)
                 action(args);
         }
+
+        public void Unsubscribe(Action<T> action)
+        {
+            lock (_subscribers)
+                _subscribers.Remove(action);
+        }
     }
 
     public class PaneEventArgs : EventArgs

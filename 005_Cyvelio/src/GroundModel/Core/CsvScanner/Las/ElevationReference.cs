@@ -16,4 +16,8 @@ public enum ElevationReference
     /// Unknown keeps a missing reference apart from Other, so the two are not merged.
     /// </summary>
     Unknown,
+    /// <summary>
+    /// A file's reference before its elevation mnemonic is classified.
+    /// </summary>
+    WellNameKeyLookup,
 }

@@ -1,0 +1,10 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Geoprocessing.IGPResult): the outcome
+// of a tool run. A tool that fails reports it here; it does not throw.
+namespace ArcGIS.Desktop.Core.Geoprocessing
+{
+    public interface IGPResult
+    {
+        bool IsFailed { get; }
+        IEnumerable<IGPMessage> Messages { get; }
+    }
+}

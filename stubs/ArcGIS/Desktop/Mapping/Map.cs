@@ -1,0 +1,41 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Map): a map and its layers.
+namespace ArcGIS.Desktop.Mapping
+{
+    public class Map : ILayerContainerEdit
+    {
+        private static int _lastMapNumber;
+        private readonly List<Layer> _layers = new List<Layer>();
+
+        internal Map(string name)
+        {
+            Name = name;
+            URI = "CIMPATH=map" + Interlocked.Increment(ref _lastMapNumber) + "/map.xml";
+        }
+
+        public string Name { get; }
+
+        /// <summary>Identifies the map in the project; a pane reopens its map by this URI.</summary>
+        public string URI { get; }
+
+        /// <summary>The layers named so, top first; recursive also looks into group layers (none here).</summary>
+        public IReadOnlyList<Layer> FindLayers(string name, bool recursive = false)
+        {
+            lock (_layers)
+                return _layers.Where(l => string.Equals(l.Name, name, StringComparison.Ordinal)).ToList();
+        }
+
+        public void RemoveLayer(Layer layer)
+        {
+            lock (_layers)
+                _layers.Remove(layer);
+        }
+
+        /// <summary>A new layer goes on top.</summary>
+        void ILayerContainerEdit.AddLayer(Layer layer)
+        {
+            layer.Map = this;
+            lock (_layers)
+                _layers.Insert(0, layer);
+        }
+    }
+}
