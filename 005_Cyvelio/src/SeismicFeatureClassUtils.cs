@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Cyvelio.OpenVds;
 using Cyvelio.VolumeReader;
+using Cyvelio.Utils;
 using System.Text;
 
 namespace Cyvelio
@@ -125,7 +126,7 @@ namespace Cyvelio
                 { "TextualFileHeader", SeismicFeatureClassUtils.DecodeTextualHeader(vdsReader.RawTextualHeader, IsEbcdic(vdsReader.RawTextualHeader)) },
                 { "Filesize_MB", vdsReader.FileSize /1024/1024},
                 { "SEGYFile", vdsReader.InputFileName },
-                {"Histogram", Utils.HistogramToString(vdsReader.Histogram())},
+                {"Histogram", vdsReader.Histogram().HistogramToString()},
                 {"DataSampleFormatCode", vdsReader.DataType.ToStringForFeatureClass() },
             };
 
@@ -229,7 +230,7 @@ namespace Cyvelio
                 {"LastModified", DateTime.Now.ToString() },
                 {"NoOfTraces", volumeMeta.Size[0]*volumeMeta.Size[1] },
                 {"TextualFileHeader", SeismicFeatureClassUtils.DecodeTextualHeader(volumeMeta.RawTextualHeader, IsEbcdic(volumeMeta.RawTextualHeader)) },
-                {"Histogram", Utils.HistogramToString(volumeMeta.Histogram())},
+                {"Histogram", volumeMeta.Histogram().HistogramToString()},
             };
 
             // Spatial step per inline, using the origin to first-crossline-end corner vector

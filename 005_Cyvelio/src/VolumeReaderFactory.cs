@@ -53,7 +53,7 @@ public class VolumeReaderFactory
         // The ZGY reader is opened without the connection string. Only VDS receives it.
         return volumeType switch
         {
-            VolumeReaderType.ZGY => new VolumeReader.VolumeReader(ZgyReader.open(volumeUri, null)),
+            VolumeReaderType.ZGY => new VolumeReader.VolumeReader(new ZgyVolumeReader(volumeUri)),
             VolumeReaderType.VDS => new VolumeReader.VolumeReader(new OpenVDSReader(volumeUri, connectionString)),
             _ => throw new ArgumentException("Invalid volume reader type")
         };

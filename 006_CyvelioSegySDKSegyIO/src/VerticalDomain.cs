@@ -12,5 +12,9 @@ public enum VerticalDomain
     /// <summary>
     /// Depth domain.
     /// </summary>
-    Depth = 1
+    Depth = 1,
+    /// <summary>
+    /// Two-way time: the name SegyToZgy uses for the time domain.
+    /// </summary>
+    TWT = Time
 }

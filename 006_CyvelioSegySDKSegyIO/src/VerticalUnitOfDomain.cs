@@ -16,5 +16,9 @@ public enum VerticalUnitOfDomain
     /// <summary>
     /// Feet, valid only within Depth domain.
     /// </summary>
-    Feet = 2
+    Feet = 2,
+    /// <summary>
+    /// Feet: the name SegyToZgy uses.
+    /// </summary>
+    ft = Feet
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Cyvelio.SeismicDataAccessor;
 using Cyvelio.VolumeReader;
+using Cyvelio.Utils;
 using ArcGIS.Core.Geometry;
 using OpenVDSInterop;
 

@@ -50,4 +50,9 @@ public static class ZUnitExtensions
         ZUnit.undefined => "Undef",
         _ => unit.ToString()
     };
+
+    /// <summary>
+    /// True for the time units (ms, us, ns, ps).
+    /// </summary>
+    public static bool IsTimeDomain(this ZUnit unit) => unit.ToDomain() == UnitDimension.time;
 }

@@ -181,6 +181,12 @@ namespace ArcGIS.Core.Geometry
             return b.ToGeometry();
         }
         public static Polyline FromJson(string json) => (Polyline)GeometryJson.Import(json, GeometryType.Polyline);
+        public static Polyline CreatePolyline(IEnumerable<Coordinate3D> points, SpatialReference spatialReference = null)
+        {
+            var b = new PolylineBuilderEx(spatialReference);
+            b.AddPart(points);
+            return b.ToGeometry();
+        }
     }
 
     public class PolygonBuilderEx : MultipartBuilderEx
