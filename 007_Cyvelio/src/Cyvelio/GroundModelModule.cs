@@ -865,9 +865,9 @@ namespace Cyvelio
                         break;
 
                     // Layers that are neither feature layers nor feature sublayers come back typed
-                    // NONE, with no path or token.
+                    // UNKNOWN, with no path or token.
                     default:
-                        datainfo.type = DataServiceType.NONE;
+                        datainfo.type = DataServiceType.UNKNOWN;
                         break;
                 }
                 return datainfo;
@@ -1192,13 +1192,14 @@ namespace Cyvelio
                 typeof(OpenCvSharp.Mat).Assembly,
                 (libraryName, assembly, searchPath) =>
                 {
-                    // Returning IntPtr.Zero hands other library names back to the default probing.
+                    // Returning IntPtr.Zero hands other library names, and a platform whose add-in
+                    // folder has no OpenCvSharpExtern.dll, back to the default probing.
                     if (libraryName != "OpenCvSharpExtern")
                         return IntPtr.Zero;
                     var resolvedPath = Path.Combine(
                         GroundModelCore.AddinAssemblyLocation(),
                         "OpenCvSharpExtern.dll");
-                    return NativeLibrary.Load(resolvedPath);
+                    return NativeLibrary.TryLoad(resolvedPath, out var handle) ? handle : IntPtr.Zero;
                 });
 
             // The extension starts disabled; only a granted license turns it on.

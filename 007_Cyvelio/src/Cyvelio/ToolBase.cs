@@ -245,7 +245,7 @@ namespace Cyvelio
                 ArcGIS.Core.Data.Raster.Raster raster = cb.rasterDataset.CreateDefaultRaster();
                 int w = (int)width; int h = (int)height;
 
-                EnvelopeBuilderEx ebuilder = new EnvelopeBuilderEx(null);
+                EnvelopeBuilderEx ebuilder = new EnvelopeBuilderEx((SpatialReference)null);
                 ebuilder.SetXYCoords(new Coordinate2D(0, 0), new Coordinate2D(w, h));
                 raster.SetExtent(ebuilder.ToGeometry());
                 raster.SetWidth(w); raster.SetHeight(h);

@@ -19,6 +19,8 @@ public class JobInfo : INotifyPropertyChanged
     private int _progress;
 
     public event PropertyChangedEventHandler PropertyChanged;
+    /// <summary>Raised after each change, for views that re-read the whole job.</summary>
+    public event EventHandler Updated;
 
     public ICommand StopCmd { get; set; }
     public ICommand ShowDetailsCmd { get; set; }
@@ -133,6 +135,7 @@ public class JobInfo : INotifyPropertyChanged
     protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        Updated?.Invoke(this, EventArgs.Empty);
     }
 
     public JobInfo()

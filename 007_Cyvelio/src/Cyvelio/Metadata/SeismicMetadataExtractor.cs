@@ -39,7 +39,7 @@ namespace Cyvelio.Metadata
                 // A missing field or a null value keeps metres, the same default as an empty
                 // table.
                 if (unitField >= 0)
-                    unit = firstRow[unitField]?.ToString().FromValue<ZUnit>() ?? ZUnit.metres;
+                    unit = Cyvelio.Utils.EnumExtensions.FromValue<ZUnit>(firstRow[unitField]?.ToString()) ?? ZUnit.metres;
             }
 
             return new SeismicMetadata()

@@ -14,7 +14,7 @@ using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Internal.Framework.Controls;
 using ArcGIS.Desktop.Mapping;
 using Microsoft.Extensions.Logging;
-using ToolBarEvent = Cyvelio.UI.ToolBarEventArgs.ToolBarEvent;
+using ToolBarEvent = Cyvelio.ToolBarEvent;
 
 namespace Cyvelio.UI
 {

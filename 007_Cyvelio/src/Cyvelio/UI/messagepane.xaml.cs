@@ -1,7 +1,6 @@
 using Cyvelio;
 using ArcGIS.Desktop.Framework.Contracts;
 using System.Windows.Controls;
-using Xceed.Wpf.Toolkit;
 using System.Windows;
 
 namespace Cyvelio.UI {

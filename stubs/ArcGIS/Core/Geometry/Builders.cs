@@ -21,6 +21,8 @@ namespace ArcGIS.Core.Geometry
                 spatialReference == null ? endPoint : MapPointBuilderEx.CreateMapPoint(endPoint, spatialReference));
         public static LineSegment CreateLineSegment(Coordinate2D start, Coordinate2D end, SpatialReference spatialReference = null) =>
             new(MapPointBuilderEx.CreateMapPoint(start, spatialReference), MapPointBuilderEx.CreateMapPoint(end, spatialReference));
+        public static LineSegment CreateLineSegment(Coordinate3D start, Coordinate3D end, SpatialReference spatialReference = null) =>
+            new(MapPointBuilderEx.CreateMapPoint(start, spatialReference), MapPointBuilderEx.CreateMapPoint(end, spatialReference));
     }
 
     public class EnvelopeBuilderEx
@@ -160,6 +162,9 @@ namespace ArcGIS.Core.Geometry
             }
             return result;
         }
+
+        /// <summary>The builder's parts; adding a list of segments adds a part.</summary>
+        public BuilderPartCollection Parts => new(this);
     }
 
     public class PolylineBuilderEx : MultipartBuilderEx

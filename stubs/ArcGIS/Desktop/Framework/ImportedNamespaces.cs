@@ -27,3 +27,17 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     {
     }
 }
+
+namespace ArcGIS.Desktop.Catalog
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Data.PluginDatastore
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}

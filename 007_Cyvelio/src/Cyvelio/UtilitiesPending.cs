@@ -1,0 +1,243 @@
+// The declarations of Utilities.cs that the module and its files use, copied as they stand while
+// Utilities.cs is on NotYetBuilt (its AGS and SEG-Y interfaces wait for AGSGroup, AGSTableLines and
+// SurfaceIntersection). Delete this file when Utilities.cs builds.
+using System;
+using System.Collections.Generic;
+
+namespace Cyvelio
+{
+	/// <summary>
+	/// Values are implicit and count from 0 in declaration order, so inserting or moving a member
+	/// renumbers every later one; add new members at the end wherever the integer is stored or
+	/// exchanged.
+	/// </summary>
+	public enum CyvelioWebAppMessageType : int
+	{
+		SET_PLATFORM,
+		SET_THEME,
+		CLIENT_READY,
+		RESIZE,
+		ZOOM_TO_SCENE,
+		ZOOM_TO_ITEM,
+		BOOKMARK,
+		VIEW_BOOKMARKS,
+		DOWNLOAD_BOOKMARKS,
+		ADD_DATA_FROM_URL_DIALOG,
+		ADD_DATA_FROM_URL,
+		ADD_DATA_SETS_FROM_URL,
+		UPDATE_SELECTION,
+		CLEAR_SELECTION,
+		MEASURE,
+		SET_Z_SCALE,
+		REQ_Z_SCALE,
+		RES_Z_SCALE,
+		VIEW_2D,
+		VIEW_3D,
+		VIEW_LOG_VIEW,
+		VIEW_TOC,
+		VIEW_SCENE_AXIS,
+		FLIP_AXIS_2D,
+		CLEAR_VIEW,
+		VIEW_SELECTION,
+		REFRESH_LAYER,
+		DELETE_ITEM,
+		DELETE_ALL_ITEMS,
+		ITEM_CHECKED,
+		OPEN_SETTINGS,
+		USE_SPATIAL_REFERENCE,
+		VIEW_IN_2D,
+		SET_2D_VIEW_GEOMETRY,
+		VIEW_SLICES,
+		VIEW_LOGS,
+		SHOW_COLOR_LEGEND,
+		OPEN_ITEM_DETAILS,
+		SHOW_OBJECT_AXIS,
+		HIDE_OBJECT_AXIS,
+		VIEW_FEATURES,
+		VIEW_CROSS_SECTION,
+		SET_SCENIC_EFFECTS,
+		WINDOWS_TILE,
+		WINDOWS_SIDE_BY_SIDE,
+		WINDOWS_SIDE_BY_SIDE_VERTICAL,
+		ENABLE_ALL_ITEMS,
+		DISABLE_ALL_ITEMS,
+		ENABLE_ALL_LOG_CURVES,
+		DISABLE_ALL_LOG_CURVES,
+		SET_BUFFER_DISTANCE,
+		ENABLE_CROSS_SECTION_BUFFER,
+		BRIDGE_REQUEST_DONE,
+		LAYER_ADDED,
+		LAYER_REMOVED,
+		LAYER_MOVED,
+		ROW_CREATED,
+		ROW_CHANGED,
+		ROW_DELETED,
+		ROW_SELECTED,
+		CLEAR_ROW_SELECTION,
+		RELOAD_FEATURE_LAYER,
+		RELOAD_ALL_FEATURE_LAYERS,
+		SEISMIC_INTERPRETATION_START,
+		SEISMIC_INTERPRETATION_AUTOTRACK_PARAMETERS_MODIFIED,
+		SEISMIC_INTERPRETATION_DELETE,
+		SEISMIC_INTERPRETATION_OK,
+		SEISMIC_INTERPRETATION_CANCEL,
+		SEISMIC_INTERPRETATION_UNDO,
+		SEISMIC_INTERPRETATION_REDO,
+		SEISMIC_INTERPRETATION_INTERPRET_POINT,
+		SEISMIC_INTERPRETATION_INTERPRET_SELECT,
+		SEISMIC_INTERPRETATION_SELECT_FEATURE,
+		SEISMIC_INTERPRETATION_NEW_FEATURE,
+		INTERPRET_HORIZON,
+		NEW_WINDOW_3D,
+		NEW_WINDOW_2D,
+		NEW_WINDOW_LOG,
+		SET_ACTIVE_WINDOW_PRINT_PREVIEW_PROPERTIES,
+		RESET_ACTIVE_WINDOW_PRINT_PREVIEW_PROPERTIES,
+		REQ_ACTIVE_WINDOW_SCREENSHOT,
+		REQ_SCENE_EXPORT,
+		RES_SCENE_EXPORT,
+		REQ_ACTIVE_WINDOW,
+		REQ_WINDOW_COUNT,
+		SET_SCENE,
+		SET_ALL_WINDOWS_SPATIAL_REFERENCE,
+		EXPAND_LAYER,
+		MAP_MEMBER_CHANGED,
+		LOCA_FEATURE_CHECKED,
+		WELL_TABLE_CHECKED,
+		WELL_CURVE_CHECKED,
+		SET_VIEW_PROPERTIES,
+		OPEN_DETAIL_SETTINGS,
+		SHOW_LOGCURVE_AXIS,
+		HIDE_LOGCURVE_AXIS,
+		ZOOM_TO_MAP,
+		ZOOM_MAP_TO_VIEWER,
+	}
+
+	/// <summary>
+	/// ZOOM_TO_SCENE is 0 here and 4 in CyvelioWebAppMessageType; the same-named members are
+	/// separate codes.
+	/// </summary>
+	public enum ToolBarEvent : int
+	{
+		ZOOM_TO_SCENE,
+		BOOKMARK,
+		VIEW_BOOKMARKS,
+		DOWNLOAD_BOOKMARKS,
+		ADD_DATA_FROM_URL,
+		ADD_DATA_FROM_MAP,
+		ADD_DATA_FROM_SCENE_FILE,
+		MEASURE,
+		VIEW_2D,
+		VIEW_3D,
+		VIEW_LOG_VIEW,
+		VIEW_TOC,
+		VIEW_SCENE_AXIS,
+		FLIP_AXIS_2D,
+		CLEAR_VIEW,
+		SET_Z_SCALE,
+		SHOW_CONSOLE,
+		VIEW_FEATURES,
+		SET_BUFFER_DISTANCE,
+		DRAW_BUFFER,
+		SCENIC_EFFECTS,
+		ACTIVE_WINDOW_SCREENSHOT,
+		COLOR_LEGEND,
+		ClipToBuffer,
+		WINDOWS_TILE,
+		WINDOWS_SIDE_BY_SIDE,
+		WINDOWS_SIDE_BY_SIDE_VERTICAL,
+		SEISMIC_INTERPRETATION_START,
+		SEISMIC_AUTOTRACK_PARAMS_MODIFIED,
+		SEISMIC_INTERPRETATION_DELETE,
+		SEISMIC_INTERPRETATION_OK,
+		SEISMIC_INTERPRETATION_CANCEL,
+		DELETE_ALL_ITEMS,
+		SET_CROSS_SECTION_GEOMETRY,
+	}
+
+	/// <summary>
+	/// VIEW_MODE_UNKNOWN is 0, so an unset field or default(VIEW_MODE) reads as unknown.
+	/// </summary>
+	public enum VIEW_MODE
+	{
+		VIEW_MODE_UNKNOWN = 0,
+		VIEW_MODE_3D = 1,
+		VIEW_MODE_2D = 2,
+		VIEW_MODE_ANY = 3,
+		VIEW_MODE_CROSS_SECTION = 4,
+		VIEW_MODE_LOGVIEWER = 5
+	}
+
+	/// <summary>
+	/// UNKNOWN is 0, so default(DataServiceType) is UNKNOWN.
+	/// </summary>
+	public enum DataServiceType
+	{
+		UNKNOWN,
+		FEATURELAYER,
+		REMOTELAYER,
+		FEATURECLASS,
+		RASTERDATASET,
+		RASTERLAYER,
+		SHAPEFILE,
+		GROUPLAYER,
+		MAPSERVICE,
+		MOSAICLAYER
+	}
+
+	/// <summary>
+	/// Unknown is 0, so default(DomainLayerType) is Unknown.
+	/// </summary>
+	public enum DomainLayerType
+	{
+		Unknown,
+		Seismic2D,
+		Seismic3D,
+		Features,
+		DepthFeatures,
+		Raster,
+		ImageServer,
+		MapServer,
+		PetrelWellHeaders,
+		PetrelBorehole,
+		GroupLayer,
+		CadModel,
+		AGSLOCALAYER,
+		AGS,
+		AGSDEPTH,
+		WellHeaders,
+		InterpretedHorizon,
+        GraphicsLayer,
+	}
+
+	internal enum SearchNavigationKind
+	{
+		TreeViewItem,
+		LeafItem,
+		CollapsedAGS
+	}
+}
+
+namespace Cyvelio.Metadata
+{
+	[System.CLSCompliant(false)]
+	public interface IMetadataExtractor
+	{
+		bool CanExtract(ArcGIS.Desktop.Mapping.Layer layer);
+		DatasetMetadata Extract(ArcGIS.Desktop.Mapping.Layer layer);
+	}
+
+	public interface IMetadataService
+	{
+		void EnsureMetadata(DatasetKey key, Func<DatasetKey, DatasetMetadata> defaultFactory);
+		bool HasMetadata(DatasetKey key);
+		DatasetMetadata Get(DatasetKey key);
+		void Set(DatasetKey key, DatasetMetadata metadata);
+		Dictionary<DatasetKey, DatasetMetadata> GetAll();
+		void Save();
+		void Load();
+		void Clear();
+		void RegisterUriAlias(string uri, DatasetKey canonicalKey);
+		DatasetKey ResolveToCanonical(DatasetKey key);
+	}
+}

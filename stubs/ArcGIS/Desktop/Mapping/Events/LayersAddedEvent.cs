@@ -1,0 +1,15 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Events.LayersAddedEvent): layers were added to a map. Subscribers are
+// called on the publishing thread.
+using ArcGIS.Desktop.Framework.Events;
+
+namespace ArcGIS.Desktop.Mapping.Events
+{
+    public static class LayersAddedEvent
+    {
+        private static readonly EventSubscribers<LayerEventsArgs> _subscribers = new EventSubscribers<LayerEventsArgs>();
+
+        public static void Subscribe(Action<LayerEventsArgs> action) => _subscribers.Subscribe(action);
+
+        public static void Publish(LayerEventsArgs args) => _subscribers.Publish(args);
+    }
+}

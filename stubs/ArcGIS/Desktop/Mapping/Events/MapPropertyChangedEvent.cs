@@ -1,0 +1,15 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Events.MapPropertyChangedEvent): a
+// property of a map changed (name, reference scale...). Subscribers are called on the publishing thread.
+using ArcGIS.Desktop.Framework.Events;
+
+namespace ArcGIS.Desktop.Mapping.Events
+{
+    public static class MapPropertyChangedEvent
+    {
+        private static readonly EventSubscribers<MapPropertyChangedEventArgs> _subscribers = new EventSubscribers<MapPropertyChangedEventArgs>();
+
+        public static void Subscribe(Action<MapPropertyChangedEventArgs> action) => _subscribers.Subscribe(action);
+
+        public static void Publish(MapPropertyChangedEventArgs args) => _subscribers.Publish(args);
+    }
+}

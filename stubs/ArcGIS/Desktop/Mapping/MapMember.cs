@@ -1,0 +1,23 @@
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member of a map (a
+// layer), known by its name and its CIM path URI.
+using ArcGIS.Desktop.Framework.Contracts;
+
+namespace ArcGIS.Desktop.Mapping
+{
+    public abstract class MapMember : PropertyChangedBase
+    {
+        internal MapMember(string name, string uri)
+        {
+            Name = name;
+            URI = uri;
+        }
+
+        public string Name { get; }
+
+        /// <summary>The member's CIM path, e.g. CIMPATH=map/layer.xml.</summary>
+        public string URI { get; }
+
+        /// <summary>The map the member is in; set when it is added to one.</summary>
+        public Map Map { get; internal set; }
+    }
+}
