@@ -114,6 +114,7 @@ public class LicensingTests
 }
 
 // Both tests start the stand-in on the address config.json names, so they run one after the other.
+[Collection("Licence server")]
 public class LicenceServerTests
 {
     private static Uri ConfiguredServer()

@@ -102,5 +102,25 @@ namespace ArcGIS.Desktop.Framework
             FrameworkApplication.State.Clear();
             Unloading?.Invoke();
         }
+
+        /// <summary>
+        /// Opens the project file at this path: it becomes Project.Current, the loaded modules read
+        /// the settings the project stored for them (by module id; none for a new project), and
+        /// ProjectOpenedEvent is published.
+        /// </summary>
+        public static async Task OpenProjectAsync(string path, IReadOnlyDictionary<string, Dictionary<string, string>> stored = null)
+        {
+            Core.Project.Current = new Core.Project(Path.GetFullPath(path));
+            if (stored != null)
+                await ReadModuleSettingsAsync(stored);
+            Core.Events.ProjectOpenedEvent.Publish(new Core.Events.ProjectEventArgs());
+        }
+
+        /// <summary>Closes the open project: ProjectClosedEvent is published and no project is current.</summary>
+        public static void CloseProject()
+        {
+            Core.Events.ProjectClosedEvent.Publish(new Core.Events.ProjectEventArgs());
+            Core.Project.Current = null;
+        }
     }
 }

@@ -122,6 +122,7 @@ namespace ArcGIS.Desktop.Framework
     {
         private readonly Dictionary<string, DockPane> _created = new Dictionary<string, DockPane>();
         private readonly HashSet<string> _creating = new HashSet<string>();
+        private readonly HashSet<string> _failed = new HashSet<string>();
 
         /// <summary>
         /// The dock pane with this DAML id, created (with its content) on first request; null when
@@ -136,9 +137,21 @@ namespace ArcGIS.Desktop.Framework
                 // A lookup from inside the pane's own construction finds no pane yet.
                 if (!_creating.Add(id))
                     return null;
+                if (_failed.Contains(id))
+                    return null;
                 try
                 {
                     pane = DamlRegistry.CreateDockPane(id);
+                }
+                catch (Exception e)
+                {
+                    // As the host does with a dock pane whose class fails to construct (here: a view
+                    // model that builds WPF objects, which cannot run), it reports it once and goes on
+                    // without the pane.
+                    _failed.Add(id);
+                    var cause = e.GetBaseException();
+                    Console.Error.WriteLine($"[host] Dock pane {id} cannot be created here ({cause.GetType().Name}: {cause.Message.Trim()})");
+                    return null;
                 }
                 finally
                 {
@@ -158,7 +171,10 @@ namespace ArcGIS.Desktop.Framework
         internal void Clear()
         {
             lock (_created)
+            {
                 _created.Clear();
+                _failed.Clear();
+            }
         }
     }
 
