@@ -29,6 +29,14 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
 }
 
 namespace ArcGIS.Desktop.Extensions
+namespace ArcGIS.Desktop.Catalog
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Data.PluginDatastore
 {
     internal static class NamespaceAnchor
     {
