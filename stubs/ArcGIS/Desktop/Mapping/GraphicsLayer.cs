@@ -2,14 +2,20 @@
 // elements that lives in the map only.
 using ArcGIS.Core.CIM;
 
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.GraphicsLayer): a layer of
-// graphic elements.
 namespace ArcGIS.Desktop.Mapping
 {
     public class GraphicsLayer : Layer
     {
         private readonly List<CIMGraphic> _elements = new List<CIMGraphic>();
         private readonly List<CIMGraphic> _selected = new List<CIMGraphic>();
+
+        internal GraphicsLayer()
+        {
+        }
+
+        internal GraphicsLayer(string name, string uri) : base(name, uri, null)
+        {
+        }
 
         /// <summary>Adds the graphic; the host selects a newly added element.</summary>
         public void AddElement(CIMGraphic graphic)
@@ -20,8 +26,5 @@ namespace ArcGIS.Desktop.Mapping
         }
 
         public void ClearSelection() => _selected.Clear();
-        internal GraphicsLayer(string name, string uri) : base(name, uri, null)
-        {
-        }
     }
 }

@@ -1,24 +1,19 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Map): a map and its layers.
-namespace ArcGIS.Desktop.Mapping
-{
-    public class Map : ILayerContainerEdit
-    {
-        private static int _lastMapNumber;
-        private readonly List<Layer> _layers = new List<Layer>();
-
-        internal Map(string name)
-        {
-            Name = name;
-            URI = "CIMPATH=map" + Interlocked.Increment(ref _lastMapNumber) + "/map.xml";
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Map): a map of the project with its
 // layers, known by its CIM path URI.
 using System.Collections.Generic;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public class Map : ILayerContainer
+    public class Map : ILayerContainer, ILayerContainerEdit
     {
+        private static int _lastMapNumber;
+
         internal readonly List<Layer> Children = new List<Layer>();
+
+        internal Map(string name)
+            : this(name, "CIMPATH=map" + Interlocked.Increment(ref _lastMapNumber) + "/map.xml")
+        {
+        }
 
         internal Map(string name, string uri)
         {
@@ -28,29 +23,7 @@ namespace ArcGIS.Desktop.Mapping
 
         public string Name { get; }
 
-        /// <summary>Identifies the map in the project; a pane reopens its map by this URI.</summary>
-        public string URI { get; }
-
-        /// <summary>The layers named so, top first; recursive also looks into group layers (none here).</summary>
-        public IReadOnlyList<Layer> FindLayers(string name, bool recursive = false)
-        {
-            lock (_layers)
-                return _layers.Where(l => string.Equals(l.Name, name, StringComparison.Ordinal)).ToList();
-        }
-
-        public void RemoveLayer(Layer layer)
-        {
-            lock (_layers)
-                _layers.Remove(layer);
-        }
-
-        /// <summary>A new layer goes on top.</summary>
-        void ILayerContainerEdit.AddLayer(Layer layer)
-        {
-            layer.Map = this;
-            lock (_layers)
-                _layers.Insert(0, layer);
-        /// <summary>The map's CIM path, e.g. CIMPATH=map/map.xml.</summary>
+        /// <summary>The map's CIM path, e.g. CIMPATH=map/map.xml; a pane reopens its map by this URI.</summary>
         public string URI { get; }
 
         public IReadOnlyList<Layer> Layers => Children.AsReadOnly();
@@ -68,8 +41,31 @@ namespace ArcGIS.Desktop.Mapping
                         Add(group.Layers);
                 }
             }
-            Add(Children);
+            lock (Children)
+                Add(Children.ToList());
             return all;
+        }
+
+        /// <summary>The layers named so, top first; recursive also looks into group layers.</summary>
+        public IReadOnlyList<Layer> FindLayers(string name, bool recursive = false)
+        {
+            var layers = recursive ? GetLayersAsFlattenedList() : Layers;
+            return layers.Where(l => string.Equals(l.Name, name, StringComparison.Ordinal)).ToList();
+        }
+
+        public void RemoveLayer(Layer layer)
+        {
+            lock (Children)
+                Children.Remove(layer);
+        }
+
+        /// <summary>A new layer goes on top.</summary>
+        void ILayerContainerEdit.AddLayer(Layer layer)
+        {
+            layer.Map = this;
+            layer.Parent = this;
+            lock (Children)
+                Children.Insert(0, layer);
         }
     }
 }

@@ -1,4 +1,3 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member (layer) of a map.
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member of a map (a
 // layer), known by its name and its CIM path URI.
 using ArcGIS.Desktop.Framework.Contracts;
@@ -7,9 +6,9 @@ namespace ArcGIS.Desktop.Mapping
 {
     public abstract class MapMember : PropertyChangedBase
     {
-        public string Name { get; internal set; }
-
-        public string URI { get; internal set; }
+        internal MapMember()
+        {
+        }
 
         internal MapMember(string name, string uri)
         {
@@ -17,10 +16,10 @@ namespace ArcGIS.Desktop.Mapping
             URI = uri;
         }
 
-        public string Name { get; }
+        public string Name { get; internal set; }
 
         /// <summary>The member's CIM path, e.g. CIMPATH=map/layer.xml.</summary>
-        public string URI { get; }
+        public string URI { get; internal set; }
 
         /// <summary>The map the member is in; set when it is added to one.</summary>
         public Map Map { get; internal set; }

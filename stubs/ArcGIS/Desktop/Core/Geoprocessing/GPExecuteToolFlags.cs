@@ -1,5 +1,4 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Geoprocessing.GPExecuteToolFlags): what
-// the host does around a tool run (the stand-in has no map or project to update).
 // the host does with a tool's outputs.
 namespace ArcGIS.Desktop.Core.Geoprocessing
 {
@@ -9,7 +8,6 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         None = 0,
         AddOutputsToMap = 1,
         RefreshProjectItems = 2,
-        Default = AddOutputsToMap | RefreshProjectItems,
         GPThread = 4,
         AddToHistory = 8,
         Default = AddOutputsToMap | RefreshProjectItems | GPThread | AddToHistory,

@@ -1,8 +1,6 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Events.MapPropertyChangedEvent):
 // raised when a map's properties (its name) change. Subscribers are called on the publishing thread.
 using ArcGIS.Core.Events;
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Events.MapPropertyChangedEvent): a
-// property of a map changed (name, reference scale...). Subscribers are called on the publishing thread.
 using ArcGIS.Desktop.Framework.Events;
 
 namespace ArcGIS.Desktop.Mapping.Events
@@ -18,7 +16,6 @@ namespace ArcGIS.Desktop.Mapping.Events
         }
 
         public static void Unsubscribe(Action<MapPropertyChangedEventArgs> action) => _subscribers.Unsubscribe(action);
-        public static void Subscribe(Action<MapPropertyChangedEventArgs> action) => _subscribers.Subscribe(action);
 
         public static void Publish(MapPropertyChangedEventArgs args) => _subscribers.Publish(args);
     }
