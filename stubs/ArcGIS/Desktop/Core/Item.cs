@@ -1,14 +1,10 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Item): a project or catalog item
 // (a geodatabase, a feature class, a folder) named by its path.
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Item): a catalog item (a dataset, a
-// folder, a file), with its type name and paths.
 namespace ArcGIS.Desktop.Core
 {
     public class Item
     {
         internal Item(string path) { Path = path; }
-
-        public string Path { get; }
         internal Item(string name, string type, string path, string physicalPath)
         {
             Name = name;

@@ -29,6 +29,12 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
 }
 
 namespace ArcGIS.Desktop.Extensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
 namespace ArcGIS.Desktop.Catalog
 {
     internal static class NamespaceAnchor

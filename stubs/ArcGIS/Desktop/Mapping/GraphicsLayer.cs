@@ -2,8 +2,6 @@
 // elements that lives in the map only.
 using ArcGIS.Core.CIM;
 
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.GraphicsLayer): a layer of
-// graphic elements.
 namespace ArcGIS.Desktop.Mapping
 {
     public class GraphicsLayer : Layer
@@ -19,9 +17,5 @@ namespace ArcGIS.Desktop.Mapping
             _selected.Add(graphic);
         }
 
-        public void ClearSelection() => _selected.Clear();
-        internal GraphicsLayer(string name, string uri) : base(name, uri, null)
-        {
-        }
-    }
+        public void ClearSelection() => _selected.Clear();    }
 }

@@ -1,4 +1,3 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Layer): a layer of a map.
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Layer): a layer of a map, with its
 // parent container, its role in the map and the data connection it draws from.
 using ArcGIS.Core.CIM;
@@ -7,8 +6,14 @@ namespace ArcGIS.Desktop.Mapping
 {
     public abstract class Layer : MapMember
     {
-        internal Layer(string name, string uri, CIMDataConnection dataConnection) : base(name, uri)
+        internal Layer()
         {
+        }
+
+        internal Layer(string name, string uri, CIMDataConnection dataConnection)
+        {
+            Name = name;
+            URI = uri;
             DataConnection = dataConnection;
         }
 

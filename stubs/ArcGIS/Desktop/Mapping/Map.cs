@@ -1,7 +1,10 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Map): a map and its layers.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Map): a map of the project and its
+// layers, known by its CIM path URI.
+using System.Collections.Generic;
+
 namespace ArcGIS.Desktop.Mapping
 {
-    public class Map : ILayerContainerEdit
+    public class Map : ILayerContainerEdit, ILayerContainer
     {
         private static int _lastMapNumber;
         private readonly List<Layer> _layers = new List<Layer>();
@@ -10,20 +13,6 @@ namespace ArcGIS.Desktop.Mapping
         {
             Name = name;
             URI = "CIMPATH=map" + Interlocked.Increment(ref _lastMapNumber) + "/map.xml";
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Map): a map of the project with its
-// layers, known by its CIM path URI.
-using System.Collections.Generic;
-
-namespace ArcGIS.Desktop.Mapping
-{
-    public class Map : ILayerContainer
-    {
-        internal readonly List<Layer> Children = new List<Layer>();
-
-        internal Map(string name, string uri)
-        {
-            Name = name;
-            URI = uri;
         }
 
         public string Name { get; }
@@ -50,10 +39,12 @@ namespace ArcGIS.Desktop.Mapping
             layer.Map = this;
             lock (_layers)
                 _layers.Insert(0, layer);
-        /// <summary>The map's CIM path, e.g. CIMPATH=map/map.xml.</summary>
-        public string URI { get; }
+        }
 
-        public IReadOnlyList<Layer> Layers => Children.AsReadOnly();
+        public IReadOnlyList<Layer> Layers
+        {
+            get { lock (_layers) return _layers.ToList(); }
+        }
 
         /// <summary>Every layer of the map, group layers and their layers included, top down.</summary>
         public IReadOnlyList<Layer> GetLayersAsFlattenedList()
@@ -68,7 +59,7 @@ namespace ArcGIS.Desktop.Mapping
                         Add(group.Layers);
                 }
             }
-            Add(Children);
+            Add(Layers);
             return all;
         }
     }

@@ -1,6 +1,5 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member (layer) of a map.
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member of a map (a
-// layer), known by its name and its CIM path URI.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member (layer) of a
+// map, known by its name and its CIM path URI.
 using ArcGIS.Desktop.Framework.Contracts;
 
 namespace ArcGIS.Desktop.Mapping
@@ -9,18 +8,8 @@ namespace ArcGIS.Desktop.Mapping
     {
         public string Name { get; internal set; }
 
-        public string URI { get; internal set; }
-
-        internal MapMember(string name, string uri)
-        {
-            Name = name;
-            URI = uri;
-        }
-
-        public string Name { get; }
-
         /// <summary>The member's CIM path, e.g. CIMPATH=map/layer.xml.</summary>
-        public string URI { get; }
+        public string URI { get; internal set; }
 
         /// <summary>The map the member is in; set when it is added to one.</summary>
         public Map Map { get; internal set; }

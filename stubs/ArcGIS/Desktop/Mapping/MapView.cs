@@ -2,8 +2,6 @@
 // map pane. The stand-in host opens no map pane, so there is no active view.
 using ArcGIS.Core.CIM;
 
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapView): the view of a map in a map
-// pane; Active is the view of the active map pane, null while none is open.
 namespace ArcGIS.Desktop.Mapping
 {
     public class MapView
@@ -26,13 +24,5 @@ namespace ArcGIS.Desktop.Mapping
 
         /// <summary>The stand-in's views draw nothing, so zooming only reports success.</summary>
         public bool ZoomTo(Layer layer, bool selectedOnly = false, TimeSpan? duration = null) => layer != null;
-        internal MapView(Map map)
-        {
-            Map = map;
-        }
-
-        public static MapView Active { get; internal set; }
-
-        public Map Map { get; }
     }
 }

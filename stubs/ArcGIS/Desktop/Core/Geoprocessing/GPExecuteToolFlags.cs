@@ -1,6 +1,5 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Geoprocessing.GPExecuteToolFlags): what
 // the host does around a tool run (the stand-in has no map or project to update).
-// the host does with a tool's outputs.
 namespace ArcGIS.Desktop.Core.Geoprocessing
 {
     [Flags]
@@ -10,8 +9,5 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         AddOutputsToMap = 1,
         RefreshProjectItems = 2,
         Default = AddOutputsToMap | RefreshProjectItems,
-        GPThread = 4,
-        AddToHistory = 8,
-        Default = AddOutputsToMap | RefreshProjectItems | GPThread | AddToHistory,
     }
 }

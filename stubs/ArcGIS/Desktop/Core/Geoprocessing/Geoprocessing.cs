@@ -4,12 +4,6 @@
 // returns a failed result with its message; it does not throw.
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Geoprocessing.Geoprocessing): runs
-// system geoprocessing tools by name. The stand-in host has no geoprocessing engine: a tool it does
-// not run ends failed, with a message that says so, as the host reports a tool it cannot find.
-using System.Collections.Generic;
-using System.Linq;
-using ArcGIS.Desktop.Framework.Threading.Tasks;
 
 namespace ArcGIS.Desktop.Core.Geoprocessing
 {
@@ -122,6 +116,16 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             public GPMessage(GPMessageType type, string text) { Type = type; Text = text; }
             public GPMessageType Type { get; }
             public string Text { get; }
+        }
+
+        private sealed class GPResult : IGPResult
+        {
+            public GPResult(bool isFailed, params IGPMessage[] messages) { IsFailed = isFailed; Messages = messages; }
+            public bool IsFailed { get; }
+            public IEnumerable<IGPMessage> Messages { get; }
+            public string ReturnValue => string.Empty;
+        }
+
         /// <summary>The tool's parameter values, as the text the tools take.</summary>
         public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
             (arguments ?? Array.Empty<object>()).Select(a => a switch
@@ -137,30 +141,5 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             (settings ?? Array.Empty<object>())
                 .Select((value, index) => new KeyValuePair<string, string>(index.ToString(), value?.ToString()))
                 .Where(kv => kv.Value != null).ToList();
-
-        public static Task<IGPResult> ExecuteToolAsync(string toolPath, IEnumerable<string> values,
-            IEnumerable<KeyValuePair<string, string>> environments = null, CancelableProgressor progressor = null,
-            GPToolExecuteEventHandler callback = null, GPExecuteToolFlags flags = GPExecuteToolFlags.Default)
-        {
-            IGPResult result = new GPResult($"ERROR 000816: The tool is not valid: {toolPath} (the stand-in host runs no geoprocessing tools).");
-            return Task.FromResult(result);
-        }
-
-        private sealed class GPResult : IGPResult
-        {
-            public GPResult(bool isFailed, params IGPMessage[] messages) { IsFailed = isFailed; Messages = messages; }
-            public bool IsFailed { get; }
-            public IEnumerable<IGPMessage> Messages { get; }
-            public GPResult(string error)
-            {
-                ReturnValue = string.Empty;
-                IsFailed = true;
-                ErrorMessages = new[] { error };
-            }
-
-            public string ReturnValue { get; }
-            public bool IsFailed { get; }
-            public IReadOnlyList<string> ErrorMessages { get; }
-        }
     }
 }
