@@ -9,22 +9,6 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
 {
     public static class Geoprocessing
     {
-        /// <summary>The tool's parameter values, as the text the tools take.</summary>
-        public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
-            (arguments ?? Array.Empty<object>()).Select(a => a switch
-            {
-                null => string.Empty,
-                bool b => b ? "true" : "false",
-                IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
-                _ => a.ToString(),
-            }).ToList();
-
-        /// <summary>Environment settings given in order; unset (null) ones are left out.</summary>
-        public static IReadOnlyList<KeyValuePair<string, string>> MakeEnvironmentArray(params object[] settings) =>
-            (settings ?? Array.Empty<object>())
-                .Select((value, index) => new KeyValuePair<string, string>(index.ToString(), value?.ToString()))
-                .Where(kv => kv.Value != null).ToList();
-
         public static Task<IGPResult> ExecuteToolAsync(
             string toolPath,
             IEnumerable<string> values,
@@ -137,10 +121,25 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         private sealed class GPResult : IGPResult
         {
             public GPResult(bool isFailed, params IGPMessage[] messages) { IsFailed = isFailed; Messages = messages; }
-            public string ReturnValue => IsFailed ? string.Empty : Messages.FirstOrDefault()?.Text ?? string.Empty;
             public bool IsFailed { get; }
             public IEnumerable<IGPMessage> Messages { get; }
-            public IEnumerable<IGPMessage> ErrorMessages => Messages.Where(m => m.Type == GPMessageType.Error);
+            public string ReturnValue => string.Empty;
         }
+
+        /// <summary>The tool's parameter values, as the text the tools take.</summary>
+        public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
+            (arguments ?? Array.Empty<object>()).Select(a => a switch
+            {
+                null => string.Empty,
+                bool b => b ? "true" : "false",
+                IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+                _ => a.ToString(),
+            }).ToList();
+
+        /// <summary>Environment settings given in order; unset (null) ones are left out.</summary>
+        public static IReadOnlyList<KeyValuePair<string, string>> MakeEnvironmentArray(params object[] settings) =>
+            (settings ?? Array.Empty<object>())
+                .Select((value, index) => new KeyValuePair<string, string>(index.ToString(), value?.ToString()))
+                .Where(kv => kv.Value != null).ToList();
     }
 }
