@@ -13,10 +13,11 @@ namespace Cyvelio.Tests;
 
 /// <summary>
 /// The embedded viewer (J4–J10) below its WebView2 view: the add-in is loaded into the host
-/// stand-in, a map is opened, and the viewer pane opens on it without its view, so what the pane
-/// hands to the page is read from its message event.
+/// stand-in, a project and a map are opened, and the viewer pane opens on the map without its view,
+/// so what the pane hands to the page is read from its message event. The add-in is loaded as the
+/// module tests load it, so these run in their collection.
 /// </summary>
-[Collection("ArcGIS host")]
+[Collection("Licence server")]
 public class ViewerTests : IDisposable
 {
     private static readonly SpatialReference Utm = SpatialReferenceBuilder.CreateSpatialReference(32631);
@@ -25,13 +26,14 @@ public class ViewerTests : IDisposable
 
     public ViewerTests()
     {
-        ViewerHost.Load();
+        AddInHost.OpenProjectAsync(Path.Combine(Path.GetDirectoryName(_gdb)!, "Viewer.aprx")).Wait();
     }
 
     public void Dispose()
     {
         foreach (var pane in FrameworkApplication.Panes.ToList())
             pane.Close();
+        AddInHost.CloseProject();
         Directory.Delete(Path.GetDirectoryName(_gdb)!, true);
     }
 
@@ -270,7 +272,7 @@ public class ViewerTests : IDisposable
     {
         await OpenMap();
         Wells("Faults");
-        var item = new TestItem("Faults", Path.Combine(_gdb, "Faults"), "File Geodatabase Feature Class", _gdb);
+        var item = ArcGIS.Desktop.Core.ItemFactory.Instance.Create(Path.Combine(_gdb, "Faults"));
         Assert.Null(ChromePaneViewModel.CurrentChromeViewer);
 
         Assert.Throws<NullReferenceException>(() => GroundModelModule.Current.HandleToolbarAddDataEvents(item));
@@ -282,23 +284,4 @@ public class ViewerTests : IDisposable
         Assert.Equal(DataServiceType.FEATURECLASS, added!.type);
         Assert.Equal(_gdb, added.PhysicalPath);
     }
-
-    private sealed class TestItem : ArcGIS.Desktop.Core.Item
-    {
-        public TestItem(string name, string path, string type, string physicalPath) : base(name, path, type, physicalPath)
-        {
-        }
-    }
-}
-
-/// <summary>Loads the add-in into the host stand-in once for the test run.</summary>
-internal static class ViewerHost
-{
-    private static readonly Lazy<bool> Loaded = new(() =>
-    {
-        AddInHost.LoadAddIn(typeof(GroundModelModule).Assembly, Path.Combine(AppContext.BaseDirectory, "Config.daml"));
-        return GroundModelModule.Current != null;
-    });
-
-    public static void Load() => Assert.True(Loaded.Value);
 }

@@ -1,4 +1,8 @@
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Data.Raster;
 using ArcGIS.Desktop.Core.Geoprocessing;
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -6,8 +10,8 @@ using System.Threading.Tasks;
 namespace Cyvelio
 {
     /// <summary>
-    /// The geoprocessing tools the add-in runs: enabling attachments on a feature class, and the
-    /// per-band statistics of a raster.
+    /// Geoprocessing work of the add-in: enabling attachments on a feature class, and the per-band
+    /// statistics of a raster that GDAL cannot open.
     /// </summary>
     public static class GPUtils
     {
@@ -24,20 +28,36 @@ namespace Cyvelio
         }
 
         /// <summary>
-        /// Minimum, maximum, mean and standard deviation of each band, from Get Raster Properties;
-        /// a statistic the tool cannot give stays null. Null when the path is not a raster.
+        /// Minimum, maximum, mean and standard deviation of each band over the cells that hold
+        /// data, read through the host's raster; a band without data gets nulls. Null when the
+        /// path is not a raster.
         /// </summary>
         public static RasterStats GetRasterStats2(string path)
         {
-            var bandCount = Property(path, "BANDCOUNT");
-            if (bandCount == null)
+            RasterDataset dataset;
+            try
+            {
+                var datastore = DatabaseUtils.getDataStoreFromPath(System.IO.Path.GetDirectoryName(path), DatabaseUtils.ConnectionType.RASTER);
+                dataset = datastore switch
+                {
+                    Geodatabase gdb => gdb.OpenDataset<RasterDataset>(System.IO.Path.GetFileName(path)),
+                    FileSystemDatastore fs => fs.OpenDataset<RasterDataset>(System.IO.Path.GetFileName(path)),
+                    _ => null,
+                };
+            }
+            catch (Exception)
+            {
                 return null;
-            int bands = (int)bandCount.Value;
+            }
+            if (dataset == null)
+                return null;
+            var raster = dataset.CreateFullRaster();
+            int bands = raster.GetBandCount();
             var stats = new RasterStats
             {
                 BandCount = bands,
-                RowCount = (int)(Property(path, "ROWCOUNT") ?? 0),
-                ColumnCount = (int)(Property(path, "COLUMNCOUNT") ?? 0),
+                RowCount = raster.GetHeight(),
+                ColumnCount = raster.GetWidth(),
                 Minimum = new double?[bands],
                 Maximum = new double?[bands],
                 Mean = new double?[bands],
@@ -45,20 +65,24 @@ namespace Cyvelio
             };
             for (int b = 0; b < bands; b++)
             {
-                var band = System.IO.Path.Combine(path, $"Band_{b + 1}");
-                stats.Minimum[b] = Property(band, RasterStats.Property.MINIMUM.ToString());
-                stats.Maximum[b] = Property(band, RasterStats.Property.MAXIMUM.ToString());
-                stats.Mean[b] = Property(band, RasterStats.Property.MEAN.ToString());
-                stats.Std[b] = Property(band, RasterStats.Property.STD.ToString());
+                var cells = new List<double>();
+                for (int r = 0; r < raster.GetHeight(); r++)
+                {
+                    for (int c = 0; c < raster.GetWidth(); c++)
+                    {
+                        if (raster.GetPixelValue(b, c, r) is { } v)
+                            cells.Add(Convert.ToDouble(v, CultureInfo.InvariantCulture));
+                    }
+                }
+                if (cells.Count == 0)
+                    continue;
+                double mean = cells.Average();
+                stats.Minimum[b] = cells.Min();
+                stats.Maximum[b] = cells.Max();
+                stats.Mean[b] = mean;
+                stats.Std[b] = Math.Sqrt(cells.Sum(v => (v - mean) * (v - mean)) / cells.Count);
             }
             return stats;
-        }
-
-        private static double? Property(string raster, string property)
-        {
-            var result = Geoprocessing.ExecuteToolAsync("management.GetRasterProperties", Geoprocessing.MakeValueArray(raster, property),
-                null, null, null, GPExecuteToolFlags.None).Result;
-            return !result.IsFailed && double.TryParse(result.ReturnValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
         }
     }
 }

@@ -1,56 +1,11 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM symbols, colors, renderers, colorizers and
-// graphics): plain data objects, written out by ToJson.
-using ArcGIS.Core.Geometry;
-
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM symbol layers, renderers and colorizers):
+// plain data objects, written out by ToJson.
 namespace ArcGIS.Core.CIM
 {
-    public abstract class CIMColor : CIMObject
-    {
-        public double Alpha { get; set; } = 100;
-    }
-
-    public class CIMRGBColor : CIMColor
-    {
-        public double R { get; set; }
-        public double G { get; set; }
-        public double B { get; set; }
-    }
-
-    public abstract class CIMSymbol : CIMObject
-    {
-        public CIMSymbolReference MakeSymbolReference() => new CIMSymbolReference { Symbol = this };
-    }
-
+    /// <summary>A symbol drawn as a stack of symbol layers (markers, strokes, fills).</summary>
     public abstract class CIMMultiLayerSymbol : CIMSymbol
     {
         public CIMSymbolLayer[] SymbolLayers { get; set; }
-
-        /// <summary>Sets the size of every layer: marker size, stroke width.</summary>
-        public void SetSize(double size)
-        {
-            foreach (var layer in SymbolLayers ?? Array.Empty<CIMSymbolLayer>())
-            {
-                if (layer is CIMMarker marker) marker.Size = size;
-                if (layer is CIMStroke stroke) stroke.Width = size;
-            }
-        }
-    }
-
-    public class CIMPointSymbol : CIMMultiLayerSymbol
-    {
-    }
-
-    public class CIMLineSymbol : CIMMultiLayerSymbol
-    {
-    }
-
-    public class CIMPolygonSymbol : CIMMultiLayerSymbol
-    {
-    }
-
-    public class CIMSymbolReference : CIMObject
-    {
-        public CIMSymbol Symbol { get; set; }
     }
 
     public abstract class CIMSymbolLayer : CIMObject
@@ -113,25 +68,5 @@ namespace ArcGIS.Core.CIM
     public class CIMRasterStretchColorizer : CIMRasterColorizer
     {
         public string StretchType { get; set; } = "StandardDeviations";
-    }
-
-    public abstract class CIMGraphic : CIMObject
-    {
-        public CIMSymbolReference Symbol { get; set; }
-    }
-
-    public class CIMLineGraphic : CIMGraphic
-    {
-        public Polyline Line { get; set; }
-    }
-
-    public class CIMPointGraphic : CIMGraphic
-    {
-        public MapPoint Location { get; set; }
-    }
-
-    public class CIMPolygonGraphic : CIMGraphic
-    {
-        public Polygon Polygon { get; set; }
     }
 }

@@ -1,17 +1,9 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM.CIMView, CIMGenericView): the saved state
-// of a pane; a generic view keeps its own properties by name.
-using System.Collections.Generic;
-
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM.CIMView): the saved state of a pane's view.
 namespace ArcGIS.Core.CIM
 {
     public abstract class CIMView : CIMObject
     {
+        /// <summary>The pane instance the state belongs to.</summary>
         public int InstanceID { get; set; }
-    }
-
-    public class CIMGenericView : CIMView
-    {
-        public string ViewType { get; set; }
-        public IDictionary<string, object> ViewProperties { get; set; }
     }
 }

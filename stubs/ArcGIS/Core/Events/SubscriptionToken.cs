@@ -1,19 +1,15 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.Events.SubscriptionToken): what a Subscribe
-// hands back; unsubscribing with it removes that subscription.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.Events.SubscriptionToken): what an event
+// subscription returns.
 namespace ArcGIS.Core.Events
 {
-    public sealed class SubscriptionToken
+    public class SubscriptionToken
     {
+        internal SubscriptionToken() { }
+
         private Action _unsubscribe;
 
-        internal SubscriptionToken(Action unsubscribe)
-        {
-            _unsubscribe = unsubscribe;
-        }
+        internal SubscriptionToken(Action unsubscribe) { _unsubscribe = unsubscribe; }
 
-        internal void Unsubscribe()
-        {
-            Interlocked.Exchange(ref _unsubscribe, null)?.Invoke();
-        }
+        internal void Unsubscribe() => Interlocked.Exchange(ref _unsubscribe, null)?.Invoke();
     }
 }

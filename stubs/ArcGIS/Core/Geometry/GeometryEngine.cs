@@ -14,9 +14,9 @@ namespace ArcGIS.Core.Geometry
         private MathTransform _transform;
 
         private ProjectionTransformation(SpatialReference input, SpatialReference output) { InputSpatialReference = input; OutputSpatialReference = output; }
-        public SpatialReference InputSpatialReference { get; }
-        public SpatialReference OutputSpatialReference { get; }
-        public bool IsIdentity => InputSpatialReference == null || OutputSpatialReference == null || InputSpatialReference.IsEqual(OutputSpatialReference);
+        internal SpatialReference InputSpatialReference { get; }
+        internal SpatialReference OutputSpatialReference { get; }
+        internal bool IsIdentity => InputSpatialReference == null || OutputSpatialReference == null || InputSpatialReference.IsEqual(OutputSpatialReference);
 
         public static ProjectionTransformation Create(SpatialReference inputSpatialReference, SpatialReference outputSpatialReference) =>
             new(inputSpatialReference, outputSpatialReference);
@@ -57,6 +57,7 @@ namespace ArcGIS.Core.Geometry
         Geometry DensifyByLength(Geometry geometry, double maxSegmentLength);
         Geometry ImportFromJson(JsonImportFlags flags, string json);
         string ExportToJson(JsonExportFlags flags, Geometry geometry);
+        double GeodeticDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit, GeodeticCurveType curveType);
         double Length(Geometry geometry);
         double GeodesicLength(Geometry geometry, LinearUnit lengthUnit = null);
         double Distance(Geometry geometry1, Geometry geometry2);
@@ -308,62 +309,37 @@ namespace ArcGIS.Core.Geometry
             }
         }
 
-        /// <summary>The planar length (a polygon's perimeter), in the spatial reference's units.</summary>
-        public double Length(Geometry geometry) => ToNts(geometry).Length;
-
-        /// <summary>The length along the WGS 1984 ellipsoid, in metres unless a unit is given.</summary>
-        public double GeodesicLength(Geometry geometry, LinearUnit lengthUnit = null)
+        /// <summary>
+        /// The distance between the points on the ellipsoid of their geographic coordinate system
+        /// (WGS 84 when they have none), by Vincenty's inverse formula; Loxodrome and the other curve
+        /// types are taken as the geodesic.
+        /// </summary>
+        public double GeodeticDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit, GeodeticCurveType curveType)
         {
-            double meters = 0;
-            if (OnEllipsoid(geometry) is Multipart mp)
+            var sr = geometry1.SpatialReference ?? geometry2.SpatialReference;
+            var gcs = sr?.CoordinateSystem switch
             {
-                foreach (var part in mp.PartPoints)
-                {
-                    for (int i = 1; i < part.Count; i++)
-                        meters += EllipsoidDistance(part[i - 1], part[i]);
-                }
-            }
-            return meters / (lengthUnit?.MetersPerUnit ?? 1.0);
+                GeographicCoordinateSystem g => g,
+                ProjectedCoordinateSystem p => p.GeographicCoordinateSystem,
+                _ => GeographicCoordinateSystem.WGS84,
+            };
+            var geographic = sr != null && sr.IsGeographic ? sr : SpatialReferences.WGS84;
+            if (sr != null && !sr.IsGeographic && sr.CoordinateSystem is ProjectedCoordinateSystem)
+                geographic = SpatialReferenceBuilder.CreateSpatialReference(gcs.WKT);
+            var a = (MapPoint)Project(geometry1.Extent.Center, geographic);
+            var b = (MapPoint)Project(geometry2.Extent.Center, geographic);
+            double meters = Vincenty(gcs.HorizontalDatum.Ellipsoid, a.Y, a.X, b.Y, b.X);
+            return meters / (distanceUnit?.ConversionFactor ?? 1.0);
         }
 
-        /// <summary>The planar distance between the nearest points of the two geometries.</summary>
-        public double Distance(Geometry geometry1, Geometry geometry2) => ToNts(geometry1).Distance(ToNts(geometry2));
-
-        /// <summary>The distance between two points along the WGS 1984 ellipsoid, in metres unless a unit is given.</summary>
-        public double GeodesicDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit = null)
+        private static double Vincenty(Ellipsoid ellipsoid, double lat1, double lon1, double lat2, double lon2)
         {
-            if (OnEllipsoid(geometry1) is not MapPoint p1 || OnEllipsoid(geometry2) is not MapPoint p2)
-                throw new NotSupportedException("The geodesic distance is measured between two points.");
-            return EllipsoidDistance(p1, p2) / (distanceUnit?.MetersPerUnit ?? 1.0);
-        }
-
-        /// <summary>A polygon's rings or a polyline's end points; a point has an empty boundary.</summary>
-        public Geometry Boundary(Geometry geometry) => geometry switch
-        {
-            Polygon pg => new Polyline(pg.PartPoints, pg.HasZ, pg.HasM, pg.SpatialReference),
-            Envelope e => Boundary(PolygonBuilderEx.CreatePolygon(e, e.SpatialReference)),
-            Polyline pl => new Multipoint(pl.PartPoints.Where(p => p.Count > 0 && !SamePoint(p[0], p[^1])).SelectMany(p => new[] { p[0], p[^1] }).ToList(), pl.HasZ, pl.HasM, pl.SpatialReference),
-            _ => new Multipoint(new List<MapPoint>(), geometry.HasZ, geometry.HasM, geometry.SpatialReference),
-        };
-
-        private static bool SamePoint(MapPoint a, MapPoint b) => a.X == b.X && a.Y == b.Y;
-
-        /// <summary>The geometry in geographic coordinates (longitude, latitude in degrees).</summary>
-        private Geometry OnEllipsoid(Geometry geometry)
-        {
-            var sr = geometry.SpatialReference;
-            return sr != null && !sr.IsGeographic ? Project(geometry, SpatialReferenceBuilder.CreateSpatialReference(4326)) : geometry;
-        }
-
-        /// <summary>Vincenty's inverse formula on the WGS 1984 ellipsoid, in metres.</summary>
-        private static double EllipsoidDistance(MapPoint p1, MapPoint p2)
-        {
-            const double a = 6378137.0, f = 1 / 298.257223563, b = a * (1 - f);
+            double a = ellipsoid.SemiMajorAxis, f = 1 / ellipsoid.InverseFlattening, b = a * (1 - f);
             double rad = Math.PI / 180;
-            double L = (p2.X - p1.X) * rad;
-            double U1 = Math.Atan((1 - f) * Math.Tan(p1.Y * rad)), U2 = Math.Atan((1 - f) * Math.Tan(p2.Y * rad));
+            double L = (lon2 - lon1) * rad;
+            double U1 = Math.Atan((1 - f) * Math.Tan(lat1 * rad)), U2 = Math.Atan((1 - f) * Math.Tan(lat2 * rad));
             double sinU1 = Math.Sin(U1), cosU1 = Math.Cos(U1), sinU2 = Math.Sin(U2), cosU2 = Math.Cos(U2);
-            double lambda = L, sinSigma = 0, cosSigma = 0, sigma = 0, cos2Alpha = 0, cos2SigmaM = 0;
+            double lambda = L, sigma = 0, sinSigma = 0, cosSigma = 1, cos2Alpha = 1, cos2SigmaM = 0;
             for (int i = 0; i < 200; i++)
             {
                 double sinLambda = Math.Sin(lambda), cosLambda = Math.Cos(lambda);
@@ -386,5 +362,40 @@ namespace ArcGIS.Core.Geometry
                 - B / 6 * cos2SigmaM * (-3 + 4 * sinSigma * sinSigma) * (-3 + 4 * cos2SigmaM * cos2SigmaM)));
             return b * A * (sigma - deltaSigma);
         }
+
+        /// <summary>The planar length (a polygon's perimeter), in the spatial reference's units.</summary>
+        public double Length(Geometry geometry) => ToNts(geometry).Length;
+
+        /// <summary>The length along the ellipsoid, vertex to vertex, in metres unless a unit is given.</summary>
+        public double GeodesicLength(Geometry geometry, LinearUnit lengthUnit = null)
+        {
+            double length = 0;
+            if (geometry is Multipart mp)
+            {
+                foreach (var part in mp.PartPoints)
+                {
+                    for (int i = 1; i < part.Count; i++)
+                        length += GeodeticDistance(part[i - 1], part[i], lengthUnit, GeodeticCurveType.Geodesic);
+                }
+            }
+            return length;
+        }
+
+        /// <summary>The planar distance between the nearest points of the two geometries.</summary>
+        public double Distance(Geometry geometry1, Geometry geometry2) => ToNts(geometry1).Distance(ToNts(geometry2));
+
+        /// <summary>The distance between two points along the ellipsoid, in metres unless a unit is given.</summary>
+        public double GeodesicDistance(Geometry geometry1, Geometry geometry2, LinearUnit distanceUnit = null) =>
+            GeodeticDistance(geometry1, geometry2, distanceUnit, GeodeticCurveType.Geodesic);
+
+        /// <summary>A polygon's rings or a polyline's end points; a point has an empty boundary.</summary>
+        public Geometry Boundary(Geometry geometry) => geometry switch
+        {
+            Polygon pg => new Polyline(pg.PartPoints, pg.HasZ, pg.HasM, pg.SpatialReference),
+            Envelope e => Boundary(PolygonBuilderEx.CreatePolygon(new[] { e.XMin, e.XMin, e.XMax, e.XMax }.Zip(new[] { e.YMin, e.YMax, e.YMax, e.YMin }, (x, y) => new Coordinate2D(x, y)), e.SpatialReference)),
+            Polyline pl => new Multipoint(pl.PartPoints.Where(p => p.Count > 0 && (p[0].X != p[^1].X || p[0].Y != p[^1].Y))
+                .SelectMany(p => new[] { p[0], p[^1] }).ToList(), pl.HasZ, pl.HasM, pl.SpatialReference),
+            _ => new Multipoint(new List<MapPoint>(), geometry.HasZ, geometry.HasM, geometry.SpatialReference),
+        };
     }
 }

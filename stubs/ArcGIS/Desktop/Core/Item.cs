@@ -1,28 +1,27 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Item): an item of the project or the
-// catalog: a map, a geodatabase dataset, a file.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Item): a project or catalog item
+// (a geodatabase, a feature class, a folder) named by its path.
 namespace ArcGIS.Desktop.Core
 {
     public class Item
     {
-        protected internal Item(string name, string path, string type, string physicalPath = null)
+        internal Item(string path) { Path = path; }
+        internal Item(string name, string type, string path, string physicalPath)
         {
             Name = name;
-            Path = path;
             Type = type;
-            PhysicalPath = physicalPath ?? path;
+            Path = path;
+            PhysicalPath = physicalPath;
         }
 
         public string Name { get; }
 
-        /// <summary>The item's catalog path (a map's CIM path for a map).</summary>
-        public string Path { get; }
-
-        /// <summary>The kind of item, as the catalog names it, e.g. "File Geodatabase Feature Class".</summary>
+        /// <summary>The item's type name, e.g. "Raster Dataset" or "File Geodatabase Feature Class".</summary>
         public string Type { get; }
 
-        /// <summary>The file or folder on disk that holds the item.</summary>
-        public string PhysicalPath { get; }
+        /// <summary>The catalog path.</summary>
+        public string Path { get; }
 
-        public override string ToString() => Name;
+        /// <summary>The path on disk (for a feature class: its geodatabase).</summary>
+        public string PhysicalPath { get; }
     }
 }

@@ -1,45 +1,37 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Project): the open project. The
-// stand-in host always has one open, an unsaved project in the temp folder, holding the maps the
-// MapFactory creates.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Project): the open project (.aprx);
+// Current is null while none is open.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ArcGIS.Desktop.Core
 {
-    public sealed class Project
+    public class Project
     {
-        private readonly List<Item> _items = new List<Item>();
-
-        private Project(string uri)
+        internal Project(string uri)
         {
             URI = uri;
         }
 
-        public static Project Current { get; } = new Project(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Untitled", "Untitled.aprx"));
+        public static Project Current { get; internal set; }
 
         /// <summary>The path of the project file.</summary>
         public string URI { get; }
 
-        public string Name => System.IO.Path.GetFileNameWithoutExtension(URI);
-
-        public IEnumerable<T> GetItems<T>() where T : Item
-        {
-            lock (_items)
-                return _items.OfType<T>().ToList();
-        }
-
-        /// <summary>Whether the project has changes to save.</summary>
+        /// <summary>The project has changes to save.</summary>
         public bool IsDirty { get; private set; }
 
-        /// <summary>Marks the project as changed, so it is saved with the add-ins' settings.</summary>
         public void SetDirty(bool dirty = true)
         {
             IsDirty = dirty;
         }
 
-        internal void AddItem(Item item)
+        /// <summary>The project's items (maps, folders...).</summary>
+        internal List<Item> Items { get; } = new List<Item>();
+
+        public IEnumerable<T> GetItems<T>() where T : Item
         {
-            lock (_items)
-                _items.Add(item);
+            lock (Items)
+                return Items.OfType<T>().ToList();
         }
     }
 }

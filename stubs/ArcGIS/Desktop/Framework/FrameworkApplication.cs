@@ -121,6 +121,8 @@ namespace ArcGIS.Desktop.Framework
     public sealed class DockPaneManager
     {
         private readonly Dictionary<string, DockPane> _created = new Dictionary<string, DockPane>();
+        private readonly HashSet<string> _creating = new HashSet<string>();
+        private readonly HashSet<string> _failed = new HashSet<string>();
 
         /// <summary>
         /// The dock pane with this DAML id, created (with its content) on first request; null when
@@ -132,7 +134,29 @@ namespace ArcGIS.Desktop.Framework
             {
                 if (_created.TryGetValue(id, out var pane))
                     return pane;
-                pane = DamlRegistry.CreateDockPane(id);
+                // A lookup from inside the pane's own construction finds no pane yet.
+                if (!_creating.Add(id))
+                    return null;
+                if (_failed.Contains(id))
+                    return null;
+                try
+                {
+                    pane = DamlRegistry.CreateDockPane(id);
+                }
+                catch (Exception e)
+                {
+                    // As the host does with a dock pane whose class fails to construct (here: a view
+                    // model that builds WPF objects, which cannot run), it reports it once and goes on
+                    // without the pane.
+                    _failed.Add(id);
+                    var cause = e.GetBaseException();
+                    Console.Error.WriteLine($"[host] Dock pane {id} cannot be created here ({cause.GetType().Name}: {cause.Message.Trim()})");
+                    return null;
+                }
+                finally
+                {
+                    _creating.Remove(id);
+                }
                 if (pane != null)
                     _created[id] = pane;
                 return pane;
@@ -154,7 +178,10 @@ namespace ArcGIS.Desktop.Framework
         internal void Clear()
         {
             lock (_created)
+            {
                 _created.Clear();
+                _failed.Clear();
+            }
         }
     }
 

@@ -28,13 +28,6 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     }
 }
 
-namespace ArcGIS.Desktop.Layouts
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
 namespace ArcGIS.Desktop.Extensions
 {
     internal static class NamespaceAnchor
@@ -42,7 +35,42 @@ namespace ArcGIS.Desktop.Extensions
     }
 }
 
+namespace ArcGIS.Desktop.Catalog
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Data.PluginDatastore
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.CIM.CyvelioExtensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
 namespace ArcGIS.Core.Data.UnitsOfMeasure
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.CIM
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Threading.Tasks
 {
     internal static class NamespaceAnchor
     {
@@ -63,28 +91,7 @@ namespace ArcGIS.Desktop.Internal.Mapping
     }
 }
 
-namespace ArcGIS.Core.Internal.CIM
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
-namespace ArcGIS.Core.Data.PluginDatastore
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
-namespace ArcGIS.Core.Threading.Tasks
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
-namespace ArcGIS.Core.CIM.CyvelioExtensions
+namespace ArcGIS.Desktop.Layouts
 {
     internal static class NamespaceAnchor
     {

@@ -13,7 +13,6 @@ namespace ArcGIS.Desktop.Mapping
     public abstract class BasicFeatureLayer : Layer
     {
         private readonly SortedSet<long> _selection = new SortedSet<long>();
-        private string _definitionQuery = string.Empty;
 
         /// <summary>The feature class of the data source; null when it cannot be opened.</summary>
         internal FeatureClass OpenFeatureClass() => LayerFactory.OpenDataset(DataSource) as FeatureClass;
@@ -21,11 +20,14 @@ namespace ArcGIS.Desktop.Mapping
         public override ConnectionStatus ConnectionStatus =>
             OpenFeatureClass() == null ? ConnectionStatus.Broken : ConnectionStatus.Valid;
 
-        public string DefinitionQuery => _definitionQuery;
+        /// <summary>The query that limits the features the layer shows; null for none.</summary>
+        public DefinitionQuery ActiveDefinitionQuery { get; set; }
+
+        public string DefinitionQuery => ActiveDefinitionQuery?.WhereClause ?? string.Empty;
 
         public void SetDefinitionQuery(string whereClause)
         {
-            _definitionQuery = whereClause ?? string.Empty;
+            ActiveDefinitionQuery = string.IsNullOrEmpty(whereClause) ? null : new DefinitionQuery { WhereClause = whereClause };
             MapMemberPropertiesChangedEvent.Publish(new MapMemberPropertiesChangedEventArgs(new MapMember[] { this }));
         }
 
@@ -51,9 +53,10 @@ namespace ArcGIS.Desktop.Mapping
 
         internal QueryFilter WithDefinitionQuery(QueryFilter filter)
         {
-            if (string.IsNullOrEmpty(_definitionQuery))
+            var definitionQuery = DefinitionQuery;
+            if (string.IsNullOrEmpty(definitionQuery))
                 return filter;
-            var where = string.IsNullOrEmpty(filter?.WhereClause) ? _definitionQuery : $"({filter.WhereClause}) AND ({_definitionQuery})";
+            var where = string.IsNullOrEmpty(filter?.WhereClause) ? definitionQuery : $"({filter.WhereClause}) AND ({definitionQuery})";
             if (filter is SpatialQueryFilter sf)
                 return new SpatialQueryFilter { WhereClause = where, SubFields = sf.SubFields, ObjectIDs = sf.ObjectIDs, OutputSpatialReference = sf.OutputSpatialReference, FilterGeometry = sf.FilterGeometry, SpatialRelationship = sf.SpatialRelationship };
             return new QueryFilter { WhereClause = where, SubFields = filter?.SubFields ?? "*", ObjectIDs = filter?.ObjectIDs, OutputSpatialReference = filter?.OutputSpatialReference };

@@ -1,4 +1,4 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.BasicRasterLayer, RasterLayer,
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.BasicRasterLayer,
 // ImageServiceLayer): layers over a raster dataset, drawn with a colorizer.
 using System.Threading.Tasks;
 using ArcGIS.Core.CIM;
@@ -24,12 +24,6 @@ namespace ArcGIS.Desktop.Mapping
         public void SetColorizer(CIMRasterColorizer colorizer) => _colorizer = colorizer;
 
         public bool CanSetColorizer(CIMRasterColorizer colorizer) => colorizer != null;
-    }
-
-    public class RasterLayer : BasicRasterLayer
-    {
-        public Task<CIMRasterColorizer> CreateColorizerAsync(ColorizerDefinition colorizerDefinition) =>
-            Task.FromResult(colorizerDefinition.CreateColorizer());
     }
 
     public class ImageServiceLayer : BasicRasterLayer

@@ -44,19 +44,4 @@ namespace ArcGIS.Desktop.Mapping
 
         public CIMGraphic GetGraphic() => Graphic;
     }
-
-    public class LayerCreationParams
-    {
-        public string Name { get; set; }
-        public bool IsVisible { get; set; } = true;
-        public int MapMemberPosition { get; set; }
-    }
-
-    public class GraphicsLayerCreationParams : LayerCreationParams
-    {
-    }
-
-    public class GroupLayerCreationParams : LayerCreationParams
-    {
-    }
 }

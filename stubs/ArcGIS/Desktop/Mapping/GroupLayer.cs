@@ -5,7 +5,7 @@ using ArcGIS.Core.CIM;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public class GroupLayer : Layer, ILayerContainer
+    public class GroupLayer : Layer, ILayerContainer, ILayerContainerEdit
     {
         internal readonly LayerList LayerList = new LayerList();
 
@@ -16,6 +16,9 @@ namespace ArcGIS.Desktop.Mapping
         public IReadOnlyList<Layer> FindLayers(string name, bool recursive = true) => LayerList.Find(name, recursive);
 
         public Layer FindLayer(string uri, bool recursive = true) => LayerList.FindUri(uri, recursive);
+
+        /// <summary>A layer made for the group goes on top of it.</summary>
+        void ILayerContainerEdit.AddLayer(Layer layer) => Map.AddLayer(layer, this, 0);
 
         public override CIMBaseLayer GetDefinition() => new CIMGroupLayer
         {

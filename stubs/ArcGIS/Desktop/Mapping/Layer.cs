@@ -7,10 +7,6 @@ using ArcGIS.Desktop.Mapping.Events;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public enum MapLayerType { Operational, BasemapBackground, BasemapTopReference }
-
-    public enum ConnectionStatus { Valid, Broken, BrokenVersion }
-
     public abstract class Layer : MapMember
     {
         private bool _isVisible = true;

@@ -7,20 +7,11 @@ using ArcGIS.Core.Data.Raster;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public interface ILayerFactory
-    {
-        Layer CreateLayer(Uri dataUri, ILayerContainer container, int index = 0, string layerName = null);
-
-        T CreateLayer<T>(LayerCreationParams layerParams, ILayerContainer container) where T : Layer;
-
-        GroupLayer CreateGroupLayer(ILayerContainer container, int index, string layerName);
-    }
-
     public sealed class LayerFactory : ILayerFactory
     {
         public static ILayerFactory Instance { get; } = new LayerFactory();
 
-        public Layer CreateLayer(Uri dataUri, ILayerContainer container, int index = 0, string layerName = null)
+        public Layer CreateLayer(Uri dataUri, ILayerContainerEdit container, int index = 0, string layerName = null)
         {
             Layer layer = OpenDataset(dataUri) switch
             {
@@ -29,31 +20,29 @@ namespace ArcGIS.Desktop.Mapping
                 _ => throw new ArgumentException($"No layer can be made from {dataUri}: it names no feature class or raster dataset."),
             };
             layer.DataSource = dataUri;
-            MapOf(container).AddLayer(layer, container, index);
+            MapOf(container).AddLayer(layer, (ILayerContainer)container, index);
             return layer;
         }
 
         /// <summary>Layers without a data source: graphics layers and group layers.</summary>
-        public T CreateLayer<T>(LayerCreationParams layerParams, ILayerContainer container) where T : Layer
+        public T CreateLayer<T>(LayerCreationParams layerParams, ILayerContainerEdit container) where T : Layer
         {
             Layer layer = typeof(T) == typeof(GraphicsLayer) ? new GraphicsLayer()
                 : typeof(T) == typeof(GroupLayer) ? new GroupLayer()
                 : throw new NotSupportedException($"The stand-in host makes {typeof(T).Name} layers from a data path only.");
             layer.Name = layerParams?.Name ?? typeof(T).Name;
-            if (layerParams != null && !layerParams.IsVisible)
-                layer.SetVisibility(false);
-            MapOf(container).AddLayer(layer, container, layerParams?.MapMemberPosition ?? 0);
+            MapOf(container).AddLayer(layer, (ILayerContainer)container, 0);
             return (T)layer;
         }
 
-        public GroupLayer CreateGroupLayer(ILayerContainer container, int index, string layerName)
+        public GroupLayer CreateGroupLayer(ILayerContainerEdit container, int index, string layerName)
         {
             var group = new GroupLayer { Name = layerName };
-            MapOf(container).AddLayer(group, container, index);
+            MapOf(container).AddLayer(group, (ILayerContainer)container, index);
             return group;
         }
 
-        private static Map MapOf(ILayerContainer container) => container switch
+        private static Map MapOf(ILayerContainerEdit container) => container switch
         {
             Map map => map,
             Layer layer when layer.Map != null => layer.Map,

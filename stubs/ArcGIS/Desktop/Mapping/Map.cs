@@ -10,7 +10,7 @@ namespace ArcGIS.Desktop.Mapping
 {
     public enum MapType { Map, Scene, BasemapLayer, LinkChart }
 
-    public sealed class Map : ILayerContainer
+    public sealed class Map : ILayerContainer, ILayerContainerEdit
     {
         private readonly LayerList _layers = new LayerList();
         private readonly HashSet<string> _memberFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -100,6 +100,9 @@ namespace ArcGIS.Desktop.Mapping
                 return file;
             }
         }
+
+        /// <summary>A layer made for the map goes on top.</summary>
+        void ILayerContainerEdit.AddLayer(Layer layer) => AddLayer(layer, this, 0);
 
         public override string ToString() => Name;
     }

@@ -14,16 +14,19 @@ namespace ArcGIS.Desktop.Mapping
         public static MapFactory Instance { get; } = new MapFactory();
 
         /// <summary>
-        /// The first map's CIM folder is "map", later ones "map1", "map2" ...; the map's spatial
-        /// reference defaults to WGS 1984 Web Mercator, as a new map in the host.
+        /// A new map of the open project. The first map's CIM folder is "map", later ones "map1",
+        /// "map2" ...; the map's spatial reference defaults to WGS 1984 Web Mercator, as a new map
+        /// in the host.
         /// </summary>
         public Map CreateMap(string name, MapType mapType = MapType.Map, SpatialReference spatialReference = null)
         {
             string folder;
             lock (_lock)
                 folder = _count++ == 0 ? "map" : "map" + (_count - 1);
+            var project = Project.Current ?? throw new InvalidOperationException("No project is open.");
             var map = new Map(name, mapType, folder, spatialReference ?? SpatialReferenceBuilder.CreateSpatialReference(3857));
-            Project.Current.AddItem(new MapProjectItem(map));
+            lock (project.Items)
+                project.Items.Add(new MapProjectItem(map));
             return map;
         }
     }

@@ -8,11 +8,6 @@ using ArcGIS.Desktop.Mapping.Events;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public interface IMapPane
-    {
-        MapView MapView { get; }
-    }
-
     internal sealed class MapPane : Pane, IMapPane
     {
         internal const string PaneID = "esri_mapping_mapPane";

@@ -1,14 +1,14 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapProjectItem): the project item
-// of a map; its Path is the map's CIM path URI.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapProjectItem): a map as an item of
+// the project; Path is the map's CIM path.
 using ArcGIS.Desktop.Core;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public sealed class MapProjectItem : Item
+    public class MapProjectItem : Item
     {
         private readonly Map _map;
 
-        internal MapProjectItem(Map map) : base(map.Name, map.URI, "Map")
+        internal MapProjectItem(Map map) : base(map.Name, "Map", map.URI, null)
         {
             _map = map;
         }

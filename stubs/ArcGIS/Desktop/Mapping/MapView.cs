@@ -100,6 +100,30 @@ namespace ArcGIS.Desktop.Mapping
             _extent = EnvelopeBuilderEx.CreateEnvelope(e.XMin, e.YMin, e.XMax, e.YMax, Map.SpatialReference);
         }
 
+        /// <summary>Zooms to the layer's features (the selected ones only, if asked).</summary>
+        public bool ZoomTo(Layer layer, bool selectedOnly = false, TimeSpan? duration = null)
+        {
+            if (layer == null)
+                return false;
+            Envelope extent = layer switch
+            {
+                BasicFeatureLayer fl when selectedOnly => fl.GetSelection() is var sel && sel.GetCount() > 0
+                    ? SelectedShapes(sel).Select(g => g.Extent).Aggregate((a, b) => a.Union(b)) : null,
+                _ => LayerExtent(layer),
+            };
+            if (extent == null || extent.IsEmpty)
+                return false;
+            ZoomTo(extent, duration);
+            return true;
+        }
+
+        private static IEnumerable<Geometry> SelectedShapes(ArcGIS.Core.Data.Selection selection)
+        {
+            using var cursor = selection.Search();
+            while (cursor.MoveNext())
+                yield return ((ArcGIS.Core.Data.Feature)cursor.Current).GetShape();
+        }
+
         public Task<bool> ZoomToAsync(Geometry geometry, TimeSpan? duration = null, bool maintainViewDirection = false)
         {
             ZoomTo(geometry, duration, maintainViewDirection);

@@ -1,24 +1,25 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.TOCMapPaneProviderPane): a pane
-// that shows a map's contents in the Contents pane while it is active; it is bound to the map by
-// the map's URI.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.TOCMapPaneProviderPane): a custom
+// pane that keeps its view state and works on one map, named by the map's URI.
 using ArcGIS.Core.CIM;
-using ArcGIS.Desktop.Core;
+using ArcGIS.Desktop.Framework.Contracts;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public abstract class TOCMapPaneProviderPane : ViewStatePane
+    public abstract class TOCMapPaneProviderPane : Pane
     {
         protected CIMView _cimView;
 
-        /// <summary>Whether the host docks the pane under its map's view.</summary>
+        /// <summary>The host docks such a pane under the map view it works on.</summary>
         protected bool _dockUnderMapView;
 
-        protected TOCMapPaneProviderPane(CIMView view) : base(view)
+        protected TOCMapPaneProviderPane(CIMView view)
         {
             _cimView = view;
         }
 
-        /// <summary>The CIM path of the bound map; null until SetMapURI.</summary>
+        /// <summary>The state the host saves with the project.</summary>
+        public abstract CIMView ViewState { get; }
+
         public string MapURI { get; private set; }
 
         protected Task SetMapURI(string mapURI)

@@ -1,157 +1,158 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Geoprocessing): runs a geoprocessing
-// tool by name. The stand-in host has only the tools the add-in runs; any other tool fails with a
-// message saying so. Tool names are taken in either form, "management.EnableAttachments" or
-// "EnableAttachments_management".
-using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Geoprocessing.Geoprocessing): runs the
+// geoprocessing tools the add-in calls against the in-memory geodatabase. Dataset paths are the
+// geodatabase path and the dataset name joined by a separator ('\' or '/'). A tool that fails
+// returns a failed result with its message; it does not throw.
 using ArcGIS.Core.Data;
-using ArcGIS.Core.Data.Raster;
-using ArcGIS.Desktop.Mapping;
+using ArcGIS.Core.Data.DDL;
 
 namespace ArcGIS.Desktop.Core.Geoprocessing
 {
-    [Flags]
-    public enum GPExecuteToolFlags { None = 0, AddOutputsToMap = 1, AddToHistory = 2, RefreshProjectItems = 4, GPThread = 8, InheritGPOptions = 16, Default = AddOutputsToMap | AddToHistory | RefreshProjectItems }
-
-    public interface IGPMessage
-    {
-        int Type { get; }
-        int ErrorCode { get; }
-        string Text { get; }
-    }
-
-    public interface IGPResult
-    {
-        bool IsFailed { get; }
-        int ErrorCode { get; }
-        string ReturnValue { get; }
-        IEnumerable<IGPMessage> Messages { get; }
-        IEnumerable<IGPMessage> ErrorMessages { get; }
-    }
-
-    public delegate void GPToolExecuteEventHandler(string eventName, object o);
-
     public static class Geoprocessing
     {
-        public static IReadOnlyList<string> MakeValueArray(params object[] args) =>
-            args.Select(a => a switch
-            {
-                null => string.Empty,
-                IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-                _ => a.ToString() ?? string.Empty,
-            }).ToList();
-
-        public static Task<IGPResult> ExecuteToolAsync(string toolPath, IEnumerable<string> values,
-            IEnumerable<KeyValuePair<string, string>> environments = null, CancellationToken? cancellationToken = null,
-            GPToolExecuteEventHandler callback = null, GPExecuteToolFlags flags = GPExecuteToolFlags.Default)
+        public static Task<IGPResult> ExecuteToolAsync(
+            string toolPath,
+            IEnumerable<string> values,
+            IEnumerable<KeyValuePair<string, string>> environments = null,
+            CancellationToken? cancellationToken = null,
+            GPToolExecuteEventHandler callback = null,
+            GPExecuteToolFlags flags = GPExecuteToolFlags.Default)
         {
             var args = values?.ToList() ?? new List<string>();
-            IGPResult result;
             try
             {
-                result = ToolName(toolPath) switch
+                cancellationToken?.ThrowIfCancellationRequested();
+                string message = toolPath.ToLowerInvariant() switch
                 {
+                    "management.createtable" => CreateTable(args),
+                    "management.addfield" => AddField(args),
+                    "management.delete" => Delete(args),
                     "management.enableattachments" => EnableAttachments(args),
-                    "management.getrasterproperties" => GetRasterProperties(args),
-                    _ => GPResult.Failed(999999, $"The tool {toolPath} is not available in the stand-in host."),
+                    _ => throw new NotSupportedException($"The stand-in host has no tool {toolPath}."),
                 };
+                return Task.FromResult<IGPResult>(new GPResult(false, new GPMessage(GPMessageType.Informative, message)));
             }
-            catch (Exception e)
+            catch (Exception e) when (e is not OperationCanceledException)
             {
-                result = GPResult.Failed(999999, e.Message);
+                return Task.FromResult<IGPResult>(new GPResult(true, new GPMessage(GPMessageType.Error, $"{toolPath}: {e.Message}")));
             }
-            return Task.FromResult(result);
         }
 
-        private static string ToolName(string toolPath)
+        /// <summary>CreateTable(out_path, out_name): a table with only its object id field.</summary>
+        private static string CreateTable(IReadOnlyList<string> args)
         {
-            var name = toolPath.Trim().ToLowerInvariant();
-            int underscore = name.LastIndexOf('_');
-            return underscore > 0 && !name.Contains('.') ? name[(underscore + 1)..] + "." + name[..underscore] : name;
-        }
-
-        /// <summary>EnableAttachments(in_dataset): the dataset must be a feature class or table.</summary>
-        private static IGPResult EnableAttachments(List<string> args)
-        {
-            var path = args.ElementAtOrDefault(0);
-            if (LayerFactory.OpenDataset(PathUri(path)) is not Table)
-                return GPResult.Failed(732, $"Dataset {path} does not exist or is not supported.");
-            return GPResult.Succeeded(path);
+            string gdbPath = Arg(args, 0, "out_path"), name = Arg(args, 1, "out_name");
+            using var gdb = Open(gdbPath);
+            var builder = new SchemaBuilder(gdb);
+            builder.Create(new TableDescription(name, Array.Empty<FieldDescription>()));
+            if (!builder.Build())
+                throw new InvalidOperationException(string.Join("; ", builder.ErrorMessages));
+            return $"Created table {name} in {gdbPath}.";
         }
 
         /// <summary>
-        /// GetRasterProperties(in_raster, property_type): "&lt;raster&gt;" or "&lt;raster&gt;/Band_n"
-        /// (n from 1), one of MINIMUM, MAXIMUM, MEAN, STD, ROWCOUNT, COLUMNCOUNT, BANDCOUNT, over
-        /// the cells that hold data.
+        /// AddField(in_table, field_name, field_type, field_precision, field_scale, field_length,
+        /// field_alias): existing rows get null in the new field.
         /// </summary>
-        private static IGPResult GetRasterProperties(List<string> args)
+        private static string AddField(IReadOnlyList<string> args)
         {
-            var path = args.ElementAtOrDefault(0) ?? string.Empty;
-            var property = (args.ElementAtOrDefault(1) ?? string.Empty).ToUpperInvariant();
-            int band = 0;
-            var name = Path.GetFileName(path);
-            if (name.StartsWith("Band_", StringComparison.OrdinalIgnoreCase) && int.TryParse(name[5..], out var n))
+            var (gdbPath, tableName) = SplitDatasetPath(Arg(args, 0, "in_table"));
+            string fieldName = Arg(args, 1, "field_name");
+            FieldType type = Arg(args, 2, "field_type").ToUpperInvariant() switch
             {
-                band = n - 1;
-                path = Path.GetDirectoryName(path);
-            }
-            if (LayerFactory.OpenDataset(PathUri(path)) is not RasterDataset dataset)
-                return GPResult.Failed(999999, $"{path} is not a raster dataset.");
-            var raster = dataset.CreateFullRaster();
-            if (band < 0 || band >= raster.GetBandCount())
-                return GPResult.Failed(999999, $"{path} has no band {band + 1}.");
-            var cells = new List<double>();
-            for (int r = 0; r < raster.GetHeight(); r++)
-            {
-                for (int c = 0; c < raster.GetWidth(); c++)
-                {
-                    if (raster.GetPixelValue(band, c, r) is { } v)
-                        cells.Add(Convert.ToDouble(v, CultureInfo.InvariantCulture));
-                }
-            }
-            double mean = cells.Count > 0 ? cells.Average() : double.NaN;
-            double? value = property switch
-            {
-                "MINIMUM" => cells.Count > 0 ? cells.Min() : null,
-                "MAXIMUM" => cells.Count > 0 ? cells.Max() : null,
-                "MEAN" => cells.Count > 0 ? mean : null,
-                "STD" => cells.Count > 0 ? Math.Sqrt(cells.Sum(v => (v - mean) * (v - mean)) / cells.Count) : null,
-                "ROWCOUNT" => raster.GetHeight(),
-                "COLUMNCOUNT" => raster.GetWidth(),
-                "BANDCOUNT" => raster.GetBandCount(),
-                _ => throw new ArgumentException($"{property} is not a raster property."),
+                "TEXT" => FieldType.String,
+                "SHORT" => FieldType.SmallInteger,
+                "LONG" => FieldType.Integer,
+                "BIGINTEGER" => FieldType.BigInteger,
+                "FLOAT" => FieldType.Single,
+                "DOUBLE" => FieldType.Double,
+                "DATE" => FieldType.Date,
+                "GUID" => FieldType.GUID,
+                "BLOB" => FieldType.Blob,
+                var other => throw new ArgumentException($"Unknown field type {other}."),
             };
-            return value == null
-                ? GPResult.Failed(1, $"{path} has no statistics: no cell holds data.")
-                : GPResult.Succeeded(value.Value.ToString("R", CultureInfo.InvariantCulture));
+            int length = args.Count > 5 && int.TryParse(args[5], out int l) ? l : 0;
+            string alias = args.Count > 6 && !string.IsNullOrEmpty(args[6]) ? args[6] : fieldName;
+            using var gdb = Open(gdbPath);
+            using var table = gdb.OpenDataset<Table>(tableName);
+            table.StoreTable.AddField(new FieldDescription(fieldName, type) { AliasName = alias, Length = length }.ToField());
+            return $"Added field {fieldName} to {tableName}.";
         }
 
-        private static Uri PathUri(string path) => string.IsNullOrEmpty(path) ? null : new Uri(Path.GetFullPath(path));
+        /// <summary>Delete(in_data): the dataset and the relationship classes it takes part in.</summary>
+        private static string Delete(IReadOnlyList<string> args)
+        {
+            var (gdbPath, name) = SplitDatasetPath(Arg(args, 0, "in_data"));
+            using var gdb = Open(gdbPath);
+            var store = gdb.Store;
+            lock (store)
+            {
+                bool removed = store.Tables.Remove(name) | store.Rasters.Remove(name) | store.Relationships.Remove(name);
+                if (!removed)
+                    throw new InvalidOperationException($"{name} does not exist in {gdbPath}.");
+                foreach (var rel in store.Relationships.Values.Where(r =>
+                    string.Equals(r.OriginClass, name, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(r.DestinationClass, name, StringComparison.OrdinalIgnoreCase)).ToList())
+                {
+                    store.Relationships.Remove(rel.Name);
+                }
+            }
+            return $"Deleted {name}.";
+        }
+
+        private static Geodatabase Open(string gdbPath) => new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
+
+        private static (string gdbPath, string name) SplitDatasetPath(string path)
+        {
+            int i = path.LastIndexOfAny(new[] { '\\', '/' });
+            if (i <= 0)
+                throw new ArgumentException($"{path} is not a dataset path.");
+            return (path.Substring(0, i), path.Substring(i + 1));
+        }
+
+        private static string Arg(IReadOnlyList<string> args, int index, string name) =>
+            index < args.Count && !string.IsNullOrEmpty(args[index]) ? args[index] : throw new ArgumentException($"The parameter {name} is missing.");
 
         private sealed class GPMessage : IGPMessage
         {
-            public int Type { get; init; }
-            public int ErrorCode { get; init; }
-            public string Text { get; init; }
+            public GPMessage(GPMessageType type, string text) { Type = type; Text = text; }
+            public GPMessageType Type { get; }
+            public string Text { get; }
         }
 
         private sealed class GPResult : IGPResult
         {
-            public bool IsFailed { get; private init; }
-            public int ErrorCode { get; private init; }
-            public string ReturnValue { get; private init; }
-            public IEnumerable<IGPMessage> Messages { get; private init; } = new List<IGPMessage>();
-            public IEnumerable<IGPMessage> ErrorMessages => Messages.Where(m => m.ErrorCode != 0);
+            public GPResult(bool isFailed, params IGPMessage[] messages) { IsFailed = isFailed; Messages = messages; }
+            public bool IsFailed { get; }
+            public IEnumerable<IGPMessage> Messages { get; }
+            public string ReturnValue => string.Empty;
+        }
 
-            public static GPResult Succeeded(string value) => new() { ReturnValue = value };
-
-            public static GPResult Failed(int code, string text) => new()
+        /// <summary>The tool's parameter values, as the text the tools take.</summary>
+        public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
+            (arguments ?? Array.Empty<object>()).Select(a => a switch
             {
-                IsFailed = true,
-                ErrorCode = code,
-                Messages = new List<IGPMessage> { new GPMessage { Type = 2, ErrorCode = code, Text = text } },
-            };
+                null => string.Empty,
+                bool b => b ? "true" : "false",
+                IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+                _ => a.ToString(),
+            }).ToList();
+
+        /// <summary>Environment settings given in order; unset (null) ones are left out.</summary>
+        public static IReadOnlyList<KeyValuePair<string, string>> MakeEnvironmentArray(params object[] settings) =>
+            (settings ?? Array.Empty<object>())
+                .Select((value, index) => new KeyValuePair<string, string>(index.ToString(), value?.ToString()))
+                .Where(kv => kv.Value != null).ToList();
+
+        /// <summary>
+        /// EnableAttachments(in_dataset): the feature class or table must exist; attachments can
+        /// then be added to its rows.
+        /// </summary>
+        private static string EnableAttachments(IReadOnlyList<string> args)
+        {
+            var (gdbPath, name) = SplitDatasetPath(Arg(args, 0, "in_dataset"));
+            using var gdb = Open(gdbPath);
+            using var table = gdb.OpenDataset<Table>(name);
+            return $"Enabled attachments on {name}.";
         }
     }
 }

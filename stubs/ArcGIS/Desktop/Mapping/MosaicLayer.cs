@@ -1,6 +1,6 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MosaicLayer, MapImageLayer): the
-// composite layers of a mosaic dataset and of a map service. The stand-in host opens neither
-// kind of source; the types are here for the add-in's type tests.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MosaicLayer): the composite layer of
+// a mosaic dataset. The stand-in host opens no mosaic datasets; the type is here for the add-in's
+// type tests.
 namespace ArcGIS.Desktop.Mapping
 {
     public class MosaicLayer : Layer
@@ -13,10 +13,6 @@ namespace ArcGIS.Desktop.Mapping
     }
 
     public class ImageMosaicSubLayer : BasicRasterLayer
-    {
-    }
-
-    public class MapImageLayer : Layer
     {
     }
 }
