@@ -1,6 +1,9 @@
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Geometry;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
+using Cyvelio.Metadata;
 
 namespace Cyvelio.Tests;
 
@@ -61,6 +64,30 @@ public class MetadataTests
 
         Assert.Contains("9", e.Message);
         Assert.Equal("s3://b/a.vds", SeismicUrlUpdater.ReadUrlRows(fc)[0].Url);
+    }
+
+    [Fact]
+    public void MetadataOfEveryKindReadsBackAsItsOwnType()
+    {
+        var options = new JsonSerializerOptions
+        {
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { JsonMetadataExtensions.PolymorphicTypeResolver } },
+        };
+        var stored = new Dictionary<string, DatasetMetadata>
+        {
+            ["Survey.gdb|Lines"] = new SeismicMetadata { Unit = ZUnit.ms },
+            ["dem.tif"] = new RasterMetadata { Unit = ZUnit.ft },
+            ["Survey.gdb|Wells"] = new GenericFeatureClassMetadata { HasZ = true, ZUnit = ZUnit.m },
+            ["tiles"] = new GenericMetadata { CustomFields = new() { ["datum"] = 12.5 } },
+        };
+
+        var json = JsonSerializer.Serialize(stored, options);
+        var back = JsonSerializer.Deserialize<Dictionary<string, DatasetMetadata>>(json, options)!;
+
+        Assert.Equal(ZUnit.ms, Assert.IsType<SeismicMetadata>(back["Survey.gdb|Lines"]).Unit);
+        Assert.Equal(("Depth", "ft"), (back["dem.tif"].DomainDisplay, back["dem.tif"].UnitDisplay));
+        Assert.True(Assert.IsType<GenericFeatureClassMetadata>(back["Survey.gdb|Wells"]).HasZ);
+        Assert.Equal(12.5, Assert.IsType<GenericMetadata>(back["tiles"]).CustomFields.GetDouble("datum"));
     }
 
     private static (Geodatabase, FeatureClass) SeismicFeatureClass(params string[] urls)

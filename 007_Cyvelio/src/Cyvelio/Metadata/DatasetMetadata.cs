@@ -35,8 +35,8 @@ namespace Cyvelio.Metadata
     }
 
     /// <summary>
-    /// GenericMetadata is not registered as a derived JSON type, so when serialised as the base it
-    /// carries no type discriminator.
+    /// The record for a dataset no extractor handles; it is registered as a derived JSON type, so
+    /// it reads back as itself rather than as the abstract base.
     /// </summary>
     public class GenericMetadata : DatasetMetadata
     {

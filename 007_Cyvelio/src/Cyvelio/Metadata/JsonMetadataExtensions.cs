@@ -29,6 +29,7 @@ namespace Cyvelio.Metadata
             typeInfo.PolymorphismOptions.DerivedTypes.Add(new JsonDerivedType(typeof(RasterMetadata), "RasterMetadata"));
             typeInfo.PolymorphismOptions.DerivedTypes.Add(new JsonDerivedType(typeof(SeismicMetadata), "SeismicMetadata"));
             typeInfo.PolymorphismOptions.DerivedTypes.Add(new JsonDerivedType(typeof(GenericFeatureClassMetadata), "GenericFeatureClassMetadata"));
+            typeInfo.PolymorphismOptions.DerivedTypes.Add(new JsonDerivedType(typeof(GenericMetadata), "GenericMetadata"));
         }
     }
 
