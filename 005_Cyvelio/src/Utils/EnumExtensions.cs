@@ -24,7 +24,7 @@ public static class EnumExtensions
     /// Enum fields are matched ignoring case, by their description if they have one and otherwise
     /// by name. A field with a description cannot be matched by its name.
     /// </summary>
-    public static T? FromDescription<T>(string description) where T : struct, Enum
+    public static T? FromDescription<T>(this string description) where T : struct, Enum
     {
         var fields = typeof(T).GetFields();
         foreach (var field in fields)

@@ -3,6 +3,7 @@ using ArcGIS.Desktop.Framework.Controls;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using Autofac;
 using Cyvelio.Metadata;
+using Cyvelio.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -17,7 +17,6 @@ using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Desktop.Mapping.Events;
-using Cyvelio.MessageBox;
 using Microsoft.Win32;
 using Layer = ArcGIS.Desktop.Mapping.Layer;
 using Cyvelio.Metadata;

@@ -155,6 +155,16 @@ namespace Cyvelio
 		SET_CROSS_SECTION_GEOMETRY,
 	}
 
+	public enum LayerFilter
+	{
+		AllLayers,
+		FeatureLayer,
+		SeismicFeatureLayer,
+		RasterLayer,
+		SeismicInterpretation,
+		ScreenShotFeatureClass
+	}
+
 	/// <summary>
 	/// VIEW_MODE_UNKNOWN is 0, so an unset field or default(VIEW_MODE) reads as unknown.
 	/// </summary>

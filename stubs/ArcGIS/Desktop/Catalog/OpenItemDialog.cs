@@ -12,7 +12,7 @@ namespace ArcGIS.Desktop.Catalog
 
         public BrowseProjectFilter BrowseFilter { get; set; }
 
-        public IEnumerable<Item> Items { get; private set; } = Array.Empty<Item>();
+        public IReadOnlyList<Item> Items { get; private set; } = Array.Empty<Item>();
 
         public bool? ShowDialog()
         {

@@ -122,5 +122,50 @@ namespace ArcGIS.Desktop.Framework
             Core.Events.ProjectClosedEvent.Publish(new Core.Events.ProjectEventArgs());
             Core.Project.Current = null;
         }
+
+        /// <summary>Adds a new, empty map to the open project, as the user's Insert > New Map does.</summary>
+        public static Mapping.Map AddMap(string name)
+        {
+            var project = Core.Project.Current ?? throw new InvalidOperationException("No project is open.");
+            var map = new Mapping.Map(name);
+            lock (project.Items)
+                project.Items.Add(new Mapping.MapProjectItem(map));
+            return map;
+        }
+
+        /// <summary>
+        /// Adds the dataset at this path (a feature class or raster of a file geodatabase,
+        /// <c>.../Survey.gdb/Wells</c>) to the map as a layer on top, named after the dataset, as
+        /// the user's Add Data does. The layer's URI lies beside the map's (CIMPATH=map1/wells.xml).
+        /// </summary>
+        public static Mapping.Layer AddLayer(Mapping.Map map, string datasetPath)
+        {
+            var full = Path.GetFullPath(datasetPath);
+            var gdbPath = Path.GetDirectoryName(full)!;
+            var name = Path.GetFileName(full);
+            var gdb = new ArcGIS.Core.Data.Geodatabase(new ArcGIS.Core.Data.FileGeodatabaseConnectionPath(new Uri(gdbPath)));
+            var connection = new ArcGIS.Core.CIM.CIMStandardDataConnection { WorkspaceConnectionString = "DATABASE=" + gdbPath, Dataset = name };
+            var folder = map.URI.Substring(0, map.URI.LastIndexOf('/') + 1);
+            var uri = folder + name.ToLowerInvariant() + ".xml";
+            for (var n = 1; map.GetLayersAsFlattenedList().Any(l => l.URI == uri); n++)
+                uri = folder + name.ToLowerInvariant() + n + ".xml";
+            Mapping.Layer layer = gdb.OpenDataset<ArcGIS.Core.Data.Dataset>(name) switch
+            {
+                ArcGIS.Core.Data.FeatureClass fc => new Mapping.FeatureLayer(name, uri, fc, connection),
+                ArcGIS.Core.Data.Raster.RasterDataset raster => new Mapping.RasterLayer(name, uri, raster.CreateFullRaster(), connection),
+                var other => throw new NotSupportedException($"{datasetPath} is a {other.GetType().Name}, which the stand-in host draws no layer for."),
+            };
+            ((Mapping.ILayerContainerEdit)map).AddLayer(layer);
+            return layer;
+        }
+
+        /// <summary>Opens a view of the map, which becomes MapView.Active, with these layers selected in its contents.</summary>
+        public static Mapping.MapView OpenMapView(Mapping.Map map, params Mapping.Layer[] selectedLayers)
+        {
+            var view = new Mapping.MapView(map);
+            view.SelectedLayers.AddRange(selectedLayers);
+            Mapping.MapView.Active = view;
+            return view;
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapView): the view of a map in a map
 // pane; Active is the view of the active map pane, null while none is open. The stand-in's views
 // draw nothing.
+using System.Collections.Generic;
 using ArcGIS.Core.CIM;
 
 namespace ArcGIS.Desktop.Mapping
@@ -24,5 +25,10 @@ namespace ArcGIS.Desktop.Mapping
 
         /// <summary>The stand-in's views draw nothing, so zooming only reports success.</summary>
         public bool ZoomTo(Layer layer, bool selectedOnly = false, TimeSpan? duration = null) => layer != null;
+
+        internal readonly List<Layer> SelectedLayers = new List<Layer>();
+
+        /// <summary>The layers selected in the view's table of contents.</summary>
+        public IReadOnlyList<Layer> GetSelectedLayers() => SelectedLayers.ToList();
     }
 }

@@ -11,5 +11,10 @@ namespace ArcGIS.Desktop.Mapping.Events
         public static void Subscribe(Action<MapViewEventArgs> action) => _subscribers.Subscribe(action);
 
         public static void Publish(MapViewEventArgs args) => _subscribers.Publish(args);
+
+        /// <summary>The stand-in keeps every subscriber alive, so keepSubscriberAlive changes nothing.</summary>
+        public static void Subscribe(Action<MapViewEventArgs> action, bool keepSubscriberAlive) => _subscribers.Subscribe(action);
+
+        public static void Unsubscribe(Action<MapViewEventArgs> action) => _subscribers.Unsubscribe(action);
     }
 }
