@@ -1,9 +1,18 @@
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Core;
+using ArcGIS.Desktop.Framework;
+using ArcGIS.Desktop.Framework.Contracts;
+using ArcGIS.Desktop.Mapping;
+using System.Diagnostics;
+using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
+using Autofac;
 using Cyvelio.Metadata;
+using Cyvelio.Toolbar;
 
 namespace Cyvelio.Tests;
 
@@ -93,17 +102,191 @@ public class MetadataTests
     private static (Geodatabase, FeatureClass) SeismicFeatureClass(params string[] urls)
     {
         var gdb = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(Path.Combine(Path.GetTempPath(), $"meta-{Guid.NewGuid():N}.gdb"))));
-        var builder = new SchemaBuilder(gdb);
-        builder.Create(new FeatureClassDescription("SeismicVolumes", new[] { FieldDescription.CreateStringField("URL", 512) },
-            new ShapeDescription(GeometryType.Polygon, SpatialReferenceBuilder.CreateSpatialReference(4326))));
-        Assert.True(builder.Build());
-        var fc = gdb.OpenDataset<FeatureClass>("SeismicVolumes");
+        var fc = CreateFeatureClass(gdb, "SeismicVolumes", GeometryType.Polygon, false, "URL");
         foreach (var url in urls)
-        {
-            using var buffer = fc.CreateRowBuffer();
-            buffer["URL"] = url;
-            fc.CreateRow(buffer);
-        }
+            AddRow(fc, ("URL", url));
         return (gdb, fc);
+    }
+
+    internal static FeatureClass CreateFeatureClass(Geodatabase gdb, string name, GeometryType shape, bool hasZ, params string[] textFields)
+    {
+        var builder = new SchemaBuilder(gdb);
+        builder.Create(new FeatureClassDescription(name, textFields.Select(f => FieldDescription.CreateStringField(f, 512)),
+            new ShapeDescription(shape, SpatialReferenceBuilder.CreateSpatialReference(4326)) { HasZ = hasZ }));
+        Assert.True(builder.Build());
+        return gdb.OpenDataset<FeatureClass>(name);
+    }
+
+    internal static void AddRow(FeatureClass fc, params (string Field, string Value)[] values)
+    {
+        using var buffer = fc.CreateRowBuffer();
+        foreach (var (field, value) in values)
+            buffer[field] = value;
+        fc.CreateRow(buffer);
+    }
+}
+
+// The jobs that run inside the loaded add-in: dataset metadata in a project's map (J31), the settings
+// pages (J33) and help (J34).
+[Collection("Licence server")]
+public class MetadataAddInTests
+{
+    private static IMetadataService Service => GroundModelModule.Container.Resolve<IMetadataService>();
+
+    /// <summary>A project with a geodatabase beside it holding a 3D well feature class and a seismic line feature class.</summary>
+    private static async Task<(string Project, string Gdb)> OpenSurveyProjectAsync()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), $"meta-{Guid.NewGuid():N}");
+        var gdbPath = Path.Combine(folder, "Survey.gdb");
+        var gdb = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
+        MetadataTests.CreateFeatureClass(gdb, "Wells", GeometryType.Point, true);
+        var lines = MetadataTests.CreateFeatureClass(gdb, "Lines", GeometryType.Polyline, false,
+            "SchemaVersion", "SEGYFile", "URL", "SeismicZDomain", "SeismicZUnit");
+        MetadataTests.AddRow(lines, ("SeismicZDomain", "Time"), ("SeismicZUnit", "ms"));
+        var project = Path.Combine(folder, "Survey.aprx");
+        await AddInHost.OpenProjectAsync(project);
+        return (project, gdbPath);
+    }
+
+    [Fact]
+    public async Task ScannedDatasetKeepsTheVerticalUnitSetOnItWithTheProject()
+    {
+        var (project, gdb) = await OpenSurveyProjectAsync();
+        try
+        {
+            var map = AddInHost.AddMap("Map");
+            AddInHost.AddLayer(map, Path.Combine(gdb, "Wells"));
+            AddInHost.AddLayer(map, Path.Combine(gdb, "Lines"));
+            AddInHost.OpenMapView(map);
+
+            Assert.Equal(2, await MetadataTocScanner.ScanActiveMapAsync());
+            var wells = new DatasetKey("Survey.gdb|Wells");
+            Assert.Equal(ZUnit.ms, Assert.IsType<SeismicMetadata>(Service.Get(new DatasetKey("Survey.gdb|Lines"))).Unit);
+            var metadata = Assert.IsType<GenericFeatureClassMetadata>(Service.Get(wells));
+            Assert.True(metadata.HasZ);
+
+            // What the viewer's OK does with an edited unit.
+            metadata.ZUnit = ZUnit.ft;
+            Service.Set(wells, metadata);
+            Service.Save();
+            Assert.True(Project.Current.IsDirty);
+            var saved = await AddInHost.WriteModuleSettingsAsync();
+            AddInHost.CloseProject();
+            await AddInHost.OpenProjectAsync(project, saved);
+
+            var reread = Assert.IsType<GenericFeatureClassMetadata>(Service.Get(wells));
+            Assert.Equal((ZUnit.ft, "Depth"), (reread.ZUnit, reread.DomainDisplay));
+        }
+        finally
+        {
+            AddInHost.CloseProject();
+        }
+    }
+
+    [Fact]
+    public async Task EveryLayerOfADatasetAndEachFormOfItsUriFindTheDatasetKey()
+    {
+        var (_, gdb) = await OpenSurveyProjectAsync();
+        try
+        {
+            var map = AddInHost.AddMap("Map");
+            var first = AddInHost.AddLayer(map, Path.Combine(gdb, "Wells"));
+            var second = AddInHost.AddLayer(map, Path.Combine(gdb, "Wells"));
+            AddInHost.OpenMapView(map);
+
+            // The second layer draws the same dataset, so it seeds no record of its own.
+            Assert.Equal(1, await MetadataTocScanner.ScanActiveMapAsync());
+            var wells = new DatasetKey("Survey.gdb|Wells");
+            Assert.Equal(wells, Service.ResolveToCanonical(new DatasetKey(second.URI)));
+            // A pane reports the layer as http://pro/featurelayer/?map=<map>&layer=<layer>.
+            var mapId = map.URI["CIMPATH=".Length..map.URI.LastIndexOf('/')];
+            var layerId = Path.GetFileNameWithoutExtension(first.URI);
+            Assert.Equal(wells, await MetadataTocScanner.ResolveKeyAsync($"http://pro/featurelayer/?map={mapId}&layer={layerId}", Service));
+            // A layer no map holds keeps its own URI as key.
+            Assert.Equal(new DatasetKey("CIMPATH=gone/layer.xml"), await MetadataTocScanner.ResolveKeyAsync("CIMPATH=gone/layer.xml", Service));
+        }
+        finally
+        {
+            AddInHost.CloseProject();
+        }
+    }
+
+    [Fact]
+    public async Task EachSettingsPageKeepsTheSettingChangedOnIt()
+    {
+        await OpenSurveyProjectAsync();
+        try
+        {
+            var project = Assert.IsType<ProjectSettingsViewModel>(await AddInHost.OpenPageAsync("Cyvelio_ProjectSettingsPage"));
+            Assert.True(project.SaveScene);
+            project.SaveScene = false;
+            Assert.True(project.IsModified);
+            await AddInHost.CommitPageAsync(project);
+            Assert.False(GroundModelModule.Current.projectSettingsData.SaveScene);
+            Assert.False(Assert.IsType<ProjectSettingsViewModel>(await AddInHost.OpenPageAsync("Cyvelio_ProjectSettingsPage")).SaveScene);
+
+            var options = Assert.IsType<ApplicationSettingsViewModel>(await AddInHost.OpenPageAsync("Cyvelio_ApplicationSettingsPage"));
+            options.WebBrowserIndexFile = "file:///srv/viewer/index.html";
+            await AddInHost.CommitPageAsync(options);
+            Assert.Equal("file:///srv/viewer/index.html", ApplicationSettingsViewModel.GetViewerURLFromSettings());
+
+            // Reset stores no URL of its own: the default is computed again.
+            options = Assert.IsType<ApplicationSettingsViewModel>(await AddInHost.OpenPageAsync("Cyvelio_ApplicationSettingsPage"));
+            Assert.Equal("file:///srv/viewer/index.html", options.WebBrowserIndexFile);
+            options.ExecutedResetBrowserUrlCmd();
+            await AddInHost.CommitPageAsync(options);
+            Assert.Equal("", Cyvelio.Properties.Settings.Default.WebBrowserIndexFile);
+            Assert.Equal(ApplicationSettingsViewModel.CalculateDefaultViewerURL(), ApplicationSettingsViewModel.GetViewerURLFromSettings());
+        }
+        finally
+        {
+            GroundModelModule.Current.projectSettingsData = new ProjectSettingsData_3();
+            AddInHost.CloseProject();
+        }
+    }
+
+    [Fact]
+    public async Task HelpChecksTheGuideOfThisVersionAndFallsBackToTheBaseAddress()
+    {
+        // The HEAD request is seen through HttpClient's diagnostics; docs.vendor.example does not
+        // resolve, so the check fails at once and nothing leaves this machine.
+        var requests = new List<(HttpMethod, Uri?)>();
+        using var subscription = DiagnosticListener.AllListeners.Subscribe(new HttpRequestObserver(requests));
+
+        var resolve = typeof(Help).GetMethod("ResolveHelpUrlAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var url = await (Task<string>)resolve.Invoke(null, null)!;
+
+        Assert.Equal("1.0", FrameworkApplication.GetAddInInfos().Single().Version);
+        lock (requests)
+            Assert.Contains((HttpMethod.Head, new Uri("https://docs.vendor.example/guide/1.0/")), requests);
+        Assert.Equal("https://docs.vendor.example/guide/", url);
+    }
+
+    private sealed class HttpRequestObserver : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+    {
+        private readonly List<(HttpMethod, Uri?)> _requests;
+
+        public HttpRequestObserver(List<(HttpMethod, Uri?)> requests) => _requests = requests;
+
+        public void OnNext(DiagnosticListener listener)
+        {
+            if (listener.Name == "HttpHandlerDiagnosticListener")
+                listener.Subscribe(this);
+        }
+
+        public void OnNext(KeyValuePair<string, object?> e)
+        {
+            if (e.Key.EndsWith(".Start") && e.Value?.GetType().GetProperty("Request")?.GetValue(e.Value) is HttpRequestMessage request)
+                lock (_requests)
+                    _requests.Add((request.Method, request.RequestUri));
+        }
+
+        public void OnCompleted()
+        {
+        }
+
+        public void OnError(Exception error)
+        {
+        }
     }
 }

@@ -9,7 +9,7 @@ namespace Cyvelio.Tests;
 
 // The add-in loaded through the desktop stand-in, as the host loads it: once per test run, since the
 // module's start registers the process-wide native resolver for OpenCvSharp. Unloading (the module's
-// stop) runs when the tests of this class are done.
+// stop) runs when the tests of the collection below are done.
 public sealed class AddInFixture : IDisposable
 {
     private readonly string _dataHome = Path.Combine(Path.GetTempPath(), $"pelriza-{Guid.NewGuid():N}");
@@ -31,11 +31,18 @@ public sealed class AddInFixture : IDisposable
     }
 }
 
+// Every test class that needs the add-in shares its one load in this collection, and so runs apart
+// from the others in it.
+[CollectionDefinition("Licence server")]
+public class AddInCollection : ICollectionFixture<AddInFixture>
+{
+}
+
 // Add-in start and stop, project settings and the job queue (J1, J32), and the seat consumption of
 // J2 from the start. The licence server stand-in listens on the address config.json names, so these
 // run apart from the other tests that start it.
 [Collection("Licence server")]
-public class ModuleTests : IClassFixture<AddInFixture>
+public class ModuleTests
 {
     private const string LicensedState = "pelriza_module_licensed";
     private const string LicensedButton = "Cyvelio_ChromePane_3D_OpenButton";

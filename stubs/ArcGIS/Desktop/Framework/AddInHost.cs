@@ -116,11 +116,15 @@ namespace ArcGIS.Desktop.Framework
             Core.Events.ProjectOpenedEvent.Publish(new Core.Events.ProjectEventArgs());
         }
 
-        /// <summary>Closes the open project: ProjectClosedEvent is published and no project is current.</summary>
+        /// <summary>
+        /// Closes the open project: ProjectClosedEvent is published, no project is current and its
+        /// map view closes with it.
+        /// </summary>
         public static void CloseProject()
         {
             Core.Events.ProjectClosedEvent.Publish(new Core.Events.ProjectEventArgs());
             Core.Project.Current = null;
+            Mapping.MapView.Active = null;
         }
 
         /// <summary>Adds a new, empty map to the open project, as the user's Insert > New Map does.</summary>
