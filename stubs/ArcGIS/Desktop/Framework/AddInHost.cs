@@ -1,6 +1,7 @@
 // Stand-in for the ArcGIS Pro host: what the host itself does with an add-in. It loads the
 // add-in assembly with its Config.daml, starts the autoLoad modules, clicks controls by DAML id,
-// saves and restores the modules' project settings, opens property pages and unloads it all.
+// saves and restores the modules' project settings, opens projects with their maps, layers and
+// map views, opens property pages and unloads it all.
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
