@@ -1,21 +1,11 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member of a map (a
-// layer), known by its name and its CIM path URI.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a member (layer) of a
+// map, known by its name and its CIM path URI.
 using ArcGIS.Desktop.Framework.Contracts;
 
 namespace ArcGIS.Desktop.Mapping
 {
     public abstract class MapMember : PropertyChangedBase
     {
-        internal MapMember()
-        {
-        }
-
-        internal MapMember(string name, string uri)
-        {
-            Name = name;
-            URI = uri;
-        }
-
         public string Name { get; internal set; }
 
         /// <summary>The member's CIM path, e.g. CIMPATH=map/layer.xml.</summary>

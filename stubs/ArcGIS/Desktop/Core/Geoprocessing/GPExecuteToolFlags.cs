@@ -1,5 +1,5 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Core.Geoprocessing.GPExecuteToolFlags): what
-// the host does with a tool's outputs.
+// the host does around a tool run (the stand-in has no map or project to update).
 namespace ArcGIS.Desktop.Core.Geoprocessing
 {
     [Flags]
@@ -8,8 +8,6 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         None = 0,
         AddOutputsToMap = 1,
         RefreshProjectItems = 2,
-        GPThread = 4,
-        AddToHistory = 8,
-        Default = AddOutputsToMap | RefreshProjectItems | GPThread | AddToHistory,
+        Default = AddOutputsToMap | RefreshProjectItems,
     }
 }
