@@ -109,7 +109,7 @@ public class RasterCalculatorService
                 var expr = new NCalc.Expression(parameters.CustomExpression);
                 if (expr.HasErrors())
                 {
-                    var errorMessage = expr.Error ?? "Unknown error";
+                    var errorMessage = expr.Error?.Message ?? "Unknown error";
                     _logger?.LogError($"Invalid custom expression: {parameters.CustomExpression} - {errorMessage}");
 
                     if (progress != null)

@@ -39,5 +39,29 @@ namespace OSGeo.GDAL
 
         public CPLErr GetStatistics(int approx_ok, int force, out double min, out double max, out double mean, out double stddev)
             => Native.GDALGetRasterStatistics(_handle, approx_ok, force, out min, out max, out mean, out stddev);
+
+        public void GetNoDataValue(out double val, out int hasval) => val = Native.GDALGetRasterNoDataValue(_handle, out hasval);
+
+        /// <summary>Reads the window into buf_xSize x buf_ySize doubles; a spacing of 0 means packed.</summary>
+        public CPLErr ReadRaster(int xOff, int yOff, int xSize, int ySize, double[] buffer, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
+            => RasterIO(0, xOff, yOff, xSize, ySize, buffer, buf_xSize, buf_ySize, pixelSpace, lineSpace);
+
+        /// <summary>Writes buf_xSize x buf_ySize doubles from buffer into the window; a spacing of 0 means packed.</summary>
+        public CPLErr WriteRaster(int xOff, int yOff, int xSize, int ySize, double[] buffer, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
+            => RasterIO(GF_Write, xOff, yOff, xSize, ySize, buffer, buf_xSize, buf_ySize, pixelSpace, lineSpace);
+
+        private CPLErr RasterIO(int rwFlag, int xOff, int yOff, int xSize, int ySize, double[] buffer, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
+        {
+            var pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            try
+            {
+                return Native.GDALRasterIO(_handle, rwFlag, xOff, yOff, xSize, ySize, pinned.AddrOfPinnedObject(),
+                    buf_xSize, buf_ySize, DataType.GDT_Float64, pixelSpace, lineSpace);
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
     }
 }

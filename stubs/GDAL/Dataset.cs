@@ -1,5 +1,7 @@
 // Stand-in for the GDAL C# bindings: an open raster dataset; Dispose closes it with GDALClose,
 // which writes what is pending to the file.
+using System.Runtime.InteropServices;
+
 namespace OSGeo.GDAL
 {
     public class Dataset : IDisposable
@@ -47,5 +49,11 @@ namespace OSGeo.GDAL
         {
             if (Handle != IntPtr.Zero) Native.GDALClose(Handle);
         }
+
+        /// <summary>Fills argout with the 6 coefficients of the dataset's geotransform.</summary>
+        public void GetGeoTransform(double[] argout) => Native.GDALGetGeoTransform(Handle, argout);
+
+        /// <summary>The dataset's coordinate system as WKT; empty when it has none.</summary>
+        public string GetProjectionRef() => Marshal.PtrToStringUTF8(Native.GDALGetProjectionRef(Handle)) ?? "";
     }
 }

@@ -51,6 +51,9 @@ namespace OSGeo.GDAL
         [DllImport(Lib)] internal static extern CPLErr GDALRasterIO(IntPtr band, int rwFlag, int xOff, int yOff, int xSize, int ySize, IntPtr buffer, int bufXSize, int bufYSize, DataType bufType, int pixelSpace, int lineSpace);
         [DllImport(Lib)] internal static extern CPLErr GDALGetRasterStatistics(IntPtr band, int approxOk, int force, out double min, out double max, out double mean, out double stdDev);
         [DllImport(Lib)] internal static extern void OSRSetPROJSearchPaths(IntPtr paths);
+        [DllImport(Lib)] internal static extern CPLErr GDALGetGeoTransform(IntPtr dataset, [Out] double[] transform);
+        [DllImport(Lib)] internal static extern IntPtr GDALGetProjectionRef(IntPtr dataset);
+        [DllImport(Lib)] internal static extern double GDALGetRasterNoDataValue(IntPtr band, out int hasValue);
 
         /// <summary>A NULL-terminated array of UTF-8 strings (a CSL list) for the C API; free it with FreeStringList.</summary>
         internal static IntPtr StringList(string[]? items)

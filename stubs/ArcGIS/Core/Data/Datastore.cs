@@ -58,6 +58,10 @@ namespace ArcGIS.Core.Data
             {
                 dataset = new Raster.RasterDataset(raster, this);
             }
+            else if (this is FileSystemDatastore && typeof(T).IsAssignableFrom(typeof(Raster.RasterDataset)) && System.IO.File.Exists(System.IO.Path.Combine(Store.Path, name)))
+            {
+                dataset = new Raster.RasterDataset(Raster.GeoTiff.Read(System.IO.Path.Combine(Store.Path, name), name), this);
+            }
             if (dataset is T typed) return typed;
             throw new GeodatabaseCatalogDatasetException(dataset == null
                 ? $"The dataset {name} was not found in {Store.Path}."

@@ -1,6 +1,7 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.Data.Raster): raster datasets kept in
 // memory (width, height, extent, spatial reference, pixel type, no-data value, bands of cells),
 // rasters that view them through their own extent and size, and pixel blocks to read and write.
+using System.IO;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Geometry;
 
@@ -46,6 +47,9 @@ namespace ArcGIS.Core.Data.Raster
         internal RasterPixelType PixelType { get; }
         internal double? NoData { get; }
         internal double[][] Bands { get; }
+        /// <summary>The GeoTIFF file behind a dataset of a folder; Refresh writes the cells back to it.</summary>
+        internal string FilePath { get; set; }
+        internal bool Dirty { get; set; }
     }
 
     public sealed class RasterDatasetDefinition : Definition
@@ -196,7 +200,14 @@ namespace ArcGIS.Core.Data.Raster
         public BasicRasterDataset GetRasterDataset() => _dataset;
         public Tuple<double, double> GetMeanCellSize() => Tuple.Create(_extent.Width / _width, _extent.Height / _height);
         public bool CanEdit() => true;
-        public void Refresh() { }
+        public void Refresh()
+        {
+            if (Store.FilePath != null && Store.Dirty)
+            {
+                GeoTiff.Write(Store, Store.FilePath);
+                Store.Dirty = false;
+            }
+        }
         public void Dispose() { }
 
         /// <summary>The no-data value as an array of the pixel type, one per band, or null when there is none.</summary>
@@ -260,6 +271,7 @@ namespace ArcGIS.Core.Data.Raster
                     }
                 }
             }
+            s.Dirty = true;
         }
 
         /// <summary>The value of one cell of this view, or null where it has no data.</summary>
@@ -272,7 +284,10 @@ namespace ArcGIS.Core.Data.Raster
 
         public RasterDataset SaveAs(string name, Datastore datastore, string format) => SaveAs(name, datastore, format, null);
 
-        /// <summary>Writes this view, as resampled onto its grid, as a new dataset of the datastore.</summary>
+        /// <summary>
+        /// Writes this view, as resampled onto its grid, as a new dataset of the datastore: a
+        /// GeoTIFF file in a folder, else a raster of the geodatabase.
+        /// </summary>
         public RasterDataset SaveAs(string name, Datastore datastore, string format, RasterStorageDef storageDef)
         {
             var store = new RasterStore(name, _width, _height, _bands.Length, _extent, _pixelType, _noData);
@@ -285,7 +300,15 @@ namespace ArcGIS.Core.Data.Raster
                         var (v, valid) = block.Get(p, c, r);
                         store.Bands[p][r * _width + c] = valid ? v : _noData ?? v;
                     }
-            lock (datastore.Store) datastore.Store.Rasters[name] = store;
+            if (datastore is FileSystemDatastore)
+            {
+                store.FilePath = Path.Combine(datastore.Store.Path, name);
+                GeoTiff.Write(store, store.FilePath);
+            }
+            else
+            {
+                lock (datastore.Store) datastore.Store.Rasters[name] = store;
+            }
             return new RasterDataset(store, datastore);
         }
 
