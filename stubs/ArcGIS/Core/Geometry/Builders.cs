@@ -21,6 +21,8 @@ namespace ArcGIS.Core.Geometry
                 spatialReference == null ? endPoint : MapPointBuilderEx.CreateMapPoint(endPoint, spatialReference));
         public static LineSegment CreateLineSegment(Coordinate2D start, Coordinate2D end, SpatialReference spatialReference = null) =>
             new(MapPointBuilderEx.CreateMapPoint(start, spatialReference), MapPointBuilderEx.CreateMapPoint(end, spatialReference));
+        public static LineSegment CreateLineSegment(Coordinate3D start, Coordinate3D end, SpatialReference spatialReference = null) =>
+            new(MapPointBuilderEx.CreateMapPoint(start, spatialReference), MapPointBuilderEx.CreateMapPoint(end, spatialReference));
     }
 
     public class EnvelopeBuilderEx
@@ -160,6 +162,9 @@ namespace ArcGIS.Core.Geometry
             }
             return result;
         }
+
+        /// <summary>The builder's parts; adding a list of segments adds a part.</summary>
+        public BuilderPartCollection Parts => new(this);
     }
 
     public class PolylineBuilderEx : MultipartBuilderEx
@@ -181,6 +186,12 @@ namespace ArcGIS.Core.Geometry
             return b.ToGeometry();
         }
         public static Polyline FromJson(string json) => (Polyline)GeometryJson.Import(json, GeometryType.Polyline);
+        public static Polyline CreatePolyline(IEnumerable<Coordinate3D> points, SpatialReference spatialReference = null)
+        {
+            var b = new PolylineBuilderEx(spatialReference);
+            b.AddPart(points);
+            return b.ToGeometry();
+        }
     }
 
     public class PolygonBuilderEx : MultipartBuilderEx
@@ -201,8 +212,6 @@ namespace ArcGIS.Core.Geometry
             b.AddPart(points);
             return b.ToGeometry();
         }
-        public static Polygon CreatePolygon(Envelope envelope, SpatialReference spatialReference = null) =>
-            CreatePolygon(envelope.AllPoints, spatialReference ?? envelope.SpatialReference);
         public static Polygon FromJson(string json) => (Polygon)GeometryJson.Import(json, GeometryType.Polygon);
     }
 
