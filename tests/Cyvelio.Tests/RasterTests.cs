@@ -1,59 +1,225 @@
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Data.Raster;
+using ArcGIS.Core.Geometry;
 using OSGeo.GDAL;
 
 namespace Cyvelio.Tests;
 
-/// <summary>The raster calculator, time/depth conversion and GeoTIFF jobs over the GDAL stand-in.</summary>
+/// <summary>The raster calculator and the time/depth conversion, over GeoTIFFs of the GDAL stand-in.</summary>
 public class RasterTests : IDisposable
 {
+    private const float NoData = -9999;
+    private static readonly SpatialReference Utm31 = SpatialReferenceBuilder.CreateSpatialReference(32631);
     private readonly string _dir = Directory.CreateTempSubdirectory("raster-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>A Float32 GeoTIFF in the test folder: rows from the top, cells of the given size from (x0, yTop).</summary>
-    private string WriteTiff(string name, float[,] rows, double x0, double yTop, double cell, double? noData = null, int epsg = 32631)
+    /// <summary>A Float32 GeoTIFF in the test folder: rows from the top, square cells from (x0, yTop).</summary>
+    private void WriteTiff(string name, float[,] rows, double x0 = 1000, double yTop = 2000, double cell = 10)
     {
         int h = rows.GetLength(0), w = rows.GetLength(1);
-        var path = Path.Combine(_dir, name);
         Gdal.AllRegister();
-        using var ds = Gdal.GetDriverByName("GTiff").Create(path, w, h, 1, DataType.GDT_Float32, null);
+        using var ds = Gdal.GetDriverByName("GTiff").Create(Path.Combine(_dir, name), w, h, 1, DataType.GDT_Float32, null);
         ds.SetGeoTransform(new[] { x0, cell, 0, yTop, 0, -cell });
-        ds.SetProjection($"EPSG:{epsg}");
+        ds.SetProjection(Utm31.Wkt);
         var band = ds.GetRasterBand(1);
-        if (noData.HasValue) band.SetNoDataValue(noData.Value);
+        band.SetNoDataValue(NoData);
         band.WriteRaster(0, 0, w, h, rows.Cast<float>().ToArray(), w, h, 0, 0);
-        return path;
     }
 
     private Raster Open(string name) => new RasterConnection(_dir, name).getRaster();
 
-    private static float[,] Read(Raster raster)
+    /// <summary>The cells of a raster as rows from the top; no-data cells read as NaN.</summary>
+    private static float[,] Cells(Raster raster)
     {
-        var block = raster.CreatePixelBlock(raster.GetWidth(), raster.GetHeight());
-        raster.Read(0, 0, block);
-        var cells = (float[,])block.GetPixelData(0, true);
         var rows = new float[raster.GetHeight(), raster.GetWidth()];
         for (int r = 0; r < rows.GetLength(0); r++)
             for (int c = 0; c < rows.GetLength(1); c++)
-                rows[r, c] = cells[c, r];
+                rows[r, c] = raster.GetPixelValue(0, c, r) is float v ? v : float.NaN;
         return rows;
     }
+
+    private RasterCalculationParameters Calculation(RasterCalculatorOperation operation, string a = "a.tif", string b = "b.tif") => new()
+    {
+        RasterA = Open(a), RasterB = b == null ? null : Open(b), Operation = operation, OutputWorkspace = _dir, OutputRasterFile = "out",
+    };
+
+    private (bool Ok, string Message) Calculate(RasterCalculationParameters p) => new RasterCalculatorService().PerformCalculation(p);
 
     [Fact]
     public void CalculatorSubtractsTwoRastersIntoANewGeoTiff()
     {
-        WriteTiff("a.tif", new float[,] { { 10, 20 }, { 30, 40 } }, 1000, 2000, 10);
-        WriteTiff("b.tif", new float[,] { { 1, 2 }, { 3, 4 } }, 1000, 2000, 10);
-        var p = new RasterCalculationParameters
-        {
-            RasterA = Open("a.tif"), RasterB = Open("b.tif"), Operation = RasterCalculatorOperation.SubtractAB,
-            OutputWorkspace = _dir, OutputRasterFile = "out",
-        };
+        WriteTiff("a.tif", new float[,] { { 10, 20 }, { 30, 40 } });
+        WriteTiff("b.tif", new float[,] { { 1, 2 }, { 3, 4 } });
+        var p = Calculation(RasterCalculatorOperation.SubtractAB);
 
-        var (ok, message) = new RasterCalculatorService().PerformCalculation(p);
+        var (ok, message) = Calculate(p);
 
         Assert.True(ok, message);
         Assert.Equal("out.tif", p.OutputRasterFile);
-        Assert.Equal(new float[,] { { 9, 18 }, { 27, 36 } }, Read(Open("out.tif")));
+        Assert.Equal(new float[,] { { 9, 18 }, { 27, 36 } }, Cells(Open("out.tif")));
+    }
+
+    [Theory]
+    [InlineData(RasterExtentType.FirstOf, 1000, 1040, 1960, 2000)]
+    [InlineData(RasterExtentType.IntersectionOf, 1020, 1040, 1960, 1980)]
+    [InlineData(RasterExtentType.UnionOf, 1000, 1060, 1940, 2000)]
+    [InlineData(RasterExtentType.LastOf, 1020, 1060, 1940, 1980)]
+    public void ExtentPolicyChoosesTheOutputExtent(RasterExtentType extentType, double xmin, double xmax, double ymin, double ymax)
+    {
+        WriteTiff("a.tif", new float[4, 4] { { 1, 1, 1, 1 }, { 1, 1, 1, 1 }, { 1, 1, 1, 1 }, { 1, 1, 1, 1 } });
+        WriteTiff("b.tif", new float[4, 4] { { 2, 2, 2, 2 }, { 2, 2, 2, 2 }, { 2, 2, 2, 2 }, { 2, 2, 2, 2 } }, 1020, 1980);
+        var p = Calculation(RasterCalculatorOperation.Add);
+        p.ExtentType = extentType;
+
+        Assert.True(Calculate(p).Ok);
+
+        var e = Open("out.tif").GetExtent();
+        Assert.Equal((xmin, xmax, ymin, ymax), (e.XMin, e.XMax, e.YMin, e.YMax));
+    }
+
+    [Theory]
+    [InlineData(RasterCellSizeType.FirstOf, 10)]
+    [InlineData(RasterCellSizeType.MinOf, 5)]
+    [InlineData(RasterCellSizeType.MaxOf, 10)]
+    [InlineData(RasterCellSizeType.MeanOf, 7.5)]
+    [InlineData(RasterCellSizeType.LastOf, 5)]
+    public void CellSizePolicyChoosesTheOutputCellSize(RasterCellSizeType cellSizeType, double cell)
+    {
+        WriteTiff("a.tif", new float[,] { { 1, 1, 1 }, { 1, 1, 1 }, { 1, 1, 1 } });
+        WriteTiff("b.tif", new float[6, 6], cell: 5);
+        var p = Calculation(RasterCalculatorOperation.MultiplyConstant, b: "b.tif");
+        p.CellSizeType = cellSizeType;
+
+        Assert.True(Calculate(p).Ok);
+
+        var output = Open("out.tif");
+        Assert.Equal((cell, cell), output.GetMeanCellSize().ToValueTuple());
+        Assert.Equal(30 / cell, output.GetWidth(), 9);
+    }
+
+    [Fact]
+    public void NoDataInEitherInputGivesNoDataUnlessTreatedAsZero()
+    {
+        WriteTiff("a.tif", new float[,] { { 10, NoData }, { 30, 40 } });
+        WriteTiff("b.tif", new float[,] { { 1, 2 }, { NoData, 4 } });
+
+        var p = Calculation(RasterCalculatorOperation.Add);
+        Assert.True(Calculate(p).Ok);
+        Assert.Equal(new float[,] { { 11, float.NaN }, { float.NaN, 44 } }, Cells(Open("out.tif")));
+
+        p = Calculation(RasterCalculatorOperation.Add);
+        p.TreatNoDataAsZero = true;
+        Assert.True(Calculate(p).Ok);
+        Assert.Equal(new float[,] { { 11, 2 }, { 30, 44 } }, Cells(Open("out.tif")));
+    }
+
+    [Fact]
+    public void CustomExpressionOverAAndBIsEvaluatedPerCell()
+    {
+        WriteTiff("a.tif", new float[,] { { 1, 2 }, { 3, 4 } });
+        WriteTiff("b.tif", new float[,] { { 5, 6 }, { 7, 8 } });
+        var p = Calculation(RasterCalculatorOperation.Custom);
+        p.CustomExpression = "A * 2 + Max(A, B)";
+
+        Assert.True(Calculate(p).Ok);
+        Assert.Equal(new float[,] { { 7, 10 }, { 13, 16 } }, Cells(Open("out.tif")));
+    }
+
+    [Fact]
+    public void CustomExpressionThatDoesNotParseIsRefusedBeforeAnyOutput()
+    {
+        WriteTiff("a.tif", new float[,] { { 1 } });
+        WriteTiff("b.tif", new float[,] { { 2 } });
+        var p = Calculation(RasterCalculatorOperation.Custom);
+        p.CustomExpression = "A + * B)";
+
+        var (ok, message) = Calculate(p);
+
+        Assert.False(ok);
+        Assert.StartsWith("Invalid custom expression", message);
+        Assert.False(File.Exists(Path.Combine(_dir, "out.tif")));
+    }
+
+    [Fact]
+    public void GeodatabaseOutputIsRefused()
+    {
+        WriteTiff("a.tif", new float[,] { { 1 } });
+        var p = Calculation(RasterCalculatorOperation.MultiplyByNegativeOne, b: null);
+        p.OutputWorkspace = Path.Combine(_dir, "out.gdb");
+
+        var (ok, message) = Calculate(p);
+
+        Assert.False(ok);
+        Assert.Contains("Geodatabase output is not supported", message);
+    }
+
+    /// <summary>
+    /// A seabed at 1000 ms two-way time (stored negative down, as an elevation), 1500 m/s water above
+    /// it and 2000 m/s ground below, over a 2 x 2 grid of 10 m cells from (1000, 1980).
+    /// </summary>
+    private SimpleSeabedVelocityModel SeabedModel()
+    {
+        WriteTiff("seabed.tif", new float[,] { { -1000, -1000 }, { -1000, -1000 } });
+        var model = new SimpleSeabedVelocityModel(new RasterZSource(new ProInputItem("seabed", _dir, "seabed.tif")), ZUnit.ms, 1500, 2000);
+        model.initialize();
+        return model;
+    }
+
+    [Fact]
+    public void SeabedModelUsesWaterVelocityAboveTheSeabedAndGroundVelocityBelow()
+    {
+        VelocityModel model = SeabedModel();
+
+        Assert.Equal(new double?[] { 450, 750, 1250 }, model.timesToDepths(1005, 1995, new double[] { 600, 1000, 1500 }, Utm31, false));
+        Assert.Equal(new double?[] { 600, 1500 }, model.depthsToTimes(1005, 1995, new double[] { 450, 1250 }, Utm31, false));
+        Assert.Null(model.timeToDepth(5000, 5000, 600, Utm31, false));
+    }
+
+    [Fact]
+    public void FeatureClassInTimeIsConvertedToDepthIntoANewFeatureClass()
+    {
+        var model = SeabedModel();
+        var gdb = Path.Combine(_dir, "horizons.gdb");
+        using (var geodatabase = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdb))))
+        {
+            var builder = new SchemaBuilder(geodatabase);
+            builder.Create(new FeatureClassDescription("Top_time_ms", new[] { FieldDescription.CreateStringField("Name", 20) },
+                new ShapeDescription(GeometryType.Point, Utm31) { HasZ = true }));
+            Assert.True(builder.Build());
+            using var fc = geodatabase.OpenDataset<FeatureClass>("Top_time_ms");
+            using var row = fc.CreateRowBuffer();
+            row["SHAPE"] = MapPointBuilderEx.CreateMapPoint(1015, 1985, -1500, Utm31);
+            row["Name"] = "deep";
+            fc.CreateRow(row).Dispose();
+        }
+
+        var (ok, message) = DepthConvertUtils.depthConvertFeatureClass(ConversionType.TimeMsToDepthM, model, gdb, "Top_time_ms", gdb, "Top_depth_m");
+
+        Assert.True(ok, message);
+        using var output = new TableConnection(gdb, "Top_depth_m");
+        using var cursor = output.featureClass.Search();
+        Assert.True(cursor.MoveNext());
+        var feature = (Feature)cursor.Current;
+        Assert.Equal("deep", feature["Name"]);
+        var point = (MapPoint)feature.GetShape();
+        Assert.Equal((1015, 1985, -1250), (point.X, point.Y, point.Z));
+    }
+
+    [Fact]
+    public void RasterInDepthIsConvertedToTimeIntoAnEmptyClone()
+    {
+        var model = SeabedModel();
+        WriteTiff("top_depth_m.tif", new float[,] { { -450, -1250 }, { NoData, -750 } });
+        var input = Open("top_depth_m.tif");
+        Assert.True(GdalUtils.CreateEmptyRasterCloneGDAL(_dir, "top_time_ms", input, NoData));
+
+        var (ok, message) = DepthConvertUtils.depthConvertRaster2(ConversionType.DepthMToTimeMs, model, input, _dir, "top_time_ms.tif", false);
+
+        Assert.True(ok, message);
+        var output = Open("top_time_ms.tif");
+        Assert.Equal(new float[,] { { -600, -1500 }, { float.NaN, -1000 } }, Cells(output));
+        Assert.Equal(32631, output.GetSpatialReference().Wkid);
     }
 }
