@@ -45,7 +45,9 @@ public class RasterTests : IDisposable
         RasterA = Open(a), RasterB = b == null ? null : Open(b), Operation = operation, OutputWorkspace = _dir, OutputRasterFile = "out",
     };
 
-    private (bool Ok, string Message) Calculate(RasterCalculationParameters p) => new RasterCalculatorService().PerformCalculation(p);
+    // A logger of its own: the service would otherwise resolve one from GroundModelCore, which the module tests start and stop.
+    private (bool Ok, string Message) Calculate(RasterCalculationParameters p) =>
+        new RasterCalculatorService(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance).PerformCalculation(p);
 
     [Fact]
     public void CalculatorSubtractsTwoRastersIntoANewGeoTiff()

@@ -9,14 +9,6 @@ namespace ArcGIS.Desktop.Mapping
         private readonly List<CIMGraphic> _elements = new List<CIMGraphic>();
         private readonly List<CIMGraphic> _selected = new List<CIMGraphic>();
 
-        internal GraphicsLayer()
-        {
-        }
-
-        internal GraphicsLayer(string name, string uri) : base(name, uri, null)
-        {
-        }
-
         /// <summary>Adds the graphic; the host selects a newly added element.</summary>
         public void AddElement(CIMGraphic graphic)
         {
@@ -25,6 +17,5 @@ namespace ArcGIS.Desktop.Mapping
             _selected.Add(graphic);
         }
 
-        public void ClearSelection() => _selected.Clear();
-    }
+        public void ClearSelection() => _selected.Clear();    }
 }
