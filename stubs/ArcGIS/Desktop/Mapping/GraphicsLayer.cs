@@ -2,6 +2,8 @@
 // elements that lives in the map only.
 using ArcGIS.Core.CIM;
 
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.GraphicsLayer): a layer of
+// graphic elements.
 namespace ArcGIS.Desktop.Mapping
 {
     public class GraphicsLayer : Layer
@@ -18,5 +20,8 @@ namespace ArcGIS.Desktop.Mapping
         }
 
         public void ClearSelection() => _selected.Clear();
+        internal GraphicsLayer(string name, string uri) : base(name, uri, null)
+        {
+        }
     }
 }
