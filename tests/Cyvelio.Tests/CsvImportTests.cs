@@ -1,4 +1,3 @@
-using System.Text;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Geometry;
@@ -8,6 +7,7 @@ using Cyvelio.GroundModel.Core.CsvScanner;
 using Cyvelio.GroundModel.Core.CsvScanner.Las;
 using Cyvelio.GroundModel.Core.CsvScanner.Output;
 using Cyvelio.GroundModel.Core.WellRegistration;
+using Cyvelio.Metadata;
 
 namespace Cyvelio.Tests;
 
@@ -17,7 +17,7 @@ namespace Cyvelio.Tests;
 /// below them as the panes do. The geodatabase paths are Windows paths, as the program builds them
 /// (it splits and joins dataset paths on '\'); the stand-in keeps each one in memory.
 /// </summary>
-public partial class CsvImportTests
+public class CsvImportTests
 {
     private const string Las =
         "~Version Information\n VERS.   2.0 : CWLS LOG ASCII STANDARD - VERSION 2.0\n WRAP.   NO  : One line per depth step\n" +
@@ -167,5 +167,218 @@ public partial class CsvImportTests
         Assert.True(again.Success);
         Assert.Equal(gdb + @"\pits_Metadata", again.FeatureClassPath);
         Assert.Equal(new[] { "South" }, Rows(gdb, "pits_Metadata").Select(r => r["Value"]));
+    }
+
+    /// <summary>The metadata store the module registers, kept in memory.</summary>
+    private sealed class Metadata : IMetadataService
+    {
+        public readonly Dictionary<DatasetKey, DatasetMetadata> Map = new();
+        public int Saves;
+        public void EnsureMetadata(DatasetKey key, Func<DatasetKey, DatasetMetadata> defaultFactory) => Map[key] = defaultFactory(key);
+        public bool HasMetadata(DatasetKey key) => Map.ContainsKey(key);
+        public DatasetMetadata Get(DatasetKey key) => Map.GetValueOrDefault(key);
+        public void Set(DatasetKey key, DatasetMetadata metadata) => Map[key] = metadata;
+        public Dictionary<DatasetKey, DatasetMetadata> GetAll() => Map;
+        public void Save() => Saves++;
+        public void Load() { }
+        public void Clear() => Map.Clear();
+        public void RegisterUriAlias(string uri, DatasetKey canonicalKey) { }
+        public DatasetKey ResolveToCanonical(DatasetKey key) => key;
+    }
+
+    /// <summary>A file added to a pane and scanned, as the pane's scan does it.</summary>
+    private static CsvImportFileItem Scanned(string name, string text)
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "_" + name);
+        File.WriteAllText(path, text);
+        var file = new CsvImportFileItem(path);
+        byte[] bytes = File.ReadAllBytes(path);
+        ScanOptions opts = ScanOptions.Default with { FilePath = path, LasPreset = file.IsLas };
+        file.ScanResult = file.IsLas ? Scanner.ScanLas(bytes, opts) : Scanner.ScanCsv(bytes, opts);
+        file.PopulateColumnsFromScan();
+        file.PopulateAnomaliesFromScan();
+        return file;
+    }
+
+    /// <summary>The pane's geometry config for a file: the kind from its column roles.</summary>
+    private static GeometryConfig Geometry(CsvImportFileItem f, int wkid = 32631, double elevationOffset = 0)
+    {
+        int? x = f.Columns.FirstOrDefault(c => c.Role == ColumnRole.X)?.Index;
+        int? y = f.Columns.FirstOrDefault(c => c.Role == ColumnRole.Y)?.Index;
+        int? z = f.Columns.FirstOrDefault(c => c.Role == ColumnRole.Z)?.Index;
+        return new GeometryConfig(new ColumnRoleAssignment(x, y, z).Kind, x, y, z, f.FlipZSign, wkid.ToString(),
+            f.VerticalDomain, f.VerticalUnit, elevationOffset);
+    }
+
+    private static FieldMap Resolve(CsvImportFileItem f) =>
+        AnomalyActionResolver.Resolve(f.Anomalies.Select(a => a.Anomaly).ToList(), f.UseForAllRules, f.CellOverrides, f.InsertedValues);
+
+    private static string TableName(ImportResult r) => r.FeatureClassPath[(r.FeatureClassPath.LastIndexOf('\\') + 1)..];
+
+    [Fact]
+    public async Task CsvWithXyzAndPreambleImportsPointsAndMetadataTable()
+    {
+        var file = Scanned("pits.csv", "# exported\nSite,North Field\nOperator,Acme\nX,Y,Z,Name\n" +
+                                       "500000.5,6500000.25,12.5,A\n500010.5,6500010.25,13,B\n");
+        Assert.Equal(("column:0", "column:1", "column:2"), (file.SelectedXCoordinate, file.SelectedYCoordinate, file.SelectedZCoordinate));
+
+        string gdb = NewGdb();
+        var metadata = new Metadata();
+        var options = new ImportOptions(gdb, "pits", CollisionAction.Append);
+        ImportResult data = await new ArcGisFeatureClassTarget(metadata).WriteAsync(file.ScanResult, Resolve(file), Geometry(file), options, null);
+        Assert.True(data.Success, data.ErrorMessage);
+        ImportResult meta = await new PreambleTableWriter().WriteAsync(file.PreambleTablePreview, gdb, TableName(data), CancellationToken.None);
+        Assert.True(meta.Success, meta.ErrorMessage);
+
+        using (var g = Open(gdb))
+        using (var def = g.GetDefinition<FeatureClassDefinition>("pits"))
+        {
+            Assert.Equal(GeometryType.Point, def.GetShapeType());
+            Assert.True(def.HasZ());
+            Assert.Equal(32631, def.GetSpatialReference().Wkid);
+            Assert.Equal(FieldType.Double, def.GetFields().Single(f => f.Name == "X").FieldType);
+        }
+        var rows = Rows(gdb, "pits");
+        Assert.Equal(new object[] { "A", "B" }, rows.Select(r => r["Name"]));
+        var p = (MapPoint)rows[0]["SHAPE"];
+        Assert.Equal((500000.5, 6500000.25, 12.5), (p.X, p.Y, p.Z));
+        Assert.Equal(new[] { ("Site", "North Field"), ("Operator", "Acme") },
+            Rows(gdb, "pits_Metadata").Select(r => ((string)r["Key"], (string)r["Value"])));
+        Assert.True(((GenericFeatureClassMetadata)metadata.Map.Values.Single()).HasZ);
+    }
+
+    [Fact]
+    public async Task LasLogImportsAsZFeatureClassWithSectionsTable()
+    {
+        var file = Scanned("w7.las", Las);
+        Assert.Equal("column:0", file.SelectedZCoordinate);
+        var block = file.ScanResult.MetadataBlock;
+        // The pane's auto-resolved settings: mnemonics from the ~Well section, Z sign from the depths.
+        file.XMnemonic = LasLocationMnemonics.Resolve(block, LasLocationMnemonics.DefaultXCandidates)?.Item1;
+        file.YMnemonic = LasLocationMnemonics.Resolve(block, LasLocationMnemonics.DefaultYCandidates)?.Item1;
+        file.WellIdMnemonic = WellIdMnemonic.Resolve(block, WellIdMnemonic.DefaultCandidates)?.Item1;
+        file.FlipZSign = SignConventionDetector.NeedsFlip(file.ScanResult.DataRows.Select(r => double.Parse(r[0], System.Globalization.CultureInfo.InvariantCulture)));
+        double x = CoordinateResolver.Resolve(file.XMnemonic, file.LasManualXText, block).Value;
+        double y = CoordinateResolver.Resolve(file.YMnemonic, file.LasManualYText, block).Value;
+
+        string gdb = NewGdb();
+        var options = new ImportOptions(gdb, "w7", default, x, y, null, block[file.WellIdMnemonic].Trim(), file.LasNullText.Trim());
+        ImportResult data = await new ArcGisFeatureClassTarget(new Metadata()).WriteAsync(file.ScanResult, Resolve(file), Geometry(file), options, null);
+        Assert.True(data.Success, data.ErrorMessage);
+        ImportResult sections = await new LasSectionsTableWriter().WriteAsync(file.ScanResult.LasMetadataEntries, gdb, TableName(data));
+        Assert.True(sections.Success, sections.ErrorMessage);
+
+        using (var g = Open(gdb))
+        using (var def = g.GetDefinition<FeatureClassDefinition>("w7"))
+            Assert.True(def.HasZ());
+        var rows = Rows(gdb, "w7");
+        Assert.Equal(3, rows.Count);
+        var points = rows.Select(r => (MapPoint)r["SHAPE"]).ToList();
+        Assert.All(points, pt => Assert.Equal((512000.5, 6700000.25), (pt.X, pt.Y)));
+        Assert.Equal(new[] { -100.0, -100.5, -101.0 }, points.Select(pt => pt.Z));
+        Assert.Equal(new object[] { 45.5, null, 50.25 }, rows.Select(r => r["GR"]));
+        Assert.All(rows, r => Assert.Equal("W-7", r["WellId"]));
+        var uwi = Rows(gdb, "w7_sections").Single(r => (string)r["Mnemonic"] == "UWI");
+        Assert.Equal(("Well", "W-7"), ((string)uwi["Section"], (string)uwi["Value"]));
+    }
+
+    [Fact]
+    public async Task RegisteringALogReusesTheWellHeaderAndAddsALinkerRow()
+    {
+        string gdb = NewGdb();
+        string wells = NewWells(gdb, ("W-1", "Well one", 10, 20, 5));
+        var registrar = new WellsRegistrar();
+
+        var r = await registrar.RegisterAsync(wells, "W-1", "Well one", 99, 99, 0, "LogA", "a.las");
+        Assert.True(r.Success, r.ErrorMessage);
+        Assert.Equal((WellHeaderRowAction.UsedExisting, LinkerRowAction.Inserted, 10d, 20d, 5d),
+            (r.HeaderAction, r.LinkerAction, r.ResolvedX, r.ResolvedY, r.ResolvedZ));
+        Assert.Single(Rows(gdb, "Wells"));
+        var link = Rows(gdb, "Wells_Logs").Single();
+        Assert.Equal(("W-1", "LogA", "a.las"), ((string)link["WellId"], (string)link["LogName"], (string)link["FileName"]));
+        Assert.Equal((10d, 20d), (((MapPoint)link["SHAPE"]).X, ((MapPoint)link["SHAPE"]).Y));
+
+        // A log belongs to one well only.
+        var other = await registrar.RegisterAsync(wells, "W-2", "Two", 1, 2, 0, "LogA", "a.las");
+        Assert.False(other.Success);
+        Assert.Contains("already attached to well 'W-1'", other.ErrorMessage);
+
+        // A new well id inserts the header at the log's location.
+        var created = await registrar.RegisterAsync(wells, "W-2", "Two", 1, 2, 3, "LogB", "b.las");
+        Assert.Equal(WellHeaderRowAction.InsertedNew, created.HeaderAction);
+        Assert.Equal(new object[] { "W-1", "W-2" }, Rows(gdb, "Wells").Select(w => w["WellId"]));
+        Assert.Equal(2, Rows(gdb, "Wells_Logs").Count);
+    }
+
+    [Fact]
+    public async Task BatchRegistrationRegistersPrescannedLogsAndSkipsConflicts()
+    {
+        string gdb = NewGdb();
+        string wells = NewWells(gdb, ("W-1", "Well one", 10, 20, 5));
+        var rows = new[]
+        {
+            new PrescanRow("LogB", "LogB_sections", "W-1", "Well one", 11, 21, -200, PrescanOutcome.WillAttach, Array.Empty<string>(), null),
+            new PrescanRow("LogC", "LogC_Metadata", "W-9", "Nine", 30, 40, -300, PrescanOutcome.WillCreateWell, Array.Empty<string>(), null),
+            new PrescanRow("LogX", null, null, null, null, null, null, PrescanOutcome.WellConflict, Array.Empty<string>(), "conflict"),
+        };
+        var registrar = new WellsRegistrar();
+        var runner = new BatchRegisterRunner(registrar.RegisterAsync, null);
+
+        var results = await runner.RunAsync(wells, rows, assignXy: false, progress: null, CancellationToken.None);
+
+        Assert.Equal(new[] { true, true, true }, results.Select(x => x.Success));
+        Assert.Equal(new bool[] { false, false, true }, results.Select(x => x.Skipped));
+        Assert.Equal(new WellHeaderRowAction?[] { WellHeaderRowAction.UsedExisting, WellHeaderRowAction.InsertedNew, null }, results.Select(x => x.HeaderAction));
+        var w9 = (MapPoint)Rows(gdb, "Wells").Single(w => (string)w["WellId"] == "W-9")["SHAPE"];
+        Assert.Equal((30d, 40d, -300d), (w9.X, w9.Y, w9.Z));
+        Assert.Equal(new object[] { "LogB", "LogC" }, Rows(gdb, "Wells_Logs").Select(l => l["LogName"]));
+    }
+
+    [Fact]
+    public async Task AnomaliesResolvePerCellPerColumnAndForAllRows()
+    {
+        // "x" cells are type mismatches in the numeric Depth and Temp columns (suggested: Null).
+        var file = Scanned("cells.csv", "Easting,Northing,Depth,Temp\n1,1,4.5,10\n2,2,5.5,11\n3,3,x,12\n4,4,7.5,x\n5,5,x,14\n" +
+                                        "6,6,9.5,x\n7,7,10.5,16\n8,8,11.5,17\n9,9,12.5,18\n10,10,13.5,19\n");
+        Assert.Equal(4, file.Anomalies.Count);
+        // Per cell: line 4's Depth is skipped.
+        file.Anomalies.Single(a => a.FileLine == 4).Action = AnomalyAction.SkipRow;
+        // Per column: every Temp anomaly (lines 5 and 7) is skipped.
+        file.UseForAllRules.Add(new UseForAllRule(UseForAllScope.Column, 3, null, AnomalyAction.SkipRow));
+        // The cell override wins over the column rule; the untouched Depth on line 6 stays Null.
+        Assert.Equal(new[] { 4, 5, 7 }, Resolve(file).CellOverrides.Where(kv => kv.Value == AnomalyAction.SkipRow).Select(kv => kv.Key).OrderBy(k => k));
+
+        string gdb = NewGdb();
+        var target = new ArcGisFeatureClassTarget(new Metadata());
+        ImportResult r = await target.WriteAsync(file.ScanResult, Resolve(file), Geometry(file), new ImportOptions(gdb, "cells", CollisionAction.Append), null);
+        Assert.Equal((7, 3), (r.RowsInserted, r.RowsSkipped));
+        Assert.Equal(new object[] { 4.5, 5.5, null, 10.5 }, Rows(gdb, "cells").Select(x => x["Depth"]).Take(4));
+        var predicted = ImportPredictor.Predict(file.ScanResult,
+            new ImportPredictionInputs(Geometry(file), null, null, null, file.UseForAllRules, file.CellOverrides, file.InsertedValues, null));
+        Assert.Equal((r.RowsInserted, r.RowsSkipped, 0), (predicted.RowsToImport, predicted.RowsSkippedByAction, predicted.RowsSkippedBadGeometry));
+
+        // For all remaining rows: an AllRemaining rule takes every anomaly without a cell override.
+        file.UseForAllRules.Insert(0, new UseForAllRule(UseForAllScope.AllRemaining, null, null, AnomalyAction.Null));
+        ImportResult all = await target.WriteAsync(file.ScanResult, Resolve(file), Geometry(file), new ImportOptions(gdb, "cells2", CollisionAction.Append), null);
+        Assert.Equal((9, 1), (all.RowsInserted, all.RowsSkipped));
+        Assert.Equal(new object[] { 10, 11, null, 14, null }, Rows(gdb, "cells2").Select(x => x["Temp"]).Take(5));
+    }
+
+    [Fact]
+    public async Task FileWithoutXyImportsAsTable()
+    {
+        var file = Scanned("notes.csv", "Hole,Comment,Count\nBH1,dry,3\nBH2,wet,4\n");
+        // The X/Y guess falls on text columns, which are not coordinates.
+        Assert.Equal(("__none__", "__none__"), (file.SelectedXCoordinate, file.SelectedYCoordinate));
+        GeometryConfig geometry = Geometry(file);
+        Assert.Equal(GeometryKind.None, geometry.Kind);
+
+        string gdb = NewGdb();
+        ImportResult r = await new ArcGisFeatureClassTarget(new Metadata()).WriteAsync(file.ScanResult, Resolve(file), geometry, new ImportOptions(gdb, "notes", CollisionAction.Append), null);
+
+        Assert.True(r.Success, r.ErrorMessage);
+        using (var g = Open(gdb))
+            Assert.Equal(DatasetType.Table, g.GetDefinition<TableDefinition>("notes").DatasetType);
+        Assert.Equal(new object[] { "dry", "wet" }, Rows(gdb, "notes").Select(x => x["Comment"]));
     }
 }

@@ -241,3 +241,57 @@ namespace Cyvelio.Metadata
 		DatasetKey ResolveToCanonical(DatasetKey key);
 	}
 }
+
+namespace Cyvelio.CsvScanner
+{
+    /// <summary>
+    /// State of a file as it moves through the scan/import pipeline.
+    /// </summary>
+    public enum CsvFileState
+    {
+        /// <summary>
+        /// Added is 0, so a default-initialized state reads as Added.
+        /// </summary>
+        Added,
+        Scanning,
+        Scanned,
+        ScanFailed,
+        Importing,
+        Imported,
+        ImportFailed,
+        SkippedCollision
+    }
+
+    /// <summary>
+    /// Per-column role assignment for X/Y/Z.
+    /// </summary>
+    public enum ColumnRole
+    {
+        None,
+        X,
+        Y,
+        Z
+    }
+
+    public enum LinkerRowAction
+    {
+        Inserted,
+        AlreadyExisted
+    }
+
+    public enum WellHeaderRowAction
+    {
+        UsedExisting,
+        InsertedNew
+    }
+
+    /// <summary>
+    /// Response to a name collision.
+    /// </summary>
+    public enum CollisionResolution
+    {
+        None,
+        Skip,
+        Overwrite
+    }
+}
