@@ -4,10 +4,9 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
 {
     public interface IGPResult
     {
-        /// <summary>The tool's output value; empty when it failed.</summary>
-        string ReturnValue { get; }
         bool IsFailed { get; }
         IEnumerable<IGPMessage> Messages { get; }
-        IEnumerable<IGPMessage> ErrorMessages { get; }
+        /// <summary>The tool's output value; the stand-in's tools report none.</summary>
+        string ReturnValue { get; }
     }
 }
