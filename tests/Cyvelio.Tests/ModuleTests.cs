@@ -9,7 +9,7 @@ namespace Cyvelio.Tests;
 
 // The add-in loaded through the desktop stand-in, as the host loads it: once per test run, since the
 // module's start registers the process-wide native resolver for OpenCvSharp. Unloading (the module's
-// stop) runs when the tests of the collection are done.
+// stop) runs when the tests of the collection below are done.
 public sealed class AddInFixture : IDisposable
 {
     private readonly string _dataHome = Path.Combine(Path.GetTempPath(), $"pelriza-{Guid.NewGuid():N}");
@@ -31,6 +31,8 @@ public sealed class AddInFixture : IDisposable
     }
 }
 
+// Every test class that needs the add-in shares its one load in this collection, and so runs apart
+// from the others in it.
 [CollectionDefinition("Licence server")]
 public class AddInCollection : ICollectionFixture<AddInFixture>
 {

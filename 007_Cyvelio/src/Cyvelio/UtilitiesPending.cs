@@ -302,6 +302,16 @@ namespace Cyvelio
 		SET_CROSS_SECTION_GEOMETRY,
 	}
 
+	public enum LayerFilter
+	{
+		AllLayers,
+		FeatureLayer,
+		SeismicFeatureLayer,
+		RasterLayer,
+		SeismicInterpretation,
+		ScreenShotFeatureClass
+	}
+
 	/// <summary>
 	/// VIEW_MODE_UNKNOWN is 0, so an unset field or default(VIEW_MODE) reads as unknown.
 	/// </summary>
@@ -387,4 +397,58 @@ namespace Cyvelio.Metadata
 		void RegisterUriAlias(string uri, DatasetKey canonicalKey);
 		DatasetKey ResolveToCanonical(DatasetKey key);
 	}
+}
+
+namespace Cyvelio.CsvScanner
+{
+    /// <summary>
+    /// State of a file as it moves through the scan/import pipeline.
+    /// </summary>
+    public enum CsvFileState
+    {
+        /// <summary>
+        /// Added is 0, so a default-initialized state reads as Added.
+        /// </summary>
+        Added,
+        Scanning,
+        Scanned,
+        ScanFailed,
+        Importing,
+        Imported,
+        ImportFailed,
+        SkippedCollision
+    }
+
+    /// <summary>
+    /// Per-column role assignment for X/Y/Z.
+    /// </summary>
+    public enum ColumnRole
+    {
+        None,
+        X,
+        Y,
+        Z
+    }
+
+    public enum LinkerRowAction
+    {
+        Inserted,
+        AlreadyExisted
+    }
+
+    public enum WellHeaderRowAction
+    {
+        UsedExisting,
+        InsertedNew
+    }
+
+    /// <summary>
+    /// Response to a name collision.
+    /// </summary>
+    public enum CollisionResolution
+    {
+        None,
+        Skip,
+        Overwrite
+    }
 }

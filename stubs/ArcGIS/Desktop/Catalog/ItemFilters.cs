@@ -1,9 +1,13 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Catalog.ItemFilters): the DAML ids of the
-// browse dialog's item filters.
+// browse dialog's predefined filters.
 namespace ArcGIS.Desktop.Catalog
 {
     public static class ItemFilters
     {
-        public const string GeodatabaseItems_All = "esri_browseDialogFilters_geodatabaseItems_all";
+        public static string Rasters => "esri_browseDialogFilters_rasters";
+
+        public static string FeatureClasses_All => "esri_browseDialogFilters_featureClasses_all";
+
+        public static string GeodatabaseItems_All => "esri_browseDialogFilters_geodatabaseItems_all";
     }
 }

@@ -10,11 +10,20 @@ namespace ArcGIS.Desktop.Core
 
         public string FilterId { get; }
 
-        private readonly List<BrowseProjectFilter> _filters = new List<BrowseProjectFilter>();
+        /// <summary>An empty filter that the filters added to it make up.</summary>
+        public BrowseProjectFilter() { }
 
-        /// <summary>The filters combined with this one.</summary>
-        public IReadOnlyList<BrowseProjectFilter> Filters => _filters;
+        /// <summary>The filters combined in this one.</summary>
+        internal List<BrowseProjectFilter> Filters { get; } = new List<BrowseProjectFilter>();
 
-        public void AddFilter(BrowseProjectFilter filter) => _filters.Add(filter);
+        public void AddFilter(BrowseProjectFilter filter) => Filters.Add(filter);
+
+        public string Name { get; set; }
+
+        /// <summary>The filter offers files of the file system rather than project items.</summary>
+        public bool BrowsingFilesMode { get; set; }
+
+        /// <summary>The files offered in browsing-files mode, e.g. *.tif.</summary>
+        public string FileExtension { get; set; }
     }
 }

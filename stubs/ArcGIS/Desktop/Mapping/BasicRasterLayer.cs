@@ -1,5 +1,5 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.BasicRasterLayer,
-// ImageServiceLayer): layers over a raster dataset, drawn with a colorizer.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.BasicRasterLayer): layers over a
+// raster dataset, drawn with a colorizer.
 using System.Threading.Tasks;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data.Raster;
@@ -24,10 +24,18 @@ namespace ArcGIS.Desktop.Mapping
         public void SetColorizer(CIMRasterColorizer colorizer) => _colorizer = colorizer;
 
         public bool CanSetColorizer(CIMRasterColorizer colorizer) => colorizer != null;
-    }
 
-    public class ImageServiceLayer : BasicRasterLayer
-    {
+        internal BasicRasterLayer()
+        {
+        }
+
+        /// <summary>A layer the host makes itself (AddInHost.AddLayer): its raster is read anew from the data connection.</summary>
+        internal BasicRasterLayer(string name, string uri, Raster raster, CIMDataConnection dataConnection)
+        {
+            Name = name;
+            URI = uri;
+            DataSource = DataSourceOf(dataConnection);
+        }
     }
 
     /// <summary>Describes a colorizer to make for a raster layer.</summary>

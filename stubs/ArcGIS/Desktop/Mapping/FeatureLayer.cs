@@ -34,5 +34,17 @@ namespace ArcGIS.Desktop.Mapping
                 .Select(f => new FieldDescription(f.Name, string.IsNullOrEmpty(f.AliasName) ? f.Name : f.AliasName, f.FieldType))
                 .ToList();
         }
+
+        internal FeatureLayer()
+        {
+        }
+
+        /// <summary>A layer the host makes itself (AddInHost.AddLayer) over the feature class its data connection names.</summary>
+        internal FeatureLayer(string name, string uri, FeatureClass featureClass, CIMDataConnection dataConnection)
+        {
+            Name = name;
+            URI = uri;
+            DataSource = DataSourceOf(dataConnection);
+        }
     }
 }

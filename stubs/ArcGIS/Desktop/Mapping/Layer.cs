@@ -55,5 +55,16 @@ namespace ArcGIS.Desktop.Mapping
         public void ClearDisplayCache()
         {
         }
+
+        /// <summary>The dataset path a standard data connection names ("DATABASE=&lt;workspace&gt;" and the dataset).</summary>
+        internal static Uri DataSourceOf(CIMDataConnection dataConnection)
+        {
+            if (dataConnection is not CIMStandardDataConnection standard || string.IsNullOrEmpty(standard.Dataset))
+                return null;
+            var workspace = (standard.WorkspaceConnectionString ?? "").Split(';')
+                .Select(p => p.Trim())
+                .FirstOrDefault(p => p.StartsWith("DATABASE=", StringComparison.OrdinalIgnoreCase))?.Substring("DATABASE=".Length);
+            return string.IsNullOrEmpty(workspace) ? null : new Uri(Path.Combine(workspace, standard.Dataset));
+        }
     }
 }

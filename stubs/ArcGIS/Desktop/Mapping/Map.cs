@@ -105,5 +105,11 @@ namespace ArcGIS.Desktop.Mapping
         void ILayerContainerEdit.AddLayer(Layer layer) => AddLayer(layer, this, 0);
 
         public override string ToString() => Name;
+
+        /// <summary>A new map as the host inserts it (AddInHost.AddMap), in WGS 1984 Web Mercator.</summary>
+        internal Map(string name)
+            : this(name, MapType.Map, MapFactory.NextFolder(), SpatialReferenceBuilder.CreateSpatialReference(3857))
+        {
+        }
     }
 }

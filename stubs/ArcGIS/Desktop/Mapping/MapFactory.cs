@@ -20,14 +20,19 @@ namespace ArcGIS.Desktop.Mapping
         /// </summary>
         public Map CreateMap(string name, MapType mapType = MapType.Map, SpatialReference spatialReference = null)
         {
-            string folder;
-            lock (_lock)
-                folder = _count++ == 0 ? "map" : "map" + (_count - 1);
+            var folder = NextFolder();
             var project = Project.Current ?? throw new InvalidOperationException("No project is open.");
             var map = new Map(name, mapType, folder, spatialReference ?? SpatialReferenceBuilder.CreateSpatialReference(3857));
             lock (project.Items)
                 project.Items.Add(new MapProjectItem(map));
             return map;
+        }
+
+        /// <summary>The CIM folder of the next new map: "map", then "map1", "map2" ...</summary>
+        internal static string NextFolder()
+        {
+            lock (_lock)
+                return _count++ == 0 ? "map" : "map" + (_count - 1);
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapView): the view of a map in a
 // map pane. The stand-in draws nothing; the view keeps its extent and a client area of fixed
 // pixel size, so that geometry sketched in screen coordinates (no spatial reference) maps to the
-// map's coordinates, y pointing down on screen.
+// map's coordinates, y pointing down on screen. Active is the view of the active map pane, or the
+// view the host opened without a pane (AddInHost.OpenMapView) while no pane is active.
 using System.Collections.Generic;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
@@ -12,10 +13,11 @@ namespace ArcGIS.Desktop.Mapping
 {
     public sealed class MapView
     {
-        private readonly List<Layer> _selectedLayers = new List<Layer>();
+        internal readonly List<Layer> SelectedLayers = new List<Layer>();
         private Envelope _extent;
+        private static MapView _openedWithoutPane;
 
-        internal MapView(Map map, MapViewingMode viewingMode)
+        internal MapView(Map map, MapViewingMode viewingMode = default)
         {
             Map = map;
             ViewingMode = viewingMode;
@@ -23,15 +25,21 @@ namespace ArcGIS.Desktop.Mapping
 
         /// <summary>
         /// The view of the active map pane; a pane docked to a map (TOCMapPaneProviderPane) gives
-        /// the view of its map. Null when another kind of pane, or none, is active.
+        /// the view of its map. Null when another kind of pane is active; with no pane active, the
+        /// view the host opened without one.
         /// </summary>
-        public static MapView Active => FrameworkApplication.Panes.ActivePane switch
+        public static MapView Active
         {
-            IMapPane mapPane => mapPane.MapView,
-            TOCMapPaneProviderPane provider => FrameworkApplication.Panes.OfType<IMapPane>()
-                .Select(p => p.MapView).FirstOrDefault(v => v.Map.URI == provider.MapURI),
-            _ => null,
-        };
+            get => FrameworkApplication.Panes.ActivePane switch
+            {
+                IMapPane mapPane => mapPane.MapView,
+                TOCMapPaneProviderPane provider => FrameworkApplication.Panes.OfType<IMapPane>()
+                    .Select(p => p.MapView).FirstOrDefault(v => v.Map.URI == provider.MapURI),
+                null => _openedWithoutPane,
+                _ => null,
+            };
+            internal set => _openedWithoutPane = value;
+        }
 
         public Map Map { get; }
 
@@ -78,17 +86,17 @@ namespace ArcGIS.Desktop.Mapping
 
         public IReadOnlyList<Layer> GetSelectedLayers()
         {
-            lock (_selectedLayers)
-                return _selectedLayers.Where(l => l.Map == Map).ToList();
+            lock (SelectedLayers)
+                return SelectedLayers.Where(l => l.Map == Map).ToList();
         }
 
         /// <summary>Selects these layers in the Contents pane.</summary>
         public void SelectLayers(IReadOnlyCollection<Layer> layers)
         {
-            lock (_selectedLayers)
+            lock (SelectedLayers)
             {
-                _selectedLayers.Clear();
-                _selectedLayers.AddRange(layers);
+                SelectedLayers.Clear();
+                SelectedLayers.AddRange(layers);
             }
         }
 

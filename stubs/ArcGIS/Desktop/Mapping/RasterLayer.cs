@@ -8,5 +8,14 @@ namespace ArcGIS.Desktop.Mapping
     {
         public Task<CIMRasterColorizer> CreateColorizerAsync(ColorizerDefinition colorizerDefinition) =>
             Task.FromResult(colorizerDefinition.CreateColorizer());
+
+        internal RasterLayer()
+        {
+        }
+
+        internal RasterLayer(string name, string uri, ArcGIS.Core.Data.Raster.Raster raster, CIMDataConnection dataConnection)
+            : base(name, uri, raster, dataConnection)
+        {
+        }
     }
 }

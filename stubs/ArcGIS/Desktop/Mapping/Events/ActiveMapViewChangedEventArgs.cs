@@ -11,6 +11,7 @@ namespace ArcGIS.Desktop.Mapping.Events
         }
 
         public MapView IncomingView { get; }
+
         public MapView OutgoingView { get; }
     }
 }
