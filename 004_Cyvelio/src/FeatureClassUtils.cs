@@ -1853,5 +1853,38 @@ namespace Cyvelio
             return oid;
         }
 
+		public async static System.Threading.Tasks.Task<ArcGIS.Desktop.Core.Geoprocessing.IGPResult> CreateFeatureClass(string gdb_path, string featureclassName, EnumFeatureClassType featureclassType, bool HasM, bool HasZ, SpatialReference sref)
+        {
+			
+
+			string zStatus = "DISABLED";
+			if (HasZ) zStatus = "ENABLED";
+
+			string mStatus = "DISABLED";
+			if (HasM) mStatus = "ENABLED";
+
+			var arguments = new List<object>
+				{
+					gdb_path, // out_path
+					featureclassName, // out_name
+					featureclassType.ToString(), // geometry_type
+					"", // template
+					mStatus, // has_m
+					zStatus, // has_z
+				};
+
+
+			// The spatial reference is added on the worker thread because building tool values
+			// from it may need that thread.
+			await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(() => {
+				arguments.Add(sref);
+
+			});
+
+			var result = await ArcGIS.Desktop.Core.Geoprocessing.Geoprocessing.ExecuteToolAsync("CreateFeatureclass_management", ArcGIS.Desktop.Core.Geoprocessing.Geoprocessing.MakeValueArray(arguments.ToArray()));
+
+			return result;
+		}
+
     }
 }

@@ -23,7 +23,8 @@ public abstract class SEGYReader
         public enum CharacterEncoding
         {
             EBCDIC,
-            ASCII
+            ASCII,
+            Utf8 = ASCII
         }
 
         
@@ -31,7 +32,9 @@ public abstract class SEGYReader
         public enum Endian
         {
             LITTLE,
-            BIG
+            BIG,
+            Little = LITTLE,
+            Big = BIG
         }
 
         public SEGYFileInfo FileInfo;                   // File name and connection param info for both VDS and Disk access.

@@ -249,7 +249,9 @@ namespace Cyvelio
             /// without a conversion.
             /// </summary>
             LITTLE,
-            BIG
+            BIG,
+            // Byte-swapped against SEG-Y's big-endian order: little-endian.
+            SBE = LITTLE
         }
 
     }

@@ -15,5 +15,10 @@ namespace CoordinateSystemAddin.UI
             Console.WriteLine("[CoordSysDialog] closed without a choice");
             return false;
         }
+
+        /// <summary>The window the dialog is centred on.</summary>
+        public System.Windows.Window Owner { get; set; }
+
+        public System.Windows.WindowStartupLocation WindowStartupLocation { get; set; }
     }
 }

@@ -36,3 +36,8 @@ namespace PARADOX.DataAccess.Common { }
 namespace PelriZa.Core.Scanner { }
 namespace Renderer.Helpers { }
 namespace ESRI.ArcGIS.Bridge { }
+namespace Cyvelio.Data { }
+namespace Cyvelio.SeismicDataAccessor.Segy2DataAccessor { }
+namespace Cyvelio.SeismicDataAccessor.Segy4DataAccessor { }
+namespace Cyvelio.SeismicDataAccessor.Segy5DataAccessor { }
+namespace Xceed.Wpf.Toolkit { }

@@ -1,9 +1,8 @@
 // Classes the module and ToolBase.cs call whose own versions are written with other jobs and are not
 // in the build yet: ChromePaneViewModel and TocItem (missing from the tree; the viewer, J4 and J9),
-// TOCViewModel and LayerUtils (TOCViewModel.cs and LayerUtils.cs are on NotYetBuilt), the
-// SEGYScannerViewModel partial with CloseFile (missing; J11) and GPUtils (missing; J10). Only the
-// members called here, with no web viewer, scanner file or geoprocessing behind them: no viewer pane
-// is open, so there is no scene and nothing to forward. Delete each class when its own version builds.
+// TOCViewModel and LayerUtils (TOCViewModel.cs and LayerUtils.cs are on NotYetBuilt) and GPUtils
+// (missing; J10). Only the members called here, with no web viewer or geoprocessing behind them: no
+// viewer pane is open, so there is no scene and nothing to forward. Delete each class when its own version builds.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ArcGIS.Desktop.Core;
@@ -120,14 +119,6 @@ namespace Cyvelio
 
     internal class TocItem
     {
-    }
-
-    public class SEGYScannerViewModel : Pane
-    {
-        /// <summary>Closes the SEG-Y file the scanner has open; none is open here.</summary>
-        public void CloseFile()
-        {
-        }
     }
 
     public static class LayerUtils

@@ -22,7 +22,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using OpenCvSharp;
-using Sep;
+using nietras.SeparatedValues;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -648,7 +648,7 @@ namespace Cyvelio
         }
 
         private static double ReadCoordinateValueStatic(ISeismicDataAccessor loader, long trace, int bytePos,
-                                                         CoordinateFormat format, bool applyScalar, bool scalarOverride, double scalarValue)
+                                                         CoordinateFormat format, bool useTraceHeaderScaler, bool overrideScaler, double scalarValue)
         {
             double value = 0;
 
@@ -661,9 +661,9 @@ namespace Cyvelio
             {
                 var header = loader.GetTraceHeader(trace);
                 value = loader.ReadFieldFromHeader(header, bytePos, 4);
-                if (applyScalar)
+                if (useTraceHeaderScaler || overrideScaler)
                 {
-                    if (scalarOverride)
+                    if (overrideScaler)
                     {
                         value = value * scalarValue;
                     }

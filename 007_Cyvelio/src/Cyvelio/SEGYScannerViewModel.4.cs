@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static SEGYReader;
+using static Cyvelio.SEGYReader;
 using Convert = System.Convert;
 using MessageBox = ArcGIS.Desktop.Framework.Dialogs.MessageBox;
 using Polyline = ArcGIS.Core.Geometry.Polyline;

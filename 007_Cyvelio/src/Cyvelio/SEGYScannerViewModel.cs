@@ -2,7 +2,7 @@ using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Mapping;
 using Cyvelio.GroundModel.Core.SegyScanner;
 using Cyvelio.SeismicDataAccessor;
-using Segy;
+using static Cyvelio.Segy;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -246,7 +246,8 @@ namespace Cyvelio
 	{
 		TIF,
 		PNG,
-		JPEG
+		JPEG,
+		TIFF = TIF
 	}
     /// <summary>
     /// Description attributes carry the display text and are read by reflection; the member name is

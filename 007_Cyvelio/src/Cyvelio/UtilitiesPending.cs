@@ -241,3 +241,66 @@ namespace Cyvelio.Metadata
 		DatasetKey ResolveToCanonical(DatasetKey key);
 	}
 }
+
+// The declarations the SEG-Y scanner (J11-J14) uses, copied as they stand.
+
+/// <summary>
+/// Copying this struct copies the reference in disposable, so every copy shares one object, and
+/// disposing through any copy disposes it for all of them.
+/// </summary>
+public struct MapOverlayGraphics
+{
+    public ArcGIS.Core.Geometry.Geometry geometry;
+    public ArcGIS.Core.CIM.CIMSymbolReference symbol;
+    public IDisposable disposable;
+}
+
+namespace Cyvelio
+{
+	public enum RasterFormat : int
+	{
+		TIF,
+		PNG,
+		JPEG,
+		TIFF = TIF
+	}
+
+    internal interface IProgressValueCounter
+	{
+		void SetProgress(Double value);
+	}
+}
+
+namespace Cyvelio.OpenCVUtilities
+{
+    public interface ISeismicData
+    {
+        double[] MinMax();
+        double[] MeanStdDev();
+        Int64 NumberOfTracesInFile();
+        Int32 NumberOfSamplesPerTrace();
+        OpenCvSharp.Mat CurrentImage();
+        OpenCvSharp.Mat[] GetTiles();
+        Int64 NumberOfTracesInCurrentImage();
+        (Int64, Int64) TraceRangeInCurrentImage();
+        Int64 CurrentImageTraceToGlobalTrace(Int64 local_trace);
+        Single GetSample(Int64 trace_index, Int32 sample_index);
+    }
+}
+
+namespace Cyvelio.UI.SegyScanner
+{
+    public interface IHistogramRenderer
+    {
+        System.Windows.Media.Imaging.BitmapSource Render(Cyvelio.GroundModel.Core.SegyScanner.HistogramBins bins, Int32 widthPx, Int32 heightPx);
+    }
+
+    public interface ISurfaceIntersectionsProvider
+    {
+        System.Threading.Tasks.Task<IReadOnlyList<SurfaceIntersection>> QueryIntersectingSurfacesAsync(
+            IReadOnlyList<ArcGIS.Core.Geometry.Coordinate2D> coordinates,
+            ArcGIS.Core.Geometry.SpatialReference spatialRef,
+            ArcGIS.Desktop.Mapping.MapView mapView,
+            IReadOnlyList<SurfaceIntersection> currentIntersections);
+    }
+}

@@ -332,7 +332,7 @@ public class OpenCVUtils
         var max_shift = vshifts.Max();
         // Rows are indexed by shift entry and columns by image row, then transposed so each column
         // marks its own top padding.
-        var mask = new Mat(vshifts.Count, rows, MatType.CV_8UC1, IntPtr.Zero, 0);
+        var mask = Mat.FromPixelData(vshifts.Count, rows, MatType.CV_8UC1, IntPtr.Zero, 0);
         for (int i = 0; i < vshifts.Count; i++)
         {
             // Pixels from 0 to shift - 1 are set; with a single channel only the first component

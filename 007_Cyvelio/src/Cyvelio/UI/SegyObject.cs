@@ -23,7 +23,7 @@ namespace Cyvelio.UI
 
   }
 
-  public class SegySegmentInfoBase : NotifyPropertyChangeBase, INotifyDataErrorInfo
+  public class SegySegmentInfoBase : ArcGIS.Desktop.Framework.Contracts.PropertyChangedBase, INotifyDataErrorInfo
   {
     public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
 

@@ -7,5 +7,9 @@ namespace ArcGIS.Core.CIM
         public double G { get; set; }
         public double B { get; set; }
         public double Alpha { get; set; } = 100;
-    }
+    
+
+        /// <summary>A fully transparent colour.</summary>
+        public static CIMColor NoColor() => new CIMColor { Alpha = 0 };
+}
 }

@@ -7,5 +7,12 @@ namespace ArcGIS.Desktop.Core
         public BrowseProjectFilter(string filterId) { FilterId = filterId; }
 
         public string FilterId { get; }
-    }
+    
+
+        /// <summary>The filter the host registers under this DAML id.</summary>
+        public static BrowseProjectFilter GetFilter(string filterId) => new BrowseProjectFilter(filterId);
+
+        /// <summary>The filter's name in the dialog's filter list.</summary>
+        public string Name { get; set; }
+}
 }

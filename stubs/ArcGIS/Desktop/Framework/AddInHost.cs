@@ -122,5 +122,19 @@ namespace ArcGIS.Desktop.Framework
             Core.Events.ProjectClosedEvent.Publish(new Core.Events.ProjectEventArgs());
             Core.Project.Current = null;
         }
-    }
+    
+
+        /// <summary>
+        /// Opens a new map of this name in a map pane; its view becomes the active map view and
+        /// MapViewInitializedEvent is published.
+        /// </summary>
+        public static Mapping.MapView OpenMapView(string mapName, ArcGIS.Core.CIM.MapViewingMode viewingMode = ArcGIS.Core.CIM.MapViewingMode.Map)
+        {
+            var map = new Mapping.Map(mapName) { MapType = viewingMode == ArcGIS.Core.CIM.MapViewingMode.Map ? Mapping.MapType.Map : Mapping.MapType.Scene };
+            var view = new Mapping.MapView(map, viewingMode);
+            Mapping.MapView.Active = view;
+            Mapping.Events.MapViewInitializedEvent.Publish(new Mapping.Events.MapViewEventArgs(view));
+            return view;
+        }
+}
 }

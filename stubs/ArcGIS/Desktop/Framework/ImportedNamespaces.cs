@@ -48,3 +48,38 @@ namespace ArcGIS.Core.Data.PluginDatastore
     {
     }
 }
+
+namespace ArcGIS.Core.Data.UtilityNetwork.Trace
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.Geometry
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Editing
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Editing.Attributes
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Layouts
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}

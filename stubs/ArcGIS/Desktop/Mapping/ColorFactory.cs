@@ -10,5 +10,8 @@ namespace ArcGIS.Desktop.Mapping
         public static IColorFactory Instance { get; } = new ColorFactory();
 
         public CIMColor RedRGB => new CIMColor { R = 255, G = 0, B = 0, Alpha = 100 };
-    }
+    
+
+        public CIMColor GreenRGB => new CIMColor { R = 0, G = 255, B = 0, Alpha = 100 };
+}
 }

@@ -6,5 +6,7 @@ namespace ArcGIS.Desktop.Mapping
     public interface IColorFactory
     {
         CIMColor RedRGB { get; }
-    }
+    
+        CIMColor GreenRGB { get; }
+}
 }

@@ -8,5 +8,8 @@ namespace ArcGIS.Desktop.Mapping
         CIMPointSymbol ConstructPointSymbol(CIMColor color);
         CIMLineSymbol ConstructLineSymbol(CIMColor color, double width);
         CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color);
-    }
+    
+        CIMLineSymbol ConstructLineSymbol(CIMColor color);
+        CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleStipplePattern pattern, CIMColor outlineColor);
+}
 }

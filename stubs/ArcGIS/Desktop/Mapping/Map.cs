@@ -67,5 +67,8 @@ namespace ArcGIS.Desktop.Mapping
             lock (Children)
                 Children.Insert(0, layer);
         }
+
+        /// <summary>A 2D map, or a scene when its view shows it in 3D.</summary>
+        public MapType MapType { get; internal set; } = MapType.Map;
     }
 }

@@ -24,5 +24,30 @@ namespace ArcGIS.Desktop.Mapping
 
         /// <summary>The stand-in's views draw nothing, so zooming only reports success.</summary>
         public bool ZoomTo(Layer layer, bool selectedOnly = false, TimeSpan? duration = null) => layer != null;
-    }
+    
+
+        private readonly List<(ArcGIS.Core.Geometry.Geometry Geometry, CIMSymbolReference Symbol)> _overlays = new List<(ArcGIS.Core.Geometry.Geometry, CIMSymbolReference)>();
+
+        /// <summary>Draws the geometry over the map, outside any layer, until the result is disposed.</summary>
+        public IDisposable AddOverlay(ArcGIS.Core.Geometry.Geometry geometry, CIMSymbolReference symbol)
+        {
+            var overlay = (geometry, symbol);
+            lock (_overlays)
+                _overlays.Add(overlay);
+            return new Overlay(() => { lock (_overlays) _overlays.Remove(overlay); });
+        }
+
+        private sealed class Overlay : IDisposable
+        {
+            private Action _remove;
+
+            public Overlay(Action remove) => _remove = remove;
+
+            public void Dispose()
+            {
+                _remove?.Invoke();
+                _remove = null;
+            }
+        }
+}
 }

@@ -15,5 +15,13 @@ namespace ArcGIS.Desktop.Mapping
         public CIMLineSymbol ConstructLineSymbol(CIMColor color, double width) => new CIMLineSymbol { Color = color, Size = width };
 
         public CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color) => new CIMPolygonSymbol { Color = color };
-    }
+    
+
+        /// <summary>A line symbol 1 point wide.</summary>
+        public CIMLineSymbol ConstructLineSymbol(CIMColor color) => ConstructLineSymbol(color, 1);
+
+        /// <summary>A polygon symbol of this colour; the stand-in draws nothing, so pattern and outline are not kept.</summary>
+        public CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleStipplePattern pattern, CIMColor outlineColor) =>
+            ConstructPolygonSymbol(color);
+}
 }

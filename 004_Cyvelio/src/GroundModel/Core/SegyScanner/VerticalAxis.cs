@@ -101,13 +101,13 @@ namespace Cyvelio.GroundModel.Core.SegyScanner
     }
 
     /// <summary>
-    /// The last arm sends any value outside the listed units to Time, so only M, CM and MM ever map
-    /// to Depth.
+    /// The last arm sends any value outside the listed units to Time, so only M, CM, MM, kilometres,
+    /// feet and kilofeet map to Depth.
     /// </summary>
     public static class VerticalUnitExtensions
     {
         /// <summary>Returns the <see cref="SeismicZDomain"/> that <paramref name="unit"/> belongs to.
-        /// Meters, centimeters and millimeters are depth; every other unit maps to time.</summary>
+        /// Meters, centimeters, millimeters, kilometers, feet and kilofeet are depth; every other unit maps to time.</summary>
         public static SeismicZDomain Domain(this VerticalUnit unit) => unit switch
         {
             _ when unit == VerticalUnit.S || unit == VerticalUnit.MS
@@ -115,7 +115,8 @@ namespace Cyvelio.GroundModel.Core.SegyScanner
                 || unit == VerticalUnit.PS => SeismicZDomain.Time,
 
             _ when unit == VerticalUnit.M || unit == VerticalUnit.CM
-                || unit == VerticalUnit.MM => SeismicZDomain.Depth,
+                || unit == VerticalUnit.MM || unit == VerticalUnit.Kilometers
+                || unit == VerticalUnit.Feet || unit == VerticalUnit.Kilofeet => SeismicZDomain.Depth,
 
             _ => SeismicZDomain.Time
         };

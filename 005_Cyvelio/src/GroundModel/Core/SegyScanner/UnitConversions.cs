@@ -37,6 +37,10 @@ namespace Cyvelio.GroundModel.Core.SegyScanner
             VerticalUnit.M => value,
             VerticalUnit.CM => value / 100.0,
             VerticalUnit.MM => value / 1_000.0,
+            VerticalUnit.Kiloseconds => value * 1_000.0,
+            VerticalUnit.Kilometers => value * 1_000.0,
+            VerticalUnit.Feet => value * 0.3048,
+            VerticalUnit.Kilofeet => value * 304.8,
             _ => throw new ArgumentOutOfRangeException(nameof(from), from, null),
         };
 
@@ -50,6 +54,10 @@ namespace Cyvelio.GroundModel.Core.SegyScanner
             VerticalUnit.M => baseValue,
             VerticalUnit.CM => baseValue * 100.0,
             VerticalUnit.MM => baseValue * 1_000.0,
+            VerticalUnit.Kiloseconds => baseValue / 1_000.0,
+            VerticalUnit.Kilometers => baseValue / 1_000.0,
+            VerticalUnit.Feet => baseValue / 0.3048,
+            VerticalUnit.Kilofeet => baseValue / 304.8,
             _ => throw new ArgumentOutOfRangeException(nameof(to), to, null),
         };
     }

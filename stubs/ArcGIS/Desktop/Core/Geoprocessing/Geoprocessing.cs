@@ -15,6 +15,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             {
                 null => string.Empty,
                 bool b => b ? "true" : "false",
+                ArcGIS.Core.Geometry.SpatialReference sr => sr.Wkid != 0 ? sr.Wkid.ToString(System.Globalization.CultureInfo.InvariantCulture) : sr.Wkt,
                 IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
                 _ => a.ToString(),
             }).ToList();
@@ -42,6 +43,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                     "management.createtable" => CreateTable(args),
                     "management.addfield" => AddField(args),
                     "management.delete" => Delete(args),
+                    "management.createfeatureclass" or "createfeatureclass_management" => CreateFeatureClass(args),
                     _ => throw new NotSupportedException($"The stand-in host has no tool {toolPath}."),
                 };
                 return Task.FromResult<IGPResult>(new GPResult(false, new GPMessage(GPMessageType.Informative, message)));
@@ -112,6 +114,39 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                 }
             }
             return $"Deleted {name}.";
+        }
+
+        /// <summary>
+        /// CreateFeatureclass(out_path, out_name, geometry_type, template, has_m, has_z,
+        /// spatial_reference): a feature class with its object id and shape fields; the spatial
+        /// reference is a WKID or WKT.
+        /// </summary>
+        private static string CreateFeatureClass(IReadOnlyList<string> args)
+        {
+            string gdbPath = Arg(args, 0, "out_path"), name = Arg(args, 1, "out_name");
+            var geometryType = (args.Count > 2 ? args[2] : "POLYGON").ToUpperInvariant() switch
+            {
+                "POINT" => ArcGIS.Core.Geometry.GeometryType.Point,
+                "MULTIPOINT" => ArcGIS.Core.Geometry.GeometryType.Multipoint,
+                "POLYLINE" => ArcGIS.Core.Geometry.GeometryType.Polyline,
+                "POLYGON" => ArcGIS.Core.Geometry.GeometryType.Polygon,
+                var other => throw new ArgumentException($"Unknown geometry type {other}."),
+            };
+            string sr = args.Count > 6 ? args[6] : string.Empty;
+            var spatialReference = string.IsNullOrEmpty(sr) ? null
+                : int.TryParse(sr, out int wkid) ? ArcGIS.Core.Geometry.SpatialReferenceBuilder.CreateSpatialReference(wkid)
+                : ArcGIS.Core.Geometry.SpatialReferenceBuilder.CreateSpatialReference(sr);
+            var shape = new ShapeDescription(geometryType, spatialReference)
+            {
+                HasM = args.Count > 4 && args[4].Equals("ENABLED", StringComparison.OrdinalIgnoreCase),
+                HasZ = args.Count > 5 && args[5].Equals("ENABLED", StringComparison.OrdinalIgnoreCase),
+            };
+            using var gdb = Open(gdbPath);
+            var builder = new SchemaBuilder(gdb);
+            builder.Create(new FeatureClassDescription(name, Array.Empty<FieldDescription>(), shape));
+            if (!builder.Build())
+                throw new InvalidOperationException(string.Join("; ", builder.ErrorMessages));
+            return $"Created feature class {name} in {gdbPath}.";
         }
 
         private static Geodatabase Open(string gdbPath) => new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
