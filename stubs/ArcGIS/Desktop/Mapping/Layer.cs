@@ -10,8 +10,10 @@ namespace ArcGIS.Desktop.Mapping
         {
         }
 
-        internal Layer(string name, string uri, CIMDataConnection dataConnection) : base(name, uri)
+        internal Layer(string name, string uri, CIMDataConnection dataConnection)
         {
+            Name = name;
+            URI = uri;
             DataConnection = dataConnection;
         }
 

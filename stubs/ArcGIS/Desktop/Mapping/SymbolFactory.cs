@@ -15,7 +15,6 @@ namespace ArcGIS.Desktop.Mapping
         public CIMLineSymbol ConstructLineSymbol(CIMColor color, double width) => new CIMLineSymbol { Color = color, Size = width };
 
         public CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color) => new CIMPolygonSymbol { Color = color };
-    
 
         /// <summary>A line symbol 1 point wide.</summary>
         public CIMLineSymbol ConstructLineSymbol(CIMColor color) => ConstructLineSymbol(color, 1);
@@ -23,5 +22,5 @@ namespace ArcGIS.Desktop.Mapping
         /// <summary>A polygon symbol of this colour; the stand-in draws nothing, so pattern and outline are not kept.</summary>
         public CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleStipplePattern pattern, CIMColor outlineColor) =>
             ConstructPolygonSymbol(color);
-}
+    }
 }

@@ -9,23 +9,6 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
 {
     public static class Geoprocessing
     {
-        /// <summary>The tool's parameter values, as the text the tools take.</summary>
-        public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
-            (arguments ?? Array.Empty<object>()).Select(a => a switch
-            {
-                null => string.Empty,
-                bool b => b ? "true" : "false",
-                ArcGIS.Core.Geometry.SpatialReference sr => sr.Wkid != 0 ? sr.Wkid.ToString(System.Globalization.CultureInfo.InvariantCulture) : sr.Wkt,
-                IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
-                _ => a.ToString(),
-            }).ToList();
-
-        /// <summary>Environment settings given in order; unset (null) ones are left out.</summary>
-        public static IReadOnlyList<KeyValuePair<string, string>> MakeEnvironmentArray(params object[] settings) =>
-            (settings ?? Array.Empty<object>())
-                .Select((value, index) => new KeyValuePair<string, string>(index.ToString(), value?.ToString()))
-                .Where(kv => kv.Value != null).ToList();
-
         public static Task<IGPResult> ExecuteToolAsync(
             string toolPath,
             IEnumerable<string> values,
@@ -116,6 +99,51 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             return $"Deleted {name}.";
         }
 
+        private static Geodatabase Open(string gdbPath) => new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
+
+        private static (string gdbPath, string name) SplitDatasetPath(string path)
+        {
+            int i = path.LastIndexOfAny(new[] { '\\', '/' });
+            if (i <= 0)
+                throw new ArgumentException($"{path} is not a dataset path.");
+            return (path.Substring(0, i), path.Substring(i + 1));
+        }
+
+        private static string Arg(IReadOnlyList<string> args, int index, string name) =>
+            index < args.Count && !string.IsNullOrEmpty(args[index]) ? args[index] : throw new ArgumentException($"The parameter {name} is missing.");
+
+        private sealed class GPMessage : IGPMessage
+        {
+            public GPMessage(GPMessageType type, string text) { Type = type; Text = text; }
+            public GPMessageType Type { get; }
+            public string Text { get; }
+        }
+
+        private sealed class GPResult : IGPResult
+        {
+            public GPResult(bool isFailed, params IGPMessage[] messages) { IsFailed = isFailed; Messages = messages; }
+            public bool IsFailed { get; }
+            public IEnumerable<IGPMessage> Messages { get; }
+            public string ReturnValue => string.Empty;
+        }
+
+        /// <summary>The tool's parameter values, as the text the tools take.</summary>
+        public static IReadOnlyList<string> MakeValueArray(params object[] arguments) =>
+            (arguments ?? Array.Empty<object>()).Select(a => a switch
+            {
+                null => string.Empty,
+                bool b => b ? "true" : "false",
+                ArcGIS.Core.Geometry.SpatialReference sr => sr.Wkid != 0 ? sr.Wkid.ToString(System.Globalization.CultureInfo.InvariantCulture) : sr.Wkt,
+                IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+                _ => a.ToString(),
+            }).ToList();
+
+        /// <summary>Environment settings given in order; unset (null) ones are left out.</summary>
+        public static IReadOnlyList<KeyValuePair<string, string>> MakeEnvironmentArray(params object[] settings) =>
+            (settings ?? Array.Empty<object>())
+                .Select((value, index) => new KeyValuePair<string, string>(index.ToString(), value?.ToString()))
+                .Where(kv => kv.Value != null).ToList();
+
         /// <summary>
         /// CreateFeatureclass(out_path, out_name, geometry_type, template, has_m, has_z,
         /// spatial_reference): a feature class with its object id and shape fields; the spatial
@@ -147,35 +175,6 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             if (!builder.Build())
                 throw new InvalidOperationException(string.Join("; ", builder.ErrorMessages));
             return $"Created feature class {name} in {gdbPath}.";
-        }
-
-        private static Geodatabase Open(string gdbPath) => new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
-
-        private static (string gdbPath, string name) SplitDatasetPath(string path)
-        {
-            int i = path.LastIndexOfAny(new[] { '\\', '/' });
-            if (i <= 0)
-                throw new ArgumentException($"{path} is not a dataset path.");
-            return (path.Substring(0, i), path.Substring(i + 1));
-        }
-
-        private static string Arg(IReadOnlyList<string> args, int index, string name) =>
-            index < args.Count && !string.IsNullOrEmpty(args[index]) ? args[index] : throw new ArgumentException($"The parameter {name} is missing.");
-
-        private sealed class GPMessage : IGPMessage
-        {
-            public GPMessage(GPMessageType type, string text) { Type = type; Text = text; }
-            public GPMessageType Type { get; }
-            public string Text { get; }
-        }
-
-        private sealed class GPResult : IGPResult
-        {
-            public GPResult(bool isFailed, params IGPMessage[] messages) { IsFailed = isFailed; Messages = messages; }
-            public string ReturnValue => IsFailed ? string.Empty : Messages.FirstOrDefault()?.Text ?? string.Empty;
-            public bool IsFailed { get; }
-            public IEnumerable<IGPMessage> Messages { get; }
-            public IEnumerable<IGPMessage> ErrorMessages => Messages.Where(m => m.Type == GPMessageType.Error);
         }
     }
 }
