@@ -62,5 +62,8 @@ namespace ArcGIS.Desktop.Mapping
             Add(Layers);
             return all;
         }
+
+        /// <summary>A 2D map, or a scene when its view shows it in 3D.</summary>
+        public MapType MapType { get; internal set; } = MapType.Map;
     }
 }
