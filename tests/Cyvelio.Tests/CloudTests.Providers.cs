@@ -14,15 +14,6 @@ namespace Cyvelio.Tests;
 /// </summary>
 public partial class CloudTests
 {
-    /// <summary>
-    /// The providers take their logger from GroundModelCore, which the module starts.
-    /// </summary>
-    public CloudTests()
-    {
-        if (GroundModelCore.Resolve<Microsoft.Extensions.Logging.ILogger>() is null)
-            GroundModelCore.initialize(null, null);
-    }
-
     private const string Sample = "seismic volume bytes";
 
     /// <summary>

@@ -1,14 +1,401 @@
 using System.Collections.ObjectModel;
+using System.Net;
+using System.Reflection;
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Data.DDL;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
 using Cyvelio.Models;
+using Cyvelio.Services;
+using Cyvelio.UI;
 
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// Cloud connections and storage browsing (J23): the rules of the URLs and connection strings.
-/// The tests of the data providers against the storage emulators are in CloudTests.Providers.cs.
+/// Cloud connections and storage browsing (J23) and VDS copies between local disk, S3 and Azure
+/// (J20, J21), from their panes' view models against the storage emulators; then the rules of the
+/// URLs and connection strings. The data providers alone are tested in CloudTests.Providers.cs.
+/// The module tests start and stop GroundModelCore, whose services these tests use, so they run
+/// apart (one collection).
 /// </summary>
-public partial class CloudTests
+[Collection("Licence server")]
+public partial class CloudTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("cloud-").FullName;
+
+    static CloudTests()
+    {
+        // The connections these tests save go to a file of their own.
+        CloudConnectionService.StorePath = Path.Combine(Path.GetTempPath(), $"cyvelio-connections-{Guid.NewGuid():N}.json");
+        // An Azure storage account is named by its public host, <account>.blob.core.windows.net,
+        // which the VDS URLs need: requests to such hosts go to the emulator instead.
+        var endpoint = Environment.GetEnvironmentVariable("CYVELIO_AZURE_BLOB_ENDPOINT");
+        if (!string.IsNullOrEmpty(endpoint))
+            HttpClient.DefaultProxy = new AzureHostsToEmulator(new Uri(endpoint));
+    }
+
+    /// <summary>
+    /// The panes and providers take their services and logger from GroundModelCore, which the
+    /// module starts (and disposes when it stops).
+    /// </summary>
+    public CloudTests()
+    {
+        try
+        {
+            if (GroundModelCore.Resolve<Microsoft.Extensions.Logging.ILogger>() is not null)
+                return;
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+        GroundModelCore.initialize(null, null);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>
+    /// The emulator takes the account from the host name of a request it gets as a proxy; every
+    /// other request goes direct.
+    /// </summary>
+    private sealed class AzureHostsToEmulator(Uri emulator) : IWebProxy
+    {
+        private readonly Uri _emulator = new(emulator.GetLeftPart(UriPartial.Authority));
+
+        public ICredentials? Credentials { get; set; }
+
+        public Uri GetProxy(Uri destination) => _emulator;
+
+        public bool IsBypassed(Uri host) => !host.Host.EndsWith(".blob.core.windows.net", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// The emulator's account as a storage account connection string gives it: name and key, no
+    /// endpoint of its own (the emulator serves http).
+    /// </summary>
+    private static AzureConnectionConfig? AzureAccount()
+    {
+        if (Emulator("CYVELIO_AZURE_BLOB_ENDPOINT") is null)
+            return null;
+        return AzureConnectionConfig.BuildFromConnectionString(Guid.NewGuid(), "account",
+            $"DefaultEndpointsProtocol=http;AccountName={Emulator("CYVELIO_AZURE_ACCOUNT")};AccountKey={Emulator("CYVELIO_AZURE_KEY")};EndpointSuffix=core.windows.net");
+    }
+
+    private string MakeVds()
+    {
+        var segy = SegyFile.Write(Path.Combine(_dir, "cube.sgy"), SegyFile.Cube());
+        var vds = Path.Combine(_dir, "cube.vds");
+        var result = SegyInterop.Utils.ConvertSegyToVds([segy], vds, false, null, "", 2, "none", 0, false, 0, 1, false,
+            "inlinenumber", "ms", "", false, false, "", false);
+        Assert.True(result.isSuccess, result.errorOrResult);
+        return vds;
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!condition() && DateTime.UtcNow < deadline)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    /// <summary>
+    /// The host runs commands on its UI thread, whose context the job queue reports back to; here
+    /// each callback runs on a pool thread with this context current.
+    /// </summary>
+    private sealed class UiContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            SetSynchronizationContext(this);
+            d(state);
+        });
+
+        public override SynchronizationContext CreateCopy() => this;
+    }
+
+    /// <summary>
+    /// Runs a pane's command and waits for the job it queues, and for the edits that job left on the
+    /// host's worker; null when no job is queued (within the wait, for a command that queues it
+    /// later).
+    /// </summary>
+    private static async Task<JobInfo?> RunJob(Action command, int waitSeconds = 0)
+    {
+        var jobs = GroundModelCore.Resolve<IJobManager>();
+        var before = jobs.WorkItems.Count;
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new UiContext());
+        try
+        {
+            command();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+        var deadline = DateTime.UtcNow.AddSeconds(waitSeconds);
+        while (jobs.WorkItems.Count == before && DateTime.UtcNow < deadline)
+            await Task.Delay(50);
+        if (jobs.WorkItems.Count == before)
+            return null;
+        var job = jobs.WorkItems.Last();
+        await WaitUntil(() => job.Task is not null);
+        await job.Task;
+        await QueuedTask.Run(() => { });
+        return job;
+    }
+
+    [Fact]
+    public void ConnectionsPaneSetsTheDefaultAndDeletesWhatTheDialogSaved()
+    {
+        var service = GroundModelCore.Resolve<ICloudConnectionService>();
+        var pane = new CloudLoginDockPaneViewModel();
+        // What the connection dialog saves: two new connections, then the second edited (same id).
+        var aws = AwsConnectionConfig.BuildFromProfile(Guid.NewGuid(), "survey", "survey");
+        var azure = AzureConnectionConfig.BuildFromAccountNameAndKey(Guid.NewGuid(), "archive", "acct", "K");
+        var edited = AzureConnectionConfig.BuildFromSASUrl(azure.Id, "archive (SAS)", "https://acct.blob.core.windows.net/?sv=1&sig=abc");
+        foreach (var config in new ICloudConnectionConfig[] { aws, azure, edited })
+        {
+            service.Add(config);
+            service.Save();
+        }
+
+        var row = new CloudConnectionViewModel(service.Connections[azure.Id.ToString()], service);
+        Assert.True(pane.SetDefaultConnectionConfigCmd.CanExecute(row));
+        pane.SetDefaultConnectionConfigCmd.Execute(row);
+        Assert.True(row.IsDefault);
+        Assert.False(pane.SetDefaultConnectionConfigCmd.CanExecute(row));
+        pane.DeleteConnectionConfigCmd.Execute(new CloudConnectionViewModel(aws, service));
+
+        // The store, as the next session reads it.
+        var stored = new CloudConnectionService();
+        Assert.False(stored.Connections.ContainsKey(aws.Id.ToString()));
+        var byDefault = Assert.IsType<AzureConnectionConfig>(stored.GetDefault());
+        Assert.Equal(("archive (SAS)", edited.GetConnectionString()), (byDefault.Title, byDefault.GetConnectionString()));
+        Assert.Contains(stored.Connections.Values, c => c.Provider == CloudProvider.Local);
+    }
+
+    [Fact]
+    public void BrowserConnectsAndListsContainersAndPrefixes()
+    {
+        var config = AzureAccount();
+        if (config is null)
+            return;
+        var name = MakeContainer(config);
+        GroundModelCore.Resolve<ICloudConnectionService>().Add(config);
+
+        var browser = new CloudBrowserDockPaneViewModel { SelectedConnectionConfig = config };
+
+        Assert.True(config.IsConnected);
+        browser.Open(Assert.Single(browser.Items, i => i.GetContainer().Bucketname == name));
+        Assert.Equal(new[] { "📁 volumes", "readme.txt" }, browser.Items.Select(i => i.Name));
+        browser.Open(browser.Items[0]);
+        Assert.Equal($"http://{Emulator("CYVELIO_AZURE_ACCOUNT")}.blob.core.windows.net/{name}/volumes/", browser.CurrentUrl);
+        Assert.Equal(new[] { "📁 deep", "a.vds" }, browser.Items.Select(i => i.Name));
+        browser.Up();
+        browser.Up();
+        Assert.Contains(browser.Items, i => i.ItemType == StorageItem.ITEM_TYPE.Bucket && i.GetContainer().Bucketname == name);
+    }
+
+    [Fact]
+    public async Task BrowserActionsGiveTheUrlAndAPresignedUrlOfTheSelection()
+    {
+        var config = AzureAccount();
+        if (config is null)
+            return;
+        var name = MakeContainer(config);
+        var browser = new CloudBrowserDockPaneViewModel { SelectedConnectionConfig = config };
+        browser.Open(new StorageItem(StorageItem.ITEM_TYPE.Folder, new Bucket(name, string.Empty), "volumes/", 0, string.Empty));
+
+        var args = browser.GetActionArgs(browser.Items.Where(i => i.ItemType == StorageItem.ITEM_TYPE.Object));
+
+        // Copy URL puts the URLs on the clipboard; the actions record them with their connection.
+        var url = Assert.Single(args.Urls);
+        Assert.Equal($"http://{Emulator("CYVELIO_AZURE_ACCOUNT")}.blob.core.windows.net/{name}/volumes/a.vds", url);
+        args.RegisterToLookup();
+        Assert.Same(config, GroundModelCore.Resolve<ICloudLookupService>().Lookup(url));
+        // Get Presigned Download URL asks the connection's provider for each URL.
+        var presigned = DataProviderFactory.BuildDataProvider(args.ConnectionConfig)!.GeneratePresignedUrl(url, 1);
+        using var http = new HttpClient();
+        Assert.Equal(Sample, await http.GetStringAsync(presigned));
+    }
+
+    [Fact]
+    public async Task VdsCopyPaneCopiesToS3AndBackByTheConflictOption()
+    {
+        var s3 = S3Connection();
+        if (s3 is null)
+            return;
+        var bucket = MakeBucket(s3);
+        var vds = MakeVds();
+        var local = new LocalConnectionConfig();
+        var upload = new VdsCopyDockPaneViewModel
+        {
+            SourceVdsUrls = [vds],
+            SelectedSourceConnection = local,
+            OutputFolder = $"s3://{bucket}/copies/",
+            SelectedDestinationConnection = s3,
+        };
+        Assert.True(upload.VdsCopyCommand.CanExecute(null));
+
+        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
+        Assert.Equal(ConflictResolutionOption.Overwrite, upload.SelectedConflictResolutionOption);
+        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
+        upload.SelectedConflictResolutionOption = ConflictResolutionOption.KeepBoth;
+        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
+        upload.SelectedConflictResolutionOption = ConflictResolutionOption.Skip;
+        Assert.Null(await RunJob(() => upload.VdsCopyCommand.Execute(null)));
+        upload.SelectedConflictResolutionOption = ConflictResolutionOption.Cancel;
+        Assert.Null(await RunJob(() => upload.VdsCopyCommand.Execute(null)));
+        var provider = DataProviderFactory.BuildDataProvider(s3)!;
+        Assert.True(provider.IsExisting($"s3://{bucket}/copies/cube.vds"));
+        Assert.True(provider.IsExisting($"s3://{bucket}/copies/cube(1).vds"));
+        Assert.False(provider.IsExisting($"s3://{bucket}/copies/cube(2).vds"));
+
+        var back = Directory.CreateDirectory(Path.Combine(_dir, "back")).FullName;
+        var download = new VdsCopyDockPaneViewModel
+        {
+            SourceVdsUrls = [$"s3://{bucket}/copies/cube(1).vds"],
+            SelectedSourceConnection = s3,
+            OutputFolder = back,
+            SelectedDestinationConnection = local,
+        };
+        Assert.Equal(JobState.Success, (await RunJob(() => download.VdsCopyCommand.Execute(null)))?.State);
+        Assert.Equal(File.ReadAllBytes(vds), File.ReadAllBytes(Path.Combine(back, "cube(1).vds")));
+    }
+
+    [Fact]
+    public async Task VdsCopyPaneCopiesToAzureAndBack()
+    {
+        var azure = AzureAccount();
+        if (azure is null)
+            return;
+        var folder = $"https://{Emulator("CYVELIO_AZURE_ACCOUNT")}.blob.core.windows.net/{MakeContainer(azure)}/copies/";
+        var vds = MakeVds();
+        var local = new LocalConnectionConfig();
+        var upload = new VdsCopyDockPaneViewModel
+        {
+            SourceVdsUrls = [vds],
+            SelectedSourceConnection = local,
+            OutputFolder = folder,
+            SelectedDestinationConnection = azure,
+            SelectedConflictResolutionOption = ConflictResolutionOption.KeepBoth,
+        };
+        Assert.True(upload.VdsCopyCommand.CanExecute(null));
+
+        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
+        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
+        var provider = DataProviderFactory.BuildDataProvider(azure)!;
+        Assert.True(provider.IsExisting(folder + "cube.vds"));
+        Assert.True(provider.IsExisting(folder + "cube(1).vds"));
+
+        var back = Directory.CreateDirectory(Path.Combine(_dir, "back")).FullName;
+        var download = new VdsCopyDockPaneViewModel
+        {
+            SourceVdsUrls = [folder + "cube(1).vds"],
+            SelectedSourceConnection = azure,
+            OutputFolder = back,
+            SelectedDestinationConnection = local,
+        };
+        Assert.Equal(JobState.Success, (await RunJob(() => download.VdsCopyCommand.Execute(null)))?.State);
+        Assert.Equal(File.ReadAllBytes(vds), File.ReadAllBytes(Path.Combine(back, "cube(1).vds")));
+    }
+
+    [Fact]
+    public async Task FeatureClassCopyPaneCopiesEachFeaturesVdsAndRewritesItsUrl()
+    {
+        var s3 = S3Connection();
+        if (s3 is null)
+            return;
+        var bucket = MakeBucket(s3);
+        var vds = MakeVds();
+        var source = Path.Combine(_dir, "source.gdb");
+        using (var gdb = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(source))))
+        {
+            var builder = new SchemaBuilder(gdb);
+            builder.Create(new FeatureClassDescription("Lines", new[] { FieldDescription.CreateStringField("URL", 255) },
+                new ShapeDescription(GeometryType.Point, SpatialReferences.WGS84)));
+            Assert.True(builder.Build());
+            using var lines = gdb.OpenDataset<FeatureClass>("Lines");
+            foreach (var url in new[] { vds, Path.Combine(_dir, "missing.vds") })
+            {
+                using var row = lines.CreateRowBuffer();
+                row["URL"] = url;
+                row["SHAPE"] = MapPointBuilderEx.CreateMapPoint(1, 2, SpatialReferences.WGS84);
+                lines.CreateRow(row).Dispose();
+            }
+        }
+        var target = Path.Combine(_dir, "target.gdb");
+        var pane = new VdsFeatureClassCopyDockPaneViewModel();
+
+        pane.SelectedFeatureClassItem = new ProInputItem("Lines", source, "Lines");
+        await WaitUntil(() => pane.SelectedSourceConnection is not null);
+        Assert.Equal(CloudProvider.Local, pane.SelectedSourceConnection!.Provider);
+        pane.SelectedDatabaseItem = new DatabaseItem { Path = target, Name = "target.gdb" };
+        await WaitUntil(() => pane.TargetFeatureClass is not null);
+        pane.OutputFolder = $"s3://{bucket}/lines/";
+        pane.SelectedDestinationConnection = s3;
+        Assert.True(pane.VdsFeatureClassCopyCommand.CanExecute(null));
+
+        // The missing volume's copy fails, and its feature leaves the copy.
+        Assert.Equal(JobState.Faulted, (await RunJob(() => pane.VdsFeatureClassCopyCommand.Execute(null), 60))?.State);
+        var copied = FeatureClassUtils.GetFieldValues(new ProInputItem("", target, pane.TargetFeatureClass!), "URL");
+        Assert.Equal($"s3://{bucket}/lines/cube.vds", Assert.Single(copied).Item2);
+        Assert.True(DataProviderFactory.BuildDataProvider(s3)!.IsExisting($"s3://{bucket}/lines/cube.vds"));
+    }
+
+    [Fact]
+    public void VdsCopyNeedsEachUrlToFitItsConnection()
+    {
+        var local = new LocalConnectionConfig();
+        var aws = AwsConnectionConfig.BuildFromProfile(Guid.NewGuid(), "aws", "default");
+        var azure = AzureConnectionConfig.BuildFromConnectionString(Guid.NewGuid(), "azure", "UseDevelopmentStorage=true");
+        var pane = new VdsCopyDockPaneViewModel
+        {
+            SourceVdsUrls = [Path.Combine(_dir, "a.vds")],
+            SelectedSourceConnection = local,
+            OutputFolder = _dir,
+            SelectedDestinationConnection = local,
+        };
+        bool Fits() => pane.VdsCopyCommand.CanExecute(null);
+
+        Assert.True(Fits());
+        pane.SelectedSourceConnection = aws;
+        Assert.False(Fits());
+        pane.SourceVdsUrls = ["s3://bucket/a.vds"];
+        Assert.True(Fits());
+        pane.OutputFolder = "https://acct.blob.core.windows.net/box/";
+        Assert.False(Fits());
+        pane.SelectedDestinationConnection = azure;
+        Assert.True(Fits());
+        pane.SelectedDestinationConnection = aws;
+        Assert.False(Fits());
+        pane.OutputFolder = Path.Combine(_dir, "missing");
+        pane.SelectedDestinationConnection = local;
+        Assert.False(Fits());
+    }
+
+    /// <summary>
+    /// The check behind the pane's cross-region warning (the warning itself is a WPF dialog).
+    /// </summary>
+    [Fact]
+    public void CopyFromDiskToABucketOfAnotherRegionIsCrossRegion()
+    {
+        var s3 = S3Connection();
+        if (s3 is null)
+            return;
+        var url = $"s3://{MakeBucket(s3)}/a.vds";
+        var pane = new VdsCopyDockPaneViewModel { SelectedSourceConnection = new LocalConnectionConfig(), SelectedDestinationConnection = s3 };
+        var check = typeof(VdsCopyDockPaneViewModel).GetMethod("IsCrossRegionOperation", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        bool CrossRegion() => (bool)check.Invoke(pane, [url])!;
+
+        // The emulator's buckets are in us-east-1, which S3 reports as no location.
+        Assert.False(CrossRegion());
+        s3.Region = "eu-west-1";
+        Assert.True(CrossRegion());
+        pane.SelectedSourceConnection = s3;
+        Assert.False(CrossRegion());
+    }
+
     [Fact]
     public void UrlSchemePicksTheConnectionOfItsKind()
     {

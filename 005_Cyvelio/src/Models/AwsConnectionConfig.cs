@@ -146,6 +146,9 @@ namespace Cyvelio.Models
                 baseConnectionString += $"Region={this.Region};";
             if (!string.IsNullOrEmpty(this.SessionToken))
                 baseConnectionString += $"SessionToken={this.SessionToken};";
+            // The endpoint of an S3-compatible service, under the name OpenVDS reads it by.
+            if (!string.IsNullOrEmpty(this.ServiceUrl))
+                baseConnectionString += $"EndpointOverride={this.ServiceUrl};";
             return baseConnectionString;
         }
 

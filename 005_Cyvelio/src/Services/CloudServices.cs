@@ -25,6 +25,9 @@ namespace Cyvelio.Services
 
         public CloudConnectionService()
         {
+            // The local file system is always there to copy from and to; it is not stored.
+            var local = new LocalConnectionConfig();
+            Connections[local.Id.ToString()] = local;
             Load();
         }
 

@@ -288,7 +288,8 @@ public class DataProviderS3 : ICloudDataSource
     }
     public string GetRegion()
     {
-        return s3Client.Config.RegionEndpoint.SystemName;
+        // A client of an S3-compatible endpoint has no region endpoint, only the region it signs for.
+        return s3Client.Config.RegionEndpoint?.SystemName ?? s3Client.Config.AuthenticationRegion;
     }
 
     /// <summary>
@@ -428,7 +429,7 @@ public class DataProviderS3 : ICloudDataSource
         // An S3-compatible service is reached at its own endpoint, with path-style bucket URLs.
         if (!string.IsNullOrEmpty(awsCfg.ServiceUrl))
         {
-            return new AmazonS3Client(credentials, new AmazonS3Config { ServiceURL = awsCfg.ServiceUrl, ForcePathStyle = true });
+            return new AmazonS3Client(credentials, new AmazonS3Config { ServiceURL = awsCfg.ServiceUrl, ForcePathStyle = true, AuthenticationRegion = awsCfg.Region });
         }
 
         // Optional region

@@ -168,6 +168,41 @@ namespace Cyvelio
             }
             return null;
         }
+
+        // As in LayerUtils.cs (VdsFeatureClassCopyDockpaneViewModel calls it), without its unused
+        // EditOperation.
+        public static async void UpdateFieldAsync(string gdbPath, string featureClassName, long objectId, string fieldName, object newValue)
+        {
+            await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(() =>
+            {
+                // The field is written directly through the geodatabase's ApplyEdits.
+                using (var geodatabase = new ArcGIS.Core.Data.Geodatabase(new ArcGIS.Core.Data.FileGeodatabaseConnectionPath(new System.Uri(gdbPath))))
+                using (var tmpfeatureClass = geodatabase.OpenDataset<ArcGIS.Core.Data.FeatureClass>(featureClassName))
+                {
+                    // Query the specific feature to update
+                    ArcGIS.Core.Data.QueryFilter queryFilter = new ArcGIS.Core.Data.QueryFilter
+                    {
+                        WhereClause = $"OBJECTID = {objectId}"
+                    };
+
+                    using (var cursor = tmpfeatureClass.Search(queryFilter, false))
+                    {
+                        if (cursor.MoveNext())
+                        {
+                            using (var feature = (ArcGIS.Core.Data.Feature)cursor.Current)
+                            {
+                                // The field value and Store run together as one geodatabase edit.
+                                geodatabase.ApplyEdits(() =>
+                                {
+                                    feature[fieldName] = newValue;
+                                    feature.Store();
+                                });
+                            }
+                        }
+                    }
+                }
+            });
+        }
     }
 
     public static class GPUtils

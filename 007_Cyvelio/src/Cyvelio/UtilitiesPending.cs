@@ -241,3 +241,18 @@ namespace Cyvelio.Metadata
 		DatasetKey ResolveToCanonical(DatasetKey key);
 	}
 }
+
+namespace Cyvelio.UI
+{
+	/// <summary>
+	/// Numbering starts at 1, so default(ConflictResolutionOption) is 0 and matches no option; the
+	/// Description is the display text, which is why KeepBoth shows as "Rename".
+	/// </summary>
+	public enum ConflictResolutionOption
+	{
+		[System.ComponentModel.Description("Overwrite")] Overwrite = 1,
+		[System.ComponentModel.Description("Rename")] KeepBoth = 2,
+		[System.ComponentModel.Description("Skip")] Skip = 3,
+		[System.ComponentModel.Description("Cancel")] Cancel = 4,
+	}
+}

@@ -12,7 +12,7 @@ namespace Cyvelio
         {
             InitializeComponent();
             // The view starts enabled only while the extension state is On.
-            this.IsEnabled = GroundModelModule.Current.State == ExtensionState.On;
+            this.IsEnabled = GroundModelModule.Current.State == ExtensionState.Enabled;
             VdsCopyDockPaneViewModel dataModel = new();
 
             DataContext = dataModel;

@@ -163,6 +163,9 @@ namespace Cyvelio
                 if (provider != null)
                 {
                     var url_region = provider.GetBucketRegion(url);
+                    // S3 reports no location for a bucket in us-east-1.
+                    if (url_region == string.Empty)
+                        url_region = "us-east-1";
                     var conn_region = provider.GetRegion();
                     if (url_region != conn_region)
                     {
@@ -212,7 +215,7 @@ namespace Cyvelio
                 var vdsFileName = ExtractNameFromPathOrUrl(sourceVds);
                 // URL targets are built with Utils.GetSanitizedPath and local targets with
                 // Path.Combine. The KeepBoth branch must build them the same way.
-                var vdsFileOutputPath = Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute) ? Utils.GetSanitizedPath(OutputFolder, vdsFileName) : Path.Combine(OutputFolder, vdsFileName);
+                var vdsFileOutputPath = Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute) ? CloudUtils.GetSanitizedPath(OutputFolder, vdsFileName) : Path.Combine(OutputFolder, vdsFileName);
 
                 if (String.IsNullOrEmpty(sourceVds) || String.IsNullOrEmpty(vdsFileOutputPath))
                 {
@@ -265,7 +268,7 @@ namespace Cyvelio
                                 // cloud targets cost one provider call per attempt.
                                 var pathNew = nameWithoutExt + $"({count})" + ext;
 
-                                vdsFileOutputPath = Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute) ? Utils.GetSanitizedPath(OutputFolder, pathNew) : Path.Combine(OutputFolder, pathNew);
+                                vdsFileOutputPath = Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute) ? CloudUtils.GetSanitizedPath(OutputFolder, pathNew) : Path.Combine(OutputFolder, pathNew);
                                 count++;
                             } while (IsTargetExisting(vdsFileOutputPath));
                             _logger.LogWarning($"Creating {vdsFileOutputPath} since {sourceVds} exists...");

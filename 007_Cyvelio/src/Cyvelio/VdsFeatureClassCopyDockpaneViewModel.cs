@@ -320,7 +320,7 @@ public class VdsFeatureClassCopyDockPaneViewModel : DockPane
             var fileName = CloudUtils.ExtractNameFromPathOrUrl(sourceVds);
             // An absolute URI goes through GetSanitizedPath; anything else is treated as a local
             // folder.
-            var outputVds = Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute) ? Utils.GetSanitizedPath(OutputFolder!, fileName) : Path.Combine(OutputFolder!, fileName);
+            var outputVds = Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute) ? CloudUtils.GetSanitizedPath(OutputFolder!, fileName) : Path.Combine(OutputFolder!, fileName);
             // A bad entry is logged and skipped; the others are still queued.
             if (string.IsNullOrEmpty(sourceVds) || string.IsNullOrEmpty(outputVds))
             {

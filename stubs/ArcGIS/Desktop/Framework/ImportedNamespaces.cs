@@ -48,3 +48,17 @@ namespace ArcGIS.Core.Data.PluginDatastore
     {
     }
 }
+
+namespace ArcGIS.Desktop.Editing
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.CodeGeneration
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
