@@ -8,7 +8,9 @@ namespace OSGeo.OSR
     {
         public static void SetPROJSearchPath(string utf8_path)
         {
-            var list = Native.StringList(new[] { utf8_path });
+            // The add-in names its share\proj folder the Windows way; libgdal gets it with this
+            // platform's separator.
+            var list = Native.StringList(new[] { utf8_path.Replace('\\', Path.DirectorySeparatorChar) });
             try
             {
                 Native.OSRSetPROJSearchPaths(list);
