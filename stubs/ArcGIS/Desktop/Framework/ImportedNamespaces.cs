@@ -1,5 +1,6 @@
 // Stand-in for the ArcGIS Pro host SDK: namespaces the add-in imports with a using but takes no
 // type from. An internal class only makes each namespace exist.
+
 namespace ArcGIS.Desktop.Framework.DragDrop
 {
     internal static class NamespaceAnchor
@@ -78,6 +79,13 @@ namespace ArcGIS.Desktop.Editing.Attributes
 }
 
 namespace ArcGIS.Desktop.Layouts
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.CodeGeneration
 {
     internal static class NamespaceAnchor
     {
