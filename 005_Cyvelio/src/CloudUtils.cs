@@ -239,5 +239,14 @@ namespace Cyvelio
             // Fallback for non-URI local paths
             return Path.GetExtension(pathOrUri);
         }
+
+        /// <summary>
+        /// The URL of a file in a folder URL: one '/' between the folder and the file name, however
+        /// many either side brings.
+        /// </summary>
+        public static string GetSanitizedPath(string folderUrl, string fileName)
+        {
+            return folderUrl.TrimEnd('/', '\\') + "/" + fileName.TrimStart('/', '\\');
+        }
     }
 }

@@ -61,7 +61,10 @@ namespace Cyvelio
             [System.ComponentModel.Description("2 byte")]
             TwoByte = 2,
             [System.ComponentModel.Description("4 byte")]
-            FourByte = 4
+            FourByte = 4,
+            // Names the VDS metadata pane uses for the same widths.
+            Two = TwoByte,
+            Four = FourByte
         }
 
         /// <summary>

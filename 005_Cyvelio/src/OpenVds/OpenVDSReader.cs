@@ -71,8 +71,7 @@ namespace Cyvelio.OpenVds
                 var statistics = new Statistics(DataRange[0], DataRange[1], samples);
                 this._statistics = statistics;
                 AdaptiveSampleHistogram histogram = new AdaptiveSampleHistogram((int)samples, DataRange[0], DataRange[1]);
-                // The loop stops at inlines - 1, so the last slice is never read.
-                for (int i = 0; i < inlines - 1; i++)
+                for (int i = 0; i < inlines; i++)
                 {
                     var start = new int[3] { i, 0, 0 };
                     var end = new int[3] { i + 1, (int)Size[1], (int)Size[2] };

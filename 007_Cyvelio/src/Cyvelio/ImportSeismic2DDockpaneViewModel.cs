@@ -17,7 +17,7 @@ using Cyvelio.Services;
 using Cyvelio.UI;
 using Cyvelio.VolumeReader;
 using Microsoft.Extensions.Logging;
-using SEGYReader = Cyvelio.SEGY.SEGYReader;
+using SEGYReader = Cyvelio.SEGYReader;
 
 namespace Cyvelio
 {
@@ -74,7 +74,7 @@ namespace Cyvelio
                 // the file; with no raw bytes the displayed header is left as it is.
                 if (RawTextualHeader is not null)
                 {
-                    TextualHeader = Utils.DecodeTextualHeader(RawTextualHeader, value == SEGYReader.CharacterEncoding.EBCDIC);
+                    TextualHeader = SeismicFeatureClassUtils.DecodeTextualHeader(RawTextualHeader, value == SEGYReader.CharacterEncoding.EBCDIC);
                 }
                 SetProperty(ref _selectedTextualHeaderEncoding, value, () => SelectedTextualHeaderEncoding);
             }
@@ -520,7 +520,7 @@ namespace Cyvelio
 
             // Must follow the RawTextualHeader assignment above, because this setter decodes the
             // displayed header from those bytes.
-            SelectedTextualHeaderEncoding = Utils.AutoDetectSEGYTextHeaderIsEBCDIC(RawTextualHeader) ?
+            SelectedTextualHeaderEncoding = SeismicFeatureClassUtils.IsEbcdic(RawTextualHeader) ?
                 SEGYReader.CharacterEncoding.EBCDIC :
                 SEGYReader.CharacterEncoding.ASCII;
 

@@ -12,8 +12,9 @@ using System.Runtime;
 using System.Runtime.InteropServices;
 using Cyvelio.Services;
 using Cyvelio.VolumeReader;
+using Cyvelio.Utils;
 using Microsoft.Extensions.Logging;
-using SEGYReader;
+using static Cyvelio.SEGYReader;
 
 using System;
 using System.Collections.Generic;
@@ -24,8 +25,8 @@ using System.Linq;
 using System.Text;
 using System.Windows.Input;
 using Cyvelio.Models;
-using CharacterEncoding = SEGYReader.CharacterEncoding;
-using Environment = Cyvelio.Services.Environment;
+using CharacterEncoding = Cyvelio.SEGYReader.CharacterEncoding;
+using EventLog = ArcGIS.Desktop.Framework.Utilities.EventLog;
 
 namespace Cyvelio
 {
@@ -484,7 +485,7 @@ namespace Cyvelio
                 // Changing the encoding re-decodes the stored bytes. With no bytes, TextualHeader
                 // is left as it is.
                 if (RawTextualHeader != null)
-                    TextualHeader = UI.Utils.DecodeTextualHeader(RawTextualHeader, value == CharacterEncoding.EBCDIC);
+                    TextualHeader = SeismicFeatureClassUtils.DecodeTextualHeader(RawTextualHeader, value == CharacterEncoding.EBCDIC);
             }
         }
 
@@ -632,7 +633,7 @@ namespace Cyvelio
                 ValueMin = reader.Metadata.DataRange[0];
                 ValueMax = reader.Metadata.DataRange[1];
                 RawTextualHeader = reader.Metadata.RawTextualHeader;
-                bool isEBCDIC = UI.Utils.AutoDetectSEGYTextHeaderIsEBCDIC(RawTextualHeader);
+                bool isEBCDIC = SeismicFeatureClassUtils.IsEbcdic(RawTextualHeader);
                 // The encoding setter decodes RawTextualHeader into TextualHeader.
                 SelectedTextualHeaderEncoding = isEBCDIC ? CharacterEncoding.EBCDIC : CharacterEncoding.ASCII;
                 OrigInputFileName = reader.Metadata.InputFileName;
@@ -706,7 +707,7 @@ namespace Cyvelio
                 { "SchemaVersion", "4" },
                 { "Dimension", "3" },
                 { "Droid", Guid.NewGuid().ToString() },
-                { "Name", UI.Utils.GetFileNameWithoutExtension(volumeMeta.InputFileName) },
+                { "Name", SeismicFeatureClassUtils.GetFileNameWithoutExtension(volumeMeta.InputFileName) },
                 { "SeismicZDomain", ZUnitDomain.ToStringForFeatureClass() },
                 { "SeismicZUnit", ZUnitName.ToString() },
                 { "SampleInterval", volumeMeta.ZInc},
@@ -738,8 +739,8 @@ namespace Cyvelio
                 { "SEGYFile", volumeMeta.InputFileName},
                 { "LastModified", DateTime.Now.ToString() },
                 { "NoOfTraces", volumeMeta.Size[0] * volumeMeta.Size[1] },
-                { "TextualFileHeader", UI.Utils.DecodeTextualHeader(volumeMeta.RawTextualHeader, UI.Utils.AutoDetectSEGYTextHeaderIsEBCDIC(volumeMeta.RawTextualHeader))},
-                { "Histogram", Utils.HistogramToString(volumeMeta.Histogram())}
+                { "TextualFileHeader", SeismicFeatureClassUtils.DecodeTextualHeader(volumeMeta.RawTextualHeader, SeismicFeatureClassUtils.IsEbcdic(volumeMeta.RawTextualHeader))},
+                { "Histogram", volumeMeta.Histogram().HistogramToString()}
             };
 
             // InlMax − InlMin equals (Size[0] − 1) × InlStep, so this is the per-inline spacing,

@@ -197,11 +197,11 @@ namespace Cyvelio
       // Get all the input and output filenames together.
       foreach (var segy in InputFileNames)
       {
-        var fn = Utils.GetFileNameWithoutExtension(segy);
+        var fn = SeismicFeatureClassUtils.GetFileNameWithoutExtension(segy);
 
         string outputNc;
         if (Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute))
-          outputNc = Utils.GetSanitizedPath(OutputFolder, fn + ".nc");
+          outputNc = CloudUtils.GetSanitizedPath(OutputFolder, fn + ".nc");
         else
           outputNc = Path.Combine(OutputFolder, fn + ".nc");
         // Check for file conflicts.
@@ -310,8 +310,7 @@ namespace Cyvelio
         inputSegy,
         outputNc,
         SelectedInputConnection.GetConnectionString(),
-        targetOverwrite: false,
-        nameMapping: "inlinenumber")
+        primaryKey: "inlinenumber")
       {
         GlobalMeta = GlobalMeta,
         XMeta = new NetCdfVariableMeta()

@@ -27,3 +27,31 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     {
     }
 }
+
+namespace ArcGIS.Core.Internal.Geometry
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Extensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Core.Geoprocessing
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Mapping
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}

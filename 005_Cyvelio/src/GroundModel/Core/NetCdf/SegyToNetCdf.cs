@@ -34,9 +34,10 @@ namespace Cyvelio.GroundModel.Core.NetCdf
         public static HeaderFieldData FromString(string input)
         {
             // Both '=' and ':' split, so a name that contains either gives the wrong part count
-            // and throws.
+            // and throws. Coordinate fields carry a fourth part, their format
+            // ("ensemblexcoordinate=181:4:Integer", as Cyvelio.HeaderFieldData writes them).
             string[] parts = input.Split(new char[] { '=', ':' });
-            if (parts.Length != 3)
+            if (parts.Length != 3 && parts.Length != 4)
             {
                 throw new FormatException("Input string is not in the correct format.");
             }

@@ -1,0 +1,113 @@
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
+using Cyvelio.Models;
+using Cyvelio.Services;
+using Cyvelio.SegySDK.SegyIO;
+using Cyvelio.UI;
+using OpenVDSInterop;
+
+namespace Cyvelio.Tests;
+
+/// <summary>
+/// The jobs as their dock panes run them: J22's vertical offsets, J15's name clashes and J18's
+/// volume outlines, through the job manager and the stand-in geodatabase.
+/// </summary>
+public partial class SeismicConversionTests
+{
+    [Fact]
+    public void UpsertPaneWritesConstantScaledAndHeaderOffsets()
+    {
+        Jobs();
+        GroundModelCore.Resolve<ICloudConnectionService>().Add(new LocalConnectionConfig());
+        var segy = Line();
+        var vds = ToVds(segy, true, "ensemblenumber=193:4");
+        var pane = new UpsertVdsMetadataDockpaneViewModel { InputFileNames = vds };
+
+        double[] Run()
+        {
+            Assert.Equal(JobState.Success, RunJob(() => pane.RunCommand.Execute(null)).State);
+            using var wrapper = new OpenVDSWrapper(vds);
+            return wrapper.GetVerticalOffsets();
+        }
+
+        pane.SelectedCalculationMethod = CalculationMethod.Constant;
+        pane.ConstantValue = 12.5;
+        Assert.Equal(new[] { 12.5, 12.5, 12.5, 12.5 }, Run());
+        pane.SelectedCalculationMethod = CalculationMethod.Scale;
+        pane.ScaleValue = 2;
+        Assert.Equal(new[] { 25.0, 25, 25, 25 }, Run());
+        // Trace by trace from the SEG-Y headers: here the crossline numbers, bytes 193-196.
+        pane.SelectedCalculationMethod = CalculationMethod.UseTraceHeader;
+        pane.SegyFileUrl = segy;
+        pane.TraceBytePosition = 193;
+        pane.SelectedFieldWidth = Segy.FieldWidth.Four;
+        Assert.Equal(new[] { 201.0, 202, 203, 204 }, Run());
+    }
+
+    [Theory]
+    [InlineData(ConflictResolutionOption.Overwrite, "cube.nc")]
+    [InlineData(ConflictResolutionOption.KeepBoth, "cube(1).nc")]
+    [InlineData(ConflictResolutionOption.Skip, null)]
+    public void NetCdfPaneSettlesANameClashByTheChosenOption(ConflictResolutionOption option, string? written)
+    {
+        var jobs = Jobs();
+        var existing = Path.Combine(_dir, "cube.nc");
+        File.WriteAllText(existing, "old");
+        var pane = new SegyToNetCdfDockpaneViewModel
+        {
+            InputFileNames = new() { Cube() },
+            OutputFolder = _dir,
+            SelectedInputConnection = new LocalConnectionConfig(),
+            SelectedSpatialReferenceItem = new SpatialReferenceItem("WGS 84 / UTM zone 31N", 32631),
+            SelectedConflictResolutionOption = option
+        };
+        int queued = jobs.WorkItems.Count;
+
+        if (written is null)
+        {
+            pane.ConvertCommand.Execute(null);
+            Assert.Equal(queued, jobs.WorkItems.Count);
+            Assert.Equal("old", File.ReadAllText(existing));
+            return;
+        }
+        Assert.Equal(JobState.Success, RunJob(() => pane.ConvertCommand.Execute(null)).State);
+        using (var file = new NetCdfReader(Path.Combine(_dir, written)))
+            Assert.Equal(5, file.DimensionLength("z"));
+        Assert.Equal(written != "cube.nc", File.ReadAllText(existing) == "old");
+    }
+
+    [Fact]
+    public async Task VolumePaneWritesTheCornerOutlineOfA3DVolume()
+    {
+        Jobs();
+        // Inlines run north, crosslines east, 25 m apart: the outline is a 50 x 25 m rectangle.
+        var traces = SegyFile.Cube().Select(t => t with { X = 50000000 + (t.Crossline - 100) / 2 * 2500, Y = 650000000 + (t.Inline - 10) / 2 * 2500 }).ToList();
+        var zgy = Path.Combine(_dir, "cube.zgy");
+        new SegyToZgy(SegyFile.Write(Path.Combine(_dir, "grid.sgy"), traces), zgy, VerticalDomain.TWT).Run();
+        var gdb = Path.Combine(_dir, "cubes.gdb");
+        Directory.CreateDirectory(gdb);
+        Assert.True(FeatureClassUtils.CreateSeismicFeatureClass(gdb, "Cubes", SeismicFeatureClassDomain.Seismic3DCube, SpatialReferenceBuilder.CreateSpatialReference(32631)));
+        var pane = new ImportZGYDockpaneViewModel
+        {
+            InputVolumes = new() { zgy },
+            SelectedSourceConnection = new LocalConnectionConfig(),
+            SelectedFeatureClassInput = new ProInputItem("Cubes", gdb, "Cubes")
+        };
+
+        RunJob(() => pane.ImportCommand.Execute(null));
+        // The job hands the geodatabase write to the host's worker; this waits for it.
+        await QueuedTask.Run(() => { });
+
+        using var connection = new TableConnection(gdb, "Cubes");
+        using var cursor = connection.featureClass.Search(null, false);
+        Assert.True(cursor.MoveNext());
+        var feature = (Feature)cursor.Current;
+        Assert.Equal(10, Convert.ToInt32(feature["InlMin"]));
+        Assert.Equal(104, Convert.ToInt32(feature["CrlMax"]));
+        Assert.Equal(new Uri(zgy).ToString(), feature["URL"].ToString());
+        var outline = (Polygon)feature.GetShape();
+        Assert.Equal((500000.0, 6500000.0, 500050.0, 6500025.0), (outline.Extent.XMin, outline.Extent.YMin, outline.Extent.XMax, outline.Extent.YMax));
+        Assert.Equal(5, outline.PointCount);
+    }
+}
