@@ -1,7 +1,8 @@
 namespace Cyvelio
 {
     /// <summary>
-    /// A coordinate system offered for selection: its name and WKID.
+    /// A spatial reference picked by the user, kept by its display name and WKID; panes rebuild the
+    /// spatial reference from the WKID when they need it.
     /// </summary>
-    public record SpatialReferenceItem(string Name, int Wkid);
+    public sealed record SpatialReferenceItem(string Name, int Wkid);
 }

@@ -28,13 +28,6 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     }
 }
 
-namespace ArcGIS.Core.Internal.Geometry
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
 namespace ArcGIS.Desktop.Extensions
 {
     internal static class NamespaceAnchor
@@ -42,14 +35,21 @@ namespace ArcGIS.Desktop.Extensions
     }
 }
 
-namespace ArcGIS.Desktop.Core.Geoprocessing
+namespace ArcGIS.Desktop.Catalog
 {
     internal static class NamespaceAnchor
     {
     }
 }
 
-namespace ArcGIS.Desktop.Mapping
+namespace ArcGIS.Core.Data.PluginDatastore
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.Geometry
 {
     internal static class NamespaceAnchor
     {
