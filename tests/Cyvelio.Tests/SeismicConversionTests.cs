@@ -15,6 +15,9 @@ namespace Cyvelio.Tests;
 /// SEG-Y to NetCDF, VDS and ZGY (J15-J17), 3D volumes and 2D lines to features (J18, J19), over
 /// the native and host stand-ins, on small SEG-Y files the tests write.
 /// </summary>
+// The panes take their job queue from GroundModelCore, which the module tests start and stop with
+// the add-in: these tests run apart from them.
+[Collection("Licence server")]
 public partial class SeismicConversionTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("seismic-").FullName;
@@ -61,10 +64,18 @@ public partial class SeismicConversionTests : IDisposable
         Assert.Equal(new float[] { 30, 31, 32, 33, 34 }, data.Skip(5).Take(5));
     }
 
+    /// <summary>The job queue, with GroundModelCore started first when no add-in has started it (or it was stopped).</summary>
     private static IJobManager Jobs()
     {
-        if (GroundModelCore.Resolve<IJobManager>() is null)
-            GroundModelCore.initialize(null, null);
+        try
+        {
+            if (GroundModelCore.Resolve<IJobManager>() is { } jobs)
+                return jobs;
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+        GroundModelCore.initialize(null, null);
         return GroundModelCore.Resolve<IJobManager>();
     }
 

@@ -128,6 +128,14 @@ namespace Cyvelio
         public void CloseFile()
         {
         }
+
+        /// <summary>The open scanner pane; none is open here.</summary>
+        public static SEGYScannerViewModel Instance => null;
+
+        /// <summary>Hands a SEG-Y file and its connection to the scanner; none is open here.</summary>
+        public void SetSEGYFilename(string url, Cyvelio.Models.ICloudConnectionConfig connection)
+        {
+        }
     }
 
     public static class LayerUtils
@@ -167,6 +175,11 @@ namespace Cyvelio
                 }
             }
             return null;
+        }
+
+        /// <summary>Refreshes the display of the layer the item came from; no viewer pane or table view is open here.</summary>
+        public static void updateDataSource(ProInputItem inputLayer)
+        {
         }
     }
 

@@ -3,6 +3,7 @@
 // SurfaceIntersection). Delete this file when Utilities.cs builds.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace Cyvelio
 {
@@ -239,5 +240,65 @@ namespace Cyvelio.Metadata
 		void Clear();
 		void RegisterUriAlias(string uri, DatasetKey canonicalKey);
 		DatasetKey ResolveToCanonical(DatasetKey key);
+	}
+}
+
+// Used by the seismic conversion and import panes.
+namespace Cyvelio
+{
+	public enum SegySampleUnit : int
+	{
+		[Description("milliseconds (ms)")]
+		ms,
+
+		[Description("meter (m)")]
+		m,
+
+		[Description("feet (ft)")]
+		ft,
+	}
+
+	public enum CalculationMethod : int
+	{
+		[Description("Constant")]
+		Constant,
+
+		[Description("Scale")]
+		Scale,
+
+		[Description("Use Trace Header")]
+		UseTraceHeader,
+	}
+
+	/// <summary>
+	/// Each member is its own bit, so filters combine with |, e.g. Segy | Vds is 3 and Zgy alone is
+	/// 4; no member is 0, so default(SeismicDataFilter) selects no file kind.
+	/// </summary>
+	[Flags]
+	public enum SeismicDataFilter
+	{
+		[Description("SEG-Y Files")]
+		Segy = 1,
+
+		[Description("VDS Files")]
+		Vds = 1 << 1,
+
+		[Description("ZGY Files")]
+		Zgy = 1 << 2
+	}
+}
+
+namespace Cyvelio.UI
+{
+	/// <summary>
+	/// Numbering starts at 1, so default(ConflictResolutionOption) is 0 and matches no option; the
+	/// Description is the display text, which is why KeepBoth shows as "Rename".
+	/// </summary>
+	public enum ConflictResolutionOption
+	{
+		[Description("Overwrite")] Overwrite = 1,
+		[Description("Rename")] KeepBoth = 2,
+		[Description("Skip")] Skip = 3,
+		[Description("Cancel")] Cancel = 4,
 	}
 }
