@@ -81,10 +81,8 @@ public partial class SeismicConversionTests
     public async Task VolumePaneWritesTheCornerOutlineOfA3DVolume()
     {
         Jobs();
-        // Inlines run north, crosslines east, 25 m apart: the outline is a 50 x 25 m rectangle.
-        var traces = SegyFile.Cube().Select(t => t with { X = 50000000 + (t.Crossline - 100) / 2 * 2500, Y = 650000000 + (t.Inline - 10) / 2 * 2500 }).ToList();
-        var zgy = Path.Combine(_dir, "cube.zgy");
-        new SegyToZgy(SegyFile.Write(Path.Combine(_dir, "grid.sgy"), traces), zgy, VerticalDomain.TWT).Run();
+        var zgy = Path.Combine(_dir, "grid.zgy");
+        new SegyToZgy(SegyFile.Write(Path.Combine(_dir, "grid.sgy"), Grid()), zgy, VerticalDomain.TWT).Run();
         var gdb = Path.Combine(_dir, "cubes.gdb");
         Directory.CreateDirectory(gdb);
         Assert.True(FeatureClassUtils.CreateSeismicFeatureClass(gdb, "Cubes", SeismicFeatureClassDomain.Seismic3DCube, SpatialReferenceBuilder.CreateSpatialReference(32631)));

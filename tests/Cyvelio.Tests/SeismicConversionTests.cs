@@ -26,6 +26,10 @@ public partial class SeismicConversionTests : IDisposable
 
     private string Cube() => SegyFile.Write(Path.Combine(_dir, "cube.sgy"), SegyFile.Cube());
 
+    /// <summary>The cube with inlines running north and crosslines east, 25 m apart: a 25 x 50 m grid from (500000, 6500000).</summary>
+    private static List<SegyFile.TraceSpec> Grid() =>
+        SegyFile.Cube().Select(t => t with { X = 50000000 + (t.Crossline - 100) / 2 * 2500, Y = 650000000 + (t.Inline - 10) / 2 * 2500 }).ToList();
+
     /// <summary>One 2D line of four traces on inline 7; the ensemble number is the crossline number (bytes 193-196).</summary>
     private string Line()
     {
@@ -196,6 +200,29 @@ public partial class SeismicConversionTests : IDisposable
         Assert.Equal(400030, line.Points[3].X, 6);
         Assert.Equal(6000015, line.Points[3].Y, 6);
         Assert.False(cursor.MoveNext());
+    }
+
+    [Fact]
+    public void LiveTraceOutlineLeavesOutDeadTraces()
+    {
+        // The trace at inline 12, crossline 104 (the north-east corner cell) holds one value only.
+        var traces = Grid();
+        traces[5] = traces[5] with { Samples = new float[] { 7, 7, 7, 7, 7 } };
+        var zgy = Path.Combine(_dir, "grid.zgy");
+        new SegyToZgy(SegyFile.Write(Path.Combine(_dir, "grid.sgy"), traces), zgy, VerticalDomain.TWT).Run();
+        var sref = SpatialReferenceBuilder.CreateSpatialReference(32631);
+
+        using var reader = VolumeReaderFactory.CreateStandaloneVolumeReader(zgy, VolumeReaderType.ZGY);
+        reader.Metadata.setLiveTraceCalculator(new LivetraceCalculator());
+        reader.Metadata.Statistics();
+        var outline = reader.Metadata.liveTracePolygon(sref);
+
+        // The grid's cells span the corner traces: inline halves north, crossline thirds east.
+        var engine = GeometryEngine.Instance;
+        Assert.Equal((500000.0, 6500000.0, 500050.0, 6500025.0), (outline.Extent.XMin, outline.Extent.YMin, outline.Extent.XMax, outline.Extent.YMax));
+        Assert.True(engine.Contains(outline, MapPointBuilderEx.CreateMapPoint(500045, 6500005, sref)));
+        Assert.True(engine.Contains(outline, MapPointBuilderEx.CreateMapPoint(500020, 6500020, sref)));
+        Assert.False(engine.Contains(outline, MapPointBuilderEx.CreateMapPoint(500045, 6500020, sref)));
     }
 
     [Fact]

@@ -4,6 +4,8 @@
 // returns a failed result with its message; it does not throw.
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
+using ArcGIS.Core.Data.Raster;
+using ArcGIS.Core.Geometry;
 
 namespace ArcGIS.Desktop.Core.Geoprocessing
 {
@@ -21,11 +23,14 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             try
             {
                 cancellationToken?.ThrowIfCancellationRequested();
-                string message = toolPath.ToLowerInvariant() switch
+                string message = ToolName(toolPath) switch
                 {
                     "management.createtable" => CreateTable(args),
                     "management.addfield" => AddField(args),
                     "management.delete" => Delete(args),
+                    "management.createrasterdataset" => CreateRasterDataset(args, environments),
+                    "management.copyraster" => CopyRaster(args),
+                    "conversion.rastertopolygon" => RasterToPolygon(args),
                     _ => throw new NotSupportedException($"The stand-in host has no tool {toolPath}."),
                 };
                 return Task.FromResult<IGPResult>(new GPResult(false, new GPMessage(GPMessageType.Informative, message)));
@@ -98,7 +103,10 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             return $"Deleted {name}.";
         }
 
-        private static Geodatabase Open(string gdbPath) => new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
+        // A path starting with "memory" is a memory workspace, named by the rest of the path.
+        private static Geodatabase Open(string gdbPath) => gdbPath.StartsWith("memory")
+            ? new Geodatabase(new MemoryConnectionProperties(gdbPath.Substring("memory".Length)))
+            : new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
 
         private static (string gdbPath, string name) SplitDatasetPath(string path)
         {
@@ -141,5 +149,118 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             (settings ?? Array.Empty<object>())
                 .Select((value, index) => new KeyValuePair<string, string>(index.ToString(), value?.ToString()))
                 .Where(kv => kv.Value != null).ToList();
+
+        /// <summary>"Tool_toolbox" or "toolbox.Tool", as "toolbox.tool".</summary>
+        private static string ToolName(string toolPath)
+        {
+            int i = toolPath.LastIndexOf('_');
+            return (i > 0 && !toolPath.Contains('.') ? toolPath.Substring(i + 1) + "." + toolPath.Substring(0, i) : toolPath).ToLowerInvariant();
+        }
+
+        // Where MakeEnvironmentArray puts the extent ("xmin ymin xmax ymax") and the cell size, in
+        // the order the add-in passes its settings.
+        private const string ExtentEnvironment = "7", CellSizeEnvironment = "12";
+
+        private static RasterPixelType PixelType(string pixelType) => pixelType.ToUpperInvariant() switch
+        {
+            "8_BIT_UNSIGNED" => RasterPixelType.U8,
+            var other => throw new ArgumentException($"Unknown pixel type {other}."),
+        };
+
+        private static RasterStore OpenRaster(string path)
+        {
+            var (gdbPath, name) = SplitDatasetPath(path);
+            using var gdb = Open(gdbPath);
+            lock (gdb.Store)
+                return gdb.Store.Rasters.TryGetValue(name, out var store) ? store : throw new InvalidOperationException($"{name} does not exist in {gdbPath}.");
+        }
+
+        private static void AddRaster(string gdbPath, RasterStore store)
+        {
+            using var gdb = Open(gdbPath);
+            lock (gdb.Store)
+                gdb.Store.Rasters[store.Name] = store;
+        }
+
+        /// <summary>
+        /// CreateRasterDataset(out_path, out_name, cellsize, pixel_type, raster_spatial_reference,
+        /// number_of_bands, ...): an empty raster over the extent environment, one cell per cell size.
+        /// </summary>
+        private static string CreateRasterDataset(IReadOnlyList<string> args, IEnumerable<KeyValuePair<string, string>> environments)
+        {
+            string gdbPath = Arg(args, 0, "out_path"), name = Arg(args, 1, "out_name");
+            var env = (environments ?? Array.Empty<KeyValuePair<string, string>>()).ToDictionary(kv => kv.Key, kv => kv.Value);
+            double[] Numbers(string text) => text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var extent = env.TryGetValue(ExtentEnvironment, out var e) ? Numbers(e) : throw new ArgumentException("The extent environment is not set.");
+            double cell = Numbers(args.Count > 2 && args[2] != "" ? args[2] : env[CellSizeEnvironment])[0];
+            int bands = args.Count > 5 && args[5] != "" ? int.Parse(args[5]) : 1;
+            var sr = args.Count > 4 && args[4] != "" ? SpatialReferenceBuilder.CreateSpatialReference(args[4]) : null;
+            var store = new RasterStore(name, (int)Math.Round((extent[2] - extent[0]) / cell), (int)Math.Round((extent[3] - extent[1]) / cell), bands,
+                EnvelopeBuilderEx.CreateEnvelope(extent[0], extent[1], extent[2], extent[3], sr), PixelType(Arg(args, 3, "pixel_type")), null);
+            AddRaster(gdbPath, store);
+            return $"Created raster {name} in {gdbPath}.";
+        }
+
+        /// <summary>
+        /// CopyRaster(in_raster, out_rasterdataset, config_keyword, background_value, nodata_value,
+        /// onebit_to_eightbit, colormap_to_RGB, pixel_type, ...): the cells with the given no-data value.
+        /// </summary>
+        private static string CopyRaster(IReadOnlyList<string> args)
+        {
+            var source = OpenRaster(Arg(args, 0, "in_raster"));
+            var (gdbPath, name) = SplitDatasetPath(Arg(args, 1, "out_rasterdataset"));
+            double? noData = args.Count > 4 && double.TryParse(args[4], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var nd) ? nd : source.NoData;
+            var pixelType = args.Count > 7 && args[7] != "" ? PixelType(args[7]) : source.PixelType;
+            var copy = new RasterStore(name, source.Width, source.Height, source.Bands.Length, source.Extent, pixelType, noData);
+            for (int b = 0; b < source.Bands.Length; b++)
+                Array.Copy(source.Bands[b], copy.Bands[b], source.Bands[b].Length);
+            AddRaster(gdbPath, copy);
+            return $"Copied raster to {name}.";
+        }
+
+        /// <summary>
+        /// RasterToPolygon(in_raster, out_polygon_features, simplify, raster_field,
+        /// create_multipart_features): the cells of each value of the first band, no-data left out,
+        /// as polygons with the value in gridcode; MULTIPLE_OUTER_PART makes one feature per value.
+        /// The edges follow the cells (no simplification).
+        /// </summary>
+        private static string RasterToPolygon(IReadOnlyList<string> args)
+        {
+            var raster = OpenRaster(Arg(args, 0, "in_raster"));
+            var (gdbPath, name) = SplitDatasetPath(Arg(args, 1, "out_polygon_features"));
+            bool multipart = args.Count > 4 && args[4].Equals("MULTIPLE_OUTER_PART", StringComparison.OrdinalIgnoreCase);
+            using var gdb = Open(gdbPath);
+            var builder = new SchemaBuilder(gdb);
+            builder.Create(new FeatureClassDescription(name, new[] { new FieldDescription("gridcode", FieldType.Integer) },
+                new ShapeDescription(GeometryType.Polygon, raster.SpatialReference)));
+            if (!builder.Build())
+                throw new InvalidOperationException(string.Join("; ", builder.ErrorMessages));
+
+            double cw = raster.Extent.Width / raster.Width, ch = raster.Extent.Height / raster.Height;
+            var factory = new NetTopologySuite.Geometries.GeometryFactory();
+            var cells = raster.Bands[0];
+            using var featureClass = gdb.OpenDataset<FeatureClass>(name);
+            foreach (var value in cells.Where(v => v != raster.NoData).Distinct().OrderBy(v => v))
+            {
+                var squares = new List<NetTopologySuite.Geometries.Geometry>();
+                for (int r = 0; r < raster.Height; r++)
+                    for (int c = 0; c < raster.Width; c++)
+                        if (cells[r * raster.Width + c] == value)
+                        {
+                            double x = raster.Extent.XMin + c * cw, y = raster.Extent.YMax - (r + 1) * ch;
+                            squares.Add(factory.ToGeometry(new NetTopologySuite.Geometries.Envelope(x, x + cw, y, y + ch)));
+                        }
+                var area = NetTopologySuite.Operation.Union.CascadedPolygonUnion.Union(squares);
+                var parts = multipart ? new[] { area } : Enumerable.Range(0, area.NumGeometries).Select(area.GetGeometryN).ToArray();
+                foreach (var part in parts)
+                {
+                    var buffer = featureClass.CreateRowBuffer();
+                    buffer["gridcode"] = (int)value;
+                    buffer[featureClass.GetDefinition().GetShapeField()] = GeometryEngine.FromNts(part, raster.SpatialReference, GeometryType.Polygon, false);
+                    featureClass.CreateRow(buffer).Dispose();
+                }
+            }
+            return $"Converted {raster.Name} to {name}.";
+        }
     }
 }
