@@ -194,6 +194,11 @@ namespace Cyvelio
                 }
             });
         }
+
+        /// <summary>Refreshes the display of the layer the item came from; no viewer pane or table view is open here.</summary>
+        public static void updateDataSource(ProInputItem inputLayer)
+        {
+        }
     }
 
     public static class GPUtils

@@ -3,6 +3,7 @@
 // SurfaceIntersection). Delete this file when Utilities.cs builds.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace Cyvelio
 {
@@ -252,6 +253,66 @@ namespace Cyvelio.Metadata
 	}
 }
 
+// Used by the seismic conversion and import panes.
+namespace Cyvelio
+{
+	public enum SegySampleUnit : int
+	{
+		[Description("milliseconds (ms)")]
+		ms,
+
+		[Description("meter (m)")]
+		m,
+
+		[Description("feet (ft)")]
+		ft,
+	}
+
+	public enum CalculationMethod : int
+	{
+		[Description("Constant")]
+		Constant,
+
+		[Description("Scale")]
+		Scale,
+
+		[Description("Use Trace Header")]
+		UseTraceHeader,
+	}
+
+	/// <summary>
+	/// Each member is its own bit, so filters combine with |, e.g. Segy | Vds is 3 and Zgy alone is
+	/// 4; no member is 0, so default(SeismicDataFilter) selects no file kind.
+	/// </summary>
+	[Flags]
+	public enum SeismicDataFilter
+	{
+		[Description("SEG-Y Files")]
+		Segy = 1,
+
+		[Description("VDS Files")]
+		Vds = 1 << 1,
+
+		[Description("ZGY Files")]
+		Zgy = 1 << 2
+	}
+}
+
+namespace Cyvelio.UI
+{
+	/// <summary>
+	/// Numbering starts at 1, so default(ConflictResolutionOption) is 0 and matches no option; the
+	/// Description is the display text, which is why KeepBoth shows as "Rename".
+	/// </summary>
+	public enum ConflictResolutionOption
+	{
+		[Description("Overwrite")] Overwrite = 1,
+		[Description("Rename")] KeepBoth = 2,
+		[Description("Skip")] Skip = 3,
+		[Description("Cancel")] Cancel = 4,
+	}
+}
+
 namespace Cyvelio.CsvScanner
 {
     /// <summary>
@@ -367,19 +428,4 @@ namespace Cyvelio.UI.SegyScanner
             ArcGIS.Desktop.Mapping.MapView mapView,
             IReadOnlyList<SurfaceIntersection> currentIntersections);
     }
-}
-
-namespace Cyvelio.UI
-{
-	/// <summary>
-	/// Numbering starts at 1, so default(ConflictResolutionOption) is 0 and matches no option; the
-	/// Description is the display text, which is why KeepBoth shows as "Rename".
-	/// </summary>
-	public enum ConflictResolutionOption
-	{
-		[System.ComponentModel.Description("Overwrite")] Overwrite = 1,
-		[System.ComponentModel.Description("Rename")] KeepBoth = 2,
-		[System.ComponentModel.Description("Skip")] Skip = 3,
-		[System.ComponentModel.Description("Cancel")] Cancel = 4,
-	}
 }

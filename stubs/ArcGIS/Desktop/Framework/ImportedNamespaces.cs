@@ -1,6 +1,7 @@
 // Stand-in for the ArcGIS Pro host SDK: namespaces the add-in imports with a using but takes no
 // type from. An internal class only makes each namespace exist.
 
+
 namespace ArcGIS.Desktop.Framework.DragDrop
 {
     internal static class NamespaceAnchor
