@@ -21,6 +21,7 @@ namespace Cyvelio
         public enum XY_COLUMNS
         {
             NOT_FOUND,
+            NONE = NOT_FOUND,
             LOCA_NATE_LOCA_NATN,
             LOCA_LOCX_LOCA_LOCY
         }
@@ -30,6 +31,8 @@ namespace Cyvelio
         public enum Z_COLUMN
         {
             NOT_FOUND,
+            NONE = NOT_FOUND,
+            NULL_AND_USE_DEFAULT = NOT_FOUND,
             LOCA_GL,
             LOCA_LOCZ
         }
@@ -37,6 +40,7 @@ namespace Cyvelio
         public enum Z_SIGN_OP
         {
             NO_OP,
+            NORMAL = NO_OP,
             FLIP,
             SET_NEGATIVE,
             SET_POSITIVE

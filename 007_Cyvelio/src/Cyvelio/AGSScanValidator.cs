@@ -19,7 +19,7 @@ public static class AGSScanValidator
 
         foreach (var groupName in groupNames)
         {
-            var rows = scanner.GroupRows(groupName, doSplit: true, showProgress: false);
+            var rows = scanner.GroupRows(groupName, readData: true, createHeaderTypes: false);
             int headings = rows.Headers.Count;
 
             // UNIT and TYPE lines go through the same splitter as data rows, so all counts are

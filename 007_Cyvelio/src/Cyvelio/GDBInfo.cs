@@ -212,7 +212,7 @@ namespace Cyvelio
                 // The path must open as a geodatabase. Any other datastore becomes null here, and
                 // GetItems then calls GetPath on null.
                 using (var gdb = DatabaseUtils.getDataStoreFromPath(gdbpath,
-                   DatabaseUtils.ConnectionType.Geodatabase) as ArcGIS.Core.Data.Geodatabase) // Geodatabase connections only
+                   DatabaseUtils.ConnectionType.FEATURECLASS) as ArcGIS.Core.Data.Geodatabase) // Geodatabase connections only
                 {
                     return GetItems(gdb);
                 }

@@ -1,20 +1,5 @@
 namespace Cyvelio
 {
-    public enum ScanSeverity
-    {
-        Error,
-        Warning,
-        Info
-    }
-
-    public enum ScanFindingKind
-    {
-        NoGeologyGroup,
-        EmptyGeologyGroup,
-        MissingHeading,
-        EmptyRequiredField
-    }
-
     /// <summary>
     /// Records compare by value, so findings with identical fields are equal in sets.
     /// </summary>

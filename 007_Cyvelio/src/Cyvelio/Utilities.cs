@@ -470,13 +470,13 @@ namespace Cyvelio
 		Task<List<AGSGroup>> GroupDefinitions();
 		Task<List<SimpleFieldDescription>> GetHeaderDefs(String groupName);
 		Task<AGSGroup> GetTableFields(String groupname);
-		List<(String, String)> GetHeaders(List<SimpleFieldDescription> fields);
-		Task<List<(String, String)>> GetHeaders(String groupName);
+		List<(String field, String unit)> GetHeaders(List<SimpleFieldDescription> fields);
+		Task<List<(String field, String unit)>> GetHeaders(String groupName);
 
 		Task<List<LogData>> GetLogData(String locaId, String groupName, List<String> headers); // aka curvedata
 		void ClearCache();
 
-		public Task<(string, string)> DepthColumnsWithData(string groupName);
+		public Task<(string depth, string depthBase)> DepthColumnsWithData(string groupName);
 	}
 
 

@@ -27,3 +27,17 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     {
     }
 }
+
+namespace ArcGIS.Core.CIM.CyvelioExtensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Catalog
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
