@@ -5,5 +5,7 @@ namespace ArcGIS.Desktop.Mapping
     public class MapView
     {
         public static MapView Active => null;
+
+        public ArcGIS.Core.CIM.MapViewingMode ViewingMode { get; }
     }
 }

@@ -243,9 +243,9 @@ namespace Cyvelio.UI.AdjustZ
             try
             {
                 var req = new AdjustZRequest(
-                    inputFcPath: IOPath.Combine(InputFc.ItemPath, InputFc.ItemName),
-                    rasterPath: IOPath.Combine(RasterLayer.ItemPath, RasterLayer.ItemName),
-                    outputGdbPath: OutputGdb);
+                    LocaFeatureClassPath: IOPath.Combine(InputFc.ItemPath, InputFc.ItemName),
+                    RasterDatasetPath: IOPath.Combine(RasterLayer.ItemPath, RasterLayer.ItemName),
+                    OutputWorkspacePath: OutputGdb);
 
                 var service = new AdjustZService(new FeatureClassEditor(), new GeoprocessingCopyWorker());
                 // The service runs on the Pro main CIT thread, which the geodatabase edits it
