@@ -354,7 +354,7 @@ namespace Cyvelio
         public AGSTableLines CurrentTable
         {
             get { return currentTable_; }
-            set { SetProperty(ref currentTable_, value, () => { return CurrentTable; }); }
+            set { SetProperty(ref currentTable_, value, () => CurrentTable); }
         }
 
         public List<PathItem> AGSInputItems

@@ -4,5 +4,6 @@ namespace ArcGIS.Core.CIM
 {
     public class CIMSymbolReference
     {
+        public CIMSymbol Symbol { get; set; }
     }
 }

@@ -89,6 +89,8 @@ namespace ArcGIS.Core.Geometry
         public static Multipoint CreateMultipoint(IEnumerable<Coordinate2D> points, SpatialReference spatialReference = null) =>
             new MultipointBuilderEx(points.Select(c => MapPointBuilderEx.CreateMapPoint(c, spatialReference)), spatialReference).ToGeometry();
         public static Multipoint FromJson(string json) => (Multipoint)GeometryJson.Import(json, GeometryType.Multipoint);
+        public static Multipoint CreateMultipoint(IEnumerable<Coordinate3D> points, SpatialReference spatialReference = null) =>
+            new MultipointBuilderEx(points.Select(c => MapPointBuilderEx.CreateMapPoint(c, spatialReference)), spatialReference).ToGeometry();
     }
 
     /// <summary>Shared by the polyline and polygon builders: a list of parts, each a list of vertices.</summary>

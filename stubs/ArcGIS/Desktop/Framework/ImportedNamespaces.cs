@@ -41,3 +41,17 @@ namespace ArcGIS.Desktop.Catalog
     {
     }
 }
+
+namespace ArcGIS.Core.Internal.Geometry
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Mapping.Extensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
