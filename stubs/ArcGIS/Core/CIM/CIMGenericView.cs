@@ -1,10 +1,11 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM.CIMGenericView): the saved state of a
-// custom pane: its DAML id and the properties the add-in stores in it.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM.CIMGenericView): the view state of a custom
+// pane, its DAML pane id and free-form properties.
 namespace ArcGIS.Core.CIM
 {
     public class CIMGenericView : CIMView
     {
         public string ViewType { get; set; }
+
         public Dictionary<string, object> ViewProperties { get; set; }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM.CIMSymbolReference): a reference to a
-// symbol, as graphics and renderers hold it.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.CIM.CIMSymbolReference): the symbol a graphic
+// or renderer uses.
 namespace ArcGIS.Core.CIM
 {
     public class CIMSymbolReference

@@ -1,6 +1,5 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Catalog.OpenItemDialog): the host's
-// browse dialog. The stand-in host shows no dialogs: it returns its default, as if cancelled,
-// with no items chosen.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Catalog.OpenItemDialog): the browse dialog.
+// Nobody answers a dialog in the stand-in host, so it returns its default: cancelled, no items.
 using ArcGIS.Desktop.Core;
 
 namespace ArcGIS.Desktop.Catalog
@@ -8,10 +7,17 @@ namespace ArcGIS.Desktop.Catalog
     public class OpenItemDialog
     {
         public string Title { get; set; }
+
         public bool MultiSelect { get; set; }
+
         public BrowseProjectFilter BrowseFilter { get; set; }
+
         public IEnumerable<Item> Items { get; private set; } = Array.Empty<Item>();
 
-        public bool? ShowDialog() => false;
+        public bool? ShowDialog()
+        {
+            Console.WriteLine($"[OpenItemDialog] {Title}: cancelled");
+            return false;
+        }
     }
 }

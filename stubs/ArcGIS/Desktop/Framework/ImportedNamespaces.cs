@@ -28,7 +28,7 @@ namespace ArcGIS.Desktop.Internal.Framework.Controls
     }
 }
 
-namespace ArcGIS.Core.CIM.CyvelioExtensions
+namespace ArcGIS.Desktop.Extensions
 {
     internal static class NamespaceAnchor
     {
@@ -36,6 +36,20 @@ namespace ArcGIS.Core.CIM.CyvelioExtensions
 }
 
 namespace ArcGIS.Desktop.Catalog
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Data.PluginDatastore
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.CIM.CyvelioExtensions
 {
     internal static class NamespaceAnchor
     {

@@ -1,14 +1,16 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.ColorFactory): ready-made colors.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.ColorFactory): named colours.
 using ArcGIS.Core.CIM;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public class ColorFactory
+    public sealed class ColorFactory : IColorFactory
     {
-        public static ColorFactory Instance { get; } = new();
-
         private ColorFactory() { }
 
-        public CIMColor GreenRGB => new CIMRGBColor { R = 0, G = 255, B = 0 };
+        public static IColorFactory Instance { get; } = new ColorFactory();
+
+        public CIMColor RedRGB => new CIMColor { R = 255, G = 0, B = 0, Alpha = 100 };
+
+        public CIMColor GreenRGB => new CIMColor { R = 0, G = 255, B = 0, Alpha = 100 };
     }
 }

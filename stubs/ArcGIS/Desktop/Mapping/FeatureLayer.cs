@@ -1,19 +1,17 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.FeatureLayer): a layer drawing a
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.FeatureLayer): a layer over a
 // feature class.
+using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public class FeatureLayer : Layer
+    public class FeatureLayer : BasicFeatureLayer
     {
-        private readonly FeatureClass _featureClass;
-
-        internal FeatureLayer(string name, FeatureClass featureClass)
-            : base(name, featureClass.GetDefinition().GetSpatialReference())
+        internal FeatureLayer(string name, string uri, FeatureClass featureClass, CIMDataConnection dataConnection)
+            : base(name, uri, featureClass, dataConnection)
         {
-            _featureClass = featureClass;
         }
 
-        public FeatureClass GetFeatureClass() => _featureClass;
+        public FeatureClass GetFeatureClass() => GetTable() as FeatureClass;
     }
 }

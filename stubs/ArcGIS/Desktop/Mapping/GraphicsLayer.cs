@@ -1,37 +1,21 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.GraphicsLayer,
-// GraphicsLayerCreationParams): a layer of graphics elements added by code.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.GraphicsLayer): a layer of graphic
+// elements that lives in the map only.
 using ArcGIS.Core.CIM;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public class LayerCreationParams
-    {
-        public string Name { get; set; }
-    }
-
-    public class GraphicsLayerCreationParams : LayerCreationParams
-    {
-    }
-
     public class GraphicsLayer : Layer
     {
-        private readonly List<CIMGraphic> _elements = new();
+        private readonly List<CIMGraphic> _elements = new List<CIMGraphic>();
+        private readonly List<CIMGraphic> _selected = new List<CIMGraphic>();
 
-        internal GraphicsLayer(string name) : base(name, null) { }
-
-        internal IReadOnlyList<CIMGraphic> Elements
-        {
-            get { lock (_elements) return _elements.ToList(); }
-        }
-
+        /// <summary>Adds the graphic; the host selects a newly added element.</summary>
         public void AddElement(CIMGraphic graphic)
         {
-            lock (_elements) _elements.Add(graphic);
+            _elements.Add(graphic);
+            _selected.Clear();
+            _selected.Add(graphic);
         }
 
-        /// <summary>The stand-in selects no elements, so there is nothing to clear.</summary>
-        public void ClearSelection()
-        {
-        }
-    }
+        public void ClearSelection() => _selected.Clear();    }
 }

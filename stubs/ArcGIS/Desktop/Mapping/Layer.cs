@@ -1,26 +1,40 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Layer): a layer of a map, named
-// and addressed by its URI.
-using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Framework.Contracts;
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Layer): a layer of a map, with its
+// parent container, its role in the map and the data connection it draws from.
+using ArcGIS.Core.CIM;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public class Layer : PropertyChangedBase
+    public abstract class Layer : MapMember
     {
-        private static int _lastId;
-
-        internal Layer(string name, SpatialReference spatialReference)
+        internal Layer()
         {
-            Name = name;
-            URI = "CIMPATH=layer" + Interlocked.Increment(ref _lastId) + ".xml";
-            _spatialReference = spatialReference;
         }
 
-        private readonly SpatialReference _spatialReference;
+        internal Layer(string name, string uri, CIMDataConnection dataConnection)
+        {
+            Name = name;
+            URI = uri;
+            DataConnection = dataConnection;
+        }
 
-        public string Name { get; }
-        public string URI { get; }
+        internal CIMDataConnection DataConnection { get; }
 
-        public SpatialReference GetSpatialReference() => _spatialReference;
+        /// <summary>The map or group layer holding this layer.</summary>
+        public ILayerContainer Parent { get; internal set; }
+
+        public MapLayerType MapLayerType { get; internal set; } = MapLayerType.Operational;
+
+        public ConnectionStatus ConnectionStatus { get; internal set; } = ConnectionStatus.Valid;
+
+        public CIMDataConnection GetDataConnection() => DataConnection;
+
+        public CIMBaseLayer GetDefinition() => new CIMBaseLayer { Name = Name, DataConnection = DataConnection };
+
+        /// <summary>The path of the layer's data source; null for a layer without one.</summary>
+        public virtual Uri GetPath() => null;
+
+        /// <summary>The spatial reference of the layer's data; null for a layer without feature data.</summary>
+        public ArcGIS.Core.Geometry.SpatialReference GetSpatialReference() =>
+            (this as BasicFeatureLayer)?.GetTable() is ArcGIS.Core.Data.FeatureClass fc ? fc.GetDefinition().GetSpatialReference() : null;
     }
 }

@@ -1,21 +1,23 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.LayerFactory): creates layers in a
-// map from their creation parameters.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.LayerFactory): creates layers and
+// adds them to a map. The stand-in makes graphics layers only.
 namespace ArcGIS.Desktop.Mapping
 {
-    public class LayerFactory
+    public sealed class LayerFactory : ILayerFactory
     {
-        public static LayerFactory Instance { get; } = new();
-
         private LayerFactory() { }
 
-        public T CreateLayer<T>(LayerCreationParams layerParams, Map map) where T : Layer
+        public static ILayerFactory Instance { get; } = new LayerFactory();
+
+        public T CreateLayer<T>(LayerCreationParams layerParams, ILayerContainerEdit container) where T : Layer
         {
             Layer layer = layerParams switch
             {
-                GraphicsLayerCreationParams p => new GraphicsLayer(p.Name),
-                _ => throw new NotSupportedException($"The stand-in creates no layers from {layerParams.GetType().Name}."),
+                GraphicsLayerCreationParams => new GraphicsLayer(),
+                _ => throw new NotSupportedException($"The stand-in host cannot create a layer from {layerParams.GetType().Name}."),
             };
-            map.AddLayer(layer);
+            layer.Name = layerParams.Name;
+            layer.URI = "CIMPATH=layer/" + Guid.NewGuid().ToString("N") + ".xml";
+            container.AddLayer(layer);
             return (T)layer;
         }
     }

@@ -1,25 +1,28 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapView): the view of a map in a
-// map pane. The stand-in host opens no map panes, so there is no active map view.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapView): the view of a map in a map
+// pane; Active is the view of the active map pane, null while none is open. The stand-in's views
+// draw nothing.
+using ArcGIS.Core.CIM;
+
 namespace ArcGIS.Desktop.Mapping
 {
     public class MapView
     {
-        internal MapView(Map map, ArcGIS.Core.CIM.MapViewingMode viewingMode)
+        internal MapView(Map map, MapViewingMode viewingMode = default)
         {
             Map = map;
             ViewingMode = viewingMode;
         }
 
-        public static MapView Active => null;
-
-        public ArcGIS.Core.CIM.MapViewingMode ViewingMode { get; }
+        public static MapView Active { get; internal set; }
 
         public Map Map { get; }
 
-        /// <summary>The stand-in view draws nothing, so it is ready at once.</summary>
+        public MapViewingMode ViewingMode { get; }
+
+        /// <summary>The stand-in's views draw nothing, so they are ready at once.</summary>
         public bool IsReady => true;
 
-        /// <summary>True when the layer is in this view's map; nothing is drawn.</summary>
-        public bool ZoomTo(Layer layer) => Map.GetLayersAsFlattenedList().Contains(layer);
+        /// <summary>The stand-in's views draw nothing, so zooming only reports success.</summary>
+        public bool ZoomTo(Layer layer, bool selectedOnly = false, TimeSpan? duration = null) => layer != null;
     }
 }

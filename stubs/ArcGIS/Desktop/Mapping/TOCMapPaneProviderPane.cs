@@ -1,25 +1,30 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.TOCMapPaneProviderPane): a custom
-// pane that shows a map's contents in the table of contents while it is active.
+// pane that keeps its view state and works on one map, named by the map's URI.
 using ArcGIS.Core.CIM;
-using ArcGIS.Desktop.Core;
+using ArcGIS.Desktop.Framework.Contracts;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public abstract class TOCMapPaneProviderPane : ViewStatePane
+    public abstract class TOCMapPaneProviderPane : Pane
     {
         protected CIMView _cimView;
-        protected bool _dockUnderMapView;
-        private string _mapURI;
 
-        protected TOCMapPaneProviderPane(CIMView view) : base(view)
+        /// <summary>The host docks such a pane under the map view it works on.</summary>
+        protected bool _dockUnderMapView;
+
+        protected TOCMapPaneProviderPane(CIMView view)
         {
             _cimView = view;
         }
 
-        /// <summary>Sets the map whose contents the table of contents shows for this pane.</summary>
+        /// <summary>The state the host saves with the project.</summary>
+        public abstract CIMView ViewState { get; }
+
+        public string MapURI { get; private set; }
+
         protected Task SetMapURI(string mapURI)
         {
-            _mapURI = mapURI;
+            MapURI = mapURI;
             return Task.CompletedTask;
         }
     }
