@@ -12,10 +12,9 @@ namespace ArcGIS.Desktop.Mapping.Events
 
         public static void Publish(LayerEventsArgs args) => _subscribers.Publish(args);
 
-        public static ArcGIS.Core.Events.SubscriptionToken Subscribe(Action<LayerEventsArgs> action, bool keepSubscriberAlive)
-        {
-            _subscribers.Subscribe(action);
-            return new ArcGIS.Core.Events.SubscriptionToken();
-        }
+        /// <summary>The stand-in keeps every subscriber alive, so keepSubscriberAlive changes nothing.</summary>
+        public static void Subscribe(Action<LayerEventsArgs> action, bool keepSubscriberAlive) => _subscribers.Subscribe(action);
+
+        public static void Unsubscribe(Action<LayerEventsArgs> action) => _subscribers.Unsubscribe(action);
     }
 }
