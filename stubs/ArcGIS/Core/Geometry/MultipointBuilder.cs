@@ -2,9 +2,8 @@
 // multipoint builder that some files still use.
 namespace ArcGIS.Core.Geometry
 {
-    public static class MultipointBuilder
+    public class MultipointBuilder : MultipointBuilderEx
     {
-        public static Multipoint CreateMultipoint(IEnumerable<Coordinate2D> coordinates, SpatialReference spatialReference = null) =>
-            MultipointBuilderEx.CreateMultipoint(coordinates, spatialReference);
+        public MultipointBuilder(SpatialReference spatialReference = null) : base(spatialReference) { }
     }
 }

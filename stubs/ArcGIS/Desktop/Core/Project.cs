@@ -33,5 +33,15 @@ namespace ArcGIS.Desktop.Core
             lock (Items)
                 return Items.OfType<T>().ToList();
         }
+
+        /// <summary>
+        /// Edits to the in-memory geodatabase land as they run (see Geodatabase.ApplyEdits), so none
+        /// are ever pending: saving and discarding have nothing to do.
+        /// </summary>
+        public bool HasEdits => false;
+
+        public Task<bool> SaveEditsAsync() => Task.FromResult(true);
+
+        public Task<bool> DiscardEditsAsync() => Task.FromResult(true);
     }
 }

@@ -2,6 +2,7 @@
 // type from. An internal class only makes each namespace exist.
 
 
+
 namespace ArcGIS.Desktop.Framework.DragDrop
 {
     internal static class NamespaceAnchor
@@ -87,6 +88,20 @@ namespace ArcGIS.Desktop.Layouts
 }
 
 namespace ArcGIS.Core.Internal.CodeGeneration
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.CIM.CyvelioExtensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Mapping.Extensions
 {
     internal static class NamespaceAnchor
     {

@@ -32,5 +32,9 @@ namespace ArcGIS.Desktop.Mapping
 
         /// <summary>The path of the layer's data source; null for a layer without one.</summary>
         public virtual Uri GetPath() => null;
+
+        /// <summary>The spatial reference of the layer's data; null for a layer without feature data.</summary>
+        public ArcGIS.Core.Geometry.SpatialReference GetSpatialReference() =>
+            (this as BasicFeatureLayer)?.GetTable() is ArcGIS.Core.Data.FeatureClass fc ? fc.GetDefinition().GetSpatialReference() : null;
     }
 }

@@ -65,5 +65,10 @@ namespace ArcGIS.Desktop.Mapping
 
         /// <summary>A 2D map, or a scene when its view shows it in 3D.</summary>
         public MapType MapType { get; internal set; } = MapType.Map;
+        public void RemoveLayers(IEnumerable<Layer> layers)
+        {
+            foreach (var layer in layers.ToList())
+                RemoveLayer(layer);
+        }
     }
 }

@@ -28,10 +28,12 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                     "management.createtable" => CreateTable(args),
                     "management.addfield" => AddField(args),
                     "management.delete" => Delete(args),
-                    "management.createfeatureclass" or "createfeatureclass_management" => CreateFeatureClass(args),
+                    "management.createfeatureclass" => CreateFeatureClass(args),
                     "management.createrasterdataset" => CreateRasterDataset(args, environments),
                     "management.copyraster" => CopyRaster(args),
                     "conversion.rastertopolygon" => RasterToPolygon(args),
+                    "management.copyfeatures" => Copy(args, environments, features: true),
+                    "management.copyrows" => Copy(args, environments, features: false),
                     _ => throw new NotSupportedException($"The stand-in host has no tool {toolPath}."),
                 };
                 return Task.FromResult<IGPResult>(new GPResult(false, new GPMessage(GPMessageType.Informative, message)));
@@ -133,6 +135,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
             public bool IsFailed { get; }
             public IEnumerable<IGPMessage> Messages { get; }
             public string ReturnValue => string.Empty;
+            public IEnumerable<IGPMessage> ErrorMessages => Messages.Where(m => m.Type == GPMessageType.Error);
         }
 
         /// <summary>The tool's parameter values, as the text the tools take.</summary>
@@ -296,6 +299,69 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
                 }
             }
             return $"Converted {raster.Name} to {name}.";
+        }
+
+        /// <summary>The environment that lets a tool replace an existing output.</summary>
+        public static IReadOnlyList<KeyValuePair<string, string>> MakeEnvironmentArray(bool? overwriteoutput) =>
+            overwriteoutput.HasValue
+                ? new[] { new KeyValuePair<string, string>("overwriteoutput", overwriteoutput.Value ? "True" : "False") }
+                : Array.Empty<KeyValuePair<string, string>>();
+
+        /// <summary>
+        /// CopyFeatures(in_features, out_feature_class) and CopyRows(in_rows, out_table): the
+        /// dataset's fields and rows into a new feature class or table (CopyRows leaves the shape
+        /// out). An existing output is replaced only with the overwriteoutput environment.
+        /// </summary>
+        private static string Copy(IReadOnlyList<string> args, IEnumerable<KeyValuePair<string, string>> environments, bool features)
+        {
+            var (inGdb, inName) = SplitDatasetPath(Arg(args, 0, "in_features"));
+            var (outGdb, outName) = SplitDatasetPath(Arg(args, 1, "out_feature_class"));
+            bool overwrite = environments?.Any(e => e.Key == "overwriteoutput" && e.Value == "True") ?? false;
+            using var source = Open(inGdb);
+            using var target = Open(outGdb);
+            using var input = source.OpenDataset<Table>(inName);
+            if (features && input is not FeatureClass)
+                throw new InvalidOperationException($"{inName} is not a feature class.");
+            var builder = new SchemaBuilder(target);
+            bool exists;
+            lock (target.Store) exists = target.Store.Tables.ContainsKey(outName);
+            if (exists && !overwrite)
+                throw new InvalidOperationException($"{outName} already exists in {outGdb}.");
+            if (exists)
+                builder.Delete(new TableDescription(target.GetDefinition<TableDefinition>(outName)));
+            var system = new[] { "Shape_Length", "Shape_Area" };
+            var fields = input.GetDefinition().GetFields()
+                .Where(f => f.FieldType != FieldType.Geometry && !system.Contains(f.Name, StringComparer.OrdinalIgnoreCase))
+                .Select(f => new FieldDescription(f)).ToList();
+            if (features && input is FeatureClass fc)
+            {
+                var def = fc.GetDefinition();
+                builder.Create(new FeatureClassDescription(outName, fields,
+                    new ShapeDescription(def.GetShapeType(), def.GetSpatialReference()) { HasZ = def.HasZ(), HasM = def.HasM() }));
+            }
+            else
+            {
+                builder.Create(new TableDescription(outName, fields));
+            }
+            if (!builder.Build())
+                throw new InvalidOperationException(string.Join("; ", builder.ErrorMessages));
+            using var output = target.OpenDataset<Table>(outName);
+            var names = fields.Where(f => f.FieldType != FieldType.OID).Select(f => f.Name).ToList();
+            int count = 0;
+            using var cursor = input.Search(null, false);
+            using var insert = output.CreateInsertCursor();
+            while (cursor.MoveNext())
+            {
+                using var row = cursor.Current;
+                using var buffer = output.CreateRowBuffer();
+                foreach (var name in names)
+                    buffer[name] = row[name];
+                if (features && row is Feature feature && output is FeatureClass outFc)
+                    buffer[outFc.GetDefinition().GetShapeField()] = feature.GetShape();
+                insert.Insert(buffer);
+                count++;
+            }
+            return $"Copied {count} rows of {inName} to {outName}.";
         }
     }
 }
