@@ -1,6 +1,6 @@
 using MathNet.Numerics;
 using MathNet.Numerics.Statistics;
-using Segy;
+using static Cyvelio.Segy;
 
 namespace Cyvelio;
 
@@ -393,7 +393,7 @@ public class SEGYScannerCoordinateStats
             double xcoord;
             if (XCoordinateFormat == CoordinateFormat.IBMFloat)
             {
-                xcoord = _accessor.ReadFloatFieldFromHeader(header, ByteLocationXCoord, 4, swapEndianness: true);
+                xcoord = _accessor.ReadFloatFieldFromHeader(header, ByteLocationXCoord, 4, isIBMFloat: true);
             }
             else
             {
@@ -403,7 +403,7 @@ public class SEGYScannerCoordinateStats
             double ycoord;
             if (YCoordinateFormat == CoordinateFormat.IBMFloat)
             {
-                ycoord = _accessor.ReadFloatFieldFromHeader(header, ByteLocationYCoord, 4, swapEndianness: true);
+                ycoord = _accessor.ReadFloatFieldFromHeader(header, ByteLocationYCoord, 4, isIBMFloat: true);
             }
             else
             {

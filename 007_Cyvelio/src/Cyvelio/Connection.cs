@@ -25,7 +25,7 @@ namespace Cyvelio
         /// </summary>
         public FeatureClassConnection(String dbPath, String featureclassname)
         {
-            geodatabase = DatabaseUtils.getGeodatabaseFromPath(dbPath);
+            geodatabase = (Geodatabase)DatabaseUtils.getDataStoreFromPath(dbPath);
             featureClass= geodatabase.OpenDataset<FeatureClass>(featureclassname);
         }
 

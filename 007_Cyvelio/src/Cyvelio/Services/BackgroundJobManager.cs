@@ -22,7 +22,7 @@ namespace Cyvelio.Services
         /// </summary>
         private readonly SemaphoreSlim _locker = new SemaphoreSlim(10);
         private readonly Queue<JobInfo> _jobs = new Queue<JobInfo>();
-        private readonly ILogger _logger = GroundModelModule.Resolve<ILogger>();
+        private readonly ILogger _logger = GroundModelCore.Resolve<ILogger>();
 
         public Queue<JobInfo> WorkItems => _jobs;
 
