@@ -248,13 +248,22 @@ public class MetadataAddInTests
     [Fact]
     public async Task HelpChecksTheGuideOfThisVersionAndFallsBackToTheBaseAddress()
     {
-        // The HEAD request is seen through HttpClient's diagnostics; docs.vendor.example does not
-        // resolve, so the check fails at once and nothing leaves this machine.
+        // The HEAD request is seen through HttpClient's diagnostics; it goes to a proxy on this
+        // machine where nothing listens, so the check fails at once and nothing leaves this machine.
         var requests = new List<(HttpMethod, Uri?)>();
         using var subscription = DiagnosticListener.AllListeners.Subscribe(new HttpRequestObserver(requests));
-
-        var resolve = typeof(Help).GetMethod("ResolveHelpUrlAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var url = await (Task<string>)resolve.Invoke(null, null)!;
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:9");
+        string url;
+        try
+        {
+            var resolve = typeof(Help).GetMethod("ResolveHelpUrlAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+            url = await (Task<string>)resolve.Invoke(null, null)!;
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = proxy;
+        }
 
         Assert.Equal("1.0", FrameworkApplication.GetAddInInfos().Single().Version);
         lock (requests)
