@@ -61,7 +61,10 @@ namespace Cyvelio
             [System.ComponentModel.Description("2 byte")]
             TwoByte = 2,
             [System.ComponentModel.Description("4 byte")]
-            FourByte = 4
+            FourByte = 4,
+            // Names the VDS metadata pane uses for the same widths.
+            Two = TwoByte,
+            Four = FourByte
         }
 
         /// <summary>
@@ -249,7 +252,9 @@ namespace Cyvelio
             /// without a conversion.
             /// </summary>
             LITTLE,
-            BIG
+            BIG,
+            // Byte-swapped against SEG-Y's big-endian order: little-endian.
+            SBE = LITTLE
         }
 
     }

@@ -37,3 +37,8 @@ namespace PelriZa.Core.Scanner { }
 namespace Renderer.Helpers { }
 namespace ESRI.ArcGIS.Bridge { }
 namespace Cyvelio.GroundModel.Core_forPro3_7 { }
+namespace Cyvelio.Data { }
+namespace Cyvelio.SeismicDataAccessor.Segy2DataAccessor { }
+namespace Cyvelio.SeismicDataAccessor.Segy4DataAccessor { }
+namespace Cyvelio.SeismicDataAccessor.Segy5DataAccessor { }
+namespace Xceed.Wpf.Toolkit { }

@@ -27,6 +27,7 @@ using static Cyvelio.GroundModelModule;
 using ArcGIS.Desktop.Editing;
 using System.IO;
 using System.Text.RegularExpressions;
+using FieldDescription = ArcGIS.Core.Data.DDL.FieldDescription;
 
 namespace Cyvelio
 {
@@ -354,7 +355,7 @@ namespace Cyvelio
         public AGSTableLines CurrentTable
         {
             get { return currentTable_; }
-            set { SetProperty(ref currentTable_, value, () => { return CurrentTable; }); }
+            set { SetProperty(ref currentTable_, value, () => CurrentTable); }
         }
 
         public List<PathItem> AGSInputItems

@@ -1,9 +1,8 @@
 // Classes the module and ToolBase.cs call whose own versions are written with other jobs and are not
 // in the build yet: ChromePaneViewModel and TocItem (missing from the tree; the viewer, J4 and J9),
-// TOCViewModel and LayerUtils (TOCViewModel.cs and LayerUtils.cs are on NotYetBuilt), the
-// SEGYScannerViewModel partial with CloseFile (missing; J11) and GPUtils (missing; J10). Only the
-// members called here, with no web viewer, scanner file or geoprocessing behind them: no viewer pane
-// is open, so there is no scene and nothing to forward. Delete each class when its own version builds.
+// TOCViewModel and LayerUtils (TOCViewModel.cs and LayerUtils.cs are on NotYetBuilt) and GPUtils
+// (missing; J10). Only the members called here, with no web viewer or geoprocessing behind them: no
+// viewer pane is open, so there is no scene and nothing to forward. Delete each class when its own version builds.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ArcGIS.Desktop.Core;
@@ -122,14 +121,6 @@ namespace Cyvelio
     {
     }
 
-    public class SEGYScannerViewModel : Pane
-    {
-        /// <summary>Closes the SEG-Y file the scanner has open; none is open here.</summary>
-        public void CloseFile()
-        {
-        }
-    }
-
     public static class LayerUtils
     {
         // As in LayerUtils.cs.
@@ -167,6 +158,46 @@ namespace Cyvelio
                 }
             }
             return null;
+        }
+
+        // As in LayerUtils.cs (VdsFeatureClassCopyDockpaneViewModel calls it), without its unused
+        // EditOperation.
+        public static async void UpdateFieldAsync(string gdbPath, string featureClassName, long objectId, string fieldName, object newValue)
+        {
+            await ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(() =>
+            {
+                // The field is written directly through the geodatabase's ApplyEdits.
+                using (var geodatabase = new ArcGIS.Core.Data.Geodatabase(new ArcGIS.Core.Data.FileGeodatabaseConnectionPath(new System.Uri(gdbPath))))
+                using (var tmpfeatureClass = geodatabase.OpenDataset<ArcGIS.Core.Data.FeatureClass>(featureClassName))
+                {
+                    // Query the specific feature to update
+                    ArcGIS.Core.Data.QueryFilter queryFilter = new ArcGIS.Core.Data.QueryFilter
+                    {
+                        WhereClause = $"OBJECTID = {objectId}"
+                    };
+
+                    using (var cursor = tmpfeatureClass.Search(queryFilter, false))
+                    {
+                        if (cursor.MoveNext())
+                        {
+                            using (var feature = (ArcGIS.Core.Data.Feature)cursor.Current)
+                            {
+                                // The field value and Store run together as one geodatabase edit.
+                                geodatabase.ApplyEdits(() =>
+                                {
+                                    feature[fieldName] = newValue;
+                                    feature.Store();
+                                });
+                            }
+                        }
+                    }
+                }
+            });
+        }
+
+        /// <summary>Refreshes the display of the layer the item came from; no viewer pane or table view is open here.</summary>
+        public static void updateDataSource(ProInputItem inputLayer)
+        {
         }
     }
 

@@ -25,5 +25,8 @@ namespace ArcGIS.Desktop.Core
 
         /// <summary>The files offered in browsing-files mode, e.g. *.tif.</summary>
         public string FileExtension { get; set; }
+
+        /// <summary>The filter the host registers under this DAML id.</summary>
+        public static BrowseProjectFilter GetFilter(string filterId) => new BrowseProjectFilter(filterId);
     }
 }

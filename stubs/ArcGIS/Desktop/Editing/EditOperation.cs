@@ -1,6 +1,7 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Editing.EditOperation, RowToken): edits
-// are queued by Create, Modify and Delete and carried out together by Execute; a failing edit
-// stops the rest and leaves its message in ErrorMessage.
+// are queued by Create, Modify, Delete and Callback and carried out together by Execute; a failing
+// edit stops the rest and leaves its message in ErrorMessage. A callback that aborts, or throws,
+// undoes what the operation wrote to the datasets it named.
 using System.Collections.Generic;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
@@ -18,24 +19,39 @@ namespace ArcGIS.Desktop.Editing
 
     public sealed class EditOperation
     {
-        private readonly List<Action> _edits = new List<Action>();
+        public interface IEditContext
+        {
+            void Abort(string message);
+        }
+
+        private sealed class EditContext : IEditContext
+        {
+            public string AbortMessage { get; private set; }
+            public void Abort(string message) => AbortMessage = message ?? "";
+        }
+
+        private readonly List<(Action<IEditContext> Action, Dataset[] Datasets)> _callbacks = new();
 
         public string Name { get; set; }
         public bool SelectNewFeatures { get; set; } = true;
+        public string ProgressMessage { get; set; }
+        public bool ShowModalMessageAfterFailure { get; set; }
         public string ErrorMessage { get; private set; } = string.Empty;
-        public bool IsEmpty => _edits.Count == 0;
+        public bool IsEmpty => _callbacks.Count == 0;
+
+        public void Callback(Action<IEditContext> action, params Dataset[] datasets) => _callbacks.Add((action, datasets));
 
         public RowToken Create(Table table, Dictionary<string, object> values)
         {
             var token = new RowToken();
-            _edits.Add(() => token.ObjectID = Insert(table, null, values));
+            Queue(() => token.ObjectID = Insert(table, null, values));
             return token;
         }
 
         public RowToken Create(MapMember mapMember, Geometry geometry, Dictionary<string, object> values = null)
         {
             var token = new RowToken();
-            _edits.Add(() =>
+            Queue(() =>
             {
                 var layer = mapMember as BasicFeatureLayer ?? throw new ArgumentException($"{mapMember.Name} is not a feature layer.");
                 var fc = layer.GetTable() as FeatureClass ?? throw new InvalidOperationException($"The data source of layer {layer.Name} is missing.");
@@ -48,7 +64,7 @@ namespace ArcGIS.Desktop.Editing
 
         public void Modify(Row row, Dictionary<string, object> values)
         {
-            _edits.Add(() =>
+            Queue(() =>
             {
                 SetValues(row, values);
                 row.Store();
@@ -57,7 +73,7 @@ namespace ArcGIS.Desktop.Editing
 
         public void Modify(MapMember mapMember, long objectId, Geometry geometry, Dictionary<string, object> values = null)
         {
-            _edits.Add(() =>
+            Queue(() =>
             {
                 var row = FindRow(mapMember, objectId);
                 if (geometry != null && row is Feature feature)
@@ -69,7 +85,7 @@ namespace ArcGIS.Desktop.Editing
 
         public void Delete(MapMember mapMember, long objectId)
         {
-            _edits.Add(() =>
+            Queue(() =>
             {
                 FindRow(mapMember, objectId);
                 ((BasicFeatureLayer)mapMember).GetTable().DeleteRows(new QueryFilter { ObjectIDs = new[] { objectId } });
@@ -79,27 +95,51 @@ namespace ArcGIS.Desktop.Editing
         /// <summary>Carries out the queued edits; false when there were none or one failed.</summary>
         public bool Execute()
         {
-            if (_edits.Count == 0)
+            if (_callbacks.Count == 0)
             {
                 ErrorMessage = "Edit operation is empty.";
                 return false;
             }
+            var tables = _callbacks.SelectMany(c => c.Datasets).OfType<Table>().Select(t => t.StoreTable).Distinct().ToList();
+            var saved = tables.Select(t => { lock (t.Rows) return (Table: t, Rows: t.Rows.ToList(), t.NextOid); }).ToList();
             try
             {
-                foreach (var edit in _edits)
-                    edit();
+                foreach (var (action, _) in _callbacks)
+                {
+                    var context = new EditContext();
+                    try
+                    {
+                        action(context);
+                    }
+                    catch (Exception ex)
+                    {
+                        context.Abort(ex.Message);
+                    }
+                    if (context.AbortMessage != null)
+                    {
+                        foreach (var s in saved)
+                        {
+                            lock (s.Table.Rows)
+                            {
+                                s.Table.Rows.Clear();
+                                foreach (var kv in s.Rows) s.Table.Rows[kv.Key] = kv.Value;
+                                s.Table.NextOid = s.NextOid;
+                            }
+                        }
+                        ErrorMessage = context.AbortMessage;
+                        return false;
+                    }
+                }
                 return true;
-            }
-            catch (Exception e)
-            {
-                ErrorMessage = e.Message;
-                return false;
             }
             finally
             {
-                _edits.Clear();
+                _callbacks.Clear();
             }
         }
+
+        /// <summary>An edit of Create, Modify or Delete: it names no dataset to restore.</summary>
+        private void Queue(Action edit) => _callbacks.Add((_ => edit(), Array.Empty<Dataset>()));
 
         public Task<bool> ExecuteAsync() => Task.FromResult(Execute());
 

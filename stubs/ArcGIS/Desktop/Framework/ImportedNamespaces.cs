@@ -97,3 +97,45 @@ namespace ArcGIS.Desktop.Layouts
     {
     }
 }
+
+namespace ArcGIS.Core.Data.UtilityNetwork.Trace
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.Geometry
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Editing
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Editing.Attributes
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Core.Internal.CodeGeneration
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}
+
+namespace ArcGIS.Desktop.Mapping.Extensions
+{
+    internal static class NamespaceAnchor
+    {
+    }
+}

@@ -11,5 +11,6 @@ namespace ArcGIS.Desktop.Mapping
         CIMPointSymbol ConstructPointSymbol(CIMColor color, double size = 4, SimpleMarkerStyle markerStyle = SimpleMarkerStyle.Circle);
         CIMLineSymbol ConstructLineSymbol(CIMColor color, double width = 1, SimpleLineStyle lineStyle = SimpleLineStyle.Solid);
         CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleFillStyle fillStyle = SimpleFillStyle.Solid, CIMStroke outline = null);
+        CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleStipplePattern pattern, CIMColor outlineColor);
     }
 }

@@ -8,8 +8,6 @@ using ArcGIS.Desktop.Mapping.Events;
 
 namespace ArcGIS.Desktop.Mapping
 {
-    public enum MapType { Map, Scene, BasemapLayer, LinkChart }
-
     public sealed class Map : ILayerContainer, ILayerContainerEdit
     {
         private readonly LayerList _layers = new LayerList();

@@ -36,5 +36,9 @@ namespace ArcGIS.Desktop.Mapping
             esriGeometryType.esriGeometryPolyline or esriGeometryType.esriGeometryLine => Instance.ConstructLineSymbol(ColorFactory.Instance.BlueRGB),
             _ => Instance.ConstructPointSymbol(ColorFactory.Instance.RedRGB),
         };
+
+        /// <summary>A polygon symbol of this colour outlined in the other; the stand-in draws nothing, so the pattern is not kept.</summary>
+        public CIMPolygonSymbol ConstructPolygonSymbol(CIMColor color, SimpleStipplePattern pattern, CIMColor outlineColor) =>
+            ConstructPolygonSymbol(color, SimpleFillStyle.Solid, ConstructStroke(outlineColor, 0.7));
     }
 }

@@ -8,5 +8,7 @@ namespace ArcGIS.Desktop.Core.Geoprocessing
         IEnumerable<IGPMessage> Messages { get; }
         /// <summary>The tool's output value; the stand-in's tools report none.</summary>
         string ReturnValue { get; }
+        /// <summary>The messages of type Error.</summary>
+        IEnumerable<IGPMessage> ErrorMessages { get; }
     }
 }
