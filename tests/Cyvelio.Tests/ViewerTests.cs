@@ -125,6 +125,35 @@ public class ViewerTests : IDisposable
         Assert.StartsWith("FeatureClassBridge.Query: ", ((Dictionary<string, string>)((Dictionary<string, object>)error)["error"])["message"]);
     }
 
+    /// <summary>A Float32 GeoTIFF beside the geodatabase: rows from the top, 10 m cells from (1000, 2000).</summary>
+    private string Tiff(string name, float[,] rows)
+    {
+        int h = rows.GetLength(0), w = rows.GetLength(1);
+        var path = Path.Combine(Path.GetDirectoryName(_gdb)!, name);
+        OSGeo.GDAL.Gdal.AllRegister();
+        using var ds = OSGeo.GDAL.Gdal.GetDriverByName("GTiff").Create(path, w, h, 1, OSGeo.GDAL.DataType.GDT_Float32, null);
+        ds.SetGeoTransform(new[] { 1000.0, 10, 0, 2000, 0, -10 });
+        ds.SetProjection(Utm.Wkt);
+        ds.GetRasterBand(1).WriteRaster(0, 0, w, h, rows.Cast<float>().ToArray(), w, h, 0, 0);
+        return path;
+    }
+
+    [Fact]
+    public async Task BridgeQueryReturnsTheSamplesOfARasterAtItsPoints()
+    {
+        var tif = Tiff("depth.tif", new float[4, 4] { { 1, 1, 9, 9 }, { 1, 1, 9, 9 }, { 1, 1, 9, 9 }, { 1, 1, 9, 9 } });
+        // A raster of 1 in its west half and 9 in its east half (x 1000..1040, y 1960..2000);
+        // a point in each half and one west of the raster, which gets no sample.
+        var points = """{"points":[[1005,1988],[1028,1965],[900,1980]],"spatialReference":{"wkid":32631}}""";
+
+        var result = await Answer(callback => Bridge<RasterDatasetBridge>(callback)
+            .Samples(new Uri(tif).AbsoluteUri, 0, points, "esriGeometryMultipoint"));
+
+        var samples = Assert.IsType<GetSamplesResult>(result).samples;
+        Assert.Equal(new[] { 0, 1 }, samples.Select(s => s.locationId));
+        Assert.Equal(new[] { 1.0, 9.0 }, samples.Select(s => Math.Round(s.value, 3)));
+    }
+
     [Fact]
     public async Task ToolbarClickReachesTheCurrentViewerAsItsMessage()
     {
