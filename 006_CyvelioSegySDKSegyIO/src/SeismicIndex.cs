@@ -28,10 +28,12 @@ namespace Cyvelio.SegySDK.SegyIO
                 var traceHeaders = traceScanner.Headers;
                 item.InlineNo = (int)traceHeaders["InlineNumber"];
                 item.CrosslineNo = (int)traceHeaders["CrosslineNumber"];
-                // Divides by the absolute coordinate scalar whatever its sign. A scalar of 0 gives
-                // infinity or NaN, and a positive scalar divides rather than multiplies.
-                item.X = traceHeaders["SourceCoordinateX"] / Math.Abs(traceHeaders["ScalarForCoordinates"]);
-                item.Y = traceHeaders["SourceCoordinateY"] / Math.Abs(traceHeaders["ScalarForCoordinates"]);
+                // A negative coordinate scalar divides, a positive one multiplies and 0 leaves the
+                // value as it is.
+                var scalar = traceHeaders["ScalarForCoordinates"];
+                var factor = scalar < 0 ? 1 / Math.Abs(scalar) : scalar > 0 ? scalar : 1;
+                item.X = traceHeaders["SourceCoordinateX"] * factor;
+                item.Y = traceHeaders["SourceCoordinateY"] * factor;
                 // Move has already advanced past this trace, so one trace size is subtracted to
                 // get the start of its header.
                 item.Offset = traceScanner.CurrentOffset - traceScanner.TraceSize;

@@ -40,4 +40,22 @@ public class SegyReaderTests
             File.Delete(path);
         }
     }
+
+    [Theory]
+    [InlineData(10, 25000.0)]
+    [InlineData(0, 2500.0)]
+    public void CoordinateScalarMultipliesWhenPositiveAndIsIgnoredWhenZero(short scalar, double x)
+    {
+        var traces = new List<SegyFile.TraceSpec> { new(1, 1, 2500, 100, new float[] { 0, 1 }) };
+        var path = SegyFile.Write(Path.Combine(Path.GetTempPath(), $"scalar-{Guid.NewGuid():N}.sgy"), traces, scalar);
+        try
+        {
+            using var fileReader = new FileReader(path);
+            Assert.Equal(x, SeismicIndex.GenerateIndexFromSegyFile(fileReader)[0].X, 6);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }
