@@ -73,7 +73,7 @@ namespace Cyvelio
 			// The encoding is detected from the raw bytes before decoding, because EBCDIC and
 			// UTF-8 decode the same bytes differently.
 			this.TextualEncoding
-			= Cyvelio.UI.Utils.AutoDetectSEGYTextHeaderIsEBCDIC(rawTextHeader) ?
+			= SeismicFeatureClassUtils.IsEbcdic(rawTextHeader) ?
 			CharacterEncoding.EBCDIC :
 			CharacterEncoding.Utf8;
 

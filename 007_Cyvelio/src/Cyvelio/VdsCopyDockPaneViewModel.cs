@@ -213,7 +213,7 @@ namespace Cyvelio
             foreach (var sourceVds in this.SourceVdsUrls)
             {
                 var vdsFileName = ExtractNameFromPathOrUrl(sourceVds);
-                // URL targets are built with Utils.GetSanitizedPath and local targets with
+                // URL targets are built with CloudUtils.GetSanitizedPath and local targets with
                 // Path.Combine. The KeepBoth branch must build them the same way.
                 var vdsFileOutputPath = Uri.IsWellFormedUriString(OutputFolder, UriKind.Absolute) ? CloudUtils.GetSanitizedPath(OutputFolder, vdsFileName) : Path.Combine(OutputFolder, vdsFileName);
 
