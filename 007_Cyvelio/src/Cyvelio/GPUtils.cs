@@ -34,24 +34,17 @@ namespace Cyvelio
         /// </summary>
         public static RasterStats GetRasterStats2(string path)
         {
-            RasterDataset dataset;
+            RasterConnection opened;
             try
             {
-                var datastore = DatabaseUtils.getDataStoreFromPath(System.IO.Path.GetDirectoryName(path), DatabaseUtils.ConnectionType.RASTER);
-                dataset = datastore switch
-                {
-                    Geodatabase gdb => gdb.OpenDataset<RasterDataset>(System.IO.Path.GetFileName(path)),
-                    FileSystemDatastore fs => fs.OpenDataset<RasterDataset>(System.IO.Path.GetFileName(path)),
-                    _ => null,
-                };
+                opened = new RasterConnection(System.IO.Path.GetDirectoryName(path), System.IO.Path.GetFileName(path));
             }
             catch (Exception)
             {
                 return null;
             }
-            if (dataset == null)
-                return null;
-            var raster = dataset.CreateFullRaster();
+            using var connection = opened;
+            var raster = connection.getRaster();
             int bands = raster.GetBandCount();
             var stats = new RasterStats
             {
