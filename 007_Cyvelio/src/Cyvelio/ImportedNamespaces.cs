@@ -15,7 +15,6 @@ namespace Cyvelio.GroundModel.Core.CsvScanner.Scanning { }
 namespace Cyvelio.GroundModel.Core.CsvScanner.Views { }
 namespace Cyvelio.GroundModel.Core.Drilling { }
 namespace Cyvelio.GroundModel.Core.Ground.SquareGroundModel { }
-namespace Cyvelio.GroundModel.Core.Integration { }
 namespace Cyvelio.GroundModel.Core.Surface { }
 namespace Cyvelio.Resources.Common { }
 namespace Cyvelio.SEGYWritingAddin.Utilities { }
@@ -27,18 +26,14 @@ namespace Cyvelio.UI.Tools { }
 namespace Cyvelio.XSec2D.Models { }
 namespace Cyvelio.compute { }
 namespace Cyvelio.Tasks { }
-namespace Cyvelio.Util { }
 namespace CyvelioModel.Model { }
 namespace CyvelioModel.Services { }
-namespace CoordinateSystemAddin.UI { }
 namespace Demo { }
 namespace PARADOX.DataAccess.Common { }
 namespace PelriZa.Core.Scanner { }
-namespace Renderer.Helpers { }
 namespace ESRI.ArcGIS.Bridge { }
 namespace Cyvelio.GroundModel.Core_forPro3_7 { }
 namespace Cyvelio.Data { }
 namespace Cyvelio.SeismicDataAccessor.Segy2DataAccessor { }
 namespace Cyvelio.SeismicDataAccessor.Segy4DataAccessor { }
 namespace Cyvelio.SeismicDataAccessor.Segy5DataAccessor { }
-namespace Xceed.Wpf.Toolkit { }
