@@ -66,7 +66,6 @@ namespace ArcGIS.Core.Data
         public int FindField(string fieldName) => Owner.StoreTable.FindField(fieldName);
         public IEnumerable<Field> GetFields() => Owner.StoreTable.Fields.AsReadOnly();
         public long GetObjectID() => _oid;
-        public Table GetTable() => Owner;
 
         public void Store()
         {
@@ -89,7 +88,7 @@ namespace ArcGIS.Core.Data
 
         internal Feature(Table owner, long oid, object[] values, SpatialReference outputSr) : base(owner, oid, values) { _outputSr = outputSr; }
 
-        public new FeatureClass GetTable() => (FeatureClass)Owner;
+        public FeatureClass GetTable() => (FeatureClass)Owner;
 
         /// <summary>The stored shape, projected when the search asked for an output spatial reference.</summary>
         public Geometry.Geometry GetShape()

@@ -4,7 +4,6 @@ namespace ArcGIS.Core.Geometry
 {
     public static class MapPointBuilderEx
     {
-        public static MapPoint CreateMapPoint() => new(double.NaN, double.NaN, 0, double.NaN, false, false, null);
         public static MapPoint CreateMapPoint(double x, double y, SpatialReference spatialReference = null) => new(x, y, 0, double.NaN, false, false, spatialReference);
         public static MapPoint CreateMapPoint(double x, double y, double z, SpatialReference spatialReference = null) => new(x, y, z, double.NaN, true, false, spatialReference);
         public static MapPoint CreateMapPoint(double x, double y, double z, double m, SpatialReference spatialReference = null) => new(x, y, z, m, true, true, spatialReference);
@@ -19,8 +18,6 @@ namespace ArcGIS.Core.Geometry
         public static LineSegment CreateLineSegment(MapPoint startPoint, MapPoint endPoint, SpatialReference spatialReference = null) =>
             new(spatialReference == null ? startPoint : MapPointBuilderEx.CreateMapPoint(startPoint, spatialReference),
                 spatialReference == null ? endPoint : MapPointBuilderEx.CreateMapPoint(endPoint, spatialReference));
-        public static LineSegment CreateLineSegment(Coordinate2D start, Coordinate2D end, SpatialReference spatialReference = null) =>
-            new(MapPointBuilderEx.CreateMapPoint(start, spatialReference), MapPointBuilderEx.CreateMapPoint(end, spatialReference));
         public static LineSegment CreateLineSegment(Coordinate3D start, Coordinate3D end, SpatialReference spatialReference = null) =>
             new(MapPointBuilderEx.CreateMapPoint(start, spatialReference), MapPointBuilderEx.CreateMapPoint(end, spatialReference));
     }
@@ -47,10 +44,6 @@ namespace ArcGIS.Core.Geometry
 
         public static Envelope CreateEnvelope(double xMin, double yMin, double xMax, double yMax, SpatialReference spatialReference = null) =>
             new(xMin, yMin, xMax, yMax, 0, 0, spatialReference);
-        public static Envelope CreateEnvelope(Coordinate2D min, Coordinate2D max, SpatialReference spatialReference = null) =>
-            CreateEnvelope(min.X, min.Y, max.X, max.Y, spatialReference);
-        public static Envelope CreateEnvelope(MapPoint min, MapPoint max, SpatialReference spatialReference = null) =>
-            CreateEnvelope(min.X, min.Y, max.X, max.Y, spatialReference ?? min.SpatialReference);
         public static Envelope FromJson(string json) => (Envelope)GeometryJson.Import(json, GeometryType.Envelope);
     }
 
@@ -70,9 +63,7 @@ namespace ArcGIS.Core.Geometry
         public bool HasZ { get; set; }
         public bool HasM { get; set; }
         public bool IsEmpty => _points.Count == 0;
-        public int PointCount => _points.Count;
         public void AddPoint(MapPoint point) { _points.Add(point); HasZ |= point.HasZ; HasM |= point.HasM; }
-        public void AddPoint(Coordinate2D c) => _points.Add(MapPointBuilderEx.CreateMapPoint(c));
         public void InsertPoints(int index, IEnumerable<MapPoint> points)
         {
             var list = points.ToList();
@@ -101,18 +92,11 @@ namespace ArcGIS.Core.Geometry
         protected readonly List<List<MapPoint>> _parts = new();
 
         protected MultipartBuilderEx(SpatialReference spatialReference) { SpatialReference = spatialReference; }
-        protected MultipartBuilderEx(Multipart geometry)
-        {
-            SpatialReference = geometry.SpatialReference;
-            HasZ = geometry.HasZ; HasM = geometry.HasM;
-            _parts.AddRange(geometry.PartPoints.Select(p => p.ToList()));
-        }
         public SpatialReference SpatialReference { get; set; }
         public bool HasZ { get; set; }
         public bool HasM { get; set; }
         public bool IsEmpty => _parts.All(p => p.Count == 0);
         public int PartCount => _parts.Count;
-        public int PointCount => _parts.Sum(p => p.Count);
 
         public void AddPart(IEnumerable<MapPoint> points)
         {
@@ -172,7 +156,6 @@ namespace ArcGIS.Core.Geometry
     public class PolylineBuilderEx : MultipartBuilderEx
     {
         public PolylineBuilderEx(SpatialReference spatialReference = null) : base(spatialReference) { }
-        public PolylineBuilderEx(Polyline polyline) : base(polyline) { }
         public Polyline ToGeometry() => new(Build(false), HasZ, HasM, SpatialReference ?? _parts.SelectMany(p => p).FirstOrDefault()?.SpatialReference);
 
         public static Polyline CreatePolyline(IEnumerable<MapPoint> points, SpatialReference spatialReference = null)
@@ -199,7 +182,6 @@ namespace ArcGIS.Core.Geometry
     public class PolygonBuilderEx : MultipartBuilderEx
     {
         public PolygonBuilderEx(SpatialReference spatialReference = null) : base(spatialReference) { }
-        public PolygonBuilderEx(Polygon polygon) : base(polygon) { }
         public Polygon ToGeometry() => new(Build(true), HasZ, HasM, SpatialReference ?? _parts.SelectMany(p => p).FirstOrDefault()?.SpatialReference);
 
         public static Polygon CreatePolygon(IEnumerable<MapPoint> points, SpatialReference spatialReference = null)

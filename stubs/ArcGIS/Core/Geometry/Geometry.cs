@@ -11,7 +11,6 @@ namespace ArcGIS.Core.Geometry
     public struct Coordinate2D
     {
         public Coordinate2D(double x, double y) { X = x; Y = y; }
-        public Coordinate2D(MapPoint point) { X = point.X; Y = point.Y; }
         public double X { get; set; }
         public double Y { get; set; }
     }
@@ -66,7 +65,6 @@ namespace ArcGIS.Core.Geometry
         public double Z { get; }
         public double M { get; }
         public Coordinate2D Coordinate2D => new(X, Y);
-        public Coordinate3D Coordinate3D => new(X, Y, Z);
         public override GeometryType GeometryType => GeometryType.Point;
         public override bool IsEmpty => double.IsNaN(X) || double.IsNaN(Y);
         public override int PointCount => 1;
@@ -115,7 +113,6 @@ namespace ArcGIS.Core.Geometry
             return new Envelope(Math.Min(XMin, other.XMin), Math.Min(YMin, other.YMin), Math.Max(XMax, other.XMax), Math.Max(YMax, other.YMax),
                 Math.Min(ZMin, other.ZMin), Math.Max(ZMax, other.ZMax), SpatialReference, HasZ);
         }
-        public bool Contains(double x, double y) => x >= XMin && x <= XMax && y >= YMin && y <= YMax;
     }
 
     public class ReadOnlyPointCollection : IReadOnlyList<MapPoint>
@@ -150,7 +147,6 @@ namespace ArcGIS.Core.Geometry
         public MapPoint EndPoint { get; }
         public Coordinate2D StartCoordinate => StartPoint.Coordinate2D;
         public Coordinate2D EndCoordinate => EndPoint.Coordinate2D;
-        public SpatialReference SpatialReference => StartPoint.SpatialReference;
         public abstract double Length { get; }
     }
 
@@ -230,7 +226,6 @@ namespace ArcGIS.Core.Geometry
     {
         internal GeometryBag(IReadOnlyList<Geometry> geometries, bool hasZ, SpatialReference sr) : base(sr, hasZ, false) { Geometries = geometries; }
         public IReadOnlyList<Geometry> Geometries { get; }
-        public int PartCount => Geometries.Count;
         public override GeometryType GeometryType => GeometryType.GeometryBag;
         public override bool IsEmpty => Geometries.All(g => g.IsEmpty);
         public override int PointCount => Geometries.Sum(g => g.PointCount);

@@ -10,17 +10,12 @@ namespace ArcGIS.Core.Geometry
     {
         JsonImportDefaults = 0,
         JSONImportDefaults = 0,
-        jsonImportDefaults = 0,
-        JsonImportNonTrusted = 1,
     }
 
     [Flags]
     public enum JsonExportFlags
     {
-        JsonExportDefaults = 0,
-        jsonExportDefaults = 0,
         JsonExportSkipCRS = 1,
-        jsonExportSkipCRS = 1,
     }
 
     internal static class GeometryJson

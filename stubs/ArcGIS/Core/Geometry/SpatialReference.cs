@@ -130,7 +130,6 @@ namespace ArcGIS.Core.Geometry
     public static class SpatialReferenceBuilder
     {
         public static SpatialReference CreateSpatialReference(int wkid) => SpatialReference.FromWkid(wkid);
-        public static SpatialReference CreateSpatialReference(int wkid, int verticalWkid) => SpatialReference.FromWkid(wkid);
         public static SpatialReference CreateSpatialReference(string wkt) => SpatialReference.FromWkt(wkt);
 
         /// <summary>Reads {"wkid": n} / {"latestWkid": n} / {"wkt": "..."}.</summary>

@@ -19,7 +19,6 @@ namespace ArcGIS.Core.Data.DDL
         }
         public FieldType FieldType { get; set; }
         public string AliasName { get; set; }
-        public string Alias { get => AliasName; set => AliasName = value; }
         public int Length { get; set; }
         public bool IsNullable { get; set; } = true;
 

@@ -73,11 +73,9 @@ namespace ArcGIS.Core.Data.Raster
     public sealed class RasterDataset : BasicRasterDataset
     {
         internal RasterDataset(RasterStore store, Datastore datastore) : base(store, datastore) { }
-        public RasterDatasetDefinition GetDefinition() => new(Store);
         public override Raster CreateDefaultRaster() => new(this, Enumerable.Range(0, Math.Min(3, Store.Bands.Length)).ToArray());
         public Raster CreateFullRaster() => new(this, Enumerable.Range(0, Store.Bands.Length).ToArray());
         public RasterBand GetBand(int index) => new(Store, GetDatastore(), index);
-        public int GetBandCount() => Store.Bands.Length;
     }
 
     public sealed class RasterBand : BasicRasterDataset
