@@ -93,8 +93,11 @@ namespace ArcGIS.Core.Data
 
         public long GetCount(QueryFilter queryFilter = null) => Matching(queryFilter).Count();
 
-        public RowCursor Search(QueryFilter queryFilter = null, bool useRecyclingCursor = true) =>
-            new(StoreTable, Matching(queryFilter).ToList().Select(kv => MakeRow(kv.Key, kv.Value, queryFilter?.OutputSpatialReference)));
+        public RowCursor Search(QueryFilter queryFilter = null, bool useRecyclingCursor = true) => Search(queryFilter, null);
+
+        /// <summary>The rows the filter finds, among the given object ids only when they are given (a selection's search).</summary>
+        internal RowCursor Search(QueryFilter queryFilter, IReadOnlyCollection<long> within) =>
+            new(StoreTable, Matching(queryFilter, within).ToList().Select(kv => MakeRow(kv.Key, kv.Value, queryFilter?.OutputSpatialReference)));
 
         public void DeleteRows(QueryFilter queryFilter)
         {
@@ -108,10 +111,15 @@ namespace ArcGIS.Core.Data
         internal Row MakeRow(long oid, object[] values, SpatialReference outputSr) =>
             StoreTable.IsFeatureClass ? new Feature(this, oid, (object[])values.Clone(), outputSr) : new Row(this, oid, (object[])values.Clone());
 
-        private IEnumerable<KeyValuePair<long, object[]>> Matching(QueryFilter filter)
+        private IEnumerable<KeyValuePair<long, object[]>> Matching(QueryFilter filter, IReadOnlyCollection<long> within = null)
         {
-            List<KeyValuePair<long, object[]>> rows;
+            IEnumerable<KeyValuePair<long, object[]>> rows;
             lock (StoreTable.Rows) rows = StoreTable.Rows.ToList();
+            if (within != null)
+            {
+                var selected = new HashSet<long>(within);
+                rows = rows.Where(kv => selected.Contains(kv.Key));
+            }
             if (filter == null) return rows;
             var where = WhereClause.Parse(filter.WhereClause);
             var ids = filter.ObjectIDs != null && filter.ObjectIDs.Count > 0 ? new HashSet<long>(filter.ObjectIDs) : null;
