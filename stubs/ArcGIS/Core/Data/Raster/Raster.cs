@@ -50,6 +50,10 @@ namespace ArcGIS.Core.Data.Raster
         /// <summary>The GeoTIFF file behind a dataset of a folder; Refresh writes the cells back to it.</summary>
         internal string FilePath { get; set; }
         internal bool Dirty { get; set; }
+
+        /// <summary>The column and row (fractional, from the top left) of a map position in the dataset's grid.</summary>
+        internal (double Column, double Row) CellAt(double x, double y) =>
+            ((x - Extent.XMin) / (Extent.Width / Width), (Extent.YMax - y) / (Extent.Height / Height));
     }
 
     public sealed class RasterDatasetDefinition : Definition
@@ -168,6 +172,7 @@ namespace ArcGIS.Core.Data.Raster
         private RasterPixelType _pixelType;
         private double? _noData;
         private RasterResamplingType _resampling = RasterResamplingType.NearestNeighbor;
+        private ProjectionTransformation _toStore;
 
         internal Raster(BasicRasterDataset dataset, int[] bands)
         {
@@ -177,6 +182,9 @@ namespace ArcGIS.Core.Data.Raster
         }
 
         private RasterStore Store => _dataset.Store;
+
+        /// <summary>From the view's spatial reference to the dataset's, made once per spatial reference.</summary>
+        private ProjectionTransformation ToStore => _toStore ??= ProjectionTransformation.Create(_sr, Store.SpatialReference);
 
         public Envelope GetExtent() => _extent;
         public void SetExtent(Envelope extent) => _extent = EnvelopeBuilderEx.CreateEnvelope(extent.XMin, extent.YMin, extent.XMax, extent.YMax, _sr);
@@ -188,6 +196,7 @@ namespace ArcGIS.Core.Data.Raster
         public void SetSpatialReference(SpatialReference sr)
         {
             _sr = sr;
+            _toStore = null;
             _extent = EnvelopeBuilderEx.CreateEnvelope(_extent.XMin, _extent.YMin, _extent.XMax, _extent.YMax, sr);
         }
         public RasterPixelType GetPixelType() => _pixelType;
@@ -252,15 +261,14 @@ namespace ArcGIS.Core.Data.Raster
         public void Write(int column, int row, PixelBlock pixelBlock)
         {
             var s = Store;
-            var toStore = ProjectionTransformation.Create(_sr, s.SpatialReference);
             for (int r = 0; r < pixelBlock.Height; r++)
             {
                 for (int c = 0; c < pixelBlock.Width; c++)
                 {
                     var (mx, my) = PixelToMap(column + c, row + r);
-                    var (x, y) = toStore.Transform(mx, my);
-                    int sc = (int)Math.Floor((x - s.Extent.XMin) / (s.Extent.Width / s.Width));
-                    int sr = (int)Math.Floor((s.Extent.YMax - y) / (s.Extent.Height / s.Height));
+                    var (x, y) = ToStore.Transform(mx, my);
+                    var (fc, fr) = s.CellAt(x, y);
+                    int sc = (int)Math.Floor(fc), sr = (int)Math.Floor(fr);
                     if (sc < 0 || sr < 0 || sc >= s.Width || sr >= s.Height) continue;
                     for (int p = 0; p < Math.Min(_bands.Length, pixelBlock.GetPlaneCount()); p++)
                     {
@@ -314,12 +322,8 @@ namespace ArcGIS.Core.Data.Raster
         private double? Sample(int band, double x, double y)
         {
             var s = Store;
-            if (_sr != null && s.SpatialReference != null && !_sr.IsEqual(s.SpatialReference))
-            {
-                (x, y) = ProjectionTransformation.Create(_sr, s.SpatialReference).Transform(x, y);
-            }
-            double fc = (x - s.Extent.XMin) / (s.Extent.Width / s.Width);
-            double fr = (s.Extent.YMax - y) / (s.Extent.Height / s.Height);
+            (x, y) = ToStore.Transform(x, y);
+            var (fc, fr) = s.CellAt(x, y);
             if (fc < 0 || fr < 0 || fc >= s.Width || fr >= s.Height) return null;
             double? Cell(int c, int r)
             {
