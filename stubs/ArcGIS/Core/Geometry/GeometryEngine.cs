@@ -87,8 +87,7 @@ namespace ArcGIS.Core.Geometry
             {
                 case MapPoint p: return P(p);
                 case Multipoint mp: return new Multipoint(mp.Points.Select(P).ToList(), mp.HasZ, mp.HasM, sr);
-                case Polyline pl: return new Polyline(pl.PartPoints.Select(part => (IReadOnlyList<MapPoint>)part.Select(P).ToList()).ToList(), pl.HasZ, pl.HasM, sr);
-                case Polygon pg: return new Polygon(pg.PartPoints.Select(part => (IReadOnlyList<MapPoint>)part.Select(P).ToList()).ToList(), pg.HasZ, pg.HasM, sr);
+                case Multipart m: return Rebuild(m, m.PartPoints.Select(part => (IReadOnlyList<MapPoint>)part.Select(P).ToList()).ToList(), sr);
                 case Envelope e:
                     {
                         // The corners and edge midpoints are projected and their extent taken.
@@ -199,9 +198,10 @@ namespace ArcGIS.Core.Geometry
             _ => (int)GeometryType.Polygon,
         };
 
-        private static Multipart Rebuild(Multipart source, IReadOnlyList<IReadOnlyList<MapPoint>> parts) => source is Polygon
-            ? new Polygon(parts, source.HasZ, source.HasM, source.SpatialReference)
-            : new Polyline(parts, source.HasZ, source.HasM, source.SpatialReference);
+        /// <summary>A polyline or polygon like the source, with other parts (and, when given, another spatial reference).</summary>
+        private static Multipart Rebuild(Multipart source, IReadOnlyList<IReadOnlyList<MapPoint>> parts, SpatialReference sr = null) => source is Polygon
+            ? new Polygon(parts, source.HasZ, source.HasM, sr ?? source.SpatialReference)
+            : new Polyline(parts, source.HasZ, source.HasM, sr ?? source.SpatialReference);
 
         private static Geometry Simplify(Geometry geometry, double tolerance, bool in3D)
         {
@@ -392,7 +392,7 @@ namespace ArcGIS.Core.Geometry
         public Geometry Boundary(Geometry geometry) => geometry switch
         {
             Polygon pg => new Polyline(pg.PartPoints, pg.HasZ, pg.HasM, pg.SpatialReference),
-            Envelope e => Boundary(PolygonBuilderEx.CreatePolygon(new[] { e.XMin, e.XMin, e.XMax, e.XMax }.Zip(new[] { e.YMin, e.YMax, e.YMax, e.YMin }, (x, y) => new Coordinate2D(x, y)), e.SpatialReference)),
+            Envelope e => Boundary(PolygonBuilderEx.CreatePolygon(e.AllPoints, e.SpatialReference)),
             Polyline pl => new Multipoint(pl.PartPoints.Where(p => p.Count > 0 && (p[0].X != p[^1].X || p[0].Y != p[^1].Y))
                 .SelectMany(p => new[] { p[0], p[^1] }).ToList(), pl.HasZ, pl.HasM, pl.SpatialReference),
             _ => new Multipoint(new List<MapPoint>(), geometry.HasZ, geometry.HasM, geometry.SpatialReference),
