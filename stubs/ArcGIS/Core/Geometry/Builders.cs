@@ -133,9 +133,12 @@ namespace ArcGIS.Core.Geometry
             HasM |= segment.StartPoint.HasM;
         }
 
+        /// <summary>The builder's spatial reference, else that of its first vertex.</summary>
+        protected SpatialReference OutputSpatialReference => SpatialReference ?? _parts.SelectMany(p => p).FirstOrDefault()?.SpatialReference;
+
         protected IReadOnlyList<IReadOnlyList<MapPoint>> Build(bool closeRings)
         {
-            var sr = SpatialReference ?? _parts.SelectMany(p => p).FirstOrDefault()?.SpatialReference;
+            var sr = OutputSpatialReference;
             var result = new List<IReadOnlyList<MapPoint>>();
             foreach (var part in _parts)
             {
@@ -156,7 +159,7 @@ namespace ArcGIS.Core.Geometry
     public class PolylineBuilderEx : MultipartBuilderEx
     {
         public PolylineBuilderEx(SpatialReference spatialReference = null) : base(spatialReference) { }
-        public Polyline ToGeometry() => new(Build(false), HasZ, HasM, SpatialReference ?? _parts.SelectMany(p => p).FirstOrDefault()?.SpatialReference);
+        public Polyline ToGeometry() => new(Build(false), HasZ, HasM, OutputSpatialReference);
 
         public static Polyline CreatePolyline(IEnumerable<MapPoint> points, SpatialReference spatialReference = null)
         {
@@ -182,7 +185,7 @@ namespace ArcGIS.Core.Geometry
     public class PolygonBuilderEx : MultipartBuilderEx
     {
         public PolygonBuilderEx(SpatialReference spatialReference = null) : base(spatialReference) { }
-        public Polygon ToGeometry() => new(Build(true), HasZ, HasM, SpatialReference ?? _parts.SelectMany(p => p).FirstOrDefault()?.SpatialReference);
+        public Polygon ToGeometry() => new(Build(true), HasZ, HasM, OutputSpatialReference);
 
         public static Polygon CreatePolygon(IEnumerable<MapPoint> points, SpatialReference spatialReference = null)
         {
