@@ -59,8 +59,8 @@ namespace ArcGIS.Core.Data
 
         public object this[string fieldName]
         {
-            get => this[IndexOf(fieldName)];
-            set => this[IndexOf(fieldName)] = value;
+            get => this[Owner.StoreTable.FieldIndex(fieldName)];
+            set => this[Owner.StoreTable.FieldIndex(fieldName)] = value;
         }
 
         public int FindField(string fieldName) => Owner.StoreTable.FindField(fieldName);
@@ -73,13 +73,6 @@ namespace ArcGIS.Core.Data
         }
 
         public void Dispose() { }
-
-        private int IndexOf(string fieldName)
-        {
-            int i = FindField(fieldName);
-            if (i < 0) throw new ArgumentException($"{fieldName} is not a field of {Owner.GetName()}.");
-            return i;
-        }
     }
 
     public sealed class Feature : Row
@@ -145,19 +138,12 @@ namespace ArcGIS.Core.Data
 
         public object this[string fieldName]
         {
-            get => this[IndexOf(fieldName)];
-            set => this[IndexOf(fieldName)] = value;
+            get => this[_table.FieldIndex(fieldName)];
+            set => this[_table.FieldIndex(fieldName)] = value;
         }
 
         public int FindField(string fieldName) => _table.FindField(fieldName);
         public void Dispose() { }
-
-        private int IndexOf(string fieldName)
-        {
-            int i = FindField(fieldName);
-            if (i < 0) throw new ArgumentException($"{fieldName} is not a field of {_table.Name}.");
-            return i;
-        }
     }
 
     public sealed class RowCursor : IDisposable

@@ -55,6 +55,14 @@ namespace ArcGIS.Core.Data
         internal readonly Dictionary<long, List<Attachment>> Attachments = new();
 
         internal int FindField(string name) => Fields.FindIndex(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>The index of a field a row or row buffer is indexed by; a name that is not a field throws.</summary>
+        internal int FieldIndex(string name)
+        {
+            int i = FindField(name);
+            if (i < 0) throw new ArgumentException($"{name} is not a field of {Name}.");
+            return i;
+        }
         internal int OidIndex => Fields.FindIndex(f => f.FieldType == FieldType.OID);
         internal int ShapeIndex => Fields.FindIndex(f => f.FieldType == FieldType.Geometry);
 
