@@ -59,14 +59,13 @@ namespace ArcGIS.Core.Data
 
         public object this[string fieldName]
         {
-            get => this[IndexOf(fieldName)];
-            set => this[IndexOf(fieldName)] = value;
+            get => this[Owner.StoreTable.FieldIndex(fieldName)];
+            set => this[Owner.StoreTable.FieldIndex(fieldName)] = value;
         }
 
         public int FindField(string fieldName) => Owner.StoreTable.FindField(fieldName);
         public IEnumerable<Field> GetFields() => Owner.StoreTable.Fields.AsReadOnly();
         public long GetObjectID() => _oid;
-        public Table GetTable() => Owner;
 
         public void Store()
         {
@@ -74,13 +73,6 @@ namespace ArcGIS.Core.Data
         }
 
         public void Dispose() { }
-
-        private int IndexOf(string fieldName)
-        {
-            int i = FindField(fieldName);
-            if (i < 0) throw new ArgumentException($"{fieldName} is not a field of {Owner.GetName()}.");
-            return i;
-        }
     }
 
     public sealed class Feature : Row
@@ -89,7 +81,7 @@ namespace ArcGIS.Core.Data
 
         internal Feature(Table owner, long oid, object[] values, SpatialReference outputSr) : base(owner, oid, values) { _outputSr = outputSr; }
 
-        public new FeatureClass GetTable() => (FeatureClass)Owner;
+        public FeatureClass GetTable() => (FeatureClass)Owner;
 
         /// <summary>The stored shape, projected when the search asked for an output spatial reference.</summary>
         public Geometry.Geometry GetShape()
@@ -146,19 +138,12 @@ namespace ArcGIS.Core.Data
 
         public object this[string fieldName]
         {
-            get => this[IndexOf(fieldName)];
-            set => this[IndexOf(fieldName)] = value;
+            get => this[_table.FieldIndex(fieldName)];
+            set => this[_table.FieldIndex(fieldName)] = value;
         }
 
         public int FindField(string fieldName) => _table.FindField(fieldName);
         public void Dispose() { }
-
-        private int IndexOf(string fieldName)
-        {
-            int i = FindField(fieldName);
-            if (i < 0) throw new ArgumentException($"{fieldName} is not a field of {_table.Name}.");
-            return i;
-        }
     }
 
     public sealed class RowCursor : IDisposable
