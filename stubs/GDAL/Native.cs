@@ -1,6 +1,5 @@
 // Stand-in for the GDAL C# bindings: the P/Invoke declarations into libgdal's C API that the
 // stand-in classes hand their work on to.
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -10,26 +9,9 @@ namespace OSGeo.GDAL
     {
         private const string Lib = "gdal";
 
-        // Debian ships libgdal only under its versioned name (libgdal.so.32), which the default
-        // probing does not try.
+        // Debian ships libgdal only under its versioned name (VersionedNativeLibrary.cs).
         [ModuleInitializer]
-        internal static void RegisterResolver()
-        {
-            NativeLibrary.SetDllImportResolver(typeof(Native).Assembly, Resolve);
-        }
-
-        private static IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? path)
-        {
-            if (name != Lib) return IntPtr.Zero;
-            if (NativeLibrary.TryLoad(name, assembly, path, out var handle)) return handle;
-            foreach (var dir in new[] { "/usr/lib/x86_64-linux-gnu", "/usr/lib/aarch64-linux-gnu", "/usr/lib64", "/usr/lib", "/usr/local/lib" })
-            {
-                if (!Directory.Exists(dir)) continue;
-                foreach (var file in Directory.GetFiles(dir, "libgdal.so*").OrderBy(f => f.Length))
-                    if (NativeLibrary.TryLoad(file, out handle)) return handle;
-            }
-            return IntPtr.Zero;
-        }
+        internal static void RegisterResolver() => VersionedNativeLibrary.Register(typeof(Native).Assembly, Lib);
 
         [DllImport(Lib)] internal static extern void GDALAllRegister();
         [DllImport(Lib)] internal static extern void CPLSetConfigOption([MarshalAs(UnmanagedType.LPUTF8Str)] string key, [MarshalAs(UnmanagedType.LPUTF8Str)] string? value);

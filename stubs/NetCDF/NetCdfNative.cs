@@ -1,6 +1,5 @@
 // Stand-in for the Scientific DataSet library's NetCDF provider: the P/Invoke declarations into
 // libnetcdf's C API that DataSet.Commit hands the file writing on to.
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -15,26 +14,9 @@ namespace Microsoft.Research.Science.Data
         internal const int NC_64BIT_OFFSET = 0x0200;
         internal const int NC_BYTE = 1, NC_CHAR = 2, NC_SHORT = 3, NC_INT = 4, NC_FLOAT = 5, NC_DOUBLE = 6;
 
-        // Debian ships libnetcdf only under its versioned name (libnetcdf.so.19), which the default
-        // probing does not try.
+        // Debian ships libnetcdf only under its versioned name (VersionedNativeLibrary.cs).
         [ModuleInitializer]
-        internal static void RegisterResolver()
-        {
-            NativeLibrary.SetDllImportResolver(typeof(NetCdfNative).Assembly, Resolve);
-        }
-
-        private static IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? path)
-        {
-            if (name != Lib) return IntPtr.Zero;
-            if (NativeLibrary.TryLoad(name, assembly, path, out var handle)) return handle;
-            foreach (var dir in new[] { "/usr/lib/x86_64-linux-gnu", "/usr/lib/aarch64-linux-gnu", "/usr/lib64", "/usr/lib", "/usr/local/lib" })
-            {
-                if (!Directory.Exists(dir)) continue;
-                foreach (var file in Directory.GetFiles(dir, "libnetcdf.so*").OrderBy(f => f.Length))
-                    if (NativeLibrary.TryLoad(file, out handle)) return handle;
-            }
-            return IntPtr.Zero;
-        }
+        internal static void RegisterResolver() => VersionedNativeLibrary.Register(typeof(NetCdfNative).Assembly, Lib);
 
         [DllImport(Lib)] internal static extern int nc_create([MarshalAs(UnmanagedType.LPUTF8Str)] string path, int cmode, out int ncid);
         [DllImport(Lib)] internal static extern int nc_def_dim(int ncid, [MarshalAs(UnmanagedType.LPUTF8Str)] string name, nuint len, out int dimid);
