@@ -25,7 +25,7 @@ public static class OpenVDSUtils
         var temp = Path.GetTempFileName();
         try
         {
-            var from = VdsFile.LocalPath(source);
+            var from = PlainVolumeFile.LocalPath(source);
             if (from == null)
             {
                 Download(source, sourceConnection, temp);
@@ -33,7 +33,7 @@ public static class OpenVDSUtils
             }
             // Opening checks that the source is a VDS volume before anything is written.
             VdsFile.Open(from);
-            var to = VdsFile.LocalPath(target);
+            var to = PlainVolumeFile.LocalPath(target);
             if (to != null)
             {
                 var dir = Path.GetDirectoryName(Path.GetFullPath(to));

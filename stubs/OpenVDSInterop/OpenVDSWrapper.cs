@@ -37,7 +37,7 @@ public class OpenVDSWrapper : IDisposable
     {
         try
         {
-            var path = VdsFile.LocalPath(url) ?? throw new NotSupportedException($"Only local VDS files can be opened here, not {url}.");
+            var path = PlainVolumeFile.LocalPath(url) ?? throw new NotSupportedException($"Only local VDS files can be opened here, not {url}.");
             _file = VdsFile.Open(path);
         }
         catch (Exception e)
@@ -273,7 +273,7 @@ public class OpenVDSWrapper : IDisposable
         int traceCount, float firstTrace, float lastTrace, float minValue, float maxValue)
     {
         var source = Header;
-        var path = VdsFile.LocalPath(url);
+        var path = PlainVolumeFile.LocalPath(url);
         if (path != null)
         {
             var header = new VdsHeader

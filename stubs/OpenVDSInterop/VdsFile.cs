@@ -1,10 +1,8 @@
 // Stand-in for the volume storage of the native OpenVDS wrapper (OpenVDSInterop). A volume is one
-// plain file: the 8 ASCII bytes "VDSSTUB1", a little-endian int32 with the length of the UTF-8
-// JSON header that follows (VdsHeader), then every sample as a little-endian float32 with axis 0
-// (samples) fastest, then axis 1, then axis 2.
+// plain file (PlainVolumeFile.cs) with the magic "VDSSTUB1", the JSON header VdsHeader and the
+// samples with axis 0 (samples) fastest, then axis 1, then axis 2.
 using System.Buffers.Binary;
 using System.Text;
-using System.Text.Json;
 
 namespace OpenVDSInterop;
 
@@ -75,13 +73,7 @@ internal sealed class VdsFile
     public static VdsFile Open(string path)
     {
         using var stream = File.OpenRead(path);
-        var start = new byte[12];
-        if (stream.Read(start, 0, 12) != 12 || !start.AsSpan(0, 8).SequenceEqual(Magic))
-            throw new InvalidDataException($"{path} is not a VDS volume.");
-        var json = new byte[BinaryPrimitives.ReadInt32LittleEndian(start.AsSpan(8))];
-        stream.ReadExactly(json);
-        var header = JsonSerializer.Deserialize<VdsHeader>(json) ?? throw new InvalidDataException($"{path} has no VDS header.");
-        return new VdsFile(path, header, null);
+        return new VdsFile(path, PlainVolumeFile.ReadHeader<VdsHeader>(stream, Magic, path, "VDS"), null);
     }
 
     public static VdsFile Create(string path, VdsHeader header, float[] samples)
@@ -98,15 +90,8 @@ internal sealed class VdsFile
             if (_samples == null)
             {
                 using var stream = File.OpenRead(Path);
-                var start = new byte[12];
-                stream.ReadExactly(start);
-                stream.Seek(12 + BinaryPrimitives.ReadInt32LittleEndian(start.AsSpan(8)), SeekOrigin.Begin);
-                var bytes = new byte[Header.SampleCount * 4];
-                stream.ReadExactly(bytes);
-                var samples = new float[Header.SampleCount];
-                for (long i = 0; i < samples.Length; i++)
-                    samples[i] = BinaryPrimitives.ReadSingleLittleEndian(bytes.AsSpan((int)(i * 4)));
-                _samples = samples;
+                PlainVolumeFile.SkipHeader(stream);
+                _samples = PlainVolumeFile.ReadSamples(stream, Header.SampleCount);
             }
             return _samples;
         }
@@ -116,32 +101,13 @@ internal sealed class VdsFile
     public void Save()
     {
         var samples = Samples;
-        var json = JsonSerializer.SerializeToUtf8Bytes(Header);
         var dir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path));
         if (!string.IsNullOrEmpty(dir))
             Directory.CreateDirectory(dir);
         var temp = Path + ".tmp";
         using (var stream = File.Create(temp))
-        {
-            stream.Write(Magic);
-            var length = new byte[4];
-            BinaryPrimitives.WriteInt32LittleEndian(length, json.Length);
-            stream.Write(length);
-            stream.Write(json);
-            var bytes = new byte[samples.Length * 4L];
-            for (long i = 0; i < samples.Length; i++)
-                BinaryPrimitives.WriteSingleLittleEndian(bytes.AsSpan((int)(i * 4)), samples[i]);
-            stream.Write(bytes);
-        }
+            PlainVolumeFile.Write(stream, Magic, Header, samples);
         File.Move(temp, Path, true);
-    }
-
-    /// <summary>A plain path or a file:// URL gives the local path; any other URL (cloud storage) gives null.</summary>
-    public static string? LocalPath(string url)
-    {
-        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsFile)
-            return uri.LocalPath;
-        return url.Contains("://") ? null : url;
     }
 }
 

@@ -27,7 +27,7 @@ public class SegyLoader : IDisposable
     /// <summary>littleEndian sets the byte order used for header fields and samples.</summary>
     public SegyLoader(string url, string connectionString, bool littleEndian)
     {
-        var path = VdsFile.LocalPath(url) ?? throw new NotSupportedException($"Only local SEG-Y files can be read here, not {url}.");
+        var path = PlainVolumeFile.LocalPath(url) ?? throw new NotSupportedException($"Only local SEG-Y files can be read here, not {url}.");
         _reader = new FileReader(path);
         _littleEndian = littleEndian;
     }

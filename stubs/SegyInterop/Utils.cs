@@ -82,7 +82,7 @@ public static class Utils
                 return new RunningResult { isSuccess = false, errorOrResult = "Only one input allowed" };
             if (prestack)
                 return new RunningResult { isSuccess = false, errorOrResult = "Prestack input is not supported." };
-            var path = VdsFile.LocalPath(output);
+            var path = PlainVolumeFile.LocalPath(output);
             if (path == null)
                 return new RunningResult { isSuccess = false, errorOrResult = $"Only local VDS output is supported, not {output}." };
 
