@@ -24,18 +24,7 @@ namespace OSGeo.GDAL
 
         /// <summary>Writes buf_xSize x buf_ySize floats from buffer into the window; a spacing of 0 means packed.</summary>
         public CPLErr WriteRaster(int xOff, int yOff, int xSize, int ySize, float[] buffer, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
-        {
-            var pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            try
-            {
-                return Native.GDALRasterIO(_handle, GF_Write, xOff, yOff, xSize, ySize, pinned.AddrOfPinnedObject(),
-                    buf_xSize, buf_ySize, DataType.GDT_Float32, pixelSpace, lineSpace);
-            }
-            finally
-            {
-                pinned.Free();
-            }
-        }
+            => RasterIO(GF_Write, xOff, yOff, xSize, ySize, buffer, DataType.GDT_Float32, buf_xSize, buf_ySize, pixelSpace, lineSpace);
 
         public CPLErr GetStatistics(int approx_ok, int force, out double min, out double max, out double mean, out double stddev)
             => Native.GDALGetRasterStatistics(_handle, approx_ok, force, out min, out max, out mean, out stddev);
@@ -44,19 +33,19 @@ namespace OSGeo.GDAL
 
         /// <summary>Reads the window into buf_xSize x buf_ySize doubles; a spacing of 0 means packed.</summary>
         public CPLErr ReadRaster(int xOff, int yOff, int xSize, int ySize, double[] buffer, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
-            => RasterIO(0, xOff, yOff, xSize, ySize, buffer, buf_xSize, buf_ySize, pixelSpace, lineSpace);
+            => RasterIO(0, xOff, yOff, xSize, ySize, buffer, DataType.GDT_Float64, buf_xSize, buf_ySize, pixelSpace, lineSpace);
 
         /// <summary>Writes buf_xSize x buf_ySize doubles from buffer into the window; a spacing of 0 means packed.</summary>
         public CPLErr WriteRaster(int xOff, int yOff, int xSize, int ySize, double[] buffer, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
-            => RasterIO(GF_Write, xOff, yOff, xSize, ySize, buffer, buf_xSize, buf_ySize, pixelSpace, lineSpace);
+            => RasterIO(GF_Write, xOff, yOff, xSize, ySize, buffer, DataType.GDT_Float64, buf_xSize, buf_ySize, pixelSpace, lineSpace);
 
-        private CPLErr RasterIO(int rwFlag, int xOff, int yOff, int xSize, int ySize, double[] buffer, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
+        private CPLErr RasterIO(int rwFlag, int xOff, int yOff, int xSize, int ySize, Array buffer, DataType type, int buf_xSize, int buf_ySize, int pixelSpace, int lineSpace)
         {
             var pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             try
             {
                 return Native.GDALRasterIO(_handle, rwFlag, xOff, yOff, xSize, ySize, pinned.AddrOfPinnedObject(),
-                    buf_xSize, buf_ySize, DataType.GDT_Float64, pixelSpace, lineSpace);
+                    buf_xSize, buf_ySize, type, pixelSpace, lineSpace);
             }
             finally
             {
