@@ -305,7 +305,7 @@ public sealed class ArcGisFeatureClassTarget : ICsvImportTarget
         bool hasZ, SpatialReference sr, List<SkippedLineRecord> skipped, out MapPoint point)
     {
         point = null!;
-        if (!ImportPredictor.CoordinatesBuild(row, geometry, options, decimalSeparator))
+        if (!ImportPredictor.CoordinatesBuild(row, geometry, options, decimalSeparator, out double x, out double y, out double z))
         {
             // Built again for the reason; a row too short for its coordinate columns has none.
             string reason = "Row is too short for its coordinate columns";
@@ -319,7 +319,6 @@ public sealed class ArcGisFeatureClassTarget : ICsvImportTarget
             return false;
         }
 
-        CoordinateBuilder.TryBuild(row, geometry, options, decimalSeparator, out double x, out double y, out double z, out _, out _);
         point = hasZ ? MapPointBuilderEx.CreateMapPoint(x, y, z, sr) : MapPointBuilderEx.CreateMapPoint(x, y, sr);
         return true;
     }

@@ -29,7 +29,7 @@ public static class ImportPredictor
             }
 
             // A row without geometry columns imports as a table row.
-            if (geom.Kind != GeometryKind.None && !CoordinatesBuild(scan.DataRows[i], geom, options, scan.DecimalSeparator))
+            if (geom.Kind != GeometryKind.None && !CoordinatesBuild(scan.DataRows[i], geom, options, scan.DecimalSeparator, out _, out _, out _))
             {
                 badGeometry++;
                 continue;
@@ -43,16 +43,18 @@ public static class ImportPredictor
     }
 
     /// <summary>
-    /// True when the row's X/Y/Z build; a row too short for an assigned column, or an X/Y with
-    /// neither a column nor a fixed value, does not.
+    /// True when the row's X/Y/Z build, and then gives them; a row too short for an assigned column,
+    /// or an X/Y with neither a column nor a fixed value, does not.
     /// </summary>
-    internal static bool CoordinatesBuild(IReadOnlyList<string> row, GeometryConfig geom, ImportOptions options, char decimalSeparator)
+    internal static bool CoordinatesBuild(IReadOnlyList<string> row, GeometryConfig geom, ImportOptions options, char decimalSeparator,
+        out double x, out double y, out double z)
     {
+        x = y = z = 0;
         bool needsXY = geom.Kind != GeometryKind.ZOnly;
         if (options.FixedX is null && !ColumnFits(geom.XColumnIndex, row, needsXY)) return false;
         if (options.FixedY is null && !ColumnFits(geom.YColumnIndex, row, needsXY)) return false;
         if (!ColumnFits(geom.ZColumnIndex, row, false)) return false;
-        return CoordinateBuilder.TryBuild(row, geom, options, decimalSeparator, out _, out _, out _, out _, out _);
+        return CoordinateBuilder.TryBuild(row, geom, options, decimalSeparator, out x, out y, out z, out _, out _);
     }
 
     private static bool ColumnFits(int? index, IReadOnlyList<string> row, bool required) =>
