@@ -193,23 +193,9 @@ public sealed class ArcGisFeatureClassTarget : ICsvImportTarget
         using var buffer = table.CreateRowBuffer();
         using var cursor = table.CreateInsertCursor();
         int inserted = 0;
-        for (int i = 0; i < scan.DataRows.Count; i++)
+        foreach (var (i, line, action) in RowsToWrite(scan, fieldMap, "Writing rows", skipped, progress, ct))
         {
-            if (i % ProgressEvery == 0)
-            {
-                ct.ThrowIfCancellationRequested();
-                progress?.Report(new ImportProgress("Writing rows", i, scan.DataRows.Count));
-            }
-
             IReadOnlyList<string> row = scan.DataRows[i];
-            int line = LineOf(scan, i);
-            AnomalyAction? action = ActionOf(fieldMap, line);
-            if (action == AnomalyAction.SkipRow)
-            {
-                skipped.Add(new SkippedLineRecord(line, -1, "SkipRow chosen"));
-                continue;
-            }
-
             if (spatial)
             {
                 if (!TryPoint(row, line, geometry, options, scan.DecimalSeparator, hasZ, sr!, skipped, out MapPoint point))
@@ -236,21 +222,9 @@ public sealed class ArcGisFeatureClassTarget : ICsvImportTarget
         SpatialReference sr = SpatialReferenceOf(geometry.SpatialReferenceWkid);
         var groups = new Dictionary<string, (int FirstIndex, List<int> Lines, List<MapPoint> Points)>(StringComparer.Ordinal);
         var order = new List<string>();
-        for (int i = 0; i < scan.DataRows.Count; i++)
+        foreach (var (i, line, _) in RowsToWrite(scan, fieldMap, "Grouping rows", skipped, progress, ct))
         {
-            if (i % ProgressEvery == 0)
-            {
-                ct.ThrowIfCancellationRequested();
-                progress?.Report(new ImportProgress("Grouping rows", i, scan.DataRows.Count));
-            }
-
             IReadOnlyList<string> row = scan.DataRows[i];
-            int line = LineOf(scan, i);
-            if (ActionOf(fieldMap, line) == AnomalyAction.SkipRow)
-            {
-                skipped.Add(new SkippedLineRecord(line, -1, "SkipRow chosen"));
-                continue;
-            }
             if (!TryPoint(row, line, geometry, options, scan.DecimalSeparator, hasZ, sr, skipped, out MapPoint point))
                 continue;
 
@@ -299,6 +273,33 @@ public sealed class ArcGisFeatureClassTarget : ICsvImportTarget
         }
         cursor.Flush();
         return inserted;
+    }
+
+    /// <summary>
+    /// The data rows to write, by index with their file line and action. Every
+    /// <see cref="ProgressEvery"/> rows it checks for cancellation and reports the phase; a row
+    /// whose action is SkipRow is listed as skipped instead.
+    /// </summary>
+    private static IEnumerable<(int Index, int Line, AnomalyAction? Action)> RowsToWrite(ScanResult scan, FieldMap fieldMap,
+        string phase, List<SkippedLineRecord> skipped, IProgress<ImportProgress>? progress, CancellationToken ct)
+    {
+        for (int i = 0; i < scan.DataRows.Count; i++)
+        {
+            if (i % ProgressEvery == 0)
+            {
+                ct.ThrowIfCancellationRequested();
+                progress?.Report(new ImportProgress(phase, i, scan.DataRows.Count));
+            }
+
+            int line = LineOf(scan, i);
+            AnomalyAction? action = ActionOf(fieldMap, line);
+            if (action == AnomalyAction.SkipRow)
+            {
+                skipped.Add(new SkippedLineRecord(line, -1, "SkipRow chosen"));
+                continue;
+            }
+            yield return (i, line, action);
+        }
     }
 
     private static bool TryPoint(IReadOnlyList<string> row, int line, GeometryConfig geometry, ImportOptions options, char decimalSeparator,
