@@ -53,18 +53,12 @@ namespace Cyvelio
             scanner.ReadGroups();
             if (scanner.HasDICTGroup())
             {
-                AGSTableLines dict = scanner.GroupRowsNoCheck("DICT", true);
-                AGSLineSplitter splitter = new AGSLineSplitter();
-                List<string> headings = splitter.SplitLine(dict.HeadingLine);
-                foreach (string line in dict.DataLines)
+                // A heading the DICT group lacks, or a short row, reads as an empty value.
+                AGSDataReader dict = new AGSDataReader(scanner.GroupRows("DICT", true, false));
+                string V(string h) => dict.ValueAsString(h);
+                for (int i = 0; i < dict.RowCount; i++)
                 {
-                    List<string> row = splitter.SplitLine(line);
-                    // A heading the DICT group lacks, or a short row, reads as an empty value.
-                    string V(string h)
-                    {
-                        int i = headings.IndexOf(h);
-                        return i >= 0 && i < row.Count ? row[i] : string.Empty;
-                    }
+                    dict.ReadLine(i);
                     records.Add(new AGSDICTRecord(V("HEADING"), V("DICT_TYPE"), V("DICT_GRP"), V("DICT_HDNG"), V("DICT_STAT"),
                         V("DICT_DTYP"), V("DICT_DESC"), V("DICT_UNIT"), V("DICT_EXMP"), V("DICT_PGRP"), V("DICT_REM")));
                 }
