@@ -8,15 +8,9 @@ public static class LineSplitter
 {
     public static IEnumerable<string> Split(string text)
     {
-        int start = 0;
-        for (int i = 0; i < text.Length; i++)
-        {
-            char c = text[i];
-            if (c != '\n' && c != '\r') continue;
-            yield return text.Substring(start, i - start);
-            if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
-            start = i + 1;
-        }
-        if (start < text.Length) yield return text.Substring(start);
+        // StringReader.ReadLine breaks at exactly these and gives no line after a final break.
+        using var reader = new StringReader(text);
+        while (reader.ReadLine() is string line)
+            yield return line;
     }
 }
