@@ -199,16 +199,8 @@ namespace ArcGIS.Desktop.Framework
         public Pane Create(string paneID, params object[] args)
         {
             var pane = DamlRegistry.CreatePane(paneID, args);
-            if (pane == null)
-                return null;
-            lock (_panes)
-                _panes.Add(pane);
-            // The host does not wait for a pane's initialization; a failure is reported, not thrown.
-            pane.InitializeInternalAsync().ContinueWith(
-                t => Console.Error.WriteLine($"Pane {paneID}: InitializeAsync failed: {t.Exception?.GetBaseException().Message}"),
-                TaskContinuationOptions.OnlyOnFaulted);
-            DamlRegistry.ForEachModule(m => m.PaneOpened(pane));
-            pane.Activate();
+            if (pane != null)
+                Open(pane);
             return pane;
         }
 
@@ -237,11 +229,12 @@ namespace ArcGIS.Desktop.Framework
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        /// <summary>Opens a pane the host makes itself (a map pane) the way Create opens a DAML pane.</summary>
+        /// <summary>Opens and activates a pane: one Create made from DAML, or one the host makes itself (a map pane).</summary>
         internal void Open(Pane pane)
         {
             lock (_panes)
                 _panes.Add(pane);
+            // The host does not wait for a pane's initialization; a failure is reported, not thrown.
             pane.InitializeInternalAsync().ContinueWith(
                 t => Console.Error.WriteLine($"Pane {pane.ID}: InitializeAsync failed: {t.Exception?.GetBaseException().Message}"),
                 TaskContinuationOptions.OnlyOnFaulted);
