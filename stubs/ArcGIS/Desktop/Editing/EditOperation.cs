@@ -141,8 +141,6 @@ namespace ArcGIS.Desktop.Editing
         /// <summary>An edit of Create, Modify or Delete: it names no dataset to restore.</summary>
         private void Queue(Action edit) => _callbacks.Add((_ => edit(), Array.Empty<Dataset>()));
 
-        public Task<bool> ExecuteAsync() => Task.FromResult(Execute());
-
         private static long Insert(Table table, Geometry geometry, Dictionary<string, object> values)
         {
             using var buffer = table.CreateRowBuffer();

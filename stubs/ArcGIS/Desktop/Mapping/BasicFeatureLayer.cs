@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Mapping.Events;
 
 namespace ArcGIS.Desktop.Mapping
 {
@@ -24,12 +23,6 @@ namespace ArcGIS.Desktop.Mapping
         public DefinitionQuery ActiveDefinitionQuery { get; set; }
 
         public string DefinitionQuery => ActiveDefinitionQuery?.WhereClause ?? string.Empty;
-
-        public void SetDefinitionQuery(string whereClause)
-        {
-            ActiveDefinitionQuery = string.IsNullOrEmpty(whereClause) ? null : new DefinitionQuery { WhereClause = whereClause };
-            MapMemberPropertiesChangedEvent.Publish(new MapMemberPropertiesChangedEventArgs(new MapMember[] { this }));
-        }
 
         public Table GetTable() => OpenFeatureClass();
 

@@ -23,8 +23,6 @@ namespace ArcGIS.Desktop.Mapping
 
         public void SetColorizer(CIMRasterColorizer colorizer) => _colorizer = colorizer;
 
-        public bool CanSetColorizer(CIMRasterColorizer colorizer) => colorizer != null;
-
         internal BasicRasterLayer()
         {
         }

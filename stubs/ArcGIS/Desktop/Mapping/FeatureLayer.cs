@@ -22,8 +22,6 @@ namespace ArcGIS.Desktop.Mapping
             };
         }
 
-        public void SetRenderer(CIMRenderer renderer) => _renderer = renderer;
-
         /// <summary>The layer's fields; the alias is the field's alias name, or its name.</summary>
         public List<FieldDescription> GetFieldDescriptions()
         {

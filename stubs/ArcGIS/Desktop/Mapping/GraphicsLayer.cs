@@ -17,12 +17,6 @@ namespace ArcGIS.Desktop.Mapping
             return element;
         }
 
-        public IReadOnlyList<GraphicElement> GetElements()
-        {
-            lock (_elements)
-                return _elements.ToList();
-        }
-
         public void ClearSelection()
         {
             lock (_elements)
@@ -41,7 +35,5 @@ namespace ArcGIS.Desktop.Mapping
         public string Name { get; }
         public CIMGraphic Graphic { get; }
         public bool IsSelected { get; internal set; }
-
-        public CIMGraphic GetGraphic() => Graphic;
     }
 }

@@ -3,14 +3,11 @@
 using System.IO;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Mapping.Events;
 
 namespace ArcGIS.Desktop.Mapping
 {
     public abstract class Layer : MapMember
     {
-        private bool _isVisible = true;
-
         /// <summary>The map, or the group layer holding this layer.</summary>
         public ILayerContainer Parent { get; internal set; }
 
@@ -22,16 +19,8 @@ namespace ArcGIS.Desktop.Mapping
         /// <summary>Broken when the layer names a data source that can no longer be opened.</summary>
         public virtual ConnectionStatus ConnectionStatus => ConnectionStatus.Valid;
 
-        public bool IsVisible => _isVisible;
-
-        public void SetVisibility(bool isVisible)
-        {
-            if (_isVisible == isVisible)
-                return;
-            _isVisible = isVisible;
-            NotifyPropertyChanged(nameof(IsVisible));
-            MapMemberPropertiesChangedEvent.Publish(new MapMemberPropertiesChangedEventArgs(new MapMember[] { this }));
-        }
+        /// <summary>Nothing hides a layer in the stand-in host.</summary>
+        public bool IsVisible => true;
 
         public Uri GetPath() => DataSource;
 

@@ -90,16 +90,6 @@ namespace ArcGIS.Desktop.Mapping
                 return SelectedLayers.Where(l => l.Map == Map).ToList();
         }
 
-        /// <summary>Selects these layers in the Contents pane.</summary>
-        public void SelectLayers(IReadOnlyCollection<Layer> layers)
-        {
-            lock (SelectedLayers)
-            {
-                SelectedLayers.Clear();
-                SelectedLayers.AddRange(layers);
-            }
-        }
-
         public void ZoomTo(Geometry geometry, TimeSpan? duration = null, bool maintainViewDirection = false)
         {
             var e = geometry.Extent;
@@ -130,12 +120,6 @@ namespace ArcGIS.Desktop.Mapping
             using var cursor = selection.Search();
             while (cursor.MoveNext())
                 yield return ((ArcGIS.Core.Data.Feature)cursor.Current).GetShape();
-        }
-
-        public Task<bool> ZoomToAsync(Geometry geometry, TimeSpan? duration = null, bool maintainViewDirection = false)
-        {
-            ZoomTo(geometry, duration, maintainViewDirection);
-            return Task.FromResult(true);
         }
 
         private (double X, double Y) ToMap(double px, double py)
@@ -183,7 +167,7 @@ namespace ArcGIS.Desktop.Mapping
         }
 
         /// <summary>
-        /// The features of the visible feature layers that the geometry touches. A point picks
+        /// The features of the feature layers that the geometry touches. A point picks
         /// within a few pixels of itself, as a click on the map does.
         /// </summary>
         public SelectionSet GetFeatures(Geometry geometry, bool isVisualIntersect = true, bool includeNonSelectable = false)
@@ -197,7 +181,7 @@ namespace ArcGIS.Desktop.Mapping
             var found = new Dictionary<MapMember, List<long>>();
             foreach (var layer in Map.GetLayersAsFlattenedList().OfType<BasicFeatureLayer>())
             {
-                if (!IsDrawn(layer) || layer.OpenFeatureClass() == null)
+                if (layer.OpenFeatureClass() == null)
                     continue;
                 var ids = new List<long>();
                 using (var cursor = layer.Search(new SpatialQueryFilter { FilterGeometry = filterGeometry, SpatialRelationship = SpatialRelationship.Intersects }))
@@ -209,17 +193,6 @@ namespace ArcGIS.Desktop.Mapping
                     found[layer] = ids;
             }
             return SelectionSet.FromDictionary(found);
-        }
-
-        /// <summary>A layer is drawn when it and every group layer above it are visible.</summary>
-        private static bool IsDrawn(Layer layer)
-        {
-            for (var l = layer; l != null; l = l.Parent as Layer)
-            {
-                if (!l.IsVisible)
-                    return false;
-            }
-            return true;
         }
 
         /// <summary>Draws a graphic over the map until the returned object is disposed.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Events.MapMemberPropertiesChangedEvent): raised when a layer's properties (name, visibility, definition query) change.
+// Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.Events.MapMemberPropertiesChangedEvent): raised when a layer's properties (here: its name) change.
 using ArcGIS.Core.Events;
 
 namespace ArcGIS.Desktop.Mapping.Events
