@@ -14,28 +14,7 @@ namespace ArcGIS.Desktop.Framework.KeyboardShortcuts
     }
 }
 
-namespace ArcGIS.Desktop.Framework.Utilities
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
 namespace ArcGIS.Desktop.Internal.Framework.Controls
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
-namespace ArcGIS.Desktop.Extensions
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
-namespace ArcGIS.Desktop.Catalog
 {
     internal static class NamespaceAnchor
     {
@@ -106,13 +85,6 @@ namespace ArcGIS.Core.Data.UtilityNetwork.Trace
 }
 
 namespace ArcGIS.Core.Internal.Geometry
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
-namespace ArcGIS.Desktop.Editing
 {
     internal static class NamespaceAnchor
     {
