@@ -53,8 +53,7 @@ namespace ArcGIS.Desktop.Editing
             var token = new RowToken();
             Queue(() =>
             {
-                var layer = mapMember as BasicFeatureLayer ?? throw new ArgumentException($"{mapMember.Name} is not a feature layer.");
-                var fc = layer.GetTable() as FeatureClass ?? throw new InvalidOperationException($"The data source of layer {layer.Name} is missing.");
+                var (layer, fc) = LayerData(mapMember);
                 token.ObjectID = Insert(fc, geometry, values);
                 if (SelectNewFeatures)
                     layer.Select(new QueryFilter { ObjectIDs = new[] { token.ObjectID.Value } }, SelectionCombinationMethod.Add);
@@ -87,8 +86,7 @@ namespace ArcGIS.Desktop.Editing
         {
             Queue(() =>
             {
-                FindRow(mapMember, objectId);
-                ((BasicFeatureLayer)mapMember).GetTable().DeleteRows(new QueryFilter { ObjectIDs = new[] { objectId } });
+                FindRow(mapMember, objectId).GetTable().DeleteRows(new QueryFilter { ObjectIDs = new[] { objectId } });
             });
         }
 
@@ -167,10 +165,16 @@ namespace ArcGIS.Desktop.Editing
             }
         }
 
-        private static Row FindRow(MapMember mapMember, long objectId)
+        /// <summary>The feature layer the edit names and its feature class.</summary>
+        private static (BasicFeatureLayer Layer, FeatureClass Data) LayerData(MapMember mapMember)
         {
             var layer = mapMember as BasicFeatureLayer ?? throw new ArgumentException($"{mapMember.Name} is not a feature layer.");
-            var table = layer.GetTable() ?? throw new InvalidOperationException($"The data source of layer {layer.Name} is missing.");
+            return (layer, layer.OpenFeatureClass() ?? throw new InvalidOperationException($"The data source of layer {layer.Name} is missing."));
+        }
+
+        private static Row FindRow(MapMember mapMember, long objectId)
+        {
+            var (layer, table) = LayerData(mapMember);
             using var cursor = table.Search(new QueryFilter { ObjectIDs = new[] { objectId } });
             return cursor.MoveNext() ? cursor.Current : throw new ArgumentException($"{layer.Name} has no feature {objectId}.");
         }
