@@ -86,7 +86,7 @@ namespace ArcGIS.Desktop.Editing
         {
             Queue(() =>
             {
-                FindRow(mapMember, objectId).GetTable().DeleteRows(new QueryFilter { ObjectIDs = new[] { objectId } });
+                ((BasicFeatureLayer)mapMember).GetTable().DeleteRows(new QueryFilter { ObjectIDs = new[] { objectId } });
             });
         }
 
