@@ -614,6 +614,20 @@ namespace Cyvelio.CsvScanner
     }
 }
 
+namespace Cyvelio.Licensing.CyvelioJwt
+{
+    /// <summary>
+    /// Provides a machine identifier.
+    /// </summary>
+    public interface IMachineIdProvider
+    {
+        /// <summary>
+        /// Gets the machine identifier.
+        /// </summary>
+        string GetMachineId();
+    }
+}
+
 namespace Cyvelio.Metadata
 {
 	[System.CLSCompliant(false)]
