@@ -41,7 +41,7 @@ public sealed class LasSectionsTableWriter
                 ct.ThrowIfCancellationRequested();
 
                 // Empty input creates no table and reports success with an empty path, so callers
-                // must not treat FcPath as always set.
+                // must not treat FeatureClassPath as always set.
                 if (entries.Count == 0)
                     return new ImportResult(Success: true, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0, ErrorMessage: null);
 

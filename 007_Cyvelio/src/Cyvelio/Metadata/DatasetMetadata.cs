@@ -2,7 +2,6 @@ using System;
 using Cyvelio.Utils;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using Cyvelio.Utils;
 
 namespace Cyvelio.Metadata
 {
