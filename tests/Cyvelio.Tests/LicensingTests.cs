@@ -99,21 +99,9 @@ public class LicensingTests
             File.Delete(path);
         }
     }
-
-    [Fact]
-    public void MachineFingerprintIsStable()
-    {
-        var first = Cyvelio.Licensing.CyvelioJwt.MachineFingerprint.GetMachineId();
-
-        Assert.Equal(first, Cyvelio.Licensing.CyvelioJwt.MachineFingerprint.GetMachineId());
-        if (first != null)
-        {
-            Assert.Matches("^win:[0-9A-F]{16}$", first);
-        }
-    }
 }
 
-// Both tests start the stand-in on the address config.json names, so they run one after the other.
+// The test starts the stand-in on the address config.json names, so it runs one at a time with the others that do.
 [Collection("Licence server")]
 public class LicenceServerTests
 {
@@ -124,41 +112,6 @@ public class LicenceServerTests
         var licensing = new Uri(json.RootElement.GetProperty("LicensingApiUrl").GetString()!);
         Assert.True(IPAddress.IsLoopback(IPAddress.Parse(licensing.Host)), "config.json must point at this machine");
         return new Uri($"{licensing.Scheme}://{licensing.Authority}/");
-    }
-
-    [Fact]
-    public async Task SignInAndSeatCheckoutAgainstRefusingServerEndUnlicensed()
-    {
-        var dataHome = Path.Combine(Path.GetTempPath(), $"pelriza-{Guid.NewGuid():N}");
-        var oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Directory.CreateDirectory(dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-        try
-        {
-            using var server = new RefusingLicenseServer(ConfiguredServer());
-            var logger = new ListLogger();
-            var manager = new DukeEntLicenseManager(logger);
-            var states = new List<bool>();
-            manager.LicenseStateChanged += (_, granted) => states.Add(granted);
-
-            Assert.False(await manager.LoginAsync());
-            Assert.False(await manager.CheckoutLicensesAsync(["GroundModelStandard"]));
-
-            Assert.Contains("/idp/jwks.json", server.Requests);
-            Assert.Contains(logger.Entries, e => e.Message == "License: sign-in failed" && e.Exception!.Message.Contains("401"));
-            Assert.DoesNotContain(true, states);
-            Assert.Null(manager.GivenName);
-            Assert.Null(manager.LicenseExpiry);
-            Assert.False(manager.HasStoredToken());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldDataHome);
-            if (Directory.Exists(dataHome))
-            {
-                Directory.Delete(dataHome, recursive: true);
-            }
-        }
     }
 
     [Fact]

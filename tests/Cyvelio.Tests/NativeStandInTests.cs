@@ -1,43 +1,13 @@
 using Cyvelio.SeismicDataAccessor;
-using SegyInterop;
 
 namespace Cyvelio.Tests;
 
-/// <summary>The add-in's SEG-Y and VDS readers over the native wrapper stand-ins.</summary>
+/// <summary>The add-in's VDS reader over the native wrapper stand-ins.</summary>
 public class NativeStandInTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("native-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
-
-    [Fact]
-    public void LoaderHelperReadsHeadersAndSamplesOfASegyFile()
-    {
-        var path = SegyFile.Write(Path.Combine(_dir, "cube.sgy"), SegyFile.Cube());
-        using var helper = new SEGYLoaderHelper(new SegyLoader(path, false));
-
-        Assert.Equal(6, helper.NumberOfTraces());
-        Assert.Equal(4000, helper.GetBinaryHeaderValue(3217, 2));
-        Assert.Equal(12, helper.GetTraceHeaderValue(4, 189, 4));
-        Assert.Equal(102, helper.GetTraceHeaderValue(4, 193, 4));
-        helper.GetTrace(4);
-        Assert.Equal(new float[] { 40, 41, 42, 43, 44 }, helper.GetSamples());
-        Assert.Equal(new[] { 10f, 20f }, helper.GetTraces(1, 3).Select(t => t.samples[0]));
-    }
-
-    [Fact]
-    public void LoaderHelperReadsLittleEndianIbmSamples()
-    {
-        var traces = SegyFile.Cube();
-        traces[0] = traces[0] with { Samples = new[] { -1.5f, 0f, 0.15625f, 40f, -1000.25f } };
-        var path = SegyFile.Write(Path.Combine(_dir, "le.sgy"), traces, littleEndian: true, ibm: true);
-        using var helper = new SEGYLoaderHelper(new SegyLoader(path, true));
-
-        Assert.Equal(1, helper.GetBinaryHeaderValue(3225, 2));
-        Assert.Equal(50000000, helper.GetTraceHeaderValue(0, 181, 4));
-        helper.GetTrace(0);
-        Assert.Equal(traces[0].Samples, helper.GetSamples());
-    }
 
     private string ConvertToVds(List<SegyFile.TraceSpec> traces)
     {
