@@ -12,7 +12,7 @@ namespace Microsoft.Research.Science.Data
         internal const int NC_GLOBAL = -1;
         internal const int NC_CLOBBER = 0x0000;
         internal const int NC_64BIT_OFFSET = 0x0200;
-        internal const int NC_BYTE = 1, NC_CHAR = 2, NC_SHORT = 3, NC_INT = 4, NC_FLOAT = 5, NC_DOUBLE = 6;
+        internal const int NC_BYTE = 1, NC_SHORT = 3, NC_INT = 4, NC_FLOAT = 5, NC_DOUBLE = 6;
 
         // Debian ships libnetcdf only under its versioned name (VersionedNativeLibrary.cs).
         [ModuleInitializer]

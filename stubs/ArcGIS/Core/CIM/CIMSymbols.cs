@@ -67,6 +67,5 @@ namespace ArcGIS.Core.CIM
 
     public class CIMRasterStretchColorizer : CIMRasterColorizer
     {
-        public string StretchType { get; set; } = "StandardDeviations";
     }
 }

@@ -12,7 +12,6 @@ namespace ArcGIS.Desktop.Mapping
         public CIMColor BlueRGB => CreateRGBColor(0, 0, 255);
         public CIMColor BlackRGB => CreateRGBColor(0, 0, 0);
         public CIMColor GreyRGB => CreateRGBColor(130, 130, 130);
-        public CIMColor WhiteRGB => CreateRGBColor(255, 255, 255);
 
         public CIMColor CreateRGBColor(double red, double green, double blue, double alpha = 100) =>
             new CIMColor { R = red, G = green, B = blue, Alpha = alpha };

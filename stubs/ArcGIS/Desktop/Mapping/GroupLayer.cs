@@ -15,8 +15,6 @@ namespace ArcGIS.Desktop.Mapping
 
         public IReadOnlyList<Layer> FindLayers(string name, bool recursive = true) => LayerList.Find(name, recursive);
 
-        public Layer FindLayer(string uri, bool recursive = true) => LayerList.FindUri(uri, recursive);
-
         /// <summary>A layer made for the group goes on top of it.</summary>
         void ILayerContainerEdit.AddLayer(Layer layer) => Map.AddLayer(layer, this, 0);
 

@@ -11,7 +11,6 @@ namespace ArcGIS.Desktop.Mapping
         CIMColor BlueRGB { get; }
         CIMColor BlackRGB { get; }
         CIMColor GreyRGB { get; }
-        CIMColor WhiteRGB { get; }
         CIMColor CreateRGBColor(double red, double green, double blue, double alpha = 100);
     }
 }

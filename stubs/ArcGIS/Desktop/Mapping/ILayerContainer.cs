@@ -12,8 +12,6 @@ namespace ArcGIS.Desktop.Mapping
         IReadOnlyList<Layer> GetLayersAsFlattenedList();
 
         IReadOnlyList<Layer> FindLayers(string name, bool recursive = true);
-
-        Layer FindLayer(string uri, bool recursive = true);
     }
 
     /// <summary>The layer list kept by a map or a group layer.</summary>
@@ -52,8 +50,5 @@ namespace ArcGIS.Desktop.Mapping
 
         public IReadOnlyList<Layer> Find(string name, bool recursive) =>
             (recursive ? Flattened() : Layers).Where(l => l.Name == name).ToList();
-
-        public Layer FindUri(string uri, bool recursive) =>
-            (recursive ? Flattened() : Layers).FirstOrDefault(l => l.URI == uri);
     }
 }

@@ -43,17 +43,9 @@ namespace ArcGIS.Desktop.Mapping
 
         public IReadOnlyList<Layer> FindLayers(string name, bool recursive = true) => _layers.Find(name, recursive);
 
-        public Layer FindLayer(string uri, bool recursive = true) => _layers.FindUri(uri, recursive);
-
         public void SetSpatialReference(SpatialReference spatialReference)
         {
             SpatialReference = spatialReference;
-            MapPropertyChangedEvent.Publish(new MapPropertyChangedEventArgs(new[] { this }));
-        }
-
-        public void SetName(string name)
-        {
-            Name = name;
             MapPropertyChangedEvent.Publish(new MapPropertyChangedEventArgs(new[] { this }));
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Desktop.Mapping.MapMember): a layer or table of a
 // map, with its name and its CIM path URI ("CIMPATH=<map>/<member>.xml") inside that map.
 using ArcGIS.Desktop.Framework.Contracts;
-using ArcGIS.Desktop.Mapping.Events;
 
 namespace ArcGIS.Desktop.Mapping
 {
@@ -18,15 +17,5 @@ namespace ArcGIS.Desktop.Mapping
         public string URI { get; internal set; }
 
         public Map Map { get; internal set; }
-
-        /// <summary>Renames the member; the map tells MapMemberPropertiesChangedEvent.</summary>
-        public void SetName(string name)
-        {
-            if (_name == name)
-                return;
-            Name = name;
-            NotifyPropertyChanged(nameof(Name));
-            MapMemberPropertiesChangedEvent.Publish(new MapMemberPropertiesChangedEventArgs(new[] { this }));
-        }
     }
 }
