@@ -32,6 +32,7 @@ namespace Demo { }
 namespace PARADOX.DataAccess.Common { }
 namespace PelriZa.Core.Scanner { }
 namespace ESRI.ArcGIS.Bridge { }
+namespace ArcGIS.Core.CIM.CyvelioExtensions { }
 namespace Cyvelio.GroundModel.Core_forPro3_7 { }
 namespace Cyvelio.Data { }
 namespace Cyvelio.SeismicDataAccessor.Segy2DataAccessor { }

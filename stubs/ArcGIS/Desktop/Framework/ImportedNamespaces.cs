@@ -28,13 +28,6 @@ namespace ArcGIS.Core.Data.PluginDatastore
     }
 }
 
-namespace ArcGIS.Core.CIM.CyvelioExtensions
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}
-
 namespace ArcGIS.Core.Data.UnitsOfMeasure
 {
     internal static class NamespaceAnchor
