@@ -133,7 +133,7 @@ namespace Cyvelio
         }
 
         /// <summary>
-        /// A null pixel becomes NaN, which the interpolation treats as no data.
+        /// A null pixel becomes NaN, which the sampler treats as no data.
         /// </summary>
         private static double objectToDouble(object o)
         {
@@ -154,54 +154,6 @@ namespace Cyvelio
             }
         }
 
-        /// <summary>
-        /// Returns the bilinear value and true, or 0 and false when any of the four neighbours is
-        /// missing or off the block.
-        /// </summary>
-        private static Tuple<double, bool> getBilinearInterpolatedValueFromRaster(PixelBlock raster, double col, double row)
-        {
-            //retrieve four nearby neighbors
-
-            int width = raster.GetWidth();
-            int height = raster.GetHeight();
-            int colIndex = (int)Math.Floor(col);
-            double colDifference = col - colIndex;
-            int rowIndex = (int)Math.Floor(row);
-            double rowDifference = row - rowIndex;
-
-            // Note, we use the assumption that boundary rasters are larger than the bounds values used
-            if (colIndex < 0 ||
-                colIndex > width - 2 ||
-                rowIndex < 0 ||
-                rowIndex > height - 2)
-            {
-                return new Tuple<double, bool>(0, false);
-            }
-
-            double un, ln, interpolated;
-
-            // Rows count up from the bottom here but pixel rows run top down, so the row is
-            // flipped; in a 256 row block row 0 reads pixel row 255.
-            double r00 = objectToDouble(raster.GetValue(0, colIndex, height - rowIndex - 1));
-            double r10 = objectToDouble(raster.GetValue(0, colIndex + 1, height - rowIndex - 1));
-            double r01 = objectToDouble(raster.GetValue(0, colIndex, height - (rowIndex + 1) - 1));
-            double r11 = objectToDouble(raster.GetValue(0, colIndex + 1, height - (rowIndex + 1) - 1));
-
-            if (Double.IsNaN(r00) || Double.IsNaN(r01) || Double.IsNaN(r10) || Double.IsNaN(r11))
-            {
-                return new Tuple<double, bool>(0, false);
-            }
-
-            // Example: r00=10, r10=20, colDifference 0.25 gives 12.5; rows combine the same way
-            // with rowDifference.
-            un = (r00 * (1.0d - colDifference)) + (r10 * colDifference);
-            ln = (r01 * (1.0d - colDifference)) + (r11 * colDifference);
-
-            interpolated = un * (1.0d - rowDifference) + ln * rowDifference;
-
-            return new Tuple<double, bool>(interpolated, true);
-        }
-
         private static List<Point3D> getSamplesFromRasterDataset3(BasicRasterDataset rasterdataset, IReadOnlyList<Coordinate2D> pointlist, int bandId)
         {
             Raster raster;
@@ -217,14 +169,11 @@ namespace Cyvelio
 
             int rasterWidth = raster.GetWidth();
             int rasterHeight = raster.GetHeight();
-            // The cell size divides by width+1 and height+1, and the block extents below are built
-            // with the same size, so both must change together.
-            double rasterCellWidth = rasterExtent.Width / (rasterWidth + 1);
-            double rasterCellHeight = rasterExtent.Height / (rasterHeight + 1);
+            double rasterCellWidth = rasterExtent.Width / rasterWidth;
+            double rasterCellHeight = rasterExtent.Height / rasterHeight;
 
             // Blocks are 256 by 256 cells, but consecutive blocks advance by 255, so each block
-            // shares one column and row with the next and a point near a block edge still has its
-            // right and upper neighbours.
+            // shares one column and row with the next.
             int blockWidth = 256;
             int blockHeight = 256;
             int maxColIndex = blockWidth - 1;
@@ -288,15 +237,17 @@ namespace Cyvelio
                 col = (col - blockXIndex * maxColIndex);
                 row = (row - blockYIndex * maxRowIndex);
 
-                Tuple<double, bool> value = getBilinearInterpolatedValueFromRaster(block, col, row);
+                // The value of the cell that holds the point; pixel rows run top down, so the row
+                // counted from the bottom is flipped.
+                double value = objectToDouble(block.GetValue(0, (int)col, blockHeight - (int)row - 1));
 
-                if (!value.Item2)
+                if (Double.IsNaN(value))
                 {
                     results.Add(null);
                 }
                 else
                 {
-                    Point3D pr = new Point3D(point.X, point.Y, value.Item1);
+                    Point3D pr = new Point3D(point.X, point.Y, value);
                     results.Add(pr);
                 }
             }

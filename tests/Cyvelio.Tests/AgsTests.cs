@@ -156,11 +156,12 @@ public class AgsTests : IDisposable
             builder.Create(new TableDescription("BH_PROJ", new[] { FieldDescription.CreateStringField("PROJ_NAME", 50) }));
             Assert.True(builder.Build());
             using var loca = gdb.OpenDataset<FeatureClass>("BH_LOCA");
-            foreach (var (id, x) in new[] { ("BH1", 20.0), ("BH2", 500.0) })
+            // BH1 in the right column, BH3 in the top row, BH2 east of the raster.
+            foreach (var (id, x, y) in new[] { ("BH1", 38.0, 22.0), ("BH2", 500.0, 20.0), ("BH3", 12.0, 39.0) })
             {
                 using var buffer = loca.CreateRowBuffer();
                 buffer["LOCA_ID"] = id;
-                buffer["SHAPE"] = MapPointBuilderEx.CreateMapPoint(x, 20, 7, sr);
+                buffer["SHAPE"] = MapPointBuilderEx.CreateMapPoint(x, y, 7, sr);
                 loca.CreateRow(buffer).Dispose();
             }
             using var proj = gdb.OpenDataset<Table>("BH_PROJ");
@@ -175,7 +176,7 @@ public class AgsTests : IDisposable
         var result = await QueuedTask.Run(() => service.RunAsync(
             new AdjustZRequest(input + "/BH_LOCA", raster, output), null, CancellationToken.None));
 
-        Assert.Equal((2, 1), (result.LocaCountTotal, result.LocaCountOutsideRaster));
+        Assert.Equal((3, 1), (result.LocaCountTotal, result.LocaCountOutsideRaster));
         Assert.Contains(result.Warnings, w => w.LocaId == "BH2" && w.Message.Contains("outside raster"));
         using var outGdb = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(output)));
         using var outLoca = outGdb.OpenDataset<FeatureClass>("BH_LOCA");
@@ -183,18 +184,20 @@ public class AgsTests : IDisposable
         using (var cursor = outLoca.Search())
             while (cursor.MoveNext())
                 z[(string)cursor.Current["LOCA_ID"]] = ((MapPoint)((Feature)cursor.Current).GetShape()).Z;
-        Assert.Equal(100.0, z["BH1"], 6);
+        Assert.Equal(105.0, z["BH1"], 6);
+        Assert.Equal(102.0, z["BH3"], 6);
         Assert.Equal(0.0, z["BH2"]);
         using var outProj = outGdb.OpenDataset<Table>("BH_PROJ");
         Assert.Equal(1, outProj.GetCount());
     }
 
     /// <summary>
-    /// A one-band float GeoTIFF of equal cells, with its top left corner at (xmin, ymax).
+    /// A one-band float GeoTIFF sloped along both axes, with its top left corner at (xmin, ymax): the
+    /// cell in column c and row r (from the top) holds value + 2c - r.
     /// </summary>
     private static void WriteGeoTiff(string path, int width, int height, double cell, double xmin, double ymax, float value)
     {
-        var data = Enumerable.Repeat(value, width * height).SelectMany(BitConverter.GetBytes).ToArray();
+        var data = Enumerable.Range(0, width * height).Select(i => value + 2 * (i % width) - i / width).SelectMany(BitConverter.GetBytes).ToArray();
         var scale = new[] { cell, cell, 0 }.SelectMany(BitConverter.GetBytes).ToArray();
         var tie = new[] { 0, 0, 0, xmin, ymax, 0 }.SelectMany(BitConverter.GetBytes).ToArray();
         var tags = new (ushort Tag, ushort Type, uint Count, uint Value)[]

@@ -141,17 +141,17 @@ public class ViewerTests : IDisposable
     [Fact]
     public async Task BridgeQueryReturnsTheSamplesOfARasterAtItsPoints()
     {
-        var tif = Tiff("depth.tif", new float[4, 4] { { 1, 1, 9, 9 }, { 1, 1, 9, 9 }, { 1, 1, 9, 9 }, { 1, 1, 9, 9 } });
-        // A raster of 1 in its west half and 9 in its east half (x 1000..1040, y 1960..2000);
-        // a point in each half and one west of the raster, which gets no sample.
-        var points = """{"points":[[1005,1988],[1028,1965],[900,1980]],"spatialReference":{"wkid":32631}}""";
+        var tif = Tiff("depth.tif", new float[4, 4] { { 1, 2, 3, 4 }, { 2, 3, 4, 5 }, { 3, 4, 5, 6 }, { 4, 5, 6, 7 } });
+        // A sloped raster (x 1000..1040, y 1960..2000); a point in its top row, one in its right
+        // column and one west of the raster, which gets no sample.
+        var points = """{"points":[[1015,1998],[1038,1972],[900,1980]],"spatialReference":{"wkid":32631}}""";
 
         var result = await Answer(callback => Bridge<RasterDatasetBridge>(callback)
             .Samples(new Uri(tif).AbsoluteUri, 0, points, "esriGeometryMultipoint"));
 
         var samples = Assert.IsType<GetSamplesResult>(result).samples;
         Assert.Equal(new[] { 0, 1 }, samples.Select(s => s.locationId));
-        Assert.Equal(new[] { 1.0, 9.0 }, samples.Select(s => Math.Round(s.value, 3)));
+        Assert.Equal(new[] { 2.0, 6.0 }, samples.Select(s => Math.Round(s.value, 3)));
     }
 
     [Fact]
