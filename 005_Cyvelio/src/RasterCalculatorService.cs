@@ -431,9 +431,9 @@ public class RasterCalculatorService
                 if (noDataA != null)
                 {
                     // Only the first band's no-data value is kept.
-                    if (noDataA is object[] noDataArray && noDataArray.Length > 0)
+                    if (noDataA is Array noDataArray && noDataArray.Length > 0)
                     {
-                        parameters.RasterA.SetNoDataValue(noDataArray[0]);
+                        parameters.RasterA.SetNoDataValue(noDataArray.GetValue(0));
                     }
                 }
 
@@ -448,9 +448,9 @@ public class RasterCalculatorService
                     var noDataB = parameters.RasterB.GetNoDataValue();
                     if (noDataB != null)
                     {
-                        if (noDataB is object[] noDataArray && noDataArray.Length > 0)
+                        if (noDataB is Array noDataArray && noDataArray.Length > 0)
                         {
-                            parameters.RasterB.SetNoDataValue(noDataArray[0]);
+                            parameters.RasterB.SetNoDataValue(noDataArray.GetValue(0));
                         }
                     }
                 }
@@ -603,21 +603,21 @@ public class RasterCalculatorService
     {
         // Convert NoData values to the appropriate type
         var noDataAVal = default(T);
-        if (noDataA is object[] noDataAArray && noDataAArray.Length > 0)
+        if (noDataA is Array noDataAArray && noDataAArray.Length > 0)
         {
-            noDataAVal = (T)Convert.ChangeType(noDataAArray[0], typeof(T));
+            noDataAVal = (T)Convert.ChangeType(noDataAArray.GetValue(0), typeof(T));
         }
 
         var noDataBVal = default(T);
-        if (noDataB is object[] noDataBArray && noDataBArray.Length > 0)
+        if (noDataB is Array noDataBArray && noDataBArray.Length > 0)
         {
-            noDataBVal = (T)Convert.ChangeType(noDataBArray[0], typeof(T));
+            noDataBVal = (T)Convert.ChangeType(noDataBArray.GetValue(0), typeof(T));
         }
 
         var noDataOutVal = default(T);
-        if (noDataOut is object[] noDataOutArray && noDataOutArray.Length > 0)
+        if (noDataOut is Array noDataOutArray && noDataOutArray.Length > 0)
         {
-            noDataOutVal = (T)Convert.ChangeType(noDataOutArray[0], typeof(T));
+            noDataOutVal = (T)Convert.ChangeType(noDataOutArray.GetValue(0), typeof(T));
         }
 
         // Get raw data arrays as Array objects first to handle different dimensionalities
@@ -796,23 +796,11 @@ public class RasterCalculatorService
                             dataOut[x, y] = noDataOutVal;
                             RasterUtils.SetBitInMaskArray(maskOut, linearIndex, false);
                         }
-                        // A valid, B invalid: use A
-                        else if (!isValidB)
-                        {
-                            dataOut[x, y] = valueA;
-                            RasterUtils.SetBitInMaskArray(maskOut, linearIndex, true);
-                        }
-                        // A invalid, B valid: use B
-                        else if (!isValidA)
-                        {
-                            dataOut[x, y] = valueB;
-                            RasterUtils.SetBitInMaskArray(maskOut, linearIndex, true);
-                        }
-                        // Both valid: perform full calculation
+                        // Otherwise the missing side counts as zero in the calculation
                         else
                         {
-                            double resultValue = Convert.ToDouble(valueA);
-                            double resultValueB = Convert.ToDouble(valueB);
+                            double resultValue = isValidA ? Convert.ToDouble(valueA) : 0;
+                            double resultValueB = isValidB ? Convert.ToDouble(valueB) : 0;
                             var calculatedValue = CalculatePixelValue(parameters, resultValue, resultValueB, customExpression);
 
                             if (!double.IsNaN(calculatedValue) && !double.IsInfinity(calculatedValue))

@@ -104,17 +104,18 @@ public class RasterTests : IDisposable
     [Fact]
     public void NoDataInEitherInputGivesNoDataUnlessTreatedAsZero()
     {
+        // B's 0 is a value, not no-data; a missing side treated as zero still takes part in A - B.
         WriteTiff("a.tif", new float[,] { { 10, NoData }, { 30, 40 } });
-        WriteTiff("b.tif", new float[,] { { 1, 2 }, { NoData, 4 } });
+        WriteTiff("b.tif", new float[,] { { 0, 1.5f }, { NoData, 4 } });
 
-        var p = Calculation(RasterCalculatorOperation.Add);
+        var p = Calculation(RasterCalculatorOperation.SubtractAB);
         Assert.True(Calculate(p).Ok);
-        Assert.Equal(new float[,] { { 11, float.NaN }, { float.NaN, 44 } }, Cells(Open("out.tif")));
+        Assert.Equal(new float[,] { { 10, float.NaN }, { float.NaN, 36 } }, Cells(Open("out.tif")));
 
-        p = Calculation(RasterCalculatorOperation.Add);
+        p = Calculation(RasterCalculatorOperation.SubtractAB);
         p.TreatNoDataAsZero = true;
         Assert.True(Calculate(p).Ok);
-        Assert.Equal(new float[,] { { 11, 2 }, { 30, 44 } }, Cells(Open("out.tif")));
+        Assert.Equal(new float[,] { { 10, -1.5f }, { 30, 36 } }, Cells(Open("out.tif")));
     }
 
     [Fact]
