@@ -100,7 +100,7 @@ public class CsvImportTests
     }
 
     [Fact]
-    public async Task BatchPrescanClassifiesCreateAttachAndAlreadyRegistered()
+    public async Task BatchPrescanClassifiesLogsAndTheBatchRegistersAllButErrors()
     {
         string gdb = NewGdb();
         string wells = NewWells(gdb, ("W-1", "Well one", 10, 20, 5));
@@ -145,6 +145,18 @@ public class CsvImportTests
         Assert.Equal(("W-1", "Well one"), (rows[1].WellId, rows[1].WellName));
         Assert.Equal(("W-9", "Nine", 30d, 40d, -300d), (rows[2].WellId, rows[2].WellName, rows[2].X.Value, rows[2].Y.Value, rows[2].Z.Value));
         Assert.Contains("No companion", rows[3].Message);
+
+        // The batch registers what the prescan classified and skips its error row.
+        var results = await new BatchRegisterRunner(new WellsRegistrar().RegisterAsync, null)
+            .RunAsync(wells, rows, assignXy: false, progress: null, CancellationToken.None);
+
+        Assert.Equal(new bool[] { false, false, false, true }, results.Select(x => x.Skipped));
+        Assert.Equal(new WellHeaderRowAction?[] { WellHeaderRowAction.UsedExisting, WellHeaderRowAction.UsedExisting, WellHeaderRowAction.InsertedNew, null },
+            results.Select(x => x.HeaderAction));
+        Assert.Equal(new object[] { "W-1", "W-9" }, Rows(gdb, "Wells").Select(w => w["WellId"]));
+        var w9 = (MapPoint)Rows(gdb, "Wells").Single(w => (string)w["WellId"] == "W-9")["SHAPE"];
+        Assert.Equal((30d, 40d, -300d), (w9.X, w9.Y, w9.Z));
+        Assert.Equal(new object[] { "LogA", "LogB", "LogC" }, Rows(gdb, "Wells_Logs").Select(l => l["LogName"]));
     }
 
     [Fact]
@@ -308,30 +320,6 @@ public class CsvImportTests
         Assert.Equal(WellHeaderRowAction.InsertedNew, created.HeaderAction);
         Assert.Equal(new object[] { "W-1", "W-2" }, Rows(gdb, "Wells").Select(w => w["WellId"]));
         Assert.Equal(2, Rows(gdb, "Wells_Logs").Count);
-    }
-
-    [Fact]
-    public async Task BatchRegistrationRegistersPrescannedLogsAndSkipsConflicts()
-    {
-        string gdb = NewGdb();
-        string wells = NewWells(gdb, ("W-1", "Well one", 10, 20, 5));
-        var rows = new[]
-        {
-            new PrescanRow("LogB", "LogB_sections", "W-1", "Well one", 11, 21, -200, PrescanOutcome.WillAttach, Array.Empty<string>(), null),
-            new PrescanRow("LogC", "LogC_Metadata", "W-9", "Nine", 30, 40, -300, PrescanOutcome.WillCreateWell, Array.Empty<string>(), null),
-            new PrescanRow("LogX", null, null, null, null, null, null, PrescanOutcome.WellConflict, Array.Empty<string>(), "conflict"),
-        };
-        var registrar = new WellsRegistrar();
-        var runner = new BatchRegisterRunner(registrar.RegisterAsync, null);
-
-        var results = await runner.RunAsync(wells, rows, assignXy: false, progress: null, CancellationToken.None);
-
-        Assert.Equal(new[] { true, true, true }, results.Select(x => x.Success));
-        Assert.Equal(new bool[] { false, false, true }, results.Select(x => x.Skipped));
-        Assert.Equal(new WellHeaderRowAction?[] { WellHeaderRowAction.UsedExisting, WellHeaderRowAction.InsertedNew, null }, results.Select(x => x.HeaderAction));
-        var w9 = (MapPoint)Rows(gdb, "Wells").Single(w => (string)w["WellId"] == "W-9")["SHAPE"];
-        Assert.Equal((30d, 40d, -300d), (w9.X, w9.Y, w9.Z));
-        Assert.Equal(new object[] { "LogB", "LogC" }, Rows(gdb, "Wells_Logs").Select(l => l["LogName"]));
     }
 
     [Fact]

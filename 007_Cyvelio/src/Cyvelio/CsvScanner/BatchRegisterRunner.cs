@@ -10,7 +10,7 @@ namespace Cyvelio.CsvScanner;
 
 /// <summary>
 /// Per-row driver for the Batch Register Wells flow. For each pre-scan row
-/// (well-conflict rows are skipped), runs the same WellHeader + Linker register
+/// (well-conflict and error rows are skipped), runs the same WellHeader + Linker register
 /// pipeline that single-row registration runs, optionally assigns the log FC's
 /// XY to match Well X/Y, and aggregates the outcome into a list of
 /// <see cref="BatchRegisterRowResult"/> entries.
@@ -46,9 +46,9 @@ public sealed class BatchRegisterRunner
             ct.ThrowIfCancellationRequested();
             progress?.Report(new BatchRegisterProgress(done, rows.Count, row.FcName));
 
-            // Conflict rows count as done and as successful skips, so they never reach the
-            // register pipeline and never fail the batch.
-            if (row.Outcome == PrescanOutcome.WellConflict)
+            // Conflict and error rows count as done and as successful skips, so they never reach
+            // the register pipeline and never fail the batch.
+            if (row.Outcome == PrescanOutcome.WellConflict || row.Outcome == PrescanOutcome.Error)
             {
                 results.Add(new BatchRegisterRowResult(
                     row.FcName,
