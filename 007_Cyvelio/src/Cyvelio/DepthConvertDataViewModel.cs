@@ -19,6 +19,8 @@ namespace Cyvelio
     /// </summary>
     internal class DepthConvertDataViewModel : DockPane
     {
+        private const string _dockPaneID = "Cyvelio_DepthConvertDataDockPane";
+
         private readonly IJobManager _jobManager = GroundModelCore.Resolve<IJobManager>();
         private readonly ILogger _logger = GroundModelCore.Resolve<ILogger>();
 
@@ -94,6 +96,11 @@ namespace Cyvelio
         public string OutputVdsConnectionString { get => _outputVdsConnectionString; set => SetProperty(ref _outputVdsConnectionString, value); }
 
         #endregion
+
+        internal static void Show()
+        {
+            FrameworkApplication.DockPaneManager.Find(_dockPaneID)?.Activate();
+        }
 
         /// <summary>The source's name with its domain/unit ending replaced by the output's, e.g. "Top_time_ms" to "Top_depth_m".</summary>
         private void SuggestOutputName()
