@@ -28,8 +28,8 @@ namespace Cyvelio
         }
 
         /// <summary>
-        /// Indexes follow the ComboBoxItem order in the XAML: 0 VDS, 1 feature class, 2 seismic
-        /// feature class, 3 raster. Reordering the items means changing these indexes. With no
+        /// Indexes follow the order of DataCategory: 0 VDS, 1 feature class, 2 seismic feature
+        /// class, 3 raster. Reordering the categories means changing these indexes. With no
         /// selection (-1), every source and destination grid collapses.
         /// </summary>
         private void DataCategoryComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

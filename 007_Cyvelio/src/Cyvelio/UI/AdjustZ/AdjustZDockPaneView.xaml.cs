@@ -9,7 +9,7 @@ namespace Cyvelio.UI.AdjustZ;
 public partial class AdjustZDockPaneView : UserControl
 {
     /// <summary>
-    /// The markup holds only an empty Grid, so nothing else is wired here.
+    /// The markup binds to the pane's view model, so nothing else is wired here.
     /// </summary>
     public AdjustZDockPaneView()
         : base()
