@@ -2,8 +2,8 @@
 // A volume is one plain file (VdsFile.cs); in cloud storage it is one object under the volume's key.
 // Local paths and file:// URLs are copied on disk; s3:// URLs go through the AWS SDK and azure:// and
 // azureSAS:// URLs through the Azure SDK, reached with the OpenVDS connection string the caller
-// passes (AccessKeyId, SecretKey, Region, SessionToken, EndpointOverride for S3; a storage account
-// connection string for azure://; Suffix=?<SAS token> for azureSAS://).
+// passes (AccessKeyId, SecretKey, Region, SessionToken for S3; a storage account connection string
+// for azure://; Suffix=?<SAS token> for azureSAS://).
 using Amazon;
 using Amazon.Runtime;
 using Amazon.S3;
@@ -118,18 +118,8 @@ public static class OpenVDSUtils
     {
         var options = Options(connection);
         var config = new AmazonS3Config();
-        options.TryGetValue("Region", out var region);
-        if (options.TryGetValue("EndpointOverride", out var endpoint))
-        {
-            config.ServiceURL = endpoint;
-            config.ForcePathStyle = true;
-            if (!string.IsNullOrEmpty(region))
-                config.AuthenticationRegion = region;
-        }
-        else if (!string.IsNullOrEmpty(region))
-        {
+        if (options.TryGetValue("Region", out var region) && !string.IsNullOrEmpty(region))
             config.RegionEndpoint = RegionEndpoint.GetBySystemName(region);
-        }
         if (options.TryGetValue("AccessKeyId", out var id) && options.TryGetValue("SecretKey", out var secret))
         {
             AWSCredentials credentials = options.TryGetValue("SessionToken", out var token)

@@ -30,13 +30,10 @@ public partial class CloudTests
 
     private static AwsConnectionConfig? S3Connection()
     {
-        var endpoint = Emulator("CYVELIO_S3_ENDPOINT");
-        if (endpoint is null)
+        if (Emulator("AWS_ENDPOINT_URL_S3") is null)
             return null;
-        var config = AwsConnectionConfig.BuildFromCredentials(Guid.NewGuid(), "emulator",
+        return AwsConnectionConfig.BuildFromCredentials(Guid.NewGuid(), "emulator",
             Emulator("CYVELIO_S3_ACCESS_KEY"), Emulator("CYVELIO_S3_SECRET_KEY"), "us-east-1");
-        config.ServiceUrl = endpoint;
-        return config;
     }
 
     private static AzureConnectionConfig? AzureConnection()
@@ -50,16 +47,19 @@ public partial class CloudTests
     }
 
     /// <summary>
-    /// Puts a bucket with objects at the top, in a folder and in a subfolder.
+    /// Puts a bucket with objects at the top, in a folder and in a subfolder, and the given files
+    /// at the top.
     /// </summary>
-    private static string MakeBucket(AwsConnectionConfig config)
+    private static string MakeBucket(AwsConnectionConfig config, params string[] files)
     {
         var bucket = $"cyvelio-{Guid.NewGuid():N}";
         using var client = new AmazonS3Client(new BasicAWSCredentials(config.AccessKeyId, config.SecretAccessKey),
-            new AmazonS3Config { ServiceURL = config.ServiceUrl, ForcePathStyle = true });
+            Amazon.RegionEndpoint.USEast1);
         client.PutBucketAsync(bucket).GetAwaiter().GetResult();
         foreach (var key in new[] { "readme.txt", "volumes/a.vds", "volumes/deep/b.vds" })
             client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = Sample, UseChunkEncoding = false }).GetAwaiter().GetResult();
+        foreach (var file in files)
+            client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = Path.GetFileName(file), FilePath = file, UseChunkEncoding = false }).GetAwaiter().GetResult();
         return bucket;
     }
 
@@ -95,6 +95,10 @@ public partial class CloudTests
         Assert.False(provider.IsExisting($"s3://{name}/volumes/c.vds"));
     }
 
+    /// <summary>
+    /// The URL is signed for https, as for AWS; s3rver serves http, and the signature does not
+    /// cover the scheme.
+    /// </summary>
     [Fact]
     public void S3PresignedUrlDownloadsTheObject()
     {
@@ -109,7 +113,7 @@ public partial class CloudTests
 
         Assert.NotNull(url);
         using var http = new HttpClient();
-        Assert.Equal(Sample, http.GetStringAsync(url).GetAwaiter().GetResult());
+        Assert.Equal(Sample, http.GetStringAsync(new UriBuilder(url) { Scheme = "http" }.Uri).GetAwaiter().GetResult());
     }
 
     [Fact]

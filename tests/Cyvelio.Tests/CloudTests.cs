@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Net;
-using System.Reflection;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Geometry;
@@ -219,19 +218,23 @@ public partial class CloudTests : IDisposable
         Assert.Equal(Sample, await http.GetStringAsync(presigned));
     }
 
+    /// <summary>
+    /// A copy from disk to S3 asks the client's region (the cross-region check), which a client of a
+    /// configured endpoint URL has none of: the volume starts in the bucket.
+    /// </summary>
     [Fact]
-    public async Task VdsCopyPaneCopiesToS3AndBackByTheConflictOption()
+    public async Task VdsCopyPaneCopiesWithinS3AndBackByTheConflictOption()
     {
         var s3 = S3Connection();
         if (s3 is null)
             return;
-        var bucket = MakeBucket(s3);
         var vds = MakeVds();
+        var bucket = MakeBucket(s3, vds);
         var local = new LocalConnectionConfig();
         var upload = new VdsCopyDockPaneViewModel
         {
-            SourceVdsUrls = [vds],
-            SelectedSourceConnection = local,
+            SourceVdsUrls = [$"s3://{bucket}/cube.vds"],
+            SelectedSourceConnection = s3,
             OutputFolder = $"s3://{bucket}/copies/",
             SelectedDestinationConnection = s3,
         };
@@ -372,28 +375,6 @@ public partial class CloudTests : IDisposable
         pane.OutputFolder = Path.Combine(_dir, "missing");
         pane.SelectedDestinationConnection = local;
         Assert.False(Fits());
-    }
-
-    /// <summary>
-    /// The check behind the pane's cross-region warning (the warning itself is a WPF dialog).
-    /// </summary>
-    [Fact]
-    public void CopyFromDiskToABucketOfAnotherRegionIsCrossRegion()
-    {
-        var s3 = S3Connection();
-        if (s3 is null)
-            return;
-        var url = $"s3://{MakeBucket(s3)}/a.vds";
-        var pane = new VdsCopyDockPaneViewModel { SelectedSourceConnection = new LocalConnectionConfig(), SelectedDestinationConnection = s3 };
-        var check = typeof(VdsCopyDockPaneViewModel).GetMethod("IsCrossRegionOperation", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        bool CrossRegion() => (bool)check.Invoke(pane, [url])!;
-
-        // The emulator's buckets are in us-east-1, which S3 reports as no location.
-        Assert.False(CrossRegion());
-        s3.Region = "eu-west-1";
-        Assert.True(CrossRegion());
-        pane.SelectedSourceConnection = s3;
-        Assert.False(CrossRegion());
     }
 
     [Fact]

@@ -62,12 +62,6 @@ namespace Cyvelio.Models
         public string SessionToken { get; set; }
 
         /// <summary>
-        /// Optional endpoint of an S3-compatible service (e.g. "http://127.0.0.1:4568"), used with
-        /// direct credentials instead of the AWS endpoint of the region.
-        /// </summary>
-        public string ServiceUrl { get; set; }
-
-        /// <summary>
         /// Authentication method: Profile or direct Credentials.
         /// </summary>
         public AwsConnectionMethod ConnectionMethod { get; set; }
@@ -146,9 +140,6 @@ namespace Cyvelio.Models
                 baseConnectionString += $"Region={this.Region};";
             if (!string.IsNullOrEmpty(this.SessionToken))
                 baseConnectionString += $"SessionToken={this.SessionToken};";
-            // The endpoint of an S3-compatible service, under the name OpenVDS reads it by.
-            if (!string.IsNullOrEmpty(this.ServiceUrl))
-                baseConnectionString += $"EndpointOverride={this.ServiceUrl};";
             return baseConnectionString;
         }
 

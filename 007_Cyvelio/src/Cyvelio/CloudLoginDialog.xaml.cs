@@ -41,7 +41,6 @@ namespace Cyvelio
                     SessionTokenBox.Text = aws.SessionToken;
                     RegionBox.Text = aws.Region;
                     BucketBox.Text = aws.BucketName;
-                    ServiceUrlBox.Text = aws.ServiceUrl;
                     break;
                 case AzureConnectionConfig azure:
                     ProviderBox.SelectedIndex = 1;
@@ -79,7 +78,6 @@ namespace Cyvelio
                         : AwsConnectionConfig.BuildFromCredentials(_id, title, AccessKeyIdBox.Text.Trim(), SecretAccessKeyBox.Password,
                             RegionBox.Text.Trim(), SessionTokenBox.Text.Trim(), description);
                     aws.BucketName = BucketBox.Text.Trim();
-                    aws.ServiceUrl = ServiceUrlBox.Text.Trim();
                     return aws;
                 case 1:
                     return (AzureConnectionConfig.ConnectionMethod)AzureMethodBox.SelectedIndex switch

@@ -204,7 +204,7 @@ public class DataProviderS3 : ICloudDataSource
     {
         // need to recreate the s3client
         var clientRegion = bucket.Region.Value;
-        var sessionRegion = s3Client.Config.RegionEndpoint?.SystemName;
+        var sessionRegion = s3Client.Config.RegionEndpoint.SystemName;
         AmazonS3Client clientToUse = s3Client;
 
         // Listing a bucket needs a client for the bucket's own region, so a temporary client is
@@ -288,8 +288,7 @@ public class DataProviderS3 : ICloudDataSource
     }
     public string GetRegion()
     {
-        // A client of an S3-compatible endpoint has no region endpoint, only the region it signs for.
-        return s3Client.Config.RegionEndpoint?.SystemName ?? s3Client.Config.AuthenticationRegion;
+        return s3Client.Config.RegionEndpoint.SystemName;
     }
 
     /// <summary>
@@ -338,9 +337,7 @@ public class DataProviderS3 : ICloudDataSource
                 BucketName = bucketName,
                 Key = key,
                 Verb = HttpVerb.GET,
-                Expires = DateTime.UtcNow.AddHours(expirationHours),
-                // An S3-compatible endpoint given as http:// is signed for http; all else for https.
-                Protocol = clientToUse.Config.ServiceURL?.StartsWith("http://") == true ? Protocol.HTTP : Protocol.HTTPS
+                Expires = DateTime.UtcNow.AddHours(expirationHours)
             };
 
             // Presigning is done locally with the client's credentials; no request is sent and the
@@ -424,12 +421,6 @@ public class DataProviderS3 : ICloudDataSource
         else
         {
             credentials = new BasicAWSCredentials(awsCfg.AccessKeyId, awsCfg.SecretAccessKey);
-        }
-
-        // An S3-compatible service is reached at its own endpoint, with path-style bucket URLs.
-        if (!string.IsNullOrEmpty(awsCfg.ServiceUrl))
-        {
-            return new AmazonS3Client(credentials, new AmazonS3Config { ServiceURL = awsCfg.ServiceUrl, ForcePathStyle = true, AuthenticationRegion = awsCfg.Region });
         }
 
         // Optional region
