@@ -370,6 +370,8 @@ public partial class CloudTests : IDisposable
         Assert.False(Fits());
         pane.SelectedDestinationConnection = azure;
         Assert.True(Fits());
+        pane.SelectedDestinationConnection = new AzureBlobContainerConnectionConfig(Guid.NewGuid(), "box", "https://acct.blob.core.windows.net/box?sv=1&sig=abc");
+        Assert.True(Fits());
         pane.SelectedDestinationConnection = aws;
         Assert.False(Fits());
         pane.OutputFolder = Path.Combine(_dir, "missing");

@@ -25,17 +25,19 @@ namespace Cyvelio
 
         private readonly IJobManager _jobManager = GroundModelCore.Resolve<IJobManager>();
         private readonly ILogger _logger = GroundModelCore.Resolve<ILogger>();
+        private readonly ICloudConnectionService _cloudConnectionService = GroundModelCore.Resolve<ICloudConnectionService>();
 
         public VdsCopyDockPaneViewModel()
         {
+            _cloudConnectionService.ServiceChanged += (_, _) => NotifyPropertyChanged(nameof(Connections));
             // Overwrite is the default, so a name clash has a resolution even before the user
             // picks one.
             SelectedConflictResolutionOption = ConflictResolutionOption.Overwrite;
             VdsCopyCommand = new DelegateCommand(VdsCopyCommandExecute, VdsCopyCommandCanExecute);
         }
         /// <summary>
-        /// Scheme rules: file needs a Local connection, https needs Azure, s3 needs AwsS3. Relative
-        /// paths and any other scheme never match.
+        /// Scheme rules: file needs a Local connection, https an Azure account or container, s3
+        /// AwsS3. Relative paths and any other scheme never match.
         /// </summary>
         private bool IsUrlAndConnectionMatching(string url, ICloudConnectionConfig connection)
         {
@@ -66,7 +68,7 @@ namespace Cyvelio
                 case "file":
                     return connection.Provider == CloudProvider.Local;
                 case "https":
-                    return connection.Provider == CloudProvider.Azure;
+                    return connection.Provider == CloudProvider.Azure || connection.Provider == CloudProvider.AzureBlobContainer;
                 case "s3":
                     return connection.Provider == CloudProvider.AwsS3;
                 default:
@@ -338,6 +340,11 @@ namespace Cyvelio
         private ICloudConnectionConfig _selectedDestinationConnection;
 
         public System.Windows.Input.ICommand VdsCopyCommand { get; set; }
+
+        /// <summary>
+        /// The saved connections, which both sides choose from.
+        /// </summary>
+        public List<ICloudConnectionConfig> Connections => [.. _cloudConnectionService.Connections.Values];
 
         public IEnumerable<ConflictResolutionOption> ConflictResolutionOptions => Enum.GetValues(typeof(ConflictResolutionOption)).Cast<ConflictResolutionOption>();
         public ConflictResolutionOption SelectedConflictResolutionOption
