@@ -1,4 +1,6 @@
 using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Catalog;
+using ArcGIS.Desktop.Core;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Contracts;
 using Cyvelio.Services;
@@ -31,6 +33,22 @@ namespace Cyvelio
         private void OnLicenseStateChanged(bool consumed)
         {
             this.IsEnabled = consumed;
+        }
+
+        /// <summary>
+        /// The target is a file geodatabase picked in the host's browse dialog.
+        /// </summary>
+        private void BrowseDatabaseClicked(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenItemDialog
+            {
+                Title = "Pick target file geodatabase (.gdb)",
+                MultiSelect = false,
+                BrowseFilter = new BrowseProjectFilter("esri_browseDialogFilters_geodatabases_file")
+            };
+            var item = dialog.ShowDialog() == true ? dialog.Items?.FirstOrDefault() : null;
+            if (item != null)
+                ((VdsFeatureClassCopyDockPaneViewModel)DataContext).SelectedDatabaseItem = new DatabaseItem { Path = item.Path, Name = item.Name };
         }
     }
 }

@@ -272,7 +272,7 @@ public class VdsFeatureClassCopyDockPaneViewModel : DockPane
             if (result == false)
                 return;
             
-            if (!await QueuedTask.Run(() => FeatureClassUtils.DeleteFeatureClass(SelectedDatabaseItem!.Name, TargetFeatureClass!)))
+            if (!await QueuedTask.Run(() => FeatureClassUtils.DeleteFeatureClass(SelectedDatabaseItem!.Path, TargetFeatureClass!)))
             {
                 _logger.LogError("Failed to delete existing feature class.");
                 
