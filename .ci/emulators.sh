@@ -4,6 +4,7 @@
 #   .ci/emulators.sh start   install (into .ci/emulators/, not committed) and start both
 #   .ci/emulators.sh stop    stop the two processes this script started and remove their data
 # Settings come from the environment (.ci/run sets them); the defaults below are used otherwise.
+# start writes the variables the clients need to .ci/emulators/env (the tests read it when unset).
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -45,6 +46,10 @@ start() {
 
     wait_port "$S3_PORT"
     wait_port "$AZURE_PORT"
+    # s3rver's own keys.
+    printf '%s\n' "AWS_ENDPOINT_URL_S3=http://127.0.0.1:$S3_PORT" CYVELIO_S3_ACCESS_KEY=S3RVER CYVELIO_S3_SECRET_KEY=S3RVER \
+        "CYVELIO_AZURE_ACCOUNT=$AZURE_ACCOUNT" "CYVELIO_AZURE_KEY=$AZURE_KEY" \
+        "CYVELIO_AZURE_BLOB_ENDPOINT=http://127.0.0.1:$AZURE_PORT/$AZURE_ACCOUNT" > "$DIR/env"
     echo "emulators: s3rver on 127.0.0.1:$S3_PORT, azurite-blob on 127.0.0.1:$AZURE_PORT"
 }
 
@@ -61,6 +66,7 @@ stop() {
         rm -rf "$(cat "$DIR/data.path")"
         rm -f "$DIR/data.path"
     fi
+    rm -f "$DIR/env"
 }
 
 case "${1:-}" in

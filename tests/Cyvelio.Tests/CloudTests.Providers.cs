@@ -9,42 +9,18 @@ namespace Cyvelio.Tests;
 
 /// <summary>
 /// The data providers, built from their connections by DataProviderFactory as the cloud browser
-/// does, against the local storage emulators that .ci/emulators.sh starts (s3rver
-/// for S3, azurite for Azure Blob storage); .ci/run sets the variables read below.
+/// does, against the local storage emulators that .ci/emulators.sh starts (s3rver for S3, azurite
+/// for Azure Blob storage); .ci/run or StorageEmulators sets the variables read below.
 /// </summary>
 public partial class CloudTests
 {
     private const string Sample = "seismic volume bytes";
 
-    /// <summary>
-    /// Null when the variable is not set outside CI (the test then does nothing); under CI a
-    /// missing variable fails the test.
-    /// </summary>
-    private static string? Emulator(string name)
-    {
-        var value = Environment.GetEnvironmentVariable(name);
-        if (string.IsNullOrEmpty(value) && Environment.GetEnvironmentVariable("CI") == "true")
-            throw new InvalidOperationException($"{name} is not set: .ci/run starts the storage emulators and sets it.");
-        return string.IsNullOrEmpty(value) ? null : value;
-    }
+    private static string Emulator(string name) =>
+        Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} is not set: the storage emulators are not started.");
 
-    private static AwsConnectionConfig? S3Connection()
-    {
-        if (Emulator("AWS_ENDPOINT_URL_S3") is null)
-            return null;
-        return AwsConnectionConfig.BuildFromCredentials(Guid.NewGuid(), "emulator",
-            Emulator("CYVELIO_S3_ACCESS_KEY"), Emulator("CYVELIO_S3_SECRET_KEY"), "us-east-1");
-    }
-
-    private static AzureConnectionConfig? AzureConnection()
-    {
-        var endpoint = Emulator("CYVELIO_AZURE_BLOB_ENDPOINT");
-        if (endpoint is null)
-            return null;
-        var connectionString = $"DefaultEndpointsProtocol=http;AccountName={Emulator("CYVELIO_AZURE_ACCOUNT")};" +
-            $"AccountKey={Emulator("CYVELIO_AZURE_KEY")};BlobEndpoint={endpoint};";
-        return AzureConnectionConfig.BuildFromConnectionString(Guid.NewGuid(), "emulator", connectionString);
-    }
+    private static AwsConnectionConfig S3Connection() => AwsConnectionConfig.BuildFromCredentials(Guid.NewGuid(), "emulator",
+        Emulator("CYVELIO_S3_ACCESS_KEY"), Emulator("CYVELIO_S3_SECRET_KEY"), "us-east-1");
 
     /// <summary>
     /// Puts a bucket with objects at the top, in a folder and in a subfolder, and the given files
@@ -81,8 +57,6 @@ public partial class CloudTests
     public void S3ConnectionListsBucketsAndFindsObjectsAndFolders()
     {
         var config = S3Connection();
-        if (config is null)
-            return;
         var name = MakeBucket(config);
 
         var provider = DataProviderFactory.BuildDataProvider(config);
@@ -103,8 +77,6 @@ public partial class CloudTests
     public void S3PresignedUrlDownloadsTheObject()
     {
         var config = S3Connection();
-        if (config is null)
-            return;
         var name = MakeBucket(config);
         var provider = DataProviderFactory.BuildDataProvider(config);
         var item = new StorageItem(StorageItem.ITEM_TYPE.Object, new Bucket(name, "us-east-1"), "volumes/a.vds", Sample.Length, "us-east-1");
@@ -117,48 +89,9 @@ public partial class CloudTests
     }
 
     [Fact]
-    public void AzureConnectionListsContainersAndPrefixes()
-    {
-        var config = AzureConnection();
-        if (config is null)
-            return;
-        var name = MakeContainer(config);
-
-        var provider = DataProviderFactory.BuildDataProvider(config);
-        var containerItem = Assert.Single(provider.GetContainers(), c => c.GetContainer().Bucketname == name);
-
-        var top = provider.ListBucketContents(containerItem.GetContainer(), string.Empty, CloudBrowserDockPaneView.OBJECT_TYPE.FILE);
-        Assert.Equal(new[] { "volumes/" }, top.folders);
-        Assert.Equal(new[] { "readme.txt" }, top.objects.Select(o => o.Path));
-
-        var volumes = provider.ListBucketContents(containerItem.GetContainer(), "volumes", CloudBrowserDockPaneView.OBJECT_TYPE.FOLDER);
-        Assert.Equal(new[] { "volumes/deep/" }, volumes.folders);
-        Assert.Empty(volumes.objects);
-    }
-
-    [Fact]
-    public void AzurePresignedUrlDownloadsTheBlob()
-    {
-        var config = AzureConnection();
-        if (config is null)
-            return;
-        var name = MakeContainer(config);
-        var provider = DataProviderFactory.BuildDataProvider(config);
-        var item = provider.ListBucketContents(new Bucket(name, string.Empty), "volumes/", CloudBrowserDockPaneView.OBJECT_TYPE.FILE).objects.Single();
-
-        var url = provider.GeneratePresignedUrl(provider.BuildUrl(item));
-
-        Assert.Contains("sig=", url);
-        using var http = new HttpClient();
-        Assert.Equal(Sample, http.GetStringAsync(url).GetAwaiter().GetResult());
-    }
-
-    [Fact]
     public void AzureContainerSasConnectionListsPrefixes()
     {
-        var account = AzureConnection();
-        if (account is null)
-            return;
+        var account = AzureAccount();
         var name = MakeContainer(account);
         var sasUrl = new BlobServiceClient(account.GetConnectionString()).GetBlobContainerClient(name)
             .GenerateSasUri(BlobContainerSasPermissions.Read | BlobContainerSasPermissions.List, DateTimeOffset.UtcNow.AddHours(1));

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Net;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Geometry;
@@ -12,13 +11,13 @@ namespace Cyvelio.Tests;
 
 /// <summary>
 /// Cloud connections and storage browsing (J23) and VDS copies between local disk, S3 and Azure
-/// (J20, J21), from their panes' view models against the storage emulators; then the rules of the
-/// URLs and connection strings. The data providers alone are tested in CloudTests.Providers.cs.
-/// The module tests start and stop GroundModelCore, whose services these tests use, so they run
-/// apart (one collection).
+/// (J20, J21), from their panes' view models against the storage emulators (StorageEmulators);
+/// then the rules of the URLs and connection strings. The data providers alone are tested in
+/// CloudTests.Providers.cs. The module tests start and stop GroundModelCore, whose services these
+/// tests use, so they run apart (one collection).
 /// </summary>
 [Collection("Licence server")]
-public partial class CloudTests : IDisposable
+public partial class CloudTests : IClassFixture<StorageEmulators>, IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cloud-").FullName;
 
@@ -26,11 +25,6 @@ public partial class CloudTests : IDisposable
     {
         // The connections these tests save go to a file of their own.
         CloudConnectionService.StorePath = Path.Combine(Path.GetTempPath(), $"cyvelio-connections-{Guid.NewGuid():N}.json");
-        // An Azure storage account is named by its public host, <account>.blob.core.windows.net,
-        // which the VDS URLs need: requests to such hosts go to the emulator instead.
-        var endpoint = Environment.GetEnvironmentVariable("CYVELIO_AZURE_BLOB_ENDPOINT");
-        if (!string.IsNullOrEmpty(endpoint))
-            HttpClient.DefaultProxy = new AzureHostsToEmulator(new Uri(endpoint));
     }
 
     /// <summary>
@@ -53,28 +47,11 @@ public partial class CloudTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>
-    /// The emulator takes the account from the host name of a request it gets as a proxy; every
-    /// other request goes direct.
-    /// </summary>
-    private sealed class AzureHostsToEmulator(Uri emulator) : IWebProxy
-    {
-        private readonly Uri _emulator = new(emulator.GetLeftPart(UriPartial.Authority));
-
-        public ICredentials? Credentials { get; set; }
-
-        public Uri GetProxy(Uri destination) => _emulator;
-
-        public bool IsBypassed(Uri host) => !host.Host.EndsWith(".blob.core.windows.net", StringComparison.OrdinalIgnoreCase);
-    }
-
-    /// <summary>
     /// The emulator's account as a storage account connection string gives it: name and key, no
     /// endpoint of its own (the emulator serves http).
     /// </summary>
-    private static AzureConnectionConfig? AzureAccount()
+    private static AzureConnectionConfig AzureAccount()
     {
-        if (Emulator("CYVELIO_AZURE_BLOB_ENDPOINT") is null)
-            return null;
         return AzureConnectionConfig.BuildFromConnectionString(Guid.NewGuid(), "account",
             $"DefaultEndpointsProtocol=http;AccountName={Emulator("CYVELIO_AZURE_ACCOUNT")};AccountKey={Emulator("CYVELIO_AZURE_KEY")};EndpointSuffix=core.windows.net");
     }
@@ -177,8 +154,6 @@ public partial class CloudTests : IDisposable
     public void BrowserConnectsAndListsContainersAndPrefixes()
     {
         var config = AzureAccount();
-        if (config is null)
-            return;
         var name = MakeContainer(config);
         GroundModelCore.Resolve<ICloudConnectionService>().Add(config);
 
@@ -199,8 +174,6 @@ public partial class CloudTests : IDisposable
     public async Task BrowserActionsGiveTheUrlAndAPresignedUrlOfTheSelection()
     {
         var config = AzureAccount();
-        if (config is null)
-            return;
         var name = MakeContainer(config);
         var browser = new CloudBrowserDockPaneViewModel { SelectedConnectionConfig = config };
         browser.Open(new StorageItem(StorageItem.ITEM_TYPE.Folder, new Bucket(name, string.Empty), "volumes/", 0, string.Empty));
@@ -226,8 +199,6 @@ public partial class CloudTests : IDisposable
     public async Task VdsCopyPaneCopiesWithinS3AndBackByTheConflictOption()
     {
         var s3 = S3Connection();
-        if (s3 is null)
-            return;
         var vds = MakeVds();
         var bucket = MakeBucket(s3, vds);
         var local = new LocalConnectionConfig();
@@ -270,8 +241,6 @@ public partial class CloudTests : IDisposable
     public async Task VdsCopyPaneCopiesToAzureAndBack()
     {
         var azure = AzureAccount();
-        if (azure is null)
-            return;
         var folder = $"https://{Emulator("CYVELIO_AZURE_ACCOUNT")}.blob.core.windows.net/{MakeContainer(azure)}/copies/";
         var vds = MakeVds();
         var local = new LocalConnectionConfig();
@@ -307,8 +276,6 @@ public partial class CloudTests : IDisposable
     public async Task FeatureClassCopyPaneCopiesEachFeaturesVdsAndRewritesItsUrl()
     {
         var s3 = S3Connection();
-        if (s3 is null)
-            return;
         var bucket = MakeBucket(s3);
         var vds = MakeVds();
         var source = Path.Combine(_dir, "source.gdb");
