@@ -202,24 +202,24 @@ public partial class CloudTests : IClassFixture<StorageEmulators>, IDisposable
         var vds = MakeVds();
         var bucket = MakeBucket(s3, vds);
         var local = new LocalConnectionConfig();
-        var upload = new VdsCopyDockPaneViewModel
+        var copy = new VdsCopyDockPaneViewModel
         {
             SourceVdsUrls = [$"s3://{bucket}/cube.vds"],
             SelectedSourceConnection = s3,
             OutputFolder = $"s3://{bucket}/copies/",
             SelectedDestinationConnection = s3,
         };
-        Assert.True(upload.VdsCopyCommand.CanExecute(null));
+        Assert.True(copy.VdsCopyCommand.CanExecute(null));
 
-        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
-        Assert.Equal(ConflictResolutionOption.Overwrite, upload.SelectedConflictResolutionOption);
-        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
-        upload.SelectedConflictResolutionOption = ConflictResolutionOption.KeepBoth;
-        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
-        upload.SelectedConflictResolutionOption = ConflictResolutionOption.Skip;
-        Assert.Null(await RunJob(() => upload.VdsCopyCommand.Execute(null)));
-        upload.SelectedConflictResolutionOption = ConflictResolutionOption.Cancel;
-        Assert.Null(await RunJob(() => upload.VdsCopyCommand.Execute(null)));
+        Assert.Equal(JobState.Success, (await RunJob(() => copy.VdsCopyCommand.Execute(null)))?.State);
+        Assert.Equal(ConflictResolutionOption.Overwrite, copy.SelectedConflictResolutionOption);
+        Assert.Equal(JobState.Success, (await RunJob(() => copy.VdsCopyCommand.Execute(null)))?.State);
+        copy.SelectedConflictResolutionOption = ConflictResolutionOption.KeepBoth;
+        Assert.Equal(JobState.Success, (await RunJob(() => copy.VdsCopyCommand.Execute(null)))?.State);
+        copy.SelectedConflictResolutionOption = ConflictResolutionOption.Skip;
+        Assert.Null(await RunJob(() => copy.VdsCopyCommand.Execute(null)));
+        copy.SelectedConflictResolutionOption = ConflictResolutionOption.Cancel;
+        Assert.Null(await RunJob(() => copy.VdsCopyCommand.Execute(null)));
         var provider = DataProviderFactory.BuildDataProvider(s3)!;
         Assert.True(provider.IsExisting($"s3://{bucket}/copies/cube.vds"));
         Assert.True(provider.IsExisting($"s3://{bucket}/copies/cube(1).vds"));
