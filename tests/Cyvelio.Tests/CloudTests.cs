@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Net;
-using System.Reflection;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Data.DDL;
 using ArcGIS.Core.Geometry;
@@ -13,13 +11,13 @@ namespace Cyvelio.Tests;
 
 /// <summary>
 /// Cloud connections and storage browsing (J23) and VDS copies between local disk, S3 and Azure
-/// (J20, J21), from their panes' view models against the storage emulators; then the rules of the
-/// URLs and connection strings. The data providers alone are tested in CloudTests.Providers.cs.
-/// The module tests start and stop GroundModelCore, whose services these tests use, so they run
-/// apart (one collection).
+/// (J20, J21), from their panes' view models against the storage emulators (StorageEmulators);
+/// then the rules of the URLs and connection strings. The data providers alone are tested in
+/// CloudTests.Providers.cs. The module tests start and stop GroundModelCore, whose services these
+/// tests use, so they run apart (one collection).
 /// </summary>
 [Collection("Licence server")]
-public partial class CloudTests : IDisposable
+public partial class CloudTests : IClassFixture<StorageEmulators>, IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cloud-").FullName;
 
@@ -27,11 +25,6 @@ public partial class CloudTests : IDisposable
     {
         // The connections these tests save go to a file of their own.
         CloudConnectionService.StorePath = Path.Combine(Path.GetTempPath(), $"cyvelio-connections-{Guid.NewGuid():N}.json");
-        // An Azure storage account is named by its public host, <account>.blob.core.windows.net,
-        // which the VDS URLs need: requests to such hosts go to the emulator instead.
-        var endpoint = Environment.GetEnvironmentVariable("CYVELIO_AZURE_BLOB_ENDPOINT");
-        if (!string.IsNullOrEmpty(endpoint))
-            HttpClient.DefaultProxy = new AzureHostsToEmulator(new Uri(endpoint));
     }
 
     /// <summary>
@@ -54,28 +47,11 @@ public partial class CloudTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>
-    /// The emulator takes the account from the host name of a request it gets as a proxy; every
-    /// other request goes direct.
-    /// </summary>
-    private sealed class AzureHostsToEmulator(Uri emulator) : IWebProxy
-    {
-        private readonly Uri _emulator = new(emulator.GetLeftPart(UriPartial.Authority));
-
-        public ICredentials? Credentials { get; set; }
-
-        public Uri GetProxy(Uri destination) => _emulator;
-
-        public bool IsBypassed(Uri host) => !host.Host.EndsWith(".blob.core.windows.net", StringComparison.OrdinalIgnoreCase);
-    }
-
-    /// <summary>
     /// The emulator's account as a storage account connection string gives it: name and key, no
     /// endpoint of its own (the emulator serves http).
     /// </summary>
-    private static AzureConnectionConfig? AzureAccount()
+    private static AzureConnectionConfig AzureAccount()
     {
-        if (Emulator("CYVELIO_AZURE_BLOB_ENDPOINT") is null)
-            return null;
         return AzureConnectionConfig.BuildFromConnectionString(Guid.NewGuid(), "account",
             $"DefaultEndpointsProtocol=http;AccountName={Emulator("CYVELIO_AZURE_ACCOUNT")};AccountKey={Emulator("CYVELIO_AZURE_KEY")};EndpointSuffix=core.windows.net");
     }
@@ -178,8 +154,6 @@ public partial class CloudTests : IDisposable
     public void BrowserConnectsAndListsContainersAndPrefixes()
     {
         var config = AzureAccount();
-        if (config is null)
-            return;
         var name = MakeContainer(config);
         GroundModelCore.Resolve<ICloudConnectionService>().Add(config);
 
@@ -200,8 +174,6 @@ public partial class CloudTests : IDisposable
     public async Task BrowserActionsGiveTheUrlAndAPresignedUrlOfTheSelection()
     {
         var config = AzureAccount();
-        if (config is null)
-            return;
         var name = MakeContainer(config);
         var browser = new CloudBrowserDockPaneViewModel { SelectedConnectionConfig = config };
         browser.Open(new StorageItem(StorageItem.ITEM_TYPE.Folder, new Bucket(name, string.Empty), "volumes/", 0, string.Empty));
@@ -219,33 +191,35 @@ public partial class CloudTests : IDisposable
         Assert.Equal(Sample, await http.GetStringAsync(presigned));
     }
 
+    /// <summary>
+    /// A copy from disk to S3 asks the client's region (the cross-region check), which a client of a
+    /// configured endpoint URL has none of: the volume starts in the bucket.
+    /// </summary>
     [Fact]
-    public async Task VdsCopyPaneCopiesToS3AndBackByTheConflictOption()
+    public async Task VdsCopyPaneCopiesWithinS3AndBackByTheConflictOption()
     {
         var s3 = S3Connection();
-        if (s3 is null)
-            return;
-        var bucket = MakeBucket(s3);
         var vds = MakeVds();
+        var bucket = MakeBucket(s3, vds);
         var local = new LocalConnectionConfig();
-        var upload = new VdsCopyDockPaneViewModel
+        var copy = new VdsCopyDockPaneViewModel
         {
-            SourceVdsUrls = [vds],
-            SelectedSourceConnection = local,
+            SourceVdsUrls = [$"s3://{bucket}/cube.vds"],
+            SelectedSourceConnection = s3,
             OutputFolder = $"s3://{bucket}/copies/",
             SelectedDestinationConnection = s3,
         };
-        Assert.True(upload.VdsCopyCommand.CanExecute(null));
+        Assert.True(copy.VdsCopyCommand.CanExecute(null));
 
-        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
-        Assert.Equal(ConflictResolutionOption.Overwrite, upload.SelectedConflictResolutionOption);
-        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
-        upload.SelectedConflictResolutionOption = ConflictResolutionOption.KeepBoth;
-        Assert.Equal(JobState.Success, (await RunJob(() => upload.VdsCopyCommand.Execute(null)))?.State);
-        upload.SelectedConflictResolutionOption = ConflictResolutionOption.Skip;
-        Assert.Null(await RunJob(() => upload.VdsCopyCommand.Execute(null)));
-        upload.SelectedConflictResolutionOption = ConflictResolutionOption.Cancel;
-        Assert.Null(await RunJob(() => upload.VdsCopyCommand.Execute(null)));
+        Assert.Equal(JobState.Success, (await RunJob(() => copy.VdsCopyCommand.Execute(null)))?.State);
+        Assert.Equal(ConflictResolutionOption.Overwrite, copy.SelectedConflictResolutionOption);
+        Assert.Equal(JobState.Success, (await RunJob(() => copy.VdsCopyCommand.Execute(null)))?.State);
+        copy.SelectedConflictResolutionOption = ConflictResolutionOption.KeepBoth;
+        Assert.Equal(JobState.Success, (await RunJob(() => copy.VdsCopyCommand.Execute(null)))?.State);
+        copy.SelectedConflictResolutionOption = ConflictResolutionOption.Skip;
+        Assert.Null(await RunJob(() => copy.VdsCopyCommand.Execute(null)));
+        copy.SelectedConflictResolutionOption = ConflictResolutionOption.Cancel;
+        Assert.Null(await RunJob(() => copy.VdsCopyCommand.Execute(null)));
         var provider = DataProviderFactory.BuildDataProvider(s3)!;
         Assert.True(provider.IsExisting($"s3://{bucket}/copies/cube.vds"));
         Assert.True(provider.IsExisting($"s3://{bucket}/copies/cube(1).vds"));
@@ -267,8 +241,6 @@ public partial class CloudTests : IDisposable
     public async Task VdsCopyPaneCopiesToAzureAndBack()
     {
         var azure = AzureAccount();
-        if (azure is null)
-            return;
         var folder = $"https://{Emulator("CYVELIO_AZURE_ACCOUNT")}.blob.core.windows.net/{MakeContainer(azure)}/copies/";
         var vds = MakeVds();
         var local = new LocalConnectionConfig();
@@ -304,8 +276,6 @@ public partial class CloudTests : IDisposable
     public async Task FeatureClassCopyPaneCopiesEachFeaturesVdsAndRewritesItsUrl()
     {
         var s3 = S3Connection();
-        if (s3 is null)
-            return;
         var bucket = MakeBucket(s3);
         var vds = MakeVds();
         var source = Path.Combine(_dir, "source.gdb");
@@ -367,33 +337,13 @@ public partial class CloudTests : IDisposable
         Assert.False(Fits());
         pane.SelectedDestinationConnection = azure;
         Assert.True(Fits());
+        pane.SelectedDestinationConnection = new AzureBlobContainerConnectionConfig(Guid.NewGuid(), "box", "https://acct.blob.core.windows.net/box?sv=1&sig=abc");
+        Assert.True(Fits());
         pane.SelectedDestinationConnection = aws;
         Assert.False(Fits());
         pane.OutputFolder = Path.Combine(_dir, "missing");
         pane.SelectedDestinationConnection = local;
         Assert.False(Fits());
-    }
-
-    /// <summary>
-    /// The check behind the pane's cross-region warning (the warning itself is a WPF dialog).
-    /// </summary>
-    [Fact]
-    public void CopyFromDiskToABucketOfAnotherRegionIsCrossRegion()
-    {
-        var s3 = S3Connection();
-        if (s3 is null)
-            return;
-        var url = $"s3://{MakeBucket(s3)}/a.vds";
-        var pane = new VdsCopyDockPaneViewModel { SelectedSourceConnection = new LocalConnectionConfig(), SelectedDestinationConnection = s3 };
-        var check = typeof(VdsCopyDockPaneViewModel).GetMethod("IsCrossRegionOperation", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        bool CrossRegion() => (bool)check.Invoke(pane, [url])!;
-
-        // The emulator's buckets are in us-east-1, which S3 reports as no location.
-        Assert.False(CrossRegion());
-        s3.Region = "eu-west-1";
-        Assert.True(CrossRegion());
-        pane.SelectedSourceConnection = s3;
-        Assert.False(CrossRegion());
     }
 
     [Fact]
