@@ -19,7 +19,6 @@ namespace Cyvelio
         public string MapURL;
         public string LayerId;
         public Uri ServiceURL;
-        public string ServiceUrl { get => ServiceURL?.AbsoluteUri; set => ServiceURL = value == null ? null : new Uri(value); }
         public string LayerCIMPath;
 
         public string ParentLayerId;
