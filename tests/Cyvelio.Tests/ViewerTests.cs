@@ -289,10 +289,14 @@ public class ViewerTests : IDisposable
         Assert.Null(DataServiceInfo.ProUrlFromLayer(sketch));
         Assert.Equal(DataServiceType.UNKNOWN, DataServiceInfo.GetLayerType(sketch));
 
-        var featureClass = new DataServiceInfo { type = DataServiceType.FEATURECLASS, CatalogPath = "C:/data/a.gdb/Wells", PhysicalPath = "C:/data/a.gdb", LayerCIMPath = wells.URI };
-        var raster = new DataServiceInfo { type = DataServiceType.RASTERDATASET, CatalogPath = "C:/data/a.gdb/Depth", LayerCIMPath = wells.URI };
-        Assert.Equal("http://pro/featureclass/?gdb=file:///C:/data/a.gdb&featureclass=Wells", featureClass.ProUrl);
-        Assert.Equal("http://pro/rasterdataset/?path=file:///C:/data/a.gdb/Depth", raster.ProUrl);
+        // Add Data of a feature class and of a raster dataset, as the ribbon's button hands them on.
+        var added = new List<DataServiceInfo>();
+        OpenViewer().AddDataEvent += added.Add;
+        var tif = Tiff("depth.tif", new float[1, 1]);
+        GroundModelModule.Current.HandleToolbarAddDataEvents(ArcGIS.Desktop.Core.ItemFactory.Instance.Create(Path.Combine(_gdb, "Wells")));
+        GroundModelModule.Current.HandleToolbarAddDataEvents(ArcGIS.Desktop.Core.ItemFactory.Instance.Create(tif));
+        Assert.Matches("^http://pro/featureclass/\\?gdb=file:.*/viewer.gdb&featureclass=Wells$", added[0].ProUrl);
+        Assert.Matches("^http://pro/rasterdataset/\\?path=file:.*/depth.tif$", added[1].ProUrl);
         Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), DataServiceInfo.LayerIdFromUrl(DataServiceInfo.ProUrlFromLayer(wells)!));
     }
 

@@ -72,20 +72,14 @@ namespace Cyvelio
             }
         }
 
-        /// <summary>
-        /// Both layer-name arguments come from SplitCIMURL(LayerCIMPath) before the switch.
-        /// LayerCIMPath must hold a valid CIM path even for the feature class, raster dataset and
-        /// shapefile cases that never use it.
-        /// </summary>
         public string ProUrl
         {
             get
             {
                 var protocolmapname = System.Net.WebUtility.UrlEncode(MapName);
                 var protocollayername = System.Net.WebUtility.UrlEncode(LayerId);
-                // Replaces the value from LayerId, so the link uses the layer segment of the CIM
-                // path. "CIMPATH=m/lyr.xml" gives "lyr".
-                protocollayername = System.Net.WebUtility.UrlEncode(SplitCIMURL(LayerCIMPath)[1]);
+                if (LayerCIMPath != null)
+                    protocollayername = System.Net.WebUtility.UrlEncode(SplitCIMURL(LayerCIMPath)[1]);
 
                 switch (type)
                 {
