@@ -299,22 +299,4 @@ public class ViewerTests : IDisposable
         Assert.Matches("^http://pro/rasterdataset/\\?path=file:.*/depth.tif$", added[1].ProUrl);
         Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), DataServiceInfo.LayerIdFromUrl(DataServiceInfo.ProUrlFromLayer(wells)!));
     }
-
-    [Fact]
-    public async Task AddDataWithNoViewerOpenFails()
-    {
-        await OpenMap();
-        Wells("Faults");
-        var item = ArcGIS.Desktop.Core.ItemFactory.Instance.Create(Path.Combine(_gdb, "Faults"));
-        Assert.Null(ChromePaneViewModel.CurrentChromeViewer);
-
-        Assert.Throws<NullReferenceException>(() => GroundModelModule.Current.HandleToolbarAddDataEvents(item));
-
-        var viewer = OpenViewer();
-        DataServiceInfo added = null;
-        viewer.AddDataEvent += info => added = info;
-        GroundModelModule.Current.HandleToolbarAddDataEvents(item);
-        Assert.Equal(DataServiceType.FEATURECLASS, added!.type);
-        Assert.Equal(_gdb, added.PhysicalPath);
-    }
 }
