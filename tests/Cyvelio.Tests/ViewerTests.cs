@@ -299,4 +299,20 @@ public class ViewerTests : IDisposable
         Assert.Matches("^http://pro/rasterdataset/\\?path=file:.*/depth.tif$", added[1].ProUrl);
         Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), DataServiceInfo.LayerIdFromUrl(DataServiceInfo.ProUrlFromLayer(wells)!));
     }
+
+    [Fact]
+    public async Task GroupLayerInfoOfAGroupHoldingAGeodatabaseLayerAnswers()
+    {
+        var (_, group, wells) = await OpenMap();
+
+        // What GroupLayerBridge.Info answers once it has found the group by name.
+        var result = await Answer(callback => Bridge<GroupLayerBridge>(callback)
+            .TaskToJSONString(LayerUtils.GroupLayerGetInfo(group), typeof(GroupLayerBridge).GetMethod("Info")!));
+
+        var info = Assert.IsType<GroupLayerInfo>(result);
+        Assert.Equal(DataServiceInfo.ProUrlFromLayer(group), info.URI);
+        var sub = Assert.Single(info.subLayers);
+        Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), sub.Id);
+        Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), DataServiceInfo.LayerIdFromUrl(sub.Url));
+    }
 }

@@ -854,15 +854,13 @@ namespace Cyvelio
                         datainfo.type = DataServiceType.FEATURECLASS;
                         datainfo.CatalogPath = parentLayer.GetPath().AbsolutePath;
                         datainfo.ServiceURL = (Uri)parentLayer.GetDefinition().DataConnection.GetValue("URL");
-                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceURL.AbsoluteUri);
+                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceURL?.AbsoluteUri);
                         break;
                     case FeatureLayer featureLayer2:
                         datainfo.type = DataServiceType.FEATURECLASS;
                         datainfo.CatalogPath = featureLayer2.GetPath().AbsolutePath;
-                        // The cast assumes the data connection exposes a "URL" value; a
-                        // non-service connection yields no Uri and fails here.
                         datainfo.ServiceURL = (Uri)featureLayer?.GetDefinition().DataConnection.GetValue("URL");
-                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceURL.AbsoluteUri);
+                        datainfo.token = GetTokenForServiceUrl(datainfo.ServiceURL?.AbsoluteUri);
                         break;
 
                     // Layers that are neither feature layers nor feature sublayers come back typed

@@ -512,9 +512,7 @@ namespace Cyvelio
                 groupinfo.name = groupLayer.Name;
 
 
-                // The group's URI comes from its data service info, not from the layer's own URI.
-                var dataserviceinfo = GroundModelModule.CreateDataServiceInfo(groupLayer);
-                groupinfo.URI = dataserviceinfo.ProUrl;
+                groupinfo.URI = DataServiceInfo.ProUrlFromLayer(groupLayer);
 
                 SpatialReference sr = groupLayer.GetSpatialReference();
 
@@ -537,7 +535,7 @@ namespace Cyvelio
                         // Graphics layers are left out of the sub-layer list.
                         if (layerServiceInfo.DomainType == DomainLayerType.GraphicsLayer) continue; // skip graphics layers for now
 
-                        var layerUrl = layerServiceInfo.ProUrl;
+                        var layerUrl = DataServiceInfo.ProUrlFromLayer(layer);
                         var id = DataServiceInfo.LayerIdFromLayer(layer);
 
                         subLayers.Add(new LayerInfoSubLayer
