@@ -180,9 +180,9 @@ public class ViewerTests : IDisposable
 
         // The rectangle a user drags over the left half of the view, in screen pixels.
         var sketch = EnvelopeBuilderEx.CreateEnvelope(0, 0, 250, 700);
-        var found = view.GetFeatures(sketch, true, false).ToDictionary()
-            .ToDictionary(kv => (BasicFeatureLayer)kv.Key, kv => kv.Value);
-        GroundModelModule.Current.DisplayFeatures(found);
+        // The tool without its constructor, which only sets up the sketch and a WPF cursor.
+        var tool = (ViewDataMapTool)RuntimeHelpers.GetUninitializedObject(typeof(ViewDataMapTool));
+        await (Task<bool>)tool.GetType().GetMethod("OnSketchCompleteAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tool, new object[] { sketch })!;
 
         var message = Assert.Single(_messages);
         Assert.Equal(CyvelioWebAppMessageType.VIEW_FEATURES, message.Type);
