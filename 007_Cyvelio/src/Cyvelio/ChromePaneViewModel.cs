@@ -830,7 +830,7 @@ namespace Cyvelio
         {
             var view = (ChromePaneView)Content;
             var globe = IgnoreStartupScene ? "true" : "false";
-            view.webView.Source = new Uri($"https://CyvelioContent/index.html?map={Uri.EscapeDataString(GetMapName() ?? string.Empty)}&globe={globe}");
+            view.webView.Source = new Uri($"{ApplicationSettingsViewModel.GetViewerURLFromSettings()}?map={Uri.EscapeDataString(GetMapName() ?? string.Empty)}&globe={globe}");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
