@@ -180,9 +180,9 @@ public class ViewerTests : IDisposable
 
         // The rectangle a user drags over the left half of the view, in screen pixels.
         var sketch = EnvelopeBuilderEx.CreateEnvelope(0, 0, 250, 700);
-        var found = view.GetFeatures(sketch, true, false).ToDictionary()
-            .ToDictionary(kv => (BasicFeatureLayer)kv.Key, kv => kv.Value);
-        GroundModelModule.Current.DisplayFeatures(found);
+        // The tool without its constructor, which only sets up the sketch and a WPF cursor.
+        var tool = (ViewDataMapTool)RuntimeHelpers.GetUninitializedObject(typeof(ViewDataMapTool));
+        await (Task<bool>)tool.GetType().GetMethod("OnSketchCompleteAsync", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tool, new object[] { sketch })!;
 
         var message = Assert.Single(_messages);
         Assert.Equal(CyvelioWebAppMessageType.VIEW_FEATURES, message.Type);
@@ -289,28 +289,30 @@ public class ViewerTests : IDisposable
         Assert.Null(DataServiceInfo.ProUrlFromLayer(sketch));
         Assert.Equal(DataServiceType.UNKNOWN, DataServiceInfo.GetLayerType(sketch));
 
-        var featureClass = new DataServiceInfo { type = DataServiceType.FEATURECLASS, CatalogPath = "C:/data/a.gdb/Wells", PhysicalPath = "C:/data/a.gdb", LayerCIMPath = wells.URI };
-        var raster = new DataServiceInfo { type = DataServiceType.RASTERDATASET, CatalogPath = "C:/data/a.gdb/Depth", LayerCIMPath = wells.URI };
-        Assert.Equal("http://pro/featureclass/?gdb=file:///C:/data/a.gdb&featureclass=Wells", featureClass.ProUrl);
-        Assert.Equal("http://pro/rasterdataset/?path=file:///C:/data/a.gdb/Depth", raster.ProUrl);
+        // Add Data of a feature class and of a raster dataset, as the ribbon's button hands them on.
+        var added = new List<DataServiceInfo>();
+        OpenViewer().AddDataEvent += added.Add;
+        var tif = Tiff("depth.tif", new float[1, 1]);
+        GroundModelModule.Current.HandleToolbarAddDataEvents(ArcGIS.Desktop.Core.ItemFactory.Instance.Create(Path.Combine(_gdb, "Wells")));
+        GroundModelModule.Current.HandleToolbarAddDataEvents(ArcGIS.Desktop.Core.ItemFactory.Instance.Create(tif));
+        Assert.Matches("^http://pro/featureclass/\\?gdb=file:.*/viewer.gdb&featureclass=Wells$", added[0].ProUrl);
+        Assert.Matches("^http://pro/rasterdataset/\\?path=file:.*/depth.tif$", added[1].ProUrl);
         Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), DataServiceInfo.LayerIdFromUrl(DataServiceInfo.ProUrlFromLayer(wells)!));
     }
 
     [Fact]
-    public async Task AddDataWithNoViewerOpenFails()
+    public async Task GroupLayerInfoOfAGroupHoldingAGeodatabaseLayerAnswers()
     {
-        await OpenMap();
-        Wells("Faults");
-        var item = ArcGIS.Desktop.Core.ItemFactory.Instance.Create(Path.Combine(_gdb, "Faults"));
-        Assert.Null(ChromePaneViewModel.CurrentChromeViewer);
+        var (_, group, wells) = await OpenMap();
 
-        Assert.Throws<NullReferenceException>(() => GroundModelModule.Current.HandleToolbarAddDataEvents(item));
+        // What GroupLayerBridge.Info answers once it has found the group by name.
+        var result = await Answer(callback => Bridge<GroupLayerBridge>(callback)
+            .TaskToJSONString(LayerUtils.GroupLayerGetInfo(group), typeof(GroupLayerBridge).GetMethod("Info")!));
 
-        var viewer = OpenViewer();
-        DataServiceInfo added = null;
-        viewer.AddDataEvent += info => added = info;
-        GroundModelModule.Current.HandleToolbarAddDataEvents(item);
-        Assert.Equal(DataServiceType.FEATURECLASS, added!.type);
-        Assert.Equal(_gdb, added.PhysicalPath);
+        var info = Assert.IsType<GroupLayerInfo>(result);
+        Assert.Equal(DataServiceInfo.ProUrlFromLayer(group), info.URI);
+        var sub = Assert.Single(info.subLayers);
+        Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), sub.Id);
+        Assert.Equal(DataServiceInfo.LayerIdFromLayer(wells), DataServiceInfo.LayerIdFromUrl(sub.Url));
     }
 }
