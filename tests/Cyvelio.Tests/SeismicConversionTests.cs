@@ -57,8 +57,10 @@ public partial class SeismicConversionTests : IDisposable
         Assert.True(new SegyToNetCdf(Cube(), nc).Convert(sref));
 
         using var file = new NetCdfReader(nc);
-        // One y position per inline, five samples per trace; z runs down from 0 in ms.
+        // One y position per inline, one x position per crossline, five samples per trace; z runs
+        // down from 0 in ms.
         Assert.Equal(2, file.DimensionLength("y"));
+        Assert.Equal(3, file.DimensionLength("x"));
         Assert.Equal(5, file.DimensionLength("z"));
         Assert.Equal(new double[] { 0, -4, -8, -12, -16 }, file.Doubles("z"));
         Assert.Equal(sref.Wkt, file.TextAttribute("data", "esri_pe_string"));

@@ -177,13 +177,13 @@ namespace Cyvelio.GroundModel.Core.NetCdf
 
                 // Write binary data to NetCDF variables.
                 int x = segmentCount;
-                // The y dimension is sized to the longest segment, measured as traceStop minus
-                // traceStart; shorter segments leave their extra cells unwritten.
+                // The y dimension is sized to the longest segment, whose traceStop is inclusive;
+                // shorter segments leave their extra cells unwritten.
                 int y = 0;
                 // segment with most traces.
                 foreach (SegmentInfo segment in sinfo.segmentInfo)
                 {
-                    int segmentTraceCount = segment.traceStop - segment.traceStart;
+                    int segmentTraceCount = segment.traceStop - segment.traceStart + 1;
                     if (segmentTraceCount > y)
                     {
                         y = segmentTraceCount;
@@ -221,7 +221,7 @@ namespace Cyvelio.GroundModel.Core.NetCdf
                 for (int i = 0; i < segmentCount; i++)
                 {
                     SegmentInfo segment = sinfo.segmentInfo[i];
-                    Trace[] traces = loader.GetTraces(segment.traceStart, segment.traceStop);
+                    Trace[] traces = loader.GetTraces(segment.traceStart, segment.traceStop + 1);
                     // Traces beyond the y size are skipped so the write stays inside the grid.
                     for (int j = 0; j < Math.Min(traces.Length, y); j++)
                     {
