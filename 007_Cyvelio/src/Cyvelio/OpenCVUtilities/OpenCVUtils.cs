@@ -385,21 +385,15 @@ public class OpenCVUtils
 
     public static Mat CalculateHistogram(Mat[] data, double datamin, double datamax)
     {
-        var nchannels = data.Length;
         var histSize = 256;
         Mat hist = new Mat();
-        // One channel index and one range per input Mat; all share the same 256 bins over
-        // datamin..datamax.
-        int[] ranges = new int[nchannels];
-        Array.Fill(ranges, histSize);
-        var desc_rangef = new Rangef((float)datamin, (float)datamax);
-        var values = new Rangef[nchannels];
-        Array.Fill(values, desc_rangef);
-
-        var channels = new int[nchannels];
-        Array.Fill(channels, 0);
-
-        Cv2.CalcHist(data, channels, null, hist, 1, ranges, values, true, false);
+        // Every tile is counted into the same 256 bins over datamin..datamax. The upper bound is
+        // exclusive, so it is set just above datamax to count the samples equal to it.
+        var values = new[] { new Rangef((float)datamin, MathF.BitIncrement((float)datamax)) };
+        for (int i = 0; i < data.Length; i++)
+        {
+            Cv2.CalcHist([data[i]], [0], null, hist, 1, [histSize], values, true, i > 0);
+        }
         return hist;
     }
 
