@@ -139,9 +139,10 @@ public class SegyScannerTests : IDisposable
         }
         var progress = new ImportProgress();
 
+        // The import command passes the scanner's sample interval unit; its colour table (WPF) is left out here.
         SEGYScannerViewModel.SEGY_2D_3D_ImportFiles(true, _dir, RasterFormat.PNG, true, -2, 2,
             OpenCVLUT.GetLUT(OpenCVLUT.LUTName.WHITE_TO_BLACK), [path], Path.Combine(gdbPath, "Seismic2D"),
-            VerticalUnit.Microseconds, 197, 181, 185, CoordinateFormat.Integer, false, 1, CoordinateFormat.Integer,
+            OpenInScanner(path).SampleViewerSampleIntervalUnit(), 197, 181, 185, CoordinateFormat.Integer, false, 1, CoordinateFormat.Integer,
             false, false, NullLogger.Instance, progress);
         await progress.Done.Task.WaitAsync(TimeSpan.FromSeconds(60));
 

@@ -734,7 +734,7 @@ namespace Cyvelio
                 SetSeismicSamples(samples_mat);
 
                 SampleIntervalInViewer = SampleIntervalInFile;
-                SampleIntervalUnitIndexInViewer = "2"; // milliseconds
+                SampleIntervalUnitIndexInViewer = "0"; // microseconds, the binary header's unit
 
                 if (ScanDimensionIs3D)
                 {

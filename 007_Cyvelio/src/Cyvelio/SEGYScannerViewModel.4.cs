@@ -430,7 +430,7 @@ namespace Cyvelio
         /// <summary>
         /// The string codes "0"–"7" follow the unit combo order. Any other value gives seconds.
         /// </summary>
-        private VerticalUnit SampleViewerSampleIntervalUnit()
+        internal VerticalUnit SampleViewerSampleIntervalUnit()
         {
             VerticalUnit ret = VerticalUnit.Seconds;
             if (SampleIntervalUnitIndexInViewer == "0") { ret = VerticalUnit.Microseconds; }

@@ -104,7 +104,7 @@ namespace Cyvelio
         private int simpleintervalinfile;
         private int number_of_samples_in_trace;
         private double sample_interval_in_viewer;
-        private string sample_interval_unit_in_viewer_index = "2";
+        private string sample_interval_unit_in_viewer_index = "0";
         private int seismic_direction_in_viewer;
         private int color_table_selector_index;
         private List<ColorTableItem> continuous_color_tables;
