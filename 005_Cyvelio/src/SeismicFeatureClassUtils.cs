@@ -218,7 +218,7 @@ namespace Cyvelio
                 {"SampleMin", stats.MinValue},
                 {"SampleMax", stats.MaxValue},
                 {"SampleAvg", stats.Avg},
-                {"SampleStdDev", Math.Sqrt( stats.Ssq / stats.Count - stats.Avg * stats.Avg ) },
+                {"SampleStdDev", Math.Sqrt( stats.Ssq / stats.Count ) },
                 { "originX", volumeMeta.Corners[0][0] },
                 { "originY", volumeMeta.Corners[0][1] },
                 { "endFirstInlineX", volumeMeta.Corners[2][0] },

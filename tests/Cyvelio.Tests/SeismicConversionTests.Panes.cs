@@ -1,6 +1,5 @@
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Desktop.Framework.Threading.Tasks;
 using Cyvelio.Models;
 using Cyvelio.Services;
 using Cyvelio.SegySDK.SegyIO;
@@ -78,7 +77,7 @@ public partial class SeismicConversionTests
     }
 
     [Fact]
-    public async Task VolumePaneWritesTheCornerOutlineOfA3DVolume()
+    public void VolumePaneWritesTheCornerOutlineOfA3DVolume()
     {
         Jobs();
         var zgy = Path.Combine(_dir, "grid.zgy");
@@ -90,12 +89,11 @@ public partial class SeismicConversionTests
         {
             InputVolumes = new() { zgy },
             SelectedSourceConnection = new LocalConnectionConfig(),
-            SelectedFeatureClassInput = new ProInputItem("Cubes", gdb, "Cubes")
+            // A layer renamed in the map: the feature class is still the dataset Cubes.
+            SelectedFeatureClassInput = new ProInputItem("Seismic cubes", gdb, "Cubes")
         };
 
-        RunJob(() => pane.ImportCommand.Execute(null));
-        // The job hands the geodatabase write to the host's worker; this waits for it.
-        await QueuedTask.Run(() => { });
+        Assert.Equal(JobState.Success, RunJob(() => pane.ImportCommand.Execute(null)).State);
 
         using var connection = new TableConnection(gdb, "Cubes");
         using var cursor = connection.featureClass.Search(null, false);
@@ -103,6 +101,8 @@ public partial class SeismicConversionTests
         var feature = (Feature)cursor.Current;
         Assert.Equal(10, Convert.ToInt32(feature["InlMin"]));
         Assert.Equal(104, Convert.ToInt32(feature["CrlMax"]));
+        // Ssq is the reader's sum of squared deviations, inline by inline from the running mean.
+        Assert.Equal(Math.Sqrt((1030 + 4405) / 30.0), Convert.ToDouble(feature["SampleStdDev"]), 6);
         Assert.Equal(new Uri(zgy).ToString(), feature["URL"].ToString());
         var outline = (Polygon)feature.GetShape();
         Assert.Equal((500000.0, 6500000.0, 500050.0, 6500025.0), (outline.Extent.XMin, outline.Extent.YMin, outline.Extent.XMax, outline.Extent.YMax));

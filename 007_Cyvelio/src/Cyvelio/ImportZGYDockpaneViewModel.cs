@@ -728,7 +728,7 @@ namespace Cyvelio
                 { "SampleMin", stats.MinValue},
                 { "SampleMax", stats.MaxValue},
                 { "SampleAvg", stats.Avg},
-                { "SampleStdDev", Math.Sqrt(stats.Ssq / stats.Count - stats.Avg*stats.Avg)},
+                { "SampleStdDev", Math.Sqrt(stats.Ssq / stats.Count)},
                 { "originX", volumeMeta.Corners[0][0]},
                 { "originY", volumeMeta.Corners[0][1]},
                 { "endFirstInlineX", volumeMeta.Corners[2][0]},
@@ -809,7 +809,7 @@ namespace Cyvelio
             var taskResult = new TaskResult(false, "");
 
             var gdb = SelectedFeatureClassItem.ItemPath;
-            var featureClassName = SelectedFeatureClassItem.Name;
+            var featureClassName = SelectedFeatureClassItem.ItemName;
 
             for (var i = 0; i < InputVolumes.Count; i++)
             {
@@ -852,7 +852,9 @@ namespace Cyvelio
                     // the queued task.
                     var featureDict = CreateSeismicFeatureContent(reader.Metadata);
 
-                    // Geodatabase access must run on the queued task thread.
+                    // Geodatabase access must run on the queued task thread; Wait keeps the
+                    // reader open until the feature is stored and brings an edit failure to the
+                    // catch below.
                     QueuedTask.Run(() =>
                         {
                             _logger.LogInformation("Connecting to filegdb...");
@@ -895,7 +897,7 @@ namespace Cyvelio
                             _logger.LogInformation("Storing feature...");
                             feature.Store();
                         }
-                    );
+                    ).Wait();
 
                     // Dispose the standalone reader after import
                     VolumeReaderFactory.CloseVolumeReader(filename);
@@ -912,8 +914,12 @@ namespace Cyvelio
             if (progress != null)
                 progress.Report(new JobProgress(100, $"{InputVolumes.Count} volumes imported."));
 
-            taskResult.Success = true;
-            taskResult.Message = "Data imported successfully.";
+            // A failed volume leaves its message, and the job reports the failure.
+            if (taskResult.Message == "")
+            {
+                taskResult.Success = true;
+                taskResult.Message = "Data imported successfully.";
+            }
             return taskResult;
         }
 
