@@ -1,5 +1,8 @@
+using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Cyvelio.Models;
 
 namespace Cyvelio
 {
@@ -23,6 +26,19 @@ namespace Cyvelio
         {
             // Disabling the view also disables every control inside it.
             IsEnabled = consumed;
+        }
+
+        /// <summary>
+        /// Local volumes, read through the local connection; the first one is previewed.
+        /// </summary>
+        private void BrowseVolumes_Click(object sender, RoutedEventArgs e)
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new() { Filter = "Seismic volumes (*.vds;*.zgy)|*.vds;*.zgy", Multiselect = true };
+            if (dialog.ShowDialog() != true || DataContext is not ImportZGYDockpaneViewModel vm)
+                return;
+            vm.InputVolumes = new ObservableCollection<string>(dialog.FileNames);
+            vm.SelectedSourceConnection = new LocalConnectionConfig();
+            vm.SelectedInputVolume = dialog.FileNames.First();
         }
     }
 }
