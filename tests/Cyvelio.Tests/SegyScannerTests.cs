@@ -86,7 +86,9 @@ public class SegyScannerTests : IDisposable
         Assert.Equal(27.0, line.MeanStdDev()[0], 5);
         Assert.Equal(52f, line.GetSample(5, 2));
         // The histogram counts every sample of every tile, the maximum (54) included.
-        using var histogram = OpenCVUtils.CalculateHistogram([image.ColRange(0, 3), image.ColRange(3, 6)], 0, 54);
+        using var left = image.ColRange(0, 3);
+        using var right = image.ColRange(3, 6);
+        using var histogram = OpenCVUtils.CalculateHistogram([left, right], 0, 54);
         Assert.Equal(30.0, histogram.Sum().Val0);
     }
 
