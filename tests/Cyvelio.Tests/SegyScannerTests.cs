@@ -85,6 +85,11 @@ public class SegyScannerTests : IDisposable
         Assert.Equal(new[] { 0.0, 54.0 }, line.MinMax());
         Assert.Equal(27.0, line.MeanStdDev()[0], 5);
         Assert.Equal(52f, line.GetSample(5, 2));
+        // The histogram counts every sample of every tile, the maximum (54) included.
+        using var left = image.ColRange(0, 3);
+        using var right = image.ColRange(3, 6);
+        using var histogram = OpenCVUtils.CalculateHistogram([left, right], 0, 54);
+        Assert.Equal(30.0, histogram.Sum().Val0);
     }
 
     [Fact]
@@ -136,9 +141,10 @@ public class SegyScannerTests : IDisposable
         }
         var progress = new ImportProgress();
 
+        // The import command passes the scanner's sample interval unit; its colour table (WPF) is left out here.
         SEGYScannerViewModel.SEGY_2D_3D_ImportFiles(true, _dir, RasterFormat.PNG, true, -2, 2,
             OpenCVLUT.GetLUT(OpenCVLUT.LUTName.WHITE_TO_BLACK), [path], Path.Combine(gdbPath, "Seismic2D"),
-            VerticalUnit.Microseconds, 197, 181, 185, CoordinateFormat.Integer, false, 1, CoordinateFormat.Integer,
+            OpenInScanner(path).SampleViewerSampleIntervalUnit(), 197, 181, 185, CoordinateFormat.Integer, false, 1, CoordinateFormat.Integer,
             false, false, NullLogger.Instance, progress);
         await progress.Done.Task.WaitAsync(TimeSpan.FromSeconds(60));
 
