@@ -70,6 +70,16 @@ public class ModuleTests
     }
 
     [Fact]
+    public void TheHostEnablingTheExtensionWithoutALicenceLeavesItDisabled()
+    {
+        IExtensionConfig module = GroundModelModule.Current;
+
+        module.State = ExtensionState.Enabled;
+
+        Assert.Equal(ExtensionState.Disabled, module.State);
+    }
+
+    [Fact]
     public async Task ProjectSettingsKeepMetadataAndV3SettingsAndMigrateV1Scenes()
     {
         var module = GroundModelModule.Current;

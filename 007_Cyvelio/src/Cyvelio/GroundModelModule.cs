@@ -1134,7 +1134,8 @@ namespace Cyvelio
         public string ProductName { get { return productName; } set { } }
 
         /// <summary>
-        /// Setting Unavailable is ignored, and setting the current value does nothing.
+        /// Setting Unavailable is ignored, and setting the current value does nothing. Enabled is
+        /// ignored until a licence has been granted (the licensed state is on).
         /// </summary>
         public ExtensionState State
         {
@@ -1147,6 +1148,8 @@ namespace Cyvelio
                 if (_extensionState == value)
                     return;
                 if (value == ExtensionState.Unavailable)
+                    return;
+                if (value == ExtensionState.Enabled && !FrameworkApplication.State.Contains("pelriza_module_licensed"))
                     return;
                 if (value == ExtensionState.Disabled)
                 {
