@@ -80,7 +80,7 @@ public class ModuleTests
     }
 
     [Fact]
-    public async Task ProjectSettingsKeepMetadataAndV3SettingsAndMigrateV1Scenes()
+    public async Task ProjectSettingsKeepMetadataAndV3SettingsMigrateV1ScenesAndNeverOverwriteNewerOnes()
     {
         var module = GroundModelModule.Current;
         var project = Path.Combine(Path.GetTempPath(), $"gm-{Guid.NewGuid():N}", "Survey.aprx");
@@ -113,6 +113,15 @@ public class ModuleTests
 
             Assert.Equal("{\"camera\":[1,2,3]}", module.GetBrowserSceneFromSettings("Map"));
             Assert.True(module.projectSettingsData.SaveScene);
+
+            // Settings of a newer version are refused, and saving the project does not write over them.
+            AddInHost.CloseProject();
+            await AddInHost.OpenProjectAsync(project, new Dictionary<string, Dictionary<string, string>>
+            {
+                ["PelriZa_Module"] = new() { [ProjectSettingsDataKeys.KeyVersion] = (ProjectSettingsDataKeys.Version + 1).ToString() },
+            });
+
+            Assert.Empty((await AddInHost.WriteModuleSettingsAsync())["PelriZa_Module"]);
         }
         finally
         {

@@ -266,6 +266,7 @@ namespace Cyvelio
         private DukeEntLicenseManager? dukeEntLicenseManger;
         private CyvelioJwtLicenseManager? jwtLicenseManager;
         private bool _settingsReadForCurrentProject;
+        private bool _settingsRefusedForCurrentProject;
 
 
         /// <summary>
@@ -665,6 +666,7 @@ namespace Cyvelio
         private void OnProjectClosed(EventArgs args)
         {
             _settingsReadForCurrentProject = false;
+            _settingsRefusedForCurrentProject = false;
         }
 
         /// <summary>
@@ -1372,9 +1374,10 @@ namespace Cyvelio
             {
                 int version = int.Parse(versionObject.ToString());
                 // Settings newer than this build are refused so they are not loaded and later
-                // overwritten in an older format.
+                // overwritten in an older format (OnWriteSettingsAsync then writes nothing).
                 if (version > ProjectSettingsDataKeys.Version)
                 {
+                    _settingsRefusedForCurrentProject = true;
                     MessageBox.Show("Failed to read Ground Model settings. They may have been created in a newer version of Ground Model");
                     return Task.FromResult(0);
                 }
@@ -1408,6 +1411,9 @@ namespace Cyvelio
 
         protected override async Task OnWriteSettingsAsync(ModuleSettingsWriter settings)
         {
+            if (_settingsRefusedForCurrentProject)
+                return;
+
             // write settings to Project file
             var projectSettings = _projectSettingsData;
 
