@@ -159,6 +159,10 @@ public class ModuleTests
     [Fact]
     public async Task SeatConsumptionAgainstTheRefusingServerLeavesTheExtensionDisabled()
     {
+        // A stored sign-in token that cannot be read is deleted by the failed sign-in it causes.
+        var token = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelriZa", "authn", "access_token.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(token)!);
+        File.WriteAllText(token, "not a token");
         var module = GroundModelModule.Current;
         var granted = new List<bool>();
         GroundModelModule.LicenseStateChanged listener = granted.Add;
@@ -170,7 +174,12 @@ public class ModuleTests
         try
         {
             Assert.True(AddInHost.Click("Cyvelio_ConsumeLicenseButton"));
+            await WaitUntil(() => console.ToString().Contains("Sign-in failed. Check the log for details."));
+            Assert.False(File.Exists(token));
+            Assert.Empty(server.Requests);
+            console.GetStringBuilder().Clear();
 
+            Assert.True(AddInHost.Click("Cyvelio_ConsumeLicenseButton"));
             await WaitUntil(() => console.ToString().Contains("Sign-in failed. Check the log for details."));
         }
         finally

@@ -36,6 +36,9 @@ internal class DukeEntLicenseManager
         catch (Exception ex)
         {
             _logger.LogError(ex, "License: sign-in failed");
+            // A stored token that cannot be read would fail every later sign-in the same way.
+            if (IsTokenFileCorrupted(ex))
+                DeleteStoredToken();
             return false;
         }
     }
