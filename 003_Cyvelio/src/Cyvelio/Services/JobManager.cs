@@ -187,9 +187,12 @@ namespace Cyvelio.Services
             };
 
             _jobs.Enqueue(taskInfo);
+            // Progress<T> posts updates to the context captured here, the caller's (the UI thread),
+            // so a job's reports reach its JobInfo one at a time and in order.
+            var progressHandle = new Progress<JobProgress>(taskInfo.ProgressUpdate);
             taskInfo.Task = Task.Run(() =>
             {
-                return EnterTask(taskInfo, cancelTokenSource.Token, func);
+                return EnterTask(taskInfo, cancelTokenSource.Token, func, progressHandle);
             });
 
             OnJobAdded();
@@ -200,7 +203,7 @@ namespace Cyvelio.Services
         /// Duration excludes waiting.
         /// </summary>
         private async Task EnterTask(JobInfo taskInfo, CancellationToken token,
-            Func<IProgress<JobProgress>, TaskResult> func)
+            Func<IProgress<JobProgress>, TaskResult> func, IProgress<JobProgress> progressHandle)
         {
             // Cancellation during the wait throws before the try, leaving the state Waiting and
             // skipping the release.
@@ -213,9 +216,6 @@ namespace Cyvelio.Services
                 _logger.LogInformation("Running job " + taskInfo.Name + "...");
                 taskInfo.StartAt = startTime.ToString("yyyy-MM-ddTHH:mm:ss");
                 taskInfo.State = JobState.Running;
-                // Progress<T> posts updates to the context captured here, which is a thread-pool
-                // thread, not the caller's.
-                var progressHandle = new Progress<JobProgress>(taskInfo.ProgressUpdate);
                 var result = func(progressHandle);
 
                 // A failed result sets Faulted without throwing, so the task itself completes
