@@ -157,6 +157,39 @@ public class ModuleTests
     }
 
     [Fact]
+    public async Task AJobStoppedWhileQueuedEndsCancelled()
+    {
+        var jobs = GroundModelCore.Resolve<IJobManager>();
+        var release = new ManualResetEventSlim();
+        var first = $"survey-{Guid.NewGuid():N}";
+        jobs.Resize(1);
+        jobs.Add(_ =>
+        {
+            release.Wait();
+            return new TaskResult(true);
+        }, first);
+        var running = jobs.WorkItems.Single(j => j.Name == first);
+        try
+        {
+            await WaitUntil(() => running.State == JobState.Running);
+            var second = $"import-{Guid.NewGuid():N}";
+            jobs.Add(_ => new TaskResult(true), second);
+            var queued = jobs.WorkItems.Single(j => j.Name == second);
+
+            new JobInfoViewModel(queued).StopCmd.Execute(null);
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queued.Task);
+            Assert.Equal("Cancelled", queued.StatusAsString);
+        }
+        finally
+        {
+            release.Set();
+            await running.Task;
+            jobs.Resize(10);
+        }
+    }
+
+    [Fact]
     public async Task SeatConsumptionAgainstTheRefusingServerLeavesTheExtensionDisabled()
     {
         // A stored sign-in token that cannot be read is deleted by the failed sign-in it causes.

@@ -85,10 +85,10 @@ namespace Cyvelio
 
     private void StopCmdExecute(object obj)
     {
-      // The token is signalled, and the state changes to Canceling at once, without waiting for
-      // the job to stop.
-      JobInfo.CancellationTokenSource.Cancel();
+      // The state changes to Canceling at once, without waiting for the job to stop; the token is
+      // signalled after, so the job's own Cancelled, when it stops, comes last.
       JobInfo.State = JobState.Canceling;
+      JobInfo.CancellationTokenSource.Cancel();
     }
 
     private bool StopCmdCanExecute(object arg)

@@ -205,13 +205,15 @@ namespace Cyvelio.Services
         private async Task EnterTask(JobInfo taskInfo, CancellationToken token,
             Func<IProgress<JobProgress>, TaskResult> func, IProgress<JobProgress> progressHandle)
         {
-            // Cancellation during the wait throws before the try, leaving the state Waiting and
-            // skipping the release.
-            await _locker.WaitAsync(token);
             var startTime = DateTime.Now;
+            var slotTaken = false;
 
             try
             {
+                // Cancellation during the wait ends the job Cancelled, with no slot to release.
+                await _locker.WaitAsync(token);
+                slotTaken = true;
+                startTime = DateTime.Now;
                 token.ThrowIfCancellationRequested();
                 _logger.LogInformation("Running job " + taskInfo.Name + "...");
                 taskInfo.StartAt = startTime.ToString("yyyy-MM-ddTHH:mm:ss");
@@ -250,7 +252,8 @@ namespace Cyvelio.Services
             {
                 var duration = DateTime.Now - startTime;
                 taskInfo.Duration = duration.ToString(@"hh\:mm\:ss");
-                _locker.Release();
+                if (slotTaken)
+                    _locker.Release();
             }
         }
     }
