@@ -1,11 +1,12 @@
 // Stand-in for the ArcGIS Pro host SDK (ArcGIS.Core.Licensing.LicenseInformation): the product
-// level of the running host. The stand-in host runs as a Standard seat.
+// level of the running host. The stand-in host answers Basic, the lowest level; only a test's own
+// call sets another.
 namespace ArcGIS.Core.Licensing
 {
     public enum LicenseLevels { Basic = 100, Standard = 200, Advanced = 300 }
 
     public static class LicenseInformation
     {
-        public static LicenseLevels Level => LicenseLevels.Standard;
+        public static LicenseLevels Level { get; set; } = LicenseLevels.Basic;
     }
 }
