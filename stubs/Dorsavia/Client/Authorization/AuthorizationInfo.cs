@@ -1,8 +1,7 @@
 // Stand-in for the older Dorsavia client SDK's sign-in state (EntClient.Authorization and
 // EntClient.AuthorizationSerializer), written from DukeLicenseManager, which reads the token reply
-// from it and stores it in the registry.
-using System.Text;
-using Dorsavia.Client.EntApi;
+// from it and stores it in the registry. The sign-in service is not here: nothing is stored or loaded.
+using System.Security.Authentication;
 
 namespace Dorsavia.Client.Authorization;
 
@@ -11,31 +10,17 @@ public class AuthorizationInfo
     public AccessTokenResponse AccessTokenResponse { get; set; }
 }
 
-/// <summary>
-/// Turns the client's sign-in into bytes and back. Reading it back checks the identity token's
-/// signature again, so stored bytes that were changed are refused.
-/// </summary>
 public class AuthorizationSerializer
 {
-    private readonly EntClient _client;
-
-    internal AuthorizationSerializer(EntClient client)
-    {
-        _client = client;
-    }
-
+    /// <summary>
+    /// Always throws: there is never a sign-in to store.
+    /// </summary>
     public byte[] ReadAuthorization()
-    {
-        var json = _client.Authorization?.AccessTokenResponse?.Json
-            ?? throw new InvalidOperationException("There is no sign-in to store.");
-        return Encoding.UTF8.GetBytes(json);
-    }
+        => throw new InvalidOperationException("There is no sign-in to store: the older client SDK's sign-in service is not here.");
 
+    /// <summary>
+    /// Always throws: a stored sign-in is not accepted.
+    /// </summary>
     public void WriteAuthorization(byte[] authorization)
-    {
-        _client.Authorization = new AuthorizationInfo
-        {
-            AccessTokenResponse = AccessTokenResponse.FromJsonStringResponse(Encoding.UTF8.GetString(authorization), _client.OAuthConfig.SignerKey),
-        };
-    }
+        => throw new AuthenticationException("Stored sign-in refused: the older client SDK's sign-in service is not here.");
 }
