@@ -70,7 +70,17 @@ public class ModuleTests
     }
 
     [Fact]
-    public async Task ProjectSettingsKeepMetadataAndV3SettingsAndMigrateV1Scenes()
+    public void TheHostEnablingTheExtensionWithoutALicenceLeavesItDisabled()
+    {
+        IExtensionConfig module = GroundModelModule.Current;
+
+        module.State = ExtensionState.Enabled;
+
+        Assert.Equal(ExtensionState.Disabled, module.State);
+    }
+
+    [Fact]
+    public async Task ProjectSettingsKeepMetadataAndV3SettingsMigrateV1ScenesAndNeverOverwriteNewerOnes()
     {
         var module = GroundModelModule.Current;
         var project = Path.Combine(Path.GetTempPath(), $"gm-{Guid.NewGuid():N}", "Survey.aprx");
@@ -103,6 +113,15 @@ public class ModuleTests
 
             Assert.Equal("{\"camera\":[1,2,3]}", module.GetBrowserSceneFromSettings("Map"));
             Assert.True(module.projectSettingsData.SaveScene);
+
+            // Settings of a newer version are refused, and saving the project does not write over them.
+            AddInHost.CloseProject();
+            await AddInHost.OpenProjectAsync(project, new Dictionary<string, Dictionary<string, string>>
+            {
+                ["PelriZa_Module"] = new() { [ProjectSettingsDataKeys.KeyVersion] = (ProjectSettingsDataKeys.Version + 1).ToString() },
+            });
+
+            Assert.Empty((await AddInHost.WriteModuleSettingsAsync())["PelriZa_Module"]);
         }
         finally
         {
@@ -138,8 +157,45 @@ public class ModuleTests
     }
 
     [Fact]
+    public async Task AJobStoppedWhileQueuedEndsCancelled()
+    {
+        var jobs = GroundModelCore.Resolve<IJobManager>();
+        var release = new ManualResetEventSlim();
+        var first = $"survey-{Guid.NewGuid():N}";
+        jobs.Resize(1);
+        jobs.Add(_ =>
+        {
+            release.Wait();
+            return new TaskResult(true);
+        }, first);
+        var running = jobs.WorkItems.Single(j => j.Name == first);
+        try
+        {
+            await WaitUntil(() => running.State == JobState.Running);
+            var second = $"import-{Guid.NewGuid():N}";
+            jobs.Add(_ => new TaskResult(true), second);
+            var queued = jobs.WorkItems.Single(j => j.Name == second);
+
+            new JobInfoViewModel(queued).StopCmd.Execute(null);
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queued.Task);
+            Assert.Equal("Cancelled", queued.StatusAsString);
+        }
+        finally
+        {
+            release.Set();
+            await running.Task;
+            jobs.Resize(10);
+        }
+    }
+
+    [Fact]
     public async Task SeatConsumptionAgainstTheRefusingServerLeavesTheExtensionDisabled()
     {
+        // A stored sign-in token that cannot be read is deleted by the failed sign-in it causes.
+        var token = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelriZa", "authn", "access_token.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(token)!);
+        File.WriteAllText(token, "not a token");
         var module = GroundModelModule.Current;
         var granted = new List<bool>();
         GroundModelModule.LicenseStateChanged listener = granted.Add;
@@ -151,7 +207,12 @@ public class ModuleTests
         try
         {
             Assert.True(AddInHost.Click("Cyvelio_ConsumeLicenseButton"));
+            await WaitUntil(() => console.ToString().Contains("Sign-in failed. Check the log for details."));
+            Assert.False(File.Exists(token));
+            Assert.Empty(server.Requests);
+            console.GetStringBuilder().Clear();
 
+            Assert.True(AddInHost.Click("Cyvelio_ConsumeLicenseButton"));
             await WaitUntil(() => console.ToString().Contains("Sign-in failed. Check the log for details."));
         }
         finally

@@ -266,6 +266,7 @@ namespace Cyvelio
         private DukeEntLicenseManager? dukeEntLicenseManger;
         private CyvelioJwtLicenseManager? jwtLicenseManager;
         private bool _settingsReadForCurrentProject;
+        private bool _settingsRefusedForCurrentProject;
 
 
         /// <summary>
@@ -665,6 +666,7 @@ namespace Cyvelio
         private void OnProjectClosed(EventArgs args)
         {
             _settingsReadForCurrentProject = false;
+            _settingsRefusedForCurrentProject = false;
         }
 
         /// <summary>
@@ -1132,7 +1134,8 @@ namespace Cyvelio
         public string ProductName { get { return productName; } set { } }
 
         /// <summary>
-        /// Setting Unavailable is ignored, and setting the current value does nothing.
+        /// Setting Unavailable is ignored, and setting the current value does nothing. Enabled is
+        /// ignored until a licence has been granted (the licensed state is on).
         /// </summary>
         public ExtensionState State
         {
@@ -1145,6 +1148,8 @@ namespace Cyvelio
                 if (_extensionState == value)
                     return;
                 if (value == ExtensionState.Unavailable)
+                    return;
+                if (value == ExtensionState.Enabled && !FrameworkApplication.State.Contains("pelriza_module_licensed"))
                     return;
                 if (value == ExtensionState.Disabled)
                 {
@@ -1367,9 +1372,10 @@ namespace Cyvelio
             {
                 int version = int.Parse(versionObject.ToString());
                 // Settings newer than this build are refused so they are not loaded and later
-                // overwritten in an older format.
+                // overwritten in an older format (OnWriteSettingsAsync then writes nothing).
                 if (version > ProjectSettingsDataKeys.Version)
                 {
+                    _settingsRefusedForCurrentProject = true;
                     MessageBox.Show("Failed to read Ground Model settings. They may have been created in a newer version of Ground Model");
                     return Task.FromResult(0);
                 }
@@ -1403,6 +1409,9 @@ namespace Cyvelio
 
         protected override async Task OnWriteSettingsAsync(ModuleSettingsWriter settings)
         {
+            if (_settingsRefusedForCurrentProject)
+                return;
+
             // write settings to Project file
             var projectSettings = _projectSettingsData;
 
