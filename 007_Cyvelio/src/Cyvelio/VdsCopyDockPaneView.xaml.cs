@@ -1,4 +1,7 @@
 using ArcGIS.Desktop.Framework.Contracts;
+using Cyvelio.Models;
+using System.Collections.ObjectModel;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace Cyvelio
@@ -23,6 +26,19 @@ namespace Cyvelio
         private void OnLicenseStateChanged(bool consumed)
         {
             this.IsEnabled = consumed;
+        }
+
+        /// <summary>
+        /// Local VDS files, read through the local connection (an upload's sources); the output
+        /// folder the upload set stays.
+        /// </summary>
+        private void BrowseVds_Click(object sender, RoutedEventArgs e)
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new() { Filter = "VDS files (*.vds)|*.vds", Multiselect = true };
+            if (dialog.ShowDialog() != true || DataContext is not VdsCopyDockPaneViewModel vm)
+                return;
+            vm.SourceVdsUrls = new ObservableCollection<string>(dialog.FileNames);
+            vm.SelectedSourceConnection = new LocalConnectionConfig();
         }
     }
 }
