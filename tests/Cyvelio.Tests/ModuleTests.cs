@@ -180,6 +180,18 @@ public class ModuleTests
 
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queued.Task);
             Assert.Equal("Cancelled", queued.StatusAsString);
+
+            // The multi-step form (the copy and conversion panes, on the host's UI thread) ends
+            // the same way.
+            var steps = $"copy-{Guid.NewGuid():N}";
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            jobs.Add(new Func<TaskResult>[] { () => new TaskResult(true) }, steps);
+            SynchronizationContext.SetSynchronizationContext(context);
+            var queuedSteps = jobs.WorkItems.Single(j => j.Name == steps);
+            new JobInfoViewModel(queuedSteps).StopCmd.Execute(null);
+            await queuedSteps.Task;
+            Assert.Equal("Cancelled", queuedSteps.StatusAsString);
         }
         finally
         {

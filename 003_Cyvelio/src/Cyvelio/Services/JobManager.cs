@@ -77,12 +77,14 @@ namespace Cyvelio.Services
                     // When given, funcInfo must be at least as long as funcs or the index throws.
                     var info = funcInfo != null ? funcInfo[funcIdx] : (funcIdx + 1).ToString();
 
-                    // Cancelling while waiting for a slot throws here, outside the try, so the
-                    // state stays Waiting and no slot is released.
-                    await _locker.WaitAsync(cancelTokenSource.Token);
+                    var slotTaken = false;
 
                     try
                     {
+                        // Cancelling while waiting for a slot ends the job Cancelled, with no
+                        // slot to release.
+                        await _locker.WaitAsync(cancelTokenSource.Token);
+                        slotTaken = true;
                         // Checked again after getting a slot, because cancellation may arrive
                         // between the wait and this point.
                         cancelTokenSource.Token.ThrowIfCancellationRequested();
@@ -137,7 +139,8 @@ namespace Cyvelio.Services
                         taskInfo.ProgressUpdate(new JobProgress(100, info));
 
                         // Released in finally so a throwing step never keeps its slot.
-                        _locker.Release();
+                        if (slotTaken)
+                            _locker.Release();
                     }
 
                     funcIdx++;
