@@ -128,4 +128,115 @@ namespace Cyvelio
             return GetValueFromConnectionString(connectionString, AZURE_CONNECTION_STRING_KEY.SharedAccessSignature);
         }
     }
+
+    public static class CloudUtils
+    {
+        public static (string? container, string? path) ParseS3Key(string s3Key)
+        {
+            if (s3Key.StartsWith("s3://"))
+            {
+                s3Key = s3Key.Substring(5);
+            }
+            else
+            {
+                return (null, null);
+            }
+
+            int firstSlashIndex = s3Key.IndexOf('/');
+            if (firstSlashIndex == -1 || firstSlashIndex == 0)
+            {
+                return (null, null);
+            }
+
+            string bucketName = s3Key.Substring(0, firstSlashIndex);
+            string keyPath = s3Key.Substring(firstSlashIndex + 1);
+
+            return (bucketName, keyPath);
+        }
+
+        public static (string? container, string? path) ParseAzureBlobUrl(string url)
+        {
+            var urlBreakdown = url.Split('/');
+
+            // Check if we have enough components.
+            // Expected format: https://<account_name>.blob.core.windows.net/<container_name>/<path_to_blob>
+            // We will have at least 5 components after the split: ["https:", "", "<account_name>.blob.core.windows.net", "<container_name>", ...]
+            if (urlBreakdown.Length < 5 || !url.StartsWith("https://") || !url.Contains(".blob.core.windows.net/"))
+            {
+                return (null, null);
+            }
+
+            string containerName = urlBreakdown[3];  // The container name is at index 3
+            string blobPath = string.Join("/", urlBreakdown, 4, urlBreakdown.Length - 4);  // The rest is the blob path
+
+            return (containerName, blobPath);
+        }
+
+        /// <summary>
+        /// Turns a user URL plus optional connection string into the URL scheme and connection
+        /// string the VDS reader expects; file and s3 URLs pass through unchanged.
+        /// </summary>
+        public static (string URL, string CONNECTION_STRING) BuildVdsUrlAndConnectionString(
+            string inputUrl, string connectionString)
+        {
+            string VDS_URL;
+            string CONNECTION_STRING;
+
+            // Throws UriFormatException for a relative path or otherwise malformed input.
+            var lUri = new Uri(inputUrl);
+
+            var lScheme = lUri.Scheme;
+            switch (lScheme)
+            {
+                case "file":
+                case "s3":
+                    VDS_URL = inputUrl;
+                    CONNECTION_STRING = string.IsNullOrEmpty(connectionString) ? "" : connectionString;
+                    break;
+                case "https":
+                    string[] segments = lUri.AbsolutePath.TrimStart('/').Split('/');
+                    string container = segments[0];
+                    string blobPath = string.Join("/", segments, 1, segments.Length - 1);
+                    var conStrType = CloudConnectionParametersAzureBlobStorage.GetConnectionStringType(inputUrl, connectionString!);
+
+                    if (conStrType == CloudConnectionParametersAzureBlobStorage.CONNECTION_STRING_TYPE.SAS)
+                    {
+                        var sas = CloudConnectionParametersAzureBlobStorage.GetValueFromConnectionString(connectionString!, CloudConnectionParametersAzureBlobStorage.AZURE_CONNECTION_STRING_KEY.SharedAccessSignature);
+                        // TrimEnd drops the trailing slash left when the URL names only a
+                        // container.
+                        VDS_URL = $"azureSAS://{lUri.Host}/{container}/{blobPath}".TrimEnd('/');
+                        // The SAS token is passed as a query suffix; it is null here when the
+                        // string has a BlobEndpoint but no SharedAccessSignature.
+                        CONNECTION_STRING = "Suffix=?" + sas;
+                    }
+                    else
+                    {
+                        if (conStrType == CloudConnectionParametersAzureBlobStorage.CONNECTION_STRING_TYPE.KEY)
+                        {
+                            VDS_URL = $"azure://{container}/{blobPath}".TrimEnd('/');
+                            CONNECTION_STRING = connectionString!;
+                        }
+                        else if (conStrType == CloudConnectionParametersAzureBlobStorage.CONNECTION_STRING_TYPE.PUBLIC)
+                        {
+                            VDS_URL = $"azure://{container}/{blobPath}".TrimEnd('/');
+                            // For host "acct.blob.core.windows.net" the account name is "acct".
+                            string accountName = lUri.Host.Split('.')[0];
+                            CONNECTION_STRING = $"DefaultEndpointsProtocol=https;AccountName={accountName};EndpointSuffix=core.windows.net";
+                        }
+                        else
+                        {
+                            // With no usable credentials and no public access, the input is passed
+                            // through unchanged.
+                            VDS_URL = inputUrl;
+                            CONNECTION_STRING = connectionString!;
+                        }
+
+                    }
+                    break;
+                default:
+                    throw new Exception("Unsupported protocol.");
+            }
+            return (URL: VDS_URL, CONNECTION_STRING: CONNECTION_STRING);
+        }
+    }
 }
