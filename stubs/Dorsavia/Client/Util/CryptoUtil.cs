@@ -10,7 +10,7 @@ namespace Dorsavia.Client.Util;
 /// <summary>
 /// One RSA public key of a key set.
 /// </summary>
-public record RsaPublicKey(string KeyId, RsaSecurityKey RSAKey);
+public record RsaPublicKey(RsaSecurityKey RSAKey);
 
 public static class CryptoUtil
 {
