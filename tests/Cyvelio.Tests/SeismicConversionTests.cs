@@ -207,6 +207,22 @@ public partial class SeismicConversionTests : IDisposable
     }
 
     [Fact]
+    public void LongLineStatisticsCountTheSamplesReadAtTheCoarserLevel()
+    {
+        // 5000 traces are read at LOD 1, every other trace and sample: the traces read alternate
+        // between 10 and -10, as all the samples do, so the spread is 10.
+        var traces = Enumerable.Range(0, 5000)
+            .Select(n => new SegyFile.TraceSpec(7, 1 + n, 40000000 + n * 1000, 600000000, Enumerable.Repeat(n % 4 < 2 ? 10f : -10f, 2).ToArray()))
+            .ToList();
+        using var reader = new OpenVDSReader(ToVds(SegyFile.Write(Path.Combine(_dir, "long.sgy"), traces), true));
+
+        var fields = SeismicFeatureClassUtils.CreateSeismicLineFieldsFromVds(reader);
+
+        Assert.Equal(10.0, (double)fields["SampleStdDev"], 6);
+        Assert.Equal(reader.Histogram().Bins().Sum(), reader.Histogram().SampleCount);
+    }
+
+    [Fact]
     public void LiveTraceOutlineLeavesOutDeadTraces()
     {
         // The trace at inline 12, crossline 104 (the north-east corner cell) holds one value only.

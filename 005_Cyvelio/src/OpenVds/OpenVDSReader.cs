@@ -32,7 +32,6 @@ namespace Cyvelio.OpenVds
         {
             if (Is2D())
             {
-                var count = Size[0] * Size[1];
                 var firstPass = new StatisticsFirstPass();
                 int[] sa = new int[3] { 0, 0, 0 };
                 int[] se = new int[3] { (int)Size[0], (int)Size[1], 0 };
@@ -55,8 +54,8 @@ namespace Cyvelio.OpenVds
                 var avg = firstPass.Avg();
                 // The histogram is given the exact min and max from the first pass, so no sample
                 // falls outside its bins.
-                SampleHistogram histogram = new SampleHistogram((int)count, minValue, maxValue);
-                StatisticsSecondPass statistics = new StatisticsSecondPass(minValue, maxValue, count, avg);
+                SampleHistogram histogram = new SampleHistogram(data.Length, minValue, maxValue);
+                StatisticsSecondPass statistics = new StatisticsSecondPass(minValue, maxValue, data.Length, avg);
                 histogram.Add(data);
                 statistics.Add(data);
                 this._statistics = statistics;
