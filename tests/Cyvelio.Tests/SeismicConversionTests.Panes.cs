@@ -9,8 +9,8 @@ using OpenVDSInterop;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// The jobs as their dock panes run them: J22's vertical offsets, J15's name clashes and J18's
-/// volume outlines, through the job manager and the stand-in geodatabase.
+/// The jobs as their dock panes run them: J22's vertical offsets, J15's name clashes, J18's
+/// volume outlines and J30's VDS conversion, through the job manager and the stand-in geodatabase.
 /// </summary>
 public partial class SeismicConversionTests
 {
@@ -107,5 +107,37 @@ public partial class SeismicConversionTests
         var outline = (Polygon)feature.GetShape();
         Assert.Equal((500000.0, 6500000.0, 500050.0, 6500025.0), (outline.Extent.XMin, outline.Extent.YMin, outline.Extent.XMax, outline.Extent.YMax));
         Assert.Equal(5, outline.PointCount);
+    }
+
+    [Fact]
+    public void DepthConvertPaneConvertsA2DVdsInTheVolumesCoordinateSystem()
+    {
+        Jobs();
+        var sref = SpatialReferenceBuilder.CreateSpatialReference(32631);
+        var vds = Path.Combine(_dir, "line.vds");
+        Assert.True(SegyToVds.Run(new SegyToVdsRunOptionsBuilder().WithInputFiles(Line()).WithOutput(vds).WithIs2D(true).WithCrsWkt(sref.Wkt).Build()).isSuccess);
+        // A seabed at 1000 ms under the whole line: its 5 samples (0 to 16 ms) lie in 1500 m/s water.
+        OSGeo.GDAL.Gdal.AllRegister();
+        using (var seabed = OSGeo.GDAL.Gdal.GetDriverByName("GTiff").Create(Path.Combine(_dir, "seabed.tif"), 2, 2, 1, OSGeo.GDAL.DataType.GDT_Float32, null))
+        {
+            seabed.SetGeoTransform(new double[] { 399950, 100, 0, 6000100, 0, -100 });
+            seabed.SetProjection(sref.Wkt);
+            seabed.GetRasterBand(1).WriteRaster(0, 0, 2, 2, new float[] { -1000, -1000, -1000, -1000 }, 2, 2, 0, 0);
+        }
+        var pane = new DepthConvertDataViewModel
+        {
+            SelectedDataCategory = DataCategory.Vds,
+            SeabedSource = new ProInputItem("seabed", _dir, "seabed.tif"),
+            GroundVelocity = 2000,
+            SourceVdsUrl = vds,
+            OutputWorkspace = _dir
+        };
+
+        Assert.Equal(JobState.Success, RunJob(() => pane.ConvertCommand.Execute(null)).State);
+
+        using var output = new OpenVDSWrapper(Path.Combine(_dir, "line_depth_m.vds"));
+        Assert.Equal("m", output.GetZUnit());
+        Assert.Equal((0f, 12f), (output.GetAxisDescriptor(0).min, output.GetAxisDescriptor(0).max));
+        Assert.Equal(new float[] { 10, 11, 12, 13, 14 }, output.Read(new[] { 1, 0 }, new[] { 2, 5 }, 0));
     }
 }
