@@ -193,6 +193,9 @@ namespace Cyvelio
         /// </summary>
         private void UpdateHistogramsFromCurrentImageChanged()
         {
+            // The kept samples are reloaded from the new image, which the section is redrawn from.
+            using (Mat samples_mat = seismic_data.CurrentImage())
+                samples_mat.ConvertTo(seismic_image, MatType.CV_32FC1);
             bool updateSliderValues = false;
             InitSamplesHistogram(updateSliderValues);
             // Must follow InitSamplesHistogram, which has just reset the slider bounds that this
@@ -337,7 +340,7 @@ namespace Cyvelio
         {
 
             Logger.LogTrace($"Converting samples image to float32...");
-
+            samples_mat.ConvertTo(seismic_image, MatType.CV_32FC1);
             Logger.LogTrace($"Samples converted to image");
 
 
@@ -854,15 +857,9 @@ namespace Cyvelio
             set => SetProperty(ref trigger_timestamp, value, () => DataModifiedTimeStamp);
         }
 
-        /// <summary>
-        /// Histograms refresh for the new inline while the slider range is kept, then the timestamp
-        /// bump redraws the section.
-        /// </summary>
         private void ExecuteGotoFirstSection()
         {
             InlineSliderValue = 1;
-            UpdateHistogramsFromCurrentImageChanged();
-            DataModifiedTimeStamp++;
         }
 
         /// <summary>
@@ -873,8 +870,6 @@ namespace Cyvelio
         private void ExecuteGotoLastSection()
         {
             InlineSliderValue = seismic_3d_volume.NumberOfInlines();
-            UpdateHistogramsFromCurrentImageChanged();
-            DataModifiedTimeStamp++;
         }
 
         private bool CanGotoLastSection() {
@@ -888,8 +883,6 @@ namespace Cyvelio
         private void ExecuteGotoNextSection()
         {
             InlineSliderValue++;
-            UpdateHistogramsFromCurrentImageChanged();
-            DataModifiedTimeStamp++;
         }
 
         private bool CanGotoNextSection() {
@@ -902,8 +895,6 @@ namespace Cyvelio
         private void ExecuteGotoPreviousSection()
         {
             InlineSliderValue--;
-            UpdateHistogramsFromCurrentImageChanged();
-            DataModifiedTimeStamp++;
         }
 
         private bool CanGotoPreviousSection() { return Samples3DAreLoaded && InlineSliderValue > 1; }

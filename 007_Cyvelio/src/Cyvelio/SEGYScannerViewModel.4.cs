@@ -361,8 +361,12 @@ namespace Cyvelio
             set
             {
                 SetProperty(ref color_table_selector_index, value);
-                // The timestamp is updated so views depending on the colour table refresh.
-                UpdateDataModifiedTimeStamp();
+                // Loaded samples are redrawn with the new table. Either way the timestamp is updated
+                // so views depending on the colour table refresh.
+                if (SamplesAreLoaded)
+                    UpdateFromSampleRangeChange();
+                else
+                    UpdateDataModifiedTimeStamp();
             }
         }
 

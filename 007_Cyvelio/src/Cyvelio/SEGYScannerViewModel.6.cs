@@ -9,6 +9,7 @@ using Cyvelio.SeismicDataAccessor;
 using Cyvelio.UI.SegyScanner;
 using Microsoft.Extensions.Logging;
 using OpenCvSharp;
+using OpenCvSharp.WpfExtensions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -99,6 +100,7 @@ namespace Cyvelio
         private bool browse_button_enabled = true;
         private int number_of_inlines;
         private int inline_slider_value;
+        private readonly Mat seismic_image = new Mat();
         private ImageSource seismic_image_source;
         private ImageBrush seismic_image_brush;
         private int simpleintervalinfile;
@@ -648,7 +650,11 @@ namespace Cyvelio
             set => SetProperty(ref number_of_inlines, value);
         }
 
-        /// <summary>The shown inline of a 3D volume, 1 to NumberOfInlines.</summary>
+        /// <summary>
+        /// The shown inline of a 3D volume, 1 to NumberOfInlines. Once the samples are loaded, the
+        /// section and histograms refresh for the new inline while the slider range is kept, then
+        /// the timestamp bump redraws the section.
+        /// </summary>
         public int InlineSliderValue
         {
             get => inline_slider_value;
@@ -657,6 +663,11 @@ namespace Cyvelio
                 SetProperty(ref inline_slider_value, value);
                 if (seismic_3d_volume?.Grid != null && value >= 1 && value <= NumberOfInlines)
                     seismic_3d_volume.CurrentInlineNumber = seismic_3d_volume.Grid.IndexToInline(value - 1);
+                if (Samples3DAreLoaded)
+                {
+                    UpdateHistogramsFromCurrentImageChanged();
+                    DataModifiedTimeStamp++;
+                }
             }
         }
 
@@ -769,6 +780,17 @@ namespace Cyvelio
             UpdateMinimumSampleHistogramRuler();
             UpdateMaximumSampleHistogramRuler();
             UpdateRangedHistogram();
+            // The samples, clamped to the slider range, are coloured as PrepareImageFile does: gray
+            // to BGR, then the chosen colour table.
+            using (Mat mat8u = OpenCVUtils.ClampAndScaleF32To8UC1(seismic_image,
+                MinimumSampleRangeSliderValue, MaximumSampleRangeSliderValue))
+            using (Mat mat3u = new Mat())
+            using (Mat lut = GetCurrentLUT)
+            {
+                Cv2.CvtColor(mat8u, mat3u, ColorConversionCodes.GRAY2BGR);
+                using (Mat coloured = mat3u.LUT(lut))
+                    SeimicImageSource = coloured.ToBitmapSource();
+            }
             UpdateDataModifiedTimeStamp();
         }
 
