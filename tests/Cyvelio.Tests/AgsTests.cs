@@ -117,7 +117,7 @@ public class AgsTests : IDisposable
     }
 
     [Fact]
-    public void A_row_with_a_missing_field_is_reported_at_its_file_line()
+    public void A_row_with_a_missing_field_is_reported_at_its_file_line_and_skipped_at_import()
     {
         var path = Write("short.ags", Loca + "\"DATA\",\"BH1\",\"1.00\",\"2.00\",\"3.00\"\r\n\r\n" + Geol +
             "\"DATA\",\"BH1\",\"0.00\",\"1.00\",\"Clay\"\r\n" +
@@ -129,6 +129,20 @@ public class AgsTests : IDisposable
 
         Assert.Equal(ScanFindingKind.DataRowMissingFields, finding.Kind);
         Assert.Equal(("GEOL", 1, 12), (finding.GroupName, finding.RowIndexInGroup, finding.FileLine));
+
+        // The per-file import: the group's field widths, then its rows but the flagged one.
+        var geol = scanner.GroupRows("GEOL");
+        geol.CalculateFieldWidth();
+        Assert.Equal(AGSTableLines.DefaultStringFieldWidth, geol.FieldWidths[geol.Headers.IndexOf("GEOL_DESC")]);
+        var reader = new AGSDataReader(geol);
+        var written = new List<string>();
+        for (int i = 0; i < reader.RowCount; i++)
+        {
+            if (i == finding.RowIndexInGroup) continue;
+            reader.ReadLine(i);
+            written.Add(reader.ValueAsString("GEOL_DESC"));
+        }
+        Assert.Equal(new[] { "Clay" }, written);
     }
 
     [Theory]

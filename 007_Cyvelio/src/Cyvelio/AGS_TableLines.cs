@@ -539,6 +539,10 @@ namespace Cyvelio
             return column;
         }
 
+        /// <summary>
+        /// A short data row, with fewer values than the heading, gives an empty value here; the
+        /// import skips such rows when it writes them.
+        /// </summary>
         public List<string> GetColumn(string header)
         {
             AGSLineSplitter splitter = new AGSLineSplitter();
@@ -555,7 +559,7 @@ namespace Cyvelio
                 for (int linecount = 0; linecount < this.splitDataLines.Count; linecount++)
                 {
                     List<string> splitline = this.splitDataLines[linecount];
-                    string s_value = splitline[localIndex];
+                    string s_value = localIndex < splitline.Count ? splitline[localIndex] : string.Empty;
                     column.Add(s_value);
                 }
             }
@@ -564,7 +568,7 @@ namespace Cyvelio
                 foreach (string line in this.DataLines)
                 {
                     List<string> splitline = splitter.SplitLine(line);
-                    string s_value = splitline[localIndex];
+                    string s_value = localIndex < splitline.Count ? splitline[localIndex] : string.Empty;
                     column.Add(s_value);
                 }
             }
