@@ -602,13 +602,13 @@ public class RasterCalculatorService
                                     object noDataOut) where T : struct
     {
         // Convert NoData values to the appropriate type
-        var noDataAVal = default(T);
+        T? noDataAVal = null;
         if (noDataA is Array noDataAArray && noDataAArray.Length > 0)
         {
             noDataAVal = (T)Convert.ChangeType(noDataAArray.GetValue(0), typeof(T));
         }
 
-        var noDataBVal = default(T);
+        T? noDataBVal = null;
         if (noDataB is Array noDataBArray && noDataBArray.Length > 0)
         {
             noDataBVal = (T)Convert.ChangeType(noDataBArray.GetValue(0), typeof(T));
@@ -743,8 +743,8 @@ public class RasterCalculatorService
                 // Check if pixels are NoData
                 bool isNoDataA = maskA != null && !RasterUtils.GetBitFromMask(maskA, linearIndex);
                 // A cell counts as no-data if its mask bit is cleared or its value equals the
-                // band's no-data value. When no value is reported, the comparison is made against
-                // default(T), which is zero.
+                // band's no-data value. When the band reports none, the value is null and no cell
+                // matches it, so a zero cell is a value.
                 bool matchNoDataA = valueA.Equals(noDataAVal);
                 bool isValidA = !isNoDataA && !matchNoDataA;
 

@@ -116,6 +116,18 @@ public class RasterTests : IDisposable
         p.TreatNoDataAsZero = true;
         Assert.True(Calculate(p).Ok);
         Assert.Equal(new float[,] { { 10, -1.5f }, { 30, 36 } }, Cells(Open("out.tif")));
+
+        // Bands with no no-data value: their zero cells, in A and in B, are values.
+        foreach (var (name, cells) in new[] { ("c.tif", new float[] { 0, 3, 4, 5 }), ("d.tif", new float[] { 1, 0, 1, 1 }) })
+        {
+            using var ds = Gdal.GetDriverByName("GTiff").Create(Path.Combine(_dir, name), 2, 2, 1, DataType.GDT_Float32, null);
+            ds.SetGeoTransform(new double[] { 1000, 10, 0, 2000, 0, -10 });
+            ds.SetProjection(Utm31.Wkt);
+            ds.GetRasterBand(1).WriteRaster(0, 0, 2, 2, cells, 2, 2, 0, 0);
+        }
+        p = Calculation(RasterCalculatorOperation.Add, "c.tif", "d.tif");
+        Assert.True(Calculate(p).Ok);
+        Assert.Equal(new float[,] { { 1, 3 }, { 5, 6 } }, Cells(Open("out.tif")));
     }
 
     [Fact]
