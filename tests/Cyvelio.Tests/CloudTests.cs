@@ -151,6 +151,22 @@ public partial class CloudTests : IClassFixture<StorageEmulators>, IDisposable
     }
 
     [Fact]
+    public void AnAccessKeyConnectionIsNotRestoredAsAProfileConnection()
+    {
+        var service = new CloudConnectionService();
+        var profile = AwsConnectionConfig.BuildFromProfile(Guid.NewGuid(), "survey", "survey");
+        var keys = AwsConnectionConfig.BuildFromCredentials(Guid.NewGuid(), "keys", "AK", "SK", "us-east-1");
+        service.Add(profile);
+        service.Add(keys);
+        service.Save();
+
+        var stored = new CloudConnectionService();
+        var restored = Assert.IsType<AwsConnectionConfig>(stored.Connections[profile.Id.ToString()]);
+        Assert.Equal(("survey", "survey", AwsConnectionMethod.Profile), (restored.Title, restored.Profile, restored.ConnectionMethod));
+        Assert.False(stored.Connections.ContainsKey(keys.Id.ToString()));
+    }
+
+    [Fact]
     public void BrowserConnectsAndListsContainersAndPrefixes()
     {
         var config = AzureAccount();

@@ -100,7 +100,8 @@ namespace Cyvelio.Services
             switch (Enum.Parse<CloudProvider>(Get("Provider")))
             {
                 case CloudProvider.AWS:
-                    return AwsConnectionConfig.BuildFromProfile(id, Get("Title"), Get("Profile"), description: Get("Description"));
+                    // An entry with no profile is an access-key connection, whose keys are not saved: it is not restored.
+                    return string.IsNullOrEmpty(Get("Profile")) ? null : AwsConnectionConfig.BuildFromProfile(id, Get("Title"), Get("Profile"), description: Get("Description"));
                 case CloudProvider.AzureBlobContainer:
                     return new AzureBlobContainerConnectionConfig(id, Get("Title"), Get("SasUrl")) { Description = Get("Description") };
                 case CloudProvider.Azure:
