@@ -38,7 +38,7 @@ namespace Cyvelio
             if (dialog.ShowDialog() != true || DataContext is not VdsCopyDockPaneViewModel vm)
                 return;
             vm.SourceVdsUrls = new ObservableCollection<string>(dialog.FileNames);
-            vm.SelectedSourceConnection = new LocalConnectionConfig();
+            vm.SelectedSourceConnection = vm.Connections.First(conn => conn.Provider == CloudProvider.Local);
         }
     }
 }
