@@ -143,7 +143,7 @@ public class SegyScannerTests : IDisposable
 
         // The import command passes the scanner's sample interval unit; its colour table (WPF) is left out here.
         SEGYScannerViewModel.SEGY_2D_3D_ImportFiles(true, _dir, RasterFormat.PNG, true, -2, 2,
-            OpenCVLUT.GetLUT(OpenCVLUT.LUTName.WHITE_TO_BLACK), [path], Path.Combine(gdbPath, "Seismic2D"),
+            OpenCVLUT.GetLUT(OpenCVLUT.LUTName.HSV), [path], Path.Combine(gdbPath, "Seismic2D"),
             OpenInScanner(path).SampleViewerSampleIntervalUnit(), 197, 181, 185, CoordinateFormat.Integer, false, 1, CoordinateFormat.Integer,
             false, false, NullLogger.Instance, progress);
         await progress.Done.Task.WaitAsync(TimeSpan.FromSeconds(60));
@@ -166,7 +166,9 @@ public class SegyScannerTests : IDisposable
         Assert.Equal(6500000.0, polyline.Points[0].Y, 6);
         string image = new Uri((string)row["URL"]).LocalPath;
         Assert.Equal(Path.Combine(_dir, "L1001.png"), image);
-        Assert.True(File.Exists(image));
+        // The colour table colours the image: the largest sample (54) takes the HSV table's last entry.
+        using var png = OpenCvSharp.Cv2.ImRead(image);
+        Assert.Equal(new OpenCvSharp.Vec3b(255, 0, 0), png.At<OpenCvSharp.Vec3b>(4, 5));
         Assert.False(cursor.MoveNext());
     }
 

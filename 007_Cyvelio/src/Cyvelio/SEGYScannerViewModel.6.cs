@@ -678,9 +678,12 @@ namespace Cyvelio
 
         public string CurrentDomainName => DomainIsDepth() ? "Depth" : "Time";
 
-        /// <summary>The colour tables the samples can be shown with, one per LUT.</summary>
+        /// <summary>
+        /// The colour tables the samples can be shown with, one per LUT that GetLUT has a table for.
+        /// </summary>
         public List<ColorTableItem> ContinuousColorTables => continuous_color_tables ??=
             Enum.GetValues(typeof(OpenCVLUT.LUTName)).Cast<OpenCVLUT.LUTName>()
+                .Where(lut => OpenCVLUT.GetLUT(lut) != null)
                 .Select(lut => new ColorTableItem(lut.ToString().Replace('_', ' '), lut)).ToList();
 
         public BitmapSource SamplesHistogramImageSource

@@ -195,7 +195,7 @@ namespace Cyvelio.OpenCVUtilities
             Mat lut = new Mat(1, 256, MatType.CV_8UC3);
             for (int i = 0; i < 256; i++)
             {
-                lut.Set(0, i, new Scalar(i, 0, 0)); // Hue from 0 to 255
+                lut.Set(0, i, new Vec3b((byte)i, 0, 0)); // Hue from 0 to 255
             }
             return lut;
         }
