@@ -16,7 +16,7 @@ public class RasterTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>A Float32 GeoTIFF in the test folder: rows from the top, square cells from (x0, yTop).</summary>
-    private void WriteTiff(string name, float[,] rows, double x0 = 1000, double yTop = 2000, double cell = 10)
+    private void WriteTiff(string name, float[,] rows, double x0 = 1000, double yTop = 2000, double cell = 10, bool noData = true)
     {
         int h = rows.GetLength(0), w = rows.GetLength(1);
         Gdal.AllRegister();
@@ -24,7 +24,7 @@ public class RasterTests : IDisposable
         ds.SetGeoTransform(new[] { x0, cell, 0, yTop, 0, -cell });
         ds.SetProjection(Utm31.Wkt);
         var band = ds.GetRasterBand(1);
-        band.SetNoDataValue(NoData);
+        if (noData) band.SetNoDataValue(NoData);
         band.WriteRaster(0, 0, w, h, rows.Cast<float>().ToArray(), w, h, 0, 0);
     }
 
@@ -118,13 +118,8 @@ public class RasterTests : IDisposable
         Assert.Equal(new float[,] { { 10, -1.5f }, { 30, 36 } }, Cells(Open("out.tif")));
 
         // Bands with no no-data value: their zero cells, in A and in B, are values.
-        foreach (var (name, cells) in new[] { ("c.tif", new float[] { 0, 3, 4, 5 }), ("d.tif", new float[] { 1, 0, 1, 1 }) })
-        {
-            using var ds = Gdal.GetDriverByName("GTiff").Create(Path.Combine(_dir, name), 2, 2, 1, DataType.GDT_Float32, null);
-            ds.SetGeoTransform(new double[] { 1000, 10, 0, 2000, 0, -10 });
-            ds.SetProjection(Utm31.Wkt);
-            ds.GetRasterBand(1).WriteRaster(0, 0, 2, 2, cells, 2, 2, 0, 0);
-        }
+        WriteTiff("c.tif", new float[,] { { 0, 3 }, { 4, 5 } }, noData: false);
+        WriteTiff("d.tif", new float[,] { { 1, 0 }, { 1, 1 } }, noData: false);
         p = Calculation(RasterCalculatorOperation.Add, "c.tif", "d.tif");
         Assert.True(Calculate(p).Ok);
         Assert.Equal(new float[,] { { 1, 3 }, { 5, 6 } }, Cells(Open("out.tif")));
