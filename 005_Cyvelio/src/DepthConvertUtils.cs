@@ -516,6 +516,15 @@ public class DepthConvertUtils
         {
             return (false, "Failed to open VDS file: " + vdsUrl, null);
         }
+        // The trace positions are in the volume's own coordinate system unless the caller gives one.
+        if (vdsSpatialReference == null)
+        {
+            if (string.IsNullOrEmpty(vds.GetCrsWkt()))
+            {
+                return (false, vdsUrl + " has no coordinate system.", null);
+            }
+            vdsSpatialReference = SpatialReferenceBuilder.CreateSpatialReference(vds.GetCrsWkt());
+        }
 
         string compressionWarning = null;
         if (!vds.IsCompressionMethodSupported())

@@ -139,5 +139,11 @@ public partial class SeismicConversionTests
         Assert.Equal("m", output.GetZUnit());
         Assert.Equal((0f, 12f), (output.GetAxisDescriptor(0).min, output.GetAxisDescriptor(0).max));
         Assert.Equal(new float[] { 10, 11, 12, 13, 14 }, output.Read(new[] { 1, 0 }, new[] { 2, 5 }, 0));
+
+        // A source that cannot be opened fails the job with the conversion's own reason.
+        pane.SourceVdsUrl = Path.Combine(_dir, "missing.vds");
+        var failed = RunJob(() => pane.ConvertCommand.Execute(null));
+        Assert.Equal(JobState.Faulted, failed.State);
+        Assert.Contains("Failed to open VDS file", failed.Description);
     }
 }

@@ -2,7 +2,6 @@ using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Contracts;
-using Cyvelio.OpenVds;
 using Cyvelio.Services;
 using Microsoft.Extensions.Logging;
 using System;
@@ -147,9 +146,6 @@ namespace Cyvelio
             switch (SelectedDataCategory)
             {
                 case DataCategory.Vds:
-                    // The trace positions are in the volume's own coordinate system.
-                    using (var vds = new OpenVDSReader(SourceVdsUrl, SourceVdsConnectionString))
-                        VdsSpatialReference = SpatialReferenceBuilder.CreateSpatialReference(vds.CRS);
                     var (ok, error, warning) = DepthConvertUtils.depthConvertSeismic2DVDS(SelectedConversionType, SourceVdsUrl, SourceVdsConnectionString, model,
                         System.IO.Path.Combine(OutputWorkspace, OutputName), OutputVdsConnectionString, VdsSpatialReference);
                     result = (ok, ok ? warning ?? "" : error);
