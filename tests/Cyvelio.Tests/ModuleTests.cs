@@ -202,6 +202,20 @@ public class ModuleTests
     }
 
     [Fact]
+    public async Task AJobWhoseFirstStepFailsEndsFailed()
+    {
+        var jobs = GroundModelCore.Resolve<IJobManager>();
+        var name = $"copy-{Guid.NewGuid():N}";
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        jobs.Add(new Func<TaskResult>[] { () => new TaskResult(false, "not a SEG-Y file"), () => new TaskResult(true) }, name);
+        SynchronizationContext.SetSynchronizationContext(context);
+        var job = jobs.WorkItems.Single(j => j.Name == name);
+        await job.Task;
+        Assert.Equal("Failed", job.StatusAsString);
+    }
+
+    [Fact]
     public async Task SeatConsumptionAgainstTheRefusingServerLeavesTheExtensionDisabled()
     {
         // A stored sign-in token that cannot be read is deleted by the failed sign-in it causes.

@@ -70,6 +70,7 @@ namespace Cyvelio.Services
             taskInfo.Task = Task.Run(async () =>
             {
                 var funcIdx = 0;
+                var stepFailed = false;
 
                 while (funcIdx < funcs.Length)
                 {
@@ -102,8 +103,9 @@ namespace Cyvelio.Services
                         }
                         else
                         {
-                            // A failed result does not stop the loop; later steps still run, but
-                            // the state stays Faulted unless a later step sets it back to Running.
+                            // A failed result does not stop the loop; later steps still run, and
+                            // the job ends Faulted after them.
+                            stepFailed = true;
                             taskInfo.State = JobState.Faulted;
                             _logger.LogError($"Job {taskInfo.Name}: " + info + $" failed: {result.Message}.");
                             taskInfo.UpdateDetail($"Job {taskInfo.Name}: " + info + " failed: " + result.Message + ".");
@@ -150,7 +152,7 @@ namespace Cyvelio.Services
                 if (taskInfo.State == JobState.Running)
                 {
                     taskInfo.ProgressUpdate(new JobProgress(100, "Job " + taskInfo.Name + " ended."));
-                    taskInfo.State = JobState.Success;
+                    taskInfo.State = stepFailed ? JobState.Faulted : JobState.Success;
                 }
             }).ContinueWith((t) =>
             {
