@@ -143,6 +143,14 @@ public class AgsTests : IDisposable
             written.Add(reader.ValueAsString("GEOL_DESC"));
         }
         Assert.Equal(new[] { "Clay" }, written);
+
+        // A short first row does not decide the group's geometry.
+        var shortFirst = new AGSTextScanner(Write("short-first.ags", Loca + "\"DATA\",\"BH1\",\"1.00\",\"2.00\",\"3.00\"\r\n\r\n" + Geol +
+            "\"DATA\",\"BH1\",\"0.00\"\r\n" +
+            "\"DATA\",\"BH1\",\"1.00\",\"2.00\",\"Sand\"\r\n"));
+        shortFirst.ReadGroups();
+        Assert.Equal(("GEOL_TOP", "GEOL_BASE"), geol.DepthColumnsWithData());
+        Assert.Equal(geol.DepthColumnsWithData(), shortFirst.GroupRows("GEOL").DepthColumnsWithData());
     }
 
     [Theory]

@@ -603,8 +603,9 @@ namespace Cyvelio
             return this.GetDataColumn(header).Where(s => !(string.IsNullOrEmpty(s))).Count() == 0;
         }
         /// <summary>
-        /// Finds depth-named columns that have a value in the first data row only. The table must
-        /// have at least one data row, or ReadLine(0) fails.
+        /// Finds depth-named columns that have a value in the first data row with all the heading's
+        /// fields (a short row is skipped at import), else in row 0. The table must have at least
+        /// one data row, or ReadLine(0) fails.
         /// </summary>
         public (string topDepth, string bottomDepth) DepthColumnsWithData()
         {
@@ -618,8 +619,9 @@ namespace Cyvelio
                     columnlist.Add(heading);
                 }
             }
+            int first = this.DataLines.FindIndex(line => splitter.SplitLine(line).Count >= row.Count);
             AGSDataReader reader = new AGSDataReader(this);
-            reader.ReadLine(0);
+            reader.ReadLine(Math.Max(first, 0));
             List<string> depthcolumns = new List<string>();
             foreach (string depthcolumn in columnlist)
             {
