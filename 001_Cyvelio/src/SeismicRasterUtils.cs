@@ -236,8 +236,8 @@ namespace Cyvelio
                             double xx2 = (xx - traceMin) / scaleX;
                             double yy2 = (yy - sampleMin) / scaleY;
                            
-                            long sliceOffset = (long)(xx2); // intentinally ignore the decimal part
-                            long repliacateOffsetCount = (long)(yy2);  // intentinally ignore the decimal part
+                            long sliceOffset = Math.Min((long)(xx2), sizes[0] - 1); // intentinally ignore the decimal part
+                            long repliacateOffsetCount = Math.Min((long)(yy2), sizes[1] - 1);  // intentinally ignore the decimal part
                             
                             var offset2 = repliacateOffsetCount* sizes[0] + sliceOffset;
 
