@@ -83,8 +83,8 @@ public class DepthConvertUtils
             }
         }
 
-        // Stays infinite only when no trace top converted at all.
-        if (resultMin == double.PositiveInfinity) {
+        // Stays infinite when no trace top, or no trace bottom, converted at all.
+        if (resultMin == double.PositiveInfinity || resultMax == double.NegativeInfinity) {
             return (false, "Cannot convert VDS file. The VDS file is outside definition area of the velocity model");
         }
 
@@ -104,10 +104,10 @@ public class DepthConvertUtils
         //needs to be new
         double[] convertedVerticalOffsets = new double[traceCount];
 
-        // Sample spacing of the output, e.g. 2000 ms over 1000 samples gives 2 per sample;
-        // resultZMetersRange does the same for the converted span.
-        double resultZRange = (max_z - min_z) / resultSampleCount;
-        double resultZMetersRange = (resultMax - resultMin) / resultSampleCount;
+        // Sample spacing of the input, e.g. 2000 ms over 1001 samples gives 2 per sample;
+        // resultZMetersRange does the same for the converted span of the output.
+        double resultZRange = (max_z - min_z) / (vdsReader.GetAxisDescriptor(0).count - 1);
+        double resultZMetersRange = (resultMax - resultMin) / (resultSampleCount - 1);
 
         // Traces are written in blocks of columns; u is the first trace of the current block and v
         // the column inside it.
@@ -145,15 +145,25 @@ public class DepthConvertUtils
             double tracePos2 = tracePositions[2 * i + 1];
 
             double[] originalTimes = new double[] { verticalOffsets[i] };
-            // The trace top is always taken through timesToDepths, whatever the conversion
-            // direction.
-            double?[] concreteDepths = velocityModel.timesToDepths(tracePos1, tracePos2, originalTimes);
+            // The trace top is converted in the same direction as the conversion.
+            double?[] concreteDepths = conversionType == ConversionType.TimeToDepth ? velocityModel.timesToDepths(tracePos1, tracePos2, originalTimes) : velocityModel.depthsToTimes(tracePos1, tracePos2, originalTimes);
             if (concreteDepths[0].HasValue)
             {
                 convertedVerticalOffsets[i] = concreteDepths[0].Value;
             } else
             {
                 convertedVerticalOffsets[i] = 0;
+                for (int j = 0; j < resultSampleCount; j++)
+                {
+                    floatData[j, v] = 0f;
+                }
+                v++;
+                if (v == dblocksize)
+                {
+                    vdsOut.write2DDataValues(0, u, 0, floatData);
+                    u += dblocksize;
+                    v = 0;
+                }
                 continue;
             }
 
