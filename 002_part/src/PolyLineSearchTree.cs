@@ -53,6 +53,7 @@ public class PolyLineSearchTree
 
             //The seach radius of each subsequent iteration can be quickly narrowed down by a hit resulting from searching the nearest convex from the point
             (Vector3D point, double distance)? nearestFromLeaf = root.getNearestLeafNode(point).getNearestPoint(point, double.PositiveInfinity, this);
+            if (nearestFromLeaf == null) return null;
 
             double search_radius = nearestFromLeaf.Value.distance;
 
