@@ -40,7 +40,10 @@ namespace Cyvelio
                 Value = value,
                 ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime)
             };
-            _cache[key] = cacheItem; // using "[]" overrides of key is allready there
+            lock (_cache)
+            {
+                _cache[key] = cacheItem; // using "[]" overrides of key is allready there
+            }
         }
 
         /// <summary>
@@ -49,32 +52,41 @@ namespace Cyvelio
         /// </summary>
         public TValue Get(TKey key)
         {
-            if (_cache.TryGetValue(key, out var cacheItem))
+            lock (_cache)
             {
-                if (DateTime.Now < cacheItem.ExpirationTime)
+                if (_cache.TryGetValue(key, out var cacheItem))
                 {
-                    cacheItem.ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime);
-                    return cacheItem.Value;
+                    if (DateTime.Now < cacheItem.ExpirationTime)
+                    {
+                        cacheItem.ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime);
+                        return cacheItem.Value;
+                    }
+                    else
+                    {
+                        _cache.Remove(key);
+                    }
                 }
-                else
-                {
-                    _cache.Remove(key);
-                }
+                return default;
             }
-            return default;
         }
 
         public void Remove(TKey key)
         {
-            if (_cache.TryGetValue(key, out var cacheItem))
+            lock (_cache)
             {
-                _cache.Remove(key);
+                if (_cache.TryGetValue(key, out var cacheItem))
+                {
+                    _cache.Remove(key);
+                }
             }
         }
 
         public void Clear()
         {
-            _cache.Clear();
+            lock (_cache)
+            {
+                _cache.Clear();
+            }
         }
 
         /// <summary>
@@ -86,17 +98,20 @@ namespace Cyvelio
             var now = DateTime.Now;
             var expiredKeys = new List<TKey>();
 
-            foreach (var kvp in _cache)
+            lock (_cache)
             {
-                if (now >= kvp.Value.ExpirationTime)
+                foreach (var kvp in _cache)
                 {
-                    expiredKeys.Add(kvp.Key);
+                    if (now >= kvp.Value.ExpirationTime)
+                    {
+                        expiredKeys.Add(kvp.Key);
+                    }
                 }
-            }
 
-            foreach (var key in expiredKeys)
-            {
-                _cache.Remove(key);
+                foreach (var key in expiredKeys)
+                {
+                    _cache.Remove(key);
+                }
             }
         }
     }
