@@ -394,8 +394,8 @@ namespace Cyvelio
                     newZMax = Math.Max(newZMax, progressV[1].Value);
             }
 
-            // If no trace top converted, the volume lies entirely outside the model.
-            if (newZMin == double.PositiveInfinity)
+            // If no trace top or no trace bottom converted, the new z range cannot be determined.
+            if (newZMin == double.PositiveInfinity || newZMax == double.NegativeInfinity)
             {
                 return (false, "Cannot convert VDS file. The VDS file is outside definition area of the velocity model");
             }
@@ -419,10 +419,10 @@ namespace Cyvelio
             int outputZCount = outputVdsFile.GetAxisDescriptor(0).count;
 
             double[] new_vertical_offsets = new double[numberOfTraces];
-            // Both steps divide by the output sample count, not by count - 1. For example, with
-            // input 0..2000 ms and 500 output samples, yStep is 4 ms.
-            double yStep = (zMax - zMin) / outputZCount;
-            double outputYStep = (newZMax - newZMin) / outputZCount;
+            // Both steps are the spacing between first and last sample, count - 1 apart. For
+            // example, with input 0..2000 ms and 501 input samples, yStep is 4 ms.
+            double yStep = (zMax - zMin) / (vdsFile.GetAxisDescriptor(0).count - 1);
+            double outputYStep = (newZMax - newZMin) / (outputZCount - 1);
             int columnCount = numberOfTraces;
             float[,] outputVals = new float[outputZCount, columnCount];
 
