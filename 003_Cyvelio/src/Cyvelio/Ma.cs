@@ -23,6 +23,8 @@ namespace Cyvelio {
       }
       // This maps t into the unit span, where 0 is at t1 and 1 is at t2.
       t = (t - t1) / (t2 - t1);
+      m1 *= (t2 - t1);
+      m2 *= (t2 - t1);
       var a = (2d * v1 - 2d * v2 + m1 + m2);
       var b = (-3d * v1 + 3d * v2 - 2d * m1 - m2);
       var c = (m1);
