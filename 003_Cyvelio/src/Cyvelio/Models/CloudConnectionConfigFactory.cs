@@ -42,8 +42,8 @@ namespace Cyvelio.Models
                 case CloudProvider.AzureBlobContainer:
                     return new AzureBlobContainerConnectionConfig(id, arguments[0], arguments[1]);
                 case CloudProvider.Local:
-                    // Local ignores both id and arguments.
-                    return new LocalConnectionConfig();
+                    // Local ignores the arguments.
+                    return new LocalConnectionConfig { Id = id };
                 default:
                     return null;
             }

@@ -11,9 +11,9 @@ namespace Cyvelio.Models
     public class LocalConnectionConfig : ICloudConnectionConfig
     {
         /// <summary>
-        /// Returns a new Guid on every read, so Id never matches between calls.
+        /// Assigned once per instance, so Id stays the same between calls.
         /// </summary>
-        public Guid Id => Guid.NewGuid();
+        public Guid Id { get; set; } = Guid.NewGuid();
 
         public CloudProvider Provider => CloudProvider.Local;
 
