@@ -137,8 +137,8 @@ public class OpenVDSReader : IVolumeReaderImpl, IVolumeMeta, IDisposable
             _statistics = stat;
             var firstTimeHistogram = new AdaptiveSampleHistogram((int)ns, DataRange[0], DataRange[1]);
 
-            // The bound stops at traceLen - 1, so the last slice is not read.
-            for (int i = 0; i < traceLen - 1; i++)
+            // Every slice along the first axis is read.
+            for (int i = 0; i < traceLen; i++)
             {
                 var from = new[] { i, 0, 0 };
                 var to = new[] { i + 1, (int)Size[1], (int)Size[2] };
@@ -486,11 +486,15 @@ public class OpenVDSReader : IVolumeReaderImpl, IVolumeMeta, IDisposable
         // Keeps every 2^(lod - usedLod)-th sample, e.g. lod 3 read at level 1 keeps every 4th one.
         var multiplyByLodFactor = (int)Math.Pow(2, toMulitplyLodFactor);
 
-        for (int k = 0; k < Math.Max(1, size[2]); k++)
+        long kCount = Math.Min(Math.Max(1, size[2]), Math.Max(1, (actualBufferSize[2] + multiplyByLodFactor - 1) / multiplyByLodFactor));
+        long iCount = Math.Min(size[0], (actualBufferSize[0] + multiplyByLodFactor - 1) / multiplyByLodFactor);
+        long jCount = Math.Min(size[1], (actualBufferSize[1] + multiplyByLodFactor - 1) / multiplyByLodFactor);
+
+        for (int k = 0; k < kCount; k++)
         {
-            for (int i = 0; i < size[0]; ++i)
+            for (int i = 0; i < iCount; ++i)
             {
-                for (int j = 0; j < size[1]; ++j)
+                for (int j = 0; j < jCount; ++j)
                 {
                     var readOffset = k * multiplyByLodFactor * actualBufferSize[0] * actualBufferSize[1] +
                                       i * multiplyByLodFactor * actualBufferSize[1] + j * multiplyByLodFactor;
