@@ -55,7 +55,7 @@ public class SampleHistogram(int count, double min, double max) : ISampleHistogr
 public class AdaptiveSampleHistogram(int count, double min, double max) : ISampleHistogram
 {
     private readonly SortedDictionary<int, int> _bins = new();
-    private readonly int _count = 0;
+    private readonly int _count = count;
     private readonly double binWidth = (max - min) / 256.0;
     private readonly double initialMin = min;
     private readonly double initialMax = max;
@@ -95,7 +95,7 @@ public class AdaptiveSampleHistogram(int count, double min, double max) : ISampl
         var lastBin = _bins.Last().Key;
         var firstVal = this.initialMin + (firstBin * this.binWidth);
         var lastVal = this.initialMin + ((lastBin + 1)  * this.binWidth);
-        var binCount = (int)((lastVal-firstVal) / this.binWidth);
+        var binCount = lastBin - firstBin + 1;
         // Merges adjacent bins so the result has about 256 entries, e.g. 1000 bins use factor 3
         // and give 334 entries.
         var factor = Math.Max(1, (int)Math.Floor((double)(binCount/256.0)));
@@ -125,7 +125,7 @@ public class AdaptiveSampleHistogram(int count, double min, double max) : ISampl
         foreach (var f in data)
         {
             var delta = this.binWidth;
-            var idx = (int)((f-this.initialMin) / delta);
+            var idx = (int)Math.Floor((f-this.initialMin) / delta);
             // A value equal to the initial max would land in index 256, so it is moved into the
             // last bin of the range.
             if (f == this.initialMax)
