@@ -28,6 +28,7 @@ public class StatisticsSecondPass : ISampleStatistics
         MaxValue = max;
         Count = count;
         Avg = avg;
+        Sum = avg * count;
         Ssq = 0;
     }
 
