@@ -267,10 +267,10 @@ namespace Cyvelio
             var width = raster.GetWidth();
             var height = raster.GetHeight();
 
-            // The cell size is the extent divided by width + 1. For example an extent of 1000 over
-            // 999 columns gives diffx 1.0.
-            var diffx = (raster_extent.Width / (width + 1));
-            var diffy = (raster_extent.Height / (height + 1));
+            // The cell size is the extent divided by width. For example an extent of 1000 over
+            // 1000 columns gives diffx 1.0.
+            var diffx = (raster_extent.Width / width);
+            var diffy = (raster_extent.Height / height);
 
             // This can considerably affect performance:
             //
@@ -399,7 +399,7 @@ namespace Cyvelio
             var geometrySref = g.SpatialReference;
 
             // Project to raster sref before getting samples...
-            if (outputSref != null && !geometrySref.IsEqual(outputSref))
+            if (outputSref != null && geometrySref != null && !geometrySref.IsEqual(outputSref))
             {
                 var transf = ProjectionTransformation.Create(geometrySref, outputSref);
                 g = GeometryEngine.Instance.ProjectEx(g, transf);
