@@ -71,14 +71,14 @@ namespace Cyvelio
             public static HeaderField LineNumber = new HeaderField(3205, FieldWidth.FourByte);
             public static HeaderField ReelNumber = new HeaderField(3209, FieldWidth.FourByte);
             public static HeaderField NumberOfDataTracesPerEnsemble = new HeaderField(3213, FieldWidth.TwoByte);
-            public static HeaderField NumberOfAuxiliaryTracesPerEnsemble = new HeaderField(3215, FieldWidth.FourByte);
+            public static HeaderField NumberOfAuxiliaryTracesPerEnsemble = new HeaderField(3215, FieldWidth.TwoByte);
             public static HeaderField SampleInterval = new HeaderField(3217, FieldWidth.TwoByte);
             public static HeaderField OriginalSampleInterval = new HeaderField(3219, FieldWidth.TwoByte);
             public static HeaderField NumberOfSamplesPerTrace = new HeaderField(3221, FieldWidth.TwoByte);
             public static HeaderField NumberOfSamplesPerTraceOrigFieldRecording = new HeaderField(3223, FieldWidth.TwoByte);
             public static HeaderField DataSampleFormatCode = new HeaderField(3225, FieldWidth.TwoByte);
             public static HeaderField EnsembleFold = new HeaderField(3227, FieldWidth.TwoByte);
-            public static HeaderField TraceSortingCode = new HeaderField(3229, FieldWidth.FourByte);
+            public static HeaderField TraceSortingCode = new HeaderField(3229, FieldWidth.TwoByte);
             public static HeaderField MeasurementSystem = new HeaderField(3255, FieldWidth.TwoByte);
             /// <summary>
             /// The field at 3297 is read as four bytes, which matches BinaryHeaderFieldByteCount in
@@ -100,7 +100,7 @@ namespace Cyvelio
             public static HeaderField EnergySourcePointNumber = new HeaderField(17, FieldWidth.FourByte);
             public static HeaderField EnsembleNumber = new HeaderField(21, FieldWidth.FourByte);
             public static HeaderField TraceNumberInEnsemble = new HeaderField(25, FieldWidth.FourByte);
-            public static HeaderField TraceIdentificationCode = new HeaderField(29, FieldWidth.FourByte);
+            public static HeaderField TraceIdentificationCode = new HeaderField(29, FieldWidth.TwoByte);
             public static HeaderField ElevationOfReceiverGroup = new HeaderField(41, FieldWidth.FourByte);
             public static HeaderField SurfaceElevationAtSourceLocation = new HeaderField(45, FieldWidth.FourByte);
             public static HeaderField SourceDepthBelowSurface = new HeaderField(49, FieldWidth.FourByte);
@@ -114,10 +114,10 @@ namespace Cyvelio
             /// </summary>
             public static HeaderField ElevationScalar = new HeaderField(69, FieldWidth.TwoByte);
             public static HeaderField CoordinateScalar = new HeaderField(71, FieldWidth.TwoByte);
-            public static HeaderField SourceXCoordinate = new HeaderField(73, FieldWidth.TwoByte);
-            public static HeaderField SourceYCoordinate = new HeaderField(77, FieldWidth.TwoByte);
-            public static HeaderField GroupXCoordinate = new HeaderField(81, FieldWidth.TwoByte);
-            public static HeaderField GroupYCoordinate = new HeaderField(85, FieldWidth.TwoByte);
+            public static HeaderField SourceXCoordinate = new HeaderField(73, FieldWidth.FourByte);
+            public static HeaderField SourceYCoordinate = new HeaderField(77, FieldWidth.FourByte);
+            public static HeaderField GroupXCoordinate = new HeaderField(81, FieldWidth.FourByte);
+            public static HeaderField GroupYCoordinate = new HeaderField(85, FieldWidth.FourByte);
             public static HeaderField CoordinateUnits = new HeaderField(89, FieldWidth.TwoByte);
             public static HeaderField LagTimeA = new HeaderField(105, FieldWidth.TwoByte);
             public static HeaderField LagTimeB = new HeaderField(107, FieldWidth.TwoByte);
