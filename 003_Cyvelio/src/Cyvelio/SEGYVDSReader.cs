@@ -21,8 +21,8 @@ namespace Cyvelio
         
         public SEGYVDSReader(SEGYFileInfo fileinfo) : base(fileinfo)
         {
-            // Construction failures are logged and swallowed, so the loader may be left null and
-            // later calls can throw.
+            // Construction failures are logged and rethrown, so no reader is returned without a
+            // usable loader.
             try
             {
                 var (vds_url, connectionString) = CloudUtils.BuildVdsUrlAndConnectionString(fileinfo.Filename, fileinfo.ConnectionParameters);
@@ -45,6 +45,8 @@ namespace Cyvelio
             catch (Exception e)
             {
                 CoreLogger.Instance.Log(e.Message, LogLevel.Error);
+                loader?.Dispose();
+                throw;
             }
         }
 
