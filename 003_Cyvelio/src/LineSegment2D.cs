@@ -102,9 +102,9 @@ public class LineSegment2D
         double len = linesegVec.x * linesegVec.x + linesegVec.y * linesegVec.y;
         // fac is the projection parameter of point onto the segment. Example: start (0,0), stop
         // (10,0), point (4,3) gives fac 0.4 and the nearest point (4,0) at distance 3. A
-        // zero-length segment makes len 0, so fac is NaN or ±infinity; NaN fails both comparisons
-        // and reaches the else branch.
-        double fac = res / len;
+        // zero-length segment makes len 0, so fac is taken as 0 and the start point is
+        // returned.
+        double fac = len == 0 ? 0 : res / len;
 
         Vector2D res_point;
         if (fac >= 1)
