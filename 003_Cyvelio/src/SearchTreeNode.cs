@@ -24,7 +24,7 @@ public class SearchTreeNode
             {
                 // Uses the LineSegment3D overload with the stored segment as the 3D side, so each
                 // hit carries z from the mapped line.
-                Vector3D? intersection = lst.lineSegments[i].XY().intersection(line, true);
+                Vector3D? intersection = line.XY().intersection(lst.lineSegments[i], true);
                 if (intersection != null)
                 {
                     res.Add(intersection.Value);
