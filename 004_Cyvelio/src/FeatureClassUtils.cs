@@ -17,11 +17,11 @@ namespace Cyvelio
         public static string getFeatureClassObjectIdField(Table fclass)
         {
             // For a joined table, the definition comes from the join's origin table, the left
-            // side. The cast throws if that origin table is not a FeatureClass.
+            // side.
             TableDefinition table_info;
             if (fclass.IsJoinedTable())
             {
-                table_info = ((FeatureClass)fclass.GetJoin().GetOriginTable()).GetDefinition();
+                table_info = fclass.GetJoin().GetOriginTable().GetDefinition();
             }
             else
             {
@@ -507,7 +507,7 @@ namespace Cyvelio
             var qfr = new QueryFeaturesResult();
             qfr.features = fieldPairs;
             qfr.extent = extent;
-            qfr.spatialReference = getFeatureClassSpatialReference(table);
+            qfr.spatialReference = projTransform != null ? outSR : inSR;
             return qfr;
         }
 
@@ -987,8 +987,7 @@ namespace Cyvelio
                     {
                         result.geometryType = getFeatureClassShapeType((FeatureClass)fclass).ToString();
                     }
-                    // The spatial reference reported is the table's own, even when outSR asked for
-                    // geometry in another one.
+                    // The spatial reference reported is the one the geometry was returned in.
                     result.spatialReference = System.Text.Json.JsonSerializer.Deserialize<JsonObject>(queryResult.spatialReference.ToJson());
                 }
             }
@@ -1078,7 +1077,7 @@ namespace Cyvelio
             }
             else
             {
-                return new Exception("Feature was not found");
+                throw new Exception("Feature was not found");
             }
 
         }
@@ -1584,7 +1583,7 @@ namespace Cyvelio
             {
                 var queryFilter = new QueryFilter
                 {
-                    WhereClause = $"OBJECTID = {objectId}"
+                    ObjectIDs = new List<long> { objectId }
                 };
                 conn.featureClass.DeleteRows(queryFilter);
 
@@ -1673,7 +1672,7 @@ namespace Cyvelio
         {
             var queryFilter = new QueryFilter
             {
-                WhereClause = $"OBJECTID = {objectId}"
+                ObjectIDs = new List<long> { objectId }
             };
             using (var rowCursor = featureClass.Search(queryFilter, false))
             {
