@@ -152,10 +152,10 @@ namespace Cyvelio.GroundModel.Core.NetCdf
         public bool Convert(SpatialReference sref, string[]? headerFields = null)
         {
             var loader = new SegyInterop.SegyLoader(_segyFile, _segyConnection, _littleEndian);
-            // OpenOrCreate writes into an existing file at this path if there is one. With
+            // Create replaces any existing file at this path. With
             // autocommit off, nothing is committed until the Commit at the end, and every early
             // return false leaves without calling it.
-            using var ds = DataSet.Open(_netCdfFile, ResourceOpenMode.OpenOrCreate);
+            using var ds = DataSet.Open(_netCdfFile, ResourceOpenMode.Create);
             ds.IsAutocommitEnabled = false;
             loader.GetNumberOfTraces();
 
