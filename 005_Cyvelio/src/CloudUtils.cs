@@ -233,7 +233,7 @@ namespace Cyvelio
             {
                 // Local files use LocalPath, so a Windows path separator does not hide the
                 // extension.
-                return Path.GetExtension(uri.IsFile ? uri.LocalPath : uri.AbsoluteUri);
+                return Path.GetExtension(uri.IsFile ? uri.LocalPath : uri.AbsolutePath);
             }
 
             // Fallback for non-URI local paths
