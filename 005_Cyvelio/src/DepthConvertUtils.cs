@@ -511,7 +511,7 @@ public class DepthConvertUtils
         vdsUrl = normalizedUrl;
         vdsConnectionStr = normalizedConnStr;
 
-        var vds = new OpenVDSWrapper(vdsUrl, vdsConnectionStr);
+        using var vds = new OpenVDSWrapper(vdsUrl, vdsConnectionStr);
         if (vds.IsInvalid())
         {
             return (false, "Failed to open VDS file: " + vdsUrl, null);
