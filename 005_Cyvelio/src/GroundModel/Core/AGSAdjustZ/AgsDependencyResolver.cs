@@ -45,7 +45,7 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
 
         /// <summary>
         /// Lists every FC and table in <paramref name="gdbPath"/> whose name starts
-        /// with <paramref name="stem"/>, sorted by full path.
+        /// with <paramref name="stem"/> but not with a longer <c>_LOCA</c> stem, sorted by full path.
         /// </summary>
         public static IReadOnlyList<RelatedItem> EnumerateStemPrefixedItems(string gdbPath, string stem)
         {
@@ -74,6 +74,12 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
                     }
                 }
             }
+            var longerStems = list.Select(r => Path.GetFileName(r.Path))
+                                  .Where(n => n.EndsWith("_LOCA", StringComparison.OrdinalIgnoreCase))
+                                  .Select(n => n[..^"_LOCA".Length])
+                                  .Where(s => s.Length > stem.Length)
+                                  .ToList();
+            list.RemoveAll(r => longerStems.Any(s => Path.GetFileName(r.Path).StartsWith(s, StringComparison.Ordinal)));
             list.Sort((a, b) => string.CompareOrdinal(a.Path, b.Path));
             return list;
         }
