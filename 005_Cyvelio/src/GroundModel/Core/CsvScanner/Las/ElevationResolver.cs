@@ -87,9 +87,10 @@ public static class ElevationResolver
         double manual,
         IReadOnlyDictionary<string, string> wellMnemonics)
     {
-        // Sentinels are tested before the lookup, so a null selection reaching the lookup would be
-        // passed to TryGetValue.
+        // Sentinels and a null selection are handled before the lookup, so TryGetValue always
+        // receives a key.
         if (selection == UseMeasuredDepthSentinel) return 0.0;
+        if (selection is null) return 0.0;
         if (selection == ManualSentinel) return manual;
 
         // An unparsable or missing value gives 0.0, the same as the measured-depth sentinel, so
