@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -71,7 +72,7 @@ internal static class SampledScanRunner
                 CreateToString = SepToString.PoolPerCol(32, 64, 4 * 1024),
             });
 
-            using var reader = sepReaderOptions.From(bytes);
+            using var reader = sepReaderOptions.From(new StreamReader(new MemoryStream(bytes), encoding));
 
             foreach (var row in reader)
             {
