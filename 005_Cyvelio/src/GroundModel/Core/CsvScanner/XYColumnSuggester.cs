@@ -46,7 +46,7 @@ public static class XYColumnSuggester
             {
                 // "lat_deg" or "gps_lat" match here; "lat" inside "plate" waits for the loose
                 // pass.
-                if (h.Contains("_" + key) || h.Contains(key + "_")) return i;
+                if (h.StartsWith(key + "_") || h.EndsWith("_" + key) || h.Contains("_" + key + "_")) return i;
             }
         }
 
