@@ -135,20 +135,21 @@ public class InterpretationUtils
         if (seismicLine != null) {
             var shape = seismicLine.GetShape();
             if (shape is ArcGIS.Core.Geometry.Polyline pl) {
-                // Only the segment count is taken from this call; the segments themselves come
-                // from the first part of the polyline below.
+                // The arrays are sized from the first part of the polyline, the only part whose
+                // segments are walked below.
                 var lines = Cyvelio.FeatureClassUtils.GeometryToLineSegments(shape);
-                var lineSegments = new LineSegment3D[lines.Count()];
+                var firstPart = pl.Parts.First();
+                var lineSegments = new LineSegment3D[firstPart.Count];
                 // One more entry than segments: entry i is the cumulative length up to vertex i.
                 // Example: segment lengths 10 and 5 give 0, 10, 15.
-                alongDistances = new double[lines.Count() + 1];
+                alongDistances = new double[firstPart.Count + 1];
                 alongDistances[0] = 0;
 
 
                 int i = 0;
                 // Only the first part is walked, so later parts of a multipart line are never
                 // indexed.
-                foreach (var part in pl.Parts.First()) {
+                foreach (var part in firstPart) {
                     var d = part.Length;
                     alongDistances[i + 1] = alongDistances[i] + d;
 
