@@ -107,9 +107,9 @@ public class LineSegment2D
 
         double atb2 = a_to_b.x * a_to_b.x + a_to_b.y * a_to_b.y;
         double atp_dot_atb = a_to_p.x * a_to_b.x + a_to_p.y * a_to_b.y;
-        // A zero-length segment makes atb2 zero and t NaN; both tests then fail and nearest
-        // becomes NaN.
-        double t = atp_dot_atb / atb2;
+        // A zero-length segment makes atb2 zero; t is then taken as 0, so nearest
+        // becomes start.
+        double t = atb2 == 0 ? 0 : atp_dot_atb / atb2;
         Vector2D nearest;
         if (t >= 1) {
             nearest = stop;
