@@ -32,7 +32,7 @@ public class LineSegment3D
         double atp_dot_atb = a_to_p.x * a_to_b.x + a_to_p.y * a_to_b.y;
         // Same projection as in the 2D segment, but Z is interpolated too; on line segments Z
         // carries the vertex index.
-        double t = atp_dot_atb / atb2;
+        double t = atb2 > 0.0 ? atp_dot_atb / atb2 : 0.0;
         Vector3D nearest;
         if (t >= 1.0) {
             nearest = stop;
