@@ -171,7 +171,7 @@ namespace Cyvelio
 
             var mm = this.MDMinMax;
 
-            if (md < mm.Min || md > mm.Max)
+            if (this.LogValues.Count == 0 || md < mm.Min || md > mm.Max)
             {
                 // Not matching any measurement
                 return (-1, -1);
@@ -313,6 +313,7 @@ namespace Cyvelio
                 // measurement, so return that measurement's value
                 if (interval.Index1 == interval.Index2)
                 {
+                    if (LogValues[interval.Index1].Value is null) return null;
                     return Convert.ToDouble(LogValues[interval.Index1].Value);
                 }
 
@@ -322,6 +323,7 @@ namespace Cyvelio
 
                 var fraction = (md - lm1.MD1) / (lm2.MD1 - lm1.MD1);
 
+                if (lm1.Value is null || lm2.Value is null) return null;
                 var z1_d = Convert.ToDouble(lm1.Value);
                 var z2_d = Convert.ToDouble(lm2.Value);
                 // returns the interpolated value
@@ -336,6 +338,7 @@ namespace Cyvelio
                 var lp = LogValues[index];
                 var md1 = lp.MD1;
                 var md2 = lp.MD2;
+                if (lp.Value is null) return null;
                 return Convert.ToDouble(lp.Value);
             }
 
