@@ -29,12 +29,12 @@ namespace Cyvelio
             double left = 0;
             if (t2 > t0)
             {
-                left = (v2 - v0) / (t2 - t0);
+                left = (v2 - v0) / (t2 - t0) * (t2 - t1);
             }
             double right = 0;
             if (t3 > t1)
             {
-                right = (v3 - v1) / (t3 - t1);
+                right = (v3 - v1) / (t3 - t1) * (t2 - t1);
             }
             // Maps t1..t2 onto 0..1, so the tangents are per unit of that span; with t values -1,
             // 0, 1, 2 it stays unchanged.
