@@ -206,14 +206,14 @@ namespace Cyvelio
                 // output is never smaller than requested.
                 long[] shape = { width, height, 0 };
                 // The lod scale is a power of 2.
-                int lodScale = (int)Math.Round(Math.Log2((traceMax + 1 - traceMin) / (double)width));
+                int lodScale = Math.Max(0, (int)Math.Round(Math.Log2((traceMax + 1 - traceMin) / (double)width)));
                 // lodLevel is the decimation factor 2^lodScale, used to convert full-resolution
                 // positions into LOD cell indices.
                 int lodLevel = (int)Math.Pow(2, lodScale);
                 // we now have a valid lod level, and we can read the data.
                 beginPosition[0] = (traceMin - 1) / lodLevel;
-                // sampleMin is divided as given, without the 1-based shift applied to traces.
-                beginPosition[1] = sampleMin / lodLevel;
+                // sampleMin is shifted to zero-based like traceMin before the division.
+                beginPosition[1] = (sampleMin - 1) / lodLevel;
 
                 // do the actual read.
                 float[]? data = _reader.Read(beginPosition, shape, lodScale);
