@@ -12,14 +12,14 @@ namespace Cyvelio.OpenVds
     public class AdaptiveSampleHistogram : Cyvelio.VolumeReader.ISampleHistogram
     {
         private readonly SortedDictionary<int, int> _bins;
-        private readonly int _count;
+        private int _count;
         private readonly double binWidth;
         private readonly double initialMin;
         private readonly double initialMax;
 
         public AdaptiveSampleHistogram(int count, double min, double max)
         {
-            // The count argument is ignored; SampleCount is always 0.
+            // The count argument is ignored; SampleCount counts the samples added.
             _count = 0;
             _bins = new SortedDictionary<int, int>();
 
@@ -64,7 +64,7 @@ namespace Cyvelio.OpenVds
             var maxBin = _bins.Last().Key;
             var minValue = initialMin + minBin * binWidth;
             var data_range = initialMin + (maxBin + 1) * binWidth - minValue;
-            var nBins = (int)(data_range / binWidth);
+            var nBins = maxBin - minBin + 1;
 
             // Calculate bin width factor
             int newWbFactor = Math.Max(1, (int)Math.Floor(nBins / 256.0));
@@ -88,9 +88,10 @@ namespace Cyvelio.OpenVds
  
         public void Add(float[] data)
         {
+            _count += data.Length;
             foreach (var sample in data)
             {
-                var bin = (int)((sample - initialMin) / binWidth);
+                var bin = (int)Math.Floor((sample - initialMin) / binWidth);
                 // A sample exactly at the maximum would land in bin 256; it is moved into the last
                 // bin.
                 if(sample == initialMax)
