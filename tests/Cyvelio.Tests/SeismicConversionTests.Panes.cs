@@ -101,8 +101,8 @@ public partial class SeismicConversionTests
         var feature = (Feature)cursor.Current;
         Assert.Equal(10, Convert.ToInt32(feature["InlMin"]));
         Assert.Equal(104, Convert.ToInt32(feature["CrlMax"]));
-        // Ssq is the reader's sum of squared deviations, inline by inline from the running mean.
-        Assert.Equal(Math.Sqrt((1030 + 4405) / 30.0), Convert.ToDouble(feature["SampleStdDev"]), 6);
+        // Ssq is the reader's exact sum of squared deviations over both inlines.
+        Assert.Equal(Math.Sqrt((60 + 2 * 5 * (625 + 225 + 25)) / 30.0), Convert.ToDouble(feature["SampleStdDev"]), 6);
         Assert.Equal(new Uri(zgy).ToString(), feature["URL"].ToString());
         var outline = (Polygon)feature.GetShape();
         Assert.Equal((500000.0, 6500000.0, 500050.0, 6500025.0), (outline.Extent.XMin, outline.Extent.YMin, outline.Extent.XMax, outline.Extent.YMax));

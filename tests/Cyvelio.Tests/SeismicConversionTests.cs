@@ -174,8 +174,8 @@ public partial class SeismicConversionTests : IDisposable
         Assert.Equal(54.0, fields["SampleMax"]);
         // Every inline counts: the samples n * 10 + k of traces n = 0..5 average 27.
         Assert.Equal(27.0, (double)fields["SampleAvg"], 6);
-        // Ssq is the sum of squared deviations, inline by inline from the running mean.
-        Assert.Equal(Math.Sqrt((1030 + 4405) / 30.0), (double)fields["SampleStdDev"], 6);
+        // Ssq is the exact sum of squared deviations over both inlines.
+        Assert.Equal(Math.Sqrt((60 + 2 * 5 * (625 + 225 + 25)) / 30.0), (double)fields["SampleStdDev"], 6);
         Assert.Equal("Time", fields["SeismicZDomain"]);
         Assert.StartsWith("[{", (string)fields["Histogram"]);
     }

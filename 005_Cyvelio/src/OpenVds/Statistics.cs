@@ -41,16 +41,23 @@ namespace Cyvelio.OpenVds
             MinValue = Math.Min(MinValue, dataarray.Min());
             MaxValue = Math.Max(MaxValue, dataarray.Max());
             var sum = dataarray.Sum();
+            var prevCount = Count - dataarray.Length;
+            var prevMean = prevCount > 0 ? Sum / prevCount : 0.0;
             
             Sum += sum;
-            // Deviations are taken from the running mean after this batch, so Ssq only
-            // approximates the exact total across batches.
-            var mean = Sum / Count;
+            // Deviations are taken from this batch's mean and then combined with the earlier
+            // total using the shift between the previous mean and the batch mean.
+            var mean = (double)sum / dataarray.Length;
 
             foreach (var val in dataarray)
             {
                 var diff = val - mean;
                 _totalSumOfSquares += diff*diff;
+            }
+            if (prevCount > 0)
+            {
+                var delta = mean - prevMean;
+                _totalSumOfSquares += delta * delta * prevCount * dataarray.Length / Count;
             }
         }
     }
