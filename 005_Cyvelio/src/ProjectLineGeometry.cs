@@ -65,17 +65,39 @@ namespace Cyvelio
                     {
                         LineSegment line = (LineSegment)segment;
 
-                        (var startX, var startY, var startZ) = ProjectedPointToWorldCoordinate(line.StartCoordinate.X, line.StartCoordinate.Y);
-                        (var endX, var endY, var endZ) = ProjectedPointToWorldCoordinate(line.EndCoordinate.X, line.EndCoordinate.Y);
-
-                        // Skips segments that collapse to one map point, for example when both
-                        // ends fall beyond the same end of the path.
-                        if (!((startX, startY, startZ)).Equals((endX, endY, endZ)))
+                        double startAlong = line.StartCoordinate.X;
+                        double endAlong = line.EndCoordinate.X;
+                        // Path vertices strictly between the two ends, in the direction of the
+                        // segment, so the map line follows every bend of the path.
+                        List<double> stops = sortedKeys.Where(k => k > Math.Min(startAlong, endAlong) && k < Math.Max(startAlong, endAlong)).ToList();
+                        if (endAlong < startAlong)
                         {
-                            // Only the first kept segment of each part starts a new part, so
-                            // dropped segments leave no gaps in the parts.
-                            polylineBuilder.AddSegment(LineBuilderEx.CreateLineSegment(MapPointBuilderEx.CreateMapPoint(startX, startY, startZ), MapPointBuilderEx.CreateMapPoint(endX, endY, endZ)), isFirstSegment);
-                            isFirstSegment = false;
+                            stops.Reverse();
+                        }
+                        stops.Add(endAlong);
+
+                        double fromAlong = startAlong;
+                        double fromHeight = line.StartCoordinate.Y;
+                        for (int i = 0; i < stops.Count; i++)
+                        {
+                            double toAlong = stops[i];
+                            double toHeight = i == stops.Count - 1 ? line.EndCoordinate.Y : line.StartCoordinate.Y + (toAlong - startAlong) / (endAlong - startAlong) * (line.EndCoordinate.Y - line.StartCoordinate.Y);
+
+                            (var startX, var startY, var startZ) = ProjectedPointToWorldCoordinate(fromAlong, fromHeight);
+                            (var endX, var endY, var endZ) = ProjectedPointToWorldCoordinate(toAlong, toHeight);
+
+                            // Skips segments that collapse to one map point, for example when both
+                            // ends fall beyond the same end of the path.
+                            if (!((startX, startY, startZ)).Equals((endX, endY, endZ)))
+                            {
+                                // Only the first kept segment of each part starts a new part, so
+                                // dropped segments leave no gaps in the parts.
+                                polylineBuilder.AddSegment(LineBuilderEx.CreateLineSegment(MapPointBuilderEx.CreateMapPoint(startX, startY, startZ), MapPointBuilderEx.CreateMapPoint(endX, endY, endZ)), isFirstSegment);
+                                isFirstSegment = false;
+                            }
+
+                            fromAlong = toAlong;
+                            fromHeight = toHeight;
                         }
                     }
                     else
