@@ -282,7 +282,7 @@ namespace Cyvelio
             ArcGIS.Core.Geometry.SpatialReference sref = geom.SpatialReference;
 
             // Points are projected to outputSref only when the spatial references differ.
-            if (outputSref != null && !sref.IsEqual(outputSref, false))
+            if (outputSref != null && sref != null && !sref.IsEqual(outputSref, false))
             {
                 ArcGIS.Core.Geometry.ProjectionTransformation projTransform =
                  ArcGIS.Core.Geometry.ProjectionTransformation.Create(sref, outputSref);
