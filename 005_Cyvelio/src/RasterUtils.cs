@@ -40,13 +40,11 @@ namespace Cyvelio
         }
 
         /// <summary>
-        /// The Uri constructor throws for strings it cannot parse as an absolute URI, such as
-        /// relative paths, so this can throw instead of returning false.
+        /// Strings that cannot be parsed as an absolute URI, such as relative paths, return false.
         /// </summary>
         public static bool PathIsWellFormedUri(string path)
         {
-            Uri uri = new(path);
-            return uri.IsWellFormedOriginalString();
+            return Uri.TryCreate(path, UriKind.Absolute, out Uri uri) && uri.IsWellFormedOriginalString();
         }
 
         //get nodataStr from a raster
