@@ -585,8 +585,12 @@ public abstract class SEGYReader
                 Array.Reverse(arr, 0, bytecount);
             }
 
-            // Only the low two bytes are converted, and as unsigned, so the result is never
-            // negative.
+            // Four byte fields are converted whole; shorter fields use only the low two bytes,
+            // as unsigned, so their result is never negative.
+            if (bytecount == 4)
+            {
+                return BitConverter.ToInt32(arr, 0);
+            }
             return Convert.ToInt32(BitConverter.ToUInt16(arr, 0));
         }
 
