@@ -50,9 +50,11 @@ public class SEGYVDSReader : SEGYReader
             }
             catch (Exception ex)
             {
-                // Errors are logged and not rethrown, so the reader may exist with no loader or
+                // Errors are logged and rethrown, so no reader exists without a loader or
                 // headers.
                 CoreLogger.Instance.Log(ex.Message, LogLevel.Error);
+                loader?.Dispose();
+                throw;
             }
 
         }
