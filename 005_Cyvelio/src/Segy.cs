@@ -167,7 +167,7 @@ namespace Cyvelio
             // Trace number within the ensemble.
             public static HeaderField TraceNumberInEnsemble = new HeaderField(25, FieldWidth.FourByte);
             // Trace identification code.
-            public static HeaderField TraceIdentificationCode = new HeaderField(29, FieldWidth.FourByte);
+            public static HeaderField TraceIdentificationCode = new HeaderField(29, FieldWidth.TwoByte);
             // Elevation of receiver group.
             public static HeaderField ElevationOfReceiverGroup = new HeaderField(41, FieldWidth.FourByte);
             // Surface elevation at source location.
