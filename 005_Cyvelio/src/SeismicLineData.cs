@@ -78,8 +78,8 @@ namespace Cyvelio
             // Compute the requested extent.
             double xmin = rasterExtent.XMin + ((traceMin - 1.0) / rasterWidth) * rasterExtent.Width;
             double xmax = rasterExtent.XMin + ((traceMax - 0.0) / rasterWidth) * rasterExtent.Width;
-            double ymin = rasterExtent.YMax - ((sampleMax + 1.0) / rasterHeight) * rasterExtent.Height;
-            double ymax = rasterExtent.YMax - ((sampleMin - 0.0) / rasterHeight) * rasterExtent.Height;
+            double ymin = rasterExtent.YMax - ((sampleMax - 0.0) / rasterHeight) * rasterExtent.Height;
+            double ymax = rasterExtent.YMax - ((sampleMin - 1.0) / rasterHeight) * rasterExtent.Height;
 
             // Rounding snaps the extent to whole map units. This aligns with pixel edges only when
             // one pixel spans one unit.
