@@ -107,8 +107,8 @@ namespace Cyvelio
                     schemaVersion = Convert.ToInt32(feature["SchemaVersion"]);
                 }
 
-                // Read by the name "URL" directly, without consulting hasUrl.
-                var urlObj = feature["URL"];
+                // Read by the name "URL" only when hasUrl shows the field exists.
+                var urlObj = hasUrl ? feature["URL"] : null;
                 var dimension = Convert.ToInt32(feature["Dimension"]);
 
                 seismicInfo.DelayRecTime = Convert.ToDouble(feature["DelayRecTime"]);
@@ -153,9 +153,9 @@ namespace Cyvelio
                     // The last sample sits (samples - 1) intervals below DelayRecTime. With delay
                     // 0, 501 samples, interval 4000 and a divisor of 1000, the span is 0 to 500.
                     seismicInfo.timesliceMax = seismicInfo.DelayRecTime + (seismicInfo.NoOfSamplesPerTrace - 1) * (sampleInterval / zscale);
-                    // The step is scaled up by 1000 relative to the span above. With the same
-                    // numbers as above it is 4000, not 4.
-                    seismicInfo.timesliceStep = 1000.0 * sampleInterval / zscale;
+                    // The step is one sample interval in the same units as the span above. With
+                    // the same numbers as above it is 4.
+                    seismicInfo.timesliceStep = sampleInterval / zscale;
                     seismicInfo.timesliceCount = seismicInfo.NoOfSamplesPerTrace;
                     seismicInfo.originX = Convert.ToDouble(feature["OriginX"]);
                     seismicInfo.originY = Convert.ToDouble(feature["OriginY"]);
