@@ -394,7 +394,8 @@ public static class SeismicUrlUpdater
         }
 
         return Uri.TryCreate(targetFolder, UriKind.Absolute, out var uri) &&
-               !string.IsNullOrEmpty(uri.Scheme);
+               !string.IsNullOrEmpty(uri.Scheme) &&
+               (!uri.IsFile || targetFolder.StartsWith("file:", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
