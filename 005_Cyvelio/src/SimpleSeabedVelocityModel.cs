@@ -41,7 +41,7 @@ public class SimpleSeabedVelocityModel : VelocityModel
                 break;
             case ZUnit.ft:
                 // Feet are first turned into metres and then into milliseconds.
-                seabedToTimeMsScale = c_div_200 / Ma.METERS_PER_FOOT;
+                seabedToTimeMsScale = c_div_200 * Ma.METERS_PER_FOOT;
                 break;
             default:
                 // Any other unit is rejected here, so the scale always has a value once
