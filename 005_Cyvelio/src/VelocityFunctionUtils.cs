@@ -100,10 +100,11 @@ public class VelocityFunctionUtils
         {
             double tp = int_vel.time_velocity_list[i].Item1 / 2000;
             velocity = int_vel.time_velocity_list[i].Item2;
-            if (tp > time && t < time)
+            if (tp > time && t <= time)
             {
                 return velocity;
             }
+            t = tp;
         }
 
         return velocity;
