@@ -45,9 +45,10 @@ namespace Cyvelio.SegySDK.SegyIO
             // Always 0, so the sample interval is always divided by 1,000,000.
             var revision = 0;
             var traceScanner = new SegyTraceScanner(reader);
-            // Both ranges start at (0,0), so if UpdateMinMax widens an existing range, 0 stays
-            // inside the extent even when every line number is larger.
+            // Both ranges start at (0,0) and are reset to the line numbers of the first trace, so
+            // the extent only covers line numbers that occur in the file.
             var iExtentBuilder = new Range<int>(0, 0);
+            var isFirstTrace = true;
             var xExtentBuilder = new Range<int>(0, 0);
             var sampleCount = 0;
             var sampleInterval = 0.0;
@@ -65,20 +66,27 @@ namespace Cyvelio.SegySDK.SegyIO
 
                 sampleCount = (int)headers["SamplesPerTrace"];
                 sampleInterval = headers["SampleInterval"];
-                // Each spacing is the difference from the previous trace along the same line, so
+                // Each spacing is the difference from the previous trace along the same line (or,
+                // for inlines, across a change of inline), so
                 // the value kept is the last one seen, not a consistent step. The start values of
                 // 0 also make the first trace count if a line number is 0.
                 if (inlineNo == lastInlineNo)
                 {
                     sampleSpacingJ = xlineNo - lastXlineNo;
                 }
-                if (xlineNo == lastXlineNo)
+                if (xlineNo == lastXlineNo || (!isFirstTrace && inlineNo != lastInlineNo))
                 {
                     sampleSpacingI = inlineNo - lastInlineNo;
                 }
                 lastInlineNo = inlineNo;
                 lastXlineNo = xlineNo;
 
+                if (isFirstTrace)
+                {
+                    iExtentBuilder = new Range<int>(inlineNo, inlineNo);
+                    xExtentBuilder = new Range<int>(xlineNo, xlineNo);
+                    isFirstTrace = false;
+                }
                 iExtentBuilder.UpdateMinMax(inlineNo);
                 xExtentBuilder.UpdateMinMax(xlineNo);
             }
