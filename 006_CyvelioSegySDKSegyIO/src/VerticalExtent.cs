@@ -82,7 +82,7 @@ public class VerticalExtent
         // above an integer stay as they are.
         const double delta = 0.00001;
         var round = value * 1000;
-        if ((int)round < (int)(round + delta))
+        if (Math.Floor(round) < Math.Floor(round + delta))
         {
             return round + delta;
         }
