@@ -307,9 +307,8 @@ namespace Cyvelio
             string typeLine = grpLines.TypeLine;
             List<string> splitTypeLine = lineSplitter.SplitLine(typeLine);
 
-           // Index is -1 for a requested heading not in this group, and splitHeaderLine[-1] would
-           // then throw in the row loop below.
-           var headersGroupIndices = headers.Select(h => splitHeaderLine.IndexOf(h)).ToList();
+           // Requested headings not in this group give index -1 and are left out.
+           var headersGroupIndices = headers.Select(h => splitHeaderLine.IndexOf(h)).Where(idx => idx >= 0).ToList();
 
             grpLines = grpLines.WhereLocaIdMatches(locaId);
            
