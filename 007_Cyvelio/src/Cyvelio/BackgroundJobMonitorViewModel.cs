@@ -93,10 +93,11 @@ namespace Cyvelio
 
     private bool StopCmdCanExecute(object arg)
     {
-      // Only a queued job can be stopped. Every other state returns false.
+      // Only a queued or running job can be stopped. Every other state returns false.
       switch (JobInfo.State)
       {
         case JobState.InQueue:
+        case JobState.Running:
           return true;
       }
       return false;

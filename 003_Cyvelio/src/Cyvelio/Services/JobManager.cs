@@ -149,7 +149,8 @@ namespace Cyvelio.Services
                 }
 
                 // If the task went from Running -> Faulted or Cancelled we can't change the state like this.
-                if (taskInfo.State == JobState.Running)
+                // A job stopped during its last step has done its work, so it ends as that step did.
+                if (taskInfo.State == JobState.Running || taskInfo.State == JobState.Canceling)
                 {
                     taskInfo.ProgressUpdate(new JobProgress(100, "Job " + taskInfo.Name + " ended."));
                     taskInfo.State = stepFailed ? JobState.Faulted : JobState.Success;
