@@ -37,7 +37,8 @@ namespace Cyvelio
     {
       if (e.Key == Key.Enter)
       {
-        var v = string.IsNullOrEmpty(textBox.Text) ? 0 : Convert.ToDouble(textBox.Text);
+        double v = 0;
+        if (!string.IsNullOrEmpty(textBox.Text) && !double.TryParse(textBox.Text, out v)) return;
         var args = new ToolBarEventArgs()
         {
           EventType = ToolBarEvent.SET_BUFFER_DISTANCE,
@@ -51,7 +52,8 @@ namespace Cyvelio
     {
       var spinner = (ButtonSpinner)sender;
       var textBox = (TextBox)spinner.Content;
-      var v = string.IsNullOrEmpty(textBox.Text) ? 0 : Convert.ToDouble(textBox.Text);
+      double v = 0;
+      if (!string.IsNullOrEmpty(textBox.Text) && !double.TryParse(textBox.Text, out v)) return;
       if (e.Direction == Xceed.Wpf.Toolkit.SpinDirection.Increase)
       {
         v = v + step;
