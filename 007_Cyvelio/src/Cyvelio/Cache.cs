@@ -35,11 +35,14 @@ namespace Cyvelio
         public void Add(TKey key, TValue value)
         {
             // Adding an existing key replaces its value and restarts its lifetime.
-            _cache[key] = new CacheItem<TValue>
+            lock (_cache)
             {
-                Value = value,
-                ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime)
-            };
+                _cache[key] = new CacheItem<TValue>
+                {
+                    Value = value,
+                    ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime)
+                };
+            }
         }
 
         /// <summary>
@@ -48,6 +51,8 @@ namespace Cyvelio
         /// </summary>
         public TValue? Get(TKey key)
         {
+            lock (_cache)
+            {
             if (_cache.TryGetValue(key, out var item))
             {
                 if (DateTime.Now < item.ExpirationTime)
@@ -62,41 +67,51 @@ namespace Cyvelio
                     _cache.Remove(key);
                 }
             }
+            }
             return default;
         }
 
         public void Remove(TKey key)
         {
-            if (_cache.TryGetValue(key, out var item))
+            lock (_cache)
             {
-                _cache.Remove(key);
+                if (_cache.TryGetValue(key, out var item))
+                {
+                    _cache.Remove(key);
+                }
             }
         }
 
         public void Clear()
         {
-            _cache.Clear();
+            lock (_cache)
+            {
+                _cache.Clear();
+            }
         }
 
         /// <summary>
-        /// Runs on a timer thread while Add, Get and Remove may run on others, and the plain
-        /// Dictionary is not locked here.
+        /// Runs on a timer thread while Add, Get and Remove may run on others, so the plain
+        /// Dictionary is locked here.
         /// </summary>
         private void TimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Keys are collected first because removing from the dictionary while enumerating it
             // throws.
             var ks = new List<TKey>();
-            foreach (var kvp in _cache)
+            lock (_cache)
             {
-                if (DateTime.Now >= kvp.Value.ExpirationTime)
+                foreach (var kvp in _cache)
                 {
-                    ks.Add(kvp.Key);
+                    if (DateTime.Now >= kvp.Value.ExpirationTime)
+                    {
+                        ks.Add(kvp.Key);
+                    }
                 }
-            }
-            foreach (var key in ks)
-            {
-                _cache.Remove(key);
+                foreach (var key in ks)
+                {
+                    _cache.Remove(key);
+                }
             }
         }
     }
