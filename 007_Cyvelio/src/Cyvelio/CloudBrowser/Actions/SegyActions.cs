@@ -56,7 +56,7 @@ namespace Cyvelio.CloudBrowser.Actions
 
         private void Segy2VdsExecute(object? obj)
         {
-            if (obj is not ActionArgs args)
+            if (obj is not ActionArgs args || args.Urls.Count == 0)
                 return;
             args.RegisterToLookup();
             var dp = ConvertSegyToVdsDockpaneViewModel.Instance;
