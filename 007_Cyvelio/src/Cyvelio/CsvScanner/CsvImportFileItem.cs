@@ -933,6 +933,7 @@ public sealed class CsvImportFileItem : INotifyPropertyChanged
                 ? NoneCoordinateValue
                 : ColumnValue(lasSuggestion.ZIndex.Value);
 
+            ApplyCoordinateRoleSelections();
             return;
         }
 
