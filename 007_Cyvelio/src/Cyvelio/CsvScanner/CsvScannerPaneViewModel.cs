@@ -427,9 +427,9 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
         // CIM thread.
         return QueuedTask.Run(() =>
         {
-            using var gdb = new FileGdb(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
             try
             {
+                using var gdb = new FileGdb(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
                 using TableDefinition? def = gdb.GetDefinition<TableDefinition>(name);
                 return def is not null;
             }
@@ -437,15 +437,18 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
         });
     }
 
-    private static Task DropTableAsync(string gdbPath, string name)
+    private static async Task DropTableAsync(string gdbPath, string name)
     {
         // The Delete tool gets the table's path inside the gdb, joined with a backslash: X.gdb
         // plus pits gives X.gdb\pits.
         string inputPath = $"{gdbPath}\\{name}";
-        return Geoprocessing.ExecuteToolAsync("management.Delete",
+        IGPResult result = await Geoprocessing.ExecuteToolAsync("management.Delete",
             new[] { inputPath },
             null, null, null,
             GPExecuteToolFlags.None);
+        if (result.IsFailed)
+            throw new InvalidOperationException(
+                $"Delete failed for {inputPath}: {string.Join("; ", result.ErrorMessages.Select(m => m.Text))}");
     }
 
     private async Task<CollisionResolution> ResolveTableCollisionAsync(string gdbPath, string name)
@@ -846,6 +849,7 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
 
     private async Task ImportAll()
     {
+        if (IsImportInFlight) return;
         string? gdb = TargetGdbPath;
         if (gdb is null) return;
 
@@ -953,7 +957,14 @@ internal partial class CsvScannerPaneViewModel : TOCMapPaneProviderPane
 
             // Resolved per file before its state changes. A Skip marks the file SkippedCollision
             // and counts it in the summary without writing anything.
-            CollisionResolution collision = await ResolveTableCollisionAsync(gdb, intendedName);
+            CollisionResolution collision;
+            try { collision = await ResolveTableCollisionAsync(gdb, intendedName); }
+            catch (Exception ex)
+            {
+                f.State = CsvFileState.ImportFailed;
+                failures.AppendLine($"{f.Name}: {ex.Message}");
+                continue;
+            }
             if (collision == CollisionResolution.Skip)
             {
                 f.State = CsvFileState.SkippedCollision;
