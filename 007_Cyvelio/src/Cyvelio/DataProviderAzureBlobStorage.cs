@@ -78,7 +78,7 @@ public class DataProviderAzureBlobStorage : ICloudDataSource
     {
         // The container list is fetched once and cached for the lifetime of this provider;
         // containers created later are not shown.
-        return _containers ?? (_containers = ListContainers());
+        return _containers ?? (_containers = ListContainers()) ?? new List<StorageItem>();
     }
 
     private List<StorageItem> ListContainers()
@@ -113,9 +113,10 @@ public class DataProviderAzureBlobStorage : ICloudDataSource
                 }
             }
         }
-        catch (Azure.RequestFailedException)
+        catch (Azure.RequestFailedException ex)
         {
-            // ignore
+            _logger.LogError(ex, $"Failed to list Azure containers: {ex.Message}");
+            return null;
         }
         return containerItems;
     }
@@ -155,9 +156,9 @@ public class DataProviderAzureBlobStorage : ICloudDataSource
                         item.Prefix,
                         blobSize,
                         region);
-                // Item URIs are built from the container URI, so a SAS query on the service client
-                // ends up before the appended path.
-                string blobUrl = containerClient.Uri?.ToString() + "/" + item.Prefix;
+                // Item URIs are built through the container client, so a SAS query on the service client
+                // stays after the item path.
+                string blobUrl = containerClient.GetBlobClient(item.Prefix).Uri.ToString();
                 storageItem.URI = blobUrl;
                 allItems.Add(storageItem);
             }
@@ -170,7 +171,7 @@ public class DataProviderAzureBlobStorage : ICloudDataSource
                 // The cast throws if ContentLength is null.
                 var blobSize = (long)blob.Properties.ContentLength;
                 var storageItem = new StorageItem(StorageItem.ITEM_TYPE.Object, bucket, blobPath, blobSize, region);
-                string blobUrl = containerClient.Uri?.ToString() + "/" + blobPath;
+                string blobUrl = containerClient.GetBlobClient(blobPath).Uri.ToString();
                 storageItem.URI = blobUrl;
                 allItems.Add(storageItem);
             }
@@ -227,7 +228,7 @@ public class DataProviderAzureBlobStorage : ICloudDataSource
             var uri = new Uri(blobUrl);
             // The URL path is split once, so the first segment is the container and the rest, with
             // any further slashes, is the blob name; "/box/a/b.tif" gives "box" and "a/b.tif".
-            var pathParts = uri.AbsolutePath.TrimStart('/').Split('/', 2);
+            var pathParts = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/').Split('/', 2);
             
             // A URL naming only a container has no blob to sign.
             if (pathParts.Length < 2)
