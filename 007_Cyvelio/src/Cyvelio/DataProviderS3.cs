@@ -115,13 +115,12 @@ public class DataProviderS3 : ICloudDataSource
             }
             else
             {
-                // The configured bucket's region is taken as returned, without the empty-string
-                // mapping done above.
+                // The configured bucket's region gets the same empty-string mapping done above.
                 GetBucketLocationResponse response = s3Client.GetBucketLocationAsync(awsConfig.BucketName).Result;
                 Bucket b = new Bucket()
                 {
                     Bucketname = awsConfig.BucketName,
-                    Region = response.Location.Value,
+                    Region = string.IsNullOrEmpty(response.Location.Value) ? "us-east-1" : response.Location.Value,
                 };
                 buckets.Add(b);
             }
@@ -257,9 +256,8 @@ public class DataProviderS3 : ICloudDataSource
         try
         {
             var response = s3Client.ListObjectsV2Async(request).GetAwaiter().GetResult();
-            // Only common prefixes count, so a path matching just a file, or a partial name like
-            // "a/b" for "a/bc/", can still count as a folder.
-            return response.CommonPrefixes.Count > 0;
+            // Only the common prefix equal to the folder itself counts.
+            return response.CommonPrefixes.Any(cp => cp == folderKey + CloudBrowserDockPaneView.DELIMITER);
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
         {
@@ -283,7 +281,7 @@ public class DataProviderS3 : ICloudDataSource
             BucketName = bucketName
         };
         var locationResponse = s3Client.GetBucketLocationAsync(getLocationRequest).GetAwaiter().GetResult();
-        // An empty string here means us-east-1 and is then treated as "use the current client".
+        // An empty string here means us-east-1.
         return locationResponse.Location.Value;
     }
     public string GetRegion()
@@ -312,11 +310,15 @@ public class DataProviderS3 : ICloudDataSource
             // bucket's real region is looked up first.
             var bucketRegion = GetBucketRegion(s3Url); 
 
+            // An empty bucket location means us-east-1
+            if (string.IsNullOrEmpty(bucketRegion))
+                bucketRegion = "us-east-1";
+
             // Create the appropriate client for that region
             AmazonS3Client clientToUse;
 
-            // An empty region covers both an unparsed key and the us-east-1 bucket location.
-            if (string.IsNullOrEmpty(bucketRegion) || bucketRegion == s3Client.Config.RegionEndpoint.SystemName)
+            // An empty region means no region could be determined.
+            if (string.IsNullOrEmpty(bucketRegion) || bucketRegion == s3Client.Config.RegionEndpoint?.SystemName)
             {
                 // Use the current client
                 clientToUse = s3Client;
@@ -397,9 +399,8 @@ public class DataProviderS3 : ICloudDataSource
                 return BuildFromProfile(awsConfig, region);
 
             case AwsConnectionMethod.Credentials:
-                // Credential connections ignore the region argument, so region-specific clients
-                // come back in the configured region.
-                return BuildFromCredentials(awsConfig);
+                // Without a region argument, credential connections use the configured region.
+                return BuildFromCredentialsForRegion(awsConfig, region);
 
 
             default:
@@ -430,6 +431,19 @@ public class DataProviderS3 : ICloudDataSource
         }
 
         return new AmazonS3Client(credentials);
+    }
+
+    private AmazonS3Client? BuildFromCredentialsForRegion(AwsConnectionConfig awsCfg, string region)
+    {
+        if (string.IsNullOrEmpty(region))
+            return BuildFromCredentials(awsCfg);
+        if (string.IsNullOrEmpty(awsCfg.AccessKeyId) || string.IsNullOrEmpty(awsCfg.SecretAccessKey))
+            return null;
+
+        AWSCredentials credentials = string.IsNullOrEmpty(awsCfg.SessionToken)
+            ? (AWSCredentials)new BasicAWSCredentials(awsCfg.AccessKeyId, awsCfg.SecretAccessKey)
+            : new SessionAWSCredentials(awsCfg.AccessKeyId, awsCfg.SecretAccessKey, awsCfg.SessionToken);
+        return new AmazonS3Client(credentials, RegionEndpoint.GetBySystemName(region));
     }
 
     private AmazonS3Client? BuildFromProfile(AwsConnectionConfig awsCfg, string region = null)
