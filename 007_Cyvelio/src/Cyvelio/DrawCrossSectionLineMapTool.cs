@@ -18,7 +18,7 @@ namespace Cyvelio
             IsSketchTool = true;
             //Can change to any geometry type - Point, multipoint, line, polygon or envelope
             SketchType = SketchGeometryType.Line;
-            SketchOutputMode = SketchOutputMode.Screen;
+            SketchOutputMode = SketchOutputMode.Map;
         }
 
         private IDisposable _graphic;
