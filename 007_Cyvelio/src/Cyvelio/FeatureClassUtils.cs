@@ -24,13 +24,12 @@ namespace Cyvelio
 		{
 			TableDefinition definition;
 
-			// On a joined table the object id comes from the origin table, which is cast to
-			// FeatureClass and throws if the origin is a plain table.
+			// On a joined table the object id comes from the origin table's definition.
 			if (fclass.IsJoinedTable())
 			{
 				Join join = fclass.GetJoin();
 				Table publicTable = join.GetOriginTable();
-				definition = ((FeatureClass)publicTable).GetDefinition();
+				definition = publicTable.GetDefinition();
 
 			}
 			else
@@ -620,9 +619,9 @@ namespace Cyvelio
 
 					Dictionary<string, object> att = jsonDictionaryToTypedDictionary(featureClass.GetDefinition(),attributes);
 
-					// A null attributes dictionary turns att into null, and this loop then throws
-					// inside the edit callback.
-					foreach (KeyValuePair<string, object> kv in att)
+					// A null attributes dictionary turns att into null, and no attributes are
+					// written.
+					foreach (KeyValuePair<string, object> kv in att ?? new Dictionary<string, object>())
 					{
 						if (rowBuffer.FindField(kv.Key) >= 0)
 						{
@@ -721,7 +720,7 @@ namespace Cyvelio
 
 					Dictionary<string, object> att = jsonDictionaryToTypedDictionary(featureClass.GetDefinition(), attributes);
 
-					foreach (KeyValuePair<string, object> kv in att)
+					foreach (KeyValuePair<string, object> kv in att ?? new Dictionary<string, object>())
 					{
 						// Unlike the add path, keys are written without checking that the field
 						// exists in the row buffer.
@@ -756,7 +755,7 @@ namespace Cyvelio
 				editOperation.Create(featureLayer, geometry, async (feat) =>
 				{
 					Dictionary<string, object> att = jsonDictionaryToTypedDictionary(fclass.GetDefinition(), attributes);
-					foreach (KeyValuePair<string, object> kv in att)
+					foreach (KeyValuePair<string, object> kv in att ?? new Dictionary<string, object>())
 					{
 
 						int fieldIndex = feat.FindField(kv.Key);
@@ -813,7 +812,7 @@ namespace Cyvelio
 					}
 
 					Dictionary<string, object> att = jsonDictionaryToTypedDictionary(fclass.GetDefinition(), attributes);
-					foreach (KeyValuePair<string, object> kv in att)
+					foreach (KeyValuePair<string, object> kv in att ?? new Dictionary<string, object>())
 					{
 
 						int fieldIndex = feat.FindField(kv.Key);
