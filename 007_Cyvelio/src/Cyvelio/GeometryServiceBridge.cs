@@ -232,10 +232,10 @@ namespace Cyvelio
         {
             var task = QueuedTask.Run(() =>
             {
-                // Both inputs are cast to MapPoint, so non-point geometries throw
-                // InvalidCastException despite the summary's wider wording.
-                var inputMapPoints1 = (ArcGIS.Core.Geometry.MapPoint)FeatureClassUtils.jsonToGeometry(geometryType1, geometry1);
-                var inputMapPoints2 = (ArcGIS.Core.Geometry.MapPoint)FeatureClassUtils.jsonToGeometry(geometryType2, geometry2);
+                // Both inputs are passed to the engine as general geometries, so any
+                // geometry type the summary allows is accepted.
+                var inputMapPoints1 = FeatureClassUtils.jsonToGeometry(geometryType1, geometry1);
+                var inputMapPoints2 = FeatureClassUtils.jsonToGeometry(geometryType2, geometry2);
 
                 if (geodesic)
                 {
