@@ -84,7 +84,7 @@ namespace Cyvelio
 
             foreach (var s3object in listing.objects)
             {
-                if (!s3object.Name.EndsWith("/") || s3object.SizeAsLong != 0)
+                if (!s3object.Path.EndsWith("/") || s3object.SizeAsLong != 0)
                 {
                     // Each kept entry is rebuilt as an Object in the listing's bucket and region,
                     // whatever type it had before.
