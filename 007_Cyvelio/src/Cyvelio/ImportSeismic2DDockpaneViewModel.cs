@@ -545,6 +545,11 @@ namespace Cyvelio
 
             // Convert VDS to Feature Class
             var featureClassItem = SelectedFeatureClassItem;
+            if (SelectedSourceConnection is null)
+            {
+                _logger.LogWarning("No source connection selected.");
+                return;
+            }
             var connectionStr = SelectedSourceConnection.GetConnectionString();
 
             var msg = $"Importing {VdsInputs.Count} vds data to {featureClassItem.Name}.";
