@@ -35,6 +35,8 @@ namespace Cyvelio
 			{
 				// The box is rewritten with the parsed value so it always shows what was sent.
 				double value = ParseDouble(zScaleTextBox.Text, ZScaleStep);
+				if (value < ZScaleMinimum)
+					value = ZScaleMinimum;
 				zScaleTextBox.Text = value.ToString();
 				ViewModel?.CommitZScale(value);
 			}
@@ -43,6 +45,8 @@ namespace Cyvelio
 		private void ZScaleTextBox_LostFocus(object sender, RoutedEventArgs e)
 		{
 			double value = ParseDouble(zScaleTextBox.Text, ZScaleStep);
+			if (value < ZScaleMinimum)
+				value = ZScaleMinimum;
 			zScaleTextBox.Text = value.ToString();
 			// Commits on every focus loss, even when the text did not change.
 			ViewModel?.CommitZScale(value);
