@@ -667,7 +667,7 @@ namespace Cyvelio
                 // Geometry is projected into the feature class's spatial reference only when it
                 // has one that differs. A geometry with no spatial reference is passed through
                 // unchanged.
-                if (geometry.SpatialReference != null && !geometry.SpatialReference.IsEqual(fcdef.GetSpatialReference()))
+                if (geometry != null && geometry.SpatialReference != null && !geometry.SpatialReference.IsEqual(fcdef.GetSpatialReference()))
                 {
                     var transformation = ProjectionTransformation.Create(geometry.SpatialReference, fcdef.GetSpatialReference());
                     geometry = GeometryEngine.Instance.ProjectEx(geometry, transformation);
@@ -776,7 +776,9 @@ namespace Cyvelio
             if (inputLayer.LayerUri == null) { return; }
 
            
-            refreshLayer(getLayerByUri(inputLayer.MapUri, inputLayer.LayerUri));
+            var layer = getLayerByUri(inputLayer.MapUri, inputLayer.LayerUri);
+            if (layer == null) { return; }
+            refreshLayer(layer);
         }
 
         public static void addOrUpdateDataSource(string path,string mapUri)
