@@ -1973,6 +1973,7 @@ namespace Cyvelio
                                 if (!editOp.Execute())
                                 {
                                     _logger.LogError("Edit operation " + editOp.Name + " failed : " + editOp.ErrorMessage);
+                                    return false;
                                 }
 
                                 rowsDone += rowCountByGroup.GetValueOrDefault(groupname, 0);
