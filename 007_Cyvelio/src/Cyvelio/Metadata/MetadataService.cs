@@ -39,8 +39,9 @@ namespace Cyvelio.Metadata
 
         public void EnsureMetadata(DatasetKey key, Func<DatasetKey, DatasetMetadata> defaultFactory)
         {
-            // The factory's result is always stored, even when metadata for the key already
-            // exists.
+            // The factory's result is stored only when no metadata exists for the key yet.
+            if (HasMetadata(key))
+                return;
             var metadata = defaultFactory(key);
             Set(key, metadata);
         }
