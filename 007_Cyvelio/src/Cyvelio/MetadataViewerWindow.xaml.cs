@@ -687,10 +687,10 @@ namespace Cyvelio
                 return;
 
             // A key missing from the original snapshot counts as dirty. Comparison is by the
-            // default JSON serialization of both sides, so only properties that this serializer
-            // writes take part in the check.
+            // default JSON serialization of both sides at their runtime types, so only properties
+            // that this serializer writes take part in the check.
             bool isDirty = !_originalMap.TryGetValue(key, out var original) ||
-                !JsonSerializer.Serialize(original).Equals(JsonSerializer.Serialize(_metadataMap[key]));
+                !JsonSerializer.Serialize<object>(original).Equals(JsonSerializer.Serialize<object>(_metadataMap[key]));
 
             var row = _datasetListBox.Items.OfType<MetadataRow>().FirstOrDefault(r => r.Key.Equals(key));
             if (row == null)
