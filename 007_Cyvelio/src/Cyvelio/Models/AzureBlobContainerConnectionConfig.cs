@@ -31,7 +31,7 @@ namespace Cyvelio.Models
 
         private static string GetContainerNameFromSasUri(string sasUri)
         {
-            if (!Uri.TryCreate(sasUri, UriKind.Absolute, out var uri)) return string.Empty;
+            if (!Uri.TryCreate(sasUri, UriKind.Absolute, out var uri) || uri.Segments.Length < 2) return string.Empty;
             return uri.Segments[1].TrimEnd('/');
         }
 
