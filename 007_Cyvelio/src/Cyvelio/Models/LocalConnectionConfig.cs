@@ -10,9 +10,9 @@ namespace Cyvelio.Models
     internal class LocalConnectionConfig : ICloudConnectionConfig
     {
         /// <summary>
-        /// A new Guid is returned on every read, so Id never compares equal across calls.
+        /// A Guid is generated once per instance, so Id stays the same across calls.
         /// </summary>
-        public Guid Id => Guid.NewGuid();
+        public Guid Id { get; } = Guid.NewGuid();
         public CloudProvider Provider => CloudProvider.Local;
         public string Title => "LocalFileSystem";
         public string Description { get; set; }
