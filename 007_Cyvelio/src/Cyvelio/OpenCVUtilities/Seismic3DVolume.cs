@@ -239,7 +239,9 @@ namespace Cyvelio.OpenCVUtilities
 
             var start_inline_ = first_inline;
             var end_inline_ = last_inline;
-            for (int inline = start_inline_; inline <= end_inline_; inline = inline + inline_step)
+            for (int inline = start_inline_;
+                 inline_step > 0 ? inline <= end_inline_ : inline >= end_inline_;
+                 inline = inline + inline_step)
             {
                 // The last inline has no following inline to border against, so it runs to the
                 // last trace in the file.
@@ -291,7 +293,7 @@ namespace Cyvelio.OpenCVUtilities
 
             if (in_current_image)
             {
-                var mat = CurrentImage();
+                using var mat = CurrentImage();
                 var local_trace_index = trace_index - min_trace;
                 return mat.At<float>(sample_index, (int)local_trace_index);
             }
@@ -863,7 +865,8 @@ namespace Cyvelio.OpenCVUtilities
             int trace_range_max_inline = GetInlineNumber(trace_range_max);
 
             // trace doesnt exist with given inline                        
-            if (inline < trace_range_min_inline || inline > trace_range_max_inline)
+            if (inline < Math.Min(trace_range_min_inline, trace_range_max_inline) ||
+                inline > Math.Max(trace_range_min_inline, trace_range_max_inline))
                 return -1;
 
             // Success (bounds)
