@@ -42,7 +42,7 @@ namespace Cyvelio
 				long[] texSize = new long[3] { width, height, 0 };
 
 				// Calc detail level.
-				int newLoD = (int)Math.Round(Math.Log((double)(traceMax + 1 - traceMin) / (double)(width)) / Math.Log(2.0));
+				int newLoD = Math.Max(0, (int)Math.Round(Math.Log((double)(traceMax + 1 - traceMin) / (double)(width)) / Math.Log(2.0)));
 
 				// Stride.
 				int stride = (int)Math.Pow(2, newLoD);
@@ -115,8 +115,8 @@ namespace Cyvelio
 				}
 
 				// Convert to bytes.
-				byte[] dataByte = new byte[dataTransposed.Length * 4];
-				Buffer.BlockCopy(dataTransposed, 0, dataByte, 0, dataByte.Length);
+				byte[] dataByte = new byte[dataResized.Length * 4];
+				Buffer.BlockCopy(dataResized, 0, dataByte, 0, dataByte.Length);
 
 				// Convert to base 64.
 				String dataB64 = Convert.ToBase64String(dataByte);
