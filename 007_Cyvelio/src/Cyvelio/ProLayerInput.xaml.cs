@@ -99,7 +99,7 @@ namespace Cyvelio
    LayersAddedEvent.Subscribe(OnLayersChanged, false);
    LayersRemovedEvent.Subscribe(OnLayersChanged, false);
    ActiveMapViewChangedEvent.Subscribe(OnActiveMapViewChanged, false);
-   // Detaching here makes this setup run once per instance.
+   // Detaching here makes this setup run once per load; UserControl_Unloaded attaches it again.
    this.IsVisibleChanged -= ProLayoutInputVisibilityChanged;
   }
 
@@ -200,16 +200,19 @@ namespace Cyvelio
       .ToList()
     );
 
-    // A map with no valid layers leaves Items as it was.
+    // A map with no valid layers empties Items.
     if (validLayers.Count == 0)
+    {
+     await Application.Current.Dispatcher.InvokeAsync(() => Items.Clear());
      return;
+    }
 
 
 
     // Read once here so every per-layer task sees the same filter values.
     var filterType = this.FilterType;
-    var domainFilter = this.MetadataDomainFilter;
-    bool requireHasZ = this.RequireHasZ;
+    var domainFilter = Dispatcher.CheckAccess() ? this.MetadataDomainFilter : Dispatcher.Invoke(() => this.MetadataDomainFilter);
+    bool requireHasZ = Dispatcher.CheckAccess() ? this.RequireHasZ : Dispatcher.Invoke(() => this.RequireHasZ);
     // One QueuedTask per layer; Task.WhenAll keeps results in layer order, so Items follows the
     // map's layer order.
     var itemTasks = validLayers.Select(layer => ProcessLayerAsync(layer, filterType, domainFilter, requireHasZ));
@@ -242,8 +245,9 @@ namespace Cyvelio
      }
     });
    }
-   catch (Exception)
+   catch (Exception ex)
    {
+    GroundModelCore.Resolve<ILogger>()?.LogError(ex, "Populating the layer list failed.");
    }
    finally
    {
@@ -379,6 +383,8 @@ namespace Cyvelio
    LayersRemovedEvent.Unsubscribe(OnLayersChanged);
    ActiveMapViewChangedEvent.Unsubscribe(OnActiveMapViewChanged);
    MapViewInitializedEvent.Unsubscribe(OnMapViewInitialized);
+   this.IsVisibleChanged -= ProLayoutInputVisibilityChanged;
+   this.IsVisibleChanged += ProLayoutInputVisibilityChanged;
   }
 
 
