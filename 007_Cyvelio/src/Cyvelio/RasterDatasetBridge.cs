@@ -54,7 +54,7 @@ namespace Cyvelio
 
             var hasNoData = false;
             double? noData = null;
-            if (noDataValue != null) { noData = double.Parse(noDataValue); hasNoData = true; }
+            if (noDataValue != null) { noData = double.Parse(noDataValue, System.Globalization.CultureInfo.InvariantCulture); hasNoData = true; }
 
             var uri = new Uri(path);
             var localpath = uri.LocalPath;
