@@ -381,7 +381,7 @@ namespace Cyvelio
          SpatialReference geomSref = geoparsedGeometry.SpatialReference;
          // Points are projected into the raster's reference so map coordinates line up with its
          // extent.
-         if ( outputSref != null && !geomSref.IsEqual(outputSref, false))
+         if ( outputSref != null && geomSref != null && !geomSref.IsEqual(outputSref, false))
          {
             ProjectionTransformation pt = ProjectionTransformation.Create( geomSref, outputSref, null );
             geoparsedGeometry = GeometryEngine.Instance.ProjectEx(geoparsedGeometry, pt);
@@ -416,12 +416,12 @@ namespace Cyvelio
       public static Task<GetSamplesResult> sampleGeometryFromRasterLayer(Layer layer, int bandId, string geometryJson, string geometryType)
       {
          var readTask = RasterUtils.ReadRasterDatasetFromLayer(layer);
-         // Runs outside QueuedTask; the dataset task is already complete because
+         // Sampling runs inside QueuedTask; the dataset task is already complete because
          // ReadRasterDatasetFromLayer waits on it.
          return readTask.ContinueWith((rasterdatasettask) =>
          {
-            return sampleGeometryFromRasterDataset(rasterdatasettask.Result, bandId, geometryJson, geometryType);
-         });
+            return QueuedTask.Run(() => sampleGeometryFromRasterDataset(rasterdatasettask.Result, bandId, geometryJson, geometryType));
+         }).Unwrap();
       }
 
       public static Task<GetSamplesResult> sampleGeometryFromRasterPath(string path, int bandId, string geometryJson, string geometryType)
