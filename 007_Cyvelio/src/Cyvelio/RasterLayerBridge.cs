@@ -75,9 +75,9 @@ namespace Cyvelio
 
             var hasNoData = false;
             double? noData = null;
-            // Parsing uses the current culture, so "1.5" may fail or misparse under cultures with
-            // a comma decimal separator; a null value leaves hasNoData false.
-            if (noDataValue != null) { noData = double.Parse(noDataValue); hasNoData = true; }
+            // Parsing uses the invariant culture, so "1.5" reads the same under every culture;
+            // a null value leaves hasNoData false.
+            if (noDataValue != null) { noData = double.Parse(noDataValue, System.Globalization.CultureInfo.InvariantCulture); hasNoData = true; }
 
             var layer = findLayerByName(layername);
             if (layer is null)
@@ -104,7 +104,7 @@ namespace Cyvelio
 
             var hasNoData = false;
             double? noData = null;
-            if (noDataValue != null) { noData = double.Parse(noDataValue); hasNoData = true; }
+            if (noDataValue != null) { noData = double.Parse(noDataValue, System.Globalization.CultureInfo.InvariantCulture); hasNoData = true; }
 
             var layer = findLayerByName(layername);
             if (layer is null)
