@@ -261,7 +261,7 @@ namespace Cyvelio
         /// Plots trace positions for the chosen trace scope as points, a polyline, or the survey
         /// outline into a graphics layer named after the file. Regular 2D maps only.
         /// </summary>
-        private void ViewInMap_Button_Click(object sender, RoutedEventArgs e)
+        private async void ViewInMap_Button_Click(object sender, RoutedEventArgs e)
         {
             SEGYScannerViewModel model = DataContext as SEGYScannerViewModel;
             // CurrentTrace is 1-based in the UI, while the reader's trace indices are 0-based.
@@ -489,7 +489,20 @@ namespace Cyvelio
                 }
             
             });
-            model.TraceXYViewingEnabled = true;
+            try
+            {
+                await opTask;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("View in map failed: " + ex.Message, "View in map failed",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                tknProgress.Hide();
+                model.TraceXYViewingEnabled = true;
+            }
         }
 
         /// <summary>

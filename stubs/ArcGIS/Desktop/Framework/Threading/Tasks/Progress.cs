@@ -30,6 +30,10 @@ namespace ArcGIS.Desktop.Framework.Threading.Tasks
         public void Show()
         {
         }
+
+        public void Hide()
+        {
+        }
     }
 
     /// <summary>
