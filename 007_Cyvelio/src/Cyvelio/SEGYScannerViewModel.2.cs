@@ -360,7 +360,7 @@ namespace Cyvelio
 
             // Offsets are indexed by the on-screen trace. Subtracting the trace's shift turns the
             // screen row back into a sample index in the file.
-            if (VariableVerticalOffsetSamples.Length > 0)
+            if (screen_trace >= 0 && screen_trace < VariableVerticalOffsetSamples.Length)
                 sample = screen_sample - VariableVerticalOffsetSamples[screen_trace];
 
             long global_trace = seismic_data.CurrentImageTraceToGlobalTrace(screen_trace);
@@ -692,6 +692,8 @@ namespace Cyvelio
 
             DateTime dt_start_load = DateTime.Now;
 
+            try
+            {
             using (Mat samples_mat = await QueuedTask.Run(() =>
             {
 
@@ -753,6 +755,16 @@ namespace Cyvelio
                 SetSamplesProgressVisibility(false);
                 BrowseButtonEnabled = true;
 
+            }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError(ex, $"Loading samples from {filename} failed");
+                SamplesLoadState = SAMPLES_LOAD_STATE.NOT_LOADED;
+                SamplesCanBeLoaded = true;
+                SetSamplesProgressVisibility(false);
+                BrowseButtonEnabled = true;
+                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(ex.Message);
             }
         }
         public async void TriggerSamplesViewerUpdate()
