@@ -474,39 +474,41 @@ namespace Cyvelio
             header.CoordinateScalar = coordScalar;
 
             // coordinates
+            double coordFactor = 1.0;
             if (!ApplyScalars)
             {
                 coordScalar = 0;
             }
             else if (ApplyMapPreviewScalerOverride)
             {
-                // The cast truncates toward zero, so an override of 2.9 is applied as 2 and 0.5 as
-                // 0.
-                coordScalar = (int)MapPreviewScalerOverride;
+                // The override is a plain multiplier, as in the map preview, applied to the raw
+                // value.
+                coordScalar = 0;
+                coordFactor = MapPreviewScalerOverride;
             }
 
             index = filter.IndexOfPosition(SEGYPos.XCoordinateOfEnergySourcePoint);
-            var coord = filter.GetValueAsDouble(row, index, coordScalar);
+            var coord = filter.GetValueAsDouble(row, index, coordScalar) * coordFactor;
             header.SourceXCoordinate = coord;
 
             index = filter.IndexOfPosition(SEGYPos.YCoordinateOfEnergySourcePoint);
-            coord = filter.GetValueAsDouble(row, index, coordScalar);
+            coord = filter.GetValueAsDouble(row, index, coordScalar) * coordFactor;
             header.SourceYCoordinate = coord;
 
             index = filter.IndexOfPosition(SEGYPos.XCoordinateOfGroup);
-            coord = filter.GetValueAsDouble(row, index, coordScalar);
+            coord = filter.GetValueAsDouble(row, index, coordScalar) * coordFactor;
             header.GroupXCoordinate = coord;
 
             index = filter.IndexOfPosition(SEGYPos.YCoordinateOfGroup);
-            coord = filter.GetValueAsDouble(row, index, coordScalar);
+            coord = filter.GetValueAsDouble(row, index, coordScalar) * coordFactor;
             header.GroupYCoordinate = coord;
 
             index = filter.IndexOfPosition(SEGYPos.XCoordinateOfEnsembleMidpoint);
-            coord = filter.GetValueAsDouble(row, index, coordScalar);
+            coord = filter.GetValueAsDouble(row, index, coordScalar) * coordFactor;
             header.EnsembleXCoordinate = coord;
 
             index = filter.IndexOfPosition(SEGYPos.YCoordinateOfEnsembleMidpoint);
-            coord = filter.GetValueAsDouble(row, index, coordScalar);
+            coord = filter.GetValueAsDouble(row, index, coordScalar) * coordFactor;
             header.EnsembleYCoordinate = coord;
 
             // more ints
