@@ -326,9 +326,11 @@ namespace Cyvelio
                 double scalar =
                     segyLoader.GetTraceHeaderValue(trace, bytePos, fieldWidth);
                 // A negative header scalar means "divide by", so -100 becomes 0.01. Positive
-                // values are used as they are, and 0 is returned unchanged.
+                // values are used as they are, and 0 means unscaled, giving 1.
                 if (scalar < 0.0)
                     scalar = 1.0 / -scalar;
+                else if (scalar == 0.0)
+                    scalar = 1.0;
 
                 return scalar;
             }
