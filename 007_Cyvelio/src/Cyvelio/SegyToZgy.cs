@@ -155,8 +155,8 @@ namespace Cyvelio
                 zInc *= 1000;
                 zunit = UnitDimension.Time;
             }
-            // Only feet is checked here; any other unit, metres included, is written as "ms" with
-            // factor 0.001.
+            // Feet is written as "ft"; a time domain is written as "ms" with factor 0.001; any
+            // other unit is written as metres.
             var zUnitOfM = "m";
             var zConversionToOthers = 1.0;
             if (_cubeExtents.SampleExtent.Unit == VerticalUnitOfDomain.ft)
@@ -164,7 +164,7 @@ namespace Cyvelio
                 zUnitOfM = "ft";
                 zConversionToOthers = 0.3048;
             }
-            else //TWT MiliSeconds
+            else if (_domain == VerticalDomain.TWT) //TWT MiliSeconds
             {
                 zUnitOfM = "ms";
                 zConversionToOthers = 0.001;
