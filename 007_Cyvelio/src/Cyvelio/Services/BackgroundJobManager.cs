@@ -80,7 +80,7 @@ namespace Cyvelio.Services
                 var result = func.Invoke();
                 // A result with Success false is not an exception; the job is marked Faulted
                 // without throwing.
-                taskInfo.State = result.Success ? JobState.Completed : JobState.Faulted;
+                taskInfo.State = result.Success ? JobState.Success : JobState.Faulted;
 
                 _logger.LogInformation($"Job {taskInfo.Name} finished: {result.Message}.");
             }
