@@ -27,7 +27,9 @@ namespace Cyvelio
       if (e.Key == Key.Enter)
       {
         // Enter sends the typed value as is, with no minimum check; empty text sends zero.
-        double y = string.IsNullOrEmpty(this.textBox.Text) ? 0.0 : Convert.ToDouble(this.textBox.Text);
+        double y = 0.0;
+        if (!string.IsNullOrEmpty(this.textBox.Text) && !double.TryParse(this.textBox.Text, out y))
+          return;
         y.ToString();
         ToolBarEventArgs e1 = new ToolBarEventArgs();
         e1.EventType = ToolBarEvent.SET_Z_SCALE;
@@ -41,7 +43,9 @@ namespace Cyvelio
       // The spinner's content is the text box declared inside it, so the cast takes the displayed
       // value; an empty box counts as zero.
       TextBox content = (TextBox)((ButtonSpinner)sender).Content;
-      double num = string.IsNullOrEmpty(content.Text) ? 0.0 : Convert.ToDouble(content.Text);
+      double num = 0.0;
+      if (!string.IsNullOrEmpty(content.Text) && !double.TryParse(content.Text, out num))
+        return;
       if (e.Direction == SpinDirection.Increase)
         num += this.step;
       else
