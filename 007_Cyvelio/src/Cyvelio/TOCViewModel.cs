@@ -44,6 +44,7 @@ namespace Cyvelio
         private VIEW_MODE _viewmode = VIEW_MODE.VIEW_MODE_3D;
         private string _searchText = string.Empty;
         private ObservableCollection<SearchItem> _searchItems = new ObservableCollection<SearchItem>();
+        private int _searchGeneration;
         TocItem selectedTocItem;
         TOCLeafItem _selectedLeafItem;
         internal bool _suppressMultiSelectPropagation;
@@ -722,6 +723,7 @@ namespace Cyvelio
 
         async Task UpdateSearchItemsAsync()
         {
+            var generation = ++_searchGeneration;
             _searchItems.Clear();
 
             if (string.IsNullOrEmpty(_searchText) || FileItems == null)
@@ -829,8 +831,10 @@ namespace Cyvelio
 
                     List<TOCLeafItem> curves;
                     // A failed curve load skips only that table's curves.
-                    try { curves = await agsLayer.GetLeafDetailItems(logTable).ConfigureAwait(false); }
-                    catch { continue; }
+                    try { curves = await agsLayer.GetLeafDetailItems(logTable); }
+                    catch { if (generation != _searchGeneration) return; continue; }
+
+                    if (generation != _searchGeneration) return;
 
                     foreach (var curve in curves)
                     {
