@@ -278,7 +278,8 @@ namespace Cyvelio
                             // Only the first row is read, because the merged output holds one
                             // feature for value 1. If no cell was marked, the cursor has no
                             // current row.
-                            rowCursor.MoveNext();
+                            if (!rowCursor.MoveNext())
+                                return null;
 
                             using (Row row = rowCursor.Current)
                             {
@@ -291,7 +292,7 @@ namespace Cyvelio
                 }).Result;
 
                 var dp = sp as Polygon;
-                Int32 nparts = dp.PartCount;
+                Int32 nparts = dp == null ? 0 : dp.PartCount;
                 PolygonBuilderEx pBuilder = new PolygonBuilderEx(sref);
                 pBuilder.HasZ = true;
                 pBuilder.HasM = true;
