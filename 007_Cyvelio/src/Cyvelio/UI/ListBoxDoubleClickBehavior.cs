@@ -27,6 +27,7 @@ namespace Cyvelio.UI {
         /// </summary>
         private static void OnDoubleClickCommandChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
             if (d is ListBox listBox) {
+                listBox.MouseDoubleClick -= ListBox_MouseDoubleClick;
                 listBox.MouseDoubleClick += ListBox_MouseDoubleClick;
             }
         }
