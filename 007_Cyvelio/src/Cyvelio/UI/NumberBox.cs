@@ -13,8 +13,13 @@ namespace Cyvelio.UI
                 "Value",
                 typeof(int),
                 typeof(NumberBox),
-                new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault)
+                new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged)
             );
+
+        private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            ((NumberBox)d).Text = e.NewValue.ToString();
+        }
 
         public int MinimumValue { get; set; } = int.MinValue;
         public int MaximumValue { get; set; } = int.MaxValue;
@@ -23,6 +28,7 @@ namespace Cyvelio.UI
         {
             PreviewTextInput += NumberBox_PreviewTextInput;
             LostFocus += NumberBox_LostFocus;
+            Text = Value.ToString();
         }
 
         public int Value
@@ -33,9 +39,9 @@ namespace Cyvelio.UI
 
         private void NumberBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            // Only the typed chunk is checked, not the resulting text, so each chunk must parse
-            // and lie within range by itself.
-            if (!IsNumericInputValid(e.Text))
+            // Only the typed chunk is checked, and only for being a number or a minus sign; the
+            // range of the whole text is checked when focus leaves.
+            if (e.Text != "-" && !int.TryParse(e.Text, out _))
             {
                 e.Handled = true;
             }
