@@ -161,8 +161,12 @@ namespace Cyvelio.UI
         /// </summary>
         private static string GetEnumDescription(Enum value)
         {
+            var field = value.GetType().GetField(value.ToString());
+            if (field == null)
+                return value.ToString();
+
             var attribute = (DescriptionAttribute)Attribute.GetCustomAttribute(
-                value.GetType().GetField(value.ToString()), typeof(DescriptionAttribute));
+                field, typeof(DescriptionAttribute));
 
             if (attribute != null)
                 return attribute.Description;
