@@ -342,7 +342,7 @@ namespace Cyvelio
                 return false;
             }
 
-            using OpenVDSWrapper vdsLoader = new (firstInput);
+            using OpenVDSWrapper vdsLoader = new (firstInput, SelectedInputConnection?.GetConnectionString());
             if (vdsLoader.GetVerticalOffsets() is null)
             {
                 return false;
@@ -358,7 +358,7 @@ namespace Cyvelio
                 return;
             }
 
-            using OpenVDSWrapper vdsLoader = new(firstInput);
+            using OpenVDSWrapper vdsLoader = new(firstInput, SelectedInputConnection?.GetConnectionString());
             double[] traceOffsets = vdsLoader.GetVerticalOffsets();
             using DataTable table = new DataTable();
             table.Columns.Add("TraceId", typeof(int));
@@ -523,7 +523,7 @@ namespace Cyvelio
             {
                 return false;
             }
-            using OpenVDSWrapper vdsLoader = new (firstInput);
+            using OpenVDSWrapper vdsLoader = new (firstInput, SelectedInputConnection.GetConnectionString());
             if (vdsLoader is null)
             {
                 return false;
