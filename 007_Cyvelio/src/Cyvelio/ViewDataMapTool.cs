@@ -39,7 +39,7 @@ namespace Cyvelio {
                 var result = mv.GetFeatures(geometry, true, false);
                 var featureLayerToItemIDs = new Dictionary<BasicFeatureLayer, List<long>>();
                 foreach (var item in result.ToDictionary()) {
-                    var layer = item.Key as FeatureLayer;
+                    var layer = item.Key as BasicFeatureLayer;
                     var itemIDs = item.Value;
                     featureLayerToItemIDs[layer] = itemIDs;
                 }
