@@ -58,10 +58,10 @@ namespace Dorsavia.Core.Builder
 		{
 			get
 			{
-				if (_assembly is not null)
+				if (_assembly is not null && !string.IsNullOrEmpty(_assembly.Location))
 				{
 					// Location is empty for assemblies loaded from memory or bundled into a single
-					// file, so this call can throw in those deployments.
+					// file, so those deployments are skipped above and yield null.
 					var fileVersion = FileVersionInfo.GetVersionInfo(_assembly.Location);
 					if (fileVersion is not null)
 					{
