@@ -65,8 +65,9 @@ public class RotatingHttpClientFactory : IHttpClientFactory
     private bool ConnectionLeaseExpired()
     {
         var now = _clock.UtcNow();
-        // The null check must run first. _createdAt is set only together with the handler, so it
-        // has no value until the first creation.
-        return _httpMessageHandler == null || now - _createdAt!.Value > _connectionLeaseDuration;
+        var createdAt = _createdAt;
+        // The null checks must run first. _createdAt is set just after the handler, so it may have
+        // no value yet while another thread is still creating the first handler.
+        return _httpMessageHandler == null || createdAt == null || now - createdAt.Value > _connectionLeaseDuration;
     }
 }
