@@ -46,6 +46,7 @@ internal class ProcessWrapper : IProcess, IDisposable
             }
         };
         _process.Start();
+        _process.BeginErrorReadLine();
     }
 
     /// <inheritdoc />
