@@ -38,11 +38,14 @@ namespace Cyvelio
         /// </summary>
         public void Add(TKey key, TValue value)
         {
-            _cache[key] = new CacheItem<TValue>
+            lock (_cache)
             {
-                Value = value,
-                ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime)
-            };
+                _cache[key] = new CacheItem<TValue>
+                {
+                    Value = value,
+                    ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime)
+                };
+            }
         }
 
         /// <summary>
@@ -51,54 +54,66 @@ namespace Cyvelio
         /// </summary>
         public TValue Get(TKey key)
         {
-            if (_cache.TryGetValue(key, out var item))
+            lock (_cache)
             {
-                if (DateTime.Now < item.ExpirationTime)
+                if (_cache.TryGetValue(key, out var item))
                 {
-                    // Reset expiration time on access
-                    item.ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime);
-                    return item.Value;
+                    if (DateTime.Now < item.ExpirationTime)
+                    {
+                        // Reset expiration time on access
+                        item.ExpirationTime = DateTime.Now.AddMilliseconds(_maxAliveTime);
+                        return item.Value;
+                    }
+                    else
+                    {
+                        _cache.Remove(key);
+                    }
                 }
-                else
-                {
-                    _cache.Remove(key);
-                }
+                return default(TValue);
             }
-            return default(TValue);
         }
         public void Remove(TKey key)
         {
-            if (_cache.TryGetValue(key, out var item))
+            lock (_cache)
             {
-                _cache.Remove(key);
+                if (_cache.TryGetValue(key, out var item))
+                {
+                    _cache.Remove(key);
+                }
             }
         
         }
 
         public void Clear()
         {
-            _cache.Clear();
+            lock (_cache)
+            {
+                _cache.Clear();
+            }
         }
 
         /// <summary>
-        /// This runs on a thread-pool thread, while Add and Get may run on other threads against
-        /// the same Dictionary.
+        /// This runs on a thread-pool thread, while Add and Get may run on other threads, so every
+        /// access to the Dictionary takes its lock.
         /// </summary>
         private void TimerElapsed(object sender, ElapsedEventArgs e)
         {
             var expiredKeys = new List<TKey>();
 
-            foreach (var kvp in _cache)
+            lock (_cache)
             {
-                if (DateTime.Now >= kvp.Value.ExpirationTime)
+                foreach (var kvp in _cache)
                 {
-                    expiredKeys.Add(kvp.Key);
+                    if (DateTime.Now >= kvp.Value.ExpirationTime)
+                    {
+                        expiredKeys.Add(kvp.Key);
+                    }
                 }
-            }
 
-            foreach (var key in expiredKeys)
-            {
-                _cache.Remove(key);
+                foreach (var key in expiredKeys)
+                {
+                    _cache.Remove(key);
+                }
             }
         }
     }
