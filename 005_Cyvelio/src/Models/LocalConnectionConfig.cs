@@ -6,9 +6,9 @@ namespace Cyvelio.Models
     public class LocalConnectionConfig : ICloudConnectionConfig
     {
         /// <summary>
-        /// Each read returns a new Guid, so two reads never compare equal.
+        /// Generated once per instance, so two reads compare equal.
         /// </summary>
-        public Guid Id { get { return Guid.NewGuid(); } }
+        public Guid Id { get; } = Guid.NewGuid();
         public CloudProvider Provider => CloudProvider.Local;
 
         public string Title { get { return "LocalFileSystem"; } }
