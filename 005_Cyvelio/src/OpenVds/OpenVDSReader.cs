@@ -379,11 +379,16 @@ namespace Cyvelio.OpenVds
             var targetArray = new float[Math.Max(1, size[0]) * Math.Max(1, size[1]) * Math.Max(1, size[2])];
             var nresamps = lod - maxLod;
             var cnt = (int)Math.Pow(2, nresamps);
-            for (int z = 0; z < Math.Max(1, size[2]); z++)
+            // The volume may end inside the request, so only the samples the read returned are
+            // picked; the rest stay 0.
+            var zCount = Math.Min(Math.Max(1, size[2]), Math.Max(1, (count[2] + cnt - 1) / cnt));
+            var xCount = Math.Min(size[0], (count[0] + cnt - 1) / cnt);
+            var yCount = Math.Min(size[1], (count[1] + cnt - 1) / cnt);
+            for (int z = 0; z < zCount; z++)
             {
-                for (int x = 0; x < size[0]; x++)
+                for (int x = 0; x < xCount; x++)
                 {
-                    for (int y = 0; y < size[1]; y++)
+                    for (int y = 0; y < yCount; y++)
                     {
 
                         // Picks every cnt-th sample from the stored-LOD buffer, laid out with axis
