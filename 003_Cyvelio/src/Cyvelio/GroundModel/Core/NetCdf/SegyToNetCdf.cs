@@ -158,7 +158,7 @@ namespace Cyvelio.GroundModel.Core.NetCdf
         {
             var segyLoader = new SegyLoader(_segyFile, _segyConnection, _littleEndian);
 
-            using (DataSet ds = DataSet.Open(_netCdfFile, ResourceOpenMode.OpenOrCreate))
+            using (DataSet ds = DataSet.Open(_netCdfFile, ResourceOpenMode.Create))
             {
                 // With autocommit off, all variables and metadata are written in the single Commit
                 // at the end.
