@@ -34,7 +34,7 @@ public class LineSegment3D
         Vector2D startToPoint = point - start.XY();
         double pointOnLine = startStop.x * startToPoint.x + startStop.y * startToPoint.y;
         double lengthSquared = startStop.x * startStop.x + startStop.y * startStop.y;
-        double t = pointOnLine / lengthSquared;
+        double t = lengthSquared == 0 ? 0 : pointOnLine / lengthSquared;
 
         Vector3D nearestPoint;
 
