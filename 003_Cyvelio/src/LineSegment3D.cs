@@ -34,7 +34,7 @@ public class LineSegment3D
 
         double res = linesegVec.x * pointVec.x + linesegVec.y * pointVec.y;
         double len = linesegVec.x * linesegVec.x + linesegVec.y * linesegVec.y;
-        double fac = res / len;
+        double fac = len == 0 ? 0 : res / len;
 
         Vector3D res_point;
         if (fac >= 1)
