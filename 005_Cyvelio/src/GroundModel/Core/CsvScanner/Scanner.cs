@@ -274,21 +274,21 @@ public static class Scanner
         if (delimiter == opts.DecimalSeparator)
             throw new ArgumentException("Decimal separator equals the detected delimiter.");
 
-        // When no comments were stripped the reader works on a copy of the
-        // original bytes; otherwise the effective lines are joined and
-        // re-encoded.
+        // When no comments were stripped the reader works on the original
+        // text; otherwise the effective lines are joined. Either way the text
+        // is re-encoded as UTF-8, which the reader decodes.
         byte[] readerBytes;
         // The count covers every blanked comment line, not just the leading ones. If it is zero,
-        // the lines are unchanged and the original bytes are read. Otherwise the blanked lines are
+        // the lines are unchanged and the original text is read. Otherwise the blanked lines are
         // rejoined with '\n', which keeps row positions in line with file lines.
         if (strippedLeadingCount == 0)
         {
-            readerBytes = bytes.ToArray();
+            readerBytes = Encoding.UTF8.GetBytes(encoding.GetString(bytes));
         }
         else
         {
             var joined = string.Join('\n', effectiveLines);
-            readerBytes = encoding.GetBytes(joined);
+            readerBytes = Encoding.UTF8.GetBytes(joined);
         }
         var rows = SepCsvReader.ReadAllAsListOfLists(readerBytes, delimiter, opts.Quote, cancellationToken, progress);
 
