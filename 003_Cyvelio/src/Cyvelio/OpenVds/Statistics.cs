@@ -54,15 +54,22 @@ namespace Cyvelio.OpenVds
             MaxValue = Math.Max(MaxValue, cleaned.Max());
             
             var sum = cleaned.Sum();
+            var prevCount = Count - len;
+            var prevMean = prevCount > 0 ? Sum / prevCount : 0.0;
             Sum += sum;
-            // Deviations use the running mean so far, not the final mean, so Ssq only approximates
-            // the sum of squared deviations.
-            double mean = Sum / Count;
+            // Deviations are taken from this batch's mean and then combined with the earlier
+            // total using the shift between the previous mean and the batch mean.
+            double mean = (double)sum / len;
 
             foreach (var f in cleaned)
             {
                 var value = f - mean;
                 _totalSumOfSquares += value * value;
+            }
+            if (prevCount > 0)
+            {
+                var delta = mean - prevMean;
+                _totalSumOfSquares += delta * delta * prevCount * len / Count;
             }
         }
     }
