@@ -68,9 +68,7 @@ namespace Cyvelio
 
         public static bool PathIsWellFormedUri(string path)
         {
-            Uri result = new Uri(path);
-
-            return result.IsWellFormedOriginalString();
+            return Uri.TryCreate(path, UriKind.Absolute, out Uri result) && result.IsWellFormedOriginalString();
         }
 
         /// <summary>
