@@ -80,12 +80,11 @@ namespace Cyvelio
       }
 
       /// <summary>
-      /// Throws UriFormatException for a relative or malformed path instead of returning false.
+      /// Strings that cannot be parsed as an absolute URI, such as relative paths, return false.
       /// </summary>
       public static bool PathIsWellFormedUri(string path)
       {
-         var uri = new Uri(path);
-         return uri.IsWellFormedOriginalString();
+         return Uri.TryCreate(path, UriKind.Absolute, out Uri uri) && uri.IsWellFormedOriginalString();
       }
 
       public static string noDataStrFromRaster(Raster raster)
