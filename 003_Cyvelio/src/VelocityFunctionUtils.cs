@@ -102,8 +102,8 @@ public class VelocityFunctionUtils
 
     /// <summary>
     /// Returns the velocity of the first layer whose bottom time exceeds the input; if none does,
-    /// it returns the last layer's velocity. current_time stays 0 throughout, so time must be
-    /// positive for any layer to match.
+    /// it returns the last layer's velocity. current_time follows the previous layer's bottom
+    /// time, so a time of 0 gets the first layer.
     /// </summary>
     public static double intervalVelocityFromTime(VelocityFunction int_vel, double time)
     {
@@ -116,10 +116,11 @@ public class VelocityFunctionUtils
         {
             double t = int_vel.time_velocity_list[idx].Item1 / 2000; //ms to s
             current_velocity = int_vel.time_velocity_list[idx].Item2;
-            if (t > time && current_time < time) // When current time either pass or is equal to the input time
+            if (t > time && current_time <= time) // When current time either pass or is equal to the input time
             {
                 return current_velocity;
             }
+            current_time = t;
         }
         return current_velocity;
     }
