@@ -637,9 +637,9 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
     private static Task<bool> TableExistsAsync(string gdbPath, string name) =>
         QueuedTask.Run(() =>
         {
-            using var gdb = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
             try
             {
+                using var gdb = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
                 using var definition = gdb.GetDefinition<TableDefinition>(name);
                 return definition != null;
             }
@@ -649,14 +649,19 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
             }
         });
 
-    private static Task DropTableAsync(string gdbPath, string name)
+    private static async Task DropTableAsync(string gdbPath, string name)
     {
         // Pro's Delete GP tool drops feature classes and tables uniformly
         // and takes a dataset path directly.
         string target = gdbPath + "\\" + name;
-        return Geoprocessing.ExecuteToolAsync(
+        IGPResult result = await Geoprocessing.ExecuteToolAsync(
             "management.Delete",
             new[] { target });
+        if (result.IsFailed)
+        {
+            throw new InvalidOperationException(
+                $"Delete failed for {target}: {string.Join("; ", result.ErrorMessages.Select(m => m.Text))}");
+        }
     }
 
     /// <summary>
@@ -1346,6 +1351,10 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
 
     private async Task ImportAll()
     {
+        if (IsImportInFlight)
+        {
+            return;
+        }
         string gdb = TargetGdbPath;
         if (gdb == null)
         {
@@ -1518,7 +1527,18 @@ internal class LasScannerPaneViewModel : TOCMapPaneProviderPane
 
             // An existing table is either dropped (Overwrite ticked) or the
             // file is skipped.
-            if (await ResolveTableCollisionAsync(gdb, intendedName) == CollisionResolution.Skip)
+            CollisionResolution collision;
+            try
+            {
+                collision = await ResolveTableCollisionAsync(gdb, intendedName);
+            }
+            catch (Exception ex)
+            {
+                f.State = CsvFileState.ImportFailed;
+                failures.AppendLine($"{f.Name}: {ex.Message}");
+                continue;
+            }
+            if (collision == CollisionResolution.Skip)
             {
                 f.State = CsvFileState.SkippedCollision;
                 dataFcSkipped++;
