@@ -684,7 +684,7 @@ namespace Cyvelio
 				else
 				{
 					// This means the feature was not found
-					return (object)new Exception("Feature was not found");
+					throw new Exception("Feature was not found");
 				}
 
 
