@@ -417,7 +417,7 @@ namespace Cyvelio
             return QueuedTask.Run(() =>
             {
                 var fcdef = featureClass.GetDefinition();
-                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(fcdef, attributes);
+                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(fcdef, attributes) ?? new Dictionary<string, object>();
                 var shapefield = fcdef.GetShapeField();
                 // The geometry is written under the shape field name. It overwrites any value that
                 // key got from the attributes.
@@ -582,7 +582,7 @@ namespace Cyvelio
                 var fclassdef = featureClass.GetDefinition();
 
                
-                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(fclassdef,attributes);
+                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(fclassdef,attributes) ?? new Dictionary<string, object>();
                 var shapeField = fclassdef.GetShapeField();
                 // The geometry always replaces the stored shape. A null geometry is written as a
                 // null shape.
@@ -625,7 +625,7 @@ namespace Cyvelio
         {
             return QueuedTask.Run(() =>
             {
-                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(featureLayer.GetFeatureClass().GetDefinition(), attributes);
+                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(featureLayer.GetFeatureClass().GetDefinition(), attributes) ?? new Dictionary<string, object>();
                 
 
                 var editOperation = new EditOperation();
@@ -662,7 +662,7 @@ namespace Cyvelio
             return QueuedTask.Run(() =>
             {
                 var fcdef = featureLayer.GetFeatureClass().GetDefinition();
-                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(fcdef, attributes);
+                var rowValues_dict = FeatureClassUtils.jsonDictionaryToTypedDictionary(fcdef, attributes) ?? new Dictionary<string, object>();
 
                 // Geometry is projected into the feature class's spatial reference only when it
                 // has one that differs. A geometry with no spatial reference is passed through
