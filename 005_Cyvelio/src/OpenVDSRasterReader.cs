@@ -281,8 +281,8 @@ namespace Cyvelio
                             double rNormalized = (rFull-traceMin) / xFullSteps;
                             double cNormalized = (cFull-sampleMin) / yFullSteps;
                             // The source position in the downloaded LOD image is
-                            var sourceIndexR = (long)rNormalized;
-                            var sourceIndexC = (long)cNormalized;
+                            var sourceIndexR = Math.Min((long)rNormalized, shape[0] - 1);
+                            var sourceIndexC = Math.Min((long)cNormalized, shape[1] - 1);
                             // note the column-major order, as HxWxD. (could also use GetByteStrideDim0() etc)
                             var sourceIndex = sourceIndexC * shape[0] + sourceIndexR;
                             var v = transposedData[sourceIndex];
