@@ -16,7 +16,7 @@ public class DepthConvertUtils
     {
         (vdsUrl, vdsConnectionStr) = Cyvelio.CloudUtils.BuildVdsUrlAndConnectionString(vdsUrl, vdsConnectionStr);
 
-        CyvelioOpenVDSManaged.OpenVDSWrapper vdsReader = new CyvelioOpenVDSManaged.OpenVDSWrapper(vdsUrl, vdsConnectionStr);
+        using CyvelioOpenVDSManaged.OpenVDSWrapper vdsReader = new CyvelioOpenVDSManaged.OpenVDSWrapper(vdsUrl, vdsConnectionStr);
         if (vdsReader.IsInvalid())
         {
             return (false, "Failed to open Vds file: " + vdsUrl);

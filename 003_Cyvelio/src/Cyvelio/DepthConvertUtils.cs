@@ -317,7 +317,7 @@ namespace Cyvelio
         {
             (vdsUrl, vdsConnectionStr) = Cyvelio.CloudUtils.BuildVdsUrlAndConnectionString(vdsUrl, vdsConnectionStr);
 
-            var vdsFile = new OpenVDSWrapper(vdsUrl, vdsConnectionStr);
+            using var vdsFile = new OpenVDSWrapper(vdsUrl, vdsConnectionStr);
             if (vdsFile.IsInvalid())
             {
                 return (false, "Failed to open VDS file: " + vdsUrl);
