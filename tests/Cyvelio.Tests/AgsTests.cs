@@ -65,7 +65,8 @@ public class AgsTests : IDisposable
         Assert.Equal(("GEOL_TOP", "GEOL_BASE"), item.Scanner.GroupRows("GEOL").DepthColumnsWithData());
 
         var provider = new AGSProviderFile(item.Scanner, item.ReadSettings);
-        var logs = await provider.GetLogData("BH1", "GEOL", new List<string> { "GEOL_DESC" });
+        // A heading the group does not have gets no log; the others are read.
+        var logs = await provider.GetLogData("BH1", "GEOL", new List<string> { "GEOL_DESC", "GEOL_LEG" });
 
         var desc = Assert.Single(logs);
         Assert.Equal(LogCategory.Y_Depth_interval, desc.Category);
@@ -176,6 +177,9 @@ public class AgsTests : IDisposable
             builder.Create(new FeatureClassDescription("BH_LOCA", new[] { FieldDescription.CreateStringField("LOCA_ID", 20) },
                 new ShapeDescription(GeometryType.Point, sr) { HasZ = true }));
             builder.Create(new TableDescription("BH_PROJ", new[] { FieldDescription.CreateStringField("PROJ_NAME", 50) }));
+            // Another cluster whose stem starts with this one's: it stays out of the copy.
+            builder.Create(new FeatureClassDescription("BH2_LOCA", new[] { FieldDescription.CreateStringField("LOCA_ID", 20) },
+                new ShapeDescription(GeometryType.Point, sr) { HasZ = true }));
             Assert.True(builder.Build());
             using var loca = gdb.OpenDataset<FeatureClass>("BH_LOCA");
             // BH1 in the right column, BH3 in the top row, BH2 east of the raster.
@@ -211,6 +215,7 @@ public class AgsTests : IDisposable
         Assert.Equal(0.0, z["BH2"]);
         using var outProj = outGdb.OpenDataset<Table>("BH_PROJ");
         Assert.Equal(1, outProj.GetCount());
+        Assert.DoesNotContain(outGdb.GetDefinitions<FeatureClassDefinition>(), d => d.GetName() == "BH2_LOCA");
     }
 
     /// <summary>

@@ -66,6 +66,7 @@ public partial class CloudTests
 
         Assert.True(provider.IsExisting($"s3://{name}/volumes/a.vds"));
         Assert.True(provider.IsExisting($"s3://{name}/volumes/deep/"));
+        Assert.False(provider.IsExisting($"s3://{name}/volumes/de"));
         Assert.False(provider.IsExisting($"s3://{name}/volumes/c.vds"));
     }
 

@@ -202,9 +202,14 @@ public partial class CloudTests : IClassFixture<StorageEmulators>, IDisposable
         args.RegisterToLookup();
         Assert.Same(config, GroundModelCore.Resolve<ICloudLookupService>().Lookup(url));
         // Get Presigned Download URL asks the connection's provider for each URL.
-        var presigned = DataProviderFactory.BuildDataProvider(args.ConnectionConfig)!.GeneratePresignedUrl(url, 1);
+        var provider = DataProviderFactory.BuildDataProvider(args.ConnectionConfig)!;
+        var presigned = provider.GeneratePresignedUrl(url, 1);
         using var http = new HttpClient();
         Assert.Equal(Sample, await http.GetStringAsync(presigned));
+        // A blob whose name has a space is signed under that name.
+        new Azure.Storage.Blobs.BlobServiceClient(config.GetConnectionString()).GetBlobContainerClient(name).GetBlobClient("a b.vds").Upload(BinaryData.FromString(Sample));
+        var spaced = provider.BuildUrl(new StorageItem(StorageItem.ITEM_TYPE.Object, new Bucket(name, string.Empty), "a b.vds", Sample.Length, string.Empty));
+        Assert.Equal(Sample, await http.GetStringAsync(provider.GeneratePresignedUrl(spaced, 1)));
     }
 
     /// <summary>

@@ -263,7 +263,10 @@ public class CsvImportTests
     public async Task LasLogImportsAsZFeatureClassWithSectionsTable()
     {
         var file = Scanned("w7.las", Las);
+        // The pane scans again when an option changes; the rebuilt columns keep the Z role.
+        file.PopulateColumnsFromScan();
         Assert.Equal("column:0", file.SelectedZCoordinate);
+        Assert.Contains(file.Columns, c => c.Role == ColumnRole.Z);
         var block = file.ScanResult.MetadataBlock;
         // The pane's auto-resolved settings: mnemonics from the ~Well section, Z sign from the depths.
         file.XMnemonic = LasLocationMnemonics.Resolve(block, LasLocationMnemonics.DefaultXCandidates)?.Item1;
@@ -350,6 +353,14 @@ public class CsvImportTests
         ImportResult all = await target.WriteAsync(file.ScanResult, Resolve(file), Geometry(file), new ImportOptions(gdb, "cells2", CollisionAction.Append), null);
         Assert.Equal((9, 1), (all.RowsInserted, all.RowsSkipped));
         Assert.Equal(new object[] { 10, 11, null, 14, null }, Rows(gdb, "cells2").Select(x => x["Temp"]).Take(5));
+    }
+
+    [Fact]
+    public void Windows1252FileIsReadInThatEncodingByTheFullAndTheSampledScan()
+    {
+        var bytes = System.Text.Encoding.Latin1.GetBytes("X,Y,Site\n1,2,Rivière\n3,4,Côte\n");
+        foreach (var opts in new[] { ScanOptions.Default, ScanOptions.Default with { MaxScanRows = 250 } })
+            Assert.Contains(Scanner.ScanCsv(bytes, opts).DataRows, r => r[2] == "Rivière");
     }
 
     [Fact]

@@ -202,6 +202,27 @@ public class ModuleTests
     }
 
     [Fact]
+    public async Task ARunningJobCanBeStoppedAndEndsAsItsLastStepDid()
+    {
+        var jobs = GroundModelCore.Resolve<IJobManager>();
+        var release = new ManualResetEventSlim();
+        var name = $"copy-{Guid.NewGuid():N}";
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        jobs.Add(new Func<TaskResult>[] { () => { release.Wait(); return new TaskResult(true); } }, name);
+        SynchronizationContext.SetSynchronizationContext(context);
+        var job = jobs.WorkItems.Single(j => j.Name == name);
+        await WaitUntil(() => job.State == JobState.Running);
+
+        var row = new JobInfoViewModel(job);
+        Assert.True(row.StopCmd.CanExecute(null));
+        row.StopCmd.Execute(null);
+        release.Set();
+        await job.Task;
+        Assert.Equal("Success", job.StatusAsString);
+    }
+
+    [Fact]
     public async Task AJobWhoseFirstStepFailsEndsFailed()
     {
         var jobs = GroundModelCore.Resolve<IJobManager>();

@@ -167,12 +167,13 @@ public class RasterTests : IDisposable
 
     /// <summary>
     /// A seabed at 1000 ms two-way time (stored negative down, as an elevation), 1500 m/s water above
-    /// it and 2000 m/s ground below, over a 2 x 2 grid of 10 m cells from (1000, 1980).
+    /// it and 2000 m/s ground below, over a 2 x 2 grid of 10 m cells from (1000, 1980); or the
+    /// given seabed value in the given unit.
     /// </summary>
-    private SimpleSeabedVelocityModel SeabedModel()
+    private SimpleSeabedVelocityModel SeabedModel(ZUnit unit = ZUnit.ms, float seabed = -1000)
     {
-        WriteTiff("seabed.tif", new float[,] { { -1000, -1000 }, { -1000, -1000 } });
-        var model = new SimpleSeabedVelocityModel(new RasterZSource(new ProInputItem("seabed", _dir, "seabed.tif")), ZUnit.ms, 1500, 2000);
+        WriteTiff($"seabed-{unit}.tif", new float[,] { { seabed, seabed }, { seabed, seabed } });
+        var model = new SimpleSeabedVelocityModel(new RasterZSource(new ProInputItem("seabed", _dir, $"seabed-{unit}.tif")), unit, 1500, 2000);
         model.initialize();
         return model;
     }
@@ -185,6 +186,9 @@ public class RasterTests : IDisposable
         Assert.Equal(new double?[] { 450, 750, 1250 }, model.timesToDepths(1005, 1995, new double[] { 600, 1000, 1500 }, Utm31, false));
         Assert.Equal(new double?[] { 600, 1500 }, model.depthsToTimes(1005, 1995, new double[] { 450, 1250 }, Utm31, false));
         Assert.Null(model.timeToDepth(5000, 5000, 600, Utm31, false));
+        // The same seabed given in feet: 750 m is 2460.63 ft.
+        var feet = SeabedModel(ZUnit.ft, -750 / 0.3048f).timesToDepths(1005, 1995, new double[] { 600, 1000, 1500 }, Utm31, false);
+        Assert.Equal(new double[] { 450, 750, 1250 }, feet.Select(d => Math.Round(d!.Value, 2)));
     }
 
     [Fact]

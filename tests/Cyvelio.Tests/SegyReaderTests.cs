@@ -30,6 +30,9 @@ public class SegyReaderTests
             var extents = SeismicCubeExtents.GenerateFromSeismicIndex(index, vertical);
             Assert.Equal((10, 12, 2, 2), (extents.IExtent.First, extents.IExtent.Last, extents.IExtent.Step, extents.IExtent.Count));
             Assert.Equal((100, 104, 2, 3), (extents.JExtent.First, extents.JExtent.Last, extents.JExtent.Step, extents.JExtent.Count));
+            // A scan of the file finds the same line ranges and steps.
+            var scanned = SeismicCubeExtents.GenerateFromFile(fileReader);
+            Assert.Equal((10, 12, 2, 100, 104, 2), (scanned.IExtent.First, scanned.IExtent.Last, scanned.IExtent.Step, scanned.JExtent.First, scanned.JExtent.Last, scanned.JExtent.Step));
 
             var reader = new SegyBulkReader(fileReader, extents, index);
             var cube = reader.Read(1, 1, 1, 1, 2, 3);

@@ -93,6 +93,23 @@ public class SegyScannerTests : IDisposable
     }
 
     [Fact]
+    public void ThreeDVolumeCachesTheInlinesOfADescendingSurvey()
+    {
+        // Inline 12 is written first, then inline 10: the inline step is -2.
+        var path = SegyFile.Write(Path.Combine(_dir, "desc.sgy"), SegyFile.Cube().OrderByDescending(t => t.Inline).ToList());
+        using var volume = new Seismic3DVolume(SeismicAccessorFactory.Create(path, null), 189, 193);
+
+        volume.BuildCache();
+
+        Assert.Equal(-2, volume.InlineStep);
+        Assert.Equal((0L, 2L), volume.inline_cache[12]);
+        Assert.Equal((3L, 5L), volume.inline_cache[10]);
+        Assert.Equal((100, 104), volume.MinMaxCrosslineNumber());
+        // Trace 1 is on the current (first) inline: sample 2 of the cube's trace 4.
+        Assert.Equal(42f, volume.GetSample(1, 2));
+    }
+
+    [Fact]
     public void TracePositionsApplyTheCoordinateScalarAndConvertSecondsOfArc()
     {
         var path = SegyFile.Write(Path.Combine(_dir, "arc.sgy"), SegyFile.Cube(), scalar: -100);
@@ -109,6 +126,12 @@ public class SegyScannerTests : IDisposable
         Assert.Equal(3, coordinates.Count);
         Assert.Equal(500050 / 3600.0, coordinates[1].X, 9);
         Assert.Equal(6500025 / 3600.0, coordinates[1].Y, 9);
+
+        // The preview's scaler override (0.01, a plain multiplier) scales the trace table as it scales the preview.
+        scanner.ApplyScalars = true;
+        scanner.MapPreviewScalerOverride = 0.01;
+        scanner.ApplyMapPreviewScalerOverride = true;
+        Assert.Equal(500000.0, scanner.TraceHeaders.First(t => t.TraceNr == 1).EnsembleXCoordinate, 6);
     }
 
     private sealed class ImportProgress : IProgressValueCounter
@@ -194,6 +217,14 @@ public class SegyScannerTests : IDisposable
         Assert.Equal(12345, SEGYScannerViewModel.ApplyScalar(12345, -1));
         Assert.Equal(12345, SEGYScannerViewModel.ApplyScalar(12345, 0));
         Assert.Equal(12345, SEGYScannerViewModel.ApplyScalar(12345, 1));
+
+        // A header elevation scalar of 0 (as written here) leaves the receiver elevation unscaled.
+        var path = SegyFile.Write(Path.Combine(_dir, "elevation.sgy"), SegyFile.Cube());
+        SetTraceHeaderField(path, 0, 41, 4, 250);
+        var scanner = OpenInScanner(path);
+        scanner.SampleViewerMouseTrace = 1;
+        scanner.ElevationScalarComboIndex = 1;
+        Assert.Equal(250, scanner.ScaledDepth(0, 41, 4));
     }
 
     [Fact]

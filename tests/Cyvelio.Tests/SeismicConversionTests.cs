@@ -154,6 +154,17 @@ public partial class SeismicConversionTests : IDisposable
     }
 
     [Fact]
+    public void SegyToZgyInDepthWritesItsVerticalUnitAsMetres()
+    {
+        var zgy = Path.Combine(_dir, "depth.zgy");
+
+        new SegyToZgy(Cube(), zgy, VerticalDomain.Depth).Run();
+
+        using var reader = VolumeReaderFactory.CreateStandaloneVolumeReader(zgy, VolumeReaderType.ZGY);
+        Assert.Equal(("m", 1.0), (reader.Metadata.ZUnitName, reader.Metadata.ZUnitFactor));
+    }
+
+    [Fact]
     public void CubeFieldsOfA3DVolumeHoldItsGridCornersAndStatistics()
     {
         var vds = ToVds(Cube(), false);
@@ -174,7 +185,8 @@ public partial class SeismicConversionTests : IDisposable
         Assert.Equal(54.0, fields["SampleMax"]);
         // Every inline counts: the samples n * 10 + k of traces n = 0..5 average 27.
         Assert.Equal(27.0, (double)fields["SampleAvg"], 6);
-        // Ssq is the exact sum of squared deviations over both inlines.
+        // Ssq is the exact sum of squared deviations from 27 over both inlines: 10 within each
+        // trace and 5 * 25^2, 5 * 15^2 or 5 * 5^2 for each trace's offset.
         Assert.Equal(Math.Sqrt((60 + 2 * 5 * (625 + 225 + 25)) / 30.0), (double)fields["SampleStdDev"], 6);
         Assert.Equal("Time", fields["SeismicZDomain"]);
         Assert.StartsWith("[{", (string)fields["Histogram"]);
@@ -207,6 +219,18 @@ public partial class SeismicConversionTests : IDisposable
     }
 
     [Fact]
+    public void TwoDVdsRasterReadStartsAtTheFirstRequestedSample()
+    {
+        using var reader = new OpenVDSRasterReader(ToVds(Line(), true));
+
+        // Traces 1..4 and samples 2..3, 1-based: samples 1 and 2 of each trace, sample by sample.
+        var raster = reader.read(4, 2, 1, 4, 2, 3);
+        var samples = new float[8];
+        Buffer.BlockCopy(Convert.FromBase64String(raster.data), 0, samples, 0, 32);
+        Assert.Equal(new float[] { 1, 11, 21, 31, 2, 12, 22, 32 }, samples);
+    }
+
+    [Fact]
     public void LongLineStatisticsCountTheSamplesReadAtTheCoarserLevel()
     {
         // 5000 traces are read at LOD 1, every other trace and sample: the traces read alternate
@@ -220,6 +244,18 @@ public partial class SeismicConversionTests : IDisposable
 
         Assert.Equal(10.0, (double)fields["SampleStdDev"], 6);
         Assert.Equal(reader.Histogram().Bins().Sum(), reader.Histogram().SampleCount);
+    }
+
+    [Fact]
+    public void CoarseReadOfAVdsWithoutLodLevelsKeepsTheSamplesTheVolumeHas()
+    {
+        // Level 1 is taken from level 0, every other trace and sample; the request runs past the
+        // four traces, and the cells beyond them stay 0.
+        var vds = Path.Combine(_dir, "line.vds");
+        Assert.True(SegyToVds.Run(new SegyToVdsRunOptionsBuilder().WithInputFiles(Line()).WithOutput(vds).WithIs2D(true).WithLodLevels(0).Build()).isSuccess);
+        using var reader = new OpenVDSReader(vds);
+
+        Assert.Equal(new float[] { 0, 2, 4, 20, 22, 24, 0, 0, 0 }, reader.Read(new long[] { 0, 0, 0 }, new long[] { 3, 3, 0 }, 1));
     }
 
     [Fact]

@@ -112,6 +112,11 @@ public class ViewerTests : IDisposable
         var query = Assert.IsType<QueryResult>(result);
         Assert.Equal(new[] { "W10", "W30" }, query.features.Select(f => f.attributes["WellName"]));
         Assert.Equal(30.0, query.features[1].geometry!["x"]!.GetValue<double>());
+
+        // Asked in another spatial reference, the answer is labelled with that one.
+        var projected = await Answer(callback => Bridge<FeatureClassBridge>(callback)
+            .Query(gdbUri, "Wells", "", "WellName", returnGeometry: true, outSR: "{\"wkid\":4326}", objectIds: null));
+        Assert.Equal(4326, Assert.IsType<QueryResult>(projected).spatialReference!["wkid"]!.GetValue<int>());
     }
 
     [Fact]
@@ -152,6 +157,11 @@ public class ViewerTests : IDisposable
         var samples = Assert.IsType<GetSamplesResult>(result).samples;
         Assert.Equal(new[] { 0, 1 }, samples.Select(s => s.locationId));
         Assert.Equal(new[] { 2.0, 6.0 }, samples.Select(s => Math.Round(s.value, 3)));
+
+        // Points without a spatial reference are taken in the raster's.
+        var bare = await Answer(callback => Bridge<RasterDatasetBridge>(callback)
+            .Samples(new Uri(tif).AbsoluteUri, 0, """{"points":[[1015,1998]]}""", "esriGeometryMultipoint"));
+        Assert.Equal(2.0, Math.Round(Assert.Single(Assert.IsType<GetSamplesResult>(bare).samples).value, 3));
     }
 
     [Fact]
