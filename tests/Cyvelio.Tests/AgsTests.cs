@@ -10,7 +10,7 @@ using Cyvelio.UI.AdjustZ;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// AGS files (J27: scan, validate, merge) and adjusting borehole Z to a surface (J28).
+/// AGS files (scan, validate, merge) and adjusting borehole Z to a surface.
 /// </summary>
 public class AgsTests : IDisposable
 {
@@ -47,7 +47,7 @@ public class AgsTests : IDisposable
     }
 
     [Fact]
-    public async Task J27_AgsFileWithLocaAndDepthGroupScansAndReadsDepthLogs()
+    public async Task AgsFileWithLocaAndDepthGroupScansAndReadsDepthLogs()
     {
         var path = Write("site.ags", Loca +
             "\"DATA\",\"BH1\",\"500000.00\",\"200000.00\",\"45.20\"\r\n" +
@@ -76,7 +76,7 @@ public class AgsTests : IDisposable
     }
 
     [Fact]
-    public async Task J27_TwoAgsFilesMergeAndThePrecheckReportsADuplicateLoca()
+    public async Task TwoAgsFilesMergeAndThePrecheckReportsADuplicateLoca()
     {
         var a = Write("a.ags", Loca + "\"DATA\",\"BH1\",\"1.00\",\"2.00\",\"3.00\"\r\n\r\n" + Geol + "\"DATA\",\"BH1\",\"0.00\",\"1.00\",\"Clay\"\r\n");
         var b = Write("b.ags", Loca + "\"DATA\",\"BH2\",\"4.00\",\"5.00\",\"6.00\"\r\n");
@@ -166,7 +166,7 @@ public class AgsTests : IDisposable
     }
 
     [Fact]
-    public async Task J28_AdjustZRewritesLocaZFromTheSurfaceAndCopiesItsCompanionTable()
+    public async Task AdjustZRewritesLocaZFromTheSurfaceAndCopiesItsCompanionTable()
     {
         var input = Path.Combine(_dir, "in.gdb");
         var output = Path.Combine(_dir, "out.gdb");

@@ -10,8 +10,8 @@ using Cyvelio.UI;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// Cloud connections and storage browsing (J23) and VDS copies between local disk, S3 and Azure
-/// (J20, J21), from their panes' view models against the storage emulators (StorageEmulators);
+/// Cloud connections and storage browsing and VDS copies between local disk, S3 and Azure,
+/// from their panes' view models against the storage emulators (StorageEmulators);
 /// then the rules of the URLs and connection strings. The data providers alone are tested in
 /// CloudTests.Providers.cs. The module tests start and stop GroundModelCore, whose services these
 /// tests use, so they run apart (one collection).

@@ -12,7 +12,7 @@ using Cyvelio.Metadata;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// CSV and LAS import into the stand-in geodatabase (J24, J25) and well registration (J26). The
+/// CSV and LAS import into the stand-in geodatabase and well registration. The
 /// panes cannot run here (they reach WPF's CommandManager), so each test joins the classes right
 /// below them as the panes do. The geodatabase paths are Windows paths, as the program builds them
 /// (it splits and joins dataset paths on '\'); the stand-in keeps each one in memory.

@@ -18,7 +18,7 @@ using Microsoft.IdentityModel.Tokens;
 
 namespace Cyvelio.Tests;
 
-// Licensing (J2 sign-in and seats, J3 offline licence file): only refusals are tested. No key the
+// Licensing (sign-in and seats, the offline licence file): only refusals are tested. No key the
 // product accepts exists; the licence server is the refusing stand-in that config.json points at.
 public class LicensingTests
 {

@@ -17,7 +17,7 @@ using FieldDescription = ArcGIS.Core.Data.DDL.FieldDescription;
 
 namespace Cyvelio.Tests;
 
-/// <summary>Dataset metadata (J31), settings pages (J33), help (J34) and seismic URL re-pointing (J35).</summary>
+/// <summary>Dataset metadata, settings pages, help and seismic URL re-pointing.</summary>
 public class MetadataTests
 {
     [Fact]
@@ -127,8 +127,8 @@ public class MetadataTests
     }
 }
 
-// The jobs that run inside the loaded add-in: dataset metadata in a project's map (J31), the settings
-// pages (J33) and help (J34).
+// The jobs that run inside the loaded add-in: dataset metadata in a project's map, the settings
+// pages and help.
 [Collection("Licence server")]
 public class MetadataAddInTests
 {

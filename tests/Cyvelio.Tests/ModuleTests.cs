@@ -38,8 +38,8 @@ public class AddInCollection : ICollectionFixture<AddInFixture>
 {
 }
 
-// Add-in start and stop, project settings and the job queue (J1, J32), and the seat consumption of
-// J2 from the start. The licence server stand-in listens on the address config.json names, so these
+// Add-in start and stop, project settings and the job queue, and the seat consumption of
+// sign-in from the start. The licence server stand-in listens on the address config.json names, so these
 // run apart from the other tests that start it.
 [Collection("Licence server")]
 public class ModuleTests

@@ -12,7 +12,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// The SEG-Y scanner (J11-J14) on small SEG-Y files written here: headers and their CSV export,
+/// The SEG-Y scanner on small SEG-Y files written here: headers and their CSV export,
 /// a 2D line's samples, trace positions for the map, and the import as line features.
 /// </summary>
 public class SegyScannerTests : IDisposable

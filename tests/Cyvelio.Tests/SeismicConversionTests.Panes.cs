@@ -9,8 +9,8 @@ using OpenVDSInterop;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// The jobs as their dock panes run them: J22's vertical offsets, J15's name clashes, J18's
-/// volume outlines and J30's VDS conversion, through the job manager and the stand-in geodatabase.
+/// The jobs as their dock panes run them: vertical offsets, NetCDF name clashes, 3D
+/// volume outlines and time/depth conversion of a VDS, through the job manager and the stand-in geodatabase.
 /// </summary>
 public partial class SeismicConversionTests
 {

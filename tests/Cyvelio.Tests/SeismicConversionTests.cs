@@ -12,7 +12,7 @@ using NetCdfHeaderField = Cyvelio.GroundModel.Core.NetCdf.HeaderFieldData;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// SEG-Y to NetCDF, VDS and ZGY (J15-J17), 3D volumes and 2D lines to features (J18, J19), over
+/// SEG-Y to NetCDF, VDS and ZGY, 3D volumes and 2D lines to features, over
 /// the native and host stand-ins, on small SEG-Y files the tests write.
 /// </summary>
 // The panes take their job queue from GroundModelCore, which the module tests start and stop with

@@ -12,7 +12,7 @@ using FieldDescription = ArcGIS.Core.Data.DDL.FieldDescription;
 namespace Cyvelio.Tests;
 
 /// <summary>
-/// The embedded viewer (J4–J10) below its WebView2 view: the add-in is loaded into the host
+/// The embedded viewer below its WebView2 view: the add-in is loaded into the host
 /// stand-in, a project and a map are opened, and the viewer pane opens on the map without its view,
 /// so what the pane hands to the page is read from its message event. The add-in is loaded as the
 /// module tests load it, so these run in their collection.
