@@ -6,7 +6,7 @@ using ArcGIS.Desktop.Framework.Threading.Tasks;
 namespace Cyvelio.CsvScanner {
 
     /// <summary>
-    /// Step 7a read-only helper. Given the user-picked VDS location in the Log
+    /// Read-only helper. Given the user-picked VDS location in the Log
     /// Dataset SR, project it into the Wells SR and return all wells sorted by
     /// distance in meters ascending — geodetic for geographic SRs, planar
     /// (converted from map linear units) otherwise.

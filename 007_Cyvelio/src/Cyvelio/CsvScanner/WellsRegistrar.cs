@@ -6,7 +6,7 @@ using ArcGIS.Desktop.Framework.Threading.Tasks;
 namespace Cyvelio.CsvScanner {
 
     /// <summary>
-    /// Step 7b register flow. Each step runs on the MCT (fast, single-row
+    /// Registers a log against a well. Each step runs on the MCT (fast, single-row
     /// DB work):
     ///
     ///   1. Ensure a 1:M linker table exists for the Wells FC — create it on

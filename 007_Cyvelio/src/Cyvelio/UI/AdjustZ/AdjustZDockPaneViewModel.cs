@@ -248,7 +248,7 @@ namespace Cyvelio.UI.AdjustZ
                     OutputWorkspacePath: OutputGdb);
 
                 var service = new AdjustZService(new FeatureClassEditor(), new GeoprocessingCopyWorker());
-                // The service runs on the Pro main CIT thread, which the geodatabase edits it
+                // The service runs on the MCT (QueuedTask), which the geodatabase edits it
                 // makes require.
                 var result = await QueuedTask.Run(() => service.RunAsync(req, progress, ct));
 
