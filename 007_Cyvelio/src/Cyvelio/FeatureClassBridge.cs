@@ -161,7 +161,7 @@ namespace Cyvelio
             }
             else
             {
-                var flTask = QueuedTask.Run(() =>
+                var rasterTask = QueuedTask.Run(() =>
                 {
                     // The table connection stays open only while the raster read runs.
                     using (var tc = new TableConnection(gdb, featureclass))
@@ -169,7 +169,7 @@ namespace Cyvelio
                         return SeismicLineData.ReadRasterDataFromUrlRasterDataset(tc.featureClass, url, width, height, traceMin, traceMax, sampleMin, sampleMax);
                     }
                 });
-                jsonResult = TaskToJSONString(flTask, System.Reflection.MethodInfo.GetCurrentMethod());
+                jsonResult = TaskToJSONString(rasterTask, System.Reflection.MethodInfo.GetCurrentMethod());
             }
             return jsonResult;
         }
@@ -198,7 +198,7 @@ namespace Cyvelio
 
         public string SeismicInfo(string gdb, string featureclass, string objectIds)
         {
-            var fl = QueuedTask.Run(() =>
+            var seismicInfoTask = QueuedTask.Run(() =>
             {
                 // gdb is required here and must be a valid URI; there is no shapefile fallback,
                 // and a null gdb faults the task.
@@ -209,7 +209,7 @@ namespace Cyvelio
 
             });
             string jsonResult;
-            jsonResult = TaskToJSONString(fl, System.Reflection.MethodInfo.GetCurrentMethod());
+            jsonResult = TaskToJSONString(seismicInfoTask, System.Reflection.MethodInfo.GetCurrentMethod());
             return jsonResult;
         }
 

@@ -360,9 +360,9 @@ public class OpenCVUtils
 
     private static double ZScoreToRange(Mat img, double zScore)
     {
-        var lu = Cyvelio.OpenCVUtilities.OpenCVUtils.MeanStdDev(img);
-        var mean = lu[0];
-        var std = lu[1];
+        var meanStdDev = Cyvelio.OpenCVUtilities.OpenCVUtils.MeanStdDev(img);
+        var mean = meanStdDev[0];
+        var std = meanStdDev[1];
         // A z-score of 2 on mean 10, std 5 gives 20.
         var range_val = mean + (zScore * std);
         return range_val;
@@ -370,9 +370,9 @@ public class OpenCVUtils
 
     public static double[] ZScoreToRange(Mat img, double zScore1, double zScore2)
     {
-        var lu = Cyvelio.OpenCVUtilities.OpenCVUtils.MeanStdDev(img);
-        var mean = lu[0];
-        var std = lu[1];
+        var meanStdDev = Cyvelio.OpenCVUtilities.OpenCVUtils.MeanStdDev(img);
+        var mean = meanStdDev[0];
+        var std = meanStdDev[1];
         var x = mean + (zScore1 * std);
         var y = mean + (zScore2 * std);
         return new double[] { x, y };
@@ -475,8 +475,8 @@ public class OpenCVUtils
 
         if (scale)
         {
-            var mmr = OpenCVUtils.ZScoreToRange(img, zScoreLower, zScoreUpper);
-            ClampImageInPlace(returned, (float)mmr[0], (float)mmr[1]);
+            var clampRange = OpenCVUtils.ZScoreToRange(img, zScoreLower, zScoreUpper);
+            ClampImageInPlace(returned, (float)clampRange[0], (float)clampRange[1]);
         }
         // if we have a *.tif file but a colormapping, let the tiff writer
         // handle writing just 1 channel

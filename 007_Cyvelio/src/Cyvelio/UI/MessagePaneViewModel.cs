@@ -33,8 +33,8 @@ namespace Cyvelio.UI
         private List<MessageItem> _filteredMessages;
         private string _heading = "Messages";
         private int currentModeIndex_;
-        private FlowDocument myFlowDocument;
-        private Paragraph myParagraph1;
+        private FlowDocument messageDocument;
+        private Paragraph messageParagraph;
 
         /// <summary>
         /// Initializes a new instance of the MessagePaneViewModel class.
@@ -46,9 +46,9 @@ namespace Cyvelio.UI
             ClearMessagesCmd = new RelayCommand(ExecutedClearCommand, CanExecuteClearCommand, true);
             OpenBrowserConsoleCmd = new RelayCommand(ExecutedOpenBrowserConsoleCommand, CanExecuteOpenBrowserConsoleCommand, true);
             
-            myFlowDocument = new FlowDocument();
-            myParagraph1 = new Paragraph();
-            myFlowDocument.Blocks.Add(myParagraph1);
+            messageDocument = new FlowDocument();
+            messageParagraph = new Paragraph();
+            messageDocument.Blocks.Add(messageParagraph);
         }
 
         public string Heading
@@ -103,10 +103,10 @@ namespace Cyvelio.UI
             content.MessageTextEditor.Document.Blocks.Clear();
             // A new paragraph and document replace the old ones, so later appends go to the
             // paragraph that is actually displayed.
-            myParagraph1 = new Paragraph();
-            myFlowDocument = new FlowDocument();
-            myFlowDocument.Blocks.Add(myParagraph1);
-            content.MessageTextEditor.Document = myFlowDocument;
+            messageParagraph = new Paragraph();
+            messageDocument = new FlowDocument();
+            messageDocument.Blocks.Add(messageParagraph);
+            content.MessageTextEditor.Document = messageDocument;
             foreach (var msgItem in Messages)
             {
                 AddMessageItemToTextLog(msgItem);
@@ -133,10 +133,10 @@ namespace Cyvelio.UI
 
             // Same reset as in UpdateTextLogFromMessages, so appends after a clear land in the
             // displayed document.
-            myParagraph1 = new Paragraph();
-            myFlowDocument = new FlowDocument();
-            myFlowDocument.Blocks.Add(myParagraph1);
-            content.MessageTextEditor.Document = myFlowDocument;
+            messageParagraph = new Paragraph();
+            messageDocument = new FlowDocument();
+            messageDocument.Blocks.Add(messageParagraph);
+            content.MessageTextEditor.Document = messageDocument;
         }
 
         private void ExecutedOpenBrowserConsoleCommand()
@@ -281,14 +281,14 @@ namespace Cyvelio.UI
 
             // Normal mode leaves out the timestamp; detailed mode puts it first.
             if (LogModeIsNormal())
-                myParagraph1.Inlines.AddRange(new List<Run>() { runLogLevel, runMessage });
+                messageParagraph.Inlines.AddRange(new List<Run>() { runLogLevel, runMessage });
             else
-                myParagraph1.Inlines.AddRange(new List<Run>() { runDate, runLogLevel, runMessage });
+                messageParagraph.Inlines.AddRange(new List<Run>() { runDate, runLogLevel, runMessage });
 
             var content = Content as MessagePaneView;
             // The document is assigned again before scrolling, so the editor shows the paragraph
             // just extended and the newest line is visible.
-            content.MessageTextEditor.Document = myFlowDocument;
+            content.MessageTextEditor.Document = messageDocument;
                         
             // Scroll to the bottom of the text editor
             content.ScrollViewer.ScrollToBottom();
