@@ -5,7 +5,7 @@ using System.Windows.Controls;
 namespace Cyvelio.UI
 {
     /// <summary>
-    /// Interaction logic for SegyScannerExport.xaml
+    /// Interaction logic for SEGYScannerImport.xaml
     /// </summary>
     public partial class SEGYScannerImport : UserControl
     {
