@@ -37,7 +37,7 @@ public sealed class PreambleTableWriter
                 if (entries.Count == 0)
                     return new ImportResult(Success: true, FeatureClassPath: "", RowsInserted: 0, RowsSkipped: 0, ErrorMessage: null);
 
-                string tableName = parentFcName + "_Metadata";
+                string tableName = parentFcName + PreambleTableSchema.TableNameSuffix;
 
                 // A malformed or relative GDB path throws here and comes back as a failed result,
                 // not an exception.
@@ -71,9 +71,9 @@ public sealed class PreambleTableWriter
             new[] { gdbPath, tableName }).ConfigureAwait(true);
         ThrowIfGPFailed(createResult, $"CreateTable(name='{tableName}')");
 
-        await AddTextFieldAsync(gdb, tableName, "Key", 64).ConfigureAwait(true);
+        await AddTextFieldAsync(gdb, tableName, PreambleTableSchema.KeyFieldName, PreambleTableSchema.KeyFieldLength).ConfigureAwait(true);
         // Value is 255 characters here, while the sections table uses 254 for its Value field.
-        await AddTextFieldAsync(gdb, tableName, "Value", 255).ConfigureAwait(true);
+        await AddTextFieldAsync(gdb, tableName, PreambleTableSchema.ValueFieldName, PreambleTableSchema.ValueFieldLength).ConfigureAwait(true);
     }
 
     private static async Task AddTextFieldAsync(Geodatabase gdb, string tableName, string fieldName, int length)
@@ -111,8 +111,8 @@ public sealed class PreambleTableWriter
             // A cancel between rows exits before Flush, leaving the new table behind; the outer
             // catch reports it as cancelled.
             ct.ThrowIfCancellationRequested();
-            rowBuffer["Key"] = entry.Key;
-            rowBuffer["Value"] = entry.Value;
+            rowBuffer[PreambleTableSchema.KeyFieldName] = entry.Key;
+            rowBuffer[PreambleTableSchema.ValueFieldName] = entry.Value;
             cursor.Insert(rowBuffer);
             count++;
         }
