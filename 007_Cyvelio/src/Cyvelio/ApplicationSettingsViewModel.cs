@@ -47,8 +47,7 @@ namespace Cyvelio {
         public static ICommand ResetBrowserUrlCmd;
 
         public void ExecutedResetBrowserUrlCmd() {
-            var default_url = CalculateDefaultViewerURL();
-            WebBrowserIndexFile = default_url;
+            WebBrowserIndexFile = CalculateDefaultViewerURL();
         }
 
         public bool CanExecutedResetBrowserUrlCmd() {

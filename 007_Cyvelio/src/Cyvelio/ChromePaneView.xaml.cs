@@ -482,8 +482,7 @@ namespace Cyvelio
             CoreWebView2? cv = this.webView.CoreWebView2;
             if (cv == null) { return null; }
             string exportCmd = $"Cyvelio.exportSceneToPro ()";
-            string x = await cv.ExecuteScriptAsync(exportCmd);
-            return x;
+            return await cv.ExecuteScriptAsync(exportCmd);
         }
 
         public string GetBrowserSceneFromSettings()

@@ -151,8 +151,7 @@ namespace Cyvelio
             var mapname = urlserviceblank.Split('/')[0];
             var layername = urlserviceblank.Split('/')[1];
 
-            var returnlst = new List<string>() { mapname, layername };
-            return returnlst;
+            return new List<string>() { mapname, layername };
         }
 
         public static string LayerIdFromUrl(string url)

@@ -1354,12 +1354,10 @@ namespace Cyvelio
             if (settingsV1 != null)
             {
                 var oldSettings = JsonSerializer.Deserialize<ProjectSettingsData_1>(settingsV1 as string, (JsonSerializerOptions)null!);
-                var settingsV2 = new ProjectSettingsData_3
+                projectSettingsData = new ProjectSettingsData_3
                 {
                     Scenes = oldSettings!.Scenes
                 };
-
-                projectSettingsData = settingsV2;
                 return Task.FromResult(0);
             }
 

@@ -43,7 +43,7 @@ namespace Cyvelio
             else if (layer is RasterLayer rasterLayer)
             {
                 // The raster layer's colorizer is returned as its CIM JSON.
-                var colorizer = ((BasicRasterLayer)rasterLayer).GetColorizer();
+                var colorizer = rasterLayer.GetColorizer();
                 return colorizer.ToJson();
             }
             else {

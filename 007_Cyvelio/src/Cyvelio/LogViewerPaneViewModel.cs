@@ -493,8 +493,7 @@ namespace Cyvelio
             for (int i = 0; i < inputItems.Count; i++)
             {
                 var item = inputItems[i];
-                var t = Task.Run(() => { ScanWorker(item); });
-                tasks[i] = t;
+                tasks[i] = Task.Run(() => { ScanWorker(item); });
             }
 
             // An exception in any item surfaces as an AggregateException after all tasks end.
@@ -606,8 +605,7 @@ namespace Cyvelio
                 AGSInputItem.Setup();
                 var scanner = AGSInputItem.Scanner;
                 LOCAGlExists = AGSInputItem.ReadSettings.ZColumn != AGSLocationCoordinates.Z_COLUMN.NONE;
-                var scantext = CreateScanLogText(AGSInputItem);
-                ScanLogText = scantext;
+                ScanLogText = CreateScanLogText(AGSInputItem);
                 var groupnames = scanner.GroupNames();
                 if (groupnames.Count == 0) return;
 
@@ -809,8 +807,7 @@ namespace Cyvelio
                 var lengths = ns.Select(s => s.Length).ToArray();
                 for (int i = 0; i < numcols; i++)
                 {
-                    var cw = System.Math.Max(colWidths[i], lengths[i]);
-                    colWidths[i] = cw;
+                    colWidths[i] = System.Math.Max(colWidths[i], lengths[i]);
                 }
             }
 
@@ -833,8 +830,7 @@ namespace Cyvelio
                 var lengths = ns.Select(s => s.Length).ToArray();
                 for (int i = 0; i < numcols; i++)
                 {
-                    var cw = System.Math.Max(colWidths[i], lengths[i]);
-                    colWidths[i] = cw;
+                    colWidths[i] = System.Math.Max(colWidths[i], lengths[i]);
                 }
             }
 

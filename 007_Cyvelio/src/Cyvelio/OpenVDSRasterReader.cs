@@ -49,8 +49,8 @@ namespace Cyvelio
 
 				// Request origin.
 				long[] origin = new long[3] {
-					((int)traceMin - 1) / stride,
-					((int)sampleMin) / stride,
+					(traceMin - 1) / stride,
+					sampleMin / stride,
 					0
 				};
 

@@ -50,7 +50,7 @@ namespace Cyvelio
             {
                 return this.TotalLines_ / this.LinesInPage_;
             }
-            return  1 + (int)((this.TotalLines_ - remainder) / this.LinesInPage_);
+            return  1 + ((this.TotalLines_ - remainder) / this.LinesInPage_);
         }
 
         public bool CanNextPage()

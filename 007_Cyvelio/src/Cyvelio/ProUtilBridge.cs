@@ -71,8 +71,7 @@ namespace Cyvelio
             var task = QueuedTask.Run(() =>
             {
                 // Token lookup runs on the CIM thread.
-                var fl = GroundModelModule.GetTokenForServiceUrl(serviceUrl);
-                return fl;
+                return GroundModelModule.GetTokenForServiceUrl(serviceUrl);
             });
             return TaskToJSONString(task, MethodBase.GetCurrentMethod(), true, "");
         }

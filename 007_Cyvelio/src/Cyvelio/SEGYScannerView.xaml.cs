@@ -123,12 +123,12 @@ namespace Cyvelio
         private void ApplyScalars_CheckBox_Checked(object sender, RoutedEventArgs e)
         {
             SEGYScannerViewModel model = DataContext as SEGYScannerViewModel;
-            bool dummy = model.ApplyScalars = true;
+            model.ApplyScalars = true;
         }
         private void ApplyScalars_CheckBox_UnChecked(object sender, RoutedEventArgs e)
         {
             SEGYScannerViewModel model = DataContext as SEGYScannerViewModel;
-            bool dummy = model.ApplyScalars = false;
+            model.ApplyScalars = false;
         }
         /// <summary>
         /// Each navigation button follows the same order: move CurrentTrace, rebuild the header

@@ -284,7 +284,7 @@ namespace Cyvelio
                             using (Row row = rowCursor.Current)
                             {
                                 Feature feature = row as Feature;
-                                sp = feature.GetShape() as Geometry;
+                                sp = feature.GetShape();
                             }
                             return sp;
                         }
@@ -496,21 +496,20 @@ namespace Cyvelio
         {
             return QueuedTask.Run(() =>
             {
-                var ll = layer;
                 ArcGIS.Core.Data.Raster.Raster? raster = null;
                 string nameVar = "";
                 RasterProperties rInfo;
 
                 // Any layer that is neither mosaic nor raster makes the task return null.
-                if (ll is ArcGIS.Desktop.Mapping.MosaicLayer)
+                if (layer is ArcGIS.Desktop.Mapping.MosaicLayer)
                 {
-                    var ml = ll as ArcGIS.Desktop.Mapping.MosaicLayer;
+                    var ml = layer as ArcGIS.Desktop.Mapping.MosaicLayer;
                     raster = (ml.GetImageLayer() as ArcGIS.Desktop.Mapping.BasicRasterLayer).GetRaster();
                     nameVar = ml.Name;
                 }
-                else if (ll is RasterLayer)
+                else if (layer is RasterLayer)
                 {
-                    var rl = ll as BasicRasterLayer;
+                    var rl = layer as BasicRasterLayer;
                     // A layer with a silently broken source gets no raster, and the result is
                     // flagged sourceMissing instead of failing.
                     if (rl.ConnectionStatus != ArcGIS.Desktop.Mapping.ConnectionStatus.BrokenSilent)
@@ -536,7 +535,7 @@ namespace Cyvelio
                 rInfo.mapLayerId = DataServiceInfo.LayerIdFromLayer(layer);
                 // The parent id is only set when the direct parent is a group layer. A map parent
                 // leaves it null.
-                var parent = layer.Parent as ILayerContainer;
+                var parent = layer.Parent;
                 if (parent != null)
                 {
                     var gLayer = parent as GroupLayer;

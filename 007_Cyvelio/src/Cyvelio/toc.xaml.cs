@@ -424,7 +424,7 @@ namespace Cyvelio
             if (id == string.Empty)            
                 return;
 
-            GetTOCViewModel().DeleteSelectedItem((string)id);
+            GetTOCViewModel().DeleteSelectedItem(id);
         }
 
        private void MenuItem_Click_ZoomTo(object sender, RoutedEventArgs e)
@@ -433,7 +433,7 @@ namespace Cyvelio
             if (id == string.Empty)            
                 return;
 
-            GetTOCViewModel().ZoomTo((string)id);
+            GetTOCViewModel().ZoomTo(id);
         }
 
         private void LeafItem_Click_ZoomTo(object sender, RoutedEventArgs e)
@@ -529,7 +529,7 @@ namespace Cyvelio
             if (id == string.Empty)
                 return;
 
-            GetTOCViewModel().ViewIn2D((string)id);
+            GetTOCViewModel().ViewIn2D(id);
         }
 
         private void MenuItem_Click_DisplayInNewCrossSection(object sender, RoutedEventArgs e)
@@ -538,8 +538,7 @@ namespace Cyvelio
             {
                 if (fe.DataContext is TOCLeafItem model)
                 {
-                    var id = model.Id;
-                    GetTOCViewModel().ViewIn2D((string)id);
+                    GetTOCViewModel().ViewIn2D(model.Id);
                 }
             }
         }
@@ -550,8 +549,7 @@ namespace Cyvelio
             {
                 if (fe.DataContext is TOCLeafItem model)
                 {
-                    var id = model.Id;
-                    GetTOCViewModel().Set2DViewGeometry((string)id);
+                    GetTOCViewModel().Set2DViewGeometry(model.Id);
                 }
             }
         }
@@ -562,7 +560,7 @@ namespace Cyvelio
             {
                 if (fe.DataContext is TOCLeafItem model)
                 {
-                    GetTOCViewModel().ViewSlices((string)model.Id);
+                    GetTOCViewModel().ViewSlices(model.Id);
                 }
             }
         }
@@ -689,7 +687,7 @@ namespace Cyvelio
             if (id == string.Empty)
                 return;
 
-            GetTOCViewModel().ViewLogs((string)id);
+            GetTOCViewModel().ViewLogs(id);
         }
 
         private void MenuItem_Click_InterpretHorizon(object sender, RoutedEventArgs e)
@@ -698,7 +696,7 @@ namespace Cyvelio
             if (id == string.Empty)
                 return;
 
-            GetTOCViewModel().InterpretHorizon((string)id);
+            GetTOCViewModel().InterpretHorizon(id);
         }
 
         // SelectionChanged for tocListView — drives the title bar and curve/object sub-list.

@@ -76,8 +76,7 @@ public class OpenCVUtils
     public static List<int> SplitToTileWidths(int total, int hint)
     {
         var list = SplitToSegmentsOfSize(total, hint);
-        var ints = list.Select(l => { return (int)l; }).ToList();
-        return ints;
+        return list.Select(l => { return (int)l; }).ToList();
     }
 
     public static List<long> SplitToTileCount(long total, long count)
@@ -167,8 +166,7 @@ public class OpenCVUtils
     public static Mat ClampAndScaleF32ToByteRange(Mat img, float min, float max)
     {
         var clamped = Clamp(img, min, max);
-        var scaled = clamped.Normalize(0, 255, NormTypes.MinMax);
-        return scaled;
+        return clamped.Normalize(0, 255, NormTypes.MinMax);
     }
     public static Mat ScaleToByteRange(Mat img)
     {
@@ -364,8 +362,7 @@ public class OpenCVUtils
         var mean = meanStdDev[0];
         var std = meanStdDev[1];
         // A z-score of 2 on mean 10, std 5 gives 20.
-        var range_val = mean + (zScore * std);
-        return range_val;
+        return mean + (zScore * std);
     }
 
     public static double[] ZScoreToRange(Mat img, double zScore1, double zScore2)
@@ -429,7 +426,7 @@ public class OpenCVUtils
         var delta = (max - min) / nbins;
         for (int i = 0; i < nbins; i++)
         {
-            int bin = (int)i;
+            int bin = i;
             float count = hist.Get<float>(bin);
             double lower = min + (i * delta);
             double upper = lower + delta;

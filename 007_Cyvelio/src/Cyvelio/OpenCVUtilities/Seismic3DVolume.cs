@@ -397,8 +397,7 @@ namespace Cyvelio.OpenCVUtilities
             {
                 return ApplyScalar(value_, scalar);
             }
-            double value = (double)value_ * scalar_value;
-            return value;
+            return value_ * scalar_value;
         }
 
         /// <summary>

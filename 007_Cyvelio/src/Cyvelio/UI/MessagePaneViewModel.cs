@@ -200,7 +200,6 @@ namespace Cyvelio.UI
         /// </summary>
         private Brush TextControlBrush()
         {
-            var currentTheme = FrameworkApplication.ApplicationTheme;
             if (FrameworkApplication.ApplicationTheme == ApplicationTheme.Dark)
             {
                 return new BrushConverter().ConvertFromString("#D1D1D1") as SolidColorBrush;
@@ -211,7 +210,6 @@ namespace Cyvelio.UI
 
         private Brush LogLevelBrush(LogLevel level)
         {
-            var currentTheme = FrameworkApplication.ApplicationTheme;
             // Under the dark theme every level uses the plain text colour. Per-level colours apply
             // only to other themes.
             if (FrameworkApplication.ApplicationTheme == ApplicationTheme.Dark)
