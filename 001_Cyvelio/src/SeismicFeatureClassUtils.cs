@@ -36,7 +36,7 @@ namespace Cyvelio
         public static bool IsEbcdic(byte[] data)
         {
             var countOfSpaces = 0;
-            var countOAt = 0;
+            var countOfEbcdicSpaces = 0;
             foreach (var c in data)
             {
                 switch (c)
@@ -45,11 +45,11 @@ namespace Cyvelio
                         countOfSpaces++;
                         break;
                     case 0x40:
-                        countOAt++;
+                        countOfEbcdicSpaces++;
                         break;
                 }
             }
-            return countOAt > countOfSpaces;
+            return countOfEbcdicSpaces > countOfSpaces;
         }
 
 

@@ -635,13 +635,13 @@ public class DepthConvertUtils
         // matches the output column.
         if (segyHeaders != null)
         {
-            byte[] tempHdr = new byte[240];
+            byte[] tempHdr = new byte[Segy.TraceHeaderSize];
             int dstart = 0;
             for (int i = 0; i < coordPointCount; i++)
             {
                 if (!traceHasData2D[i]) continue;
                 // Each SEG-Y trace header is 240 bytes long.
-                Array.Copy(segyHeaders, i * 240, tempHdr, 0, 240);
+                Array.Copy(segyHeaders, i * Segy.TraceHeaderSize, tempHdr, 0, Segy.TraceHeaderSize);
                 dstarts[dstart] = vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.EnsembleNumber.ByteLocation, (int)Cyvelio.Segy.TraceHeaderFields.EnsembleNumber.FieldWidth);
                 fcodes[dstart] = vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.EnergySourcePointNumber.ByteLocation, (int)Cyvelio.Segy.TraceHeaderFields.EnergySourcePointNumber.FieldWidth);
                 fscales[dstart] = (short)vds.ReadField(tempHdr, Cyvelio.Segy.TraceHeaderFields.ShotpointScalar.ByteLocation, (int)Cyvelio.Segy.TraceHeaderFields.ShotpointScalar.FieldWidth);
@@ -820,7 +820,7 @@ public class DepthConvertUtils
 
     private static byte[] BuildSegyTraceHeaders(int ntraces, int nSamples, double[] tracePos, double[] newVertOffsets, double convertedZInc, SpatialReference spatialRef, byte[] outputFlags, int[] ensembleNumbers, bool anyShotPoint, int[] shotPointNumbers, short[] shotPointScalars)
     {
-        byte[] outputTraceHeaders = new byte[ntraces * 240];
+        byte[] outputTraceHeaders = new byte[ntraces * Segy.TraceHeaderSize];
         bool isGeographic = spatialRef?.IsGeographic ?? false;
 
         // Coordinates are stored as integers times the scalar's absolute value; a negative scalar
@@ -838,7 +838,7 @@ public class DepthConvertUtils
 
         for (int i = 0; i < ntraces; i++)
         {
-            int hOff = i * 240;
+            int hOff = i * Segy.TraceHeaderSize;
 
             double utmX = tracePos[2 * i];
             double utmY = tracePos[2 * i + 1];

@@ -360,9 +360,9 @@ public class SEGYScannerCoordinateStats
             var item = first_ten[i];
             var z_score = item.zScore;
             var dist = item.euclidDistance;
-            var trace_index0 = item.traceIndex1 + 1;
-            var trace_index1 = item.traceIndex2 + 1;
-            var line = $"({trace_index0}, {trace_index1}) : Z score = {z_score}, distance = {dist} ";
+            var firstTrace = item.traceIndex1 + 1;
+            var secondTrace = item.traceIndex2 + 1;
+            var line = $"({firstTrace}, {secondTrace}) : Z score = {z_score}, distance = {dist} ";
             AddLine(line);
         }
 

@@ -15,7 +15,7 @@ namespace Cyvelio
         const int BinaryFileHeaderSize = 400;
         
         // SEG-Y format values.
-        public const int tTraceHeaderSize = 240;
+        public const int TraceHeaderSize = 240;
         
         public Segy()
         {

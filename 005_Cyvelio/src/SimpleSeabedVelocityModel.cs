@@ -13,7 +13,7 @@ public class SimpleSeabedVelocityModel : VelocityModel
     {
         // Factor that turns a one-way depth in metres into two-way time in milliseconds. For
         // example, at 1500 m/s a 750 m seabed gives 750 * 2000 / 1500 = 1000 ms.
-        double c_div_200 = 2000.0 / waterVel_m_pr_s;
+        double metresToTwoWayMs = 2000.0 / waterVel_m_pr_s;
         // Picks the multiplier that brings raw seabed values into two-way milliseconds. Time units
         // are only rescaled, and depth units go through the water velocity.
         switch (seabedUnit)
@@ -31,17 +31,17 @@ public class SimpleSeabedVelocityModel : VelocityModel
                 seabedToTimeMsScale = 1 / 1000000000.0;
                 break;
             case ZUnit.m:
-                seabedToTimeMsScale = c_div_200;
+                seabedToTimeMsScale = metresToTwoWayMs;
                 break;
             case ZUnit.cm:
-                seabedToTimeMsScale = c_div_200 / 100.0;
+                seabedToTimeMsScale = metresToTwoWayMs / 100.0;
                 break;
             case ZUnit.mm:
-                seabedToTimeMsScale = c_div_200 / 1000.0;
+                seabedToTimeMsScale = metresToTwoWayMs / 1000.0;
                 break;
             case ZUnit.ft:
                 // Feet are first turned into metres and then into milliseconds.
-                seabedToTimeMsScale = c_div_200 * Ma.METERS_PER_FOOT;
+                seabedToTimeMsScale = metresToTwoWayMs * Ma.METERS_PER_FOOT;
                 break;
             default:
                 // Any other unit is rejected here, so the scale always has a value once

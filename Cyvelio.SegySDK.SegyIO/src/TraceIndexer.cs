@@ -9,7 +9,7 @@ namespace Cyvelio.SegySDK.SegyIO
         {        
             // The header object is built and then discarded. Its only effect is the revision read
             // done in the constructor.
-            var binHeader = new SegyTraceHeader(reader);            
+            var traceHeader = new SegyTraceHeader(reader);            
         }        
     }
 }

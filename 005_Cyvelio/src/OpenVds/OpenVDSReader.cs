@@ -340,16 +340,16 @@ namespace Cyvelio.OpenVds
                 maxLod = Math.Clamp(lod, 0, NLods);
             }
 
-            var tileSize = (int)Math.Pow(2, lod);
-            var nLods = (int)Math.Pow(2, maxLod);
+            var requestedLodFactor = (int)Math.Pow(2, lod);
+            var storedLodFactor = (int)Math.Pow(2, maxLod);
             int[] beginn = new int[3];
             int[] end = new int[3];
             int[] count = new int[3];
             var dimensions = Is2D() ? 2 : 3;
             for (int i = 0; i < 3; i++)
             {
-                beginn[i] = tileSize * (int)start[i];
-                end[i] = tileSize * (int)(start[i] + size[i]);
+                beginn[i] = requestedLodFactor * (int)start[i];
+                end[i] = requestedLodFactor * (int)(start[i] + size[i]);
                 if (i < dimensions)
                 {
                     // Clamps to the volume and keeps begin at least one sample before end, so the
@@ -361,7 +361,7 @@ namespace Cyvelio.OpenVds
 
                 // count is the extent per axis at the stored LOD, e.g. a 100-sample span at maxLod
                 // 1 gives ceil(100 / 2) = 50.
-                count[i] = (int)Math.Ceiling(((double)(end[i] - beginn[i])) / nLods);
+                count[i] = (int)Math.Ceiling(((double)(end[i] - beginn[i])) / storedLodFactor);
             }
 
             var data = _wrapper.Read(beginn, end, maxLod);

@@ -136,14 +136,14 @@ namespace Cyvelio.SeismicDataAccessor
 
             for (int i = 0; i < count; i++)
             {
-                result[i] = new byte[240];
+                result[i] = new byte[Segy.TraceHeaderSize];
 
                 if (_traceHeaders != null)
                 {
                     // Headers are stored back to back, 240 bytes per trace, so trace n starts at
                     // byte n * 240.
-                    int offset = (int)((start + i) * 240);
-                    Array.Copy(_traceHeaders, offset, result[i], 0, 240);
+                    int offset = (int)((start + i) * Segy.TraceHeaderSize);
+                    Array.Copy(_traceHeaders, offset, result[i], 0, Segy.TraceHeaderSize);
                 }
             }
 
@@ -235,8 +235,8 @@ namespace Cyvelio.SeismicDataAccessor
             if(_traceFlags != null && _traceFlags[traceIndex] == 0)
                 return int.MinValue;
 
-            byte[] header = new byte[240];
-            Array.Copy(_traceHeaders, traceIndex * 240, header, 0, 240);
+            byte[] header = new byte[Segy.TraceHeaderSize];
+            Array.Copy(_traceHeaders, traceIndex * Segy.TraceHeaderSize, header, 0, Segy.TraceHeaderSize);
             return GetHeaderValue(header, position, width);
         }
 
@@ -289,12 +289,12 @@ namespace Cyvelio.SeismicDataAccessor
         public byte[] GetTraceHeader(long trace)
         {
             LoadAllTraceHeaders();
-            byte[] header = new byte[240];
+            byte[] header = new byte[Segy.TraceHeaderSize];
             if (_traceHeaders == null)
             {
                 return header;
             }
-            Array.Copy(_traceHeaders, trace * 240, header, 0, 240);
+            Array.Copy(_traceHeaders, trace * Segy.TraceHeaderSize, header, 0, Segy.TraceHeaderSize);
             return header;
 
         }

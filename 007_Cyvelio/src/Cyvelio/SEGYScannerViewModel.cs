@@ -735,7 +735,7 @@ namespace Cyvelio
             // The combined offsets are split in two. Item2 becomes ConstantVerticalOffsetInMS and
             // Item1 becomes the per-trace sample shifts. Both parts are needed to rebuild the full
             // offset of a trace.
-            var offset_times_and_min_value = SEGYScannerViewModelUtils.ClipMin(offset_times_including_depth_offsets_converted_to_ms.ToList());
+            var offset_times_and_min_value = SEGYScannerViewModelUtils.ShiftToZeroMin(offset_times_including_depth_offsets_converted_to_ms.ToList());
             var offset_times_in_s_shifted = offset_times_and_min_value.Item1.ToArray();
 
             var as_samples = ConvertTimeInMilliSecondsToSamples(offset_times_in_s_shifted, rec_time_unit);

@@ -6,8 +6,8 @@ namespace Cyvelio
 {
     public class SEGYScannerViewModelUtils
     {
-        // Clip a list of doubles to have a minimum value of 0 
-        public static (List<double> clipped_values, double min_delay_rec_time) ClipMin(List<double> values)
+        // Shift a list of doubles to have a minimum value of 0 
+        public static (List<double> shifted_values, double min_delay_rec_time) ShiftToZeroMin(List<double> values)
         {
             // Min throws on an empty list, so callers must pass at least one value.
             double min_delay_rec_time = values.Min();

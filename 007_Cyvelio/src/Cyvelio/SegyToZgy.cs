@@ -101,7 +101,7 @@ namespace Cyvelio
                     var offset = _seismicIndex.Where(idx => idx.InlineNo == lineNo && idx.CrosslineNo == crlNo).First().Offset;
 
                     // Skips the 240-byte trace header, then k0 samples into the trace.
-                    offset += 240 + k0 * sampleBytes;
+                    offset += Segy.TraceHeaderSize + k0 * sampleBytes;
 
                     for (var k = 0; k < size2; k++)
                     {

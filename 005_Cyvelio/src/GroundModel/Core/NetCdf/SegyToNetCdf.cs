@@ -230,10 +230,10 @@ namespace Cyvelio.GroundModel.Core.NetCdf
                         // The coordinate scalar is read from every trace and applied to both the X
                         // and Y header values.
                         int scalar = loader.ReadFieldFromHeader(trace.header, TraceHeaderFields.CoordinateScalar.ByteLocation, (int)TraceHeaderFields.CoordinateScalar.FieldWidth);
-                        int vlon = loader.ReadFieldFromHeader(trace.header, xByteLocation, xFieldWidth);
-                        int sdepth = loader.ReadFieldFromHeader(trace.header, yByteLocation, yFieldWidth);
-                        double lon = SEGYFilter.ApplyScalar(vlon, scalar);
-                        double lat = SEGYFilter.ApplyScalar(sdepth, scalar);
+                        int xCoordinateAtTrace = loader.ReadFieldFromHeader(trace.header, xByteLocation, xFieldWidth);
+                        int yCoordinateAtTrace = loader.ReadFieldFromHeader(trace.header, yByteLocation, yFieldWidth);
+                        double lon = SEGYFilter.ApplyScalar(xCoordinateAtTrace, scalar);
+                        double lat = SEGYFilter.ApplyScalar(yCoordinateAtTrace, scalar);
                         longitudes[i] = lat;
                         latitudes[j] = lon;
 

@@ -70,18 +70,18 @@ public sealed class SegyScannerSampleMapper
             }
 
             // Subtracting the minimum keeps every padding at zero or above.
-            var (clipped, minVal) = ClipMin(depthTimes);
+            var (shifted, minVal) = ShiftToZeroMin(depthTimes);
             ConstantVerticalOffset = minVal;
-            VariableVerticalOffsetSamples = clipped
+            VariableVerticalOffsetSamples = shifted
                 .Select(x => System.Convert.ToInt32(_axis.SampleAtZ(x, VerticalUnit.MS)))
                 .ToArray();
             return;
         }
 
         // DEPTH domain
-        var (clippedDepths, minDepths) = ClipMin(DepthOffsets.ToList());
+        var (shiftedDepths, minDepths) = ShiftToZeroMin(DepthOffsets.ToList());
         ConstantVerticalOffset = minDepths;
-        VariableVerticalOffsetSamples = clippedDepths
+        VariableVerticalOffsetSamples = shiftedDepths
             .Select(x => System.Convert.ToInt32(_axis.SampleAtZ(x, VerticalUnit.M)))
             .ToArray();
     }
@@ -115,7 +115,7 @@ public sealed class SegyScannerSampleMapper
     /// Returns each value minus the smallest, together with that smallest value. Empty input throws
     /// from Min.
     /// </summary>
-    private static (System.Collections.Generic.List<double> clipped, double min) ClipMin(
+    private static (System.Collections.Generic.List<double> shifted, double min) ShiftToZeroMin(
         System.Collections.Generic.IEnumerable<double> values)
     {
         var asList = values.ToList();
