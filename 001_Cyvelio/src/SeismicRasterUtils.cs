@@ -241,10 +241,8 @@ namespace Cyvelio
                             
                             var offset2 = repliacateOffsetCount* sizes[0] + sliceOffset;
 
-                            var zzz = retFloats[offset2];
-
                             long setOffset = x * sizes[0] + y;
-                            floats[setOffset] = zzz;
+                            floats[setOffset] = retFloats[offset2];
                         }
                     }
                 }

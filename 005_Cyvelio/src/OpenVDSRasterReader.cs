@@ -143,10 +143,10 @@ namespace Cyvelio
         public float[,] readFloats(int traceMin, int traceMax, int sampleMin, int sampleMax)
         {
             // width and height are the dimensions of the output image
-            int width = (int)(traceMax - traceMin + 1);
+            int width = traceMax - traceMin + 1;
             // Both bounds are inclusive, hence the +1. For example, traces 10..19 give a width of
             // 10.
-            int height = (int)(sampleMax - sampleMin + 1);
+            int height = sampleMax - sampleMin + 1;
             // They are also the dimensions of the data we read.
             // As we read, r (row) is the index along width and c (column) is the index along height.
             long[] shape = {width, height, 0};

@@ -47,14 +47,12 @@ namespace Cyvelio
             }
             // A null sref leaves cogSref null, so the raster is exported in its own spatial
             // reference.
-            var kk = RasterUtils.TransformRaster(
+            return RasterUtils.TransformRaster(
                 rasterDataset, width, height, bandIds_list,
                 xmin, xmax, ymin, ymax,
                 hasNoData, noDataValue,
                 cogSref,                      
                 renderedBandCount);
-
-            return kk;
         }
 
         public static RawRasterData ExportFromPath(

@@ -22,7 +22,7 @@ namespace Cyvelio
             // The band is taken from a default raster of the dataset and a fresh default raster is
             // built from that band, so reads use band index 0.
             Raster raster = rasterdataset.CreateDefaultRaster();
-            raster = ((BasicRasterDataset)raster.GetBand(bandId)).CreateDefaultRaster();
+            raster = raster.GetBand(bandId).CreateDefaultRaster();
             var results = new List<Point3D>();
 
             int width = raster.GetWidth();
@@ -77,7 +77,7 @@ namespace Cyvelio
             else
                 raster = rasterdataset.CreateDefaultRaster();
 
-            raster = ((BasicRasterDataset)raster.GetBand(bandId)).CreateDefaultRaster();
+            raster = raster.GetBand(bandId).CreateDefaultRaster();
             var ext = raster.GetExtent();
             // A 1x1 raster whose extent is moved onto each point makes the resampler compute the
             // value at that point.
@@ -162,7 +162,7 @@ namespace Cyvelio
             else
                 raster = rasterdataset.CreateDefaultRaster();
 
-            raster = ((BasicRasterDataset)raster.GetBand(bandId)).CreateDefaultRaster();
+            raster = raster.GetBand(bandId).CreateDefaultRaster();
 
             var rasterExtent = raster.GetExtent();
 

@@ -165,8 +165,7 @@ namespace Cyvelio
         // This method returns both trace header and trace samples, for each of the traces from the file, in the index range.
         public SegyInterop.Trace[] GetTraces(long start, long end)
         {
-            var tr = loader.GetTraces(start, end);
-            return tr;
+            return loader.GetTraces(start, end);
         }
 
     }

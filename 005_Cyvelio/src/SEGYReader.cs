@@ -197,8 +197,7 @@ public abstract class SEGYReader
             // step must not be zero, or the modulo throws.
             long j = r % step;
 
-            var num_traces = (long)((r - j) / step) + 1 ;
-            return num_traces;
+            return (r - j) / step + 1;
         }
 
 
@@ -208,8 +207,7 @@ public abstract class SEGYReader
             long j = r % count;
 
             // For 0 to 10 with count 3, r is 10, j is 1 and the step is 10 / 3 + 1 = 4.
-            long s = (r - j)/count + 1;
-            return s;
+            return (r - j)/count + 1;
         }
 
 

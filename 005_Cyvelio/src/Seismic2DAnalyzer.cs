@@ -127,9 +127,9 @@ namespace Cyvelio
                                 // Example: crosslines running from 1001 to 1100 pass only when
                                 // there are 100 traces, since |1100 - 1001| + 1 = 100. Math.Abs
                                 // lets the numbers run in descending order too.
-                                var traceCount = (int)segyScanInfo.traceCount;
-                                var endXlineNo = (int)segments[0].binInfoStop.crosslineNumber;
-                                var startXlineNo = (int)segments[0].binInfoStart.crosslineNumber;
+                                var traceCount = segyScanInfo.traceCount;
+                                var endXlineNo = segments[0].binInfoStop.crosslineNumber;
+                                var startXlineNo = segments[0].binInfoStart.crosslineNumber;
 
                                 // Criteria 2: endXline no - startXline no + 1 = trace count
                                 isEnsembleValidLocal = (Math.Abs((endXlineNo - startXlineNo)) + 1) == traceCount;

@@ -130,18 +130,18 @@ namespace Cyvelio
                     // Number of inlines is (max - min) / |step| + 1, so min 100, max 200, step 2
                     // gives 51. A null or zero step gives 0 instead of dividing by zero. A
                     // negative step is treated as positive.
-                    seismicInfo.inlineCount = (long?)(((seismicInfo.inlineStep is null ? 0L : Math.Abs((long)seismicInfo.inlineStep)) != 0) ?
-                        (seismicInfo.inlineMax - seismicInfo.inlineMin) / (long?)Math.Abs((long)seismicInfo.inlineStep) + 1 :
-                        0L);
+                    seismicInfo.inlineCount = ((seismicInfo.inlineStep is null ? 0L : Math.Abs((long)seismicInfo.inlineStep)) != 0) ?
+                        (seismicInfo.inlineMax - seismicInfo.inlineMin) / Math.Abs((long)seismicInfo.inlineStep) + 1 :
+                        0L;
 
                     seismicInfo.crosslineMin = Convert.ToInt64(feature["CrlMin"]);
                     seismicInfo.crosslineMax = Convert.ToInt64(feature["CrlMax"]);
                     seismicInfo.crosslineStep = Convert.ToInt64(feature["CrlStep"]);
                     // Same rule as the inline count: min 1, max 10, step 3 gives (10 - 1) / 3 + 1
                     // = 4. Integer division drops any remainder.
-                    seismicInfo.crosslineCount = (long?)(((seismicInfo.crosslineStep is null ? 0L : Math.Abs((long)seismicInfo.crosslineStep)) != 0) ?
-                        (seismicInfo.crosslineMax - seismicInfo.crosslineMin) / (long?)Math.Abs((long)seismicInfo.crosslineStep) + 1 :
-                        0L);
+                    seismicInfo.crosslineCount = ((seismicInfo.crosslineStep is null ? 0L : Math.Abs((long)seismicInfo.crosslineStep)) != 0) ?
+                        (seismicInfo.crosslineMax - seismicInfo.crosslineMin) / Math.Abs((long)seismicInfo.crosslineStep) + 1 :
+                        0L;
 
                     var seismicZUnit = feature["SeismicZUnit"].ToString();
                     var sampleInterval = Convert.ToDouble(feature["SampleInterval"]);

@@ -30,7 +30,7 @@ public static class WellsStateReader
 
         using FeatureClass fc = db.OpenDataset<FeatureClass>(name);
         // Column lookup is case-blind, but the row read below uses the literal "WellId" name.
-        var hasWellId = ((TableDefinition)fc.GetDefinition())
+        var hasWellId = fc.GetDefinition()
             .GetFields()
             .Any(f => string.Equals(f.Name, "WellId", System.StringComparison.OrdinalIgnoreCase));
 
@@ -40,7 +40,7 @@ public static class WellsStateReader
         if (hasWellId)
         {
             // A null filter returns every row; passing false asks for non-recycled rows.
-            using var cursor = ((Table)fc).Search((QueryFilter?)null, false);
+            using var cursor = fc.Search((QueryFilter?)null, false);
             while (cursor.MoveNext())
             {
                 using var row = cursor.Current;
@@ -64,7 +64,7 @@ public static class WellsStateReader
         {
             using FeatureClass logs =
                 db.OpenDataset<FeatureClass>(name + "_Logs");
-            using var lc = ((Table)logs).Search((QueryFilter?)null, false);
+            using var lc = logs.Search((QueryFilter?)null, false);
             while (lc.MoveNext())
             {
                 using var r = lc.Current;
