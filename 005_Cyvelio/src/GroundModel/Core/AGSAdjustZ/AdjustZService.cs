@@ -90,7 +90,7 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
             progress?.Report($"Phase 2: {samples.Count - outsideCount} sampled, {outsideCount} outside raster");
             ct.ThrowIfCancellationRequested();
 
-            // --- Step 3: copy the input set, capture output paths
+            // --- copy the input set, capture output paths
             var copiedPaths = new List<(string outputPath, RelatedItemKind kind)>();
             // This stays empty when no copied item is the input or ends in _LOCA, for example when
             // that copy failed, and the result then reports an empty path.
@@ -109,8 +109,8 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
                 if (err is not null)
                 {
                     warnings.Add(new AdjustZWarning(null, $"Copy failed for {itemName}: {err}"));
-                    // A failed copy is left out of copiedPaths, which means step 4 finds no output
-                    // for it and silently skips the rewrite.
+                    // A failed copy is left out of copiedPaths, which means the rewrite below finds no
+                    // output for it and silently skips it.
                     continue;
                 }
                 copiedPaths.Add((dstPath, item.Kind));
@@ -125,7 +125,7 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
 
             progress?.Report($"Phase 3: {copiedPaths.Count} items copied");
 
-            // --- Step 3.5: rebuild the LOCA<->Geology relationship class
+            // --- rebuild the LOCA<->Geology relationship class
             if (resolved.RelationshipClass is { } relSpec)
             {
                 progress?.Report($"Ensuring relationship class {relSpec.Name}...");
@@ -143,7 +143,7 @@ namespace Cyvelio.GroundModel.Core.AGSAdjustZ
                 }
             }
 
-            // --- Step 4: rewrite geometry in each geometry-bearing item
+            // --- rewrite geometry in each geometry-bearing item
             var outputPathByName = copiedPaths.ToDictionary(
                 c => Path.GetFileName(c.outputPath), c => c.outputPath,
                 StringComparer.OrdinalIgnoreCase);

@@ -1,19 +1,19 @@
 namespace Cyvelio.GroundModel.Core.CsvScanner.Output;
 
 /// <summary>
-/// App-managed geometry mapping to the current viewable columns (spec 4.4, 7.4).
+/// App-managed geometry mapping to the current viewable columns.
 /// </summary>
-/// <param name="Kind">How geometry is interpreted on import/export (spec 4.4).</param>
+/// <param name="Kind">How geometry is interpreted on import/export.</param>
 /// <param name="XColumnIndex">0-based column for horizontal X.</param>
 /// <param name="YColumnIndex">0-based column for horizontal Y.</param>
 /// <param name="ZColumnIndex">0-based Z column.</param>
-/// <param name="FlipZSign">If true, negate surfaced Z (spec 4.4).</param>
-/// <param name="SpatialReferenceWkid">Advisory WKID (spec 4.4).</param>
+/// <param name="FlipZSign">If true, negate surfaced Z.</param>
+/// <param name="SpatialReferenceWkid">Advisory WKID.</param>
 /// <param name="VerticalDomain">Unit domain of the coordinates.</param>
 /// <param name="ZUnit">Unit of the Z values.</param>
-/// <param name="ElevationOffset">Offset applied to Z (spec 4.4).</param>
-/// <param name="OutputGeometryKind">Writer geometry kind (spec 6).</param>
-/// <param name="GroupByColumnIndex">Optional grouping column (spec 5.4.2).</param>
+/// <param name="ElevationOffset">Offset applied to Z.</param>
+/// <param name="OutputGeometryKind">Writer geometry kind.</param>
+/// <param name="GroupByColumnIndex">Optional grouping column.</param>
 public sealed record GeometryConfig(
     GeometryKind Kind,
     int? XColumnIndex,
