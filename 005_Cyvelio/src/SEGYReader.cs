@@ -275,10 +275,10 @@ public abstract class SEGYReader
         public byte[] GetRawTextualHeader()
         {
             // Get the 3200 bytes that represent the textual file header.
-            var header = new byte[3200];
+            var header = new byte[textualheaderlength];
             // Takes the first 3200 bytes of the cached 3600 byte file header, leaving out the
             // binary header.
-            Array.Copy(GetFileHeaderArray(), 0, header, 0, 3200);
+            Array.Copy(GetFileHeaderArray(), 0, header, 0, textualheaderlength);
             return header;
 
         }
@@ -530,7 +530,7 @@ public abstract class SEGYReader
         public override void ReadFileHeaders()
         {
             // 3600 byte header = 3200 byte words + 400 byte binary header.
-            this.fileHeaderArray = new byte[3600];
+            this.fileHeaderArray = new byte[textualheaderlength + binaryheaderlength];
 
             this.reader_.BaseStream.Seek(0, SeekOrigin.Begin);
             // The whole 3600 byte textual and binary header is cached, so later binary header

@@ -418,7 +418,7 @@ namespace Cyvelio
                 else if (unit == "mm")
                     return 1000.0;
                 else if (unit == "ft")
-                    return (1.0 / 0.3048);
+                    return (1.0 / Ma.METERS_PER_FOOT);
                 else if (unit.Length == 0)
                     throw new Exception("Z unit is empty");
                 else
@@ -487,7 +487,7 @@ namespace Cyvelio
                     double factor = 1.0;
                     if (seismicZUnit == "cm") factor = 100.0;
                     else if (seismicZUnit == "mm") factor = 1000.0;
-                    else if (seismicZUnit == "ft") factor = 1 / 0.3048;
+                    else if (seismicZUnit == "ft") factor = 1 / Ma.METERS_PER_FOOT;
 
                     var zmin = -(delayTime + (noOfSamplesPerTrace - 1) * sampleInterval / factor);
                     var zmax = -delayTime;

@@ -162,7 +162,7 @@ namespace Cyvelio
             if (_cubeExtents.SampleExtent.Unit == VerticalUnitOfDomain.ft)
             {
                 zUnitOfM = "ft";
-                zConversionToOthers = 0.3048;
+                zConversionToOthers = Ma.METERS_PER_FOOT;
             }
             else if (_domain == VerticalDomain.TWT) //TWT MiliSeconds
             {

@@ -39,7 +39,7 @@ namespace Cyvelio.GroundModel.Core.SegyScanner
             VerticalUnit.MM => value / 1_000.0,
             VerticalUnit.Kiloseconds => value * 1_000.0,
             VerticalUnit.Kilometers => value * 1_000.0,
-            VerticalUnit.Feet => value * 0.3048,
+            VerticalUnit.Feet => value * Ma.METERS_PER_FOOT,
             VerticalUnit.Kilofeet => value * 304.8,
             _ => throw new ArgumentOutOfRangeException(nameof(from), from, null),
         };
@@ -56,7 +56,7 @@ namespace Cyvelio.GroundModel.Core.SegyScanner
             VerticalUnit.MM => baseValue * 1_000.0,
             VerticalUnit.Kiloseconds => baseValue / 1_000.0,
             VerticalUnit.Kilometers => baseValue / 1_000.0,
-            VerticalUnit.Feet => baseValue / 0.3048,
+            VerticalUnit.Feet => baseValue / Ma.METERS_PER_FOOT,
             VerticalUnit.Kilofeet => baseValue / 304.8,
             _ => throw new ArgumentOutOfRangeException(nameof(to), to, null),
         };
