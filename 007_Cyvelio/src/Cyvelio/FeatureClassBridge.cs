@@ -46,9 +46,7 @@ namespace Cyvelio
                 } );
             }
 
-            string jsonResult;
-            jsonResult = TaskToJSONString(t, System.Reflection.MethodBase.GetCurrentMethod() );
-            return jsonResult;
+            return TaskToJSONString(t, System.Reflection.MethodBase.GetCurrentMethod() );
 
           }
 
@@ -124,9 +122,7 @@ namespace Cyvelio
                 }
             });
 
-            string jsonResult;
-            jsonResult = TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string ModifyFeature(string gdb, string featureclass, long objectId, string newFeatureGeometry, string newFeatureAttributes)
@@ -141,9 +137,7 @@ namespace Cyvelio
                 }
             });
 
-            string jsonResult;
-            jsonResult = TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
 
@@ -189,9 +183,7 @@ namespace Cyvelio
                 long[] shape =  new long[] {NI,NJ,NK};
                 return volumeReader.ReadRawRasterData(origin, shape, lod);
             }, BackgroundProgressor.None);
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
 
@@ -208,9 +200,7 @@ namespace Cyvelio
                 return SeismicLineInfoHelper.ReadFromGDBFeatureClass(path, featureclass, oidList);
 
             });
-            string jsonResult;
-            jsonResult = TaskToJSONString(seismicInfoTask, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(seismicInfoTask, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
 

@@ -51,8 +51,7 @@ namespace Cyvelio
             }
 
             var info = LayerUtils.InfoFromFeatureLayer(flayer);
-            string jsonResult = TaskToJSONString(info, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(info, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         /// <summary>
@@ -67,8 +66,7 @@ namespace Cyvelio
             }
 
             var task = LayerUtils.GetMetadata(layer);
-            string jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string SetMetadata(string mapname, string layername, string domain, string unit)
@@ -90,8 +88,7 @@ namespace Cyvelio
             unitType = Enum.TryParse<ZUnit>(unit, ignoreCase: true, out ZUnit result1) ? result1 : ZUnit.Unknown;
 
             var task = LayerUtils.SetMetadata(layer, udim, unitType);
-            string jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string Query(string mapname, string layer, string where, 
@@ -139,9 +136,7 @@ namespace Cyvelio
                 WebApiUtils.OutFieldsFromString(outFields), returnGeometry, outSR_,
                 oidList, returnIdsOnly, returnCountOnly, filterGeometry, spaRel, distance, maxAllowableOffset, returnExtentOnly, returnEnvelope, units);
 
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         /// <summary>
@@ -188,8 +183,7 @@ namespace Cyvelio
                 Dictionary<string, JsonElement> newFeatureAttributesDict = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(newFeatureAttributes);
                 return LayerUtils.FeatureLayerAddFeature(fl, geometry, newFeatureAttributesDict);
             });
-            string jsonResult = TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string ModifyFeature(string mapname, string layer, long objectId, string newFeatureGeometry, string newFeatureAttributes)
@@ -207,8 +201,7 @@ namespace Cyvelio
                 Dictionary<string, JsonElement> newFeatureAttributesDict = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(newFeatureAttributes);
                 return LayerUtils.FeatureLayerModifyFeature(fl, objectId, geometry, newFeatureAttributesDict);
             });
-            string jsonResult = TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
 
         }
 
@@ -226,8 +219,7 @@ namespace Cyvelio
             {
                 return LayerUtils.DeleteFeature(fl, objectId);
             });
-            string jsonResult = TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(t, System.Reflection.MethodInfo.GetCurrentMethod());
 
         }
 
@@ -246,9 +238,7 @@ namespace Cyvelio
                 return LayerUtils.SeismicInfoFromFeatureLayer(fl, oidList);
 
             });
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string SeismicNavigation(string mapname, string layer, string objectIds,string sref)
@@ -267,9 +257,7 @@ namespace Cyvelio
                 return LayerUtils.SeismicNavigation(fl, oidList, spatialReference);
 
             });
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string GetSeismicLineData(string mapname, string layer, string url, string type
@@ -287,9 +275,7 @@ namespace Cyvelio
                     // choose the window cut from the line.
                     return SeismicLineData.ReadRasterDataFromUrlVDS(url, width, height, traceMin, traceMax, sampleMin, sampleMax);
                 }, BackgroundProgressor.None);
-                string jsonResult;
-                jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-                return jsonResult;
+                return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
             }
 
             var fl = findLayerByName(layer) as FeatureLayer;
@@ -301,9 +287,7 @@ namespace Cyvelio
             {
                 return SeismicLineData.ReadRasterDataFromUrlRasterDataset(fl.GetFeatureClass(), url, width, height, traceMin, traceMax, sampleMin, sampleMax);
             });
-            string jsonResult2;
-            jsonResult2 = TaskToJSONString(task2, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult2;
+            return TaskToJSONString(task2, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string GetSeismicVerticalOffsets(string mapname, string layer, string url, string type)
@@ -317,9 +301,7 @@ namespace Cyvelio
             {
                 return SeismicLineData.getVerticalOffsets(fl.GetFeatureClass(), url, type);
             });
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
 
@@ -342,9 +324,7 @@ namespace Cyvelio
                     return new int[] { };
                 }
             });
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
 
@@ -369,9 +349,7 @@ namespace Cyvelio
                     return new int[] { };
                 }
             });
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         /// <summary>
@@ -394,9 +372,7 @@ namespace Cyvelio
                 long[] shape = new long[] { NI, NJ, NK };
                 return volumeReader.ReadRawRasterData(origin, shape,lod);
             }, BackgroundProgressor.None);
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string GetLayerSymbology(string mapname, string layer)
@@ -414,9 +390,7 @@ namespace Cyvelio
                 Dictionary<string, JsonElement> symbologyDict = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(symbologyJson);
                 return symbologyDict;
                     });
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
 
         public string GetFeaturesIntersection(string mapname, string layerA, string objectIdA, string layerB, string objectIdB ,string spatialReference)
@@ -440,9 +414,7 @@ namespace Cyvelio
                 SpatialReference sref = SpatialReferenceBuilder.FromJson(spatialReference);
                 return LayerUtils.GetFeaturesIntersection(flA,oidA,flB,oidB,sref);
             });
-            string jsonResult;
-            jsonResult = TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
-            return jsonResult;
+            return TaskToJSONString(task, System.Reflection.MethodInfo.GetCurrentMethod());
         }
     }
 }
