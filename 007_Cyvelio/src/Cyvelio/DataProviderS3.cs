@@ -317,8 +317,7 @@ public class DataProviderS3 : ICloudDataSource
             // Create the appropriate client for that region
             AmazonS3Client clientToUse;
 
-            // An empty region means no region could be determined.
-            if (string.IsNullOrEmpty(bucketRegion) || bucketRegion == s3Client.Config.RegionEndpoint?.SystemName)
+            if (bucketRegion == s3Client.Config.RegionEndpoint?.SystemName)
             {
                 // Use the current client
                 clientToUse = s3Client;
@@ -400,7 +399,7 @@ public class DataProviderS3 : ICloudDataSource
 
             case AwsConnectionMethod.Credentials:
                 // Without a region argument, credential connections use the configured region.
-                return BuildFromCredentialsForRegion(awsConfig, region);
+                return BuildFromCredentials(awsConfig, region);
 
 
             default:
@@ -408,7 +407,7 @@ public class DataProviderS3 : ICloudDataSource
         }
     }
 
-    private AmazonS3Client? BuildFromCredentials(AwsConnectionConfig awsCfg)
+    private AmazonS3Client? BuildFromCredentials(AwsConnectionConfig awsCfg, string region = null)
     {
         if (string.IsNullOrEmpty(awsCfg.AccessKeyId) || string.IsNullOrEmpty(awsCfg.SecretAccessKey))
             return null;
@@ -424,26 +423,15 @@ public class DataProviderS3 : ICloudDataSource
             credentials = new BasicAWSCredentials(awsCfg.AccessKeyId, awsCfg.SecretAccessKey);
         }
 
-        // Optional region
-        if (!string.IsNullOrEmpty(awsCfg.Region))
+        // Optional region: the one asked for, else the configured one
+        if (string.IsNullOrEmpty(region))
+            region = awsCfg.Region;
+        if (!string.IsNullOrEmpty(region))
         {
-            return new AmazonS3Client(credentials, RegionEndpoint.GetBySystemName(awsCfg.Region));
+            return new AmazonS3Client(credentials, RegionEndpoint.GetBySystemName(region));
         }
 
         return new AmazonS3Client(credentials);
-    }
-
-    private AmazonS3Client? BuildFromCredentialsForRegion(AwsConnectionConfig awsCfg, string region)
-    {
-        if (string.IsNullOrEmpty(region))
-            return BuildFromCredentials(awsCfg);
-        if (string.IsNullOrEmpty(awsCfg.AccessKeyId) || string.IsNullOrEmpty(awsCfg.SecretAccessKey))
-            return null;
-
-        AWSCredentials credentials = string.IsNullOrEmpty(awsCfg.SessionToken)
-            ? (AWSCredentials)new BasicAWSCredentials(awsCfg.AccessKeyId, awsCfg.SecretAccessKey)
-            : new SessionAWSCredentials(awsCfg.AccessKeyId, awsCfg.SecretAccessKey, awsCfg.SessionToken);
-        return new AmazonS3Client(credentials, RegionEndpoint.GetBySystemName(region));
     }
 
     private AmazonS3Client? BuildFromProfile(AwsConnectionConfig awsCfg, string region = null)
