@@ -137,7 +137,6 @@ public class InterpretationUtils
             if (shape is ArcGIS.Core.Geometry.Polyline pl) {
                 // The arrays are sized from the first part of the polyline, the only part whose
                 // segments are walked below.
-                var lines = Cyvelio.FeatureClassUtils.GeometryToLineSegments(shape);
                 var firstPart = pl.Parts.First();
                 var lineSegments = new LineSegment3D[firstPart.Count];
                 // One more entry than segments: entry i is the cumulative length up to vertex i.

@@ -63,7 +63,6 @@ namespace Cyvelio.OpenVds
             var minBin = _bins.First().Key;
             var maxBin = _bins.Last().Key;
             var minValue = initialMin + minBin * binWidth;
-            var data_range = initialMin + (maxBin + 1) * binWidth - minValue;
             var nBins = maxBin - minBin + 1;
 
             // Calculate bin width factor
