@@ -202,6 +202,31 @@ public class ModuleTests
     }
 
     [Fact]
+    public async Task AJobWaitingForASlotStartsWhenTheHolderEndsAfterAResize()
+    {
+        var jobs = GroundModelCore.Resolve<IJobManager>();
+        var release = new ManualResetEventSlim();
+        var holder = $"survey-{Guid.NewGuid():N}";
+        jobs.Resize(1);
+        jobs.Add(_ =>
+        {
+            release.Wait();
+            return new TaskResult(true);
+        }, holder);
+        var running = jobs.WorkItems.Single(j => j.Name == holder);
+        await WaitUntil(() => running.State == JobState.Running);
+        var waiter = $"import-{Guid.NewGuid():N}";
+        jobs.Add(_ => new TaskResult(true), waiter);
+        var waiting = jobs.WorkItems.Single(j => j.Name == waiter);
+        await Task.Delay(200);
+
+        jobs.Resize(10);
+        release.Set();
+        await waiting.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("Success", waiting.StatusAsString);
+    }
+
+    [Fact]
     public async Task ARunningJobCanBeStoppedAndEndsAsItsLastStepDid()
     {
         var jobs = GroundModelCore.Resolve<IJobManager>();

@@ -36,12 +36,11 @@ namespace Cyvelio.Services
         }
 
         /// <summary>
-        /// Waiters or holders of the old semaphore stay bound to it; only steps that start waiting
-        /// after this call see the new limit.
+        /// Waiters or holders of the old semaphore stay bound to it, so it is left to them rather
+        /// than disposed; only steps that start waiting after this call see the new limit.
         /// </summary>
         public void Resize(int newSize)
         {
-            _locker.Dispose();
             _locker = new SemaphoreSlim(newSize);
         }
 
@@ -79,12 +78,14 @@ namespace Cyvelio.Services
                     var info = funcInfo != null ? funcInfo[funcIdx] : (funcIdx + 1).ToString();
 
                     var slotTaken = false;
+                    // The slot is released to the semaphore it was taken from, even after a Resize.
+                    var locker = _locker;
 
                     try
                     {
                         // Cancelling while waiting for a slot ends the job Cancelled, with no
                         // slot to release.
-                        await _locker.WaitAsync(cancelTokenSource.Token);
+                        await locker.WaitAsync(cancelTokenSource.Token);
                         slotTaken = true;
                         // Checked again after getting a slot, because cancellation may arrive
                         // between the wait and this point.
@@ -142,7 +143,7 @@ namespace Cyvelio.Services
 
                         // Released in finally so a throwing step never keeps its slot.
                         if (slotTaken)
-                            _locker.Release();
+                            locker.Release();
                     }
 
                     funcIdx++;
@@ -213,11 +214,13 @@ namespace Cyvelio.Services
         {
             var startTime = DateTime.Now;
             var slotTaken = false;
+            // The slot is released to the semaphore it was taken from, even after a Resize.
+            var locker = _locker;
 
             try
             {
                 // Cancellation during the wait ends the job Cancelled, with no slot to release.
-                await _locker.WaitAsync(token);
+                await locker.WaitAsync(token);
                 slotTaken = true;
                 startTime = DateTime.Now;
                 token.ThrowIfCancellationRequested();
@@ -259,7 +262,7 @@ namespace Cyvelio.Services
                 var duration = DateTime.Now - startTime;
                 taskInfo.Duration = duration.ToString(@"hh\:mm\:ss");
                 if (slotTaken)
-                    _locker.Release();
+                    locker.Release();
             }
         }
     }
