@@ -307,7 +307,7 @@ public partial class CloudTests : IClassFixture<StorageEmulators>, IDisposable
                 new ShapeDescription(GeometryType.Point, SpatialReferences.WGS84)));
             Assert.True(builder.Build());
             using var lines = gdb.OpenDataset<FeatureClass>("Lines");
-            foreach (var url in new[] { vds, Path.Combine(_dir, "missing.vds") })
+            foreach (var url in new[] { vds, Path.Combine(_dir, "missing.vds"), null })
             {
                 using var row = lines.CreateRowBuffer();
                 row["URL"] = url;
@@ -327,10 +327,22 @@ public partial class CloudTests : IClassFixture<StorageEmulators>, IDisposable
         pane.SelectedDestinationConnection = s3;
         Assert.True(pane.VdsFeatureClassCopyCommand.CanExecute(null));
 
-        // The missing volume's copy fails, and its feature leaves the copy.
-        Assert.Equal(JobState.Faulted, (await RunJob(() => pane.VdsFeatureClassCopyCommand.Execute(null), 60))?.State);
-        var copied = FeatureClassUtils.GetFieldValues(new ProInputItem("", target, pane.TargetFeatureClass!), "URL");
-        Assert.Equal($"s3://{bucket}/lines/cube.vds", Assert.Single(copied).Item2);
+        // The missing volume's copy fails, and its feature leaves the copy; a feature with no URL is
+        // skipped. A target renamed once the jobs are queued leaves them on the copy they were queued for.
+        var copy = pane.TargetFeatureClass!;
+        var jobs = GroundModelCore.Resolve<IJobManager>();
+        EventHandler renamed = (_, _) => pane.TargetFeatureClass = "Elsewhere";
+        jobs.JobAdded += renamed;
+        try
+        {
+            Assert.Equal(JobState.Faulted, (await RunJob(() => pane.VdsFeatureClassCopyCommand.Execute(null), 60))?.State);
+        }
+        finally
+        {
+            jobs.JobAdded -= renamed;
+        }
+        var copied = FeatureClassUtils.GetFieldValues(new ProInputItem("", target, copy), "URL");
+        Assert.Equal(new object?[] { $"s3://{bucket}/lines/cube.vds", null }, copied.Select(c => c.Item2));
         Assert.True(DataProviderFactory.BuildDataProvider(s3)!.IsExisting($"s3://{bucket}/lines/cube.vds"));
     }
 

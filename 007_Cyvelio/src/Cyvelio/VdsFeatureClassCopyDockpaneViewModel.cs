@@ -310,13 +310,15 @@ public class VdsFeatureClassCopyDockPaneViewModel : DockPane
 
         var jobs = new List<Func<TaskResult>>();
         var descriptions = new List<string>();
-        // Connection strings are taken once, so every job uses the connections selected at queue
-        // time.
+        // Connection strings and the target are taken once, so every job uses the connections and
+        // the feature class selected at queue time.
+        var databasePath = SelectedDatabaseItem!.Path;
+        var featureClassName = TargetFeatureClass!;
         var sourceConnection = SelectedSourceConnection == null ? "": SelectedSourceConnection.GetConnectionString() ;
         var destinationConnection = SelectedDestinationConnection == null ? "": SelectedDestinationConnection.GetConnectionString();
         foreach (var vdsInFeature in inFeatures)
         {
-            var sourceVds = vdsInFeature.Item2.ToString();
+            var sourceVds = Convert.ToString(vdsInFeature.Item2);
             var fileName = CloudUtils.ExtractNameFromPathOrUrl(sourceVds);
             // An absolute URI goes through GetSanitizedPath; anything else is treated as a local
             // folder.
@@ -333,7 +335,7 @@ public class VdsFeatureClassCopyDockPaneViewModel : DockPane
 
             // The foreach variable is fresh per iteration, so each closure copies its own file and
             // feature id.
-            jobs.Add(() => RunCopy(sourceVds, sourceConnection, outputVds, destinationConnection, vdsInFeature.Item1));
+            jobs.Add(() => RunCopy(sourceVds, sourceConnection, outputVds, destinationConnection, databasePath, featureClassName, vdsInFeature.Item1));
             descriptions.Add($"copy {sourceVds} to {outputVds}");
         }
 
@@ -347,23 +349,21 @@ public class VdsFeatureClassCopyDockPaneViewModel : DockPane
 
     /// <summary>
     /// Runs as a queued job. On success the row's URL is set to the new location; on failure the
-    /// row is deleted, so the copy lists only volumes that arrived. TargetFeatureClass and
-    /// SelectedDatabaseItem are read when the job runs.
+    /// row is deleted, so the copy lists only volumes that arrived.
     /// </summary>
-    private TaskResult RunCopy(string sourceVds, string sourceConnection, string outputVds, string destinationConnection, long featureId, IProgress<int> progress = null)
+    private TaskResult RunCopy(string sourceVds, string sourceConnection, string outputVds, string destinationConnection, string databasePath, string featureClassName, long featureId, IProgress<int> progress = null)
     {
         var (inLocation, inSpecifyConnectionString) = CloudUtils.BuildVdsUrlAndConnectionString(sourceVds, sourceConnection);
         var (outLocation, outSpecifyConnectionString) = CloudUtils.BuildVdsUrlAndConnectionString(outputVds, destinationConnection);
         var runningResult = OpenVDSInterop.OpenVDSUtils.VdsCopy(inLocation, outLocation, inSpecifyConnectionString, outSpecifyConnectionString);
-        var featureClassName = TargetFeatureClass!;
         if (runningResult.isSuccess)
         {
-            LayerUtils.UpdateFieldAsync(SelectedDatabaseItem!.Path, featureClassName, featureId, "URL", outputVds);
+            LayerUtils.UpdateFieldAsync(databasePath, featureClassName, featureId, "URL", outputVds);
         }
         else
             QueuedTask.Run(() =>
             {
-                var inFeature = new ProInputItem(featureClassName, SelectedDatabaseItem!.Path, featureClassName);
+                var inFeature = new ProInputItem(featureClassName, databasePath, featureClassName);
                 FeatureClassUtils.DeleteFeature(inFeature, featureId);
             }).Wait();
         var summary = runningResult.isSuccess
