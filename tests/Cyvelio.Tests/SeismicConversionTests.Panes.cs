@@ -92,6 +92,8 @@ public partial class SeismicConversionTests
             // A layer renamed in the map: the feature class is still the dataset Cubes.
             SelectedFeatureClassInput = new ProInputItem("Seismic cubes", gdb, "Cubes")
         };
+        // The picker cleared after a choice: the import keeps the last feature class chosen.
+        pane.SelectedFeatureClassInput = null;
 
         Assert.Equal(JobState.Success, RunJob(() => pane.ImportCommand.Execute(null)).State);
 
@@ -107,6 +109,13 @@ public partial class SeismicConversionTests
         var outline = (Polygon)feature.GetShape();
         Assert.Equal((500000.0, 6500000.0, 500050.0, 6500025.0), (outline.Extent.XMin, outline.Extent.YMin, outline.Extent.XMax, outline.Extent.YMax));
         Assert.Equal(5, outline.PointCount);
+
+        // Each volume that fails is named in the failed job's message.
+        pane.InputVolumes = new() { Path.Combine(_dir, "a.zgy"), Path.Combine(_dir, "b.zgy") };
+        var failed = RunJob(() => pane.ImportCommand.Execute(null));
+        Assert.Equal(JobState.Faulted, failed.State);
+        Assert.Contains("a.zgy import failed", failed.Description);
+        Assert.Contains("b.zgy import failed", failed.Description);
     }
 
     [Fact]

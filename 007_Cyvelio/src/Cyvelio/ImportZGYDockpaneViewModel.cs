@@ -747,8 +747,12 @@ namespace Cyvelio
             // the same value as XInterval in the preview. A single-inline volume divides by zero.
             double dx = Convert.ToDouble(seismicFeatureContent["InlStep"]) * (Convert.ToDouble(seismicFeatureContent["endFirstCrosslineX"]) - Convert.ToDouble(seismicFeatureContent["originX"])) / (Convert.ToDouble(seismicFeatureContent["InlMax"]) - Convert.ToDouble(seismicFeatureContent["InlMin"]));
             double dy = Convert.ToDouble(seismicFeatureContent["InlStep"]) * (Convert.ToDouble(seismicFeatureContent["endFirstCrosslineY"]) - Convert.ToDouble(seismicFeatureContent["originY"])) / (Convert.ToDouble(seismicFeatureContent["InlMax"]) - Convert.ToDouble(seismicFeatureContent["InlMin"]));
+            // The crossline spacing takes the origin to first-inline-end corner over the crossline
+            // range; a single-crossline volume divides by zero.
+            double crlDx = Convert.ToDouble(seismicFeatureContent["CrlStep"]) * (Convert.ToDouble(seismicFeatureContent["endFirstInlineX"]) - Convert.ToDouble(seismicFeatureContent["originX"])) / (Convert.ToDouble(seismicFeatureContent["CrlMax"]) - Convert.ToDouble(seismicFeatureContent["CrlMin"]));
+            double crlDy = Convert.ToDouble(seismicFeatureContent["CrlStep"]) * (Convert.ToDouble(seismicFeatureContent["endFirstInlineY"]) - Convert.ToDouble(seismicFeatureContent["originY"])) / (Convert.ToDouble(seismicFeatureContent["CrlMax"]) - Convert.ToDouble(seismicFeatureContent["CrlMin"]));
             seismicFeatureContent.Add("InlInterval", Math.Sqrt(dx * dx + dy * dy));
-            seismicFeatureContent.Add("CrlInterval", Math.Sqrt(dx * dx + dy * dy));
+            seismicFeatureContent.Add("CrlInterval", Math.Sqrt(crlDx * crlDx + crlDy * crlDy));
             seismicFeatureContent.Add("DataSampleFormatCode", volumeMeta.DataType.ToStringForFeatureClass());
 
             return seismicFeatureContent;
@@ -791,7 +795,7 @@ namespace Cyvelio
 
         private void ImportCmdExecute(object obj)
         {
-            var jobName = $"Importing {InputVolumes.Count} volumes to {SelectedFeatureClassInput.ItemName}";
+            var jobName = $"Importing {InputVolumes.Count} volumes to {SelectedFeatureClassItem.ItemName}";
 
             // Run executes as a background job. The message pane is shown so its progress is
             // visible.
@@ -801,7 +805,7 @@ namespace Cyvelio
         }
 
         /// <summary>
-        /// Each volume is imported on its own. An exception for one volume is recorded in
+        /// Each volume is imported on its own. An exception for one volume is added to
         /// taskResult.Message and the loop moves on to the next.
         /// </summary>
         private TaskResult Run(IProgress<JobProgress> progress = null)
@@ -907,14 +911,14 @@ namespace Cyvelio
                 catch (Exception exception)
                 {
                     var msg = $"Data {filename} import failed: {exception.Message}.";
-                    taskResult.Message = msg;
+                    taskResult.Message += (taskResult.Message == "" ? "" : " ") + msg;
                 }
             }
 
             if (progress != null)
                 progress.Report(new JobProgress(100, $"{InputVolumes.Count} volumes imported."));
 
-            // A failed volume leaves its message, and the job reports the failure.
+            // Each failed volume leaves its message, and the job reports the failure.
             if (taskResult.Message == "")
             {
                 taskResult.Success = true;
