@@ -165,11 +165,14 @@ public class SegyScannerTests : IDisposable
         var progress = new ImportProgress();
 
         // The import command passes the scanner's sample interval unit; its colour table (WPF) is left out here.
-        SEGYScannerViewModel.SEGY_2D_3D_ImportFiles(true, _dir, RasterFormat.PNG, true, -2, 2,
-            OpenCVLUT.GetLUT(OpenCVLUT.LUTName.HSV), [path], Path.Combine(gdbPath, "Seismic2D"),
+        Task Import(string file) => SEGYScannerViewModel.SEGY_2D_3D_ImportFiles(true, _dir, RasterFormat.PNG, true, -2, 2,
+            OpenCVLUT.GetLUT(OpenCVLUT.LUTName.HSV), [file], Path.Combine(gdbPath, "Seismic2D"),
             OpenInScanner(path).SampleViewerSampleIntervalUnit(), 197, 181, 185, CoordinateFormat.Integer, false, 1, CoordinateFormat.Integer,
             false, false, NullLogger.Instance, progress);
+        await Import(path);
         await progress.Done.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        // A file that cannot be read fails the import, and the caller learns of it.
+        await Assert.ThrowsAnyAsync<Exception>(() => Import(Path.Combine(_dir, "missing.sgy")));
 
         using var reopened = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdbPath)));
         using var featureClass = reopened.OpenDataset<FeatureClass>("Seismic2D");

@@ -478,7 +478,7 @@ namespace Cyvelio
         /// Imports each SEG-Y file as one polyline row with binary header attributes, shotpoint
         /// range and, optionally, a sample raster whose path is stored in URL.
         /// </summary>
-        internal static void SEGY_2D_3D_ImportFiles(
+        internal static Task SEGY_2D_3D_ImportFiles(
             bool         import_samples,
             string       target_folder,
             RasterFormat raster_format,
@@ -502,10 +502,10 @@ namespace Cyvelio
             ILogger   logger,
             IProgressValueCounter progressCounter)
         {
-            // The task is started but not awaited, so this method returns before any file is
-            // imported. Geodatabase, feature class and row calls must run on the QueuedTask
-            // thread.
-            QueuedTask.Run(() =>
+            // The task is returned, so this method returns before any file is imported and the
+            // caller learns of a failure by awaiting it. Geodatabase, feature class and row calls
+            // must run on the QueuedTask thread.
+            return QueuedTask.Run(() =>
             {
                 string featClassFolder = Path.GetDirectoryName(feature_class);
                 string featClassName = Path.GetFileName(feature_class);

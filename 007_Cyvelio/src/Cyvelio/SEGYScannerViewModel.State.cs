@@ -947,15 +947,23 @@ namespace Cyvelio
         }
 
         /// <summary>Imports the chosen SEG-Y files into the target feature class with the scanner's settings.</summary>
-        private void ExecuteImportCommand()
+        private async void ExecuteImportCommand()
         {
             ImportProgress = 0;
             string[] files = SEGYFilenameImport.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
-            SEGY_2D_3D_ImportFiles(ImportSamples, SEGYImportTargetFolder, ImportRasterFormat, ImportClipRange,
-                ImportZScoreMin, ImportZScoreMax, GetCurrentLUT, files, SEGYImportTargetFeatureClass,
-                SampleViewerSampleIntervalUnit(), ImportShotpointBytePosition, MapViewXPos, MapViewYPos,
-                x_coordinate_format, ApplyMapPreviewScalerOverride, MapPreviewScalerOverride, y_coordinate_format,
-                Endianess == EndianName.Little, ConvertFromSecondsOfArc, _logger, this);
+            try
+            {
+                await SEGY_2D_3D_ImportFiles(ImportSamples, SEGYImportTargetFolder, ImportRasterFormat, ImportClipRange,
+                    ImportZScoreMin, ImportZScoreMax, GetCurrentLUT, files, SEGYImportTargetFeatureClass,
+                    SampleViewerSampleIntervalUnit(), ImportShotpointBytePosition, MapViewXPos, MapViewYPos,
+                    x_coordinate_format, ApplyMapPreviewScalerOverride, MapPreviewScalerOverride, y_coordinate_format,
+                    Endianess == EndianName.Little, ConvertFromSecondsOfArc, _logger, this);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError(ex, $"Importing {SEGYFilenameImport} failed");
+                ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show(ex.Message);
+            }
         }
 
         /// <summary>
