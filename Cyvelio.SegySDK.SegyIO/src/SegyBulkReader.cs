@@ -9,7 +9,8 @@ namespace Cyvelio.SegySDK.SegyIO
     { get; private set; }
     public SeismicCubeExtents CubeExtents
     { get; private set; }
-    public int SampleSize { get; } = 4; // Just assume floats, we could look this up in the binary header if we need to calulate this
+    public int SampleSize { get; } = 4; // 4-byte samples, unless the binary header declares 2- or 1-byte integers
+    private readonly SampleFormat _format;
     public bool NeedsSwap
     { get; private set; }
 
@@ -17,7 +18,8 @@ namespace Cyvelio.SegySDK.SegyIO
     {
       _reader = reader;
       NeedsSwap = true;
-      SampleSize = 4;
+      _format = new SegyBinaryHeader(reader).SampleFormat;
+      SampleSize = _format is SampleFormat.INT2 or SampleFormat.INT1 ? _format.GetSampleSize() : 4;
       CubeExtents = cubeExtents;
       BulkIndex = seismicIndex ?? SeismicIndex.GenerateIndexFromSegyFile(reader);
     }
@@ -67,14 +69,28 @@ namespace Cyvelio.SegySDK.SegyIO
       byte[] segyData = _reader.Load(offset + sampleOffset + 240, bytesPerChunk);
       for (int ch = 0; ch < nk; ++ch)
       {
-        byte[] bytes = new byte[4];
-        Array.Copy(segyData, ch * 4, bytes, 0, 4);
+        byte[] bytes = new byte[SampleSize];
+        Array.Copy(segyData, ch * SampleSize, bytes, 0, SampleSize);
         // Samples are stored big-endian and reversed for a little-endian machine, regardless of
-        // NeedsSwap.
+        // NeedsSwap, then decoded in the format the binary header declares.
         Array.Reverse(bytes);
-        data[ch] = BitConverter.ToSingle(bytes, 0);
+        data[ch] = _format switch
+        {
+          SampleFormat.IBMFloat4 => IbmToSingle(BitConverter.ToUInt32(bytes, 0)),
+          SampleFormat.INT4 => BitConverter.ToInt32(bytes, 0),
+          SampleFormat.INT2 => BitConverter.ToInt16(bytes, 0),
+          SampleFormat.INT1 => (sbyte)bytes[0],
+          _ => BitConverter.ToSingle(bytes, 0)
+        };
       }
       return data;
+    }
+
+    /// <summary>IBM System/360 single: sign bit, 7-bit base-16 exponent biased by 64, 24-bit fraction.</summary>
+    private static float IbmToSingle(uint bits)
+    {
+      double value = (bits & 0x00FFFFFF) / 16777216.0 * Math.Pow(16, (int)((bits >> 24) & 0x7F) - 64);
+      return (float)((bits & 0x80000000) != 0 ? -value : value);
     }
   }
 }

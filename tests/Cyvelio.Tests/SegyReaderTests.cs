@@ -37,6 +37,12 @@ public class SegyReaderTests
             var reader = new SegyBulkReader(fileReader, extents, index);
             var cube = reader.Read(1, 1, 1, 1, 2, 3);
             Assert.Equal(new float[] { 41, 42, 43, 51, 52, 53 }, cube);
+
+            // The same cube in IBM floats (format 1) reads the same samples.
+            var ibmPath = SegyFile.Write(Path.ChangeExtension(path, ".ibm.sgy"), SegyFile.Cube(), ibm: true);
+            using (var ibmReader = new FileReader(ibmPath))
+                Assert.Equal(cube, new SegyBulkReader(ibmReader, extents).Read(1, 1, 1, 1, 2, 3));
+            File.Delete(ibmPath);
         }
         finally
         {
