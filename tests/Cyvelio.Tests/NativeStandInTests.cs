@@ -33,6 +33,10 @@ public class NativeStandInTests : IDisposable
         // Traces 2 to 4 run over the end of the first inline into the second.
         Assert.Equal(new[] { 20f, 30f, 40f }, adapter.GetTraces(2, 5).Select(t => t.samples[0]));
         Assert.Equal(42, adapter.GetSample(4, 2));
+        // A coordinate written as an IBM float (100.0) is decoded as one.
+        var header = adapter.GetTraceHeader(0);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(180), 0x42640000);
+        Assert.Equal(100.0, adapter.ReadFloatFieldFromHeader(header, 181, 4, isIBMFloat: true));
     }
 
     [Fact]

@@ -279,10 +279,18 @@ namespace Cyvelio.SeismicDataAccessor
         }
 
         /// <summary>
-        /// isIBMFloat is not used; the field is read as an integer and widened to double.
+        /// A 4-byte field flagged as IBM float is decoded as one; any other field is read as an
+        /// integer and widened to double.
         /// </summary>
         public double ReadFloatFieldFromHeader(byte[] header, int position, int width, bool isIBMFloat)
         {
+           if (isIBMFloat && width == 4)
+           {
+               // IBM System/360 single: sign bit, 7-bit base-16 exponent biased by 64, 24-bit fraction.
+               uint bits = (uint)_reader.ReadField(header, position, 4);
+               double value = (bits & 0x00FFFFFF) / 16777216.0 * Math.Pow(16, (int)((bits >> 24) & 0x7F) - 64);
+               return (bits & 0x80000000) != 0 ? -value : value;
+           }
            return  Convert.ToDouble(_reader.ReadField(header, position, width));
         }
 
