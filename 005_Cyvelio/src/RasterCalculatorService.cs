@@ -651,10 +651,9 @@ public class RasterCalculatorService
             {
                 for (int y = 0; y < height; y++)
                 {
-                    // The buffer is read as x-major, so index x * height + y maps column x, row y.
-                    // The mask lookup below uses y * width + x instead, so the two orders only
-                    // agree when the pixel block stores data that way.
-                    dataA[x, y] = oneDimA[x * height + y];
+                    // The buffer is read row by row, as the no-data mask below is, so index
+                    // y * width + x maps column x, row y.
+                    dataA[x, y] = oneDimA[y * width + x];
                 }
             }
         }
@@ -680,7 +679,7 @@ public class RasterCalculatorService
                 {
                     for (int y = 0; y < height; y++)
                     {
-                        dataB[x, y] = oneDimB[x * height + y];
+                        dataB[x, y] = oneDimB[y * width + x];
                     }
                 }
             }
@@ -852,9 +851,9 @@ public class RasterCalculatorService
             {
                 for (int y = 0; y < height2D; y++)
                 {
-                    // This writes back with the same x * height + y order that was used to unpack
+                    // This writes back with the same y * width + x order that was used to unpack
                     // the inputs, so a cell returns to the slot it was read from.
-                    oneDimOutResult[x * height2D + y] = dataOut[x, y];
+                    oneDimOutResult[y * width2D + x] = dataOut[x, y];
                 }
             }
         }
