@@ -1109,14 +1109,14 @@ namespace Cyvelio
             var result = new List<LineSegment3D>();
 
 
-            // Only polylines and polygons give segments. Points, multipoints and other types yield
-            // an empty list rather than an error.
+            // Only polylines and polygons give segments. Points, multipoints, other types and an
+            // empty shape yield an empty list rather than an error.
             ICollection<Segment> segments = new List<Segment>();
-            if (geo.GeometryType == GeometryType.Polyline)
+            if (geo?.GeometryType == GeometryType.Polyline)
             {
                 (geo as Polyline).GetAllSegments(ref segments);
             }
-            else if (geo.GeometryType == GeometryType.Polygon)
+            else if (geo?.GeometryType == GeometryType.Polygon)
             {
                 (geo as Polygon).GetAllSegments(ref segments);
             }

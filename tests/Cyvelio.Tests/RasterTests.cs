@@ -192,6 +192,29 @@ public class RasterTests : IDisposable
     }
 
     [Fact]
+    public void SeabedLinesGiveTheDepthNearALineWhenOneFeatureHasNoShape()
+    {
+        var gdb = Path.Combine(_dir, "seabed.gdb");
+        using (var geodatabase = new Geodatabase(new FileGeodatabaseConnectionPath(new Uri(gdb))))
+        {
+            var builder = new SchemaBuilder(geodatabase);
+            builder.Create(new FeatureClassDescription("Seabed", new[] { FieldDescription.CreateStringField("Name", 20) },
+                new ShapeDescription(GeometryType.Polyline, Utm31) { HasZ = true }));
+            Assert.True(builder.Build());
+            using var fc = geodatabase.OpenDataset<FeatureClass>("Seabed");
+            using var empty = fc.CreateRowBuffer();
+            fc.CreateRow(empty).Dispose();
+            using var line = fc.CreateRowBuffer();
+            line["SHAPE"] = PolylineBuilderEx.CreatePolyline(new[] { new Coordinate3D(1000, 1990, -1000), new Coordinate3D(1020, 1990, -1000) }, Utm31);
+            fc.CreateRow(line).Dispose();
+        }
+        var seabed = new InterpretLinesZSource(new ProInputItem("Seabed", gdb, "Seabed"));
+        seabed.initialize();
+
+        Assert.Equal(1000, seabed.getZ(1010, 1992, Utm31));
+    }
+
+    [Fact]
     public void FeatureClassInTimeIsConvertedToDepthIntoANewFeatureClass()
     {
         var model = SeabedModel();
