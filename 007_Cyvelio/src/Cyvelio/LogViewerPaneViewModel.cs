@@ -87,19 +87,19 @@ namespace Cyvelio
 
 
         //---------------------------Commands-----------------------------------------------     
-        public static ICommand BrowseAGSFileCommand;
-        public static ICommand BrowseAGSFolderCommand;
-        public static ICommand ScanAllCommand;
-        public static ICommand ScanSelectedCommand;
-        public static ICommand RemoveSelectedCommand;
-        public static ICommand ClearAllCommand;
-        public static ICommand FirstPageInGroupCommand;
-        public static ICommand NextPageInGroupCommand;
-        public static ICommand PreviousPageInGroupCommand;
-        public static ICommand LastPageInGroupCommand;
-        public static ICommand ImportCommand;
-        public static ICommand MapPreViewCommand;
-        public static ICommand SaveMergedAGSCommand;
+        public ICommand BrowseAGSFileCommand { get; }
+        public ICommand BrowseAGSFolderCommand { get; }
+        public ICommand ScanAllCommand { get; }
+        public ICommand ScanSelectedCommand { get; }
+        public ICommand RemoveSelectedCommand { get; }
+        public ICommand ClearAllCommand { get; }
+        public ICommand FirstPageInGroupCommand { get; }
+        public ICommand NextPageInGroupCommand { get; }
+        public ICommand PreviousPageInGroupCommand { get; }
+        public ICommand LastPageInGroupCommand { get; }
+        public ICommand ImportCommand { get; }
+        public ICommand MapPreViewCommand { get; }
+        public ICommand SaveMergedAGSCommand { get; }
 
         //----------------------Data-Binding-----------------------------------
         private List<PathItem> _agsInputItems;
