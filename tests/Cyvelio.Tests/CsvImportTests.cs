@@ -233,6 +233,9 @@ public class CsvImportTests
         var file = Scanned("pits.csv", "# exported\nSite,North Field\nOperator,Acme\nX,Y,Z,Name\n" +
                                        "500000.5,6500000.25,12.5,A\n500010.5,6500010.25,13,B\n");
         Assert.Equal(("column:0", "column:1", "column:2"), (file.SelectedXCoordinate, file.SelectedYCoordinate, file.SelectedZCoordinate));
+        // A loose match follows the keys' priority: lon in "Longitude (deg)" before the x in "Index".
+        var lonLat = Scanned("wells.csv", "Index,Longitude (deg),Latitude (deg)\n1,2.5,51.5\n2,2.6,51.6\n");
+        Assert.Equal(("column:1", "column:2"), (lonLat.SelectedXCoordinate, lonLat.SelectedYCoordinate));
 
         string gdb = NewGdb();
         var metadata = new Metadata();

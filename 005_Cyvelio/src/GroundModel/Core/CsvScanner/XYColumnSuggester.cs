@@ -53,11 +53,11 @@ public static class XYColumnSuggester
         if (!allowLooseSubstring) return null;
 
         // Then loose substring, in priority order (keys[] is already priority-ordered).
-        for (int i = 0; i < headers.Count; i++)
+        foreach (var key in keys)
         {
-            var h = headers[i].ToLowerInvariant();
-            foreach (var key in keys)
+            for (int i = 0; i < headers.Count; i++)
             {
+                var h = headers[i].ToLowerInvariant();
                 if (h.Contains(key)) return i;
             }
         }
