@@ -516,13 +516,13 @@ namespace Cyvelio
             e.Handled = isMatch;
         }
         /// <summary>
-        /// The view model decides validity here. Its return value is used directly as Handled, so
-        /// true means the input is blocked.
+        /// The view model decides validity here. Input it finds invalid is marked handled, so it
+        /// is blocked.
         /// </summary>
         private void TraceNumberFieldValidationTextBox(object sender, TextCompositionEventArgs e)
         {
             string text = e.Text;
-            bool handled = (DataContext as SEGYScannerViewModel).TraceNumberStringIsValid(text);
+            bool handled = !(DataContext as SEGYScannerViewModel).TraceNumberStringIsValid(text);
             e.Handled = handled;
         }
         private void DoubleValidationTextBox(object sender, TextCompositionEventArgs e)
