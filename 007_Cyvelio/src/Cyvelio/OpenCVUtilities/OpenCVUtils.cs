@@ -278,7 +278,8 @@ public class OpenCVUtils
         var rotated = mat;
         if (rotated.Channels() == 1)
         {
-            // Convert to RGB
+            // Convert to RGB, into a new image so the caller's is left as it is
+            rotated = new Mat();
             Cv2.CvtColor(mat, rotated, ColorConversionCodes.GRAY2RGB, 0);
         }
         var height = rotated.Height;
@@ -456,13 +457,12 @@ public class OpenCVUtils
 
     public static bool AreEqual(Mat l, Mat r)
     {
-        // subtract the images
-        using var diff = (Mat)(l - r);
-        // sum up the values, if we get zero back then the images were the same
+        // subtract the images; the absolute difference neither saturates at zero nor cancels
+        using var diff = new Mat();
+        Cv2.Absdiff(l, r, diff);
+        // sum up the values of every channel, if we get zero back then the images were the same
         var diffscssum = diff.Sum();
-        // Only the first channel's sum is checked, and positive and negative differences can
-        // cancel to zero.
-        return diffscssum[0] == 0;
+        return diffscssum[0] == 0 && diffscssum[1] == 0 && diffscssum[2] == 0 && diffscssum[3] == 0;
     }
 
     public static Mat PrepareImageFile(Mat img, string filename, bool scale, double zScoreLower, double zScoreUpper, Mat lut)
