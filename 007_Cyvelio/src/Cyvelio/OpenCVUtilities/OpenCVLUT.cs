@@ -553,9 +553,8 @@ namespace Cyvelio.OpenCVUtilities
                 // Vertical concatenation stacks the 1 x 1 pixels into a column.
                 Cv2.VConcat(colorMats, palette256Columns);
             }
-            // Values are read as HLS, not HSV, so the second channel acts as lightness and the
-            // third as saturation.
-            Cv2.CvtColor(palette256Columns, palette256Columns, ColorConversionCodes.HLS2BGR);
+            // Values are read as HSV with hue on the full 0..255 scale they were built on.
+            Cv2.CvtColor(palette256Columns, palette256Columns, ColorConversionCodes.HSV2BGR_FULL);
             return palette256Columns;
         }
         /// <summary>
