@@ -87,7 +87,7 @@ namespace Cyvelio.SegySDK.SegyIO
     }
 
     /// <summary>IBM System/360 single: sign bit, 7-bit base-16 exponent biased by 64, 24-bit fraction.</summary>
-    private static float IbmToSingle(uint bits)
+    public static float IbmToSingle(uint bits)
     {
       double value = (bits & 0x00FFFFFF) / 16777216.0 * Math.Pow(16, (int)((bits >> 24) & 0x7F) - 64);
       return (float)((bits & 0x80000000) != 0 ? -value : value);

@@ -1,3 +1,4 @@
+using Cyvelio.SegySDK.SegyIO;
 using OpenVDSInterop;
 using SegyInterop;
 using System;
@@ -285,12 +286,7 @@ namespace Cyvelio.SeismicDataAccessor
         public double ReadFloatFieldFromHeader(byte[] header, int position, int width, bool isIBMFloat)
         {
            if (isIBMFloat && width == 4)
-           {
-               // IBM System/360 single: sign bit, 7-bit base-16 exponent biased by 64, 24-bit fraction.
-               uint bits = (uint)_reader.ReadField(header, position, 4);
-               double value = (bits & 0x00FFFFFF) / 16777216.0 * Math.Pow(16, (int)((bits >> 24) & 0x7F) - 64);
-               return (bits & 0x80000000) != 0 ? -value : value;
-           }
+               return SegyBulkReader.IbmToSingle((uint)_reader.ReadField(header, position, 4));
            return  Convert.ToDouble(_reader.ReadField(header, position, width));
         }
 
