@@ -248,7 +248,8 @@ public class OpenCVUtils
         var rotated = mat;
         if (rotated.Channels() == 1)
         {
-            // Convert to RGB
+            // Convert to RGB, into a new image so the caller's is left as it is
+            rotated = new Mat();
             Cv2.CvtColor(mat, rotated, ColorConversionCodes.GRAY2RGB, 0);
         }
         var height = rotated.Height;
