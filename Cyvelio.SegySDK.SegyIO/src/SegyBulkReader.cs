@@ -76,7 +76,7 @@ namespace Cyvelio.SegySDK.SegyIO
         Array.Reverse(bytes);
         data[ch] = _format switch
         {
-          SampleFormat.IBMFloat4 => IbmToSingle(BitConverter.ToUInt32(bytes, 0)),
+          SampleFormat.IBMFloat4 => (float)IbmToDouble(BitConverter.ToUInt32(bytes, 0)),
           SampleFormat.INT4 => BitConverter.ToInt32(bytes, 0),
           SampleFormat.INT2 => BitConverter.ToInt16(bytes, 0),
           SampleFormat.INT1 => (sbyte)bytes[0],
@@ -87,10 +87,14 @@ namespace Cyvelio.SegySDK.SegyIO
     }
 
     /// <summary>IBM System/360 single: sign bit, 7-bit base-16 exponent biased by 64, 24-bit fraction.</summary>
-    public static float IbmToSingle(uint bits)
+    public static double IbmToDouble(uint bits)
     {
-      double value = (bits & 0x00FFFFFF) / 16777216.0 * Math.Pow(16, (int)((bits >> 24) & 0x7F) - 64);
-      return (float)((bits & 0x80000000) != 0 ? -value : value);
+      if ((bits & 0x00FFFFFF) == 0)
+        return 0;
+      double fraction = (bits & 0x00FFFFFF) / 16777216.0;
+      int exponent = (int)((bits >> 24) & 0x7F) - 64;
+      double value = fraction * Math.Pow(16, exponent);
+      return (bits & 0x80000000) != 0 ? -value : value;
     }
   }
 }

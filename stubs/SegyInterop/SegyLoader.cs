@@ -1,7 +1,7 @@
 // Stand-in for the native C++/CLI SEG-Y wrapper class SegyInterop.SegyLoader. It reads a local
 // SEG-Y file through the project's managed reader (006: FileReader for the bytes, SegyBinaryHeader
-// for the sample format and count) and adds what that reader lacks: fields in either byte order,
-// IBM float decoding and the raw textual header bytes. Cloud URLs are not reachable here.
+// for the sample format and count, SegyBulkReader for IBM floats) and adds what that reader lacks:
+// fields in either byte order and the raw textual header bytes. Cloud URLs are not reachable here.
 using System.Buffers.Binary;
 using Cyvelio.SegySDK.FileIO;
 using Cyvelio.SegySDK.SegyIO;
@@ -65,7 +65,7 @@ public class SegyLoader : IDisposable
     public double ReadFloatFieldFromHeader(byte[] header, int position, int width, bool isIBMFloat)
     {
         if (isIBMFloat && width == 4)
-            return IbmToDouble((uint)ReadFieldFromHeader(header, position, 4));
+            return SegyBulkReader.IbmToDouble((uint)ReadFieldFromHeader(header, position, 4));
         return ReadFieldFromHeader(header, position, width);
     }
 
@@ -154,7 +154,7 @@ public class SegyLoader : IDisposable
         switch (_format)
         {
             case SampleFormat.IBMFloat4:
-                return (float)IbmToDouble(le ? BinaryPrimitives.ReadUInt32LittleEndian(b) : BinaryPrimitives.ReadUInt32BigEndian(b));
+                return (float)SegyBulkReader.IbmToDouble(le ? BinaryPrimitives.ReadUInt32LittleEndian(b) : BinaryPrimitives.ReadUInt32BigEndian(b));
             case SampleFormat.IeeeFloat4:
                 return le ? BinaryPrimitives.ReadSingleLittleEndian(b) : BinaryPrimitives.ReadSingleBigEndian(b);
             case SampleFormat.IeeeFloat8:
@@ -174,16 +174,5 @@ public class SegyLoader : IDisposable
             default:
                 throw new NotSupportedException($"SEG-Y sample format {_format} is not supported.");
         }
-    }
-
-    /// <summary>IBM System/360 single: sign bit, 7-bit base-16 exponent biased by 64, 24-bit fraction.</summary>
-    internal static double IbmToDouble(uint bits)
-    {
-        if ((bits & 0x00FFFFFF) == 0)
-            return 0;
-        double fraction = (bits & 0x00FFFFFF) / 16777216.0;
-        int exponent = (int)((bits >> 24) & 0x7F) - 64;
-        double value = fraction * Math.Pow(16, exponent);
-        return (bits & 0x80000000) != 0 ? -value : value;
     }
 }

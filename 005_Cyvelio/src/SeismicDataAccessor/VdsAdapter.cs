@@ -286,7 +286,7 @@ namespace Cyvelio.SeismicDataAccessor
         public double ReadFloatFieldFromHeader(byte[] header, int position, int width, bool isIBMFloat)
         {
            if (isIBMFloat && width == 4)
-               return SegyBulkReader.IbmToSingle((uint)_reader.ReadField(header, position, 4));
+               return SegyBulkReader.IbmToDouble((uint)_reader.ReadField(header, position, 4));
            return  Convert.ToDouble(_reader.ReadField(header, position, width));
         }
 
